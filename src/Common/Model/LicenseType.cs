@@ -1,0 +1,8 @@
+namespace AddLibraryToiTunes
+{
+    public enum LicenseType
+    {
+        Full = 1,
+        Trial = 0
+    }
+}

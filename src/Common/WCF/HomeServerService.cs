@@ -1,0 +1,2220 @@
+namespace elnoTo.WCF
+{
+    using elnoTo.Agents;
+    using elnoTo.Common;
+    using elnoTo.Common.Install;
+    using elnoTo.Common.Plugins;
+    using elnoTo.Common.Transcoding;
+    using elnoTo.Common.WCF.Response;
+    using elnoTo.License;
+    using elnoTo.Tagging;
+    using elnoTo.Transcoding;
+    using iTunesLib;
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.ServiceModel;
+    using System.Threading;
+    using System.Xml;
+
+    [ServiceBehavior(IncludeExceptionDetailInFaults=true, InstanceContextMode=InstanceContextMode.PerSession, ConcurrencyMode=ConcurrencyMode.Multiple, MaxItemsInObjectGraph=0x3e800)]
+    internal class HomeServerService : IElnoToBase, IElnoTo, IElnoToCommands
+    {
+        private IElnoToCallback callback = null;
+        private WCFClientInfo clientInfo = null;
+        private static Dictionary<WCFClientInfo, IElnoToCallback> clients = new Dictionary<WCFClientInfo, IElnoToCallback>();
+        private static Dictionary<string, List<ulong>> playlistInterests = new Dictionary<string, List<ulong>>();
+        private static ulong agentEventCounter = 0L;
+
+        public Dictionary<string, string> GetPluginSettings(string pluginGuid)
+        {
+            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.bwl)
+            {
+                if (plugin.Guid.ToLower() != pluginGuid.ToLower())
+                {
+                    continue;
+                }
+                ServerState.ServiceHost.acd(plugin);
+                return plugin.Settings;
+            }
+            return null;
+        }
+
+        public List<ElnoToPlugin> GetPlugins()
+        {
+            return ServerState.ServiceHost.bwl;
+        }
+
+        public object[] SendPluginMessage(string pluginGuid, ulong message, object[] parameters)
+        {
+            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.bwl)
+            {
+                if (plugin.Guid.ToLower() != pluginGuid.ToLower())
+                {
+                    continue;
+                }
+                try
+                {
+                    return plugin.OnMessage(message, parameters);
+                }
+                catch (Exception exception)
+                {
+                    Logger.LogVerbose("SendPluginMessage: plugin Guid=" + pluginGuid + " message=" + message + " threw exception: " + exception.ToString());
+                }
+            }
+            return null;
+        }
+
+        public bool SetPluginSettings(string pluginGuid, Dictionary<string, string> settings)
+        {
+            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.bwl)
+            {
+                if (plugin.Guid.ToLower() != pluginGuid.ToLower())
+                {
+                    continue;
+                }
+                plugin.Settings = settings;
+                ServerState.ServiceHost.ace(plugin);
+                return true;
+            }
+            return false;
+        }
+
+        public int IncrementPlayCount(ulong persistentID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, int>(id => ServerState.AgentHost.to<Agents.e>().bvd.IncrementPlayCount(id), persistentID);
+            }
+            return ITunesManager.IncrementPlayedCount(persistentID);
+        }
+
+        public bool DownloadPodcastEpisode(CachedFile cachedFile)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<CachedFile, bool>(file => ServerState.AgentHost.to<Agents.e>().bvd.DownloadPodcastEpisode(file), cachedFile);
+            }
+            return ITunesManager.DownloadPodcastEpisode(cachedFile);
+        }
+
+        public List<CachedFile> SearchTracksPaged(string strSearch, iTunesSearch search, int start, int end)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, iTunesSearch, int, int, List<CachedFile>>((text, kind, first, last) => ServerState.AgentHost.to<Agents.e>().bvd.SearchTracksPaged(text, kind, first, last), strSearch, search, start, end);
+            }
+            return ITunesManager.SearchFiles(strSearch, search, start, end);
+        }
+
+        public int SearchTracksPagedCount(string strSearch, iTunesSearch search)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, iTunesSearch, int>((text, kind) => ServerState.AgentHost.to<Agents.e>().bvd.SearchTracksPagedCount(text, kind), strSearch, search);
+            }
+            return ITunesManager.CountSearchResults(strSearch, search);
+        }
+
+        public void UpdatePodFeeds()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.UpdatePodFeeds());
+            }
+            else
+            {
+                ITunesManager.UpdatePodcastFeeds2();
+            }
+        }
+
+        public void UpdateiPod()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.UpdateiPod());
+            }
+            else
+            {
+                ITunesManager.UpdateIPods();
+            }
+        }
+
+        public void EjectiPod()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.EjectiPod());
+            }
+            else
+            {
+                ITunesManager.EjectIPods();
+            }
+        }
+
+        public void ForceRefreshPlaylists()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.ForceRefreshPlaylists());
+            }
+            else
+            {
+                ServerState.AgentHost.to<ITunesLibraryAgent>().RequestRefresh();
+            }
+        }
+
+        public bool DeleteFile(string fileName)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, bool>(name => ServerState.AgentHost.to<Agents.e>().bvd.DeleteFile(name), fileName);
+            }
+            WatchFolder folder = ServerState.Playback.GetWatchFolder(fileName);
+            if (folder == null)
+            {
+                Logger.LogVerbose("File does not belong to a watchfolder: " + fileName);
+                return false;
+            }
+            if (!File.Exists(fileName))
+            {
+                Logger.LogVerbose("File does not exist: " + fileName);
+                return false;
+            }
+            if (!ServerState.AgentHost.to<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)) && !ServerState.AgentHost.to<FolderWatchAgent>().IsOutsideAcceptList(new FileInfo(fileName)) && !ServerState.AgentHost.to<FolderWatchAgent>().IsNotConvertible(new FileInfo(fileName)))
+            {
+                Logger.LogVerbose("File is not in use, deleting: " + fileName);
+                return false;
+            }
+            try
+            {
+                CachedFile cachedFile = ServerState.Metadata.GetFileByPath(fileName, CachedFileDetailLevel.Basic);
+                if (cachedFile != null)
+                {
+                    Logger.LogVerbose("File is imported into iTunes, removing: " + fileName + "...");
+                    ITunesManager.DeleteTrack(cachedFile);
+                }
+                File.Delete(fileName);
+                ServerState.Metadata.RemoveFromIndex(fileName);
+                Logger.LogVerbose("File deleted successfully: " + fileName);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("elnoTo unable to delete remote file: " + fileName + ", exception: " + exception.ToString());
+                return false;
+            }
+            return true;
+        }
+
+        public List<Message> GetMessages(int messages)
+        {
+            try
+            {
+                return ServerState.Library.ane(messages);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(96197) + exception.ToString());
+                return null;
+            }
+        }
+
+        public bool MoveFile(string fileName, string newName)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, string, bool>((source, destination) => ServerState.AgentHost.to<Agents.e>().bvd.MoveFile(source, destination), fileName, newName);
+            }
+            WatchFolder folder = ServerState.Playback.GetWatchFolder(fileName);
+            WatchFolder folder2 = ServerState.Playback.GetWatchFolder(newName);
+            if (folder == null)
+            {
+                Logger.LogVerbose("MoveFile: File does not belong to a watchfolder: " + fileName);
+                return false;
+            }
+            if (folder2 == null)
+            {
+                Logger.LogVerbose("MoveFile: Destination folder is not a watchfolder: " + fileName + " to " + newName);
+                return false;
+            }
+            if (!File.Exists(fileName))
+            {
+                Logger.LogVerbose("MoveFile: File does not exist: " + fileName);
+                return false;
+            }
+            if (!ServerState.AgentHost.to<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)))
+            {
+                Logger.LogVerbose("MoveFile: No permission to move file: " + fileName);
+                return false;
+            }
+            if (!ServerState.AgentHost.to<FolderWatchAgent>().MatchesSkipList(new FileInfo(newName)))
+            {
+                Logger.LogVerbose("MoveFile: No permission to write to new name: " + newName);
+                return false;
+            }
+            try
+            {
+                ITunesManager.MoveCachedFile(fileName, newName);
+                Logger.LogVerbose("MoveFile: File moved successfully: " + fileName + " to " + newName);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("MoveFile: elnoTo unable to move remote file: " + fileName + " to " + newName + ", exception: " + exception.ToString());
+                return false;
+            }
+            return true;
+        }
+
+        public TaggingError UpdateiTunesTrack(CachedFile cachedFile, bool updateArtwork, byte[] optionalArtwork)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<CachedFile, bool, byte[], TaggingError>((file, artworkFlag, artwork) => ServerState.AgentHost.to<Agents.e>().bvd.UpdateiTunesTrack(file, artworkFlag, artwork), cachedFile, updateArtwork, optionalArtwork);
+            }
+            return ITunesManager.WriteTrackTags(cachedFile, updateArtwork, optionalArtwork);
+        }
+
+        public Dictionary<ParameterNames, string> GetParameters()
+        {
+            return ServerState.Config.agx();
+        }
+
+        public string GetParameter(ParameterNames name)
+        {
+            return ServerState.Config.agv(name);
+        }
+
+        public void SetParameter(ParameterNames name, string value)
+        {
+            if (!OperationContext.Current.Channel.LocalAddress.Uri.Scheme.Equals(Uri.UriSchemeNetPipe))
+            {
+                foreach (ParameterNames names in ServerState.Config.bww)
+                {
+                    if (names != name)
+                    {
+                        continue;
+                    }
+                    Logger.LogVerbose("Updating credentials for " + name + "! It is strongly recommended you use HTTPS for all connections so that they are not transmitted over the network in clear text!");
+                    return;
+                }
+            }
+            ServerState.Config.agy(name, value);
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.ForceRefreshParameters());
+            }
+        }
+
+        public ActivationError SetLicenseKey(string licenseCode)
+        {
+            bool valid = new LicenseChecker().ValidateLicense("User", licenseCode);
+            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(98094) + valid);
+            if (!valid)
+            {
+                return ActivationError.InvalidKey;
+            }
+            ActivationError error = ServerState.LicenseState.amm(licenseCode);
+            if (error == ActivationError.None)
+            {
+                ServerState.Config.agy(ParameterNames.lc, licenseCode);
+                Logger.LogVerbose("License code activated, forcing library rescan.");
+                ServerState.AgentHost.to<ActivationMonitorAgent>().RefreshActivation();
+                if (ServerState.AgentHost.to<ITunesLibraryAgent>().bvc.State == AgentStatus.AgentStates.Idle)
+                {
+                    Logger.LogVerbose("Licence code upgrade caused privileged agent to be upgraded, rescanning library");
+                    ServerState.AgentHost.ua(true);
+                }
+            }
+            return error;
+        }
+
+        public FunctionCapabilities GetLicenseFunctionCapabilities()
+        {
+            return ServerState.LicenseState.bxi;
+        }
+
+        public string ConnectEx(string strUser, string strClient, bool receivesEvents, string clientType)
+        {
+            lock (clients)
+            {
+                if (clientType != EmbeddedResourceLoader.GetCachedString(84907) && clientType != EmbeddedResourceLoader.GetCachedString(84955))
+                {
+                    this.callback = OperationContext.Current.GetCallbackChannel<IElnoToCallback>();
+                    this.clientInfo = new WCFClientInfo(strUser, strClient, OperationContext.Current.SessionId, receivesEvents, clientType);
+                    Logger.LogVerbose("Client connected: " + this.clientInfo.ToString());
+                    clients.Add(this.clientInfo, this.callback);
+                }
+            }
+            return Common.ConfigurationStatic.Version;
+        }
+
+        public string Connect(string strUser, string strClient)
+        {
+            return this.ConnectEx(strUser, strClient, true, EmbeddedResourceLoader.GetCachedString(84970));
+        }
+
+        public void Disconnect()
+        {
+            if (this.clientInfo != null)
+            {
+                lock (clients)
+                {
+                    clients.Remove(this.clientInfo);
+                    playlistInterests.Remove(this.clientInfo.SessionID);
+                }
+                Logger.LogVerbose("Client disconnected: " + this.clientInfo.ToString());
+            }
+        }
+
+        public static void NotifyTrackAction(Common.Action action, CachedFile cachedFile, int index, CachedFileStatus status)
+        {
+            NotifyTrackActionWithReason(action, cachedFile, index, status, DeleteReason.None);
+        }
+
+        public static void NotifyTrackActionWithReason(Common.Action action, CachedFile cachedFile, int index, CachedFileStatus status, DeleteReason reason)
+        {
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (!info.ReceivesEvents)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        IElnoToCallback clientCallback = clients[info];
+                        if (clientCallback != null)
+                        {
+                            clientCallback.OnTrackAction(action, cachedFile, index, status, reason);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        failed.Add(info);
+                    }
+                }
+                foreach (WCFClientInfo info in failed)
+                {
+                    clients.Remove(info);
+                    playlistInterests.Remove(info.SessionID);
+                }
+            }
+        }
+
+        public static void NotifyPlaylistChanged(Common.Action action, ulong playlistID, ulong trackID, CachedFile cachedFile)
+        {
+            lock (clients)
+            {
+                if (playlistID == 0L)
+                {
+                    Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(84830));
+                    foreach (WCFClientInfo info in clients.Keys)
+                    {
+                        if (!info.ReceivesEvents)
+                        {
+                            continue;
+                        }
+                        try
+                        {
+                            IElnoToCallback clientCallback = clients[info];
+                            if (clientCallback != null)
+                            {
+                                clientCallback.OnPlaylistChange(action, playlistID, trackID, cachedFile);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(84736) + info.SessionID);
+                        }
+                    }
+                }
+                else
+                {
+                    foreach (string sessionId in playlistInterests.Keys)
+                    {
+                        foreach (WCFClientInfo info in clients.Keys)
+                        {
+                            if ((info.SessionID != sessionId) || !info.ReceivesEvents)
+                            {
+                                continue;
+                            }
+                            try
+                            {
+                                IElnoToCallback clientCallback = clients[info];
+                                if (clientCallback != null)
+                                {
+                                    clientCallback.OnPlaylistChange(action, playlistID, trackID, cachedFile);
+                                }
+                            }
+                            catch (Exception)
+                            {
+                                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(84736) + sessionId);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        public static void NotifyStatusMessage(string message)
+        {
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (!info.ReceivesEvents)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        IElnoToCallback clientCallback = clients[info];
+                        if (clientCallback != null)
+                        {
+                            clientCallback.OnStatusMessage(DateTime.Now, message);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        failed.Add(info);
+                    }
+                }
+                foreach (WCFClientInfo info in failed)
+                {
+                    clients.Remove(info);
+                }
+            }
+        }
+
+        public static void NotifySyncServersChanged()
+        {
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (!info.ReceivesEvents)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        IElnoToCallback clientCallback = clients[info];
+                        if (clientCallback != null)
+                        {
+                            clientCallback.OnSyncServersChange();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        failed.Add(info);
+                    }
+                }
+                foreach (WCFClientInfo info in failed)
+                {
+                    clients.Remove(info);
+                }
+            }
+        }
+
+        public static void NotifySyncSubscriptionChanged(SyncSubscription subscription)
+        {
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (!info.ReceivesEvents)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        IElnoToCallback clientCallback = clients[info];
+                        if (clientCallback != null)
+                        {
+                            clientCallback.OnSyncSubscriptionChange(subscription);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        failed.Add(info);
+                    }
+                }
+                foreach (WCFClientInfo info in failed)
+                {
+                    clients.Remove(info);
+                }
+            }
+        }
+
+        public static void NotifyConversionChanged(Common.Action action, Conversion conversion)
+        {
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (!info.ReceivesEvents)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        IElnoToCallback clientCallback = clients[info];
+                        if (clientCallback != null)
+                        {
+                            clientCallback.OnConversionChange(action, conversion);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        failed.Add(info);
+                    }
+                }
+                foreach (WCFClientInfo info in failed)
+                {
+                    clients.Remove(info);
+                    playlistInterests.Remove(info.SessionID);
+                }
+            }
+        }
+
+        public List<CachedFile> GetCachedFileMatchingStatus(CachedFileStatus status, int max, bool fShowClearedConversions)
+        {
+            try
+            {
+                return ServerState.Metadata.GetAllByStatus(status);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("GetCachedFileWithBestMatchingCover exception: " + exception.ToString());
+                return null;
+            }
+        }
+
+        public List<Conversion> GetConversions()
+        {
+            return ServerState.Authentication.vv();
+        }
+
+        public void ClearConversion(string guid)
+        {
+            Conversion conversion = ServerState.Authentication.wb(guid);
+            Logger.LogVerbose("ClearConversion:: cleared conversion: " + guid);
+            if (conversion == null)
+            {
+                return;
+            }
+            Conversion.Statuses status = conversion.Status;
+            if (((status == Conversion.Statuses.Incomplete) || (conversion.Status == Conversion.Statuses.AddedToItunesMediaComplete)) || (conversion.Status == Conversion.Statuses.Complete))
+            {
+                return;
+            }
+            ServerState.Authentication.wg(guid);
+        }
+
+        public void CancelConversion(string guid)
+        {
+            Conversion conversion = ServerState.Authentication.wb(guid);
+            Logger.LogVerbose("CancelConversion:: cancelling conversion: " + guid);
+            if (conversion == null)
+            {
+                return;
+            }
+            if (conversion.Status == Conversion.Statuses.Incomplete)
+            {
+                Logger.LogVerbose("CancelConversion:: sending cancel message to conversionAgent: ");
+                ServerState.AgentHost.to<ConversionAgent>().RequestCancel(conversion.Guid);
+            }
+            else
+            {
+                Logger.LogVerbose("CancelConversion:: conversion not incomplete, ignoring..");
+            }
+        }
+
+        public void ClearConversionsCompleted()
+        {
+            ServerState.Authentication.we();
+        }
+
+        public List<string> GetConversionProfiles()
+        {
+            return ServerState.AgentHost.to<ConversionAgent>().ScanTitles();
+        }
+
+        public bool IsHandbrakeInstalled()
+        {
+            return ServerState.AgentHost.to<ConversionAgent>().IsHandbrakeInstalled;
+        }
+
+        public void ForegroundTakeoverAgents(int wcfPort)
+        {
+            if (!ServerState.AgentHost.ts())
+            {
+                ServerState.AgentHost.to<Agents.e>().bve = wcfPort;
+                ServerState.AgentHost.to<Agents.e>().hm();
+            }
+        }
+
+        public void ForegroundGivebackAgents()
+        {
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+        }
+
+        public static void SetServerStatus(ElnoToStatus status)
+        {
+            ServerState.ServerStatus.elnoToStatus = status;
+            NotifyCurrentStatus();
+        }
+
+        public List<string> GetConverters()
+        {
+            return ITunesManager.Messages;
+        }
+
+        public static void NotifyCurrentStatus()
+        {
+            NotifyStatusChanged(ServerState.ServerStatus);
+        }
+
+        public static void NotifyStatusChanged(Status status)
+        {
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                ServerState.UpdateStatus();
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (!info.ReceivesEvents)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        IElnoToCallback clientCallback = clients[info];
+                        if (clientCallback != null)
+                        {
+                            clientCallback.OnStatusChange(status);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        Logger.LogVerbose("An exception occurred talking to callback service, user " + info.SessionID + " has been disconnected!");
+                        failed.Add(info);
+                    }
+                }
+                foreach (WCFClientInfo info in failed)
+                {
+                    clients.Remove(info);
+                }
+            }
+        }
+
+        public static void NotifyAgentStatusChanged(AgentStatus agentStatus)
+        {
+            lock (typeof(ServerState))
+            {
+                agentEventCounter = agentEventCounter + 1;
+                agentStatus.EventID = agentEventCounter;
+            }
+            Logger.LogVerbose("Agent " + agentStatus.AgentName + " State Changed: " + agentStatus.State.ToString() + ", Progress: " + agentStatus.Progress + " EventID: " + agentStatus.EventID);
+            List<WCFClientInfo> list = new List<WCFClientInfo>();
+            lock (clients)
+            {
+                foreach (WCFClientInfo info in clients.Keys)
+                {
+                    if (info.ReceivesEvents)
+                    {
+                        try
+                        {
+                            IElnoToCallback clientCallback = clients[info];
+                            if (clientCallback != null)
+                            {
+                                clientCallback.OnAgentStatusChange(agentStatus);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            Logger.LogVerbose("An exception occurred talking to callback service, user " + info.SessionID + " has been disconnected!");
+                            list.Add(info);
+                        }
+                    }
+                }
+                foreach (WCFClientInfo info2 in list)
+                {
+                    clients.Remove(info2);
+                }
+            }
+        }
+
+        public List<AgentStatus> AgentStatuses()
+        {
+            List<AgentStatus> list = new List<AgentStatus>();
+            List<AgentStatus> list2 = null;
+            if (ServerState.AgentHost.bvq)
+            {
+                list2 = Exec<List<AgentStatus>>(() => ServerState.AgentHost.to<Agents.e>().bvd.AgentStatuses());
+            }
+            foreach (AgentBase local in ServerState.AgentHost.bvp.Values)
+            {
+                if (ServerState.AgentHost.bvq && local.bux.BitCheck(AgentBase.AgentKind.Packed) && !local.bux.BitCheck(AgentBase.AgentKind.Minimal))
+                {
+                    if (list2 != null)
+                    {
+                        foreach (AgentStatus remoteStatus in list2)
+                        {
+                            if (remoteStatus.AgentName == local.bva)
+                            {
+                                list.Add(remoteStatus);
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    list.Add(local.bvc);
+                }
+            }
+            return list;
+        }
+
+        public IList<CachedFile> GetCachedFiles(WatchFolder watchFolder, int page, int pageCount)
+        {
+            if (watchFolder == null)
+            {
+                return new List<CachedFile>();
+            }
+            if (ServerState.IsInitialized)
+            {
+                Logger.LogVerbose(string.Concat(new object[] { "WatchFolder: ", watchFolder.Folder, EmbeddedResourceLoader.GetCachedString(98204), page, EmbeddedResourceLoader.GetCachedString(98197), pageCount, EmbeddedResourceLoader.GetCachedString(5933) }));
+            }
+            IList<CachedFile> list = ServerState.Metadata.GetFolderFiles(watchFolder, CachedFileDetailLevel.Basic, page, pageCount);
+            if (ServerState.IsInitialized && (list != null))
+            {
+                Logger.LogVerbose(string.Concat(new object[] { "WatchFolder: ", watchFolder.Folder, " returning ", list.Count, " items" }));
+            }
+            else
+            {
+                Logger.LogVerbose("WatchFolder: " + watchFolder.Folder + " is a virtual folder, no items returned");
+            }
+            return list;
+        }
+
+        public IList<TranscodeMap> GetAvailableTranscodeMaps(string filename, ulong persistentID, string sourceIP, string userAgent, string headers, int count)
+        {
+            if ((filename != null) && (filename != ""))
+            {
+                return TranscodeManager.SelectTranscodeMaps(filename, sourceIP, userAgent, headers, count);
+            }
+            return TranscodeManager.ResolveTranscodeMaps(persistentID, sourceIP, userAgent, headers, count);
+        }
+
+        public byte[] GetCachedFileArtwork(ulong persistentID, bool thumbnail)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, bool, byte[]>((id, thumb) => ServerState.AgentHost.to<Agents.e>().bvd.GetCachedFileArtwork(id, thumb), persistentID, thumbnail);
+            }
+            byte[] buffer = null;
+            CachedFile file = ServerState.Metadata.GetFileByPersistentId(persistentID, CachedFileDetailLevel.Artwork);
+            if (((file != null) && thumbnail) && (file.ArtworkThumbnail != null))
+            {
+                return file.ArtworkThumbnail;
+            }
+            if (ServerState.ServerStatus.iTunesStatus == ITunesStatus.Running)
+            {
+                return ITunesManager.GetTrackArtwork(persistentID, thumbnail);
+            }
+            return buffer;
+        }
+
+        public bool SetCachedFileArtwork(ulong persistentID, byte[] image)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, byte[], bool>((id, data) => ServerState.AgentHost.to<Agents.e>().bvd.SetCachedFileArtwork(id, data), persistentID, image);
+            }
+            return ITunesManager.SetTrackArtwork(persistentID, image);
+        }
+
+        public bool SetCachedFileArtworkByURL(ulong persistentID, string url)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, string, bool>((id, address) => ServerState.AgentHost.to<Agents.e>().bvd.SetCachedFileArtworkByURL(id, address), persistentID, url);
+            }
+            byte[] image = ImageUtils.DownloadWebImage(url);
+            if (image != null)
+            {
+                return ITunesManager.SetTrackArtwork(persistentID, image);
+            }
+            return false;
+        }
+
+        public bool PlayFile(ulong trackPID, ulong playlist)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, ulong, bool>((track, list) => ServerState.AgentHost.to<Agents.e>().bvd.PlayFile(track, list), trackPID, playlist);
+            }
+            return ITunesManager.PlayTrack(trackPID, playlist);
+        }
+
+        public bool PlayPlaylist(ulong playlistPersistentID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, bool>(id => ServerState.AgentHost.to<Agents.e>().bvd.PlayPlaylist(id), playlistPersistentID);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().PlayPlaylist(playlistPersistentID);
+        }
+
+        public void Play()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Play());
+            }
+            else
+            {
+                ITunesManager.TogglePlayPause();
+            }
+        }
+
+        public void FastForward()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.FastForward());
+            }
+            else
+            {
+                ITunesManager.FastForward2();
+            }
+        }
+
+        public void Rewind()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Rewind());
+            }
+            else
+            {
+                ITunesManager.Rewind2();
+            }
+        }
+
+        public void NextTrack()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.NextTrack());
+            }
+            else
+            {
+                ITunesManager.NextTrack2();
+            }
+        }
+
+        public void Seek(int duration)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec<int>(position => ServerState.AgentHost.to<Agents.e>().bvd.Seek(position), duration);
+            }
+            else
+            {
+                ITunesManager.SetPlayerPosition(duration);
+            }
+        }
+
+        public void PreviousTrack()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.PreviousTrack());
+            }
+            else
+            {
+                ITunesManager.PreviousTrack2();
+            }
+        }
+
+        public Dictionary<string, UPNPRendererDevice> GetUPNPRendererDevices()
+        {
+            return ServerState.AgentHost.to<DlnaRendererAgent>().KnownRenderers;
+        }
+
+        public CachedFile GetCachedFileDetailsByPlaylist(ulong playlistID, ulong persistentID, CachedFileDetailLevel detail)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, ulong, CachedFileDetailLevel, CachedFile>((list, id, level) => ServerState.AgentHost.to<Agents.e>().bvd.GetCachedFileDetailsByPlaylist(list, id, level), playlistID, persistentID, detail);
+            }
+            return ITunesManager.BuildCachedFile(playlistID, persistentID, detail);
+        }
+
+        public CachedFile GetCachedFileDetails(ulong persistentID, CachedFileDetailLevel detail)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, CachedFileDetailLevel, CachedFile>((id, level) => ServerState.AgentHost.to<Agents.e>().bvd.GetCachedFileDetails(id, level), persistentID, detail);
+            }
+            return ITunesManager.GetCachedFile(persistentID, detail);
+        }
+
+        public ulong ConvertTrack(ulong persistentID, string encoder)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, string, ulong>((id, encoderName) => ServerState.AgentHost.to<Agents.e>().bvd.ConvertTrack(id, encoderName), persistentID, encoder);
+            }
+            return ITunesManager.ConvertTrack(persistentID, encoder);
+        }
+
+        public void Stop()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Stop());
+            }
+            else
+            {
+                ITunesManager.StopPlayback();
+            }
+        }
+
+        public void Pause()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Pause());
+            }
+            else
+            {
+                ITunesManager.Pause2();
+            }
+        }
+
+        public void Debug()
+        {
+            ItunesDialogState.akv(false);
+        }
+
+        public SearchMetadataResponse SearchMovieMetadata(string movieName, string language)
+        {
+            return ServerState.Tagger.axx(null, language, movieName, 100);
+        }
+
+        public SearchMetadataResponse SearchTVMetadata(string showName, string episodeID, int episodeNumber, int seasonNumber, string language, int seriesId)
+        {
+            return ServerState.Tagger.ayd(null, language, showName, episodeID, episodeNumber, seasonNumber, seriesId, 100);
+        }
+
+        public SearchMetadataResponse SearchTVSeries(string showName, string language)
+        {
+            return ServerState.Tagger.ayc(showName, language, 100);
+        }
+
+        public string QTCheck(string filename)
+        {
+            try
+            {
+                return ServerState.ShellRunner.atm(filename);
+            }
+            catch (Exception exception)
+            {
+                return exception.Message;
+            }
+        }
+
+        public bool OptimiseMP4(string filename)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, bool>(name => ServerState.AgentHost.to<Agents.e>().bvd.OptimiseMP4(name), filename);
+            }
+            return ITunesManager.PrepareMp4Tagger(filename);
+        }
+
+        public void ForceRefreshParameters()
+        {
+            ServerState.Config.agu();
+        }
+
+        public SystemBuilderInfo GetSystemBuilderInfo()
+        {
+            SystemBuilderInfo info = new SystemBuilderInfo {
+                IsSet = false
+            };
+            try
+            {
+                FileInfo info2 = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.xml"));
+                if (info2.Exists)
+                {
+                    info.IsSet = true;
+                    XmlDocument document = new XmlDocument();
+                    Logger.LogVerbose("Loading and Parsing " + info2.FullName + " for System OEM Data.....");
+                    using (StreamReader reader = new StreamReader(info2.FullName))
+                    {
+                        XmlReaderSettings settings = new XmlReaderSettings();
+                        settings.ValidationType = ValidationType.None;
+                        settings.ProhibitDtd = false;
+                        settings.XmlResolver = null;
+                        using (XmlReader reader2 = XmlReader.Create(reader, settings))
+                        {
+                            document.Load(reader2);
+                            info.Provider = document.SelectSingleNode("ProviderInfo/Provider").InnerText;
+                            info.Email = document.SelectSingleNode("ProviderInfo/Email").InnerText;
+                            info.Phone = document.SelectSingleNode("ProviderInfo/Phone").InnerText;
+                            info.Web = document.SelectSingleNode("ProviderInfo/Web").InnerText;
+                            info.LogoURL = "";
+                        }
+                    }
+                    FileInfo info3 = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.jpg"));
+                    if (info3.Exists)
+                    {
+                        info.Logo = File.ReadAllBytes(info3.FullName);
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("Error trying to parse Provider.xml: Exception: " + exception.ToString());
+            }
+            return info;
+        }
+
+        public List<NetworkShareUtils.NetResource> GetNetworkDrives()
+        {
+            return NetworkShareUtils.WNetResource();
+        }
+
+        public string ConnectNetworkDrive(string driveLetter, string UNCPath, string username, string password)
+        {
+            return NetworkShareUtils.connectToRemote(driveLetter, UNCPath, username, password, true);
+        }
+
+        public string DisconnectNetworkDrive(string resourceName)
+        {
+            return NetworkShareUtils.disconnectRemote(resourceName);
+        }
+
+        public DriveInfoPassive[] GetDrives()
+        {
+            return DriveInfoPassive.GetDrives();
+        }
+
+        public Shares GetLocalShares()
+        {
+            return new ShareEnumerator().GetLocalShares();
+        }
+
+        public DirectoryInfo[] GetDirectories(DirectoryInfo folder)
+        {
+            try
+            {
+                return folder.GetDirectories();
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(98044) + exception.ToString());
+                return new DirectoryInfo[0];
+            }
+        }
+
+        public DriveType GetDriveType(string folder)
+        {
+            try
+            {
+                DirectoryInfo directory = new DirectoryInfo(folder);
+                if (directory.IsUNC())
+                {
+                    return DriveType.Network;
+                }
+                return new DriveInfo(directory.DriveLetter()).DriveType;
+            }
+            catch (Exception)
+            {
+                return DriveType.Unknown;
+            }
+        }
+
+        public bool DirectoryExists(string folder)
+        {
+            try
+            {
+                bool isRemovableRoot = false;
+                string normalized = folder.ToUpper().Trim();
+                foreach (DriveInfo drive in DriveInfo.GetDrives())
+                {
+                    string root = drive.RootDirectory.FullName.ToUpper();
+                    if ((root == normalized) || (root == normalized + @"\"))
+                    {
+                        if ((drive.DriveType == DriveType.CDRom) || (drive.DriveType == DriveType.Removable))
+                        {
+                            isRemovableRoot = true;
+                        }
+                    }
+                }
+                bool exists = isRemovableRoot || Directory.Exists(folder);
+                Logger.LogVerbose(string.Concat(new object[] { EmbeddedResourceLoader.GetCachedString(97816), folder, EmbeddedResourceLoader.GetCachedString(97847), exists }));
+                return exists;
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(97826) + folder + EmbeddedResourceLoader.GetCachedString(97869) + exception.ToString());
+                return false;
+            }
+        }
+
+        public List<Playlist> GetPlaylists(int sourceID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<int, List<Playlist>>(source => ServerState.AgentHost.to<Agents.e>().bvd.GetPlaylists(source), sourceID);
+            }
+            if (ServerState.AgentHost.to<ITunesLibraryAgent>() == null)
+            {
+                return null;
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetPlaylists(sourceID);
+        }
+
+        public List<CachedFile> GetTracksInPlaylist(ulong playlistID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, List<CachedFile>>(id => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylist(id), playlistID);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetFiles(playlistID, -1, -1);
+        }
+
+        public List<CachedFile> GetTracksInPlaylistPagedDelta(ulong playlistID, int start, int end, DateTime onlyChangesSince)
+        {
+            return this.GetTracksInPlaylistPagedDeltaWithFilter(playlistID, start, end, onlyChangesSince, "");
+        }
+
+        public List<CachedFile> GetTracksInPlaylistPagedDeltaWithFilter(ulong playlistID, int start, int end, DateTime onlyChangesSince, string filter)
+        {
+            return this.GetTracksInPlaylistPagedDeltaWithFilterEx(playlistID, start, end, onlyChangesSince, filter, null, null);
+        }
+
+        public List<CachedFile> GetTracksInPlaylistPagedWithFilter(ulong playlistID, int start, int end, string filter)
+        {
+            return this.GetTracksInPlaylistPagedDeltaWithFilter(playlistID, start, end, DateTime.MinValue, filter);
+        }
+
+        public List<CachedFile> GetTracksInPlaylistPaged(ulong playlistID, int start, int end)
+        {
+            return this.GetTracksInPlaylistPagedDeltaWithFilterEx(playlistID, start, end, DateTime.MinValue, "", null, null);
+        }
+
+        public List<CachedFile> GetTracksInPlaylistPagedEx(ulong playlistID, int start, int end, string sourceIP, string userAgent)
+        {
+            return this.GetTracksInPlaylistPagedDeltaWithFilterEx(playlistID, start, end, DateTime.MinValue, "", sourceIP, userAgent);
+        }
+
+        public List<CachedFile> GetTracksInPlaylistPagedDeltaWithFilterEx(ulong playlistID, int start, int end, DateTime onlyChangesSince, string filter, string sourceIP, string userAgent)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, int, int, DateTime, string, string, string, List<CachedFile>>((id, first, last, since, text, ip, agent) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistPagedDeltaWithFilterEx(id, first, last, since, text, ip, agent), playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
+            }
+            List<CachedFile> list = ServerState.AgentHost.to<ITunesLibraryAgent>().GetFilesFiltered(playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
+            if (ServerState.Config.ags(ParameterNames.UsageLogging))
+            {
+                Logger.LogVerbose("GetTracksInPlaylistPagedDelta:: results for playlist " + playlistID + " start:" + start + " end:" + end);
+                Logger.LogVerbose("GetTracksInPlaylistPagedDelta:: results: " + Utils.TestSerialise<List<CachedFile>>(list));
+            }
+            return list;
+        }
+
+        public PlaylistGroupedReply GetTracksInPlaylistGrouped(ulong playlistID, GroupKind group, int start, int end)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, GroupKind, int, int, PlaylistGroupedReply>((id, kind, first, last) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGrouped(id, kind, first, last), playlistID, group, start, end);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracks(playlistID, group, start, end);
+        }
+
+        public PlaylistGroupedReply GetTracksInPlaylistGroupedWithFilter(ulong playlistID, GroupKind group, int start, int end, string filter)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, GroupKind, int, int, string, PlaylistGroupedReply>((id, kind, first, last, text) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGroupedWithFilter(id, kind, first, last, text), playlistID, group, start, end, filter);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracks(playlistID, group, start, end, filter);
+        }
+
+        public PlaylistGroupedReply GetTracksInPlaylistGroupedResults(ulong playlistID, GroupKind group, string[] parameters, int start, int end)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, GroupKind, string[], int, int, PlaylistGroupedReply>((id, kind, values, first, last) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGroupedResults(id, kind, values, first, last), playlistID, group, parameters, start, end);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracksByValues(playlistID, group, parameters, start, end);
+        }
+
+        public PlaylistGroupedReply GetTracksInPlaylistGroupedResultsEx(ulong playlistID, GroupKind group, string[] parameters, int start, int end, string sourceIP, string userAgent)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, GroupKind, string[], int, int, string, string, PlaylistGroupedReply>((id, kind, values, first, last, ip, agent) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGroupedResultsEx(id, kind, values, first, last, ip, agent), playlistID, group, parameters, start, end, sourceIP, userAgent);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracksByValues(playlistID, group, parameters, start, end, sourceIP, userAgent);
+        }
+
+        public void RegisterUserAgentForIPAddress(string ipAddress, string userAgent)
+        {
+            try
+            {
+                string s = "elnoTo.WCF.RegisterUserAgentForIPAddress:: registering ipAddr: " + ipAddress + " with UserAgent: " + userAgent;
+                Logger.LogVerbose(s);
+                ServerState.AgentHost.to<WebServerAgent>().WebServerHost.RegisterUserAgentForIPAddress(ipAddress, userAgent);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("RegisterUserAgentForIPAddress exception" + exception.ToString());
+            }
+        }
+
+        public List<string> GetLastKnownUserAgents()
+        {
+            return ServerState.AgentHost.to<WebServerAgent>().WebServerHost.RememberedKnownUserAgents;
+        }
+
+        public void AddWatchFolder(WatchFolder watchFolder)
+        {
+            ServerState.Playback.AddWatchFolder(watchFolder);
+            try
+            {
+                string str = watchFolder.Folder;
+                if (!str.EndsWith(@"\"))
+                {
+                    str = str + @"\";
+                }
+                this.CacheRemoveBeginningWith(str);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("Could not clean cache folders with new watchfolder: " + exception.ToString());
+            }
+            if (watchFolder.ScanMode != ScanMode.Metadata)
+            {
+                ServerState.AgentHost.to<FolderWatchAgent>().RescanFolder(watchFolder);
+            }
+        }
+
+        public void DeleteWatchFolder(WatchFolder watchFolder)
+        {
+            ServerState.Playback.RemoveWatchFolder(watchFolder);
+        }
+
+        public void UpdateWatchFolder(string oldFolderName, WatchFolder watchFolder)
+        {
+            ServerState.Playback.RemoveWatchFolder(new WatchFolder(oldFolderName));
+            ServerState.Playback.AddWatchFolder(watchFolder);
+        }
+
+        public IList<WatchFolder> GetVirtualWatchFolders(WatchFolder ParentWatchFolder)
+        {
+            try
+            {
+                if (ParentWatchFolder == null)
+                {
+                    IList<WatchFolder> list = new List<WatchFolder>();
+                    foreach (WatchFolder current in ServerState.Playback.WatchFolders)
+                    {
+                        list.Add(current);
+                    }
+                    return list;
+                }
+                return ServerState.Metadata.GetSubFolders(ParentWatchFolder);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("GetVirtualWatchFolders exception" + exception.ToString());
+                return null;
+            }
+        }
+
+        public int GetTracksInPlaylistCountDelta(ulong playlistID, DateTime onlyChangesSince)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, DateTime, int>((id, since) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistCountDelta(id, since), playlistID, onlyChangesSince);
+            }
+            if (ServerState.AgentHost.to<ITunesLibraryAgent>() == null)
+            {
+                return -1;
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().CountFilesSince(playlistID, onlyChangesSince);
+        }
+
+        public int GetTracksInPlaylistCount(ulong playlistID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, int>(id => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistCount(id), playlistID);
+            }
+            if (ServerState.AgentHost.to<ITunesLibraryAgent>() == null)
+            {
+                return -1;
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().CountFiles(playlistID);
+        }
+
+        public void RegisterPlaylistInterest(ulong playlistID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec<ulong>(id => ServerState.AgentHost.to<Agents.e>().bvd.RegisterPlaylistInterest(id), playlistID);
+            }
+            string sessionId = OperationContext.Current.SessionId;
+            List<ulong> list;
+            if (playlistInterests.ContainsKey(sessionId))
+            {
+                list = playlistInterests[sessionId];
+            }
+            else
+            {
+                list = new List<ulong>();
+                playlistInterests.Add(sessionId, list);
+            }
+            list.Add(playlistID);
+        }
+
+        public void UnRegisterPlaylistInterests()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.UnRegisterPlaylistInterests());
+            }
+            string sessionId = OperationContext.Current.SessionId;
+            if (!playlistInterests.ContainsKey(sessionId))
+            {
+                return;
+            }
+            playlistInterests.Remove(sessionId);
+        }
+
+        public int CreatePlaylist(string strName)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, int>(name => ServerState.AgentHost.to<Agents.e>().bvd.CreatePlaylist(name), strName);
+            }
+            return ITunesManager.CreatePlaylist2(strName);
+        }
+
+        public ulong CreateTemporaryPlaylist(ulong[] trackids, ulong trackToPlay, bool shuffle)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong[], ulong, bool, ulong>((ids, track, shuffled) => ServerState.AgentHost.to<Agents.e>().bvd.CreateTemporaryPlaylist(ids, track, shuffled), trackids, trackToPlay, shuffle);
+            }
+            ITunesManager.StopPlayback();
+            IITPlaylist playlist = ITunesManager.CreatePlaylistWithTracks(trackids);
+            ulong num = ITunesManager.GetPersistentIdFromObject<IITPlaylist>(playlist);
+            playlist.Shuffle = shuffle;
+            this.PlayPlaylist(num);
+            if (trackToPlay != 0L)
+            {
+                this.Pause();
+                foreach (ulong num2 in trackids)
+                {
+                    if (num2 == trackToPlay)
+                    {
+                        break;
+                    }
+                    this.NextTrack();
+                }
+                this.Play();
+            }
+            return num;
+        }
+
+        public bool AddTrackToPlaylist(int playlistID, ulong persistentID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<int, ulong, bool>((list, id) => ServerState.AgentHost.to<Agents.e>().bvd.AddTrackToPlaylist(list, id), playlistID, persistentID);
+            }
+            return ITunesManager.AddTrackToPlaylist(playlistID, persistentID);
+        }
+
+        public int TriggerStreamMyiTunesUpdate(bool connectionTest)
+        {
+            try
+            {
+                StreamingAgent agent = ServerState.AgentHost.to<StreamingAgent>();
+                elnoTo.StreamMyiTunes.FailureCode code = agent.ReportStatus(elnoTo.StreamMyiTunes.Status.Running, connectionTest);
+                return Convert.ToInt16(code);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("TriggerStreamMyiTunesUpdate exception: " + exception.ToString());
+            }
+            return -1;
+        }
+
+        public bool AddURLToPlaylist(ulong playlistID, string URL)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, string, bool>((list, address) => ServerState.AgentHost.to<Agents.e>().bvd.AddURLToPlaylist(list, address), playlistID, URL);
+            }
+            return ITunesManager.AddUrlToPlaylist(playlistID, URL);
+        }
+
+        public bool SubscribeToPodcast(string URL)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<string, bool>(address => ServerState.AgentHost.to<Agents.e>().bvd.SubscribeToPodcast(address), URL);
+            }
+            return ITunesManager.SubscribeToPodcast2(URL);
+        }
+
+        public bool RemoveTrackFromPlaylist(ulong playlistID, ulong cachedFilePersistentID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, ulong, bool>((list, id) => ServerState.AgentHost.to<Agents.e>().bvd.RemoveTrackFromPlaylist(list, id), playlistID, cachedFilePersistentID);
+            }
+            return ITunesManager.RemoveTrackFromPlaylist(playlistID, cachedFilePersistentID);
+        }
+
+        public int DeleteOrphanedTracksByPlaylist(ulong playlistID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, int>(id => ServerState.AgentHost.to<Agents.e>().bvd.DeleteOrphanedTracksByPlaylist(id), playlistID);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().RemoveMissingTracks(playlistID);
+        }
+
+        public int DeleteOrphanedTracks()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<int>(() => ServerState.AgentHost.to<Agents.e>().bvd.DeleteOrphanedTracks());
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().CountTracks();
+        }
+
+        public CachedFile AutoTagTV(CachedFile cf, string service, int seriesId, string language)
+        {
+            return ServerState.Tagger.axp(cf, service, seriesId, language);
+        }
+
+        public CachedFile AutoTagMovie(CachedFile cf, string service, string language)
+        {
+            return ServerState.Tagger.axr(cf, service, language);
+        }
+
+        public void ResetTaggingServices()
+        {
+            ServerState.Tagger.axm();
+        }
+
+        public List<TagService> GetTaggingServices()
+        {
+            return ServerState.Tagger.bzm;
+        }
+
+        public List<Language> GetTaggingLanguages()
+        {
+            return ServerState.Tagger.bzl;
+        }
+
+        public void SetVideoKind(ulong persistentID, VideoKinds videoKind)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec<ulong, VideoKinds>((id, kind) => ServerState.AgentHost.to<Agents.e>().bvd.SetVideoKind(id, kind), persistentID, videoKind);
+            }
+            else
+            {
+                ITunesManager.SetVideoKind(persistentID, videoKind);
+            }
+        }
+
+        public void SetTrackRating(ulong persistentID, int rating)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Exec<ulong, int>((id, value) => ServerState.AgentHost.to<Agents.e>().bvd.SetTrackRating(id, value), persistentID, rating);
+            }
+            else
+            {
+                ITunesManager.SetTrackRating(persistentID, rating);
+            }
+        }
+
+        public TaggingError UpdateVideoTrack(CachedFile cachedFile, bool UpdateImage, byte[] image, bool updateiTunMOVI)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<CachedFile, bool, byte[], bool, TaggingError>((file, imageFlag, data, moviFlag) => ServerState.AgentHost.to<Agents.e>().bvd.UpdateVideoTrack(file, imageFlag, data, moviFlag), cachedFile, UpdateImage, image, updateiTunMOVI);
+            }
+            TaggingError aintError = TaggingError.Nerror;
+            Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging started...");
+            try
+            {
+                aintError = ITunesManager.TagMp4File(cachedFile, UpdateImage, image, updateiTunMOVI);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging exception:" + exception.ToString());
+            }
+            Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging complete");
+            return aintError;
+        }
+
+        public FileInfoMP4 GetFileInfoMP4(CachedFile cachedFile)
+        {
+            elnoTo.MP4.MP4Tagger tagger = new elnoTo.MP4.MP4Tagger();
+            return tagger.GetMP4Resolution(cachedFile);
+        }
+
+        public Dictionary<string, List<Rating>> GetContentRatings()
+        {
+            return ServerState.RatingStore.bzd;
+        }
+
+        public bool Ping(bool flag)
+        {
+            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(95249));
+            return flag;
+        }
+
+        public CachedFile GetTagsFromFile(CachedFile cachedFile)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<CachedFile, CachedFile>(file => ServerState.AgentHost.to<Agents.e>().bvd.GetTagsFromFile(file), cachedFile);
+            }
+            return ITunesManager.FetchFileTags(cachedFile);
+        }
+
+        public List<SyncSubscription> GetSyncSubscriptions()
+        {
+            return ServerState.Backup.aed();
+        }
+
+        public void AddSyncSubscription(SyncSubscription syncSubscription)
+        {
+            ServerState.Backup.aef(syncSubscription);
+        }
+
+        public void DeleteSyncSubscription(SyncSubscription syncSubscription)
+        {
+            ServerState.Backup.aei(syncSubscription);
+        }
+
+        public void UpdateSyncSubscription(SyncSubscription syncSubscription)
+        {
+            ServerState.Backup.aeg(syncSubscription);
+        }
+
+        public void ResetSyncSubscription(string guid)
+        {
+            ServerState.Backup.aea(guid);
+        }
+
+        public List<SyncItem> GetSyncItems()
+        {
+            return ServerState.Sync.aem(SyncItemStatus.All);
+        }
+
+        public List<Server> GetServers()
+        {
+            return ServerState.Notifications;
+        }
+
+        public void SyncSubscriptions()
+        {
+            ServerState.AgentHost.to<SyncAgent>().hr();
+        }
+
+        public void DownloadRemoteTrack(string serverGuid, ulong trackPersistentID, string name, string destinationFilename)
+        {
+            Logger.LogVerbose(string.Concat(new object[] { EmbeddedResourceLoader.GetCachedString(97338), serverGuid, EmbeddedResourceLoader.GetCachedString(97364), trackPersistentID, " to ", destinationFilename }));
+            Server server = ServerState.Notifications.adx(serverGuid);
+            if (server == null)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(97400));
+                return;
+            }
+            SyncItem item = new SyncItem {
+                SourceCachedFile = null,
+                SubscriptionGUID = "",
+                ServerGUID = serverGuid,
+                Destination = destinationFilename,
+                BytesDownloaded = 0L,
+                TotalBytes = 0L,
+                DestinationPersistentID = 0L,
+                Enqueued = DateTime.Now,
+                Name = name,
+                SourcePersistentID = trackPersistentID,
+                Status = SyncItemStatus.Queued
+            };
+            ServerState.Sync.aer(item);
+        }
+
+        public List<DeviceProfile> GetDeviceProfiles()
+        {
+            return ServerState.Users.ry();
+        }
+
+        public void AddDeviceProfile(DeviceProfile profile)
+        {
+            ServerState.Users.rz(profile);
+        }
+
+        public void UpdateDeviceProfile(DeviceProfile profile)
+        {
+            ServerState.Users.sa(profile, false);
+        }
+
+        public void DeleteDeviceProfile(string guid)
+        {
+            ServerState.Users.sc(guid);
+        }
+
+        public List<TranscodeMapGroup> GetTranscodingMapGroups()
+        {
+            return TranscodeManager.Config.TranscodeMapGroups;
+        }
+
+        public void SetDeviceProfiles(List<DeviceProfile> profiles)
+        {
+            ServerState.Users.rx(profiles);
+        }
+
+        public bool UpdatePlaylist(Playlist playlist)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<Playlist, bool>(list => ServerState.AgentHost.to<Agents.e>().bvd.UpdatePlaylist(list), playlist);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().UpdatePlaylist(playlist);
+        }
+
+        public bool RemovePlaylist(ulong playlistID)
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                return Exec<ulong, bool>(id => ServerState.AgentHost.to<Agents.e>().bvd.RemovePlaylist(id), playlistID);
+            }
+            return ServerState.AgentHost.to<ITunesLibraryAgent>().DeletePlaylist(playlistID);
+        }
+
+        public void AgentRestart(string[] agentNames)
+        {
+            Logger.LogVerbose("Restarting agents...");
+            if (agentNames != null)
+            {
+                Dictionary<string, AgentStatus.AgentStates> dictionary = new Dictionary<string, AgentStatus.AgentStates>();
+                Dictionary<AgentBase, AgentStatus.AgentStates> dictionary2 = new Dictionary<AgentBase, AgentStatus.AgentStates>();
+                foreach (AgentBase local in ServerState.AgentHost.bvp.Values)
+                {
+                    dictionary2.Add(local, local.bvc.State);
+                }
+                foreach (string str in agentNames)
+                {
+                    Logger.LogVerbose("Changing state for " + str + "...");
+                    AgentBase agent = ServerState.AgentHost.tn(str);
+                    if (agent != null)
+                    {
+                        dictionary.Add(str, agent.bvc.State);
+                        Logger.LogVerbose("Agent: " + agent.bvc);
+                        agent.hv(true);
+                        Logger.LogVerbose("Agent stopped: " + str);
+                    }
+                }
+                for (int i = agentNames.Length - 1; i >= 0; i--)
+                {
+                    string str3 = agentNames[i];
+                    Logger.LogVerbose("Restarting " + str3 + "...");
+                    AgentBase a2 = ServerState.AgentHost.tn(str3);
+                    if ((a2 != null) && dictionary.ContainsKey(str3))
+                    {
+                        AgentStatus.AgentStates previousState = dictionary[str3];
+                        if ((previousState == AgentStatus.AgentStates.Running) || (previousState == AgentStatus.AgentStates.Limited))
+                        {
+                            a2.hm();
+                            Logger.LogVerbose("Agent restarted: " + str3);
+                        }
+                        else
+                        {
+                            Logger.LogVerbose("***Agent " + str3 + " is no longer Running and was not started: " + previousState.ToString());
+                        }
+                    }
+                }
+                try
+                {
+                    foreach (AgentBase local2 in ServerState.AgentHost.bvp.Values)
+                    {
+                        if (dictionary2.ContainsKey(local2) && ((local2.bvc.State == AgentStatus.AgentStates.Idle) && (dictionary2[local2] == AgentStatus.AgentStates.Running)))
+                        {
+                            Logger.LogVerbose("Restarting " + local2.bva + EmbeddedResourceLoader.GetCachedString(95070));
+                            local2.hm();
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Logger.LogVerbose("Exception trying to find a idle agent that should be running (during restart):" + exception.ToString());
+                }
+            }
+            else
+            {
+                ServerState.AgentHost.uc();
+                ServerState.AgentHost.ua(false);
+            }
+            Logger.LogVerbose("Restart agents complete!");
+        }
+
+        public void AgentStart(string agentName)
+        {
+            Logger.LogVerbose("Starting agent " + agentName);
+            AgentBase a2 = ServerState.AgentHost.tn(agentName);
+            if (!ServerState.AgentHost.bvq)
+            {
+                ServerState.AgentHost.ty(a2, true);
+            }
+            else if (a2.bup)
+            {
+                Logger.LogVerbose("Privileged Agent");
+                ServerState.AgentHost.tq();
+                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Shutdown());
+                this.ForegroundGivebackAgents();
+            }
+        }
+
+        public void AgentStartAsync(string agentName)
+        {
+            AgentStartRequest request = new AgentStartRequest();
+            request.agentName = agentName;
+            request.owner = this;
+            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(94770) + request.agentName);
+            Thread thread = new Thread(new ThreadStart(request.Run));
+            thread.Start();
+        }
+
+        public void AgentStopAsync(string agentName)
+        {
+            AgentStopRequest request = new AgentStopRequest();
+            request.agentName = agentName;
+            request.owner = this;
+            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(94802) + request.agentName);
+            Thread thread = new Thread(new ThreadStart(request.Run));
+            thread.Start();
+        }
+
+        public void AgentStop(string agentName)
+        {
+            Logger.LogVerbose("Stopping agent " + agentName);
+            AgentBase a2 = ServerState.AgentHost.tn(agentName);
+            if (ServerState.AgentHost.bvq && a2.bup)
+            {
+                Logger.LogVerbose("Passing on message to aggregator");
+                Exec<string>(name => ServerState.AgentHost.to<Agents.e>().bvd.AgentStop(name), agentName);
+                return;
+            }
+            ServerState.AgentHost.tw(a2, true);
+            if ((ServerState.RunMode == elnoToRunMode.Foreground) && (agentName == "web"))
+            {
+                Logger.LogVerbose("Web agent is shutting down, shutting down elnoTo completely...");
+                ServerState.Shutdown(true);
+            }
+            Logger.LogVerbose("Agent stopped!");
+        }
+
+        public void AgentClearReadyQueue(string agentName)
+        {
+            Logger.LogVerbose("Clearing ready queue for " + agentName);
+            AgentBase a2 = ServerState.AgentHost.tn(agentName);
+            if (ServerState.AgentHost.bvq && a2.bup)
+            {
+                Logger.LogVerbose("Passing on message to aggregator");
+                Exec<string>(name => ServerState.AgentHost.to<Agents.e>().bvd.AgentClearReadyQueue(name), agentName);
+                return;
+            }
+            ServerState.AgentHost.tr(a2);
+            Logger.LogVerbose("Agent ready queue cleared!");
+        }
+
+        public void CacheClear()
+        {
+            try
+            {
+                ServerState.Metadata.ClearCache();
+            }
+            catch (Exception)
+            {
+                Logger.LogVerbose("HostCache clear failed");
+            }
+        }
+
+        public void CacheRemove(string strFile)
+        {
+            ServerState.Metadata.RemoveFromIndex(strFile);
+        }
+
+        public void CacheRemoveBeginningWith(string strFolder)
+        {
+            ServerState.Metadata.RemoveFolderCache(strFolder);
+        }
+
+        public string ImportiTunesXMLLibrary(string strXMLFile, bool fForceUpdate)
+        {
+            string importStatus = ServerState.Cache.bll(strXMLFile);
+            if (importStatus != "")
+            {
+                return importStatus;
+            }
+            ServerState.Scanner.tc(QueueType.RestoreiTunesLibrary, strXMLFile + "," + fForceUpdate.ToString(), true);
+            return "";
+        }
+
+        public void ForceScan(WatchFolder wf)
+        {
+            ServerState.AgentHost.to<FolderWatchAgent>().RescanFolder(wf);
+        }
+
+        public Status Status()
+        {
+            if (ServerState.AgentHost.bvq)
+            {
+                Status status = Exec<Status>(() => ServerState.AgentHost.to<Agents.e>().bvd.Status());
+                return ((status == null) ? ServerState.ServerStatus : status);
+            }
+            ServerState.UpdateStatus();
+            return ServerState.ServerStatus;
+        }
+
+        public void CreateAdhocConversion(string source, WatchFolderConversionSettings settings)
+        {
+            string[] parts = new string[] { "elnoTo.WCF.CreateAdhocConversion ENTER (source:", source, ",destination:", settings.DestinationFolder, ")[" };
+            Logger.LogVerbose(string.Concat(parts));
+            ServerState.AgentHost.to<DvdConversionAgent>().QueuePathWithSettings(source, settings);
+        }
+
+        public void Shutdown()
+        {
+            Logger.LogVerbose("Shutting down...");
+            ServerState.Exit();
+        }
+
+        private void Exec(NoArgAction operation)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    operation();
+                    return;
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+        }
+
+        private void Exec<T0>(OneArgAction<T0> operation, T0 param)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    operation(param);
+                    return;
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+        }
+
+        private void Exec<T0, T1>(TwoArgAction<T0, T1> operation, T0 param1, T1 param2)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    operation(param1, param2);
+                    return;
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+        }
+
+        private T0 Exec<T0>(Func<T0> operation)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation();
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T0);
+        }
+
+        private T1 Exec<T0, T1>(Func<T0, T1> operation, T0 param)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation(param);
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T1);
+        }
+
+        private T2 Exec<T0, T1, T2>(Func<T0, T1, T2> operation, T0 param1, T1 param2)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation(param1, param2);
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T2);
+        }
+
+        private T3 Exec<T0, T1, T2, T3>(Func<T0, T1, T2, T3> operation, T0 param1, T1 param2, T2 param3)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation(param1, param2, param3);
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T3);
+        }
+
+        private T4 Exec<T0, T1, T2, T3, T4>(Func<T0, T1, T2, T3, T4> operation, T0 param1, T1 param2, T2 param3, T3 param4)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation(param1, param2, param3, param4);
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T4);
+        }
+
+        private T5 Exec<T0, T1, T2, T3, T4, T5>(FiveArgFunc<T0, T1, T2, T3, T4, T5> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation(param1, param2, param3, param4, param5);
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T5);
+        }
+
+        private T7 Exec<T0, T1, T2, T3, T4, T5, T6, T7>(SevenArgFunc<T0, T1, T2, T3, T4, T5, T6, T7> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5, T5 param6, T6 param7)
+        {
+            int checkCount = 3;
+            while (checkCount > 0)
+            {
+                checkCount--;
+                try
+                {
+                    return operation(param1, param2, param3, param4, param5, param6, param7);
+                }
+                catch (Exception exception)
+                {
+                    if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
+                    {
+                        Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
+                        Thread.Sleep(3000);
+                        ServerState.AgentHost.to<Agents.e>().ik();
+                    }
+                }
+            }
+            ServerState.AgentHost.to<Agents.e>().hv(true);
+            ServerState.AgentHost.tt();
+            return default(T7);
+        }
+
+        public bool HasForegroundClient
+        {
+            get
+            {
+                lock (clients)
+                {
+                    foreach (WCFClientInfo info in clients.Keys)
+                    {
+                        if (info.Username == Common.ConfigurationStatic.elnoToForegroundToken)
+                        {
+                            return true;
+                        }
+                    }
+                }
+                return false;
+            }
+        }
+
+        private sealed class AgentStartRequest
+        {
+            public HomeServerService owner;
+            public string agentName;
+
+            public void Run()
+            {
+                owner.AgentStart(agentName);
+            }
+        }
+
+        private sealed class AgentStopRequest
+        {
+            public HomeServerService owner;
+            public string agentName;
+
+            public void Run()
+            {
+                owner.AgentStop(agentName);
+            }
+        }
+
+        private delegate void NoArgAction();
+
+        private delegate void OneArgAction<T0>(T0 param1);
+
+        private delegate void TwoArgAction<T0, T1>(T0 param1, T1 param2);
+
+        public delegate T5 FiveArgFunc<T0, T1, T2, T3, T4, T5>(T0 arg1, T1 arg2, T2 arg3, T3 arg4, T4 arg5);
+
+        public delegate T7 SevenArgFunc<T0, T1, T2, T3, T4, T5, T6, T7>(T0 arg1, T1 arg2, T2 arg3, T3 arg4, T4 arg5, T5 arg6, T6 arg7);
+    }
+}

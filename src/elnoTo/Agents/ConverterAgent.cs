@@ -1,0 +1,343 @@
+using System;
+using System.Collections.Generic;
+using elnoTo.Conversions;
+using elnoTo.Common;
+using System.IO;
+using elnoTo.Tagging;
+using System.Diagnostics;
+
+namespace elnoTo.Agents
+{
+    class ConversionAgent2 : AgentBase
+    {
+
+        #region AgentMethods
+
+        protected override void InitProc()
+        {
+            this.Name = "Converter";
+            this.StatusText = "Waiting...";
+            this.Stage = StartupStage.Early;
+            this.QueueType = QueueType.StorageAgents;
+
+            Dependencies.Add(typeof(ITunesAgent));
+            Dependencies.Add(typeof(ActivationMonitorAgent));
+
+            this.Kind = AgentKind.Background;
+            this.Status.ProgressType = AgentStatus.ProgressTypes.Indefinate;
+        }
+
+        #endregion
+
+
+        #region IAgent Members
+
+
+        public override bool IsLicensed
+        {
+            get { return (ServerState.LicenseState.LicenceCapabilities.BitCheck(FunctionCapabilities.Converter)); }
+        }
+
+        #endregion
+
+        protected override void OnQueueItem(QueueItem item)
+        {
+            try
+            {
+                string[] commands = item.Description.Split('|');
+
+                //First peice is the command
+                string commandName = commands[0];
+
+                ulong persistantID = Convert.ToUInt64(commands[1]);
+
+                Logger.LogVerbose("Converter Agent Found Item. (ID: " + item.Id + ",URL: " + item.Description + ")");
+
+
+                //Grab the conversion object from the database
+                Conversion conv = ServerState.Authentication.GetConversionByID(commandName);
+                if (conv == null)
+                {
+                    Logger.LogVerbose("Unable to retrieve Conversion Object from the Database.");
+                    return;
+                }
+
+
+                conv.TargetPersistentID = persistantID;
+
+
+                conv.Status = Conversion.Statuses.InProgress;
+                ServerState.Authentication.UpdateConversion(conv);
+
+                WatchFolder f = ServerState.Playback.GetWatchFolderByPath(conv.Source, true);
+                if (f == null)
+                {
+                    Logger.LogVerbose("Unable to find Watch Folder for Converstion.");
+                    conv.Status = Conversion.Statuses.Failed;
+                    ServerState.Authentication.UpdateConversion(conv);
+                    Logger.LogVerbose("Conversion Failed");
+                    return;
+                }
+
+                //Create a cached file for the raw file
+                CachedFile cachedRawFile = new CachedFile();
+                cachedRawFile.PersistentID = persistantID;
+
+                Logger.LogVerbose("About to call the IDSI attach metadata function");
+                //Download the metadata for the cached file
+                CachedFile cachedSFile = ITunesManager.GetCachedFile(cachedRawFile.PersistentID, CachedFileDetailLevel.Standard);
+                
+                if (cachedSFile == null)
+                {
+                    Logger.LogVerbose("Couldn't get the s file out of the database");
+                    conv.Status = Conversion.Statuses.Failed;
+                    ServerState.Authentication.UpdateConversion(conv);
+                    Logger.LogVerbose("Conversion Failed");
+                    return;
+                }
+
+                Logger.LogVerbose("Ready to convert");
+                //Convert the cached file
+                ConvertCachedFile(conv, f.WatchFolderConversionSettings.ConversionFlags, conv.Source, cachedSFile);
+
+
+                Logger.LogVerbose("Conversion finished check to see if we should delete original");
+                //Dispose of the original
+                DisposeOldFile(conv);
+
+                //Set the current status
+                conv.Status = Conversion.Statuses.Completed;
+
+                //Update the database
+                ServerState.Authentication.UpdateConversion(conv);
+
+                ServerState.AgentHost.Queue<FolderWatchAgent>().RemoveExcludedPath(conv.Destination);
+                Logger.LogVerbose("Conversion Completed");
+            }
+            catch (Exception ex)
+            {
+                Logger.LogVerbose("Conversion Failed " + ex.ToString());
+            }
+        }
+
+        #region Private Methods
+
+        /// <summary>
+        /// Remove the original file after conversion
+        /// </summary>
+        /// <param name="conv"></param>
+        private void DisposeOldFile(Conversion conv)
+        {
+            //Grab any necessary variables
+
+            WatchFolder folder = ServerState.Playback.GetWatchFolderByPath(conv.Source, true);
+
+            if (folder == null)
+            {
+                Logger.LogVerbose("ERROR we can't find any suitable watch folders to track down the original file home.");
+                conv.Status = Conversion.Statuses.Failed;
+                ServerState.Authentication.UpdateConversion(conv);
+                Logger.LogVerbose("Conversion Failed");
+                return;
+            }
+
+            bool deleteFile = folder.WatchFolderConversionSettings.ConversionFlags.BitCheck(WatchFolderConversionFlags.CompressedVideoDelete);
+
+            if (!deleteFile)
+            {
+                return;
+            }
+
+            if (conv.SourceType != Conversion.Sources.File)
+            {
+                return;
+            }
+
+            Logger.LogVerbose("Original file will be deleted");
+
+            if (File.Exists(conv.Destination))
+            {
+                try
+                {
+                    File.Delete(conv.Source);
+                    Logger.LogVerbose("SUCCESS: File Deleted");
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogVerbose("ERROR: " + ex.ToString());
+                }
+            }
+            else
+            {
+                Logger.LogVerbose("Not deleting file because destination doesn't exist");
+            }
+
+
+
+        }
+
+        private void ConvertCachedFile(Conversion conv, WatchFolderConversionFlags flags, string Source, CachedFile Cache)
+        {
+            try
+            {
+                Logger.LogVerbose("Found conversion to do from " + Source +  " and the file im converting has file name " + Cache.Filename);
+                string region = ServerState.Config.GetValue(ParameterNames.Region);
+                Logger.LogVerbose("Metadata region: " + region);
+
+                CheckTestTV(region, Cache, Source);
+
+                if (conv.DVDID != null && conv.DVDID != "")
+                {
+                    ProcessDVD(conv.DVDID, Cache);
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose("ERROR CONVERTING METHOD " + e.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Process the DVD.
+        /// </summary>
+        /// <param name="DVDID"></param>
+        /// <param name="Cache"></param>
+        private void ProcessDVD(string DVDID, CachedFile Cache)
+        {
+
+            string msg = "Found DVD file: '" + Cache.Filename + "' with DVD ID: " + DVDID;
+            Logger.LogVerbose(msg);
+
+            try
+            {
+                SearchMetadataResponse response = ServerState.Tagger.SearchForMetadata(DVDID, 1);
+
+                if (response.Tracks != null && response.Tracks.Count > 0)
+                {
+                    Logger.LogVerbose("Found match for DVD lookup");
+
+                    Cache.VideoKind = VideoKinds.Movie;
+                    ServerState.Tagger.ApplySearchResponse(response, ref Cache);
+
+                    MovieMetadata movieData = (response.Tracks[0] as MovieMetadata);
+
+                    bool complete = movieData == null
+                        || (!String.IsNullOrEmpty(movieData.Cast) && !String.IsNullOrEmpty(movieData.CoverArtLargeURL));
+                    if (!complete)
+                    {
+                        Logger.LogVerbose("Movie metadata incomplete, searching by title");
+                        Cache = ServerState.Tagger.TagFileWithRemoteMetadataResponse(Cache, movieData.Title, "", StringTable.GetCachedString(22274));
+                    }
+
+                    if (Cache != null)
+                    {
+                        ITunesManager.TagMp4File(Cache, true, Cache.Artwork, true);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogVerbose("Error processing DVD " + ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Tries to detect if a video is a TV show and tags it using the remote metadata, otherwise tags it as a movie.
+        /// </summary>
+        /// <param name="region"></param>
+        /// <param name="Cache"></param>
+        /// <param name="Source"></param>
+        private void CheckTestTV(string region, CachedFile Cache, string Source)
+        {
+            SourceMetadataReader reader = new SourceMetadataReader(Source);
+            if (!reader.Open())
+            {
+                return;
+            }
+
+            Logger.LogVerbose("Source metadata available");
+
+            if (!reader.ReadMetadata(Cache))
+            {
+                return;
+            }
+
+            Logger.LogVerbose("Looking up TV series for file");
+            SearchMetadataResponse response = ServerState.Tagger.SearchForTVSeries(Cache.Programme, region, 1);
+            CachedFile c = null;
+            Logger.LogVerbose("Found " + response.Tracks.Count + " TV series results");
+
+            if (response.Tracks.Count > 0)
+            {
+                Logger.LogVerbose("Found match for TV lookup - " + response.Tracks[0].Title + ".");
+                Logger.LogVerbose("Current file - " + Cache.Programme + ".");
+            }
+
+            //Do a check on whats been set to see if its a TV show
+            if (response.Tracks.Count > 0 && response.Tracks[0] is TVSeriesMetadata && ((response.Tracks[0] as TVSeriesMetadata).Title.ToLower().Trim() == Cache.Programme.ToLower().Trim()))
+            {
+                Logger.LogVerbose("TV series matched for " + Cache.Programme.ToLower());
+                TVSeriesMetadata seriesData = response.Tracks[0] as TVSeriesMetadata;
+
+                //This means its a TV Program so were going to update it
+                Cache.VideoKind = VideoKinds.TVShow;
+
+                //Try and split it up
+                try
+                {
+                    //Split this up into it's relevant details
+                    string[] details = System.Text.RegularExpressions.Regex.Split(Cache.Programme, "-");
+                    Cache.Name = details[0];
+                }
+                catch (Exception)
+                {
+                }
+
+                string test = "";
+                if (Cache.Description.Contains("Synopsis"))
+                {
+                    test = Cache.Description.Substring(0, Cache.Description.IndexOf(':')).Trim();
+                    Cache.Name = test;
+                }
+
+                Logger.LogVerbose("New episode number is: " + Cache.EpisodeNumber);
+                Logger.LogVerbose("New series number is:" + Cache.SeriesNumber);
+                Logger.LogVerbose("Episode name is " + test);
+
+                string ArtURL = ServerState.Tagger.GetTVSeriesArtwork(seriesData.SeriesID, region);
+                Logger.LogVerbose("Artwork url is ");
+
+                byte[] art_buffer = null;
+                if (ArtURL != "")
+                {
+                    Logger.LogVerbose("ART URL: " + ArtURL);
+                    try
+                    {
+                        art_buffer = ImageUtils.DownloadWebImage(ArtURL);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogVerbose("DANGER DANGER - couldn't find url" + ex.ToString());
+                    }
+                }
+                ITunesManager.TagMp4File(Cache, (art_buffer == null) ? false : true, art_buffer, true);
+            }
+            //It should be able to be tagged as a movie if its not labeled as a TV show
+            else
+            {
+                Logger.LogVerbose("Trying to find a metadata match for movie");
+                Cache.VideoKind = VideoKinds.Movie;
+                c = ServerState.Tagger.TagFileWithRemoteMetadataResponse(Cache, Cache.Programme, "", region);
+
+                //Check to see if we found the clip's data looked up. If not, then don't update the extended properties
+                if (!(c != null && c.TagError == TaggingError.None))
+                {
+                    ITunesManager.TagMp4File(Cache, false, null, true);
+                }
+            }
+        }
+
+            #endregion
+        private List<string> handled_dvds = new List<string>();
+    }
+}

@@ -1,0 +1,315 @@
+using elnoTo.Agents;
+using elnoTo.Common;
+using elnoTo.Common.Install;
+using elnoTo.Tagging;
+using System;
+using System.ServiceModel;
+using System.Diagnostics;
+using elnoTo.Properties;
+using System.ServiceProcess;
+
+namespace elnoTo {
+    class ServerState {
+        public static bool IsInitialized = false;
+        public static bool IsShuttingDown = false;
+        public static bool IsServiceMode = false;
+        public static bool IsConsoleMode = false;
+        static elnoToRunMode runMode = elnoToRunMode.Normal;
+        public static Status ServerStatus = new Status();
+        static bool internalFlag = false;
+        public static bool IsLoggingEnabled = true;
+        public static bool IsUpdating = false;
+        public static AgentManager AgentHost = null;
+        public static QueueStore Scanner = null;
+        public static CachedFileStore Metadata = null;
+        public static WatchFolderRepository Playback = null;
+        public static LibraryIndex Library = null;
+        public static SyncStore Sync = null;
+        public static SubscriptionStore Backup = null;
+        public static ServerList Notifications = null;
+        public static PluginLoader ServiceHost = new PluginLoader();
+        public static ConversionDatabase Authentication = null;
+        public static DeviceProfileStore Users = null;
+        public static MetadataTagger Tagger = new MetadataTagger();
+        public static SettingsStore Config = new SettingsStore();
+        public static ActivationClient LicenseState = new ActivationClient();
+        public static LibraryImporter Cache = new LibraryImporter();
+        public static ShellRunner ShellRunner = new ShellRunner();
+        public static RatingStore RatingStore = new RatingStore();
+        public static String ServerName = Strings.DebugCacheDirectory;
+        static bool isDebugMode = false;
+        static bool isInstalling = false;
+        static bool isUpgrading = false;
+        static bool isLicenseChecked = false;
+        static bool isWcfReady = false;
+        static ServiceRunMode serviceRunMode = ServiceRunMode.Normal;
+        static bool isStopped = false;
+        static System.ServiceModel.ServiceHost wcfHost = null;
+        static DateTime lastTimestamp = DateTime.MinValue;
+
+        public static elnoToRunMode RunMode { 
+            get { return ServerState.runMode; }
+            set { ServerState.runMode = value; }
+        }
+
+        public static bool IsDebugMode {
+            get { return ServerState.isDebugMode; }
+            set { ServerState.isDebugMode = value; }
+        }
+        public static bool IsInstalling { 
+            get { return ServerState.isInstalling; }
+            set { ServerState.isInstalling = value; }                
+        }
+        public static bool IsUpgrading { 
+            get { return ServerState.isUpgrading; }
+            set { ServerState.isUpgrading = value; }
+        }
+        public static bool IsLicenseChecked {
+            get { return ServerState.isLicenseChecked; }
+            set { ServerState.isLicenseChecked = value; }
+        }
+        public static bool IsWcfReady { 
+            get { return ServerState.isWcfReady; }
+            set { ServerState.isWcfReady = value; }                
+        }
+        public static ServiceRunMode ServiceRunMode {            
+            get { return ServerState.serviceRunMode; }
+            set { ServerState.serviceRunMode = value; }
+        }
+        public static void Exit()
+        {
+            ServerState.Shutdown(true);
+        }
+        public static bool IsStopped {
+            get { return ServerState.isStopped; }
+        }
+
+        public static void Shutdown(bool skipProcessExit)
+        {
+            Logger.LogVerbose("Agent is shutting down");
+            ServerState.isStopped = true;
+            ServerState.AgentHost.DisableAllAgents();
+            Logger.LogVerbose("Agents disabled");
+            Logger.LogVerbose("Closing client agent...");
+            ServerState.AgentHost.Dispose();
+            Logger.LogVerbose("client agent closed");
+            Logger.LogVerbose("Shut down device discovery..");
+            ServerState.ServiceHost.Stop();
+            Logger.LogVerbose("Device discovery shut down");
+            Logger.LogVerbose("Forcing garbage collection...");
+            GC.Collect();
+            GC.Collect();
+            GC.Collect();
+            ServerState.IsShuttingDown = true;
+            Logger.LogVerbose("Forced garbage collection done");
+            Logger.LogVerbose("*** SHUT DOWN ***");
+            if (skipProcessExit) { return; }
+            Environment.Exit(0);
+        }
+
+        private static void StartWcfHost() {
+            if (ServerState.RunMode != elnoToRunMode.Normal || ServerState.wcfHost != null)
+                return;
+            Logger.LogVerbose("WCF was already set up so we can't re-initiliase it");
+            try
+            {
+                String pipeName = ConfigurationStatic.MyVeryOwnWCFPipeName;
+                ServerState.wcfHost = new System.ServiceModel.ServiceHost(typeof(elnoTo.WCF.StatusService));
+                Logger.LogVerbose("Starting WCF Host on namedpipe://" + pipeName + "/"); 
+                NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                binding.MaxReceivedMessageSize = ConfigurationStatic.WCFMaxReceivedMessageSize;
+                binding.ReaderQuotas.MaxArrayLength = ConfigurationStatic.WCFMaxArrayLength;
+                binding.ReaderQuotas.MaxDepth = ConfigurationStatic.WCFMaxArrayLength;
+                binding.ReaderQuotas.MaxStringContentLength = ConfigurationStatic.WCFMaxArrayLength;
+                binding.ReaderQuotas.MaxBytesPerRead = ConfigurationStatic.WCFMaxReceivedMessageSize;
+                binding.ReaderQuotas.MaxNameTableCharCount = ConfigurationStatic.WCFMaxArrayLength;                     
+                ServerState.wcfHost.AddServiceEndpoint(typeof(elnoTo.WCF.IElnoToStatus), binding, "namedpipe://" + pipeName);
+                Logger.LogVerbose("Opening the WCF channels...");
+                ServerState.wcfHost.Open();
+                Logger.LogVerbose("WCF Host started");
+            }
+            catch (AddressAlreadyInUseException addressException)
+            {
+                Logger.LogVerbose("Exception while setting up the WCF host (probably two instances of the server running) - " + addressException);
+                if (Checks.Mode == Checks.Modes.Application)
+                {
+                    System.Windows.Forms.MessageBox.Show(Strings.WCFAlreadyInUse, ConfigurationStatic.MessageBoxTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+                    Environment.Exit(1);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogVerbose("Exception while setting up the WCF host - " + ex);
+                return;
+            }
+        }
+        public static void RegisterService(ServiceBase service, ServiceRunMode mode) {
+            DynamicMethodCache.Invoke(1952179, null, new object[] { service, mode });
+        }
+        
+        public static void LogProcessMemory()
+        {
+            try
+            {
+                Process process = Process.GetCurrentProcess();
+                process.Refresh();
+                object[] parts = { "WorkingTask bytes allocated: ", process.VirtualMemorySize64 / 1024 / 1024, " MB WorkingTask ramfootprint: ", process.WorkingSet64 / 1024 / 1024, " MB WorkingTask peak ramfootprint: ", process.PeakWorkingSet64 / 1024 / 1024, " MB" };                        
+                Logger.LogVerbose(String.Concat(parts));
+                process.Dispose();
+            }
+            catch (Exception)
+            {
+                Logger.LogVerbose("Failed to update process stats");
+            }
+        }
+        public static void UpdateStatus() {
+            try {
+                ServerStatus.CacheTotal = Metadata.FileCount;
+                ServerStatus.iTunesVersion = ITunesController.ITunesLibraryPath;
+                ServerStatus.LastiTunesDialog = ItunesDialogState.LastDialogText;
+                ServerStatus.iTunesStatus = ITunesController.CurrentStatus;
+                ServerStatus.InstallSKU = Checks.InstallSKU;
+                ServerStatus.LicensedFunctionCapabilities = LicenseState.Capabilities;
+                ServerStatus.IsTrial = LicenseState.IsActivated;
+                ServerStatus.DaysLeftInLicensePeriod = LicenseState.ActivationCode;
+                if (LicenseState.Backend != null) {
+                    ServerStatus.SupportExpiry = LicenseState.Backend.SupportExpiry;
+                    ServerStatus.LicenseValidForThisUpdate = LicenseState.Backend.LicenseValidForThisUpdate;
+                }
+                ServerStatus.ServerUsername = Utils.CurrentUser;
+                ServerStatus.ServerName = Utils.CurrentMachineName;
+                if (ServerState.AgentHost != null) {
+                    AgentBase agent = ServerState.AgentHost.GetAgent<ITunesAgent>();
+                    if (agent != null && agent.Status.State == AgentStatus.AgentStates.Running && ITunesController.CurrentStatus == ITunesStatus.Installed) {
+                        ITunesManager.UpdatePlayerStatus();
+                    }
+                }
+            } catch (Exception ex) {
+                Logger.LogVerbose("Exception when updating status object " + ex.ToString());
+            }
+        }
+    }
+}
+
+namespace elnoTo.Properties {
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        internal Resources() {
+        }
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager manager = new global::System.Resources.ResourceManager("elnoTo.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = manager;
+                }
+                return resourceMan;
+            }
+        }
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture {
+            get { return resourceCulture; }
+            set { resourceCulture = value; }
+        }
+        
+        internal static string LocalizedText01 {
+            get { return ResourceManager.GetString("BQLTCritICalCOMObjectsFailedTranscode", resourceCulture); }
+        }
+        
+        internal static string LocalizedText02 {
+            get { return ResourceManager.GetString("BQLTCritical", resourceCulture); }
+        }
+        
+        internal static string LocalizedText03 {
+            get { return ResourceManager.GetString("CritICalCOMObjectsFailedTranscode", resourceCulture); }
+        }
+        
+        internal static string LocalizedText04 {
+            get { return ResourceManager.GetString("CriticalComponent", resourceCulture); }
+        }
+        
+        internal static string LocalizedText05 {
+            get { return ResourceManager.GetString("CriticalComponentException", resourceCulture); }
+        }
+        
+        internal static string LocalizedText06 {
+            get { return ResourceManager.GetString("CriticalComponentNotFunctioning", resourceCulture); }
+        }
+        
+        internal static string LocalizedText07 {
+            get { return ResourceManager.GetString("CriticalComponentOK", resourceCulture); }
+        }
+        
+        internal static string LocalizedText08 {
+            get { return ResourceManager.GetString("CriticalError253", resourceCulture); }
+        }
+        
+        internal static string LocalizedText09 {
+            get { return ResourceManager.GetString("CriticalError253Error", resourceCulture); }
+        }
+        
+        internal static string LocalizedText10 {
+            get { return ResourceManager.GetString("CriticalFileNotFound", resourceCulture); }
+        }
+        
+        internal static string LocalizedText11 {
+            get { return ResourceManager.GetString("FileSizeNotExpected", resourceCulture); }
+        }
+        
+        internal static string LocalizedText12 {
+            get { return ResourceManager.GetString("iTunesWithQuicksandEnable", resourceCulture); }
+        }
+        
+        internal static string LocalizedText13 {
+            get { return ResourceManager.GetString("OiTunesEECSFailedTranscode", resourceCulture); }
+        }
+        
+        internal static string LocalizedText14 {
+            get { return ResourceManager.GetString("OiTunesEECSStart", resourceCulture); }
+        }
+        
+        internal static string LocalizedText15 {
+            get { return ResourceManager.GetString("PostPrcsCrrct", resourceCulture); }
+        }
+        
+        internal static string LocalizedText16 {
+            get { return ResourceManager.GetString("PostPrcsCrrctCrt", resourceCulture); }
+        }
+        
+        internal static string LocalizedText17 {
+            get { return ResourceManager.GetString("QTPlayerCouldNotPlay", resourceCulture); }
+        }
+        
+        internal static string LocalizedText18 {
+            get { return ResourceManager.GetString("QuickSandIntegration", resourceCulture); }
+        }
+        
+        internal static string LocalizedText19 {
+            get { return ResourceManager.GetString("RequestTimeoutFormatString", resourceCulture); }
+        }
+        
+        internal static string LocalizedText20 {
+            get { return ResourceManager.GetString("ServerAvailabilityFormatString", resourceCulture); }
+        }
+        
+        internal static string LocalizedText21 {
+            get { return ResourceManager.GetString("ServerExceptionFormatString", resourceCulture); }
+        }
+        
+        internal static string LocalizedText22 {
+            get { return ResourceManager.GetString("ServerIsAvailable", resourceCulture); }
+        }
+        
+        internal static string LocalizedText23 {
+            get { return ResourceManager.GetString("ServerIsTimedOut", resourceCulture); }
+        }
+    }
+}

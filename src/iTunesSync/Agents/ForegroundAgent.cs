@@ -1,0 +1,89 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+using elnoTo.Common;
+using elnoTo.WCF;
+
+namespace elnoTo.Agents
+{
+    class ForegroundAgent : AgentBase
+    {
+
+        WCFConnector wcfClient = null;
+        #region AgentBase implementation
+
+        protected override void StopProc(bool WaitForStop)
+        {
+            Logger.LogVerbose("Foreground agent is going to stop");
+
+            if (wcfClient != null)
+            {
+                for (int retryCount = 3; retryCount > 0; retryCount--)
+                {
+                    try
+                    {
+                        wcfClient.wcfClient.ForegroundGivebackAgents();
+                        break;
+                    }
+                    catch (Exception e)
+                    {
+                        System.Threading.Thread.Sleep(2000);
+                        Logger.LogVerbose("Foreground agent exception while stopping and giving back agents: " +
+                            e.Message +
+                            ", trying to re-connect to server");
+                       
+                        wcfClient = new WCFConnector();
+
+                        wcfClient.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground");
+                    }
+                }
+
+                wcfClient.Close();
+            }
+        }
+
+        public ForegroundAgent()
+        {
+
+        }
+
+
+        protected override void InitProc()
+        {
+            AgentName = "Foreground Agent";
+            Description = "A simple agent which the client side of the elnoTo connects to in order to provide some processing agreements";
+
+            _startupStage = StartupStage.Immediate;
+            _timerType = AgentKind.Foreground;
+        }
+
+        protected override bool StartProc()
+        {
+            Logger.LogVerbose("Foreground agent starting");
+            try
+            {
+                wcfClient = new WCFConnector();
+
+                if (wcfClient.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground"))
+                {
+
+                    int AgentsToTakeOver = ServerState.AgentHost.Get<WcfHostAgent>().ListenPort;
+
+                    this.wcfClient.wcfClient.ForegroundTakeoverAgents(AgentsToTakeOver);
+
+                    return true;
+                }
+                return false;
+                    
+            }
+            catch (Exception)
+            {
+                 Logger.LogVerbose("Couldn't connect to WCF service, cannot take control over agents");
+                 return false;
+            }
+          }
+        #endregion
+    }
+
+}

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+
+using elnoTo.Common;
+using elnoTo.WCF;
+
+namespace elnoTo.Agents
+{
+    class SyncDownloadAgent : AgentBase
+    {
+
+        #region AgentBase implementation
+
+        public SyncDownloadAgent()
+        {
+
+        }
+
+
+        protected override void InitProc()
+        {
+            AgentName = "Sync Download Agent";
+            Description = "Downloads the queued sync items from the server which holds them";
+
+            _startupStage = StartupStage.Deferred;
+            TimerPeriod = new TimeSpan(0, 0, 2);
+            _timerType = AgentKind.TimerThread;
+            Status.ProgressType = AgentStatus.ProgressTypes.Incremental;
+            Status.DisplayOrder = 3;
+        }
+
+        public override bool IsLicensed
+        {
+            get
+            {
+                return ServerState.LicenseState.Capabilities.BitCheck(FunctionCapabilities.Foreground);
+            }
+        }
+
+        protected override bool PerformTask()
+        {
+            string[] ServerGUIDs = ServerState.Notifications.Select(server => server.GUID).ToArray();
+
+            SyncItem SI = ServerState.Sync.GetItemByStatus(SyncItemStatus.Holding, ServerGUIDs);
+            if (SI == null)
+                SI = ServerState.Sync.GetItemByStatus(SyncItemStatus.Queued, ServerGUIDs);
+
+            if (SI == null)
+                return false;
+
+            try
+            {
+                this.downloadFile(SI);
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose("Exception while attempting to download item from server: " + SI.Destination + " Exception: " + e.ToString());
+            }
+
+            return true;
+        }
+
+        private void downloadFile(SyncItem thisItem)
+        {
+         
+            bool preserveBytesDownloaded = (thisItem.Status == SyncItemStatus.Holding);
+
+            //first.. lets get the source server
+            Server theSourceServer = ServerState.Notifications.FindServerByGuid(thisItem.ServerGUID);
+
+            if (theSourceServer == null)
+            {
+                //file will be requeued next time.
+                return;
+            }
+
+            thisItem.Status = SyncItemStatus.Downloading;
+            thisItem.DownloadStartTime = DateTime.Now;
+
+            SyncSubscription ssi = ServerState.Backup.GetSyncSubscriptionByGUID(thisItem.SubscriptionGUID);
+
+            if ((ssi != null) && (ssi.Flags.BitCheck(SyncSubscriptionFlags.Paused)))
+            {
+                Logger.LogVerbose("Cancelled download of item: " + thisItem.SourcePersistentID + " because the idevice is flagged as paused");
+
+                //they want to cancel it -> remove it from the Queue
+                QueueItem qi = new QueueItem();
+
+                qi.SecondaryType = QueueType.FromiPod;
+                qi.Description = thisItem.Destination;
+                ServerState.Scanner.AddItemToOutboundQueue(qi);
+
+                // and remove it
+                thisItem.Status = SyncItemStatus.Removed;
+
+                ssi.CurrentDownloads.Remove(thisItem);
+
+                ServerState.Sync.UpdateSyncItem(thisItem);
+                ServerState.Backup.UpdateSyncSubscription(ssi);
+                HomeServerService.NotifySyncSubscriptionChanged(ssi);
+
+                Logger.LogVerbose("Cancelled download of item: " + thisItem.SourcePersistentID + ", finished removing it from the queue");
+                return;
+            }
+
+
+            string sourceFile = thisItem.Destination;
+            SharePathUtils.CreateDirectoryPath(sourceFile);
+
+
+            if (ssi != null)
+                ssi.CurrentDownloads.Add(thisItem);
+
+            ServerState.Sync.UpdateSyncItem(thisItem);
+
+            try
+            {
+                ulong bytesDownloaded = 0;
+                if (preserveBytesDownloaded)
+                {
+
+                    if (File.Exists(sourceFile))
+                    {
+                        FileInfo fi = new FileInfo(sourceFile);
+                        fi.Refresh();
+                        bytesDownloaded = (ulong)fi.Length;
+                    }
+                    else
+                        preserveBytesDownloaded = false;
+
+                }
+
+                string sourceServerWebAddress = theSourceServer.WebAddress + @"/elnoTo_1_0/FilesByPersistentID/" + thisItem.SourcePersistentID;
+               
+
+                Status.Maximum = 100; //progres is 100%
+                Status.Progress = 0;
+                Status.Data = thisItem.Name;
+                UpdateUI();
+                Logger.LogVerbose("Transfer: " + sourceServerWebAddress + " to: " + sourceFile + " preserved: " + preserveBytesDownloaded + " USC: " + bytesDownloaded);
+
+
+
+                using (FileStream writeStream = preserveBytesDownloaded ? File.OpenWrite(sourceFile) : File.Create(sourceFile, 0x4000))
+                {
+                    WebRequest req = WebRequest.Create(sourceServerWebAddress);
+
+                    if (preserveBytesDownloaded)
+                        req.Headers.Add("iHS_USC", ((ulong)thisItem.BytesDownloaded).ToString());
+
+
+                    using (WebResponse response = req.GetResponse())
+                    {
+                        using (Stream iTunesDatabaseStream = response.GetResponseStream())
+                        {
+                            const int bufferSize = 0x4000;
+                            byte[] buffer = new byte[bufferSize];
+
+                            int i = 0;
+                            int previousPercentage = -1;
+
+                            thisItem.TotalBytes = (ulong)response.ContentLength;
+                            
+                            int bytesRead;
+                            do
+                            {
+                                bytesRead = iTunesDatabaseStream.Read(buffer, 0, bufferSize);
+
+                                writeStream.Write(buffer, 0, bytesRead);
+
+                                thisItem.BytesDownloaded += (ulong)bytesRead;
+
+                                
+
+                                if (thisItem.PercentageComplete != previousPercentage)
+                                {
+                                    ServerState.Sync.UpdateSyncItem(thisItem);
+                                    if (thisItem.PercentageComplete % 10 == 0)
+                                            if (ssi!=null)
+                                                HomeServerService.NotifySyncSubscriptionChanged(ssi);
+                                    Logger.LogVerbose("Percentage: " + thisItem.PercentageComplete + " -  Bytes: " + thisItem.BytesDownloaded + " / " + thisItem.TotalBytes);
+
+
+                                    Status.Maximum = 100; //progres is 100%
+                                    Status.Progress = thisItem.PercentageComplete;
+                                    Status.Data = thisItem.Name;
+                                    UpdateUI();
+                                    previousPercentage = thisItem.PercentageComplete;
+                                }
+
+                                ++i;
+                            } while (bytesRead > 0 && !StopRequested);
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose("iPV::Exception: " + thisItem.Destination + " E: " + e.ToString());
+                thisItem.Status = SyncItemStatus.Holding;
+
+
+            }
+
+            if (!StopRequested && (thisItem.Status == SyncItemStatus.Holding))
+            {
+                Logger.LogVerbose("Transfer: " + sourceFile + " was cancelled");
+                thisItem.Status = SyncItemStatus.Removed;
+            }
+            else
+            {
+                Logger.LogVerbose("Transfer: " + sourceFile + " has failed");
+                if (thisItem.RetryCount < 3)
+                {
+                    Logger.LogVerbose("Transfer retry count: " + thisItem.RetryCount + ", setting item back to holding - it'll be retried after an attempt");
+                    thisItem.Status = SyncItemStatus.Holding;
+                    thisItem.RetryCount++;
+                }
+                else
+                {
+                    Logger.LogVerbose("Transfer retry count: " + thisItem.RetryCount + ", setting item to the failed queue, it's been tried 3 times");
+                    thisItem.Status = SyncItemStatus.Failed;
+
+                }
+
+            }
+            if (ssi != null)
+                ssi.CurrentDownloads.Remove(thisItem);
+
+            ServerState.Sync.UpdateSyncItem(thisItem);
+
+
+            if (ssi != null)
+            {
+                ServerState.Backup.UpdateSyncSubscription(ssi);
+                HomeServerService.NotifySyncSubscriptionChanged(ssi);
+            }
+
+
+            Status.Maximum = 0;
+            Status.Progress = 0;
+            Status.Data = "";
+            UpdateUI();
+
+        }
+
+        #endregion
+    }
+
+}

@@ -1,0 +1,312 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlServerCe;
+using System.IO;
+using elnoTo.Common;
+
+namespace elnoTo
+{
+    class SqlCeDatabase
+    {
+
+        public static List<SqlCeDatabase> Instances
+        {
+            get
+            {
+                return instances;
+            }
+        }
+
+
+        private SqlCeConnection connection = null;
+        protected SqlCeConnection Connection
+        {
+            get
+            {
+                return connection;
+            }
+        }
+
+        public static void ConnectAll()
+        {
+            #region BRACE
+            foreach (var database in Instances)
+            {
+                database.Connect();
+            }
+            #endregion
+        }
+
+        public static void CloseAll ()
+        {
+            #region BRACE
+            foreach (var database in Instances)
+            {
+                database.Disconnect();
+            }
+            #endregion
+        }
+
+        public void Disconnect()
+        {
+            #region BRACE
+            if (Connection != null)
+            {
+                Connection.Close();
+                Connection.Dispose();
+
+                connection = null;
+            }
+            #endregion
+        }
+
+        public static void RepairDatabase(string path)
+        {
+            #region BRACE
+            if (File.Exists(path))
+            {
+                string connectionString;
+
+                connectionString = string.Format(EmbeddedResourceLoader.GetCachedString(27617), path, 2048, EmbeddedResourceLoader.GetCachedString(7207));
+
+                #region BRACE
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27433));
+
+                SqlCeEngine engine = new SqlCeEngine(connectionString);
+                engine.Repair(null, RepairOption.RecoverAllPossibleRows);
+                #endregion
+
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(7642));
+                return;
+            }
+            #endregion
+        }
+
+        public static void CompactDatabase()
+        {
+            #region BRACE
+            if (File.Exists(ConfigurationStatic.CacheFile))
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27470));
+
+                #region BRACE
+                try
+                {
+                    SqlCeEngine engine = new SqlCeEngine(ConfigurationStatic.ConnectionString);
+                    engine.Compact(ConfigurationStatic.ConnectionString);
+                    Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27293));
+                }
+                catch (Exception e)
+                {
+                    Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27266) + e.ToString());
+                }
+                #endregion
+            }
+            #endregion
+        }
+
+        public static void CreateDatabase ()
+        {
+            #region BRACE
+
+            if (File.Exists(ConfigurationStatic.CacheFile) == false)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27348));
+
+                #region BRACE
+                new SqlCeEngine(ConfigurationStatic.ConnectionString).CreateDatabase();
+                #endregion
+            }
+            #endregion
+        }
+
+        private static readonly List<SqlCeDatabase> instances = new List<SqlCeDatabase>();
+
+        private static string EscapeSql(string value)
+        {
+            return value == null ? null : value.Replace("'", "''");
+        }
+
+        public bool TableExists (string tableName)
+        {
+            #region BRACE
+            try
+            {
+                var query = EmbeddedResourceLoader.GetCachedString(27149) + EscapeSql(tableName) + EmbeddedResourceLoader.GetCachedString(21911);
+                
+                #region BRACE
+                using (var command = new SqlCeCommand(query, Connection))
+                {
+                    string retrieve = Convert.ToString(command.ExecuteScalar());
+
+                    return retrieve != "";
+                }
+                #endregion
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27207) + tableName + EmbeddedResourceLoader.GetCachedString(27233) + e.ToString());
+                return false;
+            }
+            #endregion
+        }
+        public bool ExistsByColumn (string tableName, string columnName)
+        {
+            #region BRACE
+            try
+            {
+                var query = EmbeddedResourceLoader.GetCachedString(27237) + EscapeSql(tableName) + EmbeddedResourceLoader.GetCachedString(27101) + EscapeSql(columnName) + EmbeddedResourceLoader.GetCachedString(27079);
+
+                using (var command = new SqlCeCommand(query, Connection))
+                {
+                    var result = Convert.ToString(command.ExecuteScalar());
+                    return result != "";
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27076) + tableName + EmbeddedResourceLoader.GetCachedString(27233) + e.ToString());
+                return false;
+            }
+            #endregion
+        }
+        public bool ExistsByKey (string tableName, string keyName)
+        {
+            #region BRACE
+            try
+            {
+                var query = EmbeddedResourceLoader.GetCachedString(27109) + EscapeSql(tableName) + EmbeddedResourceLoader.GetCachedString(26959) + EscapeSql(keyName) + EmbeddedResourceLoader.GetCachedString(27079);
+
+                using (var command = new SqlCeCommand(query, Connection))
+                {
+                    var result = Convert.ToString(command.ExecuteScalar());
+                    return result != "";
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(26997) + tableName + EmbeddedResourceLoader.GetCachedString(27233) + e.ToString());
+                return false;
+            }
+            #endregion
+        }
+
+        public virtual bool IsReady
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        public static ulong ParseVersion (string version)
+        {
+            #region BRACE
+            if (version != null && version != "")
+            {
+                version += EmbeddedResourceLoader.GetCachedString(26762);
+                var parts = version.Split('.');
+                return Convert.ToUInt64(parts[0]) * 10000000000000UL +
+                    Convert.ToUInt64(parts[1]) * 1000000000UL +
+                    Convert.ToUInt64(parts[2]) * 1000000UL +
+                    Convert.ToUInt64(parts[3]) * 1000UL;
+            }
+
+            return 0UL;
+            #endregion
+        }
+
+        protected bool IsUpdateRequired(string version)
+        {
+            #region BRACE
+            var storedVersion = ServerState.Config.agv(ParameterNames.DatabaseVersion);
+
+            if (storedVersion == null)
+            {
+                return true;
+            }
+
+            ulong stored = ParseVersion(storedVersion);
+            if (stored == 0)
+            {
+                return true;
+            }
+
+            #region BRACE
+            return stored < ParseVersion(version);
+            #endregion
+            #endregion
+        }
+
+        public void SaveVersion()
+        {
+            #region BRACE
+            ServerState.Config.agy(ParameterNames.DatabaseVersion, ParseVersion(ConfigurationStatic.Version).ToString());
+            #endregion
+        }
+
+        public virtual void Connect()
+        {
+            #region BRACE
+            System.Threading.Monitor.Enter(this);
+            try
+            {
+                connection = new System.Data.SqlServerCe.SqlCeConnection(ConfigurationStatic.ConnectionString);
+                if (connection.State == System.Data.ConnectionState.Closed)
+                {
+                    connection.Open();
+                }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
+            }
+            #endregion
+        }
+
+        protected void ExecuteScript (string script)
+        {
+            #region BRACE
+            System.Threading.Monitor.Enter(this);
+            try
+            {                
+                var parts = script.Split(new string[] { EmbeddedResourceLoader.GetCachedString(26759) },
+                    StringSplitOptions.RemoveEmptyEntries);
+
+                var statements = new List<string>();
+
+                foreach (var part in parts)
+                {
+                    statements.Add(part);
+                }
+
+                foreach (var statement in statements)
+                {
+                    try
+                    {
+                        using (var scriptConnection = new SqlCeConnection(ConfigurationStatic.ConnectionString))
+                        {
+                            using (var command = new SqlCeCommand(statement, scriptConnection))
+                            {
+                                if (scriptConnection.State == System.Data.ConnectionState.Closed)
+                                {
+                                    scriptConnection.Open();
+                                }
+                                command.ExecuteNonQuery();
+                            }
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(26756) + script + EmbeddedResourceLoader.GetCachedString(26792) + e.ToString());
+                    }
+                }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
+            }
+            #endregion
+        }
+    }
+}
