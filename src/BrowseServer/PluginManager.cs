@@ -71,7 +71,7 @@ namespace elnoTo
         {
             try
             {
-                string settingsString = ServerState.Config.GetParameterValue("PlugInSettings_" + p.Guid);
+                string settingsString = ServerState.Config.GetParameter("PlugInSettings_" + p.Guid);
 
                 while (settingsString == null)
                     return;
@@ -105,7 +105,7 @@ namespace elnoTo
                 }
 
                 //The settings are stored in a query string format (param=value&param2=value2&...)
-                ServerState.Config.SetParameterValue("PlugInSettings_" + p.Guid, settingsString);
+                ServerState.Config.SetParameter("PlugInSettings_" + p.Guid, settingsString);
             }
             catch (Exception e)
             {

@@ -69,7 +69,7 @@ namespace elnoTo.Agents
                     CachedFile dbCachedFile = ServerState.Metadata.GetCachedFile(cf.Filename, CachedFileDetailLevel.Basic);
                     if (dbCachedFile != null && dbCachedFile.Status == CachedFileStatus.Complete)
                     {
-                        if (ServerState.Config.GetBool(ParameterNames.DoRecovery))
+                        if (ServerState.Config.GetBoolParameter(ParameterNames.DoRecovery))
                         {
                             if (ITunesManager.UpdateTrackFromFile(dbCachedFile.PersistentID, f))
                             {
@@ -104,7 +104,7 @@ namespace elnoTo.Agents
                             else if (ServerState.AgentHost.GetAgent<FolderWatchAgent>().IsOutsideAcceptList(f))
                             {
                                 Common.Logger.LogVerbose("Adding File: " + f.FullName + " - as music!");
-                                string encoder = ServerState.Config.GetString(ParameterNames.MusicEncoder);
+                                string encoder = ServerState.Config.GetParameter(ParameterNames.MusicEncoder);
                                 if (encoder != null && encoder != "")
                                 {
                                     try
@@ -201,7 +201,7 @@ namespace elnoTo.Agents
                                                             Common.Logger.LogVerbose("    Unable to delete source dir at: " + e.ToString());
                                                         }
                                                         Common.Logger.LogVerbose("  Recycling file to library");
-                                                        if (ServerState.Config.GetBool(ParameterNames.MoveCopiedFilesBack) && needsProcessing == false || ServerState.Config.GetBool(ParameterNames.ForceMoveCopiedFilesBack) && needsProcessing)
+                                                        if (ServerState.Config.GetBoolParameter(ParameterNames.MoveCopiedFilesBack) && needsProcessing == false || ServerState.Config.GetBoolParameter(ParameterNames.ForceMoveCopiedFilesBack) && needsProcessing)
                                                         {
                                                             Common.Logger.LogVerbose("    Performing copy/move after: " + cf.Filename + " from ");
                                                             try
@@ -304,7 +304,7 @@ namespace elnoTo.Agents
                                 if (wf.AutoTaggingMode == Common.AutoTaggingMode.AutoDetectImdb || (wf.AutoTaggingMode == Common.AutoTaggingMode.AutoDetectImdbIfEmpty && (itdbTrack.Description == "" || itdbTrack.Description == null)))
                                 {
                                     Common.Logger.LogVerbose("Video + Autotagging needed.");
-                                    ServerState.Tagger.AutoTag(cf, "", ServerState.Config.GetString(ParameterNames.TmdbApi));
+                                    ServerState.Tagger.AutoTag(cf, "", ServerState.Config.GetParameter(ParameterNames.TmdbApi));
                                     Common.Logger.LogVerbose(" Autotag exited.");
                                 }
                                 else if (wf.AutoTaggingMode != Common.AutoTaggingMode.None)

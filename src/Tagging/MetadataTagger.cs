@@ -232,7 +232,7 @@ namespace elnoTo.Tagging {
             if (file.VideoKind == VideoKinds.TV) {
                 // Change EN, Make sure EN follows normal setup
                 if (language == "en") {
-                    language = ServerState.Config.agv(ParameterNames.MetadataLanguage);
+                    language = ServerState.Config.GetParameter(ParameterNames.MetadataLanguage);
                 }
 
                 return TagVideo(serviceName, language, file, file.Programme, "", file.EpisodeNumber, file.SeriesNumber, limit, 1);
@@ -260,7 +260,7 @@ namespace elnoTo.Tagging {
 
                     // Change EN, Make sure EN follows normal setup
                     if (language == "en") {
-                        language = ServerState.Config.agv(ParameterNames.MetadataLanguage);
+                        language = ServerState.Config.GetParameter(ParameterNames.MetadataLanguage);
                     }
 
                     CachedFile result = null;
@@ -440,7 +440,7 @@ namespace elnoTo.Tagging {
                     if ((movie.Cast.Length > file.Cast.Length) && (movie.Cast != "")) file.Cast = movie.Cast;
                     if ((movie.Producers.Length > file.Producers.Length) && (movie.Producers != "")) {
                         file.Producers = movie.Producers;
-                        if (ServerState.Config.ags(ParameterNames.AddBandToAlbumArtist)) file.AlbumArtist = file.Producers;
+                        if (ServerState.Config.GetBoolParameter(ParameterNames.AddBandToAlbumArtist)) file.AlbumArtist = file.Producers;
                     }
                     if ((movie.Directors.Length > file.Directors.Length) && (movie.Directors != "")) file.Directors = movie.Directors;
                     if ((movie.Studio.Length > file.Studio.Length) && (movie.Studio != "")) file.Studio = movie.Studio;
@@ -452,7 +452,7 @@ namespace elnoTo.Tagging {
                         file.TrackNumber = file.EpisodeNumber;
                     }
                     if (movie.Season != "") file.SeriesNumber = Convert.ToInt32(movie.Season);
-                   if (ServerState.Config.ags(ParameterNames.KeepEpisodeID)) {
+                   if (ServerState.Config.GetBoolParameter(ParameterNames.KeepEpisodeID)) {
                         if (file.EpisodeID == "") {
                             if (movie.EpisodeID != "") file.EpisodeID = movie.EpisodeID;
                             else {

@@ -37,10 +37,10 @@ namespace elnoTo.Network
 
         public static void AutomaticallySetPorts()
         {
-            if (ServerState.Config.GetBooleanParameterValue(ParameterNames.UPnPIsEnabled))
+            if (ServerState.Config.GetBoolParameter(ParameterNames.UPnPIsEnabled))
             {
-                Int32 wanPort = ServerState.Config.GetIntegerParameterValue(ParameterNames.PortNumber);
-                Int32 lanPort = ServerState.Config.GetIntegerParameterValue(ParameterNames.RTSPPort);
+                Int32 wanPort = ServerState.Config.GetIntParameter(ParameterNames.PortNumber);
+                Int32 lanPort = ServerState.Config.GetIntParameter(ParameterNames.RTSPPort);
                 if (wanPort == 0)
                     wanPort = lanPort;
 
@@ -60,7 +60,7 @@ namespace elnoTo.Network
             }
 
             //Compute a unique mapping name from the device id
-            string UUID = ServerState.Config.GetParameterValue(ParameterNames.DeviceID).Replace("-", "").Replace(":", "");
+            string UUID = ServerState.Config.GetParameter(ParameterNames.DeviceID).Replace("-", "").Replace(":", "");
             string thisName = "iHSPort" + UUID.Substring(UUID.Length - 6);
 
             if (Mappings != null)

@@ -102,11 +102,11 @@ namespace elnoTo
       {
         if (ITunesController.iTunesProcess.HasExited)
         {
-          string fileName = ServerState.Config.GetValue(ParameterNames.iTunesInstallLocation);
+          string fileName = ServerState.Config.GetParameter(ParameterNames.iTunesInstallLocation);
           ITunesController.iTunesProcess = Process.Start(fileName);
           Logger.LogVerbose("iTunes started.");
           Logger.Log(1028, "iTunes started. PID: " + ITunesController.iTunesProcess.Id + " - Press Test to continue.", EventLogEntryType.Warning);
-          ServerState.Library.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id, MessageSeverity.Info, MessageType.iTunes));
+          ServerState.Library.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id, MessageSeverity.Information, MessageType.iTunes));
         }
       }
       catch (Exception ex)
@@ -120,7 +120,7 @@ namespace elnoTo
       ITunesController.CurrentStatus = ITunesStatus.Starting;
       try
       {
-        string path = ServerState.Config.GetValue(ParameterNames.iTunesInstallLocation);
+        string path = ServerState.Config.GetParameter(ParameterNames.iTunesInstallLocation);
         if (path == null)
         {
           Logger.Log(1017, "iTunes not installed - start up canceled", EventLogEntryType.Warning);
@@ -197,7 +197,7 @@ namespace elnoTo
                 ITunesManager.ReleaseITunesApp();
                 if (ServerState.IsLoggingEnabled)
                   Logger.LogVerbose("Not starting iTunes as iTunes's database is locked due to a delete");
-                else if (Convert.ToBoolean(ServerState.Config.GetValue(ParameterNames.iTunesAsAService)))
+                else if (Convert.ToBoolean(ServerState.Config.GetParameter(ParameterNames.iTunesAsAService)))
                 {
                   ITunesController.RestartManagedService();
                   Logger.LogVerbose("iTunes started as a service. Remote Connection Refusal has been temporarily disabled.");
@@ -216,7 +216,7 @@ namespace elnoTo
                 ServerState.ServiceHost.OniTunesStartPre();
                 ITunesController.iTunesProcess = Process.Start(path);
                 Logger.Log(1028, "iTunes started. PID: " + ITunesController.iTunesProcess.Id + ". Waiting " + ConfigurationStatic.RetrySecondsToWait + " seconds before checking iTunes is running.", EventLogEntryType.Warning);
-                ServerState.Library.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id + "", MessageSeverity.Info, MessageType.iTunes));
+                ServerState.Library.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id + "", MessageSeverity.Information, MessageType.iTunes));
                 ServerState.IsLoggingEnabled = false;
               }
               catch (Exception ex)
@@ -313,12 +313,12 @@ namespace elnoTo
         Logger.LogVerbose("RunPreLaunchProcesses(" + getPreRunProcess + ")");
         while (true)
         {
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "Starting pre run process " + getPreRunProcess, MessageSeverity.Info, MessageType.iTunes));
+          ServerState.Library.AddMessage(new Message("Starting pre run process", "Starting pre run process " + getPreRunProcess, MessageSeverity.Information, MessageType.iTunes));
           Process process = Process.Start(Checks.GetPreRunProcess);
           Logger.LogVerbose("RunPreLaunchProcesses(): PID: " + process.Id + " Process started");
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " started - PID: " + process.Id, MessageSeverity.Info, MessageType.iTunes));
+          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " started - PID: " + process.Id, MessageSeverity.Information, MessageType.iTunes));
           process.WaitForExit();
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " Exited", MessageSeverity.Info, MessageType.iTunes));
+          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " Exited", MessageSeverity.Information, MessageType.iTunes));
           Logger.LogVerbose("RunPreLaunchProcesses(): Process started");
           ITunesController.spawnedProcesses.Add(process);
           break;
@@ -333,18 +333,18 @@ namespace elnoTo
 
     public static void TrackChildProcesses()
     {
-      string processName = ServerState.Config.GetValue(ParameterNames.SurrogateProcess);
+      string processName = ServerState.Config.GetParameter(ParameterNames.SurrogateProcess);
       if (processName == "")
         return;
       try
       {
         Logger.LogVerbose("RunPostLaunchProcesses(" + processName + ")");
-        ServerState.Library.AddMessage(new Message("Starting pre run process", "Starting post run process " + processName, MessageSeverity.Info, MessageType.iTunes));
+        ServerState.Library.AddMessage(new Message("Starting pre run process", "Starting post run process " + processName, MessageSeverity.Information, MessageType.iTunes));
         List<Process> processList = ProcessHelper.FindProcesses(ParameterNames.SurrogateProcess, false, TimeSpan.MaxValue);
         foreach (Process current in processList)
         {
           Logger.LogVerbose("RunPostLaunchProcesses(): PID: " + current.Id + " Process Name: " + current.ProcessName + " Process started");
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPostLaunchProcesses(): " + current.ProcessName + " started - PID: " + current.Id, MessageSeverity.Info, MessageType.iTunes));
+          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPostLaunchProcesses(): " + current.ProcessName + " started - PID: " + current.Id, MessageSeverity.Information, MessageType.iTunes));
           ITunesController.spawnedProcesses.Add(current);
         }
       }

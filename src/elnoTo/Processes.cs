@@ -45,7 +45,7 @@ namespace elnoTo
         {
 
             List<Process> output = new List<Process>();
-            string licensesString = ServerState.Config.GetParameterValue(p);
+            string licensesString = ServerState.Config.GetParameter(p);
             foreach (string processFullPath in licensesString.Split('\n'))
             {
                 Logger.LogVerbose("Attempting to start process " + processFullPath);

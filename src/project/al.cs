@@ -219,7 +219,7 @@ namespace elnoTo
         protected bool IsUpdateRequired(string version)
         {
             #region BRACE
-            var storedVersion = ServerState.Config.agv(ParameterNames.DatabaseVersion);
+            var storedVersion = ServerState.Config.GetParameter(ParameterNames.DatabaseVersion);
 
             if (storedVersion == null)
             {
@@ -241,7 +241,7 @@ namespace elnoTo
         public void SaveVersion()
         {
             #region BRACE
-            ServerState.Config.agy(ParameterNames.DatabaseVersion, ParseVersion(ConfigurationStatic.Version).ToString());
+            ServerState.Config.SetParameter(ParameterNames.DatabaseVersion, ParseVersion(ConfigurationStatic.Version).ToString());
             #endregion
         }
 

@@ -210,7 +210,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                return ServerState.Library.ane(messages);
+                return ServerState.Library.GetMessages(messages);
             }
             catch (Exception exception)
             {
@@ -276,19 +276,19 @@ namespace elnoTo.WCF
 
         public Dictionary<ParameterNames, string> GetParameters()
         {
-            return ServerState.Config.agx();
+            return ServerState.Config.GetParameters();
         }
 
         public string GetParameter(ParameterNames name)
         {
-            return ServerState.Config.agv(name);
+            return ServerState.Config.GetParameter(name);
         }
 
         public void SetParameter(ParameterNames name, string value)
         {
             if (!OperationContext.Current.Channel.LocalAddress.Uri.Scheme.Equals(Uri.UriSchemeNetPipe))
             {
-                foreach (ParameterNames names in ServerState.Config.bww)
+                foreach (ParameterNames names in ServerState.Config.CredentialParameters)
                 {
                     if (names != name)
                     {
@@ -298,7 +298,7 @@ namespace elnoTo.WCF
                     return;
                 }
             }
-            ServerState.Config.agy(name, value);
+            ServerState.Config.SetParameter(name, value);
             if (ServerState.AgentHost.bvq)
             {
                 Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.ForceRefreshParameters());
@@ -316,7 +316,7 @@ namespace elnoTo.WCF
             ActivationError error = ServerState.LicenseState.amm(licenseCode);
             if (error == ActivationError.None)
             {
-                ServerState.Config.agy(ParameterNames.lc, licenseCode);
+                ServerState.Config.SetParameter(ParameterNames.lc, licenseCode);
                 Logger.LogVerbose("License code activated, forcing library rescan.");
                 ServerState.AgentHost.to<ActivationMonitorAgent>().RefreshActivation();
                 if (ServerState.AgentHost.to<ITunesLibraryAgent>().bvc.State == AgentStatus.AgentStates.Idle)
@@ -1045,7 +1045,7 @@ namespace elnoTo.WCF
 
         public void ForceRefreshParameters()
         {
-            ServerState.Config.agu();
+            ServerState.Config.Load();
         }
 
         public SystemBuilderInfo GetSystemBuilderInfo()
@@ -1228,7 +1228,7 @@ namespace elnoTo.WCF
                 return Exec<ulong, int, int, DateTime, string, string, string, List<CachedFile>>((id, first, last, since, text, ip, agent) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistPagedDeltaWithFilterEx(id, first, last, since, text, ip, agent), playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
             }
             List<CachedFile> list = ServerState.AgentHost.to<ITunesLibraryAgent>().GetFilesFiltered(playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
-            if (ServerState.Config.ags(ParameterNames.UsageLogging))
+            if (ServerState.Config.GetBoolParameter(ParameterNames.UsageLogging))
             {
                 Logger.LogVerbose("GetTracksInPlaylistPagedDelta:: results for playlist " + playlistID + " start:" + start + " end:" + end);
                 Logger.LogVerbose("GetTracksInPlaylistPagedDelta:: results: " + Utils.TestSerialise<List<CachedFile>>(list));

@@ -135,10 +135,10 @@ namespace elnoTo.mDNS
 				bDisc.SubscribeTo(EmbeddedResourceLoader.GetCachedString(41068));
 				bDisc.Start();
 				Dictionary<string, string> dic = new Dictionary<string, string>();
-				dic.Add(EmbeddedResourceLoader.GetCachedString(41257), Common.ConfigurationStatic.ServerVersion);
-				string httpPort = ServerState.Config.agv(Common.ParameterNames.WinFormWebPort);
+				dic.Add(EmbeddedResourceLoader.GetCachedString(41257), Common.ConfigurationStatic.Version);
+				string httpPort = ServerState.Config.GetParameter(Common.ParameterNames.WinFormWebPort);
 				dic.Add(EmbeddedResourceLoader.GetCachedString(41266), httpPort);
-				dic.Add(EmbeddedResourceLoader.GetCachedString(41307), ServerState.Config.agv(Common.ParameterNames.ComputerGUID));
+				dic.Add(EmbeddedResourceLoader.GetCachedString(41307), ServerState.Config.GetParameter(Common.ParameterNames.ComputerGUID));
 				bPub = new ServicePublisher(bDisc, Common.Utils.CurrentMachineName, (ushort)ServerState.AgentHost.to<WcfHostAgent>().ListenPort, EmbeddedResourceLoader.GetCachedString(41068), Common.Utils.GetLocalhostIP4Address(), dic);
 				
 			}

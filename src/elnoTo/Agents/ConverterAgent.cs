@@ -181,7 +181,7 @@ namespace elnoTo.Agents
             try
             {
                 Logger.LogVerbose("Found conversion to do from " + Source +  " and the file im converting has file name " + Cache.Filename);
-                string region = ServerState.Config.GetValue(ParameterNames.Region);
+                string region = ServerState.Config.GetParameter(ParameterNames.Region);
                 Logger.LogVerbose("Metadata region: " + region);
 
                 CheckTestTV(region, Cache, Source);

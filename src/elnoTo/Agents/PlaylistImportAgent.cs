@@ -30,7 +30,7 @@ namespace elnoTo.Agents
     {
       Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(16467) + item.Description + EmbeddedResourceLoader.GetCachedString(5933));
       FileInfo playlistFile = new FileInfo(item.Description);
-      if (ServerState.Config.GetParameterValue_Bool(ParameterNames.PlaylistImportEnabled))
+      if (ServerState.Config.GetBoolParameter(ParameterNames.PlaylistImportEnabled))
         ImportPlaylist(playlistFile);
       else
         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(16490));

@@ -27,7 +27,7 @@ namespace elnoTo.Agents {
         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(18735) + e.Mode.ToString());
         switch (e.Mode) {
             case PowerModes.Resume:
-                if (ServerState.Config.GetParameterValue_Bool(ParameterNames.AutoRestartOnResume)) {
+                if (ServerState.Config.GetBoolParameter(ParameterNames.AutoRestartOnResume)) {
                     if (!restarting) {
                         restarting = true;
                         if (ITunesController.CurrentStatus == ITunesStatus.Running) {

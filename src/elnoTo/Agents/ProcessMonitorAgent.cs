@@ -70,7 +70,7 @@ namespace elnoTo.Agents
     {
       get
       {
-        return ServerState.Config.GetParameterValue_Bool(ParameterNames.AimLinkFunctionHostMonitorActive);
+        return ServerState.Config.GetBoolParameter(ParameterNames.AimLinkFunctionHostMonitorActive);
       }
     }
 

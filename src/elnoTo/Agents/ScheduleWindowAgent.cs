@@ -16,14 +16,14 @@ class ScheduleWindowAgent : AgentBase {
 
   public override bool IsActive {
     get {
-      return Convert.ToInt64(ServerState.Config.GetParameterValue(ParameterNames.AirPortActivationFlags)) > 0 ? true : false;
+      return Convert.ToInt64(ServerState.Config.GetParameter(ParameterNames.AirPortActivationFlags)) > 0 ? true : false;
     }
   }
 
   DateTime lastActivated = DateTime.MinValue;
 
   protected override bool PerformTask() {
-    long activationTimeLong = Convert.ToInt64(ServerState.Config.GetParameterValue(ParameterNames.AirPortActivationFlags));
+    long activationTimeLong = Convert.ToInt64(ServerState.Config.GetParameter(ParameterNames.AirPortActivationFlags));
     if (activationTimeLong > 0) {
       DateTime activationTimeDateTime = DateTime.FromBinary(activationTimeLong);
       if (DateTime.Now.TimeOfDay > activationTimeDateTime.TimeOfDay && DateTime.Now.TimeOfDay < (activationTimeDateTime.TimeOfDay.Add(new TimeSpan(0, 5, 0))) && lastActivated < DateTime.Now.Add(new TimeSpan(-12, 0, 0))) {

@@ -26,7 +26,7 @@ namespace elnoTo.Agents
 
                 this.Status.ProgressType = AgentStatus.ProgressTypes.Indefinate;
 
-                StartImmediately = (Install.Checks.Mode == Install.Checks.Modes.InApp && ServerState.Config.GetFlag(ParameterNames.IdentityComplete));
+                StartImmediately = (Install.Checks.Mode == Install.Checks.Modes.InApp && ServerState.Config.GetBoolParameter(ParameterNames.IdentityComplete));
 
                 useQueue = false;
             }
@@ -86,7 +86,7 @@ namespace elnoTo.Agents
                 {
                     ITunesController.HandleITunesPause(iTunesPausedReason.AutomaticSyncInProgress);
 
-                    if (ServerState.Config.GetFlag(ParameterNames.Security))
+                    if (ServerState.Config.GetBoolParameter(ParameterNames.Security))
                     {
                         ITunesController.RestartManagedService();
                     }

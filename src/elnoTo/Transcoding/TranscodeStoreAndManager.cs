@@ -195,7 +195,7 @@ namespace elnoTo.Transcoding
       }
       public static void RegisterClient(TranscodeStream ts, TranscodeClient client)
       {
-         bool log = ServerState.Config.ags(elnoTo.Common.ParameterNames.TranscodingDebugLog);
+         bool log = ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.TranscodingDebugLog);
          lock (streams)
          {
             if (log)
@@ -222,7 +222,7 @@ namespace elnoTo.Transcoding
       }
       public static void ReleaseStreamClient(TranscodeStream ts, TranscodeClient client)
       {
-         bool log = ServerState.Config.ags(elnoTo.Common.ParameterNames.TranscodingDebugLog);
+         bool log = ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.TranscodingDebugLog);
          lock (streams)
          {
             if (client != null)
@@ -300,7 +300,7 @@ namespace elnoTo.Transcoding
       {
          if (ClientIPAddress == null && UserAgent == null)
             return null;
-         bool log = ServerState.Config.ags(elnoTo.Common.ParameterNames.TranscodingDebugLog);
+         bool log = ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.TranscodingDebugLog);
          if (UserAgent == null || UserAgent == "")
          {
             string lastUserAgent = ServerState.AgentHost.to<WebServerAgent>().WebServerHost.GetLastUserAgentForIPAddress(ClientIPAddress);
@@ -332,7 +332,7 @@ namespace elnoTo.Transcoding
             if (config.TranscodeMapGroups == null || config.TranscodeMapGroups.Count == 0) return null;       
             List<TranscodeMap> mapsFound = new List<TranscodeMap>();
             var deviceProfiles = ServerState.Users.ry();
-            if (ServerState.Config.ags(elnoTo.Common.ParameterNames.OrderDeviceProfilesByPriority))
+            if (ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.OrderDeviceProfilesByPriority))
             {
                deviceProfiles = deviceProfiles.OrderBy(it => it.Priority).ToList();
                deviceProfiles.Reverse();

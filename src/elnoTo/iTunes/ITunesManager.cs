@@ -449,7 +449,7 @@ namespace elnoTo
 								lock (typeof(ITunesManager))
 								{
 									Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(62308));
-									if (ServerState.Config.GetBool(ParameterNames.ClearContentId))
+									if (ServerState.Config.GetBoolParameter(ParameterNames.ClearContentId))
 									{
 										Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(62129));
 										MP4Tagger tagger = new MP4Tagger();
@@ -470,7 +470,7 @@ namespace elnoTo
 
 									try
 									{
-										bool toggleVideoKind = ServerState.Config.GetBool(ParameterNames.ToggleVideoKind);
+										bool toggleVideoKind = ServerState.Config.GetBoolParameter(ParameterNames.ToggleVideoKind);
 										if (toggleVideoKind && (track.VideoKind != ITVideoKind.ITVideoKindTVShow) && ((int)track.VideoKind == (int)videoKind))
 										{
 											if (track.VideoKind != ITVideoKind.ITVideoKindMusicVideo)
@@ -1161,7 +1161,7 @@ namespace elnoTo
 
 			writer = new MP4Tagger();
 
-			bool bTagPatch = ServerState.Config.GetBool(ParameterNames.TagPatch);
+			bool bTagPatch = ServerState.Config.GetBoolParameter(ParameterNames.TagPatch);
 
 			Logger.LogVerbose("Assure SubMW Removed?");
 
@@ -2257,7 +2257,7 @@ namespace elnoTo
 
 			try
 			{
-				string trackName = EmbeddedResourceLoader.GetCachedString(71233) + ServerState.Config.GetValue(ParameterNames.ServerName) + EmbeddedResourceLoader.GetCachedString(71236);
+				string trackName = EmbeddedResourceLoader.GetCachedString(71233) + ServerState.Config.GetParameter(ParameterNames.ServerName) + EmbeddedResourceLoader.GetCachedString(71236);
 				string trackUrl = EmbeddedResourceLoader.GetCachedString(71295) + trackName;
 				IITTrackCollection found = itunesApp.LibraryPlaylist.Search(trackName, ITPlaylistSearchField.ITPlaylistSearchFieldAll);
 				if ((found == null) || (found.Count == 0))

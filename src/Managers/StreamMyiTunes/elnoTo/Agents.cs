@@ -368,13 +368,13 @@ namespace elnoTo.Agents
                     switch (WMPSharingServiceStatus)
                     {
                         case Common.Install.ServiceController.StartupState.Disabled:
-                            ServerState.Library.AddMessageQueue(new elnoTo.Common.Message("WMP Network Sharing Service is disabled", "You can share media with external clients via PowerDVD once you enable this service.", MessageSeverity.Warning, MessageType.Toast));
+                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WMP Network Sharing Service is disabled", "You can share media with external clients via PowerDVD once you enable this service.", MessageSeverity.Warning, MessageType.Toast));
                             break;
 
                         case Common.Install.ServiceController.StartupState.Auto:
                             break;
                         default:
-                            ServerState.Library.AddMessageQueue(new elnoTo.Common.Message("WMP Network Sharing Service not installed", "The WMP Network Sharing Service service, part of Windows Media Player, is not installed, perhaps due to OS or OS versoin.", MessageSeverity.Information, MessageType.Toast));
+                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WMP Network Sharing Service not installed", "The WMP Network Sharing Service service, part of Windows Media Player, is not installed, perhaps due to OS or OS versoin.", MessageSeverity.Information, MessageType.Toast));
                             break;
                     }
 
@@ -385,20 +385,20 @@ namespace elnoTo.Agents
                     switch (WZCSVCServiceStatus)
                     {
                         case Common.Install.ServiceController.StartupState.Disabled:
-                            ServerState.Library.AddMessageQueue(new elnoTo.Common.Message("WZCSVC Wireless Service is disabled", "For remoting (media center extender) MCL requires the Wireless Service to handle certain client connections.", MessageSeverity.Warning, MessageType.Toast));
+                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WZCSVC Wireless Service is disabled", "For remoting (media center extender) MCL requires the Wireless Service to handle certain client connections.", MessageSeverity.Warning, MessageType.Toast));
                             break;
                         case Common.Install.ServiceController.StartupState.Auto:
                             break;
                         default:
-                            ServerState.Library.AddMessageQueue(new elnoTo.Common.Message("WZCSVC Wireless Service is not installed", "On Windows XP systems this service is required to handle certain connections for remoting.", MessageSeverity.Information, MessageType.Toast));
+                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WZCSVC Wireless Service is not installed", "On Windows XP systems this service is required to handle certain connections for remoting.", MessageSeverity.Information, MessageType.Toast));
                             break;
                     }
 
                     if (Common.Install.ServiceController.GetServiceStatus("WMPNetworkSvc") != System.ServiceProcess.ServiceControllerStatus.Running)
-                        ServerState.Library.AddMessageQueue(new elnoTo.Common.Message("WMP Sharing Service not started", "The WMP Sharing Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
+                        ServerState.Library.AddMessage(new elnoTo.Common.Message("WMP Sharing Service not started", "The WMP Sharing Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
 
                     if (Common.Install.ServiceController.GetServiceStatus("WZCSVC") != System.ServiceProcess.ServiceControllerStatus.Running)
-                        ServerState.Library.AddMessageQueue(new elnoTo.Common.Message("WZCvc Service not started", "The WZCvc Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
+                        ServerState.Library.AddMessage(new elnoTo.Common.Message("WZCvc Service not started", "The WZCvc Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
                     #endregion
 
                     #region DLNA

@@ -48,7 +48,7 @@ namespace elnoTo.Agents
         protected override bool StartProc()
         {
             // checked the parameter
-            if (ServerState.Config.GetBoolParameterValue(ParameterNames.Rip_DestroyOpticalDrivers))
+            if (ServerState.Config.GetBoolParameter(ParameterNames.Rip_DestroyOpticalDrivers))
             {
                 // store the location for this run.
                 string setupLocation = Common.Install.Checks.AnyDVDInstallLocation;
@@ -59,7 +59,7 @@ namespace elnoTo.Agents
                     return true;
                 }
 
-                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(2061) + ServerState.Config.GetParameterValue(ParameterNames.Rip_DestroyOpticalDrivers_ProcessName));
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(2061) + ServerState.Config.GetParameter(ParameterNames.Rip_DestroyOpticalDrivers_ProcessName));
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(2121));
 
                 // check for existence of processes
@@ -444,7 +444,7 @@ namespace elnoTo.Agents
                             string newfolder = EmbeddedResourceLoader.GetCachedString(16150) + longest_title.TitleNumber + EmbeddedResourceLoader.GetCachedString(16181);
                             Logger.LogVerbose(newfolder);
                             
-                            ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(16237), newfolder, MessageSeverity.Info, MessageType.EventMessage));
+                            ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(16237), newfolder, MessageSeverity.Information, MessageType.EventMessage));
 
 
                             // We must remove the title that joins the others together.
@@ -500,7 +500,7 @@ namespace elnoTo.Agents
                         // Scan time title range scan----------
                         if (c.SourceType == Conversion.Sources.DVDRipper_Disk)
                         {
-                            if (ServerState.Config.GetBoolParameterValue(ParameterNames.Rip_UseScanTimeTitleRange))
+                            if (ServerState.Config.GetBoolParameter(ParameterNames.Rip_UseScanTimeTitleRange))
                             {
                                 if (c == listOfConversionItems[listOfConversionItems.Count - 1])
                                 {
@@ -530,7 +530,7 @@ namespace elnoTo.Agents
                                     {
 
                                         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(16078) + c.Source + EmbeddedResourceLoader.GetCachedString(15877) + c.Title + EmbeddedResourceLoader.GetCachedString(15931) + c.DVDID + EmbeddedResourceLoader.GetCachedString(15922));
-                                        ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(15972) + c.Source + EmbeddedResourceLoader.GetCachedString(15877) + c.Title + EmbeddedResourceLoader.GetCachedString(15639) + c.DVDID + EmbeddedResourceLoader.GetCachedString(15630), MessageSeverity.Info, MessageType.EventMessage));
+                                        ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(15972) + c.Source + EmbeddedResourceLoader.GetCachedString(15877) + c.Title + EmbeddedResourceLoader.GetCachedString(15639) + c.DVDID + EmbeddedResourceLoader.GetCachedString(15630), MessageSeverity.Information, MessageType.EventMessage));
                                         flag_break = true;
                                     }
                                 }

@@ -144,7 +144,7 @@ namespace elnoTo.Agents
         {            
             string Message = "INFO [elnoTo], Library File Watcher Changed";            
             Logger.LogVerbose(Message);
-            if (ServerState.Config.IsEnabled(ParameterNames.LibraryInstantScan))
+            if (ServerState.Config.GetBoolParameter(ParameterNames.LibraryInstantScan))
             {
                 Logger.LogVerbose("INFO [elnoTo], Library Scan Event, Resetting timer");
                 timerReload.Stop();

@@ -177,7 +177,7 @@ namespace elnoTo.Agents
 				profile = f.WatchFolderConversionSettings.ProfileName;
 
 			Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9530) + c.Source + EmbeddedResourceLoader.GetCachedString(14725) + c.Destination + EmbeddedResourceLoader.GetCachedString(2622));
-			ServerState.Library.LogMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(9553), MessageSeverity.Standard, MessageType.Conversion));
+			ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(9553), MessageSeverity.Standard, MessageType.Conversion));
 			CachedFile cf = ServerState.Metadata.GetCachedFile(c.Source, CachedFileDetailLevel.Basic);
 
 			this.Status.Maximum = 100;
@@ -213,7 +213,7 @@ namespace elnoTo.Agents
 				#endregion
 
 				activeprocess.PriorityClass = ProcessPriorityClass.BelowNormal;
-				ServerState.Config.SetSystemData(ParameterNames.CONVERSION_ACTIVE_PID, activeprocess.Id.ToString());
+				ServerState.Config.SetParameter(ParameterNames.CONVERSION_ACTIVE_PID, activeprocess.Id.ToString());
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9399));
 
 				DateTime time = DateTime.MinValue;
@@ -260,7 +260,7 @@ namespace elnoTo.Agents
 
 				} // end conversion loop
 
-				ServerState.Config.SetSystemData(ParameterNames.CONVERSION_ACTIVE_PID, EmbeddedResourceLoader.GetCachedString(9410));
+				ServerState.Config.SetParameter(ParameterNames.CONVERSION_ACTIVE_PID, EmbeddedResourceLoader.GetCachedString(9410));
 				c.Progress = 100;
 
 				if (CancelRequested)
@@ -289,7 +289,7 @@ namespace elnoTo.Agents
 					}
 
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8837) + c.Destination + EmbeddedResourceLoader.GetCachedString(8947));
-					ServerState.Library.LogMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8723), MessageSeverity.Standard, MessageType.Conversion));
+					ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8723), MessageSeverity.Standard, MessageType.Conversion));
 
 					c.Status = Conversion.Statuses.Softfail;
 					c.EndTime = DateTime.Now;
@@ -310,7 +310,7 @@ namespace elnoTo.Agents
 				else if (this.Status.State != AgentStatus.AgentStates.Running)
 				{
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8760) + c.Destination + EmbeddedResourceLoader.GetCachedString(8947));
-					ServerState.Library.LogMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8585), MessageSeverity.Warning, MessageType.Conversion));
+					ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8585), MessageSeverity.Warning, MessageType.Conversion));
 
 					c.Status = Conversion.Statuses.Softfail;
 					c.EndTime = DateTime.Now;
@@ -333,7 +333,7 @@ namespace elnoTo.Agents
 					if (!System.IO.File.Exists(c.Destination))
 					{
 						Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8656) + c.Destination + EmbeddedResourceLoader.GetCachedString(8506));
-						ServerState.Library.LogMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8532), MessageSeverity.Warning, MessageType.Conversion));
+						ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8532), MessageSeverity.Warning, MessageType.Conversion));
 
 						c.Status = Conversion.Statuses.Softfail;
 						c.EndTime = DateTime.Now;
@@ -353,7 +353,7 @@ namespace elnoTo.Agents
 					{
 						#region Success, Acquired x File:
 						Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8556) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8367));
-						ServerState.Library.LogMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8367), MessageSeverity.Standard, MessageType.Conversion));
+						ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8367), MessageSeverity.Standard, MessageType.Conversion));
 						//Update the source to converted.
 
 						if (cf != null)
@@ -399,7 +399,7 @@ namespace elnoTo.Agents
 				//Update Entry as failure.
 				c.Status = Conversion.Statuses.Softfail;
 				c.EndTime = DateTime.Now;
-				ServerState.Library.LogMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8279) + e.ToString(), MessageSeverity.Warning, MessageType.Conversion));
+				ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8279) + e.ToString(), MessageSeverity.Warning, MessageType.Conversion));
 				ServerState.Authentication.UpdatedConversion(c);
 
 				ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -420,7 +420,7 @@ namespace elnoTo.Agents
 
 		private void PostProcessConversion(Conversion c)
 		{
-			string command = ServerState.Config.GetSystemData(ParameterNames.POST_CONVERSION_COMMAND);
+			string command = ServerState.Config.GetParameter(ParameterNames.POST_CONVERSION_COMMAND);
 
 			if (command.Trim() == "")
 			{

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace elnoTo.Common.Install
+{
+    /// <summary>
+    /// What the installer leaves for the program: how it runs (Mode), its folders and the programs it uses.
+    /// The programs are looked up on the PATH.
+    /// </summary>
+    internal static class Checks
+    {
+        public enum Modes
+        {
+            Application,
+            InApp,
+            Install,
+            Testing,
+            Upgrade
+        }
+
+        public static Modes Mode = Modes.Application;
+        public static string StartUpOperation = "";
+        public static string StreamMyiTunesFQDN = "";
+        public static string InstallSKU = "";
+        public static int WebPort;
+        public static int HTTPSPort;
+        public static int GetiTunesStartUpAttempts = 3;
+        public static string GetPreRunProcess = "";
+        public static string GetTranscodingTemporaryFolder = "";
+        public static string iTunesInstallLocation = "";
+        public static string AnyDVDInstallLocation = "";
+
+        public static string elnoToServiceInstallLocation
+        {
+            get { return Assembly.GetExecutingAssembly().Location; }
+        }
+
+        public static DirectoryInfo elnoToServiceInstallFolder
+        {
+            get { return new FileInfo(elnoToServiceInstallLocation).Directory; }
+        }
+
+        /// <summary>The full path of HandBrakeCLI, or "" when it is not installed.</summary>
+        public static string HandbrakeInstallLocation
+        {
+            get { return FindOnPath("HandBrakeCLI"); }
+        }
+
+        private static string FindOnPath(string program)
+        {
+            return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+                .Where(folder => folder != "")
+                .Select(folder => Path.Combine(folder, program))
+                .FirstOrDefault(File.Exists) ?? "";
+        }
+    }
+}
