@@ -51,6 +51,7 @@ namespace elnoTo.Agents
             agents.Add(typeof(PowerStateAgent), new PowerStateAgent());
             agents.Add(typeof(ProcessMonitorAgent), new ProcessMonitorAgent());
             agents.Add(typeof(StreamingAgent), new StreamingAgent());
+            agents.Add(typeof(ForegroundAggregatorAgent), new ForegroundAggregatorAgent());
             Logger.LogVerbose("Agents loaded");
 
             foreach (var agent in agents.Values)
@@ -59,7 +60,7 @@ namespace elnoTo.Agents
                     agent.Initialize();
 
                 agent.IsRequired = //If we're running as the service
-                                   (ServerState.RunMode == elnoToRunMode.Service &&
+                                   ((ServerState.RunMode == elnoToRunMode.Service || ServerState.ServiceRunMode == ServiceRunMode.Console) &&
                                     agent.Categories.BitCheck(AgentBase.AgentKind.Service)) ||
                                    //Or if we're populating the MediaDb
                                    (ServerState.RunMode == elnoToRunMode.PopulateMediaDatabase &&
@@ -106,7 +107,7 @@ namespace elnoTo.Agents
 
             if (agent.Stage == AgentBase.StartupStage.Queued)
             {
-                ServerState.Scanner.SetQueueStatus(agent.QueueName, QueueItem.QueueItemStatus.Ready);
+                ServerState.Scanner.ClearQueueByStatus(agent.QueueName, QueueItem.QueueItemStatus.Ready);
             }
 
             agent.ClearReadyQueue();

@@ -7,7 +7,6 @@ using elnoTo.Common.Plugins;
 using elnoTo.Common;
 using System.Runtime.InteropServices;
 using System.Management;
-using ExtensionMethods;
 using System.Windows.Forms;
 namespace elnoTo
 {

@@ -61,6 +61,32 @@ namespace elnoTo.Common
             set { userSpecificDirectory = value.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
         }
 
+        /// <summary>
+        /// The licence server's activation service (SOAP over http): the environment variable ELNOTO_LICENSE_URL,
+        /// else a licence server on this machine.
+        /// </summary>
+        public static string LicenseActivationURL
+        {
+            get
+            {
+                string url = Environment.GetEnvironmentVariable("ELNOTO_LICENSE_URL");
+                return string.IsNullOrEmpty(url) ? "http://127.0.0.1:8731/LicenseActivation" : url;
+            }
+        }
+
+        /// <summary>
+        /// The folder MetadataTagger downloads the tag services list (TagServices.xml) from: the environment variable
+        /// ELNOTO_TAGSERVICES_URL, else a tag services server on this machine.
+        /// </summary>
+        public static string TagServicesURL
+        {
+            get
+            {
+                string url = Environment.GetEnvironmentVariable("ELNOTO_TAGSERVICES_URL");
+                return (string.IsNullOrEmpty(url) ? "http://127.0.0.1:8732/KeyValue" : url).TrimEnd('/') + "/";
+            }
+        }
+
         public static string CacheFile { get { return Path.Combine(UserSpecificDirectory, "elnoTo.sdf"); } }
         public static string ConnectionString { get { return "Data Source=" + CacheFile; } }
     }

@@ -74,7 +74,7 @@ class EncryptedPayloadReader
             using (CryptoStream decryptor = new CryptoStream(reader.BaseStream, des.CreateDecryptor(), CryptoStreamMode.Read))
             {
                 if (packed)
-                    fs.btc(decryptor, output);
+                    Inflate(decryptor, output);
                 else
                     CopyStream(decryptor, output);
             }
@@ -82,7 +82,7 @@ class EncryptedPayloadReader
         else
         {
             if (packed)
-                fs.btc(reader.BaseStream, output);
+                Inflate(reader.BaseStream, output);
             else
                 CopyStream(reader.BaseStream, output);
         }
@@ -96,6 +96,15 @@ class EncryptedPayloadReader
 
         output.Position = 0L;
         return output;
+    }
+
+    // a packed payload is deflate data (the runtime's HuffmanTables are deflate's)
+    private static void Inflate(Stream source, Stream destination)
+    {
+        using (System.IO.Compression.DeflateStream inflater = new System.IO.Compression.DeflateStream(source, System.IO.Compression.CompressionMode.Decompress, true))
+        {
+            CopyStream(inflater, destination);
+        }
     }
 
     private static byte[] CopySegment(byte[] source, int offset, int count)

@@ -19,8 +19,19 @@ namespace elnoTo.Common
             Timestamp = DateTime.Now;
         }
 
+        /// <summary>A message about a file the user can open (a report): its path.</summary>
+        public Message(string title, string text, MessageSeverity severity, MessageType type, string path)
+            : this(title, text, severity, type)
+        {
+            Path = path;
+        }
+
         [DataMember]
         public string Title { get; set; }
+
+        /// <summary>The file the message is about, or null.</summary>
+        [DataMember]
+        public string Path { get; set; }
 
         [DataMember]
         public string Text { get; set; }

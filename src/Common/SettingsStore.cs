@@ -1,14 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 
 namespace elnoTo.Common
 {
     /// <summary>
     /// The program's settings, kept in settings.xml in the data folder as &lt;setting name="..."&gt;value&lt;/setting&gt;.
-    /// A setting that was never set reads as "" (false, 0).
+    /// A setting that was never set reads as its [DefaultValue], else "" (false, 0).
     /// </summary>
     public class SettingsStore
     {
@@ -54,8 +56,14 @@ namespace elnoTo.Common
             lock (padlock)
             {
                 string value;
-                return values.TryGetValue(name, out value) ? value : "";
+                if (values.TryGetValue(name, out value))
+                {
+                    return value;
+                }
             }
+            FieldInfo field = typeof(ParameterNames).GetField(name);
+            DefaultValueAttribute defaultValue = field == null ? null : field.GetCustomAttribute<DefaultValueAttribute>();
+            return defaultValue == null ? "" : (string)defaultValue.Value;
         }
 
         public bool GetBoolParameter(ParameterNames name)
@@ -99,7 +107,7 @@ namespace elnoTo.Common
         AccountName,
         AddBandToAlbumArtist,
         AimLinkFunctionHostMonitorActive,
-        AirPortActivationFlags,
+        [DefaultValue("0")] AirPortActivationFlags,
         AutoRestartOnResume,
         CONVERSION_ACTIVE_PID,
         CertHash,
@@ -109,8 +117,8 @@ namespace elnoTo.Common
         DeviceID,
         DoRecovery,
         ForceMoveCopiedFilesBack,
-        HTTPServerPort_External,
-        HTTPServerPort_Internal,
+        [DefaultValue("0")] HTTPServerPort_External,
+        [DefaultValue("0")] HTTPServerPort_Internal,
         HttpsServerCertificateHash,
         IdentityComplete,
         KeepEpisodeID,
@@ -118,7 +126,7 @@ namespace elnoTo.Common
         MetadataLanguage,
         MoveCopiedFilesBack,
         MusicEncoder,
-        NetTcpServicePort,
+        [DefaultValue("0")] NetTcpServicePort,
         NewVersionCheck,
         OrderDeviceProfilesByPriority,
         POST_CONVERSION_COMMAND,
@@ -134,7 +142,7 @@ namespace elnoTo.Common
         ServerName,
         StreamMyiTunes_Id,
         StreamMyiTunes_PairingKey,
-        StreamMyiTunes_PortOverride,
+        [DefaultValue("0")] StreamMyiTunes_PortOverride,
         SurrogateProcess,
         TagPatch,
         TmdbApi,
@@ -145,10 +153,10 @@ namespace elnoTo.Common
         UPnPIsEnabled,
         UsageLogging,
         WebVersionServiceEnabled,
-        WebVersionServicePort,
-        WebVersionServiceSecurePort,
+        [DefaultValue("0")] WebVersionServicePort,
+        [DefaultValue("0")] WebVersionServiceSecurePort,
         WinFormWebPort,
-        iTunesAsAService,
+        [DefaultValue("False")] iTunesAsAService,
         iTunesInstallLocation,
         lc
     }

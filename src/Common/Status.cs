@@ -26,6 +26,19 @@ namespace elnoTo.Common
         [DataMember] public bool ApplicationUpgradeAvailable { get; set; }
         [DataMember] public string ApplicationUpgradeGUID { get; set; }
         [DataMember] public string ApplicationUpgradeURL { get; set; }
+        [DataMember] public ITunesStatus iTunesStatus { get; set; }
+        [DataMember] public string iTunesVersion { get; set; }
+        [DataMember] public string LastiTunesDialog { get; set; }
+        [DataMember] public iTunesPausedReason iTunesPausedReason { get; set; }
+        [DataMember] public iTunesPlayerState iTunesPlayerStatus { get; set; }
+        /// <summary>Position in the current track, in seconds.</summary>
+        [DataMember] public int PlayerPosition { get; set; }
+        [DataMember] public string iTunesNowPlaying { get; set; }
+        [DataMember] public string iTunesNowPlayingArtist { get; set; }
+        [DataMember] public ulong iTunesNowPlayingPersistentID { get; set; }
+        /// <summary>Length of the current track, in seconds.</summary>
+        [DataMember] public int CurrentTrackDuration { get; set; }
+        [DataMember] public int iPodSourcesConnected { get; set; }
     }
 
     public enum ElnoToStatus

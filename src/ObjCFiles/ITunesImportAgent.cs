@@ -17,22 +17,22 @@ namespace elnoTo.Agents
     {
         protected override void InitProc()
         {
-            AgentName = "MetadataAndThumbnailing";
-            AgentDescription = "Metadata And Thumbnail Generating Agent";
-            this.StatusInfo.DisplayOrder = 1;
-            this.Dependencies.Add(typeof(ActivationMonitorAgent));
-            this.Dependencies.Add(typeof(ITunesAgent));
+            Name = "MetadataAndThumbnailing";
+            Description = "Metadata And Thumbnail Generating Agent";
+            this.Status.DisplayOrder = 1;
+            this.DependentAgents.Add(typeof(ActivationMonitorAgent));
+            this.DependentAgents.Add(typeof(ITunesAgent));
             Stage = StartupStage.Incoming;
-            Kind = AgentKind.Multiple;
-            SourceQueue = elnoTo.Common.QueueType.MetadataAndThumbnailing;
-            this.StatusInfo.ProgressType = elnoTo.Common.AgentStatus.ProgressTypes.Incremental;
+            Categories = AgentKind.Multiple;
+            QueueName = elnoTo.Common.QueueType.MetadataAndThumbnailing;
+            this.Status.ProgressType = AgentStatus.ProgressTypes.Incremental;
         }
 
         protected override void OnQueueItem(QueueItem q)
         {
             FileInfo f = new FileInfo(q.Description);
             CachedFile cf = ProcessItem(f);
-            ServerState.Scanner.UpdateStatus(q, QueueItem.QueueItemStatus.Processed);
+            ServerState.Scanner.UpdateStatus(q, QueueItem.QueueItemStatus.Complete);
             if (q.PrimaryType == elnoTo.Common.QueueType.None || cf == null)
             {
                 return;
@@ -66,7 +66,7 @@ namespace elnoTo.Agents
                     Common.Logger.LogVerbose("new cachedFile properties:" + "\n			Filename: " + f.FullName + "\n			LastWrittenDate: " + cf.LastWrittenDate.ToShortDateString() + "\n			LastWrittenTime: " + cf.LastWrittenDate.ToLongTimeString() + "\n			CreatedDate: " + cf.CreatedDate.ToShortDateString() + "\n			CreatedTime: " + cf.CreatedDate.ToLongTimeString() + "\n			LastByteSize:" + cf.LastByteSize + "\n			");
                     bool needsProcessing = false;
                     bool isNewFile = false;
-                    CachedFile dbCachedFile = ServerState.Metadata.GetCachedFile(cf.Filename, CachedFileDetailLevel.Basic);
+                    CachedFile dbCachedFile = ServerState.Metadata.GetFileByPath(cf.Filename, CachedFileDetailLevel.Basic);
                     if (dbCachedFile != null && dbCachedFile.Status == CachedFileStatus.Complete)
                     {
                         if (ServerState.Config.GetBoolParameter(ParameterNames.DoRecovery))
@@ -80,7 +80,7 @@ namespace elnoTo.Agents
                     else isNewFile = true;
                     if (dbCachedFile != null)
                     {
-                        ServerState.Metadata.RemoveFile(f.FullName);
+                        ServerState.Metadata.RemoveFromIndex(f.FullName);
                     }
                     bool retry = true;
                     iTunesLib.IITOperationStatus trackList = null;
@@ -144,7 +144,7 @@ namespace elnoTo.Agents
                     {
                         Common.Logger.LogVerbose("  Probably itunes refused file - recycling it to library.");
                         cf.Status = CachedFileStatus.NotMetadataProcessed;
-                        ServerState.Metadata.Save(cf, null);
+                        ServerState.Metadata.AddTrack(cf, null);
                         WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                         return null;
                     }
@@ -161,7 +161,7 @@ namespace elnoTo.Agents
                                     Common.Logger.LogVerbose("    Failed to add to iTunes (LibraryPlaylist.AddFile) - recycling file to library.");
                                     trackList = null;
                                     cf.Status = CachedFileStatus.NotMetadataProcessed;
-                                    ServerState.Metadata.Save(cf, null);
+                                    ServerState.Metadata.AddTrack(cf, null);
                                     WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                                     return null;
                                 }
@@ -180,7 +180,7 @@ namespace elnoTo.Agents
                                             else
                                             {
                                                 Common.Logger.LogVerbose("Location is: " + itdbTrack.Location);
-                                                if (ServerState.Playback.FindWatchFolder(cf.Filename) != null && itdbTrack.Location.ToLower().Trim() != cf.Filename.ToLower().Trim())
+                                                if (ServerState.Playback.GetWatchFolder(cf.Filename) != null && itdbTrack.Location.ToLower().Trim() != cf.Filename.ToLower().Trim())
                                                 {
                                                     Common.Logger.LogVerbose("   Oh.. LibraryPlaylist.AddFile copied the original file somewhere else. Lemme get it back. We need to delete the copied File.");
                                                     FileInfo iTunesFile = new FileInfo(itdbTrack.Location);
@@ -280,10 +280,10 @@ namespace elnoTo.Agents
                     cf.Status = CachedFileStatus.Complete;
                     ulong dbid = ITunesMapper.GetPersistentId(itApp, itdbTrack);
                     cf.PersistentID = dbid;
-                    ITunesMapper.FillFromTrack(itdbTrack, cf, CachedFileDetailLevel.All);
+                    ITunesMapper.FetchFieldsForTrack(itdbTrack, cf, CachedFileDetailLevel.All);
                     if (isNewFile)
                     {
-                        WatchFolder wf = ServerState.Playback.FindWatchFolder(f.FullName);
+                        WatchFolder wf = ServerState.Playback.GetWatchFolder(f.FullName);
                         if (wf != null)
                         {
                             if (wf.AutoAddToPlaylist != 0)
@@ -304,7 +304,7 @@ namespace elnoTo.Agents
                                 if (wf.AutoTaggingMode == Common.AutoTaggingMode.AutoDetectImdb || (wf.AutoTaggingMode == Common.AutoTaggingMode.AutoDetectImdbIfEmpty && (itdbTrack.Description == "" || itdbTrack.Description == null)))
                                 {
                                     Common.Logger.LogVerbose("Video + Autotagging needed.");
-                                    ServerState.Tagger.AutoTag(cf, "", ServerState.Config.GetParameter(ParameterNames.TmdbApi));
+                                    ServerState.Tagger.TagFileFromFileName(cf, "", ServerState.Config.GetParameter(ParameterNames.MetadataLanguage));
                                     Common.Logger.LogVerbose(" Autotag exited.");
                                 }
                                 else if (wf.AutoTaggingMode != Common.AutoTaggingMode.None)
@@ -355,7 +355,7 @@ namespace elnoTo.Agents
                         }
                     }
                     ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().ImportTrackPlaylists(itdbTrack);
-                    ServerState.Metadata.UpdateFromTrack(cf, itdbTrack, dbid);
+                    ServerState.Metadata.InsertFile(cf, itdbTrack, dbid);
                     WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                     ServerState.ServiceHost.OnFileIndexed(cf);
                     ServerState.ServerStatus.TracksTotalAdded++;

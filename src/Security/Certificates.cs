@@ -217,7 +217,7 @@ namespace elnoTo.Security
 
                     if (current != null)
                     {
-                        ServerState.Config.SetParameter(ParameterNames.CertHash, current.GetCertHashString());
+                        ServerState.Config.SetParameter(ParameterNames.HttpsServerCertificateHash, current.GetCertHashString());
                         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(81577) + current.GetCertHashString());
                         return true;
                     }

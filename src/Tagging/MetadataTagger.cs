@@ -10,6 +10,7 @@ using System.Timers;
  
 using elnoTo.Common;
 using elnoTo.MP4;
+using elnoTo.Exceptions;
 using System.Web;
 
 namespace elnoTo.Tagging {
@@ -120,7 +121,7 @@ namespace elnoTo.Tagging {
 
                 //Try to fetch from central server
                 //Test first
-                string url = "http://tagservices.example/KeyValue/TagServicesPrerelease.xml";
+                string url = ConfigurationStatic.TagServicesURL + "TagServicesPrerelease.xml";
 
                 XmlDocument doc = TagService.FetchHTTPAsXml(url);
 
@@ -128,7 +129,7 @@ namespace elnoTo.Tagging {
                 if (doc == null)
                 {
                     Logger.LogVerbose("Attempted to connect to central server... test version doesnt exist, trying normal version");
-                    url = "http://tagservices.example/KeyValue/TagServices.xml";
+                    url = ConfigurationStatic.TagServicesURL + "TagServices.xml";
                     doc = TagService.FetchHTTPAsXml(url);
                 }
 
@@ -209,6 +210,7 @@ namespace elnoTo.Tagging {
                         //Save to disk
                         try
                         {
+                            Directory.CreateDirectory(Path.GetDirectoryName(settingsPath));
                             using (StreamWriter writer = new StreamWriter(settingsPath))
                             {
                                 writer.Write(doc.OuterXml);

@@ -24,7 +24,7 @@ namespace elnoTo
             return item;
         }
 
-        public override void InitializeDatabase()
+        public override void UpgradeSchema()
         {
             bool tableExists = TableExists("3.0.0.16");
             if (tableExists)

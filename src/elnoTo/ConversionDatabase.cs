@@ -18,7 +18,7 @@ namespace elnoTo
         }
 
 
-        public override void CreateTables()
+        public override void UpgradeSchema()
         {
             if (!TableExists("Conversions"))
             {
@@ -315,10 +315,9 @@ namespace elnoTo
             List<Conversion> conversions = new List<Conversion>();
             try
             {
-                using (SqlCeCommand command = new SqlCeCommand("SELECT Guid, Source,Destination, Profile, Progress, Title, Engine, StartTime, EndTime, Status, TargetPersistentID, SourceType, Comment, DVDID, Flags"
+                using (SqlCeCommand command = new SqlCeCommand("SELECT " + (limit > 0 ? "TOP (" + limit + ") " : "") + "Guid, Source,Destination, Profile, Progress, Title, Engine, StartTime, EndTime, Status, TargetPersistentID, SourceType, Comment, DVDID, Flags"
                                                                + " FROM Conversions "
                                                                + " WHERE Status=@status"
-                                                               + (limit > 0 ? " LIMIT " + limit + " " : "")
                                                                + " ORDER BY StartTime ", Connection))
                 {
                     SqlCeParameter param;

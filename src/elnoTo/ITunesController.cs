@@ -126,14 +126,14 @@ namespace elnoTo
           Logger.Log(1017, "iTunes not installed - start up canceled", EventLogEntryType.Warning);
           ServerState.Library.AddMessage(new Message("iTunes not found", ExtensionMethods.GetDescription(iTunesPausedReason.iTunesNotInstalled), MessageSeverity.Warning, MessageType.iTunes));
           ITunesController.HandleITunesPause(iTunesPausedReason.iTunesNotInstalled);
-          ServerState.AgentHost.Get<ITunesAgent>().SetPaused(true);
+          ServerState.AgentHost.GetAgent<ITunesAgent>().SetPaused(true);
         }
         else if (!File.Exists(path))
         {
           Logger.Log(1017, "iTunes install location could not be located at \"" + path + "\" - start up canceled", EventLogEntryType.Warning);
           ServerState.Library.AddMessage(new Message("iTunes not found", ExtensionMethods.GetDescription(iTunesPausedReason.iTunesNotInstalled) + " Not found at " + path, MessageSeverity.Warning, MessageType.iTunes));
           ITunesController.HandleITunesPause(iTunesPausedReason.iTunesNotInstalled);
-          ServerState.AgentHost.Get<ITunesAgent>().SetPaused(true);
+          ServerState.AgentHost.GetAgent<ITunesAgent>().SetPaused(true);
         }
         else
         {
@@ -144,7 +144,7 @@ namespace elnoTo
             ITunesController.iTunesProcess.Dispose();
             ITunesController.iTunesProcess = null;
             ITunesController.HandleITunesPause(iTunesPausedReason.iTunesNonResponsive);
-            ServerState.AgentHost.Get<ITunesAgent>().SetPaused(true);
+            ServerState.AgentHost.GetAgent<ITunesAgent>().SetPaused(true);
           }
           if (ITunesController.iTunesProcess == null || ITunesController.iTunesProcess.HasExited)
           {
@@ -154,7 +154,7 @@ namespace elnoTo
               if (ServerState.IsUpgrading && !ServerState.IsUpdating)
               {
                 Logger.LogVerbose("iTunes Closed and elnoToHelper Quit Flag Not Set");
-                ServerState.AgentHost.StopAll();
+                ServerState.AgentHost.DisableAllAgents();
                 Environment.Exit(0);
                 return;
               }
@@ -256,7 +256,7 @@ namespace elnoTo
               HomeServerService.SetServerStatus(ElnoToStatus.Running);
             }
           }
-          if (ITunesController.iTunesProcess != null && (ITunesController.iTunesProcess.HasExited || !ITunesController.iTunesProcess.Responding))
+          if (ITunesController.iTunesProcess != null && (ITunesController.iTunesProcess.HasExited || !ITunesController.IsResponding(ITunesController.iTunesProcess)))
             ++ITunesController.unresponsiveChecks;
           else
             ITunesController.CurrentStatus = ITunesStatus.Ready;
@@ -418,6 +418,26 @@ namespace elnoTo
       if (process == null)
         return -1;
       return process.Id;
+    }
+
+    /// <summary>
+    /// Whether the process answers: Process.Responding on Windows (its main window answers); on Unix, where Mono
+    /// always reports false, the process is alive and neither stopped nor a zombie (the state in /proc/PID/stat).
+    /// </summary>
+    public static bool IsResponding(Process p)
+    {
+      if (Environment.OSVersion.Platform != PlatformID.Unix)
+        return p.Responding;
+      try
+      {
+        string stat = File.ReadAllText("/proc/" + p.Id + "/stat");
+        char state = stat.Substring(stat.LastIndexOf(')') + 2, 1)[0];
+        return state != 'T' && state != 't' && state != 'Z' && state != 'X';
+      }
+      catch (Exception)
+      {
+        return false;
+      }
     }
 
     public static bool CloseITunes()

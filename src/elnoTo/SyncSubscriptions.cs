@@ -10,7 +10,14 @@ namespace elnoTo
 {
     internal class SubscriptionStore : SqlCeDatabase
     {
-        public override void Startup()
+        // Open the database, then read the subscriptions into memory
+        public override void Connect()
+        {
+            base.Connect();
+            LoadSubscriptions();
+        }
+
+        public override void UpgradeSchema()
         {
             // Create the subscriptions table when it is not there yet
             bool tableExists = TableExists(EmbeddedResourceLoader.GetCachedString(54995));
@@ -199,7 +206,7 @@ namespace elnoTo
                     cmd.Parameters.Add("@GUID", item.GUID);
                     cmd.Parameters.Add("@ErrorCode", item.ErrorCode);
                     cmd.Parameters.Add("@LastSyncTime", item.LastSynchronisation);
-                    cmd.Parameters.Add("@LastSyncAttempt", item.LastSynchronisation);
+                    cmd.Parameters.Add("@LastSyncAttempt", item.LastSynchronisationAttempt);
                     cmd.Parameters.Add("@Destination", item.Destination);
                     cmd.Parameters.Add("@Description", item.Description);
                     cmd.Parameters.Add("@Flags", item.Flags);

@@ -46,6 +46,7 @@ namespace elnoTo {
         static bool isStopped = false;
         static System.ServiceModel.ServiceHost wcfHost = null;
         static DateTime lastTimestamp = DateTime.MinValue;
+        static elnoTo.mDNS.MdnsService mdnsService = null;
 
         public static elnoToRunMode RunMode { 
             get { return ServerState.runMode; }
@@ -88,10 +89,10 @@ namespace elnoTo {
         {
             Logger.LogVerbose("Agent is shutting down");
             ServerState.isStopped = true;
-            ServerState.AgentHost.DisableAllAgents();
+            if (ServerState.AgentHost != null) ServerState.AgentHost.DisableAllAgents();
             Logger.LogVerbose("Agents disabled");
             Logger.LogVerbose("Closing client agent...");
-            ServerState.AgentHost.Dispose();
+            if (ServerState.AgentHost != null) ServerState.AgentHost.Dispose();
             Logger.LogVerbose("client agent closed");
             Logger.LogVerbose("Shut down device discovery..");
             ServerState.ServiceHost.Stop();
@@ -123,7 +124,7 @@ namespace elnoTo {
                 binding.ReaderQuotas.MaxStringContentLength = ConfigurationStatic.WCFMaxArrayLength;
                 binding.ReaderQuotas.MaxBytesPerRead = ConfigurationStatic.WCFMaxReceivedMessageSize;
                 binding.ReaderQuotas.MaxNameTableCharCount = ConfigurationStatic.WCFMaxArrayLength;                     
-                ServerState.wcfHost.AddServiceEndpoint(typeof(elnoTo.WCF.IElnoToStatus), binding, "namedpipe://" + pipeName);
+                ServerState.wcfHost.AddServiceEndpoint(typeof(elnoTo.WCF.IElnoToStatus), binding, "net.pipe://localhost/" + pipeName);
                 Logger.LogVerbose("Opening the WCF channels...");
                 ServerState.wcfHost.Open();
                 Logger.LogVerbose("WCF Host started");
@@ -144,7 +145,89 @@ namespace elnoTo {
             }
         }
         public static void RegisterService(ServiceBase service, ServiceRunMode mode) {
-            DynamicMethodCache.Invoke(1952179, null, new object[] { service, mode });
+            try
+            {
+                ServerState.ServiceRunMode = mode;
+                ServerState.IsConsoleMode = (mode == ServiceRunMode.Console);
+                Logger.LogVerbose("Starting elnoTo " + ConfigurationStatic.Version + " (" + ServerState.RunMode + ", " + mode + "), data folder " + ConfigurationStatic.UserSpecificDirectory);
+                if (mode == ServiceRunMode.Console)
+                {
+                    Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
+                    {
+                        e.Cancel = true;
+                        Logger.LogVerbose("Ctrl-C received");
+                        ServerState.Shutdown(true);
+                    };
+                }
+                else
+                {
+                    Logger.InitialiseEventLogger();
+                }
+                LogProcessMemory();
+
+                // Settings and licence state
+                ServerState.Config.Load();
+                if (ServerState.Config.GetParameter(ParameterNames.ServerGUID) == "")
+                    ServerState.Config.SetParameter(ParameterNames.ServerGUID, Guid.NewGuid().ToString());
+                ServerState.LicenseState.Refresh();
+                ServerState.IsLicenseChecked = true;
+                Logger.LogVerbose("Licensed capabilities: " + ServerState.LicenseState.Capabilities);
+
+                // The database and the stores
+                ServerState.Library = new LibraryIndex();
+                SqlCeDatabase.CreateDatabase();
+                ServerState.Scanner = new QueueStore();
+                ServerState.Metadata = new CachedFileStore();
+                ServerState.Playback = new WatchFolderRepository();
+                ServerState.Sync = new SyncStore();
+                ServerState.Backup = new SubscriptionStore();
+                ServerState.Notifications = new ServerList();
+                ServerState.Authentication = new ConversionDatabase();
+                ServerState.Users = new DeviceProfileStore();
+                SqlCeDatabase.ConnectAll();
+                Logger.LogVerbose("Stores created: " + SqlCeDatabase.Instances.Count + " databases in " + ConfigurationStatic.CacheFile);
+
+                // Plugins
+                ServerState.ServiceHost.LoadPlugins();
+                ServerState.ServiceHost.Start();
+
+                // Agents
+                ServerState.AgentHost = new AgentManager();
+                ServerState.AgentHost.InitializeAgents();
+                ServerState.AgentHost.RunAgentsInBackground(false);
+
+                // The WCF host
+                WcfHostAgent wcfAgent = ServerState.AgentHost.GetAgent<WcfHostAgent>();
+                if (wcfAgent.IsRequired)
+                {
+                    DateTime waitUntil = DateTime.Now.AddSeconds(60);
+                    while (DateTime.Now < waitUntil && !ServerState.IsShuttingDown && (wcfAgent.Status.State == AgentStatus.AgentStates.Loaded || wcfAgent.Status.State == AgentStatus.AgentStates.Started))
+                    {
+                        System.Threading.Thread.Sleep(100);
+                    }
+                }
+                ServerState.StartWcfHost();
+                ServerState.IsWcfReady = (wcfAgent.Status.State == AgentStatus.AgentStates.Running);
+                Logger.LogVerbose(ServerState.IsWcfReady ? "WCF host listening on net.tcp port " + wcfAgent.ListenPort : "WCF host is not running: " + wcfAgent.Status);
+
+                // Publish this server on the network once the WCF port is known
+                if (ServerState.IsWcfReady)
+                {
+                    mdnsService = new elnoTo.mDNS.MdnsService();
+                    if (mdnsService.StartPublishing())
+                        Logger.LogVerbose("mDNS publishing did not start");
+                }
+
+                ServerState.IsInitialized = true;
+                Logger.LogVerbose("elnoTo started");
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(1000, "elnoTo could not start: " + ex, EventLogEntryType.Error);
+                ServerState.IsShuttingDown = true;
+                if (service != null)
+                    service.Stop();
+            }
         }
         
         public static void LogProcessMemory()
@@ -173,8 +256,8 @@ namespace elnoTo {
                 ServerStatus.IsTrial = LicenseState.IsActivated;
                 ServerStatus.DaysLeftInLicensePeriod = LicenseState.ActivationCode;
                 if (LicenseState.Backend != null) {
-                    ServerStatus.SupportExpiry = LicenseState.Backend.SupportExpiry;
-                    ServerStatus.LicenseValidForThisUpdate = LicenseState.Backend.LicenseValidForThisUpdate;
+                    ServerStatus.SupportExpiry = LicenseState.Backend.EndDate;
+                    ServerStatus.LicenseValidForThisUpdate = LicenseState.Backend.IsCurrent;
                 }
                 ServerStatus.ServerUsername = Utils.CurrentUser;
                 ServerStatus.ServerName = Utils.CurrentMachineName;
@@ -194,7 +277,7 @@ namespace elnoTo {
 namespace elnoTo.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    internal class Resources {
+    internal partial class Resources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         

@@ -689,7 +689,7 @@ namespace elnoTo
         // otherwise the first file found by name with the same size, or null
         private CachedFile FindCachedFile(string filename, string name, long fileSize)
         {
-            CachedFile file = ServerState.Metadata.GetFromDatabase(filename, CachedFileDetailLevel.MaximumDetail);
+            CachedFile file = ServerState.Metadata.GetFileByPath(filename, CachedFileDetailLevel.MaximumDetail);
 
             if (file != null && (file.LastByteSize == fileSize))
             {

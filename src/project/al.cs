@@ -8,6 +8,13 @@ namespace elnoTo
 {
     class SqlCeDatabase
     {
+        protected SqlCeDatabase()
+        {
+            lock (instances)
+            {
+                instances.Add(this);
+            }
+        }
 
         public static List<SqlCeDatabase> Instances
         {
@@ -191,6 +198,11 @@ namespace elnoTo
             #endregion
         }
 
+        /// <summary>Creates or upgrades the store's tables; Connect runs it once the connection is open.</summary>
+        public virtual void UpgradeSchema()
+        {
+        }
+
         public virtual bool IsReady
         {
             get
@@ -256,6 +268,7 @@ namespace elnoTo
                 {
                     connection.Open();
                 }
+                UpgradeSchema();
             }
             finally
             {

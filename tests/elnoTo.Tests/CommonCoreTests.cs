@@ -47,6 +47,7 @@ namespace elnoTo.Tests
         {
             string folder = DataFolder.UseNew();
             int size = Logger.iMaxLogSizeMB;
+            Logger.logFilename = "log.txt";
             try
             {
                 Logger.iMaxLogSizeMB = 0;

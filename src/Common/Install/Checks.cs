@@ -37,6 +37,12 @@ namespace elnoTo.Common.Install
             get { return Assembly.GetExecutingAssembly().Location; }
         }
 
+        /// <summary>Sets up the trial record when the program is installed (false) or removed (true).</summary>
+        public static void InitialiseTrial(bool uninstall)
+        {
+            throw new NotImplementedException("issue #12");
+        }
+
         public static DirectoryInfo elnoToServiceInstallFolder
         {
             get { return new FileInfo(elnoToServiceInstallLocation).Directory; }

@@ -34,7 +34,7 @@ namespace elnoTo
             return profile;
         }
 
-        public override void CheckDatabase()
+        public override void UpgradeSchema()
         {
             bool found = TableExists("TranscodeProfile");
             bool upToDate = !found

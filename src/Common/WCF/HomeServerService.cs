@@ -28,13 +28,13 @@ namespace elnoTo.WCF
 
         public Dictionary<string, string> GetPluginSettings(string pluginGuid)
         {
-            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.bwl)
+            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.LoadedPlugins)
             {
                 if (plugin.Guid.ToLower() != pluginGuid.ToLower())
                 {
                     continue;
                 }
-                ServerState.ServiceHost.acd(plugin);
+                ServerState.ServiceHost.LoadPluginSettings(plugin);
                 return plugin.Settings;
             }
             return null;
@@ -42,12 +42,12 @@ namespace elnoTo.WCF
 
         public List<ElnoToPlugin> GetPlugins()
         {
-            return ServerState.ServiceHost.bwl;
+            return ServerState.ServiceHost.LoadedPlugins;
         }
 
         public object[] SendPluginMessage(string pluginGuid, ulong message, object[] parameters)
         {
-            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.bwl)
+            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.LoadedPlugins)
             {
                 if (plugin.Guid.ToLower() != pluginGuid.ToLower())
                 {
@@ -67,14 +67,14 @@ namespace elnoTo.WCF
 
         public bool SetPluginSettings(string pluginGuid, Dictionary<string, string> settings)
         {
-            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.bwl)
+            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.LoadedPlugins)
             {
                 if (plugin.Guid.ToLower() != pluginGuid.ToLower())
                 {
                     continue;
                 }
                 plugin.Settings = settings;
-                ServerState.ServiceHost.ace(plugin);
+                ServerState.ServiceHost.SavePluginSettings(plugin);
                 return true;
             }
             return false;
@@ -82,45 +82,45 @@ namespace elnoTo.WCF
 
         public int IncrementPlayCount(ulong persistentID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, int>(id => ServerState.AgentHost.to<Agents.e>().bvd.IncrementPlayCount(id), persistentID);
+                return Exec<ulong, int>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.IncrementPlayCount(id), persistentID);
             }
             return ITunesManager.IncrementPlayedCount(persistentID);
         }
 
         public bool DownloadPodcastEpisode(CachedFile cachedFile)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<CachedFile, bool>(file => ServerState.AgentHost.to<Agents.e>().bvd.DownloadPodcastEpisode(file), cachedFile);
+                return Exec<CachedFile, bool>(file => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.DownloadPodcastEpisode(file), cachedFile);
             }
             return ITunesManager.DownloadPodcastEpisode(cachedFile);
         }
 
         public List<CachedFile> SearchTracksPaged(string strSearch, iTunesSearch search, int start, int end)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, iTunesSearch, int, int, List<CachedFile>>((text, kind, first, last) => ServerState.AgentHost.to<Agents.e>().bvd.SearchTracksPaged(text, kind, first, last), strSearch, search, start, end);
+                return Exec<string, iTunesSearch, int, int, List<CachedFile>>((text, kind, first, last) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SearchTracksPaged(text, kind, first, last), strSearch, search, start, end);
             }
             return ITunesManager.SearchFiles(strSearch, search, start, end);
         }
 
         public int SearchTracksPagedCount(string strSearch, iTunesSearch search)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, iTunesSearch, int>((text, kind) => ServerState.AgentHost.to<Agents.e>().bvd.SearchTracksPagedCount(text, kind), strSearch, search);
+                return Exec<string, iTunesSearch, int>((text, kind) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SearchTracksPagedCount(text, kind), strSearch, search);
             }
             return ITunesManager.CountSearchResults(strSearch, search);
         }
 
         public void UpdatePodFeeds()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.UpdatePodFeeds());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdatePodFeeds());
             }
             else
             {
@@ -130,9 +130,9 @@ namespace elnoTo.WCF
 
         public void UpdateiPod()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.UpdateiPod());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdateiPod());
             }
             else
             {
@@ -142,9 +142,9 @@ namespace elnoTo.WCF
 
         public void EjectiPod()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.EjectiPod());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.EjectiPod());
             }
             else
             {
@@ -154,21 +154,21 @@ namespace elnoTo.WCF
 
         public void ForceRefreshPlaylists()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.ForceRefreshPlaylists());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.ForceRefreshPlaylists());
             }
             else
             {
-                ServerState.AgentHost.to<ITunesLibraryAgent>().RequestRefresh();
+                ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().RequestRefresh();
             }
         }
 
         public bool DeleteFile(string fileName)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, bool>(name => ServerState.AgentHost.to<Agents.e>().bvd.DeleteFile(name), fileName);
+                return Exec<string, bool>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.DeleteFile(name), fileName);
             }
             WatchFolder folder = ServerState.Playback.GetWatchFolder(fileName);
             if (folder == null)
@@ -181,7 +181,7 @@ namespace elnoTo.WCF
                 Logger.LogVerbose("File does not exist: " + fileName);
                 return false;
             }
-            if (!ServerState.AgentHost.to<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)) && !ServerState.AgentHost.to<FolderWatchAgent>().IsOutsideAcceptList(new FileInfo(fileName)) && !ServerState.AgentHost.to<FolderWatchAgent>().IsNotConvertible(new FileInfo(fileName)))
+            if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)) && !ServerState.AgentHost.GetAgent<FolderWatchAgent>().IsOutsideAcceptList(new FileInfo(fileName)) && !ServerState.AgentHost.GetAgent<FolderWatchAgent>().IsNotConvertible(new FileInfo(fileName)))
             {
                 Logger.LogVerbose("File is not in use, deleting: " + fileName);
                 return false;
@@ -221,9 +221,9 @@ namespace elnoTo.WCF
 
         public bool MoveFile(string fileName, string newName)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, string, bool>((source, destination) => ServerState.AgentHost.to<Agents.e>().bvd.MoveFile(source, destination), fileName, newName);
+                return Exec<string, string, bool>((source, destination) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.MoveFile(source, destination), fileName, newName);
             }
             WatchFolder folder = ServerState.Playback.GetWatchFolder(fileName);
             WatchFolder folder2 = ServerState.Playback.GetWatchFolder(newName);
@@ -242,12 +242,12 @@ namespace elnoTo.WCF
                 Logger.LogVerbose("MoveFile: File does not exist: " + fileName);
                 return false;
             }
-            if (!ServerState.AgentHost.to<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)))
+            if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)))
             {
                 Logger.LogVerbose("MoveFile: No permission to move file: " + fileName);
                 return false;
             }
-            if (!ServerState.AgentHost.to<FolderWatchAgent>().MatchesSkipList(new FileInfo(newName)))
+            if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(newName)))
             {
                 Logger.LogVerbose("MoveFile: No permission to write to new name: " + newName);
                 return false;
@@ -267,9 +267,9 @@ namespace elnoTo.WCF
 
         public TaggingError UpdateiTunesTrack(CachedFile cachedFile, bool updateArtwork, byte[] optionalArtwork)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<CachedFile, bool, byte[], TaggingError>((file, artworkFlag, artwork) => ServerState.AgentHost.to<Agents.e>().bvd.UpdateiTunesTrack(file, artworkFlag, artwork), cachedFile, updateArtwork, optionalArtwork);
+                return Exec<CachedFile, bool, byte[], TaggingError>((file, artworkFlag, artwork) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdateiTunesTrack(file, artworkFlag, artwork), cachedFile, updateArtwork, optionalArtwork);
             }
             return ITunesManager.WriteTrackTags(cachedFile, updateArtwork, optionalArtwork);
         }
@@ -299,9 +299,9 @@ namespace elnoTo.WCF
                 }
             }
             ServerState.Config.SetParameter(name, value);
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.ForceRefreshParameters());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.ForceRefreshParameters());
             }
         }
 
@@ -313,16 +313,16 @@ namespace elnoTo.WCF
             {
                 return ActivationError.InvalidKey;
             }
-            ActivationError error = ServerState.LicenseState.amm(licenseCode);
+            ActivationError error = ServerState.LicenseState.ActivateLicense(licenseCode);
             if (error == ActivationError.None)
             {
                 ServerState.Config.SetParameter(ParameterNames.lc, licenseCode);
                 Logger.LogVerbose("License code activated, forcing library rescan.");
-                ServerState.AgentHost.to<ActivationMonitorAgent>().RefreshActivation();
-                if (ServerState.AgentHost.to<ITunesLibraryAgent>().bvc.State == AgentStatus.AgentStates.Idle)
+                ServerState.AgentHost.GetAgent<ActivationMonitorAgent>().RefreshActivation();
+                if (ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().Status.State == AgentStatus.AgentStates.Idle)
                 {
                     Logger.LogVerbose("Licence code upgrade caused privileged agent to be upgraded, rescanning library");
-                    ServerState.AgentHost.ua(true);
+                    ServerState.AgentHost.RunAgentsInBackground(true);
                 }
             }
             return error;
@@ -330,7 +330,7 @@ namespace elnoTo.WCF
 
         public FunctionCapabilities GetLicenseFunctionCapabilities()
         {
-            return ServerState.LicenseState.bxi;
+            return ServerState.LicenseState.Capabilities;
         }
 
         public string ConnectEx(string strUser, string strClient, bool receivesEvents, string clientType)
@@ -598,12 +598,12 @@ namespace elnoTo.WCF
 
         public List<Conversion> GetConversions()
         {
-            return ServerState.Authentication.vv();
+            return ServerState.Authentication.GetAllConversions();
         }
 
         public void ClearConversion(string guid)
         {
-            Conversion conversion = ServerState.Authentication.wb(guid);
+            Conversion conversion = ServerState.Authentication.GetConversionByGuid(guid);
             Logger.LogVerbose("ClearConversion:: cleared conversion: " + guid);
             if (conversion == null)
             {
@@ -614,12 +614,12 @@ namespace elnoTo.WCF
             {
                 return;
             }
-            ServerState.Authentication.wg(guid);
+            ServerState.Authentication.DeleteConversion(guid);
         }
 
         public void CancelConversion(string guid)
         {
-            Conversion conversion = ServerState.Authentication.wb(guid);
+            Conversion conversion = ServerState.Authentication.GetConversionByGuid(guid);
             Logger.LogVerbose("CancelConversion:: cancelling conversion: " + guid);
             if (conversion == null)
             {
@@ -628,7 +628,7 @@ namespace elnoTo.WCF
             if (conversion.Status == Conversion.Statuses.Incomplete)
             {
                 Logger.LogVerbose("CancelConversion:: sending cancel message to conversionAgent: ");
-                ServerState.AgentHost.to<ConversionAgent>().RequestCancel(conversion.Guid);
+                ServerState.AgentHost.GetAgent<ConversionAgent>().RequestCancel(conversion.Guid);
             }
             else
             {
@@ -638,32 +638,32 @@ namespace elnoTo.WCF
 
         public void ClearConversionsCompleted()
         {
-            ServerState.Authentication.we();
+            ServerState.Authentication.DeleteAllConversions();
         }
 
         public List<string> GetConversionProfiles()
         {
-            return ServerState.AgentHost.to<ConversionAgent>().ScanTitles();
+            return ServerState.AgentHost.GetAgent<ConversionAgent>().ScanTitles();
         }
 
         public bool IsHandbrakeInstalled()
         {
-            return ServerState.AgentHost.to<ConversionAgent>().IsHandbrakeInstalled;
+            return ServerState.AgentHost.GetAgent<ConversionAgent>().IsHandbrakeInstalled;
         }
 
         public void ForegroundTakeoverAgents(int wcfPort)
         {
-            if (!ServerState.AgentHost.ts())
+            if (!ServerState.AgentHost.Start())
             {
-                ServerState.AgentHost.to<Agents.e>().bve = wcfPort;
-                ServerState.AgentHost.to<Agents.e>().hm();
+                ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundPort = wcfPort;
+                ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Start();
             }
         }
 
         public void ForegroundGivebackAgents()
         {
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
         }
 
         public static void SetServerStatus(ElnoToStatus status)
@@ -756,19 +756,19 @@ namespace elnoTo.WCF
         {
             List<AgentStatus> list = new List<AgentStatus>();
             List<AgentStatus> list2 = null;
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                list2 = Exec<List<AgentStatus>>(() => ServerState.AgentHost.to<Agents.e>().bvd.AgentStatuses());
+                list2 = Exec<List<AgentStatus>>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStatuses());
             }
-            foreach (AgentBase local in ServerState.AgentHost.bvp.Values)
+            foreach (AgentBase local in ServerState.AgentHost.Agents.Values)
             {
-                if (ServerState.AgentHost.bvq && local.bux.BitCheck(AgentBase.AgentKind.Packed) && !local.bux.BitCheck(AgentBase.AgentKind.Minimal))
+                if (ServerState.AgentHost.IsRunning && local.Categories.BitCheck(AgentBase.AgentKind.Packed) && !local.Categories.BitCheck(AgentBase.AgentKind.Minimal))
                 {
                     if (list2 != null)
                     {
                         foreach (AgentStatus remoteStatus in list2)
                         {
-                            if (remoteStatus.AgentName == local.bva)
+                            if (remoteStatus.AgentName == local.ClassName)
                             {
                                 list.Add(remoteStatus);
                             }
@@ -777,7 +777,7 @@ namespace elnoTo.WCF
                 }
                 else
                 {
-                    list.Add(local.bvc);
+                    list.Add(local.Status);
                 }
             }
             return list;
@@ -816,9 +816,9 @@ namespace elnoTo.WCF
 
         public byte[] GetCachedFileArtwork(ulong persistentID, bool thumbnail)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, bool, byte[]>((id, thumb) => ServerState.AgentHost.to<Agents.e>().bvd.GetCachedFileArtwork(id, thumb), persistentID, thumbnail);
+                return Exec<ulong, bool, byte[]>((id, thumb) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetCachedFileArtwork(id, thumb), persistentID, thumbnail);
             }
             byte[] buffer = null;
             CachedFile file = ServerState.Metadata.GetFileByPersistentId(persistentID, CachedFileDetailLevel.Artwork);
@@ -835,18 +835,18 @@ namespace elnoTo.WCF
 
         public bool SetCachedFileArtwork(ulong persistentID, byte[] image)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, byte[], bool>((id, data) => ServerState.AgentHost.to<Agents.e>().bvd.SetCachedFileArtwork(id, data), persistentID, image);
+                return Exec<ulong, byte[], bool>((id, data) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SetCachedFileArtwork(id, data), persistentID, image);
             }
             return ITunesManager.SetTrackArtwork(persistentID, image);
         }
 
         public bool SetCachedFileArtworkByURL(ulong persistentID, string url)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, string, bool>((id, address) => ServerState.AgentHost.to<Agents.e>().bvd.SetCachedFileArtworkByURL(id, address), persistentID, url);
+                return Exec<ulong, string, bool>((id, address) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SetCachedFileArtworkByURL(id, address), persistentID, url);
             }
             byte[] image = ImageUtils.DownloadWebImage(url);
             if (image != null)
@@ -858,27 +858,27 @@ namespace elnoTo.WCF
 
         public bool PlayFile(ulong trackPID, ulong playlist)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, ulong, bool>((track, list) => ServerState.AgentHost.to<Agents.e>().bvd.PlayFile(track, list), trackPID, playlist);
+                return Exec<ulong, ulong, bool>((track, list) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.PlayFile(track, list), trackPID, playlist);
             }
             return ITunesManager.PlayTrack(trackPID, playlist);
         }
 
         public bool PlayPlaylist(ulong playlistPersistentID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, bool>(id => ServerState.AgentHost.to<Agents.e>().bvd.PlayPlaylist(id), playlistPersistentID);
+                return Exec<ulong, bool>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.PlayPlaylist(id), playlistPersistentID);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().PlayPlaylist(playlistPersistentID);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().PlayPlaylist(playlistPersistentID);
         }
 
         public void Play()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Play());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Play());
             }
             else
             {
@@ -888,9 +888,9 @@ namespace elnoTo.WCF
 
         public void FastForward()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.FastForward());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.FastForward());
             }
             else
             {
@@ -900,9 +900,9 @@ namespace elnoTo.WCF
 
         public void Rewind()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Rewind());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Rewind());
             }
             else
             {
@@ -912,9 +912,9 @@ namespace elnoTo.WCF
 
         public void NextTrack()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.NextTrack());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.NextTrack());
             }
             else
             {
@@ -924,9 +924,9 @@ namespace elnoTo.WCF
 
         public void Seek(int duration)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec<int>(position => ServerState.AgentHost.to<Agents.e>().bvd.Seek(position), duration);
+                Exec<int>(position => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Seek(position), duration);
             }
             else
             {
@@ -936,9 +936,9 @@ namespace elnoTo.WCF
 
         public void PreviousTrack()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.PreviousTrack());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.PreviousTrack());
             }
             else
             {
@@ -948,41 +948,41 @@ namespace elnoTo.WCF
 
         public Dictionary<string, UPNPRendererDevice> GetUPNPRendererDevices()
         {
-            return ServerState.AgentHost.to<DlnaRendererAgent>().KnownRenderers;
+            return ServerState.AgentHost.GetAgent<DlnaRendererAgent>().KnownRenderers;
         }
 
         public CachedFile GetCachedFileDetailsByPlaylist(ulong playlistID, ulong persistentID, CachedFileDetailLevel detail)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, ulong, CachedFileDetailLevel, CachedFile>((list, id, level) => ServerState.AgentHost.to<Agents.e>().bvd.GetCachedFileDetailsByPlaylist(list, id, level), playlistID, persistentID, detail);
+                return Exec<ulong, ulong, CachedFileDetailLevel, CachedFile>((list, id, level) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetCachedFileDetailsByPlaylist(list, id, level), playlistID, persistentID, detail);
             }
             return ITunesManager.BuildCachedFile(playlistID, persistentID, detail);
         }
 
         public CachedFile GetCachedFileDetails(ulong persistentID, CachedFileDetailLevel detail)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, CachedFileDetailLevel, CachedFile>((id, level) => ServerState.AgentHost.to<Agents.e>().bvd.GetCachedFileDetails(id, level), persistentID, detail);
+                return Exec<ulong, CachedFileDetailLevel, CachedFile>((id, level) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetCachedFileDetails(id, level), persistentID, detail);
             }
             return ITunesManager.GetCachedFile(persistentID, detail);
         }
 
         public ulong ConvertTrack(ulong persistentID, string encoder)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, string, ulong>((id, encoderName) => ServerState.AgentHost.to<Agents.e>().bvd.ConvertTrack(id, encoderName), persistentID, encoder);
+                return Exec<ulong, string, ulong>((id, encoderName) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.ConvertTrack(id, encoderName), persistentID, encoder);
             }
             return ITunesManager.ConvertTrack(persistentID, encoder);
         }
 
         public void Stop()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Stop());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Stop());
             }
             else
             {
@@ -992,9 +992,9 @@ namespace elnoTo.WCF
 
         public void Pause()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Pause());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Pause());
             }
             else
             {
@@ -1004,29 +1004,29 @@ namespace elnoTo.WCF
 
         public void Debug()
         {
-            ItunesDialogState.akv(false);
+            ItunesDialogState.TryConnect(false);
         }
 
         public SearchMetadataResponse SearchMovieMetadata(string movieName, string language)
         {
-            return ServerState.Tagger.axx(null, language, movieName, 100);
+            return ServerState.Tagger.SearchMovie(null, language, movieName, 100);
         }
 
         public SearchMetadataResponse SearchTVMetadata(string showName, string episodeID, int episodeNumber, int seasonNumber, string language, int seriesId)
         {
-            return ServerState.Tagger.ayd(null, language, showName, episodeID, episodeNumber, seasonNumber, seriesId, 100);
+            return ServerState.Tagger.SearchTV(null, language, showName, episodeID, episodeNumber, seasonNumber, seriesId, 100);
         }
 
         public SearchMetadataResponse SearchTVSeries(string showName, string language)
         {
-            return ServerState.Tagger.ayc(showName, language, 100);
+            return ServerState.Tagger.SearchTVSeries(showName, language, 100);
         }
 
         public string QTCheck(string filename)
         {
             try
             {
-                return ServerState.ShellRunner.atm(filename);
+                return ServerState.ShellRunner.RunCommand(filename);
             }
             catch (Exception exception)
             {
@@ -1036,9 +1036,9 @@ namespace elnoTo.WCF
 
         public bool OptimiseMP4(string filename)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, bool>(name => ServerState.AgentHost.to<Agents.e>().bvd.OptimiseMP4(name), filename);
+                return Exec<string, bool>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.OptimiseMP4(name), filename);
             }
             return ITunesManager.PrepareMp4Tagger(filename);
         }
@@ -1176,24 +1176,24 @@ namespace elnoTo.WCF
 
         public List<Playlist> GetPlaylists(int sourceID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<int, List<Playlist>>(source => ServerState.AgentHost.to<Agents.e>().bvd.GetPlaylists(source), sourceID);
+                return Exec<int, List<Playlist>>(source => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetPlaylists(source), sourceID);
             }
-            if (ServerState.AgentHost.to<ITunesLibraryAgent>() == null)
+            if (ServerState.AgentHost.GetAgent<ITunesLibraryAgent>() == null)
             {
                 return null;
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetPlaylists(sourceID);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetPlaylists(sourceID);
         }
 
         public List<CachedFile> GetTracksInPlaylist(ulong playlistID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, List<CachedFile>>(id => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylist(id), playlistID);
+                return Exec<ulong, List<CachedFile>>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylist(id), playlistID);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetFiles(playlistID, -1, -1);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetFiles(playlistID, -1, -1);
         }
 
         public List<CachedFile> GetTracksInPlaylistPagedDelta(ulong playlistID, int start, int end, DateTime onlyChangesSince)
@@ -1223,11 +1223,11 @@ namespace elnoTo.WCF
 
         public List<CachedFile> GetTracksInPlaylistPagedDeltaWithFilterEx(ulong playlistID, int start, int end, DateTime onlyChangesSince, string filter, string sourceIP, string userAgent)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, int, int, DateTime, string, string, string, List<CachedFile>>((id, first, last, since, text, ip, agent) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistPagedDeltaWithFilterEx(id, first, last, since, text, ip, agent), playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
+                return Exec<ulong, int, int, DateTime, string, string, string, List<CachedFile>>((id, first, last, since, text, ip, agent) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistPagedDeltaWithFilterEx(id, first, last, since, text, ip, agent), playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
             }
-            List<CachedFile> list = ServerState.AgentHost.to<ITunesLibraryAgent>().GetFilesFiltered(playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
+            List<CachedFile> list = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetFilesFiltered(playlistID, start, end, onlyChangesSince, filter, sourceIP, userAgent);
             if (ServerState.Config.GetBoolParameter(ParameterNames.UsageLogging))
             {
                 Logger.LogVerbose("GetTracksInPlaylistPagedDelta:: results for playlist " + playlistID + " start:" + start + " end:" + end);
@@ -1238,38 +1238,38 @@ namespace elnoTo.WCF
 
         public PlaylistGroupedReply GetTracksInPlaylistGrouped(ulong playlistID, GroupKind group, int start, int end)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, GroupKind, int, int, PlaylistGroupedReply>((id, kind, first, last) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGrouped(id, kind, first, last), playlistID, group, start, end);
+                return Exec<ulong, GroupKind, int, int, PlaylistGroupedReply>((id, kind, first, last) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistGrouped(id, kind, first, last), playlistID, group, start, end);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracks(playlistID, group, start, end);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetGroupedTracks(playlistID, group, start, end);
         }
 
         public PlaylistGroupedReply GetTracksInPlaylistGroupedWithFilter(ulong playlistID, GroupKind group, int start, int end, string filter)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, GroupKind, int, int, string, PlaylistGroupedReply>((id, kind, first, last, text) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGroupedWithFilter(id, kind, first, last, text), playlistID, group, start, end, filter);
+                return Exec<ulong, GroupKind, int, int, string, PlaylistGroupedReply>((id, kind, first, last, text) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistGroupedWithFilter(id, kind, first, last, text), playlistID, group, start, end, filter);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracks(playlistID, group, start, end, filter);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetGroupedTracks(playlistID, group, start, end, filter);
         }
 
         public PlaylistGroupedReply GetTracksInPlaylistGroupedResults(ulong playlistID, GroupKind group, string[] parameters, int start, int end)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, GroupKind, string[], int, int, PlaylistGroupedReply>((id, kind, values, first, last) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGroupedResults(id, kind, values, first, last), playlistID, group, parameters, start, end);
+                return Exec<ulong, GroupKind, string[], int, int, PlaylistGroupedReply>((id, kind, values, first, last) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistGroupedResults(id, kind, values, first, last), playlistID, group, parameters, start, end);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracksByValues(playlistID, group, parameters, start, end);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetGroupedTracksByValues(playlistID, group, parameters, start, end);
         }
 
         public PlaylistGroupedReply GetTracksInPlaylistGroupedResultsEx(ulong playlistID, GroupKind group, string[] parameters, int start, int end, string sourceIP, string userAgent)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, GroupKind, string[], int, int, string, string, PlaylistGroupedReply>((id, kind, values, first, last, ip, agent) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistGroupedResultsEx(id, kind, values, first, last, ip, agent), playlistID, group, parameters, start, end, sourceIP, userAgent);
+                return Exec<ulong, GroupKind, string[], int, int, string, string, PlaylistGroupedReply>((id, kind, values, first, last, ip, agent) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistGroupedResultsEx(id, kind, values, first, last, ip, agent), playlistID, group, parameters, start, end, sourceIP, userAgent);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().GetGroupedTracksByValues(playlistID, group, parameters, start, end, sourceIP, userAgent);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetGroupedTracksByValues(playlistID, group, parameters, start, end, sourceIP, userAgent);
         }
 
         public void RegisterUserAgentForIPAddress(string ipAddress, string userAgent)
@@ -1278,7 +1278,7 @@ namespace elnoTo.WCF
             {
                 string s = "elnoTo.WCF.RegisterUserAgentForIPAddress:: registering ipAddr: " + ipAddress + " with UserAgent: " + userAgent;
                 Logger.LogVerbose(s);
-                ServerState.AgentHost.to<WebServerAgent>().WebServerHost.RegisterUserAgentForIPAddress(ipAddress, userAgent);
+                ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost.RegisterUserAgentForIPAddress(ipAddress, userAgent);
             }
             catch (Exception exception)
             {
@@ -1288,7 +1288,7 @@ namespace elnoTo.WCF
 
         public List<string> GetLastKnownUserAgents()
         {
-            return ServerState.AgentHost.to<WebServerAgent>().WebServerHost.RememberedKnownUserAgents;
+            return ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost.RememberedKnownUserAgents;
         }
 
         public void AddWatchFolder(WatchFolder watchFolder)
@@ -1309,7 +1309,7 @@ namespace elnoTo.WCF
             }
             if (watchFolder.ScanMode != ScanMode.Metadata)
             {
-                ServerState.AgentHost.to<FolderWatchAgent>().RescanFolder(watchFolder);
+                ServerState.AgentHost.GetAgent<FolderWatchAgent>().RescanFolder(watchFolder);
             }
         }
 
@@ -1348,35 +1348,35 @@ namespace elnoTo.WCF
 
         public int GetTracksInPlaylistCountDelta(ulong playlistID, DateTime onlyChangesSince)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, DateTime, int>((id, since) => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistCountDelta(id, since), playlistID, onlyChangesSince);
+                return Exec<ulong, DateTime, int>((id, since) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistCountDelta(id, since), playlistID, onlyChangesSince);
             }
-            if (ServerState.AgentHost.to<ITunesLibraryAgent>() == null)
+            if (ServerState.AgentHost.GetAgent<ITunesLibraryAgent>() == null)
             {
                 return -1;
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().CountFilesSince(playlistID, onlyChangesSince);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CountFilesSince(playlistID, onlyChangesSince);
         }
 
         public int GetTracksInPlaylistCount(ulong playlistID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, int>(id => ServerState.AgentHost.to<Agents.e>().bvd.GetTracksInPlaylistCount(id), playlistID);
+                return Exec<ulong, int>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTracksInPlaylistCount(id), playlistID);
             }
-            if (ServerState.AgentHost.to<ITunesLibraryAgent>() == null)
+            if (ServerState.AgentHost.GetAgent<ITunesLibraryAgent>() == null)
             {
                 return -1;
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().CountFiles(playlistID);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CountFiles(playlistID);
         }
 
         public void RegisterPlaylistInterest(ulong playlistID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec<ulong>(id => ServerState.AgentHost.to<Agents.e>().bvd.RegisterPlaylistInterest(id), playlistID);
+                Exec<ulong>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.RegisterPlaylistInterest(id), playlistID);
             }
             string sessionId = OperationContext.Current.SessionId;
             List<ulong> list;
@@ -1394,9 +1394,9 @@ namespace elnoTo.WCF
 
         public void UnRegisterPlaylistInterests()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.UnRegisterPlaylistInterests());
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UnRegisterPlaylistInterests());
             }
             string sessionId = OperationContext.Current.SessionId;
             if (!playlistInterests.ContainsKey(sessionId))
@@ -1408,18 +1408,18 @@ namespace elnoTo.WCF
 
         public int CreatePlaylist(string strName)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, int>(name => ServerState.AgentHost.to<Agents.e>().bvd.CreatePlaylist(name), strName);
+                return Exec<string, int>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.CreatePlaylist(name), strName);
             }
             return ITunesManager.CreatePlaylist2(strName);
         }
 
         public ulong CreateTemporaryPlaylist(ulong[] trackids, ulong trackToPlay, bool shuffle)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong[], ulong, bool, ulong>((ids, track, shuffled) => ServerState.AgentHost.to<Agents.e>().bvd.CreateTemporaryPlaylist(ids, track, shuffled), trackids, trackToPlay, shuffle);
+                return Exec<ulong[], ulong, bool, ulong>((ids, track, shuffled) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.CreateTemporaryPlaylist(ids, track, shuffled), trackids, trackToPlay, shuffle);
             }
             ITunesManager.StopPlayback();
             IITPlaylist playlist = ITunesManager.CreatePlaylistWithTracks(trackids);
@@ -1444,9 +1444,9 @@ namespace elnoTo.WCF
 
         public bool AddTrackToPlaylist(int playlistID, ulong persistentID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<int, ulong, bool>((list, id) => ServerState.AgentHost.to<Agents.e>().bvd.AddTrackToPlaylist(list, id), playlistID, persistentID);
+                return Exec<int, ulong, bool>((list, id) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AddTrackToPlaylist(list, id), playlistID, persistentID);
             }
             return ITunesManager.AddTrackToPlaylist(playlistID, persistentID);
         }
@@ -1455,7 +1455,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                StreamingAgent agent = ServerState.AgentHost.to<StreamingAgent>();
+                StreamingAgent agent = ServerState.AgentHost.GetAgent<StreamingAgent>();
                 elnoTo.StreamMyiTunes.FailureCode code = agent.ReportStatus(elnoTo.StreamMyiTunes.Status.Running, connectionTest);
                 return Convert.ToInt16(code);
             }
@@ -1468,79 +1468,79 @@ namespace elnoTo.WCF
 
         public bool AddURLToPlaylist(ulong playlistID, string URL)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, string, bool>((list, address) => ServerState.AgentHost.to<Agents.e>().bvd.AddURLToPlaylist(list, address), playlistID, URL);
+                return Exec<ulong, string, bool>((list, address) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AddURLToPlaylist(list, address), playlistID, URL);
             }
             return ITunesManager.AddUrlToPlaylist(playlistID, URL);
         }
 
         public bool SubscribeToPodcast(string URL)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<string, bool>(address => ServerState.AgentHost.to<Agents.e>().bvd.SubscribeToPodcast(address), URL);
+                return Exec<string, bool>(address => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SubscribeToPodcast(address), URL);
             }
             return ITunesManager.SubscribeToPodcast2(URL);
         }
 
         public bool RemoveTrackFromPlaylist(ulong playlistID, ulong cachedFilePersistentID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, ulong, bool>((list, id) => ServerState.AgentHost.to<Agents.e>().bvd.RemoveTrackFromPlaylist(list, id), playlistID, cachedFilePersistentID);
+                return Exec<ulong, ulong, bool>((list, id) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.RemoveTrackFromPlaylist(list, id), playlistID, cachedFilePersistentID);
             }
             return ITunesManager.RemoveTrackFromPlaylist(playlistID, cachedFilePersistentID);
         }
 
         public int DeleteOrphanedTracksByPlaylist(ulong playlistID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, int>(id => ServerState.AgentHost.to<Agents.e>().bvd.DeleteOrphanedTracksByPlaylist(id), playlistID);
+                return Exec<ulong, int>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.DeleteOrphanedTracksByPlaylist(id), playlistID);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().RemoveMissingTracks(playlistID);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().RemoveMissingTracks(playlistID);
         }
 
         public int DeleteOrphanedTracks()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<int>(() => ServerState.AgentHost.to<Agents.e>().bvd.DeleteOrphanedTracks());
+                return Exec<int>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.DeleteOrphanedTracks());
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().CountTracks();
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CountTracks();
         }
 
         public CachedFile AutoTagTV(CachedFile cf, string service, int seriesId, string language)
         {
-            return ServerState.Tagger.axp(cf, service, seriesId, language);
+            return ServerState.Tagger.TagFile(cf, service, seriesId, language);
         }
 
         public CachedFile AutoTagMovie(CachedFile cf, string service, string language)
         {
-            return ServerState.Tagger.axr(cf, service, language);
+            return ServerState.Tagger.TagFileFromFileName(cf, service, language);
         }
 
         public void ResetTaggingServices()
         {
-            ServerState.Tagger.axm();
+            ServerState.Tagger.ClearFaults();
         }
 
         public List<TagService> GetTaggingServices()
         {
-            return ServerState.Tagger.bzm;
+            return ServerState.Tagger.TagServices;
         }
 
         public List<Language> GetTaggingLanguages()
         {
-            return ServerState.Tagger.bzl;
+            return ServerState.Tagger.Languages;
         }
 
         public void SetVideoKind(ulong persistentID, VideoKinds videoKind)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec<ulong, VideoKinds>((id, kind) => ServerState.AgentHost.to<Agents.e>().bvd.SetVideoKind(id, kind), persistentID, videoKind);
+                Exec<ulong, VideoKinds>((id, kind) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SetVideoKind(id, kind), persistentID, videoKind);
             }
             else
             {
@@ -1550,9 +1550,9 @@ namespace elnoTo.WCF
 
         public void SetTrackRating(ulong persistentID, int rating)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Exec<ulong, int>((id, value) => ServerState.AgentHost.to<Agents.e>().bvd.SetTrackRating(id, value), persistentID, rating);
+                Exec<ulong, int>((id, value) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SetTrackRating(id, value), persistentID, rating);
             }
             else
             {
@@ -1562,9 +1562,9 @@ namespace elnoTo.WCF
 
         public TaggingError UpdateVideoTrack(CachedFile cachedFile, bool UpdateImage, byte[] image, bool updateiTunMOVI)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<CachedFile, bool, byte[], bool, TaggingError>((file, imageFlag, data, moviFlag) => ServerState.AgentHost.to<Agents.e>().bvd.UpdateVideoTrack(file, imageFlag, data, moviFlag), cachedFile, UpdateImage, image, updateiTunMOVI);
+                return Exec<CachedFile, bool, byte[], bool, TaggingError>((file, imageFlag, data, moviFlag) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdateVideoTrack(file, imageFlag, data, moviFlag), cachedFile, UpdateImage, image, updateiTunMOVI);
             }
             TaggingError aintError = TaggingError.Nerror;
             Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging started...");
@@ -1588,7 +1588,7 @@ namespace elnoTo.WCF
 
         public Dictionary<string, List<Rating>> GetContentRatings()
         {
-            return ServerState.RatingStore.bzd;
+            return ServerState.RatingStore.Ratings;
         }
 
         public bool Ping(bool flag)
@@ -1599,41 +1599,41 @@ namespace elnoTo.WCF
 
         public CachedFile GetTagsFromFile(CachedFile cachedFile)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<CachedFile, CachedFile>(file => ServerState.AgentHost.to<Agents.e>().bvd.GetTagsFromFile(file), cachedFile);
+                return Exec<CachedFile, CachedFile>(file => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetTagsFromFile(file), cachedFile);
             }
             return ITunesManager.FetchFileTags(cachedFile);
         }
 
         public List<SyncSubscription> GetSyncSubscriptions()
         {
-            return ServerState.Backup.aed();
+            return ServerState.Backup.GetAllSubscriptions();
         }
 
         public void AddSyncSubscription(SyncSubscription syncSubscription)
         {
-            ServerState.Backup.aef(syncSubscription);
+            ServerState.Backup.InsertSubscription(syncSubscription);
         }
 
         public void DeleteSyncSubscription(SyncSubscription syncSubscription)
         {
-            ServerState.Backup.aei(syncSubscription);
+            ServerState.Backup.DeleteSubscription(syncSubscription);
         }
 
         public void UpdateSyncSubscription(SyncSubscription syncSubscription)
         {
-            ServerState.Backup.aeg(syncSubscription);
+            ServerState.Backup.UpdateSubscription(syncSubscription);
         }
 
         public void ResetSyncSubscription(string guid)
         {
-            ServerState.Backup.aea(guid);
+            ServerState.Backup.ResetSubscription(guid);
         }
 
         public List<SyncItem> GetSyncItems()
         {
-            return ServerState.Sync.aem(SyncItemStatus.All);
+            return ServerState.Sync.GetItemsByStatus(SyncItemStatus.All);
         }
 
         public List<Server> GetServers()
@@ -1643,13 +1643,13 @@ namespace elnoTo.WCF
 
         public void SyncSubscriptions()
         {
-            ServerState.AgentHost.to<SyncAgent>().hr();
+            ServerState.AgentHost.GetAgent<SyncAgent>().RunNow();
         }
 
         public void DownloadRemoteTrack(string serverGuid, ulong trackPersistentID, string name, string destinationFilename)
         {
             Logger.LogVerbose(string.Concat(new object[] { EmbeddedResourceLoader.GetCachedString(97338), serverGuid, EmbeddedResourceLoader.GetCachedString(97364), trackPersistentID, " to ", destinationFilename }));
-            Server server = ServerState.Notifications.adx(serverGuid);
+            Server server = ServerState.Notifications.FindServerByGuid(serverGuid);
             if (server == null)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(97400));
@@ -1668,27 +1668,27 @@ namespace elnoTo.WCF
                 SourcePersistentID = trackPersistentID,
                 Status = SyncItemStatus.Queued
             };
-            ServerState.Sync.aer(item);
+            ServerState.Sync.InsertItem(item);
         }
 
         public List<DeviceProfile> GetDeviceProfiles()
         {
-            return ServerState.Users.ry();
+            return ServerState.Users.LoadProfiles();
         }
 
         public void AddDeviceProfile(DeviceProfile profile)
         {
-            ServerState.Users.rz(profile);
+            ServerState.Users.InsertProfile(profile);
         }
 
         public void UpdateDeviceProfile(DeviceProfile profile)
         {
-            ServerState.Users.sa(profile, false);
+            ServerState.Users.UpdateProfile(profile, false);
         }
 
         public void DeleteDeviceProfile(string guid)
         {
-            ServerState.Users.sc(guid);
+            ServerState.Users.DeleteProfile(guid);
         }
 
         public List<TranscodeMapGroup> GetTranscodingMapGroups()
@@ -1698,25 +1698,25 @@ namespace elnoTo.WCF
 
         public void SetDeviceProfiles(List<DeviceProfile> profiles)
         {
-            ServerState.Users.rx(profiles);
+            ServerState.Users.ReplaceAllProfiles(profiles);
         }
 
         public bool UpdatePlaylist(Playlist playlist)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<Playlist, bool>(list => ServerState.AgentHost.to<Agents.e>().bvd.UpdatePlaylist(list), playlist);
+                return Exec<Playlist, bool>(list => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdatePlaylist(list), playlist);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().UpdatePlaylist(playlist);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdatePlaylist(playlist);
         }
 
         public bool RemovePlaylist(ulong playlistID)
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                return Exec<ulong, bool>(id => ServerState.AgentHost.to<Agents.e>().bvd.RemovePlaylist(id), playlistID);
+                return Exec<ulong, bool>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.RemovePlaylist(id), playlistID);
             }
-            return ServerState.AgentHost.to<ITunesLibraryAgent>().DeletePlaylist(playlistID);
+            return ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().DeletePlaylist(playlistID);
         }
 
         public void AgentRestart(string[] agentNames)
@@ -1726,19 +1726,19 @@ namespace elnoTo.WCF
             {
                 Dictionary<string, AgentStatus.AgentStates> dictionary = new Dictionary<string, AgentStatus.AgentStates>();
                 Dictionary<AgentBase, AgentStatus.AgentStates> dictionary2 = new Dictionary<AgentBase, AgentStatus.AgentStates>();
-                foreach (AgentBase local in ServerState.AgentHost.bvp.Values)
+                foreach (AgentBase local in ServerState.AgentHost.Agents.Values)
                 {
-                    dictionary2.Add(local, local.bvc.State);
+                    dictionary2.Add(local, local.Status.State);
                 }
                 foreach (string str in agentNames)
                 {
                     Logger.LogVerbose("Changing state for " + str + "...");
-                    AgentBase agent = ServerState.AgentHost.tn(str);
+                    AgentBase agent = ServerState.AgentHost.FindAgent(str);
                     if (agent != null)
                     {
-                        dictionary.Add(str, agent.bvc.State);
-                        Logger.LogVerbose("Agent: " + agent.bvc);
-                        agent.hv(true);
+                        dictionary.Add(str, agent.Status.State);
+                        Logger.LogVerbose("Agent: " + agent.Status);
+                        agent.Restart(true);
                         Logger.LogVerbose("Agent stopped: " + str);
                     }
                 }
@@ -1746,13 +1746,13 @@ namespace elnoTo.WCF
                 {
                     string str3 = agentNames[i];
                     Logger.LogVerbose("Restarting " + str3 + "...");
-                    AgentBase a2 = ServerState.AgentHost.tn(str3);
+                    AgentBase a2 = ServerState.AgentHost.FindAgent(str3);
                     if ((a2 != null) && dictionary.ContainsKey(str3))
                     {
                         AgentStatus.AgentStates previousState = dictionary[str3];
                         if ((previousState == AgentStatus.AgentStates.Running) || (previousState == AgentStatus.AgentStates.Limited))
                         {
-                            a2.hm();
+                            a2.Start();
                             Logger.LogVerbose("Agent restarted: " + str3);
                         }
                         else
@@ -1763,12 +1763,12 @@ namespace elnoTo.WCF
                 }
                 try
                 {
-                    foreach (AgentBase local2 in ServerState.AgentHost.bvp.Values)
+                    foreach (AgentBase local2 in ServerState.AgentHost.Agents.Values)
                     {
-                        if (dictionary2.ContainsKey(local2) && ((local2.bvc.State == AgentStatus.AgentStates.Idle) && (dictionary2[local2] == AgentStatus.AgentStates.Running)))
+                        if (dictionary2.ContainsKey(local2) && ((local2.Status.State == AgentStatus.AgentStates.Idle) && (dictionary2[local2] == AgentStatus.AgentStates.Running)))
                         {
-                            Logger.LogVerbose("Restarting " + local2.bva + EmbeddedResourceLoader.GetCachedString(95070));
-                            local2.hm();
+                            Logger.LogVerbose("Restarting " + local2.ClassName + EmbeddedResourceLoader.GetCachedString(95070));
+                            local2.Start();
                         }
                     }
                 }
@@ -1779,8 +1779,8 @@ namespace elnoTo.WCF
             }
             else
             {
-                ServerState.AgentHost.uc();
-                ServerState.AgentHost.ua(false);
+                ServerState.AgentHost.DisableAllAgents();
+                ServerState.AgentHost.RunAgentsInBackground(false);
             }
             Logger.LogVerbose("Restart agents complete!");
         }
@@ -1788,16 +1788,16 @@ namespace elnoTo.WCF
         public void AgentStart(string agentName)
         {
             Logger.LogVerbose("Starting agent " + agentName);
-            AgentBase a2 = ServerState.AgentHost.tn(agentName);
-            if (!ServerState.AgentHost.bvq)
+            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
+            if (!ServerState.AgentHost.IsRunning)
             {
-                ServerState.AgentHost.ty(a2, true);
+                ServerState.AgentHost.ActivateAgentInstance(a2, true);
             }
-            else if (a2.bup)
+            else if (a2.IsPrivileged)
             {
                 Logger.LogVerbose("Privileged Agent");
-                ServerState.AgentHost.tq();
-                Exec(() => ServerState.AgentHost.to<Agents.e>().bvd.Shutdown());
+                ServerState.AgentHost.MarkStopped();
+                Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Shutdown());
                 this.ForegroundGivebackAgents();
             }
         }
@@ -1825,14 +1825,14 @@ namespace elnoTo.WCF
         public void AgentStop(string agentName)
         {
             Logger.LogVerbose("Stopping agent " + agentName);
-            AgentBase a2 = ServerState.AgentHost.tn(agentName);
-            if (ServerState.AgentHost.bvq && a2.bup)
+            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
+            if (ServerState.AgentHost.IsRunning && a2.IsPrivileged)
             {
                 Logger.LogVerbose("Passing on message to aggregator");
-                Exec<string>(name => ServerState.AgentHost.to<Agents.e>().bvd.AgentStop(name), agentName);
+                Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStop(name), agentName);
                 return;
             }
-            ServerState.AgentHost.tw(a2, true);
+            ServerState.AgentHost.SetAgentEnabled(a2, true);
             if ((ServerState.RunMode == elnoToRunMode.Foreground) && (agentName == "web"))
             {
                 Logger.LogVerbose("Web agent is shutting down, shutting down elnoTo completely...");
@@ -1844,14 +1844,14 @@ namespace elnoTo.WCF
         public void AgentClearReadyQueue(string agentName)
         {
             Logger.LogVerbose("Clearing ready queue for " + agentName);
-            AgentBase a2 = ServerState.AgentHost.tn(agentName);
-            if (ServerState.AgentHost.bvq && a2.bup)
+            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
+            if (ServerState.AgentHost.IsRunning && a2.IsPrivileged)
             {
                 Logger.LogVerbose("Passing on message to aggregator");
-                Exec<string>(name => ServerState.AgentHost.to<Agents.e>().bvd.AgentClearReadyQueue(name), agentName);
+                Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentClearReadyQueue(name), agentName);
                 return;
             }
-            ServerState.AgentHost.tr(a2);
+            ServerState.AgentHost.ResetAgentQueue(a2);
             Logger.LogVerbose("Agent ready queue cleared!");
         }
 
@@ -1879,25 +1879,25 @@ namespace elnoTo.WCF
 
         public string ImportiTunesXMLLibrary(string strXMLFile, bool fForceUpdate)
         {
-            string importStatus = ServerState.Cache.bll(strXMLFile);
+            string importStatus = ServerState.Cache.LoadXmlDocument(strXMLFile);
             if (importStatus != "")
             {
                 return importStatus;
             }
-            ServerState.Scanner.tc(QueueType.RestoreiTunesLibrary, strXMLFile + "," + fForceUpdate.ToString(), true);
+            ServerState.Scanner.AddItemIfMissing(QueueType.RestoreiTunesLibrary, strXMLFile + "," + fForceUpdate.ToString(), true);
             return "";
         }
 
         public void ForceScan(WatchFolder wf)
         {
-            ServerState.AgentHost.to<FolderWatchAgent>().RescanFolder(wf);
+            ServerState.AgentHost.GetAgent<FolderWatchAgent>().RescanFolder(wf);
         }
 
         public Status Status()
         {
-            if (ServerState.AgentHost.bvq)
+            if (ServerState.AgentHost.IsRunning)
             {
-                Status status = Exec<Status>(() => ServerState.AgentHost.to<Agents.e>().bvd.Status());
+                Status status = Exec<Status>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.Status());
                 return ((status == null) ? ServerState.ServerStatus : status);
             }
             ServerState.UpdateStatus();
@@ -1908,7 +1908,7 @@ namespace elnoTo.WCF
         {
             string[] parts = new string[] { "elnoTo.WCF.CreateAdhocConversion ENTER (source:", source, ",destination:", settings.DestinationFolder, ")[" };
             Logger.LogVerbose(string.Concat(parts));
-            ServerState.AgentHost.to<DvdConversionAgent>().QueuePathWithSettings(source, settings);
+            ServerState.AgentHost.GetAgent<DvdConversionAgent>().QueuePathWithSettings(source, settings);
         }
 
         public void Shutdown()
@@ -1934,12 +1934,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
         }
 
         private void Exec<T0>(OneArgAction<T0> operation, T0 param)
@@ -1959,12 +1959,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
         }
 
         private void Exec<T0, T1>(TwoArgAction<T0, T1> operation, T0 param1, T1 param2)
@@ -1984,12 +1984,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
         }
 
         private T0 Exec<T0>(Func<T0> operation)
@@ -2008,12 +2008,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T0);
         }
 
@@ -2033,12 +2033,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T1);
         }
 
@@ -2058,12 +2058,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T2);
         }
 
@@ -2083,12 +2083,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T3);
         }
 
@@ -2108,12 +2108,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T4);
         }
 
@@ -2133,12 +2133,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T5);
         }
 
@@ -2158,12 +2158,12 @@ namespace elnoTo.WCF
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
                         Thread.Sleep(3000);
-                        ServerState.AgentHost.to<Agents.e>().ik();
+                        ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Reconnect();
                     }
                 }
             }
-            ServerState.AgentHost.to<Agents.e>().hv(true);
-            ServerState.AgentHost.tt();
+            ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Restart(true);
+            ServerState.AgentHost.Stop();
             return default(T7);
         }
 

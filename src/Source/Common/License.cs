@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.ServiceModel;
 using elnoTo.Common;
 
@@ -11,7 +13,27 @@ namespace elnoTo.License
 
 		public static DateTime GetLicenseDate()
 		{
-			return (DateTime)DynamicMethodCache.Invoke(1954786, null, null);
+			// the build date: the link time stamp in the PE file header of this assembly
+			if (_CachedBuildDate == DateTime.MinValue)
+			{
+				byte[] buffer = new byte[2048];
+				using (FileStream stream = new FileStream(typeof(LicenseDates).Assembly.Location, FileMode.Open, FileAccess.Read, FileShare.Read))
+				{
+					stream.Read(buffer, 0, buffer.Length);
+				}
+				int peOffset = BitConverter.ToInt32(buffer, 0x3C);
+				GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+				try
+				{
+					LicenseHeader header = (LicenseHeader)Marshal.PtrToStructure(handle.AddrOfPinnedObject() + peOffset + 4, typeof(LicenseHeader));
+					_CachedBuildDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(header.Timestamp).ToLocalTime();
+				}
+				finally
+				{
+					handle.Free();
+				}
+			}
+			return _CachedBuildDate;
 		}
 
 		struct LicenseHeader

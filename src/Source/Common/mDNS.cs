@@ -6,6 +6,7 @@ using elnoTo.Agents;
 
 namespace elnoTo.mDNS
 {
+	using Weldelin = global::Weldelin;	// the library, not the namespace elnoTo.Weldelin (licence service client)
 	internal class MdnsService : IDisposable
 	{
 		public delegate void ActivationResultHandler(bool success);
@@ -136,10 +137,10 @@ namespace elnoTo.mDNS
 				bDisc.Start();
 				Dictionary<string, string> dic = new Dictionary<string, string>();
 				dic.Add(EmbeddedResourceLoader.GetCachedString(41257), Common.ConfigurationStatic.Version);
-				string httpPort = ServerState.Config.GetParameter(Common.ParameterNames.WinFormWebPort);
+				string httpPort = ServerState.Config.GetParameter(Common.ParameterNames.WebVersionServicePort);
 				dic.Add(EmbeddedResourceLoader.GetCachedString(41266), httpPort);
-				dic.Add(EmbeddedResourceLoader.GetCachedString(41307), ServerState.Config.GetParameter(Common.ParameterNames.ComputerGUID));
-				bPub = new ServicePublisher(bDisc, Common.Utils.CurrentMachineName, (ushort)ServerState.AgentHost.to<WcfHostAgent>().ListenPort, EmbeddedResourceLoader.GetCachedString(41068), Common.Utils.GetLocalhostIP4Address(), dic);
+				dic.Add(EmbeddedResourceLoader.GetCachedString(41307), ServerState.Config.GetParameter(Common.ParameterNames.ServerGUID));
+				bPub = new ServicePublisher(bDisc, Common.Utils.CurrentMachineName, (ushort)ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort, EmbeddedResourceLoader.GetCachedString(41068), Common.Utils.GetLocalhostIP4Address(), dic);
 				
 			}
 			catch (Exception exc)

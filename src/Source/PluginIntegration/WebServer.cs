@@ -261,31 +261,31 @@ namespace elnoTo.Web
 								switch (parser.FieldName)
 								{
 									case AppConstants.TYPE_MOVIE:
-										DataService.SetVideoArtworkForMovieInDatabase(GUID, parser.Data, false);
+										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
 										success = 200;
 										break;
 									case AppConstants.TYPE_MOVIE_SET:
-										DataService.SetCustomMovieSetPicture(GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
 										success = 200;
 										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for MOVIE_SET REQ " + GUID);
 										break;
 									case AppConstants.TYPE_ARTIST:
-										DataService.SetCustomArtistICTAImage(GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
 										success = 200;
 										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for TYPE_ARTIST REQ " + GUID);
 										break;
 									case AppConstants.TYPE_ALBUM:
-										DataService.SetCustomAlbumArt(GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
 										success = 200;
 										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for ALBUM REQ " + GUID);
 										break;
 									case AppConstants.TYPE_PLAYLIST:
-										DataService.SetCustomPlaylistArtwork(GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
 										success = 200;
 										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for PLAYLIST REQ " + GUID);
 										break;
 									default:
-										DataService.SetCustomSeasonBanner(GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
 										success = 200;
 										break;
 								}

@@ -10,11 +10,11 @@ namespace elnoTo.Agents
 
     protected override void InitProc()
     {
-      AgentName = EmbeddedResourceLoader.GetCachedString(16801);
-      AgentDescription = EmbeddedResourceLoader.GetCachedString(16836);
-      LoopMode = StartupStage.Poll;
+      Name = EmbeddedResourceLoader.GetCachedString(16801);
+      Description = EmbeddedResourceLoader.GetCachedString(16836);
+      Stage = StartupStage.Poll;
       PollInterval = new TimeSpan(0, 10, 0);
-      Kind = AgentKind.Licensing;
+      Categories = AgentKind.Licensing;
     }
 
     protected override bool PerformTask()
@@ -52,7 +52,7 @@ namespace elnoTo.Agents
       lastCapabilities = ServerState.LicenseState.Capabilities;
 
       if (reloadAgents)
-        ServerState.AgentHost.ReloadAgents();
+        ServerState.AgentHost.CheckLicenses();
     }
   }
 }

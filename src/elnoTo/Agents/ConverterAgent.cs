@@ -16,14 +16,14 @@ namespace elnoTo.Agents
         protected override void InitProc()
         {
             this.Name = "Converter";
-            this.StatusText = "Waiting...";
+            this.Status.Data = "Waiting...";
             this.Stage = StartupStage.Early;
-            this.QueueType = QueueType.StorageAgents;
+            this.QueueName = QueueType.StorageAgents;
 
-            Dependencies.Add(typeof(ITunesAgent));
-            Dependencies.Add(typeof(ActivationMonitorAgent));
+            DependentAgents.Add(typeof(ITunesAgent));
+            DependentAgents.Add(typeof(ActivationMonitorAgent));
 
-            this.Kind = AgentKind.Background;
+            this.Categories = AgentKind.Background;
             this.Status.ProgressType = AgentStatus.ProgressTypes.Indefinate;
         }
 
@@ -35,7 +35,7 @@ namespace elnoTo.Agents
 
         public override bool IsLicensed
         {
-            get { return (ServerState.LicenseState.LicenceCapabilities.BitCheck(FunctionCapabilities.Converter)); }
+            get { return (ServerState.LicenseState.Capabilities.BitCheck(FunctionCapabilities.Converter)); }
         }
 
         #endregion
@@ -55,7 +55,7 @@ namespace elnoTo.Agents
 
 
                 //Grab the conversion object from the database
-                Conversion conv = ServerState.Authentication.GetConversionByID(commandName);
+                Conversion conv = ServerState.Authentication.GetConversionByGuid(commandName);
                 if (conv == null)
                 {
                     Logger.LogVerbose("Unable to retrieve Conversion Object from the Database.");
@@ -111,7 +111,7 @@ namespace elnoTo.Agents
                 //Update the database
                 ServerState.Authentication.UpdateConversion(conv);
 
-                ServerState.AgentHost.Queue<FolderWatchAgent>().RemoveExcludedPath(conv.Destination);
+                ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(conv.Destination);
                 Logger.LogVerbose("Conversion Completed");
             }
             catch (Exception ex)
@@ -210,14 +210,14 @@ namespace elnoTo.Agents
 
             try
             {
-                SearchMetadataResponse response = ServerState.Tagger.SearchForMetadata(DVDID, 1);
+                SearchMetadataResponse response = ServerState.Tagger.SearchByDvdId(DVDID, 1);
 
                 if (response.Tracks != null && response.Tracks.Count > 0)
                 {
                     Logger.LogVerbose("Found match for DVD lookup");
 
                     Cache.VideoKind = VideoKinds.Movie;
-                    ServerState.Tagger.ApplySearchResponse(response, ref Cache);
+                    ServerState.Tagger.ApplySearchResult(response, ref Cache);
 
                     MovieMetadata movieData = (response.Tracks[0] as MovieMetadata);
 
@@ -226,7 +226,7 @@ namespace elnoTo.Agents
                     if (!complete)
                     {
                         Logger.LogVerbose("Movie metadata incomplete, searching by title");
-                        Cache = ServerState.Tagger.TagFileWithRemoteMetadataResponse(Cache, movieData.Title, "", StringTable.GetCachedString(22274));
+                        Cache = ServerState.Tagger.TagFileAsTitle(Cache, movieData.Title, "", EmbeddedResourceLoader.GetCachedString(22274));
                     }
 
                     if (Cache != null)
@@ -263,7 +263,7 @@ namespace elnoTo.Agents
             }
 
             Logger.LogVerbose("Looking up TV series for file");
-            SearchMetadataResponse response = ServerState.Tagger.SearchForTVSeries(Cache.Programme, region, 1);
+            SearchMetadataResponse response = ServerState.Tagger.SearchTVSeries(Cache.Programme, region, 1);
             CachedFile c = null;
             Logger.LogVerbose("Found " + response.Tracks.Count + " TV series results");
 
@@ -327,7 +327,7 @@ namespace elnoTo.Agents
             {
                 Logger.LogVerbose("Trying to find a metadata match for movie");
                 Cache.VideoKind = VideoKinds.Movie;
-                c = ServerState.Tagger.TagFileWithRemoteMetadataResponse(Cache, Cache.Programme, "", region);
+                c = ServerState.Tagger.TagFileAsTitle(Cache, Cache.Programme, "", region);
 
                 //Check to see if we found the clip's data looked up. If not, then don't update the extended properties
                 if (!(c != null && c.TagError == TaggingError.None))

@@ -12,10 +12,10 @@ namespace elnoTo.Agents
 
     protected override void InitProc()
     {
-      AgentName = "Machine Performance Monitor Startup";
-      AgentDescription = EmbeddedResourceLoader.GetCachedString(19621);
-      LoopMode = StartupStage.NotScheduled;
-      Kind = AgentKind.Device;
+      Name = "Machine Performance Monitor Startup";
+      Description = EmbeddedResourceLoader.GetCachedString(19621);
+      Stage = StartupStage.NotScheduled;
+      Categories = AgentKind.Device;
     }
 
     public override bool IsLicensed

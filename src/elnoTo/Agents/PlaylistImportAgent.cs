@@ -10,12 +10,12 @@ namespace elnoTo.Agents
   {
     protected override void InitProc()
     {
-      AgentName = EmbeddedResourceLoader.GetCachedString(16617);
-      AgentDescription = EmbeddedResourceLoader.GetCachedString(16389);
-      LoopMode = StartupStage.Queue;
-      QueueType = QueueType.Playlist;
-      Dependencies.Add(typeof(ITunesAgent));
-      Kind = AgentKind.Standard;
+      Name = EmbeddedResourceLoader.GetCachedString(16617);
+      Description = EmbeddedResourceLoader.GetCachedString(16389);
+      Stage = StartupStage.Queue;
+      QueueName = QueueType.Playlist;
+      DependentAgents.Add(typeof(ITunesAgent));
+      Categories = AgentKind.Standard;
     }
 
     public override bool IsLicensed
@@ -43,9 +43,9 @@ namespace elnoTo.Agents
 
       try
       {
-        CachedFile existing = ServerState.Metadata.GetCachedFile(playlistFile.FullName, CachedFileDetailLevel.Basic);
+        CachedFile existing = ServerState.Metadata.GetFileByPath(playlistFile.FullName, CachedFileDetailLevel.Basic);
         if (existing != null)
-          ServerState.Metadata.RemoveCachedFile(playlistFile.FullName);
+          ServerState.Metadata.RemoveFromIndex(playlistFile.FullName);
       }
       catch (Exception e)
       {
@@ -81,11 +81,11 @@ namespace elnoTo.Agents
         {
           try
           {
-            CachedFile track = ServerState.Metadata.GetCachedFile(entry, CachedFileDetailLevel.Basic);
+            CachedFile track = ServerState.Metadata.GetFileByPath(entry, CachedFileDetailLevel.Basic);
             if (track == null)
             {
               string fullPath = Path.GetFullPath(Path.Combine(playlistFile.DirectoryName, entry));
-              track = ServerState.Metadata.GetCachedFile(fullPath, CachedFileDetailLevel.Basic);
+              track = ServerState.Metadata.GetFileByPath(fullPath, CachedFileDetailLevel.Basic);
             }
 
             if (track != null)
@@ -113,7 +113,7 @@ namespace elnoTo.Agents
         cachedPlaylist.Status = CachedFileStatus.Failed;
       }
 
-      ServerState.Metadata.AddCachedFile(cachedPlaylist, null, 0UL);
+      ServerState.Metadata.InsertFile(cachedPlaylist, null, 0UL);
       HomeServerService.NotifyTrackAction(elnoTo.Common.Action.Add, cachedPlaylist, ServerState.ServerStatus.TracksTotalAdded, cachedPlaylist.Status);
       Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(19787) + playlistFile.FullName + EmbeddedResourceLoader.GetCachedString(4988));
     }

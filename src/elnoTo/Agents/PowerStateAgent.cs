@@ -7,11 +7,11 @@ namespace elnoTo.Agents {
   class PowerStateAgent : AgentBase {
     static bool restarting = false;
     protected override void InitProc() {
-        AgentName = "Power State Monitor";
-        AgentDescription = EmbeddedResourceLoader.GetCachedString(18885);
-        Dependencies.Add(typeof(ITunesAgent));
-        LoopMode = StartupStage.NotScheduled;
-        Kind = AgentKind.Standard;
+        Name = "Power State Monitor";
+        Description = EmbeddedResourceLoader.GetCachedString(18885);
+        DependentAgents.Add(typeof(ITunesAgent));
+        Stage = StartupStage.NotScheduled;
+        Categories = AgentKind.Standard;
     }
 
     protected override bool StartProc() {

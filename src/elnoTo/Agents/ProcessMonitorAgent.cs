@@ -10,12 +10,12 @@ namespace elnoTo.Agents
   {
     protected override void InitProc()
     {
-      AgentName = "Function Host Monitor Agent";
-      AgentDescription = EmbeddedResourceLoader.GetCachedString(30234);
-      LoopMode = StartupStage.Poll;
+      Name = "Function Host Monitor Agent";
+      Description = EmbeddedResourceLoader.GetCachedString(30234);
+      Stage = StartupStage.Poll;
       PollInterval = new TimeSpan(0, 1, 0);
-      Dependencies.Add(typeof(ITunesAgent));
-      Kind = AgentKind.Standard;
+      DependentAgents.Add(typeof(ITunesAgent));
+      Categories = AgentKind.Standard;
 
       monitoredprocs.Clear();
       monitoredprocs.Add("w3wp");

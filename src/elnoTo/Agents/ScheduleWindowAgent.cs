@@ -5,12 +5,12 @@ using elnoTo.WCF;
 namespace elnoTo.Agents {
 class ScheduleWindowAgent : AgentBase {
   protected override void InitProc() {
-    AgentName = "AirPortStatus Monitor";
-    AgentDescription = EmbeddedResourceLoader.GetCachedString(17162);
-    Dependencies.Add(typeof(ITunesAgent));
-    LoopMode = StartupStage.Poll;
+    Name = "AirPortStatus Monitor";
+    Description = EmbeddedResourceLoader.GetCachedString(17162);
+    DependentAgents.Add(typeof(ITunesAgent));
+    Stage = StartupStage.Poll;
     PollInterval = new TimeSpan(0, 1, 0);
-    Kind = AgentKind.Standard;
+    Categories = AgentKind.Standard;
     Status.DisplayOrder = 5;
   }
 
@@ -32,10 +32,10 @@ class ScheduleWindowAgent : AgentBase {
         HomeServerService Whs = new HomeServerService();
         if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Started) {
           Logger.LogVerbose("Restarting AirPort Monitor");
-            ServerState.AgentHost.RestartAgent<ITunesAgent>(true);
+            ServerState.AgentHost.EnableAgent<ITunesAgent>(true);
           ServerState.Library.UpdateMessage(new Message("AirPort Monitor Restart", "AirPortMonitor has been restarted by the scheduler", MessageSeverity.Information, MessageType.Agent));
           Logger.LogVerbose("Restarting All Agents");
-            ServerState.AgentHost.RestartWithDependents<ITunesAgent>(true);
+            ServerState.AgentHost.ActivateAgent<ITunesAgent>(true);
           ServerState.Library.UpdateMessage(new Message("AirPort Monitor Restart", "Restarting All Agents", MessageSeverity.Information, MessageType.Agent));
         }
         Logger.LogVerbose("AirPort Monitor Restart Complete");

@@ -12,23 +12,23 @@ namespace elnoTo.Agents
             {
 
                 Name = "iTunesManager";
-                StatusText = "Waiting";
+                Status.Data = "Waiting";
 
                 //Set the duration that the service will wait until doing it's next check
-                this.Timeout = new TimeSpan(0, 0, 5);
+                this.PollInterval = new TimeSpan(0, 0, 5);
 
                 this.Stage = StartupStage.Late;
 
                 //Agents this one depends upon
-                Dependencies.Add(typeof(ActivationMonitorAgent));
+                DependentAgents.Add(typeof(ActivationMonitorAgent));
 
-                this.Kind = AgentKind.Background;
+                this.Categories = AgentKind.Background;
 
                 this.Status.ProgressType = AgentStatus.ProgressTypes.Indefinate;
 
-                StartImmediately = (Install.Checks.Mode == Install.Checks.Modes.InApp && ServerState.Config.GetBoolParameter(ParameterNames.IdentityComplete));
+                AlwaysRun = (Common.Install.Checks.Mode == Common.Install.Checks.Modes.InApp && ServerState.Config.GetBoolParameter(ParameterNames.IdentityComplete));
 
-                useQueue = false;
+                QueueName = QueueType.None;
             }
 
             /// <summary>
@@ -62,14 +62,14 @@ namespace elnoTo.Agents
                 Status.Maximum = 1;
                 Status.Data = Convert.ToString(4);
 
-                SpinoffTask();
+                OnStatusChanged();
 
                 PerformTask();
 
                 Status.Maximum = 0;
                 Status.Data = "";
 
-                SpinoffTask();
+                OnStatusChanged();
 
                 return (ITunesController.CurrentStatus == ITunesStatus.Active);
             }
@@ -79,7 +79,7 @@ namespace elnoTo.Agents
                 Status.Maximum = 1;
                 Status.Data = Convert.ToString(6);
 
-                SpinoffTask();
+                OnStatusChanged();
 
                 //Stops iTunes' auto syncing
                 if (!ServerState.IsStopped)
@@ -96,7 +96,7 @@ namespace elnoTo.Agents
 
                 Status.Maximum = 0;
                 Status.Data = "";
-                SpinoffTask();
+                OnStatusChanged();
             }
 
             #endregion
@@ -105,7 +105,7 @@ namespace elnoTo.Agents
 
             public override bool IsLicensed
             {
-                get { return ServerState.LicenseState.LicenceCapabilities.BitCheck(FunctionCapabilities.iTunesManager); }
+                get { return ServerState.LicenseState.Capabilities.BitCheck(FunctionCapabilities.iTunesManager); }
             }
 
         #endregion

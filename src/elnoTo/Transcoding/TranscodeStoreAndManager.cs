@@ -260,7 +260,7 @@ namespace elnoTo.Transcoding
       {
          CachedFile targetfile = service.GetCachedFileDetails(id, CachedFileDetailLevel.FromDatabase);
          if (targetfile == null)
-            targetfile = ServerState.Metadata.afm(id, CachedFileDetailLevel.FromDatabase);
+            targetfile = ServerState.Metadata.GetFileByPersistentId(id, CachedFileDetailLevel.FromDatabase);
          if (targetfile == null)
          {
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(88262) + id);
@@ -303,7 +303,7 @@ namespace elnoTo.Transcoding
          bool log = ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.TranscodingDebugLog);
          if (UserAgent == null || UserAgent == "")
          {
-            string lastUserAgent = ServerState.AgentHost.to<WebServerAgent>().WebServerHost.GetLastUserAgentForIPAddress(ClientIPAddress);
+            string lastUserAgent = ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost.GetLastUserAgentForIPAddress(ClientIPAddress);
             if (lastUserAgent != "")
                UserAgent = lastUserAgent;
          }
@@ -331,12 +331,12 @@ namespace elnoTo.Transcoding
             if (config == null) return null;
             if (config.TranscodeMapGroups == null || config.TranscodeMapGroups.Count == 0) return null;       
             List<TranscodeMap> mapsFound = new List<TranscodeMap>();
-            var deviceProfiles = ServerState.Users.ry();
+            var deviceProfiles = ServerState.Users.LoadProfiles();
             if (ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.OrderDeviceProfilesByPriority))
             {
                deviceProfiles = deviceProfiles.OrderBy(it => it.Priority).ToList();
                deviceProfiles.Reverse();
-               var devicesFound = ServerState.AgentHost.to<DlnaRendererAgent>().KnownRenderers;
+               var devicesFound = ServerState.AgentHost.GetAgent<DlnaRendererAgent>().KnownRenderers;
                // first check device profiles
                foreach (var bestDevice in deviceProfiles)
                {

@@ -210,7 +210,7 @@ namespace elnoTo
 						for (i = iStartResult; i < iMaximumResults; i++)
 						{
 							{
-								IITTrack track = itrackcoll[i];
+								IITTrack track = itrackcoll[i + 1];
 								tempCF = new CachedFile();
 
 								ITunesMapper.FetchFieldsForTrack(track, tempCF, CachedFileDetailLevel.BasicMetadata);
@@ -300,7 +300,7 @@ namespace elnoTo
 				IITTrack track = FindLibraryTrack(PID);
 				if ((track != null) && (track is IITFileOrCDTrack))
 				{
-					CachedFile c = ServerState.Metadata.GetFile(PID, CachedFileDetailLevel.Identification);
+					CachedFile c = ServerState.Metadata.GetFileByPersistentId(PID, CachedFileDetailLevel.Identification);
 					if (c == null)
 					{
 						Logger.LogVerbose("Unable to find file with persistent ID " + PID + " in DB.");
@@ -312,7 +312,7 @@ namespace elnoTo
 					fileTrack.VideoKind = (ITVideoKind)videoKind;
 					UpdateTrackFromFile(c.PersistentID, new FileInfo(c.Filename));
 					ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
-					CachedFile c2 = ServerState.Metadata.GetFile(c.Filename, CachedFileDetailLevel.Identification);
+					CachedFile c2 = ServerState.Metadata.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
 					HomeServerService.NotifyTrackAction(Common.Action.Imported, c2, 1, c2.Status);
 					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 					Logger.LogVerbose("SetFile: " + PID + " to VideoKind " + videoKind);
@@ -538,7 +538,7 @@ namespace elnoTo
 					if (itunesApp != null)
 						return true;
 
-					if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Started)
+					if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Running)
 					{
 						Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61471));
 						ConnectToITunes();
@@ -599,12 +599,12 @@ namespace elnoTo
 			Logger.LogVerbose("iTunes Process disappeared, restarting it in a few seconds...");
 			ServerState.IsServiceMode = true;
 
-			if ((ServerState.RunMode == elnoToRunMode.WindowsApp) || (Install.Checks.Mode == Install.Checks.Modes.Testing))
+			if ((ServerState.RunMode == elnoToRunMode.WindowsApp) || (Common.Install.Checks.Mode == Common.Install.Checks.Modes.Testing))
 			{
 				Logger.LogVerbose("Killing (remaning) iTunes Processes");
-				ServerState.AgentHost.StopAgent(ServerState.AgentHost.GetAgent<ITunesAgent>());
+				ServerState.AgentHost.SetAgentEnabled(ServerState.AgentHost.GetAgent<ITunesAgent>(), true);
 				Logger.LogVerbose("Starting iTunesProcessChecker");
-				ServerState.AgentHost.StartAgent<ITunesAgent>(true);
+				ServerState.AgentHost.ActivateAgent<ITunesAgent>(true);
 			}
 			ReleaseITunesApp();
 			KillITunesProcesses();
@@ -620,7 +620,7 @@ namespace elnoTo
 				if (ServerState.IsUpgrading && !ServerState.IsUpdating)
 				{
 					Logger.LogVerbose("iTunes exited and user manually closed the Windows App, stopping Service...");
-					ServerState.AgentHost.StopService();
+					ServerState.AgentHost.DisableAllAgents();
 					Logger.LogVerbose("Exiting.");
 					Environment.Exit(0);
 					return;
@@ -680,7 +680,7 @@ namespace elnoTo
 			if (!IsConnected)
 				return;
 
-			CachedFile c = ServerState.Metadata.GetFile(sourcePath, CachedFileDetailLevel.Identification);
+			CachedFile c = ServerState.Metadata.GetFileByPath(sourcePath, CachedFileDetailLevel.Identification);
 			if (c == null)
 			{
 				File.Move(sourcePath, destinationPath);
@@ -689,7 +689,7 @@ namespace elnoTo
 
 			try
 			{
-				ServerState.Metadata.MoveFile(sourcePath, destinationPath);
+				ServerState.Metadata.MoveArtworkKey(sourcePath, destinationPath);
 				File.Move(sourcePath, destinationPath);
 				IITTrack track = FindLibraryTrack(c.PersistentID);
 				if ((track != null) && (track is IITFileOrCDTrack))
@@ -715,7 +715,7 @@ namespace elnoTo
 			try
 			{
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(36046) + c.Name + EmbeddedResourceLoader.GetCachedString(64248));
-				ServerState.Metadata.DeleteFile(c.Filename);
+				ServerState.Metadata.RemoveFromIndex(c.Filename);
 				IITTrack track = FindLibraryTrack(c.PersistentID);
 				if (track != null)
 				{
@@ -997,7 +997,7 @@ namespace elnoTo
 				ITunesMapper.FetchFieldsForTrack(LibTrack, returnFile, detailLevel);
 
 				// Fetch Status:
-				CachedFile c = ServerState.Metadata.GetFile(returnFile.Filename, CachedFileDetailLevel.Identification);
+				CachedFile c = ServerState.Metadata.GetFileByPath(returnFile.Filename, CachedFileDetailLevel.Identification);
 
 				if (c != null)
 					returnFile.Status = c.Status;
@@ -1226,7 +1226,7 @@ namespace elnoTo
 			}
 
 			ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
-			CachedFile cf = ServerState.Metadata.GetFile(c.Filename, CachedFileDetailLevel.Identification);
+			CachedFile cf = ServerState.Metadata.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
 
 			HomeServerService.NotifyTrackAction(Common.Action.Imported, cf, 1, cf.Status);
 			ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
@@ -1315,7 +1315,7 @@ namespace elnoTo
 				if (LibTrack is IITFileOrCDTrack)
 				{
 					IITFileOrCDTrack tachtrak = LibTrack as IITFileOrCDTrack;
-					ServerState.Metadata.UpdateFromTrack(tachtrak);
+					ServerState.Metadata.SaveTrack(tachtrak);
 				}
 
 				ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
@@ -1457,8 +1457,8 @@ namespace elnoTo
 					fileTrack.UpdateInfoFromFile();
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61253));
 					UpdateTrackMetadata(fileTrack);
-					ServerState.Metadata.ImportFile(fileInfo.FullName);
-					ServerState.Metadata.UpdateFromTrack(fileTrack);
+					ServerState.Metadata.AddFile(fileInfo.FullName);
+					ServerState.Metadata.SaveTrack(fileTrack);
 				}
 				return true;
 			}
@@ -1722,7 +1722,8 @@ namespace elnoTo
 		{
 			try
 			{
-				Marshal.ReleaseComObject(obj);
+				if (Marshal.IsComObject(obj))
+					Marshal.ReleaseComObject(obj);
 			}
 			catch (Exception ex)
 			{
@@ -1768,7 +1769,7 @@ namespace elnoTo
 					{
 						Logger.LogVerbose("Updating c...");
 						IITFileOrCDTrack updateTrack = LibTrack as IITFileOrCDTrack;
-						ServerState.Metadata.UpdateFromTrack(updateTrack);
+						ServerState.Metadata.SaveTrack(updateTrack);
 					}
 				}
 				ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().TouchFile(PID);
@@ -1961,7 +1962,7 @@ namespace elnoTo
 							if (cex.ToString().Contains("0x8004020C"))
 							{
 								Logger.LogVerbose("Conversion stuck:\r\nRestarting iTunes.");
-								ComRecovery.RestartITunes(true);
+								ComRecovery.Recover(true);
 								Thread.Sleep(2000);
 
 								convertingInProgress = true;

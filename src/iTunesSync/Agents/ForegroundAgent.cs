@@ -51,11 +51,11 @@ namespace elnoTo.Agents
 
         protected override void InitProc()
         {
-            AgentName = "Foreground Agent";
+            Name = "Foreground Agent";
             Description = "A simple agent which the client side of the elnoTo connects to in order to provide some processing agreements";
 
-            _startupStage = StartupStage.Immediate;
-            _timerType = AgentKind.Foreground;
+            Stage = StartupStage.Immediate;
+            Categories = AgentKind.Foreground;
         }
 
         protected override bool StartProc()
@@ -68,7 +68,7 @@ namespace elnoTo.Agents
                 if (wcfClient.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground"))
                 {
 
-                    int AgentsToTakeOver = ServerState.AgentHost.Get<WcfHostAgent>().ListenPort;
+                    int AgentsToTakeOver = ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort;
 
                     this.wcfClient.wcfClient.ForegroundTakeoverAgents(AgentsToTakeOver);
 

@@ -23,12 +23,12 @@ namespace elnoTo.Agents
 
         protected override void InitProc()
         {
-            AgentName = "Sync Download Agent";
+            Name = "Sync Download Agent";
             Description = "Downloads the queued sync items from the server which holds them";
 
-            _startupStage = StartupStage.Deferred;
-            TimerPeriod = new TimeSpan(0, 0, 2);
-            _timerType = AgentKind.TimerThread;
+            Stage = StartupStage.Deferred;
+            PollInterval = new TimeSpan(0, 0, 2);
+            Categories = AgentKind.TimerThread;
             Status.ProgressType = AgentStatus.ProgressTypes.Incremental;
             Status.DisplayOrder = 3;
         }
@@ -45,9 +45,9 @@ namespace elnoTo.Agents
         {
             string[] ServerGUIDs = ServerState.Notifications.Select(server => server.GUID).ToArray();
 
-            SyncItem SI = ServerState.Sync.GetItemByStatus(SyncItemStatus.Holding, ServerGUIDs);
+            SyncItem SI = ServerState.Sync.GetFirstItemByStatusAndNames(SyncItemStatus.Holding, ServerGUIDs);
             if (SI == null)
-                SI = ServerState.Sync.GetItemByStatus(SyncItemStatus.Queued, ServerGUIDs);
+                SI = ServerState.Sync.GetFirstItemByStatusAndNames(SyncItemStatus.Queued, ServerGUIDs);
 
             if (SI == null)
                 return false;
@@ -81,7 +81,7 @@ namespace elnoTo.Agents
             thisItem.Status = SyncItemStatus.Downloading;
             thisItem.DownloadStartTime = DateTime.Now;
 
-            SyncSubscription ssi = ServerState.Backup.GetSyncSubscriptionByGUID(thisItem.SubscriptionGUID);
+            SyncSubscription ssi = ServerState.Backup.FindSubscription(thisItem.SubscriptionGUID);
 
             if ((ssi != null) && (ssi.Flags.BitCheck(SyncSubscriptionFlags.Paused)))
             {
@@ -92,15 +92,15 @@ namespace elnoTo.Agents
 
                 qi.SecondaryType = QueueType.FromiPod;
                 qi.Description = thisItem.Destination;
-                ServerState.Scanner.AddItemToOutboundQueue(qi);
+                ServerState.Scanner.InsertItem(qi);
 
                 // and remove it
                 thisItem.Status = SyncItemStatus.Removed;
 
                 ssi.CurrentDownloads.Remove(thisItem);
 
-                ServerState.Sync.UpdateSyncItem(thisItem);
-                ServerState.Backup.UpdateSyncSubscription(ssi);
+                ServerState.Sync.UpdateItem(thisItem);
+                ServerState.Backup.UpdateSubscription(ssi);
                 HomeServerService.NotifySyncSubscriptionChanged(ssi);
 
                 Logger.LogVerbose("Cancelled download of item: " + thisItem.SourcePersistentID + ", finished removing it from the queue");
@@ -115,7 +115,7 @@ namespace elnoTo.Agents
             if (ssi != null)
                 ssi.CurrentDownloads.Add(thisItem);
 
-            ServerState.Sync.UpdateSyncItem(thisItem);
+            ServerState.Sync.UpdateItem(thisItem);
 
             try
             {
@@ -140,7 +140,7 @@ namespace elnoTo.Agents
                 Status.Maximum = 100; //progres is 100%
                 Status.Progress = 0;
                 Status.Data = thisItem.Name;
-                UpdateUI();
+                OnStatusChanged();
                 Logger.LogVerbose("Transfer: " + sourceServerWebAddress + " to: " + sourceFile + " preserved: " + preserveBytesDownloaded + " USC: " + bytesDownloaded);
 
 
@@ -178,7 +178,7 @@ namespace elnoTo.Agents
 
                                 if (thisItem.PercentageComplete != previousPercentage)
                                 {
-                                    ServerState.Sync.UpdateSyncItem(thisItem);
+                                    ServerState.Sync.UpdateItem(thisItem);
                                     if (thisItem.PercentageComplete % 10 == 0)
                                             if (ssi!=null)
                                                 HomeServerService.NotifySyncSubscriptionChanged(ssi);
@@ -188,7 +188,7 @@ namespace elnoTo.Agents
                                     Status.Maximum = 100; //progres is 100%
                                     Status.Progress = thisItem.PercentageComplete;
                                     Status.Data = thisItem.Name;
-                                    UpdateUI();
+                                    OnStatusChanged();
                                     previousPercentage = thisItem.PercentageComplete;
                                 }
 
@@ -231,12 +231,12 @@ namespace elnoTo.Agents
             if (ssi != null)
                 ssi.CurrentDownloads.Remove(thisItem);
 
-            ServerState.Sync.UpdateSyncItem(thisItem);
+            ServerState.Sync.UpdateItem(thisItem);
 
 
             if (ssi != null)
             {
-                ServerState.Backup.UpdateSyncSubscription(ssi);
+                ServerState.Backup.UpdateSubscription(ssi);
                 HomeServerService.NotifySyncSubscriptionChanged(ssi);
             }
 
@@ -244,7 +244,7 @@ namespace elnoTo.Agents
             Status.Maximum = 0;
             Status.Progress = 0;
             Status.Data = "";
-            UpdateUI();
+            OnStatusChanged();
 
         }
 

@@ -17,10 +17,10 @@ namespace elnoTo.Agents
         {
             this.Name = "Sync Library";
             this.Description = "Syncronises subscriptions to shared libraries on other elnoTos";
-            this.Type = AgentKind.Sync;
-            this.dependencies.Add(typeof(ITunesAgent));
-            this.RunInterval = new TimeSpan(1, 0, 0);
-            this.Trigger = StartupStage.Time;
+            this.Categories = AgentKind.Sync;
+            this.DependentAgents.Add(typeof(ITunesAgent));
+            this.PollInterval = new TimeSpan(1, 0, 0);
+            this.Stage = StartupStage.Time;
         }
 
         #endregion
@@ -37,7 +37,7 @@ namespace elnoTo.Agents
         protected override bool PerformTask()
         {
             Logger.LogVerbose("Sync Library Commenced");
-            List<SyncSubscription> subs = ServerState.Backup.GetSubscriptions();
+            List<SyncSubscription> subs = ServerState.Backup.GetAllSubscriptions();
 
             foreach (SyncSubscription sub in subs)
             {
@@ -53,11 +53,11 @@ namespace elnoTo.Agents
         {
             try
             {
-                Server server = ServerState.Notifications.GetServer(sub.ServerGUID);
+                Server server = ServerState.Notifications.FindServerByGuid(sub.ServerGUID);
                 if (server != null)
                 {
                     sub.ErrorCode = SyncSubscriptionStatusCodes.Synchronising;
-                    ServerState.Backup.Update(sub);
+                    ServerState.Backup.UpdateSubscription(sub);
                     WCF.HomeServerService.NotifySyncSubscriptionChanged(sub);
 
                     string wcfAddress = server.WCFAddress;
@@ -137,7 +137,7 @@ namespace elnoTo.Agents
             finally
             {
                 sub.LastSynchronisationAttempt = DateTime.Now;
-                ServerState.Backup.Update(sub);
+                ServerState.Backup.UpdateSubscription(sub);
                 WCF.HomeServerService.NotifySyncSubscriptionChanged(sub);
             }
 
@@ -160,7 +160,7 @@ namespace elnoTo.Agents
 
                 //compile a list of the duplicate keys we currently have...
                     List<string> localKeys = new List<string>();
-                    foreach (CachedFile file in ServerState.AgentHost.Get<ITunesLibraryAgent>().LibraryFiles.Values)
+                    foreach (CachedFile file in ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values)
                     {
                         if (!localKeys.Contains(file.DuplicateKey))
                             localKeys.Add(file.DuplicateKey);
@@ -202,18 +202,18 @@ namespace elnoTo.Agents
                 }
 
                 Logger.LogVerbose("Queuing " + syncsToQueue + " Syncs");
-                List<SyncItem> importedSyncs = ServerState.Sync.QueueSyncs(sub, filesToSync);
+                List<SyncItem> importedSyncs = ServerState.Sync.MergeSubscriptionItems(sub, filesToSync);
                 Logger.LogVerbose("Imported " + importedSyncs.Count + " Queue Entries");
                 foreach (SyncItem s in importedSyncs)
                 {
                     ProcessSyncItemFileChange(wcfc, sub, s);
                 }
 
-                List<SyncItem> si_pending_rm = ServerState.Sync.GetRemovingSyncs(filesToSync);
+                List<SyncItem> si_pending_rm = ServerState.Sync.FilterOutExistingItems(filesToSync);
                 Logger.LogVerbose("Removing " + si_pending_rm.Count + " queued tracks that are no longer present..");
                 foreach (SyncItem sir in si_pending_rm)
                 {
-                    ServerState.Sync.RemoveQueue(sir);
+                    ServerState.Sync.DeleteItem(sir);
                 }
 
                     Logger.LogVerbose("Removed " + si_pending_rm.Count + " local files no longer syndicated");
@@ -237,7 +237,7 @@ namespace elnoTo.Agents
                 if (file_exists)
                 {
                     Logger.LogVerbose("----This watchfolder file has changed location: " + si.Destination);
-                    CachedFile orig_file = ServerState.Metadata.GetFileByFilename(si.PreviousFilename, CachedFileDetailLevel.LoadCachedFile);
+                    CachedFile orig_file = ServerState.Metadata.GetFileByPath(si.PreviousFilename, CachedFileDetailLevel.LoadCachedFile);
                         if (orig_file != null)
                         {
                             ulong newPID = si.SourcePersistentID;

@@ -15,15 +15,15 @@ namespace elnoTo.Agents
         {
             Name = "Check for Software Updates";
             Description = "Checks for latest elnoTo software update";
-            Type = AgentKind.Maintenance;
-            RunInterval = new TimeSpan(1, 0, 0, 0);
-            Trigger = StartupStage.Time;
+            Categories = AgentKind.Maintenance;
+            PollInterval = new TimeSpan(1, 0, 0, 0);
+            Stage = StartupStage.Time;
         }
         #endregion
 
         protected override bool PerformTask()
         {
-            if (System.Convert.ToBoolean(ServerState.Config.GetParameter(ParameterNames.NewVersionCheck)))
+            if (ServerState.Config.GetBoolParameter(ParameterNames.NewVersionCheck))
             {
                 Logger.LogVerbose("Checking for software updates..");
                 elnoTo.VersionCheck.UpdateChecker ntf = new elnoTo.VersionCheck.UpdateChecker();
@@ -39,7 +39,7 @@ namespace elnoTo.Agents
                         Logger.LogVerbose("Latest available version: " + nV);
                         if (ntf.IsVersionNewer(nV))
                         {
-                            ServerState.ServerStatus.ApplicationUpgradeAvailable = nV;
+                            ServerState.ServerStatus.ApplicationUpgradeAvailable = true;
                             ServerState.ServerStatus.ApplicationUpgradeGUID = ntf.LatestReleaseChannel;
                             ServerState.ServerStatus.ApplicationUpgradeURL = ntf.LatestDownloadPath;
                             Logger.LogVerbose("Upgrade available: " + nV + ", GUID: " + ntf.LatestReleaseChannel + ", URL: " + ntf.LatestDownloadPath);

@@ -18,10 +18,10 @@ namespace elnoTo.Agents
         protected override void InitProc()
         {
             Name = "";
-            DisplayName = "WCF Service Agent";
-            Category = AgentBase.AgentCategory.Core;
+            Description = "WCF Service Agent";
+            Categories = AgentBase.AgentKind.Core;
             Priority = AgentBase.AgentPriority.Normal;
-            base.Agent.DisplayOrder = 3;
+            base.Status.DisplayOrder = 3;
         }
 
         protected override bool StartProc()
@@ -99,9 +99,9 @@ namespace elnoTo.Agents
         protected override void InitProc()
         {
             Name = "";
-            DisplayName = "StreamMyiTunes Main Agent";
-            Category = AgentBase.AgentCategory.Background;
-            Tick = new TimeSpan(0,20,0);        
+            Description = "StreamMyiTunes Main Agent";
+            Categories = AgentBase.AgentKind.Background;
+            PollInterval = new TimeSpan(0,20,0);        
             Priority = AgentBase.AgentPriority.Normal;
         }
 
@@ -207,19 +207,19 @@ namespace elnoTo.Agents
         protected override void InitProc()
         {
             Name = "";
-            DisplayName = "StreamMyiTunes Detection Agent";
-            Category = AgentBase.AgentCategory.Background;
-            Tick = new TimeSpan(0, 0, 5);
+            Description = "StreamMyiTunes Detection Agent";
+            Categories = AgentBase.AgentKind.Background;
+            PollInterval = new TimeSpan(0, 0, 5);
             Priority = AgentBase.AgentPriority.Normal;
 
-            Enabled = elnoTo.Common.Install.Checks.Mode == Checks.Modes.Application;
+            CanRunType = elnoTo.Common.Install.Checks.Mode == Checks.Modes.Application;
         }
 
         long processID = 0;
 
         protected override bool PerformTask()
         {
-            if (!ServerState.AgentHost.IsShuttingDown)
+            if (!ServerState.IsShuttingDown)
             {
 
                 var p = Process.GetProcessesByName("elnoTo");
@@ -230,7 +230,7 @@ namespace elnoTo.Agents
                         if (process.Id == processID)
                             return false;
 
-                        if (ServerState.AgentHost.GetAgent<ITunesAgent>().Agent.State == AgentStatus.AgentStates.Stopped || ServerState.AgentHost.GetAgent<ITunesAgent>().Agent.State == AgentStatus.AgentStates.Disabled)
+                        if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Stopped || ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Disabled)
                         {
                             if (ServerState.IsServiceMode)
                             {
@@ -242,7 +242,7 @@ namespace elnoTo.Agents
                             Logger.LogVerbose("2nd Stream Process found "+  process.Id + ", I will stop, you are my last hope: " + processID); 
                             
                             Logger.LogVerbose("Starting service."); 
-                            ServerState.AgentHost.StartStopAgent<ITunesAgent>(true);
+                            ServerState.AgentHost.ActivateAgent<ITunesAgent>(true);
                         }
                     }
                 }
@@ -258,12 +258,12 @@ namespace elnoTo.Agents
         protected override void InitProc()
         {
             Name = "";
-            DisplayName = "StreamMyiTunes Installation Agent";
-            Category = AgentBase.AgentCategory.Background;
-            Tick = new TimeSpan(1, 0, 0, 0);
+            Description = "StreamMyiTunes Installation Agent";
+            Categories = AgentBase.AgentKind.Background;
+            PollInterval = new TimeSpan(1, 0, 0, 0);
             Priority = AgentBase.AgentPriority.Low;
 
-            Agent.ProgressType = AgentStatus.ProgressTypes.None;
+            Status.ProgressType = AgentStatus.ProgressTypes.None;
         }
 
         protected override bool PerformTask()
@@ -292,12 +292,12 @@ namespace elnoTo.Agents
         {
 
             Name = "";
-            DisplayName = "UPNP MediaRenderer Agent";
-            Category = AgentBase.AgentCategory.Core;
-            Dependencies.Add(typeof(ActivationMonitorAgent));
-            Dependencies.Add(typeof(WebServerAgent));
+            Description = "UPNP MediaRenderer Agent";
+            Categories = AgentBase.AgentKind.Core;
+            DependentAgents.Add(typeof(ActivationMonitorAgent));
+            DependentAgents.Add(typeof(WebServerAgent));
             Priority = AgentBase.AgentPriority.Normal;
-            Agent.DisplayOrder = 2;
+            Status.DisplayOrder = 2;
         }
 
 
@@ -324,7 +324,7 @@ namespace elnoTo.Agents
                     foreach (UPNPRendererDevice Device in Devices.Values)
                     {
                         int BestPriority = 0;
-                        foreach (DeviceProfile Profile in ServerState.Users.GetProfiles())
+                        foreach (DeviceProfile Profile in ServerState.Users.LoadProfiles())
                         {
                             if (Profile.MatchDLNALabel != null && Profile.MatchDLNALabel.ToLower().Trim() == Device.UDN)
                             {
@@ -516,14 +516,14 @@ namespace elnoTo.Agents
         protected override void InitProc()
         {
             Name = "";
-            DisplayName = "Core Agent";
-            Dependencies.Add(typeof(ActivationMonitorAgent));
-            Dependencies.Add(typeof(ITunesAgent));
-            Category = AgentBase.AgentCategory.Library;
+            Description = "Core Agent";
+            DependentAgents.Add(typeof(ActivationMonitorAgent));
+            DependentAgents.Add(typeof(ITunesAgent));
+            Categories = AgentBase.AgentKind.Library;
             Priority = AgentBase.AgentPriority.Low;
-            QueueType = QueueType.Service;
+            QueueName = QueueType.Service;
 
-            Agent.ProgressType = AgentStatus.ProgressTypes.ItemCount;
+            Status.ProgressType = AgentStatus.ProgressTypes.ItemCount;
         }
 
         protected override void OnQueueItem(QueueItem Q)
@@ -538,7 +538,7 @@ namespace elnoTo.Agents
 
             DeleteItemById(SharedID, DeleteFiles);
 
-            ServerState.Scanner.QueueItemAction(Q, QueueItem.QueueItemStatus.Complete);
+            ServerState.Scanner.UpdateStatus(Q, QueueItem.QueueItemStatus.Complete);
 
         }
 

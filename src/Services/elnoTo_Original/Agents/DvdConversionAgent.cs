@@ -16,12 +16,12 @@ namespace elnoTo.Agents
             Name = EmbeddedResourceLoader.GetCachedString(2373);
             Description = EmbeddedResourceLoader.GetCachedString(2199);
 
-            Settings.Add(typeof(ActivationMonitorAgent));
+            DependentAgents.Add(typeof(ActivationMonitorAgent));
 
-            CycleInterval = new TimeSpan(0, 0, 5);
+            PollInterval = new TimeSpan(0, 0, 5);
 
-            ConfigurationLevel = StartupStage.Expert;
-            Status = AgentKind.Good;
+            Stage = StartupStage.Expert;
+            Categories = AgentKind.Good;
         }
 
         private bool inProcess = false;
@@ -31,13 +31,13 @@ namespace elnoTo.Agents
             get
             {
                 // Check for the licensed function
-                return ServerState.LicenseState.LicensedFunctions.BitCheck(FunctionCapabilities.DVDRipper);
+                return ServerState.LicenseState.Capabilities.BitCheck(FunctionCapabilities.DVDRipper);
             }
         }
 
         protected override bool PerformTask()
         {
-            CachedFile cf = ServerState.Metadata.GetFirstFileOfStatus(CachedFileStatus.Added);
+            CachedFile cf = ServerState.Metadata.GetFirstByStatus(CachedFileStatus.Added);
             if (cf == null)
                 return false;
 
@@ -199,7 +199,7 @@ namespace elnoTo.Agents
                 string dvdid = "";
 
                 // HandBrake must be installed
-                if (Common.Install.Checks.HandbrakeInstallLocation == "") { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13767)); if (cf != null) ServerState.Metadata.DeleteCachedFile(d); return; }
+                if (Common.Install.Checks.HandbrakeInstallLocation == "") { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13767)); if (cf != null) ServerState.Metadata.RemoveFromIndex(d); return; }
 
 
                 // Loop it
@@ -210,16 +210,16 @@ namespace elnoTo.Agents
                     found.WatchFolderConversionSettings = wfcs;
                 }
                 else
-                    found = ServerState.Playback.GetWatchFolderSettings(d, true);
+                    found = ServerState.Playback.GetWatchFolderByPath(d, true);
 
                 // something went wrong!
-                if (found == null) { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13570)); if (cf != null) ServerState.Metadata.DeleteCachedFile(d); return; }
+                if (found == null) { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13570)); if (cf != null) ServerState.Metadata.RemoveFromIndex(d); return; }
 
                 // set the progress
-                ActionProgress.Maximum = 100;
-                ActionProgress.Progress = 0;
-                ActionProgress.Data = d;
-                OnActionProgressUpdate();
+                Status.Maximum = 100;
+                Status.Progress = 0;
+                Status.Data = d;
+                OnStatusChanged();
 
                 List<TitleInfo> titles = PerformInitialStreamScan(d);
 
@@ -237,7 +237,7 @@ namespace elnoTo.Agents
                 {
                     // mark the file as being ripped
                     cf.Status = CachedFileStatus.InDVDRipProcess;
-                    ServerState.Metadata.UpdateCachedFile(cf);
+                    ServerState.Metadata.UpdateFileStatus(cf);
                 }
 
                 List<Conversion> listOfConversionItems = new List<Conversion>();
@@ -288,7 +288,7 @@ namespace elnoTo.Agents
                         {
 
 
-                            SearchMetadataResponse smr = ServerState.Tagger.SearchForTracksWithMovieDetails(dvdid, 1);
+                            SearchMetadataResponse smr = ServerState.Tagger.SearchByDvdId(dvdid, 1);
                             if (smr.Tracks.Count > 0)
                             {
                                 MovieMetadata mm = smr.Tracks[0] as MovieMetadata;
@@ -339,7 +339,7 @@ namespace elnoTo.Agents
                         if (cf != null)
                         {
                             cf.Status = CachedFileStatus.Problem;
-                            ServerState.Metadata.UpdateCachedFile(cf);
+                            ServerState.Metadata.UpdateFileStatus(cf);
                         }
                         return;
                     }
@@ -380,7 +380,7 @@ namespace elnoTo.Agents
                     if (cf != null)
                     {
                         cf.Status = CachedFileStatus.Problem;
-                        ServerState.Metadata.UpdateCachedFile(cf);
+                        ServerState.Metadata.UpdateFileStatus(cf);
                     }
                     return;
                 }
@@ -520,7 +520,7 @@ namespace elnoTo.Agents
                             bool flag_break = false;
                             lock (this)
                             {
-                                List<Conversion> existing_items = ServerState.Authentication.GetConversions();
+                                List<Conversion> existing_items = ServerState.Authentication.GetAllConversions();
                                 foreach (Conversion ct in existing_items)
                                 {
                                     if ((ct.Source == c.Source && 
@@ -539,7 +539,7 @@ namespace elnoTo.Agents
                                 continue;
                         }
 
-                        ServerState.Authentication.AddConversion(c);
+                        ServerState.Authentication.InsertConversion(c);
                     }
                 }
             }
@@ -549,15 +549,15 @@ namespace elnoTo.Agents
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(15676) + ex.ToString());
                 if (cf != null)
                 {
-                    ServerState.Metadata.DeleteCachedFile(cf.Filename);
+                    ServerState.Metadata.RemoveFromIndex(cf.Filename);
                 }
             }
             finally
             {
-                ActionProgress.Maximum = 0;
-                ActionProgress.Progress = 0;
-                ActionProgress.Data = "";
-                OnActionProgressUpdate();
+                Status.Maximum = 0;
+                Status.Progress = 0;
+                Status.Data = "";
+                OnStatusChanged();
             }
         }
 

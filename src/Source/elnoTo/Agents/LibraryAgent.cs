@@ -37,9 +37,9 @@ namespace elnoTo.Agents
 			Name = "Library Agent";
 			Description = EmbeddedResourceLoader.GetCachedString(20876);
 
-			SupportedHosts.Add(typeof(ITunesAgent));
-			DependancyState = StartupStage.Slave;
-			Priority = AgentKind.Highest;
+			DependentAgents.Add(typeof(ITunesAgent));
+			Stage = StartupStage.Slave;
+			Priority = AgentPriority.Highest;
 
 			timerReload.Interval = 1000; //1 second
 			timerReload.Elapsed += new ElapsedEventHandler(timerReload_Elapsed);
@@ -317,7 +317,7 @@ namespace elnoTo.Agents
                                 {
                                     Dictionary<ulong, CachedFile> files = Playlists[playlistId];
                                     CachedFile file = new CachedFile();
-                                    ITunesMapper.FillCachedFile(track, file, CachedFileDetailLevel.Basic);
+                                    ITunesMapper.FetchFieldsForTrack(track, file, CachedFileDetailLevel.Basic);
                                     file.PersistentID = ITunesMapper.GetPersistentId(ITunesManager.ITunesApp, track);
                                     lock (files)
                                     {
@@ -364,7 +364,7 @@ namespace elnoTo.Agents
             if (track != null)
             {
                 file.PersistentID = ITunesMapper.GetPersistentId(ITunesManager.ITunesApp, track);
-                ITunesMapper.FillCachedFile(track, file, level);
+                ITunesMapper.FetchFieldsForTrack(track, file, level);
             }
             if (!files.ContainsKey(file.PersistentID))
             {
@@ -400,7 +400,7 @@ namespace elnoTo.Agents
                         if (e.ToString().Contains("80040154"))
                         {
                             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(18052));
-                            ComRecovery.SafeRetryRelease(true);
+                            ComRecovery.Recover(true);
                             System.Threading.Thread.Sleep(2000);
                             retry = true;
                         }
@@ -411,7 +411,7 @@ namespace elnoTo.Agents
                         }
                     }
                 }
-                if (track != null)
+                if (track != null && System.Runtime.InteropServices.Marshal.IsComObject(track))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(track);
             }
 
@@ -429,7 +429,7 @@ namespace elnoTo.Agents
             elnoTo.Common.Playlist plMeta = new elnoTo.Common.Playlist();
             plMeta.Name = playlist.Name;
             plMeta.PlaylistId = playlist.playlistID;
-            plMeta.Kind = playlist.Kind;
+            plMeta.Kind = (PlaylistKind)playlist.Kind;
             if (playlist is IITUserPlaylist)
             {
                 IITUserPlaylist userPlaylist = (IITUserPlaylist)playlist;
@@ -1229,7 +1229,7 @@ namespace elnoTo.Agents
                         if (e.ToString().Contains("80040154"))
                         {
                             Logger.LogVerbose("WARNING [elnoTo], Rescanning iTunes Library COMException thrown looks like we got a class not registered error, this might indicate iTunes was just being initialized");
-                            ComRecovery.SafeRetryRelease(true);
+                            ComRecovery.Recover(true);
                             System.Threading.Thread.Sleep(2000);
                         }
                     }

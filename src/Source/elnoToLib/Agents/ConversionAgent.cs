@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Drawing;
 using System.Linq;
-using elnoTo.Common.Ecommerce;
 using System.ComponentModel;
 
 namespace elnoTo.Agents
@@ -22,9 +21,9 @@ namespace elnoTo.Agents
 			Name = EmbeddedResourceLoader.GetCachedString(9897);
 			Description = EmbeddedResourceLoader.GetCachedString(9925);
 			Stage = StartupStage.Late;
-			MaxExecutionTime = new TimeSpan(0, 0, 5);
-			Dependencies.Add(typeof(ActivationMonitorAgent));
-			Kind = AgentKind.Automatic;
+			PollInterval = new TimeSpan(0, 0, 5);
+			DependentAgents.Add(typeof(ActivationMonitorAgent));
+			Categories = AgentKind.Automatic;
 			Status.ProgressType = AgentStatus.ProgressTypes.Percent;
 			Status.DisplayOrder = 4;
 		}
@@ -98,16 +97,16 @@ namespace elnoTo.Agents
 		public void RecoverStaleConversions()
 		{
 			//Clear queued items that have missing sources
-			List<CachedFile> existingcf = ServerState.Metadata.GetExistingCachedFilesList(CachedFileStatus.In);
+			List<CachedFile> existingcf = ServerState.Metadata.GetAllByStatus(CachedFileStatus.In);
 			List<string> removed = new List<string>();
 			foreach (CachedFile cf in existingcf)
 			{
 				cf.Status = CachedFileStatus.Error;
-				ServerState.Metadata.TransitionConversionCachedFileStatus(cf);
+				ServerState.Metadata.UpdateFileStatus(cf);
 				removed.Add(cf.Filename);
 			}
 
-			List<Conversion> clist = ServerState.Authentication.GetQueuedConversions();
+			List<Conversion> clist = ServerState.Authentication.GetAllConversions();
 
 			foreach (Conversion c in clist)
 			{
@@ -123,13 +122,13 @@ namespace elnoTo.Agents
 					continue;
 
 				c.Status = Conversion.Statuses.Softfail;
-				ServerState.Authentication.UpdatedConversion(c);
+				ServerState.Authentication.UpdateConversion(c);
 			}
 		}
 
 		protected override bool PerformTask()
 		{
-			Conversion c = ServerState.Authentication.GetNextConversion(Conversion.Statuses.Queued);
+			Conversion c = ServerState.Authentication.GetFirstConversionByStatus(Conversion.Statuses.Queued);
 
 			if (c == null)
 				return(false);
@@ -163,10 +162,10 @@ namespace elnoTo.Agents
 			activeConversion = c;
 			c.Status = Conversion.Statuses.Started;
 			c.StartTime = DateTime.Now;
-			ServerState.Authentication.UpdatedConversion(c);
+			ServerState.Authentication.UpdateConversion(c);
 			CancelRequested = false;
 
-			WatchFolder f = ServerState.Playback.GetWatchFolderFromWatchWithFolderSettings(c.Source, true);
+			WatchFolder f = ServerState.Playback.GetWatchFolderByPath(c.Source, true);
 			if (f == null)
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9601));
 
@@ -178,7 +177,7 @@ namespace elnoTo.Agents
 
 			Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9530) + c.Source + EmbeddedResourceLoader.GetCachedString(14725) + c.Destination + EmbeddedResourceLoader.GetCachedString(2622));
 			ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(9553), MessageSeverity.Standard, MessageType.Conversion));
-			CachedFile cf = ServerState.Metadata.GetCachedFile(c.Source, CachedFileDetailLevel.Basic);
+			CachedFile cf = ServerState.Metadata.GetFileByPath(c.Source, CachedFileDetailLevel.Basic);
 
 			this.Status.Maximum = 100;
 			this.Status.Progress = 0;
@@ -235,7 +234,7 @@ namespace elnoTo.Agents
 								if (sections[i] == EmbeddedResourceLoader.GetCachedString(9424))
 								{
 									c.Progress = (int)Convert.ToDouble(sections[i - 1]);
-									ServerState.Authentication.UpdatedConversion(c);
+									ServerState.Authentication.UpdateConversion(c);
 
 									this.Status.Maximum = 100;
 									this.Status.Progress = c.Progress;
@@ -293,13 +292,13 @@ namespace elnoTo.Agents
 
 					c.Status = Conversion.Statuses.Softfail;
 					c.EndTime = DateTime.Now;
-					ServerState.Authentication.UpdatedConversion(c);
+					ServerState.Authentication.UpdateConversion(c);
 
 					//Set the status of the source to error
 					if (cf != null)
 					{
 						cf.Status = CachedFileStatus.Error;
-						ServerState.Metadata.TransitionConversionCachedFileStatus(cf);
+						ServerState.Metadata.UpdateFileStatus(cf);
 					}
 
 					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -314,13 +313,13 @@ namespace elnoTo.Agents
 
 					c.Status = Conversion.Statuses.Softfail;
 					c.EndTime = DateTime.Now;
-					ServerState.Authentication.UpdatedConversion(c);
+					ServerState.Authentication.UpdateConversion(c);
 
 					//Set the status of the source to error
 					if (cf != null)
 					{
 						cf.Status = CachedFileStatus.Error;
-						ServerState.Metadata.TransitionConversionCachedFileStatus(cf);
+						ServerState.Metadata.UpdateFileStatus(cf);
 					}
 
 					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -337,13 +336,13 @@ namespace elnoTo.Agents
 
 						c.Status = Conversion.Statuses.Softfail;
 						c.EndTime = DateTime.Now;
-						ServerState.Authentication.UpdatedConversion(c);
+						ServerState.Authentication.UpdateConversion(c);
 
 						//Set the status of the source to error
 						if (cf != null)
 						{
 							cf.Status = CachedFileStatus.Error;
-							ServerState.Metadata.TransitionConversionCachedFileStatus(cf);
+							ServerState.Metadata.UpdateFileStatus(cf);
 						}
 
 						ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -359,7 +358,7 @@ namespace elnoTo.Agents
 						if (cf != null)
 						{
 							cf.Status = CachedFileStatus.Converted;
-							ServerState.Metadata.TransitionConversionCachedFileStatus(cf);
+							ServerState.Metadata.UpdateFileStatus(cf);
 						}
 
 						#endregion
@@ -371,13 +370,13 @@ namespace elnoTo.Agents
 
 						//Update Conversion to completed.
 						c.Status = Conversion.Statuses.Completed;
-						ServerState.Authentication.UpdatedConversion(c);
+						ServerState.Authentication.UpdateConversion(c);
 
 						QueueItem qi = new QueueItem();
 						qi.SecondaryType = QueueType.Conversion;
 						qi.PrimaryType = QueueType.Upload;
 						qi.Description = c.Destination;
-						ServerState.Scanner.Add(qi);
+						ServerState.Scanner.InsertItem(qi);
 
 
 						// check if its a disc conversion job, if so release the media
@@ -400,7 +399,7 @@ namespace elnoTo.Agents
 				c.Status = Conversion.Statuses.Softfail;
 				c.EndTime = DateTime.Now;
 				ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8279) + e.ToString(), MessageSeverity.Warning, MessageType.Conversion));
-				ServerState.Authentication.UpdatedConversion(c);
+				ServerState.Authentication.UpdateConversion(c);
 
 				ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
 
@@ -429,7 +428,7 @@ namespace elnoTo.Agents
 			}
 
 			c.Status = Conversion.Statuses.Postprocessing;
-			ServerState.Authentication.UpdatedConversion(c);
+			ServerState.Authentication.UpdateConversion(c);
 
 			string expanded = command.Replace(EmbeddedResourceLoader.GetCachedString(12221), EmbeddedResourceLoader.GetCachedString(12204) + c.Source + EmbeddedResourceLoader.GetCachedString(12204));
 			expanded = expanded.Replace(EmbeddedResourceLoader.GetCachedString(12194), EmbeddedResourceLoader.GetCachedString(12204) + c.Destination + EmbeddedResourceLoader.GetCachedString(12204));

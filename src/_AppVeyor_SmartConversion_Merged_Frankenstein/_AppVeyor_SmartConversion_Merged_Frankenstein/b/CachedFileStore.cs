@@ -222,7 +222,7 @@ namespace elnoTo
                                 folder.TracksSuccess = 0;
                             }
                             folder.RootWatchFolder = watchFolder.RootWatchFolder;
-                            folder.FolderType = ServerState.Playback.FindWatchFolder(subFolder) == null ? WatchFolderType.SubFolder : WatchFolderType.WatchFolder;
+                            folder.FolderType = ServerState.Playback.GetWatchFolderByPath(subFolder, false) == null ? WatchFolderType.SubFolder : WatchFolderType.WatchFolder;
                             folders.Add(folder);
                         }
                     }
@@ -317,7 +317,7 @@ namespace elnoTo
         {
             List<CachedFile> files = new List<CachedFile>();
             List<string> knownFiles = new List<string>();
-            WatchFolder rootFolder = ServerState.Playback.GetWatchFolderForPath(watchFolder.Folder);
+            WatchFolder rootFolder = ServerState.Playback.GetWatchFolder(watchFolder.Folder);
             if (rootFolder == null) return files;
             try
             {
@@ -463,7 +463,7 @@ namespace elnoTo
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(50195) + track.Location.ToLower());
                 CachedFile cachedFile = new CachedFile();
                 cachedFile.PersistentID = ITunesManager.GetPersistentIdFromObject<IITFileOrCDTrack>(track);
-                ITunesMapper.CopyTrackInfo(track, cachedFile, CachedFileDetailLevel.Minimal | CachedFileDetailLevel.ArtworkThumbnail);
+                ITunesMapper.FetchFieldsForTrack(track, cachedFile, CachedFileDetailLevel.Minimal | CachedFileDetailLevel.ArtworkThumbnail);
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(50195) + track.Location.ToLower() + EmbeddedResourceLoader.GetCachedString(50228));
                 lock (this)
                 {
@@ -683,7 +683,7 @@ namespace elnoTo
                             command.ExecuteNonQuery();
                         }
                         DeleteArtwork(filename);
-                        WatchFolder watchFolder = ServerState.Playback.GetWatchFolderForPath(filename);
+                        WatchFolder watchFolder = ServerState.Playback.GetWatchFolder(filename);
                         if (watchFolder != null)
                         {
                             if (cachedFile.Status == CachedFileStatus.Failure) watchFolder.TracksFailure -= 1;
@@ -729,7 +729,7 @@ namespace elnoTo
                 script = elnoTo.Properties.Resources.LocalizedText01;
                 this.ExecuteScript(script);
             }
-            if (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true)
+            if (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true && this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)))
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52697));
                 MigrateArtworkToFiles();
@@ -941,7 +941,7 @@ namespace elnoTo
                     bool fileExists = File.Exists(cachedFile.Filename);
                     if (fileExists == false)
                     {
-                        WatchFolder wf = ServerState.Playback.GetWatchFolderForPath(cachedFile.Filename);
+                        WatchFolder wf = ServerState.Playback.GetWatchFolder(cachedFile.Filename);
                         if (wf != null && !wf.SuppressAutoCleanUp)
                         {
                             ITunesManager.DeleteTrack(cachedFile);

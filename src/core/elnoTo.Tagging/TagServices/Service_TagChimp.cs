@@ -32,7 +32,7 @@ namespace elnoTo.Tagging
         {
             try
             {
-                XmlDocument xml = QueryTagChimp("moviesearch", "?iamkey=YOUR_TAGCHIMP_API_KEY&search=" + Uri.EscapeDataString(strSearch));
+                XmlDocument xml = QueryTagChimp("moviesearch", "?iamkey=" + Uri.EscapeDataString(Token) + "&search=" + Uri.EscapeDataString(strSearch));
                 return ParseXml(xml);
             }
             catch (Exception)
@@ -91,7 +91,7 @@ namespace elnoTo.Tagging
         {
             try
             {
-                var strThreadQuery = "?iamkey=YOUR_TAGCHIMP_API_KEY&seriesname=" + Uri.EscapeDataString(strShow) + "&season=" + Math.Max(seasonNumber, 0) + "&episode=" + Math.Max(episodeNumber, 0);
+                var strThreadQuery = "?iamkey=" + Uri.EscapeDataString(Token) + "&seriesname=" + Uri.EscapeDataString(strShow) + "&season=" + Math.Max(seasonNumber, 0) + "&episode=" + Math.Max(episodeNumber, 0);
                 XmlDocument xml = QueryTagChimp("tvsearch", strThreadQuery);
                 return ParseXml(xml);
             }

@@ -7,12 +7,12 @@ namespace elnoTo.Agents {
         #region Initialization
 
         protected override void InitProc() {
-            AgentName = "Library Watcher";
-            DisplayName = "Do Test One";
+            Name = "Library Watcher";
+            Description = "Do Test One";
             Stage = StartupStage.Extended;
-            ProcessingQueueType = QueueType.Sequential;
-            Dependencies.Add(typeof(ITunesAgent));
-            Kind = AgentKind.LibraryWatcher;
+            QueueName = QueueType.Sequential;
+            DependentAgents.Add(typeof(ITunesAgent));
+            Categories = AgentKind.LibraryWatcher;
         }
 
         public override bool IsLicensed {

@@ -17,12 +17,12 @@ namespace elnoTo.Agents {
         #region Initialization
 
         protected override void InitProc() {
-            AgentName = "WCF";
-            DisplayName = "Processing Engine Service Queue";
+            Name = "WCF";
+            Description = "Processing Engine Service Queue";
             Stage = StartupStage.Core;
-            Kind = AgentKind.Wcf;
+            Categories = AgentKind.Wcf;
 
-            DisplayInfo.DisplayOrder = 3;
+            Status.DisplayOrder = 3;
         }
 
         #endregion

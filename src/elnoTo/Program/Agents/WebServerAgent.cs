@@ -24,13 +24,13 @@ namespace elnoTo.Agents {
         #region Initialization
 
         protected override void InitProc() {
-            AgentName = "WebServer";
-            DisplayName = "Default Website - ASP.NET Handling";
+            Name = "WebServer";
+            Description = "Default Website - ASP.NET Handling";
             Stage = StartupStage.Core;
-            Dependencies.Add(typeof(ActivationMonitorAgent));
-            Kind = AgentKind.WebServer;
+            DependentAgents.Add(typeof(ActivationMonitorAgent));
+            Categories = AgentKind.WebServer;
 
-            DisplayInfo.DisplayOrder = 4;
+            Status.DisplayOrder = 4;
         }
         #endregion
 

@@ -30,9 +30,9 @@ namespace elnoTo
             return item;
         }
 
-        override public void Upgrade()
+        override public void UpgradeSchema()
         {
-            bool up = TableExists("SubscriptionGUID");
+            bool up = ExistsByColumn("SyncItems", "SubscriptionGUID");
             if (!up)
             {
                 Logger.LogVerbose("Upgrading Database to make SyncItems table compatible with this version.");
@@ -62,6 +62,26 @@ namespace elnoTo
                     si.PreviousFilename = CompletedDevicePIDList[si.SourcePersistentID].Destination;
                     retList.Add(si);
                 }
+            }
+            return retList;
+        }
+
+        /// <summary>
+        /// The items of the subscription in the database whose track is no longer in the supplied list.
+        /// </summary>
+        public List<SyncItem> GetRemovingSyncs(SyncSubscription s, List<SyncItem> items)
+        {
+            List<SyncItem> retList = new List<SyncItem>();
+            HashSet<ulong> wantedPIDList = new HashSet<ulong>();
+
+            foreach (SyncItem si in items)
+            {
+                wantedPIDList.Add(si.SourcePersistentID);
+            }
+            foreach (SyncItem ss in GetItemsByStatusAndSubscription(SyncItemStatus.Everything, s.GUID))
+            {
+                if (ss.Status != SyncItemStatus.Removed && !wantedPIDList.Contains(ss.SourcePersistentID))
+                    retList.Add(ss);
             }
             return retList;
         }
@@ -127,7 +147,7 @@ namespace elnoTo
             try
             {
                 string strQuery = "SELECT * FROM SyncItems";
-                strQuery += (status != SyncItemStatus.Everything) ? " WHERE Status = @STATUS" : "";
+                strQuery += (status != SyncItemStatus.Everything) ? " WHERE Status = @STATUS" : " WHERE 1=1";
 
                 if (subscription != "")
                 {
@@ -271,8 +291,9 @@ namespace elnoTo
             try
             {
                 using (SqlCeCommand cmd = new SqlCeCommand("UPDATE SyncItems SET Status = @S" +
-                    ((newStatus != SyncItemStatus.Everything) ? " WHERE Status = @STATUS" : "") + ((sub != "") ? " AND SubscriptionGUID = @SUB" : ""), Connection))
+                    ((newStatus != SyncItemStatus.Everything) ? " WHERE Status = @STATUS" : " WHERE 1=1") + ((sub != "") ? " AND SubscriptionGUID = @SUB" : ""), Connection))
                 {
+                    cmd.Parameters.Add("@S", SyncItemStatus.Removed);
                     if (newStatus != SyncItemStatus.Everything) cmd.Parameters.Add("@STATUS", newStatus);
                     if (sub != "") cmd.Parameters.Add("@SUB", sub);
                     cmd.ExecuteNonQuery();

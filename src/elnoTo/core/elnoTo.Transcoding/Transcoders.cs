@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using elnoTo.Common.Plugins.Transcoding;
 using elnoTo.Common.Plugins;
 using elnoTo.Common.Transcoding;
 using System.IO;
@@ -71,7 +70,7 @@ namespace elnoTo.Transcoding
                 Logger.LogVerbose("[CachedTrackTranscoder] Converted track=" + track);
                 var cachedFile = elnoToApplication.GetCachedFileDetails(track, CachedFileDetailLevel.Minimal);
                 string srcFilename = cachedFile.Filename;
-                var newTranscode = base.TranscodeStream(0, srcFilename, null);
+                var newTranscode = base.OnTranscodeStream(0, srcFilename, null);
                 newTranscode.Context = track;
                 newTranscode.TranscodedMimeType = destMimeType;
                 return newTranscode;

@@ -211,7 +211,7 @@ namespace elnoTo
     /// <summary>
     /// Service
     /// </summary>
-    internal class HomeServerService: System.ServiceProcess.ServiceBase
+    internal class ElnoToService: System.ServiceProcess.ServiceBase
     {
         /// <summary>
         /// Required designer variable.
@@ -220,7 +220,7 @@ namespace elnoTo
 
         System.Threading.Thread st = null;
 
-        public HomeServerService()
+        public ElnoToService()
         {
             InitializeComponent();
         }
@@ -274,7 +274,7 @@ namespace elnoTo
             {
                 #region Normal Invocation
                 System.ServiceProcess.ServiceBase[] ServicesToRun;
-                ServicesToRun = new System.ServiceProcess.ServiceBase[] { new HomeServerService() };
+                ServicesToRun = new System.ServiceProcess.ServiceBase[] { new ElnoToService() };
                 Run(ServicesToRun);
                 return (int)Common.ExitCode.OK;
                 #endregion

@@ -3,11 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using DirectShowLib;
 using elnoTo.Common;
 using elnoTo.Common.Plugins;
 using elnoTo.Common.Transcoding;
-using elnoTo.Common.Install.Checks;
+using static elnoTo.Common.Install.Checks;
 
 namespace elnoTo.Transcoding
 {

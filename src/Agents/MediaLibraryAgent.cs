@@ -1,0 +1,54 @@
+using System;
+using elnoTo.Common;
+
+namespace elnoTo.Agents
+{
+    /// <summary>
+    /// Restores the media library from an iTunes library XML file: works off the RestoreiTunesLibrary queue that WCF
+    /// ImportiTunesXMLLibrary fills with "xmlPath,forceUpdate" (after ServerState.Cache has checked the file), reads
+    /// the library (LibraryImporter.LoadLibrary), writes the track data (play counts, ratings) back to the library
+    /// (WriteLibraryReport, which overwrites when forced) and restores the playlists (SyncPlaylists).
+    /// </summary>
+    class MediaLibraryAgent : AgentBase
+    {
+        #region AgentBase implementation
+
+        protected override void InitProc()
+        {
+            Name = "Media Library";
+            Description = "Restores the library from an iTunes library XML file";
+            Stage = StartupStage.Queue;
+            QueueName = QueueType.RestoreiTunesLibrary;
+            DependentAgents.Add(typeof(ITunesAgent));
+            DependentAgents.Add(typeof(ITunesLibraryAgent));
+            Categories = AgentKind.MediaDatabase;
+            Status.ProgressType = AgentStatus.ProgressTypes.Indefinate;
+        }
+
+        protected override void OnQueueItem(QueueItem item)
+        {
+            string[] parts = item.Description.Split(',');
+            string xmlFile = parts[0];
+            bool forceUpdate = parts.Length > 1 && Convert.ToBoolean(parts[1]);
+
+            Logger.LogVerbose("Restoring the library from " + xmlFile + (forceUpdate ? " (forced)" : ""));
+            Status.Data = xmlFile;
+            OnStatusChanged();
+            try
+            {
+                ServerState.Cache.LoadLibrary(xmlFile);
+                ServerState.Cache.WriteLibraryReport(forceUpdate);
+                ServerState.Cache.SyncPlaylists();
+            }
+            finally
+            {
+                ServerState.Cache.Reset();
+                Status.Data = "";
+                OnStatusChanged();
+            }
+            Logger.LogVerbose("Library restore from " + xmlFile + " done");
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for the interfaces of Windows' UPnP NAT COM library (NATUPNPLib, hnetcfg.dll) that NATControl uses:
+// the NAT object, its static port mapping collection and one mapping.
+using System.Collections;
+
+namespace NATUPNPLib
+{
+    public interface UPnPNAT
+    {
+        /// <summary>The gateway's event source, or null when no UPnP Internet gateway answers on the network.</summary>
+        INATEventManager NATEventManager { get; }
+
+        /// <summary>The gateway's static port mappings, or null when no UPnP Internet gateway answers.</summary>
+        IStaticPortMappingCollection StaticPortMappingCollection { get; }
+    }
+
+    public interface INATEventManager
+    {
+    }
+
+    public interface IStaticPortMappingCollection : IEnumerable
+    {
+        int Count { get; }
+
+        IStaticPortMapping Add(int lExternalPort, string bstrProtocol, int lInternalPort, string bstrInternalClient, bool bEnabled, string bstrDescription);
+
+        void Remove(int lExternalPort, string bstrProtocol);
+    }
+
+    public interface IStaticPortMapping
+    {
+        string ExternalIPAddress { get; }
+        int ExternalPort { get; }
+        int InternalPort { get; }
+        string Protocol { get; }
+        string InternalClient { get; }
+        bool Enabled { get; }
+        string Description { get; }
+    }
+}
