@@ -5,23 +5,29 @@ using Xunit;
 
 namespace elnoTo.Tests
 {
-    [Collection("DataFolder")]
+    [Collection("Program")]
     public class CommonCoreTests
     {
+        private readonly ProgramFixture program;
+
+        public CommonCoreTests(ProgramFixture program)
+        {
+            this.program = program;
+        }
+
         [Fact]
         public void SettingsAreWrittenToSettingsXmlAndReadBack()
         {
-            string folder = DataFolder.UseNew();
             var settings = new SettingsStore();
             Assert.Equal("", settings.GetParameter(ParameterNames.ServerName));
-            Assert.Equal(0, settings.GetIntParameter(ParameterNames.NetTcpServicePort));
+            Assert.Equal("0", settings.GetParameter(ParameterNames.AirPortActivationFlags));
             Assert.False(settings.GetBoolParameter(ParameterNames.NewVersionCheck));
 
             settings.SetParameter(ParameterNames.NetTcpServicePort, "8123");
             settings.SetParameter(ParameterNames.NewVersionCheck, "True");
             settings.SetParameter("PlugInSettings_1", "<a/>");
 
-            Assert.True(File.Exists(Path.Combine(folder, "settings.xml")));
+            Assert.True(File.Exists(Path.Combine(program.DataFolder, "settings.xml")));
             var reread = new SettingsStore();
             Assert.Equal(8123, reread.GetIntParameter(ParameterNames.NetTcpServicePort));
             Assert.True(reread.GetBoolParameter(ParameterNames.NewVersionCheck));
@@ -32,7 +38,6 @@ namespace elnoTo.Tests
         [Fact]
         public void UpdateMessageReplacesTheMessageWithTheSameTitle()
         {
-            DataFolder.UseNew();
             var log = new LibraryIndex();
             log.AddMessage(new Message("Restart", "first", MessageSeverity.Information, MessageType.Agent));
             log.AddMessage(new Message("Other", "kept", MessageSeverity.Warning, MessageType.General));
@@ -45,11 +50,12 @@ namespace elnoTo.Tests
         [Fact]
         public void TheLogRollsOverWhenItPassesItsSize()
         {
-            string folder = DataFolder.UseNew();
+            string name = "roll" + System.Guid.NewGuid().ToString("N");
+            string logFile = Logger.logFilename;
             int size = Logger.iMaxLogSizeMB;
-            Logger.logFilename = "log.txt";
             try
             {
+                Logger.logFilename = name + ".txt";
                 Logger.iMaxLogSizeMB = 0;
                 Logger.LogVerbose("first");
                 Logger.LogVerbose("second");
@@ -58,10 +64,13 @@ namespace elnoTo.Tests
             finally
             {
                 Logger.iMaxLogSizeMB = size;
+                Logger.logFilename = logFile;
             }
-            Assert.Contains("third", File.ReadAllText(Path.Combine(folder, "log.txt")));
-            Assert.Contains("second", File.ReadAllText(Path.Combine(folder, "log.1.txt")));
-            Assert.Contains("first", File.ReadAllText(Path.Combine(folder, "log.2.txt")));
+            // newest in name.txt, then name.1.txt, name.2.txt ... (other threads may log in between)
+            string[] files = { name + ".txt", name + ".1.txt", name + ".2.txt", name + ".3.txt", name + ".4.txt", name + ".5.txt" };
+            System.Func<string, int> age = word => System.Array.FindIndex(files, f =>
+                File.Exists(Path.Combine(program.DataFolder, f)) && File.ReadAllText(Path.Combine(program.DataFolder, f)).Contains(word));
+            Assert.True(age("third") >= 0 && age("third") < age("second") && age("second") < age("first"));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using elnoTo.Agents;
@@ -7,25 +8,20 @@ using Xunit;
 
 namespace elnoTo.Tests
 {
-    [Collection("DataFolder")]
+    [Collection("Program")]
     public class StartTests
     {
-        [Fact]
-        public void TheConsoleSwitchStartsTheStoresAndAgentsAnswersOverWcfAndStopsOnShutdown()
-        {
-            string folder = DataFolder.UseNew();
-            int exitCode = -1;
-            var main = new Thread(() => exitCode = ElnoToService.Main(new[] { "-console" })) { IsBackground = true };
-            main.Start();
-            DateTime giveUp = DateTime.Now.AddSeconds(90);
-            while (!(ServerState.IsWcfReady && ServerState.AgentHost != null) && !ServerState.IsShuttingDown && DateTime.Now < giveUp)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(ServerState.IsWcfReady, "the WCF host did not come up");
+        private readonly ProgramFixture program;
 
-            // the stores, in the data folder's database
-            Assert.True(File.Exists(Path.Combine(folder, "elnoTo.sdf")));
+        public StartTests(ProgramFixture program)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public void TheStartCreatesTheStoresStartsTheAgentsThatMayRunAndAnswersOverWcf()
+        {
+            Assert.True(File.Exists(Path.Combine(program.DataFolder, "elnoTo.sdf")));
             Assert.Equal(6, SqlCeDatabase.Instances.Count);
             Assert.NotNull(ServerState.Scanner);
             Assert.NotNull(ServerState.Metadata);
@@ -35,20 +31,49 @@ namespace elnoTo.Tests
             Assert.NotNull(ServerState.Authentication);
             Assert.NotNull(ServerState.Users);
 
-            // the agents: the licence watchdog runs, a gated agent stays off without a licence
+            // the licence watchdog runs; a gated agent stays off without a licence
             Assert.Equal(AgentStatus.AgentStates.Running, ServerState.AgentHost.GetAgent<ActivationMonitorAgent>().Status.State);
             Assert.Equal(AgentStatus.AgentStates.Loaded, ServerState.AgentHost.GetAgent<WebServerAgent>().Status.State);
 
-            // the WCF host answers on its net.tcp port
-            var connector = new WCFConnector();
-            int port = ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort;
-            Assert.True(connector.Connect(TimeSpan.FromSeconds(30), "net.tcp://localhost:" + port + "/elnoToSecure", false, "test"));
+            WCFConnector connector = program.Connect(false);
             Assert.True(connector.wcfClient.Ping(true));
             Assert.Equal(Environment.MachineName, connector.wcfClient.Status().ServerName);
+            connector.Close();
+        }
 
-            connector.wcfClient.Shutdown();
-            Assert.True(main.Join(TimeSpan.FromSeconds(60)), "Main did not return after Shutdown");
-            Assert.Equal(0, exitCode);
+        [Fact]
+        public void TheConsoleSwitchRunsUntilTheWcfShutdownOperationAndExitsWithZero()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -console")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["ELNOTO_DATA"] = folder;
+            using (Process process = Process.Start(start))
+            {
+                int port = 0;
+                string line;
+                while (port == 0 && (line = process.StandardOutput.ReadLine()) != null)
+                {
+                    int at = line.IndexOf("WCF host listening on net.tcp port ");
+                    if (at >= 0)
+                    {
+                        port = int.Parse(line.Substring(at + "WCF host listening on net.tcp port ".Length));
+                    }
+                }
+                Assert.NotEqual(0, port);
+                new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+
+                var connector = new WCFConnector();
+                Assert.True(connector.Connect(TimeSpan.FromSeconds(30), "net.tcp://localhost:" + port + "/elnoToSecure", false, "test"));
+                connector.wcfClient.Shutdown();
+
+                Assert.True(process.WaitForExit(60000), "the program did not stop on Shutdown");
+                Assert.Equal(0, process.ExitCode);
+            }
+            Assert.Contains("*** SHUT DOWN ***", File.ReadAllText(Path.Combine(folder, "ConsoleLog.txt")));
         }
     }
 }

@@ -98,7 +98,8 @@ namespace elnoTo.WCF
                     if (channel.State == CommunicationState.Opened)
                     {
                         ((IElnoTo)channel).Disconnect();
-                        channel.Close();
+                        // Mono's net.tcp session close waits for an answer that never comes: the session ended with Disconnect
+                        channel.Abort();
                     }
                     else
                     {

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Threading;
+using elnoTo.Common;
+using elnoTo.WCF;
+using Xunit;
+
+namespace elnoTo.Tests
+{
+    /// <summary>
+    /// The program, started once per test run the way the console switch starts it, in a new data folder.
+    /// Every test that touches the program's static state belongs to the collection "Program".
+    /// </summary>
+    public class ProgramFixture : IDisposable
+    {
+        public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
+        private readonly Thread main;
+
+        public ProgramFixture()
+        {
+            ConfigurationStatic.UserSpecificDirectory = DataFolder;
+            main = new Thread(() => ElnoToService.Main(new[] { "-console" })) { IsBackground = true };
+            main.Start();
+            DateTime giveUp = DateTime.Now.AddSeconds(90);
+            while (!ServerState.IsWcfReady && !ServerState.IsShuttingDown && DateTime.Now < giveUp)
+            {
+                Thread.Sleep(200);
+            }
+            if (!ServerState.IsWcfReady)
+            {
+                throw new InvalidOperationException("the program did not start: see " + DataFolder);
+            }
+        }
+
+        public int WcfPort
+        {
+            get { return ServerState.AgentHost.GetAgent<Agents.WcfHostAgent>().ListenPort; }
+        }
+
+        /// <summary>A net.tcp client of the program's WCF service.</summary>
+        internal WCFConnector Connect(bool receivesEvents)
+        {
+            var connector = new WCFConnector();
+            Assert.True(connector.Connect(TimeSpan.FromSeconds(30), "net.tcp://localhost:" + WcfPort + "/elnoToSecure", receivesEvents, "test"));
+            return connector;
+        }
+
+        public void Dispose()
+        {
+            ServerState.Shutdown(true);
+            main.Join(TimeSpan.FromSeconds(30));
+        }
+    }
+
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture>
+    {
+    }
+}
