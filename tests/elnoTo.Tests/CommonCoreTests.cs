@@ -72,5 +72,21 @@ namespace elnoTo.Tests
                 File.Exists(Path.Combine(program.DataFolder, f)) && File.ReadAllText(Path.Combine(program.DataFolder, f)).Contains(word));
             Assert.True(age("third") >= 0 && age("third") < age("second") && age("second") < age("first"));
         }
+
+        [Fact]
+        public void EveryStringIdTheBuildUsesHasAText()
+        {
+            string src = Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../../../src"));
+            string project = File.ReadAllText(Path.Combine(src, "elnoTo.csproj"));
+            var missing = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
+                .Where(f => !f.Contains("/obj/") && !project.Contains("Compile Remove=\"" + f.Substring(src.Length + 1) + "\""))
+                .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), @"GetCachedString\((\d+)\)").Cast<System.Text.RegularExpressions.Match>())
+                .Select(m => int.Parse(m.Groups[1].Value))
+                .Distinct()
+                .Where(id => { try { EmbeddedResourceLoader.GetCachedString(id); return false; } catch (System.Collections.Generic.KeyNotFoundException) { return true; } })
+                .ToList();
+            Assert.Empty(missing);
+        }
+}
     }
 }
