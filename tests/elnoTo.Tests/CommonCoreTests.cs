@@ -87,6 +87,5 @@ namespace elnoTo.Tests
                 .ToList();
             Assert.Empty(missing);
         }
-}
     }
 }
