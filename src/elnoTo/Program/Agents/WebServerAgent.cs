@@ -64,11 +64,11 @@ namespace elnoTo.Agents {
 
                     string[] prefixes;
                     if (HttpsListenPort > 0) {
-                        var prefArr = new string[] { "http://localhost:" + GeneralHTTPListenPort + "/", "https://localhost:" + HttpsListenPort + "/" };
+                        var prefArr = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "https://+:" + HttpsListenPort + "/" };
                         prefixes = prefArr;
                         Network.NATControl.AutomaticallySetPorts();
                     } else {
-                        var prefArr = new string[] { "http://localhost:" + GeneralHTTPListenPort + "/" };
+                        var prefArr = new string[] { "http://+:" + GeneralHTTPListenPort + "/" };
                         prefixes = prefArr;
                     }
 
