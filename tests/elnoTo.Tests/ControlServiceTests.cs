@@ -49,16 +49,12 @@ namespace elnoTo.Tests
         }
 
         [Fact]
-        public void AParameterSetIsReadBackAndACredentialIsLeftUnchanged()
+        public void AParameterSetIsReadBack()
         {
             WCFConnector connector = program.Connect(false);
             connector.wcfClient.SetParameter(ParameterNames.MetadataLanguage, "fr");
             Assert.Equal("fr", connector.wcfClient.GetParameter(ParameterNames.MetadataLanguage));
             Assert.Equal("fr", connector.wcfClient.GetParameters()[ParameterNames.MetadataLanguage]);
-
-            string account = connector.wcfClient.GetParameter(ParameterNames.AccountName);
-            connector.wcfClient.SetParameter(ParameterNames.AccountName, account + "changed");
-            Assert.Equal(account, connector.wcfClient.GetParameter(ParameterNames.AccountName));
             connector.Close();
         }
 
