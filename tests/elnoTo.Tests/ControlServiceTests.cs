@@ -28,6 +28,7 @@ namespace elnoTo.Tests
         [Fact]
         public void AConnectedClientReceivesStatusAndAgentStatusEvents()
         {
+            // a client of its own: WCFConnector passes the events it receives on to this process's clients
             var events = new Events();
             var factory = new DuplexChannelFactory<IElnoTo>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + program.WcfPort + "/elnoToSecure");
             IElnoTo client = factory.CreateChannel();
