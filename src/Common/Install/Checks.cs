@@ -40,7 +40,23 @@ namespace elnoTo.Common.Install
         /// <summary>Sets up the trial record when the program is installed (false) or removed (true).</summary>
         public static void InitialiseTrial(bool uninstall)
         {
-            throw new NotImplementedException("issue #12");
+            // only the date the trial began is kept: an upgrade keeps it, removing the program clears it
+            string trialFile = Path.Combine(ConfigurationStatic.UserSpecificDirectory, "trial");
+            if (uninstall)
+            {
+                if (File.Exists(trialFile))
+                {
+                    File.Delete(trialFile);
+                }
+                Logger.LogVerbose("Trial record cleared");
+                return;
+            }
+            if (!File.Exists(trialFile))
+            {
+                Directory.CreateDirectory(ConfigurationStatic.UserSpecificDirectory);
+                File.WriteAllText(trialFile, DateTime.Now.ToBinary().ToString());
+                Logger.LogVerbose("Trial record started " + DateTime.Now);
+            }
         }
 
         public static DirectoryInfo elnoToServiceInstallFolder
