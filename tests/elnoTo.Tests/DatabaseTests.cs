@@ -1,0 +1,179 @@
+using System;
+using System.Data.SqlServerCe;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using elnoTo.Common;
+using elnoTo.Common.Transcoding;
+using elnoTo.WCF;
+using Xunit;
+
+namespace elnoTo.Tests
+{
+    [Collection("Program")]
+    public class DatabaseTests
+    {
+        private readonly ProgramFixture program;
+
+        public DatabaseTests(ProgramFixture program)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public void AConversionTheConversionCodeInsertsIsListedAndGoneAfterClearConversion()
+        {
+            var conversion = new Conversion { Source = "/media/dvd", Title = 3, Destination = "/media/out.m4v", Status = Conversion.Statuses.Queued, StartTime = DateTime.Now };
+            ServerState.Authentication.InsertConversion(conversion);
+
+            WCFConnector connector = program.Connect(false);
+            Conversion listed = connector.wcfClient.GetConversions().Single(c => c.Guid == conversion.Guid);
+            Assert.Equal("/media/dvd", listed.Source);
+            Assert.Equal(3, listed.Title);
+            // the conversion agent's next job
+            Assert.Equal(Conversion.Statuses.Queued, ServerState.Authentication.GetFirstConversionByStatus(Conversion.Statuses.Queued).Status);
+
+            connector.wcfClient.ClearConversion(conversion.Guid);
+            Assert.DoesNotContain(connector.wcfClient.GetConversions(), c => c.Guid == conversion.Guid);
+            connector.Close();
+        }
+
+        [Fact]
+        public void SyncSubscriptionsAndTheirItemsAreKeptResetAndDeleted()
+        {
+            var subscription = new SyncSubscription
+            {
+                GUID = Guid.NewGuid().ToString(), ServerGUID = "server", Destination = "/music", Description = "all music", WatchFolderLocation = "",
+                LastSynchronisation = new DateTime(2020, 1, 2), LastSynchronisationAttempt = new DateTime(2020, 1, 3)
+            };
+            WCFConnector connector = program.Connect(false);
+            connector.wcfClient.AddSyncSubscription(subscription);
+            ServerState.Sync.InsertItem(new SyncItem { ServerGUID = "server", SubscriptionGUID = subscription.GUID, Name = "a track", Destination = "/music/a.m4a", SourcePersistentID = 77, Enqueued = DateTime.Now, Status = SyncItemStatus.Queued });
+            Assert.Equal(SyncItemStatus.Queued, connector.wcfClient.GetSyncItems().Single(i => i.SubscriptionGUID == subscription.GUID).Status);
+
+            subscription.Description = "some music";
+            subscription.LastSynchronisationAttempt = new DateTime(2021, 5, 6);
+            connector.wcfClient.UpdateSyncSubscription(subscription);
+            ServerState.Backup.LoadSubscriptions();
+            SyncSubscription stored = connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == subscription.GUID);
+            Assert.Equal("some music", stored.Description);
+            Assert.Equal(new DateTime(2020, 1, 2), stored.LastSynchronisation);
+            Assert.Equal(new DateTime(2021, 5, 6), stored.LastSynchronisationAttempt);
+
+            // a reset marks the subscription's items removed and forgets when it last synchronised
+            connector.wcfClient.ResetSyncSubscription(subscription.GUID);
+            Assert.Equal(SyncItemStatus.Removed, connector.wcfClient.GetSyncItems().Single(i => i.SubscriptionGUID == subscription.GUID).Status);
+            ServerState.Backup.LoadSubscriptions();
+            Assert.True(connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == subscription.GUID).LastSynchronisation < new DateTime(1800, 1, 1));
+
+            connector.wcfClient.DeleteSyncSubscription(subscription);
+            ServerState.Backup.LoadSubscriptions();
+            Assert.DoesNotContain(connector.wcfClient.GetSyncSubscriptions(), s => s.GUID == subscription.GUID);
+            connector.Close();
+        }
+
+        [Fact]
+        public void DeviceProfilesAreSeededAddedUpdatedAndDeleted()
+        {
+            WCFConnector connector = program.Connect(false);
+            int seeded = connector.wcfClient.GetDeviceProfiles().Count;
+            Assert.True(seeded >= 6);
+
+            var profile = new DeviceProfile { Guid = Guid.NewGuid().ToString(), Description = "a phone", MatchUserAgent = "Phone", TranscodeGroup = "Mobile", Priority = 4, Active = true };
+            connector.wcfClient.AddDeviceProfile(profile);
+            Assert.Equal("Phone", connector.wcfClient.GetDeviceProfiles().Single(p => p.Guid == profile.Guid).MatchUserAgent);
+
+            profile.Description = "a tablet";
+            profile.Active = false;
+            connector.wcfClient.UpdateDeviceProfile(profile);
+            DeviceProfile updated = connector.wcfClient.GetDeviceProfiles().Single(p => p.Guid == profile.Guid);
+            Assert.Equal("a tablet", updated.Description);
+            Assert.False(updated.Active);
+
+            connector.wcfClient.DeleteDeviceProfile(profile.Guid);
+            Assert.Equal(seeded, connector.wcfClient.GetDeviceProfiles().Count);
+            connector.Close();
+        }
+
+        [Fact]
+        public void AFileAddedToTheCacheIsListedByStatusAndGoneAfterCacheRemove()
+        {
+            string file = Path.Combine(program.DataFolder, "cached " + Guid.NewGuid().ToString("N") + ".m4v");
+            File.WriteAllText(file, "video");
+            ServerState.Metadata.AddFile(file);
+
+            WCFConnector connector = program.Connect(false);
+            Assert.Contains(connector.wcfClient.GetCachedFileMatchingStatus(CachedFileStatus.Pending, 100, false), f => f.Filename == file);
+            Assert.Equal(CachedFileStatus.Pending, ServerState.Metadata.GetFileByPath(file.ToUpper(), CachedFileDetailLevel.Basic).Status);
+
+            connector.wcfClient.CacheRemove(file);
+            Assert.DoesNotContain(connector.wcfClient.GetCachedFileMatchingStatus(CachedFileStatus.Pending, 100, false), f => f.Filename == file);
+            connector.Close();
+        }
+
+        [Fact]
+        public void AQueuedItemIsQueuedOnceAndHandedOutOnce()
+        {
+            string path = "/media/" + Guid.NewGuid().ToString("N") + ".m4v";
+            ServerState.Scanner.ClearQueue(QueueType.Upload);
+            ServerState.Scanner.AddItemIfMissing(QueueType.Upload, path, true);
+            ServerState.Scanner.AddItemIfMissing(QueueType.Upload, path, true);
+            Assert.Equal(1, ServerState.Scanner.CountItems(QueueType.Upload));
+
+            QueueItem item = ServerState.Scanner.GetNextItem(QueueType.Upload, false);
+            Assert.Equal(path, item.Description);
+            Assert.Null(ServerState.Scanner.GetNextItem(QueueType.Upload, false));
+            ServerState.Scanner.UpdateStatus(item, QueueItem.QueueItemStatus.Complete);
+            ServerState.Scanner.ClearQueue(QueueType.Upload);
+        }
+
+        private static int RepairSwitch(string file, out string output)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -repairdb \"" + file + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["ELNOTO_DATA"] = Path.GetDirectoryName(file);
+            using (Process process = Process.Start(start))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void TheRepairSwitchRepairsACopyOfTheDatabaseAndFailsOnAFileThatIsNotOne()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string copy = Path.Combine(folder, "copy.sdf");
+            File.Copy(Path.Combine(program.DataFolder, "elnoTo.sdf"), copy);
+
+            string output;
+            Assert.Equal(0, RepairSwitch(copy, out output));
+            Assert.Contains("Success", output);
+            // read on a thread of its own: a WCF client closed on the test thread leaves Mono's ambient transaction unusable there
+            int profiles = 0;
+            var read = new Thread(() =>
+            {
+                using (var connection = new SqlCeConnection("Data Source=" + copy))
+                using (var command = new SqlCeCommand("SELECT COUNT(*) FROM TranscodeProfile", connection))
+                {
+                    connection.Open();
+                    profiles = Convert.ToInt32(command.ExecuteScalar());
+                }
+            });
+            read.Start();
+            read.Join();
+            Assert.True(profiles >= 6);
+
+            string notADatabase = Path.Combine(folder, "notes.sdf");
+            File.WriteAllText(notADatabase, "not a database, only some notes that are long enough to fill a page header.");
+            Assert.Equal(1, RepairSwitch(notADatabase, out output));
+            Assert.Contains("Failure", output);
+        }
+    }
+}
