@@ -155,20 +155,36 @@ namespace elnoTo.Tests
             string output;
             Assert.Equal(0, RepairSwitch(copy, out output));
             Assert.Contains("Success", output);
-            // read on a thread of its own: a WCF client closed on the test thread leaves Mono's ambient transaction unusable there
-            int profiles = 0;
+            // every store's table, made by the start, still reads after the repair (on a thread of its own: a WCF client
+            // closed on the test thread leaves Mono's ambient transaction unusable there, and SQLite's Open asks for it)
+            string[] tables = { "Conversions", "SyncItems", "SyncSubscriptions", "CachedFiles", "Queue", "TranscodeProfile" };
+            int[] rows = new int[tables.Length];
+            Exception failure = null;
             var read = new Thread(() =>
             {
-                using (var connection = new SqlCeConnection("Data Source=" + copy))
-                using (var command = new SqlCeCommand("SELECT COUNT(*) FROM TranscodeProfile", connection))
+                try
                 {
-                    connection.Open();
-                    profiles = Convert.ToInt32(command.ExecuteScalar());
+                    using (var connection = new SqlCeConnection("Data Source=" + copy))
+                    {
+                        connection.Open();
+                        for (int i = 0; i < tables.Length; i++)
+                        {
+                            using (var command = new SqlCeCommand("SELECT COUNT(*) FROM " + tables[i], connection))
+                            {
+                                rows[i] = Convert.ToInt32(command.ExecuteScalar());
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    failure = e;
                 }
             });
             read.Start();
             read.Join();
-            Assert.True(profiles >= 6);
+            Assert.Null(failure);
+            Assert.True(rows[5] >= 6);
 
             string notADatabase = Path.Combine(folder, "notes.sdf");
             File.WriteAllText(notADatabase, "not a database, only some notes that are long enough to fill a page header.");
