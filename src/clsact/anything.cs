@@ -61,7 +61,7 @@ namespace elnoTo.Network
 
             //Compute a unique mapping name from the device id
             string UUID = ServerState.Config.GetParameter(ParameterNames.DeviceID).Replace("-", "").Replace(":", "");
-            string thisName = "iHSPort" + UUID.Substring(UUID.Length - 6);
+            string thisName = "iHSPort" + UUID.Substring(Math.Max(0, UUID.Length - 6));
 
             if (Mappings != null)
             {

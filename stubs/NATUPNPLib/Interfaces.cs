@@ -6,10 +6,10 @@ namespace NATUPNPLib
 {
     public interface UPnPNAT
     {
-        /// <summary>The gateway's event source, or null when no UPnP Internet gateway answers on the network.</summary>
+        /// <summary>The gateway's event source.</summary>
         INATEventManager NATEventManager { get; }
 
-        /// <summary>The gateway's static port mappings, or null when no UPnP Internet gateway answers.</summary>
+        /// <summary>The gateway's static port mappings.</summary>
         IStaticPortMappingCollection StaticPortMappingCollection { get; }
     }
 

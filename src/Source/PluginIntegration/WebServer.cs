@@ -221,6 +221,7 @@ namespace elnoTo.Web
 				RegisterUserAgentForIPAddress(context.Request.RemoteEndPoint.Address.ToString(), userAgent);
 
 			string request = context.Request.RawUrl;
+			context.Response.StatusCode = 404;
 
 			switch (context.Request.HttpMethod.ToUpper())
 			{
@@ -534,7 +535,14 @@ namespace elnoTo.Web
 
         private void HandleContext(object listenerContext)
         {
-            DoRequest(listenerContext);
+            try
+            {
+                DoRequest(listenerContext);
+            }
+            finally
+            {
+                ((HttpListenerContext) listenerContext).Response.Close();
+            }
         }
 
 

@@ -336,6 +336,7 @@ namespace elnoTo.Transcoding
             {
                deviceProfiles = deviceProfiles.OrderBy(it => it.Priority).ToList();
                deviceProfiles.Reverse();
+            }
                var devicesFound = ServerState.AgentHost.GetAgent<DlnaRendererAgent>().KnownRenderers;
                // first check device profiles
                foreach (var bestDevice in deviceProfiles)
@@ -430,7 +431,6 @@ namespace elnoTo.Transcoding
                      }                  
                   }
                }
-            }
             List<TranscodeMap> filteredMapsFound = null;
             if(doNotLogDueToPeek)
                filteredMapsFound = mapsFound.OrderBy(it => it.ExternalPriority).Reverse().ToList();
@@ -487,8 +487,8 @@ namespace elnoTo.Transcoding
                      XmlSerializer xs = new XmlSerializer(typeof(TranscodeMapConfig));
                      tmpConfig = (TranscodeMapConfig)xs.Deserialize(xmlReader);
                   }
-                  SetAvailability(tmpConfig);
                   ApplyTemplates(tmpConfig);
+                  SetAvailability(tmpConfig);
                   lock (mapCache)
                   {
                      mapCache.Clear();

@@ -51,7 +51,12 @@ namespace elnoTo.Agents {
                 GeneralHTTPListenPort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.WebVersionServicePort));
                 HttpsListenPort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.WebVersionServiceSecurePort));
 
-                X509Certificate2 cert = Security.CertificateHelper.FindServerCertificate();
+                X509Certificate2 cert = null;
+                try {
+                    cert = Security.CertificateHelper.FindServerCertificate();
+                } catch (Exception ex) {
+                    Logger.LogVerbose("Could not open the certificate store: " + ex.Message);
+                }
                 if (cert == null) {
                     Logger.LogVerbose("Security root certificate not found - falling back on http protocol");
                     HttpsListenPort = 0;
