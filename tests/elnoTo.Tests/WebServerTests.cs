@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -11,6 +12,7 @@ using elnoTo.Agents;
 using elnoTo.Common;
 using elnoTo.Network;
 using elnoTo.WCF;
+using iTunesLib;
 using Xunit;
 
 namespace elnoTo.Tests
@@ -85,11 +87,81 @@ namespace elnoTo.Tests
             }
         }
 
+        /// <summary>A real audio file added to the stand-in iTunes (started as ITunesAgent starts it when it is not yet running).</summary>
+        private ulong AddTrackToITunes()
+        {
+            string folder = Path.Combine(program.DataFolder, "media");
+            Directory.CreateDirectory(folder);
+            if (ITunesManager.ITunesApp == null)
+            {
+                iTunesAppClass.LibraryFolder = Path.Combine(folder, "iTunes");
+                ServerState.Config.SetParameter(ParameterNames.iTunesInstallLocation, Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/iTunesLib/bin/Debug/net48/iTunes")));
+                MethodInfo performTask = typeof(ITunesAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (int i = 0; i < 10 && ITunesManager.ITunesApp == null; i++)
+                {
+                    performTask.Invoke(ServerState.AgentHost.GetAgent<ITunesAgent>(), null);
+                }
+            }
+            string file = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".mp3");
+            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i sine=frequency=440:duration=5 -y \"" + file + "\"") { UseShellExecute = false });
+            ffmpeg.WaitForExit();
+            IITTrack track = ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file).Tracks[1];
+            return ITunesMapper.GetPersistentId(ITunesManager.ITunesApp, track);
+        }
+
         [Fact]
-        public void APutOfAJpegSetsTheArtworkOfATrack()
+        public void APutOfAJpegSetsTheArtworkOfATrackThatGetCachedFileArtworkReturns()
         {
             int port = StartWebServer();
-            Assert.Equal(ITunesStatus.Running, ServerState.ServerStatus.iTunesStatus);
+            ulong track = AddTrackToITunes();
+            byte[] jpeg;
+            using (var picture = new Bitmap(40, 30))
+            using (var stream = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(picture))
+                    g.Clear(Color.Red);
+                picture.Save(stream, ImageFormat.Jpeg);
+                jpeg = stream.ToArray();
+            }
+            byte[] head = Encoding.ASCII.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"album\"; filename=\"" + (long)track + "\"\r\nContent-Type: image/jpeg\r\n\r\n");
+            byte[] tail = Encoding.ASCII.GetBytes("\r\n--XyZ--\r\n");
+
+            using (HttpWebResponse response = Send("PUT", "http://localhost:" + port + "/SetCustomArtwork", "multipart/form-data; boundary=XyZ", head.Concat(jpeg).Concat(tail).ToArray()))
+            {
+                Assert.Equal(200, (int)response.StatusCode);
+            }
+
+            WCFConnector connector = program.Connect(false);
+            byte[] artwork = connector.wcfClient.GetCachedFileArtwork(track, false);
+            connector.Close();
+            using (Image image = Image.FromStream(new MemoryStream(artwork)))
+            {
+                Assert.Equal(40, image.Width);
+                Color middle = ((Bitmap)image).GetPixel(20, 15);
+                Assert.True(middle.R > 200 && middle.G < 50 && middle.B < 50);
+            }
+        }
+
+        [Fact]
+        public void TheRouterPortMappingOfThisServerIsSetAndReplacedOnTheNextStart()
+        {
+            ServerState.Config.SetParameter(ParameterNames.UPnPIsEnabled, "True");
+            ServerState.Config.SetParameter(ParameterNames.RTSPPort, "8554");
+            try
+            {
+                NATControl.AutomaticallySetPorts();
+                ServerState.Config.SetParameter(ParameterNames.PortNumber, "9554");
+                NATControl.AutomaticallySetPorts();
+
+                NATUPNPLib.IStaticPortMapping mapping = NATControl.Mappings.Cast<NATUPNPLib.IStaticPortMapping>().Single(m => m.Description.StartsWith("iHSPort"));
+                Assert.Equal(9554, mapping.ExternalPort);
+                Assert.Equal(8554, mapping.InternalPort);
+                Assert.Equal("TCP", mapping.Protocol);
+            }
+            finally
+            {
+                ServerState.Config.SetParameter(ParameterNames.UPnPIsEnabled, "");
+            }
         }
     }
 }
