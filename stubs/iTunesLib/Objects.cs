@@ -164,7 +164,7 @@ namespace iTunesLib
 
 		public void DownloadPodcastEpisode()
 		{
-			throw new NotImplementedException("issue #6");
+			library.DownloadEpisode(record);
 		}
 	}
 

@@ -173,17 +173,28 @@ namespace iTunesLib
 
 		public void UpdatePodcastFeeds()
 		{
-			throw new NotImplementedException("issue #6");
+			Library l = Running;
+			string[] feeds;
+			lock (l.Padlock)
+				feeds = l.Feeds.ToArray();
+			foreach (string feed in feeds)
+				SubscribeToPodcast(feed);
 		}
 
 		public void SubscribeToPodcast(string URL)
 		{
-			throw new NotImplementedException("issue #6");
+			Library l = Running;
+			System.Xml.Linq.XDocument feed = Library.DownloadFeed(URL);
+			lock (l.Padlock)
+				l.AddFeed(URL, feed);
 		}
 
+		/// <summary>Opens a stream: it is added to the library and played.</summary>
 		public void OpenURL(string URL)
 		{
-			throw new NotImplementedException("issue #6");
+			Library l = Running;
+			lock (l.Padlock)
+				l.Play(l.AddURL(URL, null), null);
 		}
 
 		public IITPlaylist CreatePlaylist(string playlistName)

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Reflection;
 using System.Threading;
 using elnoTo.Agents;
@@ -49,7 +52,7 @@ namespace elnoTo.Tests
             foreach (string[] track in new[] { new[] { "Blue Morning", "Ann" }, new[] { "Blue Evening", "Bob" }, new[] { "Red Noon", "Ann" } })
             {
                 string file = Path.Combine(Folder, track[0] + ".mp3");
-                var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i sine=frequency=440:duration=60 -metadata title=\"" + track[0] + "\" -metadata artist=" + track[1] + " -y \"" + file + "\"") { UseShellExecute = false });
+                var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i sine=frequency=440:duration=60 -metadata title=\"" + track[0] + "\" -metadata artist=" + track[1] + " -metadata album=Colours -y \"" + file + "\"") { UseShellExecute = false });
                 ffmpeg.WaitForExit();
                 Assert.Equal(0, ffmpeg.ExitCode);
                 ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
@@ -77,10 +80,12 @@ namespace elnoTo.Tests
     public class ITunesTests : IClassFixture<ITunesFixture>
     {
         private readonly ProgramFixture program;
+        private readonly ITunesFixture itunes;
 
         public ITunesTests(ProgramFixture program, ITunesFixture itunes)
         {
             this.program = program;
+            this.itunes = itunes;
             itunes.Start(program);
         }
 
@@ -115,7 +120,7 @@ namespace elnoTo.Tests
             WCFConnector connector = program.Connect(false);
             int id = connector.wcfClient.CreatePlaylist("Three");
             Assert.NotEqual(-1, id);
-            foreach (CachedFile track in connector.wcfClient.SearchTracksPaged("", iTunesSearch.All, 0, 10))
+            foreach (CachedFile track in connector.wcfClient.SearchTracksPaged("colours", iTunesSearch.Albums, 0, 10))
             {
                 Assert.True(connector.wcfClient.AddTrackToPlaylist(id, track.PersistentID));
             }
@@ -141,6 +146,46 @@ namespace elnoTo.Tests
             connector.wcfClient.Stop();
             Assert.Equal(iTunesPlayerState.Stopped, WaitFor(() => connector.wcfClient.Status(), s => s.iTunesPlayerStatus == iTunesPlayerState.Stopped).iTunesPlayerStatus);
             connector.Close();
+        }
+
+        [Fact]
+        public void APodcastIsSubscribedUpdatedAndAnEpisodeDownloaded()
+        {
+            // the podcast's web server, on this machine: a feed of one episode, then of two
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string site = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            int episodes = 1;
+            var server = new HttpListener();
+            server.Prefixes.Add(site);
+            server.Start();
+            new Thread(() =>
+            {
+                while (server.IsListening)
+                {
+                    HttpListenerContext context = server.GetContext();
+                    string items = string.Concat(Enumerable.Range(1, episodes).Select(n => "<item><title>Episode " + n + "</title><enclosure url=\"" + site + "episode" + n + ".mp3\" type=\"audio/mpeg\"/></item>"));
+                    byte[] body = context.Request.Url.AbsolutePath == "/feed.xml"
+                        ? Encoding.UTF8.GetBytes("<rss version=\"2.0\"><channel><title>The Show</title>" + items + "</channel></rss>")
+                        : File.ReadAllBytes(Path.Combine(itunes.Folder, "Red Noon.mp3"));
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+
+            WCFConnector connector = program.Connect(false);
+            Assert.True(connector.wcfClient.SubscribeToPodcast(site + "feed.xml"));
+            episodes = 2;
+            connector.wcfClient.UpdatePodFeeds();
+            connector.wcfClient.ForceRefreshPlaylists();
+            Playlist podcasts = WaitFor(() => connector.wcfClient.GetPlaylists(0).SingleOrDefault(p => p.SpecialKind == PlaylistSpecialKind.Podcasts && p.Count == 2), p => p != null);
+            CachedFile episode = connector.wcfClient.GetTracksInPlaylist(podcasts.PersistentID).Single(f => f.Name == "Episode 2");
+            Assert.True(connector.wcfClient.DownloadPodcastEpisode(episode));
+            string file = connector.wcfClient.GetCachedFileDetails(episode.PersistentID, CachedFileDetailLevel.Standard).Filename;
+            Assert.Equal(new FileInfo(Path.Combine(itunes.Folder, "Red Noon.mp3")).Length, new FileInfo(file).Length);
+            connector.Close();
+            server.Stop();
         }
     }
 }
