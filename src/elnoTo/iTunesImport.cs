@@ -201,7 +201,6 @@ namespace elnoTo
                             CachedFile cachedFile = ParseTrack((Dictionary<string, object>)obj);
                             tracksById.Add(((MiniCachedFile)cachedFile).ObjectID, cachedFile);
                             playlistFiles[0].Add(((MiniCachedFile)cachedFile).PersistentID, cachedFile);
-                            obj = null;
                         }
                         #endregion
 

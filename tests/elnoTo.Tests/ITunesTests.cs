@@ -187,5 +187,24 @@ namespace elnoTo.Tests
             connector.Close();
             server.Stop();
         }
+        [Fact]
+        public void AnITunesLibraryXmlIsImportedAndItsRatingsRestored()
+        {
+            WCFConnector connector = program.Connect(false);
+            CachedFile track = connector.wcfClient.SearchTracksPaged("noon", iTunesSearch.SongNames, 0, 10).Single();
+            connector.wcfClient.SetTrackRating(track.PersistentID, 60);
+            string saved = Path.Combine(itunes.Folder, "saved.xml");
+            File.Copy(ITunesManager.LibraryXmlPath, saved, true);
+            connector.wcfClient.SetTrackRating(track.PersistentID, 20);
+
+            File.WriteAllText(Path.Combine(itunes.Folder, "broken.xml"), "<plist>");
+            Assert.NotEqual("", connector.wcfClient.ImportiTunesXMLLibrary(Path.Combine(itunes.Folder, "broken.xml"), true));
+            Assert.Equal("", connector.wcfClient.ImportiTunesXMLLibrary(saved, true));
+            // the restore queue's agent, past its start (it waits for the licence-gated ITunesAgent)
+            QueueItem item = ServerState.Scanner.GetNextItem(QueueType.RestoreiTunesLibrary, true);
+            typeof(MediaLibraryAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<MediaLibraryAgent>(), new object[] { item });
+            Assert.Equal(60, connector.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.Standard).Rating);
+            connector.Close();
+        }
     }
 }
