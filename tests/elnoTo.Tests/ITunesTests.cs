@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Threading;
 using elnoTo.Agents;
 using elnoTo.Common;
+using elnoTo.Common.WCF.Response;
 using elnoTo.WCF;
 using iTunesLib;
 using Xunit;
@@ -111,6 +112,10 @@ namespace elnoTo.Tests
 
             connector.wcfClient.SetTrackRating(found[0].PersistentID, 80);
             Assert.Equal(80, connector.wcfClient.GetCachedFileDetails(found[0].PersistentID, CachedFileDetailLevel.Standard).Rating);
+            Assert.Equal(1, connector.wcfClient.IncrementPlayCount(found[0].PersistentID));
+            byte[] png = new System.Drawing.Bitmap(4, 4).ToBinary();
+            Assert.True(connector.wcfClient.SetCachedFileArtwork(found[0].PersistentID, png));
+            Assert.Equal(png, connector.wcfClient.GetCachedFileArtwork(found[0].PersistentID, false));
             connector.Close();
         }
 
@@ -131,6 +136,17 @@ namespace elnoTo.Tests
             Assert.Equal(2, first.Count);
             Assert.Single(second);
             Assert.Equal(3, first.Concat(second).Select(f => f.PersistentID).Distinct().Count());
+
+            // the grouped views come from the index the library scan builds
+            connector.wcfClient.ForceRefreshPlaylists();
+            PlaylistGroupedReply byArtist = WaitFor(() => connector.wcfClient.GetTracksInPlaylistGroupedResults(playlist.PersistentID, GroupKind.Artist, new[] { "Ann" }, 0, 10), r => r?.Tracks != null);
+            Assert.Equal(new[] { "Blue Morning", "Red Noon" }, byArtist.Tracks.Select(t => t.Name).OrderBy(n => n));
+
+            Assert.True(connector.wcfClient.RemoveTrackFromPlaylist(playlist.PersistentID, first[0].PersistentID));
+            Assert.Equal(2, WaitFor(() => connector.wcfClient.GetTracksInPlaylistCount(playlist.PersistentID), n => n == 2));
+            Assert.True(connector.wcfClient.RemovePlaylist(playlist.PersistentID));
+            Assert.DoesNotContain(connector.wcfClient.GetPlaylists(0), p => p.Name == "Three");
+            Assert.Equal(3, connector.wcfClient.SearchTracksPagedCount("colours", iTunesSearch.Albums));
             connector.Close();
         }
 
