@@ -52,11 +52,7 @@ namespace elnoTo.Tests
 
             foreach (string[] track in new[] { new[] { "Blue Morning", "Ann" }, new[] { "Blue Evening", "Bob" }, new[] { "Red Noon", "Ann" } })
             {
-                string file = Path.Combine(Folder, track[0] + ".mp3");
-                var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i sine=frequency=440:duration=60 -metadata title=\"" + track[0] + "\" -metadata artist=" + track[1] + " -metadata album=Colours -y \"" + file + "\"") { UseShellExecute = false });
-                ffmpeg.WaitForExit();
-                Assert.Equal(0, ffmpeg.ExitCode);
-                ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
+                ITunesManager.ITunesApp.LibraryPlaylist.AddFile(MakeAudio(track[0], track[1], "Colours"));
             }
             WCFConnector connector = program.Connect(false);
             connector.wcfClient.ForceRefreshPlaylists();
@@ -65,6 +61,16 @@ namespace elnoTo.Tests
             {
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>A real audio file, made with ffmpeg.</summary>
+        public string MakeAudio(string title, string artist, string album)
+        {
+            string file = Path.Combine(Folder, title + ".mp3");
+            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i sine=frequency=440:duration=60 -metadata title=\"" + title + "\" -metadata artist=" + artist + " -metadata album=" + album + " -y \"" + file + "\"") { UseShellExecute = false });
+            ffmpeg.WaitForExit();
+            Assert.Equal(0, ffmpeg.ExitCode);
+            return file;
         }
 
         public void Dispose()
@@ -220,6 +226,22 @@ namespace elnoTo.Tests
             QueueItem item = ServerState.Scanner.GetNextItem(QueueType.RestoreiTunesLibrary, true);
             typeof(MediaLibraryAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<MediaLibraryAgent>(), new object[] { item });
             Assert.Equal(60, connector.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.Standard).Rating);
+            connector.Close();
+        }
+        [Fact]
+        public void ATrackIsDeletedWithItsFile()
+        {
+            string file = itunes.MakeAudio("Gone Soon", "Cy", "Other");
+            ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
+            WCFConnector connector = program.Connect(false);
+            CachedFile track = connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10).Single();
+
+            // the queue agent's work (it waits for the licence-gated ITunesAgent): "persistent id,delete the file"
+            ServerState.Scanner.AddItemIfMissing(QueueType.Service, track.PersistentID + ",True", true);
+            QueueItem item = ServerState.Scanner.GetNextItem(QueueType.Service, true);
+            typeof(ITunesQueueAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesQueueAgent>(), new object[] { item });
+            Assert.Empty(connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10));
+            Assert.False(File.Exists(file));
             connector.Close();
         }
     }
