@@ -228,9 +228,36 @@ namespace iTunesLib
 			}
 		}
 
+		/// <summary>
+		/// Converts the file with the current encoder (through ffmpeg) into the library's Music folder and adds the
+		/// result; done when it returns. No tracks when the file cannot be converted.
+		/// </summary>
 		public IITConvertOperationStatus ConvertFile2(string filePath)
 		{
-			throw new NotImplementedException("issue #6");
+			Library l = Running;
+			string[] format;
+			switch (currentEncoder.Name)
+			{
+				case "AIFF Encoder": format = new[] { ".aiff", "pcm_s16be" }; break;
+				case "Apple Lossless Encoder": format = new[] { ".m4a", "alac" }; break;
+				case "MP3 Encoder": format = new[] { ".mp3", "libmp3lame" }; break;
+				case "WAV Encoder": format = new[] { ".wav", "pcm_s16le" }; break;
+				default: format = new[] { ".m4a", "aac" }; break;
+			}
+			string folder = Path.Combine(l.Folder, "Music");
+			Directory.CreateDirectory(folder);
+			string name = Path.GetFileNameWithoutExtension(filePath);
+			string target = Path.Combine(folder, name + format[0]);
+			for (int n = 1; File.Exists(target); n++)
+				target = Path.Combine(folder, name + " " + n + format[0]);
+			var start = new System.Diagnostics.ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -i \"" + filePath + "\" -vn -c:a " + format[1] + " \"" + target + "\"") { UseShellExecute = false };
+			using (System.Diagnostics.Process ffmpeg = System.Diagnostics.Process.Start(start))
+				ffmpeg.WaitForExit();
+			lock (l.Padlock)
+			{
+				TrackRecord track = File.Exists(target) ? l.AddFile(target) : null;
+				return new OperationStatus(new TrackCollection(l, track == null ? new System.Collections.Generic.List<TrackRecord>() : new System.Collections.Generic.List<TrackRecord> { track }, l.Master));
+			}
 		}
 
 		public int get_ITObjectPersistentIDHigh(ref object iObject)

@@ -229,18 +229,20 @@ namespace elnoTo.Tests
             connector.Close();
         }
         [Fact]
-        public void ATrackIsDeletedWithItsFile()
+        public void ATrackIsConvertedAndDeletedWithItsFile()
         {
             string file = itunes.MakeAudio("Gone Soon", "Cy", "Other");
             ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
             WCFConnector connector = program.Connect(false);
             CachedFile track = connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10).Single();
+            ulong converted = connector.wcfClient.ConvertTrack(track.PersistentID, "");
+            Assert.EndsWith(".m4a", connector.wcfClient.GetCachedFileDetails(converted, CachedFileDetailLevel.Standard).Filename);
 
             // the queue agent's work (it waits for the licence-gated ITunesAgent): "persistent id,delete the file"
             ServerState.Scanner.AddItemIfMissing(QueueType.Service, track.PersistentID + ",True", true);
             QueueItem item = ServerState.Scanner.GetNextItem(QueueType.Service, true);
             typeof(ITunesQueueAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesQueueAgent>(), new object[] { item });
-            Assert.Empty(connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10));
+            Assert.Equal(converted, connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10).Single().PersistentID);
             Assert.False(File.Exists(file));
             connector.Close();
         }
