@@ -96,7 +96,7 @@ namespace elnoTo.Agents
                                 Common.Logger.LogVerbose("    Curiously the opened file is 0 bytes. Hmm?");
                                 trackList = null;
                             }
-                            else if (ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(f))
+                            else if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().IsOutsideAcceptList(f))
                             {
                                 Common.Logger.LogVerbose("Adding File: " + f.FullName + " - as compatible!");
                                 trackList = itApp.LibraryPlaylist.AddFile(f.FullName);

@@ -242,12 +242,12 @@ namespace elnoTo.WCF
                 Logger.LogVerbose("MoveFile: File does not exist: " + fileName);
                 return false;
             }
-            if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)))
+            if (ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)))
             {
                 Logger.LogVerbose("MoveFile: No permission to move file: " + fileName);
                 return false;
             }
-            if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(newName)))
+            if (ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(newName)))
             {
                 Logger.LogVerbose("MoveFile: No permission to write to new name: " + newName);
                 return false;
