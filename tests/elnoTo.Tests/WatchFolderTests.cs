@@ -54,6 +54,12 @@ namespace elnoTo.Tests
             return client;
         }
 
+        private static void Close(IElnoTo client)
+        {
+            client.Disconnect();
+            ((IClientChannel)client).Abort();
+        }
+
         private string NewFolder(params string[] files)
         {
             string folder = Path.Combine(program.DataFolder, "WatchFolder." + Guid.NewGuid().ToString("N"));
@@ -124,7 +130,7 @@ namespace elnoTo.Tests
             File.AppendAllText(a, "more");
             client.ForceScan(new WatchFolder(folder));
             Assert.NotNull(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, a, QueueItem.QueueItemStatus.Ready));
-            ((IClientChannel)client).Abort();
+            Close(client);
         }
 
         [Fact]
@@ -159,7 +165,7 @@ namespace elnoTo.Tests
             Assert.Null(Track(a));
             Assert.False(client.DeleteFile(outside));
             Assert.True(File.Exists(outside));
-            ((IClientChannel)client).Abort();
+            Close(client);
         }
 
         [Fact]
@@ -176,7 +182,7 @@ namespace elnoTo.Tests
             Assert.False(File.Exists(b));
             Assert.True(File.Exists(moved));
             Assert.NotNull(Track(moved));
-            ((IClientChannel)client).Abort();
+            Close(client);
         }
     }
 }
