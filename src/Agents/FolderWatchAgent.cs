@@ -179,7 +179,7 @@ namespace elnoTo.Agents
                     Logger.LogVerbose("Folder watcher: could not check " + path + ": " + e.ToString());
                 }
             }
-            Logger.LogVerbose("Folder watcher: " + watchFolder.Folder + " scanned, " + queued + " file(s) queued");
+            Logger.LogVerbose("Folder watcher: " + watchFolder.Folder + " scanned, " + queued + " new or changed file(s) queued");
         }
 
         /// <summary>A change in the folder starts a scan.</summary>
