@@ -50,12 +50,22 @@ namespace elnoTo
             {
                 Logger.LogVerbose("Attempting to start process " + processFullPath);
                 //Set up some parameters
-                StartupInfo sInfo = new StartupInfo();
-                ProcessInformation procInfo;
-                bool started = CreateProcess(null, processFullPath, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, null, ref sInfo, out procInfo);
-
-                //Create a process based on the underlying windows process id
-                Process process = started ? Process.GetProcessById((int)procInfo.ProcessId) : null;
+                //The program is the first word of the command line (quoted if it has spaces), as CreateProcess reads it
+                string commandLine = processFullPath.Trim();
+                int split = commandLine.StartsWith("\"") ? commandLine.IndexOf('"', 1) + 1 : commandLine.IndexOf(' ');
+                if (split <= 0)
+                    split = commandLine.Length;
+                ProcessStartInfo sInfo = new ProcessStartInfo(commandLine.Substring(0, split).Trim('"'), commandLine.Substring(split).Trim());
+                sInfo.UseShellExecute = false;
+                Process process = null;
+                try
+                {
+                    process = Process.Start(sInfo);
+                }
+                catch (Exception e)
+                {
+                    Logger.LogVerbose("\tUnable to start the process: " + e.Message);
+                }
                 if (process != null)
                 {
                     if (waitForExit)
@@ -64,7 +74,7 @@ namespace elnoTo
                         DateTime startTime = DateTime.Now;
                         while ((DateTime.Now - startTime) < timeOutToExit && !process.HasExited)
                         {
-                            System.Windows.Forms.Application.DoEvents();
+                            process.WaitForExit(100);
                         }
                         if (!process.HasExited)
                             Logger.LogVerbose("\tHit time-out while waiting for process to exit");

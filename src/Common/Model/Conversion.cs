@@ -15,7 +15,7 @@ namespace elnoTo.Common
             Postprocessing = 3,
             Completed = 4,
             Complete = Completed,
-            Incomplete = 5,
+            Incomplete = Started,
             Failed = 6,
             Softfail = 7,
             Retry = 8,

@@ -638,7 +638,10 @@ namespace elnoTo.WCF
 
         public void ClearConversionsCompleted()
         {
-            ServerState.Authentication.DeleteAllConversions();
+            foreach (Conversion conversion in ServerState.Authentication.GetConversionsByStatus(Conversion.Statuses.Completed, 0))
+            {
+                ServerState.Authentication.DeleteConversion(conversion.Guid);
+            }
         }
 
         public List<string> GetConversionProfiles()

@@ -37,6 +37,15 @@ namespace elnoTo.Agents
 
         protected override bool PerformTask()
         {
+            // the scanned titles need no more preparation here: hand them on to the ConversionAgent
+            Conversion queued = ServerState.Authentication.GetFirstConversionByStatus(Conversion.Statuses.Requested_RequirePreprocessing);
+            if (queued != null)
+            {
+                queued.Status = Conversion.Statuses.Queued;
+                ServerState.Authentication.UpdateConversion(queued);
+                return true;
+            }
+
             CachedFile cf = ServerState.Metadata.GetFirstByStatus(CachedFileStatus.Added);
             if (cf == null)
                 return false;
@@ -574,7 +583,7 @@ namespace elnoTo.Agents
             {
                 ProcessStartInfo info = p.StartInfo;
                 info.FileName = Common.Install.Checks.HandbrakeInstallLocation;
-                info.Arguments = EmbeddedResourceLoader.GetCachedString(15743) + source + EmbeddedResourceLoader.GetCachedString(15723);
+                info.Arguments = EmbeddedResourceLoader.GetCachedString(15743) + source + EmbeddedResourceLoader.GetCachedString(15723) + EmbeddedResourceLoader.GetCachedString(12204);
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(15724) + info.Arguments);
                 info.UseShellExecute = false;
                 info.RedirectStandardOutput = true;

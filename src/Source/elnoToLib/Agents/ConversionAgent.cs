@@ -58,7 +58,7 @@ namespace elnoTo.Agents
 				p.StartInfo.FileName = driveTool;
 				p.StartInfo.Arguments = EmbeddedResourceLoader.GetCachedString(9827);
 				p.StartInfo.UseShellExecute = false;
-				p.StartInfo.RedirectStandardOutput = true;
+				p.StartInfo.RedirectStandardError = true;
 				p.StartInfo.CreateNoWindow = true;
 				p.Start();
 
@@ -66,16 +66,14 @@ namespace elnoTo.Agents
 				{
 					m_PossibleDVDDrives.Clear();
 
-					while (!p.StandardOutput.EndOfStream)
+					while (!p.StandardError.EndOfStream)
 					{
-						string line = p.StandardOutput.ReadLine();
-						line = line.Trim();
+						string line = p.StandardError.ReadLine();
 
-						//List drive as possible source
-						if (line.StartsWith(EmbeddedResourceLoader.GetCachedString(9629)) && line.Contains(':'))
+						//List preset as possible profile: names are indented once, their descriptions twice
+						if (line.StartsWith(EmbeddedResourceLoader.GetCachedString(9629)) && !line.StartsWith(EmbeddedResourceLoader.GetCachedString(9629) + " "))
 						{
-							//Isolate Drive Letter with Colon
-							string drive = line.Substring(line.IndexOf('+') + 1, line.IndexOf(':') - line.IndexOf('+') - 1).Trim();
+							string drive = line.Trim();
 
 							m_PossibleDVDDrives.Add(drive);
 						}//end-line
@@ -233,7 +231,7 @@ namespace elnoTo.Agents
 							{
 								if (sections[i] == EmbeddedResourceLoader.GetCachedString(9424))
 								{
-									c.Progress = (int)Convert.ToDouble(sections[i - 1]);
+									c.Progress = (int)Convert.ToDouble(sections[i - 1], System.Globalization.CultureInfo.InvariantCulture);
 									ServerState.Authentication.UpdateConversion(c);
 
 									this.Status.Maximum = 100;

@@ -1,0 +1,143 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using elnoTo.Agents;
+using elnoTo.Common;
+using elnoTo.WCF;
+using Xunit;
+
+namespace elnoTo.Tests
+{
+    /// <summary>
+    /// Conversions with HandBrakeCLI (issue #8). The conversion agents are licence-gated: the tests call their work
+    /// past IsLicensed (PerformTask), with the converting agent marked Running as a started agent is.
+    /// </summary>
+    [Collection("Program")]
+    public class ConversionTests
+    {
+        private readonly ProgramFixture program;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Conversions." + Guid.NewGuid().ToString("N"));
+
+        public ConversionTests(ProgramFixture program)
+        {
+            this.program = program;
+            Directory.CreateDirectory(folder);
+        }
+
+        private static string Run(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        private string MakeVideo(string name, int seconds, string size)
+        {
+            string path = Path.Combine(folder, name);
+            Run("ffmpeg", "-loglevel error -f lavfi -i testsrc=duration=" + seconds + ":size=" + size + ":rate=25 -pix_fmt yuv420p -c:v libx264 -preset ultrafast \"" + path + "\"");
+            return path;
+        }
+
+        private static bool PerformTask(AgentBase agent)
+        {
+            return (bool)typeof(AgentBase).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
+        }
+
+        /// <summary>CreateAdhocConversion over WCF, then the agents' passes: the scanned titles queued, one converted.</summary>
+        private Conversion[] Queue(WCFConnector connector, string source)
+        {
+            var settings = new WatchFolderConversionSettings { ProfileName = "Very Fast 480p30", DestinationFolder = folder };
+            connector.wcfClient.CreateAdhocConversion(source, settings);
+            Conversion[] made = connector.wcfClient.GetConversions().Where(c => c.Source == source).ToArray();
+            while (PerformTask(ServerState.AgentHost.GetAgent<DvdConversionAgent>()))
+            {
+            }
+            return made;
+        }
+
+        private static Thread Convert()
+        {
+            ConversionAgent agent = ServerState.AgentHost.GetAgent<ConversionAgent>();
+            agent.Status.State = AgentStatus.AgentStates.Running;
+            var thread = new Thread(() => PerformTask(agent));
+            thread.Start();
+            return thread;
+        }
+
+        private static Conversion Stored(string guid)
+        {
+            return ServerState.Authentication.GetConversionByGuid(guid);
+        }
+
+        [Fact]
+        public void AnAdhocVideoConvertsPerTitleWithAHandBrakePresetAndReportsProgress()
+        {
+            WCFConnector connector = program.Connect(false);
+            Assert.Contains("Very Fast 480p30", connector.wcfClient.GetConversionProfiles());
+            string source = MakeVideo("clip one.mp4", 20, "320x240");
+
+            Conversion[] made = Queue(connector, source);
+            Conversion title = Assert.Single(made);
+            Assert.Equal(1, title.Title);
+            Assert.Equal(Conversion.Statuses.Queued, Stored(title.Guid).Status);
+
+            Thread thread = Convert();
+            int progress = 0;
+            while (thread.IsAlive)
+            {
+                Conversion now = Stored(title.Guid);
+                if (now.Status == Conversion.Statuses.Started && now.Progress > 0)
+                    progress = now.Progress;
+                Thread.Sleep(20);
+            }
+
+            Conversion done = connector.wcfClient.GetConversions().Single(c => c.Guid == title.Guid);
+            connector.Close();
+            Assert.Equal(Conversion.Statuses.Completed, done.Status);
+            Assert.InRange(progress, 1, 99);
+            Assert.Equal(Path.Combine(folder, "clip one.m4v"), done.Destination);
+            string duration = Run("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + done.Destination + "\"");
+            Assert.InRange(double.Parse(duration.Trim(), CultureInfo.InvariantCulture), 19.5, 20.5);
+        }
+
+        [Fact]
+        public void CancelConversionStopsTheRunningHandBrake()
+        {
+            WCFConnector connector = program.Connect(false);
+            string source = MakeVideo("long.mp4", 60, "320x240");
+            Conversion title = Queue(connector, source).Single();
+
+            Thread thread = Convert();
+            while (thread.IsAlive && Stored(title.Guid).Progress == 0)
+                Thread.Sleep(20);
+            connector.wcfClient.CancelConversion(title.Guid);
+            thread.Join();
+            connector.Close();
+
+            Conversion done = Stored(title.Guid);
+            Assert.Equal(Conversion.Statuses.Softfail, done.Status);
+            Assert.False(File.Exists(done.Destination));
+        }
+
+        [Fact]
+        public void ASourceThatIsNotVideoMakesNoConversionAndTheReasonIsLogged()
+        {
+            WCFConnector connector = program.Connect(false);
+            string source = Path.Combine(folder, "notes.txt");
+            File.WriteAllText(source, "not a video");
+
+            Assert.Empty(Queue(connector, source));
+            connector.Close();
+            Assert.Contains(ServerState.Library.GetMessages(50), m => m.Severity == MessageSeverity.Error && m.Text.Contains(source) && m.Text.Contains("may not be a video"));
+        }
+    }
+}
