@@ -90,6 +90,8 @@ namespace elnoTo.Tests
             Assert.Equal(1, title.Title);
             Assert.Equal(Conversion.Statuses.Queued, Stored(title.Guid).Status);
 
+            string posted = Path.Combine(folder, "posted");
+            connector.wcfClient.SetParameter(ParameterNames.POST_CONVERSION_COMMAND, "touch \"" + posted + "\"");
             Thread thread = Convert();
             int progress = 0;
             while (thread.IsAlive)
@@ -101,7 +103,9 @@ namespace elnoTo.Tests
             }
 
             Conversion done = connector.wcfClient.GetConversions().Single(c => c.Guid == title.Guid);
+            connector.wcfClient.SetParameter(ParameterNames.POST_CONVERSION_COMMAND, "");
             connector.Close();
+            Assert.True(File.Exists(posted));
             Assert.Equal(Conversion.Statuses.Completed, done.Status);
             Assert.InRange(progress, 1, 99);
             Assert.Equal(Path.Combine(folder, "clip one.m4v"), done.Destination);
@@ -121,11 +125,36 @@ namespace elnoTo.Tests
                 Thread.Sleep(20);
             connector.wcfClient.CancelConversion(title.Guid);
             thread.Join();
+            connector.wcfClient.ClearConversionsCompleted();
             connector.Close();
 
             Conversion done = Stored(title.Guid);
             Assert.Equal(Conversion.Statuses.Softfail, done.Status);
             Assert.False(File.Exists(done.Destination));
+        }
+
+        [Fact]
+        public void ADiscArrivingAtAWatchFolderWithAutoConvertDvdQueuesItsTitles()
+        {
+            string disc = Path.Combine(folder, "disc");
+            Directory.CreateDirectory(Path.Combine(disc, "VIDEO_TS"));
+            Run("ffmpeg", "-loglevel error -f lavfi -i testsrc=duration=2:size=128x96:rate=25 -target pal-dvd \"" + Path.Combine(disc, "VIDEO_TS", "VTS_01_1.VOB") + "\"");
+            var watch = new WatchFolder(disc);
+            watch.WatchFolderConversionSettings.ConversionFlags = WatchFolderConversionFlags.AutoConvertDvd;
+            watch.WatchFolderConversionSettings.DestinationFolder = folder;
+            WCFConnector connector = program.Connect(false);
+            ServerState.Playback.AddWatchFolder(watch);
+
+            DriveArrivalAgent agent = ServerState.AgentHost.GetAgent<DriveArrivalAgent>();
+            typeof(DriveArrivalAgent).GetMethod("OnVolumeArrived", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, new object[] { disc, "disc" });
+
+            Conversion title = Assert.Single(connector.wcfClient.GetConversions(), c => c.Source == disc + "/VIDEO_TS");
+            ServerState.Playback.RemoveWatchFolder(watch);
+            connector.wcfClient.ClearConversion(title.Guid);
+            connector.Close();
+            Assert.Equal(Conversion.Sources.DVDRipper_Disk, title.SourceType);
+            Assert.Equal(1, title.Title);
+            Assert.Equal(folder, Path.GetDirectoryName(title.Destination));
         }
 
         [Fact]

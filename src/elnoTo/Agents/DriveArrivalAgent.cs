@@ -28,12 +28,20 @@ namespace elnoTo.Agents
 
     protected override bool StartProc()
     {
+      if (Path.DirectorySeparatorChar == '/')
+      {
+        // No WMI here: a disc arrives when a volume is mounted, so the mount table is compared every second
+        _mounts = ReadMounts();
+        _timer = new Timer(CheckMounts, null, 1000, 1000);
+        return true;
+      }
+
       try
       {
         WqlEventQuery q = new WqlEventQuery();
-        q.EventClassName = "__InstanceCreationEvent";
+        q.EventClassName = "__InstanceModificationEvent";
         q.WithinInterval = new TimeSpan(0, 0, 1);      
-          q.Condition = "TargetInstance ISA 'Win32_Processor' AND TargetInstance.CPUStatus=1 AND TargetInstance.DeviceID='CPU0'";
+          q.Condition = "TargetInstance ISA 'Win32_LogicalDisk' AND TargetInstance.DriveType=5";
         ManagementScope scope = new ManagementScope("root\\CIMV2");
         scope.Options.EnablePrivileges = true;
         scope.Options.Authority = null;
@@ -57,6 +65,42 @@ namespace elnoTo.Agents
     {
       if (_watcher != null)
       _watcher.Stop();
+      if (_timer != null)
+        _timer.Dispose();
+      _timer = null;
+    }
+
+    Timer _timer = null;
+    System.Collections.Generic.Dictionary<string, string> _mounts = null;
+
+    private static System.Collections.Generic.Dictionary<string, string> ReadMounts()
+    {
+      System.Collections.Generic.Dictionary<string, string> mounts = new System.Collections.Generic.Dictionary<string, string>();
+      foreach (DriveInfo di in DriveInfo.GetDrives())
+        mounts[di.Name.TrimEnd('/')] = di.IsReady ? di.VolumeLabel : null;
+      return mounts;
+    }
+
+    private void CheckMounts(object state)
+    {
+      System.Collections.Generic.Dictionary<string, string> mounts = ReadMounts();
+      foreach (string drive in mounts.Keys)
+      {
+        if (!_mounts.ContainsKey(drive) && mounts[drive] != null)
+        {
+          Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(19423) + drive + EmbeddedResourceLoader.GetCachedString(19447) + mounts[drive]);
+          OnVolumeArrived(drive, mounts[drive]);
+        }
+      }
+      foreach (string drive in _mounts.Keys)
+      {
+        if (!mounts.ContainsKey(drive))
+        {
+          Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(19437) + drive);
+          OnVolumeRemoved(drive);
+        }
+      }
+      _mounts = mounts;
     }
 
     private void HandleEvent(object sender, EventArrivedEventArgs e)

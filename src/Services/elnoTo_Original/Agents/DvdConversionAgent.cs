@@ -276,9 +276,10 @@ namespace elnoTo.Agents
                         }
                     }
 
-                    if (test != null)
+                    // (Mono gives the mount point as the label: its last part names the disc)
+                    if (test != null && Path.GetFileName(test.VolumeLabel.TrimEnd('/')) != "")
                     {
-                        temp_filename = test.VolumeLabel;
+                        temp_filename = Path.GetFileName(test.VolumeLabel.TrimEnd('/'));
                         title_name = temp_filename;
                     }
                     else

@@ -381,7 +381,7 @@ namespace elnoTo.Agents
 						if (c.Flags.BitCheck(Conversion.ConversionFlags.Eject))
 						{
 							Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8410));
-							EjectMedia.Eject(c.Source.Substring(0, 1));
+							EjectMedia.Eject(new System.IO.DirectoryInfo(c.Source).DriveLetter());
 							Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8422));
 						}
 
