@@ -68,7 +68,7 @@ namespace elnoTo.Tests
         {
             ConversionAgent agent = ServerState.AgentHost.GetAgent<ConversionAgent>();
             agent.Status.State = AgentStatus.AgentStates.Running;
-            var thread = new Thread(() => PerformTask(agent));
+            var thread = new Thread(() => { PerformTask(agent); agent.Status.State = AgentStatus.AgentStates.Loaded; });
             thread.Start();
             return thread;
         }
