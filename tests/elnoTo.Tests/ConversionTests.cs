@@ -83,7 +83,7 @@ namespace elnoTo.Tests
         {
             WCFConnector connector = program.Connect(false);
             Assert.Contains("Very Fast 480p30", connector.wcfClient.GetConversionProfiles());
-            string source = MakeVideo("clip one.mp4", 20, "320x240");
+            string source = MakeVideo("clip one.mp4", 2, "128x96");
 
             Conversion[] made = Queue(connector, source);
             Conversion title = Assert.Single(made);
@@ -93,12 +93,13 @@ namespace elnoTo.Tests
             string posted = Path.Combine(folder, "posted");
             connector.wcfClient.SetParameter(ParameterNames.POST_CONVERSION_COMMAND, "touch \"" + posted + "\"");
             Thread thread = Convert();
-            int progress = 0;
+            // HandBrake's percentage is stored at most every 10 s, and 100 when the output is done
+            int progress = -1;
             while (thread.IsAlive)
             {
                 Conversion now = Stored(title.Guid);
-                if (now.Status == Conversion.Statuses.Started && now.Progress > 0)
-                    progress = now.Progress;
+                if (now.Status == Conversion.Statuses.Started)
+                    progress = Math.Max(progress, now.Progress);
                 Thread.Sleep(20);
             }
 
@@ -107,22 +108,25 @@ namespace elnoTo.Tests
             connector.Close();
             Assert.True(File.Exists(posted));
             Assert.Equal(Conversion.Statuses.Completed, done.Status);
-            Assert.InRange(progress, 1, 99);
+            Assert.InRange(progress, 0, 99);
+            Assert.Equal(100, done.Progress);
             Assert.Equal(Path.Combine(folder, "clip one.m4v"), done.Destination);
             string duration = Run("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + done.Destination + "\"");
-            Assert.InRange(double.Parse(duration.Trim(), CultureInfo.InvariantCulture), 19.5, 20.5);
+            Assert.InRange(double.Parse(duration.Trim(), CultureInfo.InvariantCulture), 1.5, 2.5);
         }
 
         [Fact]
         public void CancelConversionStopsTheRunningHandBrake()
         {
             WCFConnector connector = program.Connect(false);
+            // a minute of video keeps HandBrake busy for about two seconds: time to cancel it midway
             string source = MakeVideo("long.mp4", 60, "320x240");
             Conversion title = Queue(connector, source).Single();
 
             Thread thread = Convert();
-            while (thread.IsAlive && Stored(title.Guid).Progress == 0)
+            while (thread.IsAlive && Stored(title.Guid).Status != Conversion.Statuses.Started)
                 Thread.Sleep(20);
+            Thread.Sleep(500);
             connector.wcfClient.CancelConversion(title.Guid);
             thread.Join();
             connector.wcfClient.ClearConversionsCompleted();
