@@ -83,16 +83,28 @@ namespace elnoTo.Agents
 
     private void CheckMounts(object state)
     {
-      System.Collections.Generic.Dictionary<string, string> mounts = ReadMounts();
+      System.Collections.Generic.Dictionary<string, string> mounts;
+      try
+      {
+        mounts = ReadMounts();
+      }
+      catch (Exception e)
+      {
+        Logger.LogVerbose("Could not read the mounted drives: " + e.ToString());
+        return;
+      }
+      // taken before the (slow) arrivals run, so a tick that comes meanwhile does not see the same disc again
+      System.Collections.Generic.Dictionary<string, string> previous = _mounts;
+      _mounts = mounts;
       foreach (string drive in mounts.Keys)
       {
-        if (!_mounts.ContainsKey(drive) && mounts[drive] != null)
+        if (!previous.ContainsKey(drive) && mounts[drive] != null)
         {
           Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(19423) + drive + EmbeddedResourceLoader.GetCachedString(19447) + mounts[drive]);
           OnVolumeArrived(drive, mounts[drive]);
         }
       }
-      foreach (string drive in _mounts.Keys)
+      foreach (string drive in previous.Keys)
       {
         if (!mounts.ContainsKey(drive))
         {
@@ -100,7 +112,6 @@ namespace elnoTo.Agents
           OnVolumeRemoved(drive);
         }
       }
-      _mounts = mounts;
     }
 
     private void HandleEvent(object sender, EventArrivedEventArgs e)
