@@ -148,7 +148,6 @@ namespace elnoTo {
             try
             {
                 ServerState.ServiceRunMode = mode;
-                ServerState.IsConsoleMode = (mode == ServiceRunMode.Console);
                 Logger.LogVerbose("Starting elnoTo " + ConfigurationStatic.Version + " (" + ServerState.RunMode + ", " + mode + "), data folder " + ConfigurationStatic.UserSpecificDirectory);
                 if (mode == ServiceRunMode.Console)
                 {

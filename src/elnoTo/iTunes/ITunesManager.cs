@@ -1228,7 +1228,7 @@ namespace elnoTo
 			ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
 			CachedFile cf = ServerState.Metadata.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
 
-			HomeServerService.NotifyTrackAction(Common.Action.Imported, cf, 1, cf.Status);
+			if (cf != null) HomeServerService.NotifyTrackAction(Common.Action.Imported, cf, 1, cf.Status);
 			ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 
 			Logger.LogVerbose("Properties? " + itunesIsUpdated);

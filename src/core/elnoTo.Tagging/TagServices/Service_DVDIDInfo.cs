@@ -1,5 +1,7 @@
 using System;
 using System.Runtime.Serialization;
+using System.Xml;
+using elnoTo.Exceptions;
 
 namespace elnoTo.Tagging
 {
@@ -15,7 +17,29 @@ namespace elnoTo.Tagging
 
         public override TrackMetadata SearchDVDID(string dvdId)
         {
-            throw new NotImplementedException("issue #10");
+            XmlDocument doc;
+            string text = Query(ServiceUrl("dvdid/" + Uri.EscapeDataString(dvdId)) + "?key=" + Uri.EscapeDataString(Token));
+            if (text == null)
+                return null;
+            try
+            {
+                doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(text);
+            }
+            catch (XmlException ex)
+            {
+                throw new TaggingServerException(ServiceName + " sent an answer that cannot be read: " + ex.Message, ex);
+            }
+            // the disc's child elements are named after the metadata fields (Title, Genre, Studio, ReleaseDate, ...)
+            MovieMetadata movie = new MovieMetadata();
+            movie.Source = ServiceName;
+            foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+            {
+                if (node.NodeType == XmlNodeType.Element)
+                    movie.Set(node.LocalName, node.InnerText);
+            }
+            return movie;
         }
     }
 }

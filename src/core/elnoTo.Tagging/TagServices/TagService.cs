@@ -13,7 +13,7 @@ namespace elnoTo.Tagging
     /// from the TagServices.xml list (MetadataTagger.RefreshServices); a search it does not offer finds nothing.
     /// </summary>
     [DataContract(Name = "TagService")]
-    abstract class TagService : IComparable
+    class TagService : IComparable
     {
         #region Settings from TagServices.xml
 
