@@ -75,6 +75,19 @@ namespace elnoTo.Common
         }
 
         /// <summary>
+        /// The update server's latest-version document (UpdateChecker): the environment variable ELNOTO_UPDATE_URL,
+        /// else an update server on this machine.
+        /// </summary>
+        public static string UpdateCheckURL
+        {
+            get
+            {
+                string url = Environment.GetEnvironmentVariable("ELNOTO_UPDATE_URL");
+                return string.IsNullOrEmpty(url) ? "http://127.0.0.1:8733/LatestVersion.xml" : url;
+            }
+        }
+
+        /// <summary>
         /// The folder MetadataTagger downloads the tag services list (TagServices.xml) from: the environment variable
         /// ELNOTO_TAGSERVICES_URL, else a tag services server on this machine.
         /// </summary>

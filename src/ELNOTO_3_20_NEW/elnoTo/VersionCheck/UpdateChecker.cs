@@ -1,11 +1,14 @@
 using System;
+using System.Net;
+using System.Xml;
 using elnoTo.Common;
 
 namespace elnoTo.VersionCheck
 {
     /// <summary>
     /// Asks the update server for the latest release of elnoTo (version, release channel, download address) and tells
-    /// whether it is newer than this program. Fetching from the update server comes with issue #14.
+    /// whether it is newer than this program. The update server's document (ConfigurationStatic.UpdateCheckURL) reads
+    /// &lt;LatestVersion&gt;&lt;Version/&gt;&lt;ReleaseChannel/&gt;&lt;DownloadPath/&gt;&lt;/LatestVersion&gt;.
     /// </summary>
     class UpdateChecker
     {
@@ -17,7 +20,21 @@ namespace elnoTo.VersionCheck
 
         public void FetchLatestVersionInfo()
         {
-            throw new NotImplementedException("issue #14");
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            using (WebClient client = new WebClient())
+            {
+                doc.LoadXml(client.DownloadString(ConfigurationStatic.UpdateCheckURL));
+            }
+            LatestVersion = Text(doc, "/LatestVersion/Version");
+            LatestReleaseChannel = Text(doc, "/LatestVersion/ReleaseChannel");
+            LatestDownloadPath = Text(doc, "/LatestVersion/DownloadPath");
+        }
+
+        private static string Text(XmlDocument doc, string path)
+        {
+            XmlNode node = doc.SelectSingleNode(path);
+            return node == null ? "" : node.InnerText.Trim();
         }
 
         /// <summary>True when <paramref name="version"/> is later than the running program's version.</summary>
