@@ -9,7 +9,7 @@ namespace elnoTo.Common.Plugins
     /// transcoders of the program by reflection, asks them to validate the maps of the transcode map file and has
     /// them start, transform and stop streams. Subclasses override the On* members.
     /// </summary>
-    [DataContract]
+    [DataContract(Name = "ElnoToPlugin", Namespace = "http://schemas.datacontract.org/2004/07/elnoTo.Common.Plugins")]
     public class ElnoToTranscodePlugin : ElnoToPlugin
     {
         public ElnoToTranscodePlugin()

@@ -10,7 +10,8 @@ using static elnoTo.Common.Install.Checks;
 
 namespace elnoTo.Transcoding
 {
-        class ProcessTranscodePlugin : ElnoToTranscodePlugin
+        [System.Runtime.Serialization.DataContract(Name = "ElnoToPlugin", Namespace = "http://schemas.datacontract.org/2004/07/elnoTo.Common.Plugins")]
+        public class ProcessTranscodePlugin : ElnoToTranscodePlugin
         {
 
        
