@@ -30,6 +30,7 @@ namespace elnoTo.Tests
             string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
             Version running = new Version(ConfigurationStatic.Version);
+            string setting = ServerState.Config.GetParameter(ParameterNames.NewVersionCheck);
             ServerState.Config.SetParameter(ParameterNames.NewVersionCheck, "True");
             Environment.SetEnvironmentVariable("ELNOTO_UPDATE_URL", url + "LatestVersion.xml");
             MethodInfo check = typeof(VersionCheckAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -49,6 +50,7 @@ namespace elnoTo.Tests
                 connector.Close();
             }
             Environment.SetEnvironmentVariable("ELNOTO_UPDATE_URL", null);
+            ServerState.Config.SetParameter(ParameterNames.NewVersionCheck, setting);
         }
     }
 }
