@@ -242,6 +242,10 @@ namespace elnoTo.Web
 
 			switch (context.Request.HttpMethod)
 			{
+				case "GET":
+					if (request.StartsWith("/elnoTo_1_0/FilesByPersistentID/"))
+						ReturnFileByPersistentID(context, request.Substring("/elnoTo_1_0/FilesByPersistentID/".Length));
+					break;
 				case "PUT":
 				{
 					try
@@ -308,6 +312,40 @@ namespace elnoTo.Web
 			}
 		}
         #endregion Request Response
+
+        /// <summary>
+        /// Sends a library file to a syncing server, from the byte its iHS_USC header names.
+        /// </summary>
+        private void ReturnFileByPersistentID(HttpListenerContext context, string persistentID)
+        {
+            try
+            {
+                CachedFile file = _homeServerService.GetCachedFileDetails(Convert.ToUInt64(persistentID), CachedFileDetailLevel.Basic);
+                if (file == null || !File.Exists(file.Filename))
+                {
+                    context.Response.StatusCode = (int)HttpStatusCode.NotFound;
+                    return;
+                }
+                using (FileStream stream = File.OpenRead(file.Filename))
+                {
+                    string start = context.Request.Headers["iHS_USC"];
+                    if (!string.IsNullOrEmpty(start))
+                        stream.Seek(Convert.ToInt64(start), SeekOrigin.Begin);
+                    context.Response.ContentType = "application/octet-stream";
+                    context.Response.ContentLength64 = stream.Length - stream.Position;
+                    stream.CopyTo(context.Response.OutputStream);
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose("FilesByPersistentID " + persistentID + ": " + e.ToString());
+                context.Response.StatusCode = 500;
+            }
+            finally
+            {
+                context.Response.Close();
+            }
+        }
 
         #region DLNA / UPnP specific
 

@@ -145,12 +145,12 @@ namespace elnoTo.Agents
 
 
 
-                using (FileStream writeStream = preserveBytesDownloaded ? File.OpenWrite(sourceFile) : File.Create(sourceFile, 0x4000))
+                using (FileStream writeStream = preserveBytesDownloaded ? new FileStream(sourceFile, FileMode.Append) : File.Create(sourceFile, 0x4000))
                 {
                     WebRequest req = WebRequest.Create(sourceServerWebAddress);
 
                     if (preserveBytesDownloaded)
-                        req.Headers.Add("iHS_USC", ((ulong)thisItem.BytesDownloaded).ToString());
+                        req.Headers.Add("iHS_USC", ((ulong)bytesDownloaded).ToString());
 
 
                     using (WebResponse response = req.GetResponse())
@@ -163,7 +163,8 @@ namespace elnoTo.Agents
                             int i = 0;
                             int previousPercentage = -1;
 
-                            thisItem.TotalBytes = (ulong)response.ContentLength;
+                            thisItem.BytesDownloaded = bytesDownloaded;
+                            thisItem.TotalBytes = bytesDownloaded + (ulong)response.ContentLength;
                             
                             int bytesRead;
                             do
@@ -206,7 +207,17 @@ namespace elnoTo.Agents
 
             }
 
-            if (!StopRequested && (thisItem.Status == SyncItemStatus.Holding))
+            if (!StopRequested && (thisItem.Status == SyncItemStatus.Downloading) && (thisItem.BytesDownloaded == thisItem.TotalBytes))
+            {
+                Logger.LogVerbose("Transfer: " + sourceFile + " is complete");
+                thisItem.Status = SyncItemStatus.Transfer_Complete;
+
+                QueueItem qi = new QueueItem();
+                qi.SecondaryType = QueueType.MetadataAndThumbnailing;
+                qi.Description = sourceFile;
+                ServerState.Scanner.InsertItem(qi);
+            }
+            else if (StopRequested && (thisItem.Status == SyncItemStatus.Holding))
             {
                 Logger.LogVerbose("Transfer: " + sourceFile + " was cancelled");
                 thisItem.Status = SyncItemStatus.Removed;

@@ -192,7 +192,7 @@ namespace elnoTo.Agents
                         si.Enqueued = DateTime.Now;
                         si.Name = df.Name;
                         si.SourcePersistentID = df.PersistentID;
-                        si.Status = SyncItemStatus.Pending;
+                        si.Status = SyncItemStatus.Queued;
             
                         si.TotalBytes = (ulong)df.LastByteSize;
                         
@@ -208,8 +208,12 @@ namespace elnoTo.Agents
                 {
                     ProcessSyncItemFileChange(wcfc, sub, s);
                 }
+                foreach (SyncItem s in ServerState.Sync.FilterOutExistingItems(filesToSync))
+                {
+                    ServerState.Sync.InsertItem(s);
+                }
 
-                List<SyncItem> si_pending_rm = ServerState.Sync.FilterOutExistingItems(filesToSync);
+                List<SyncItem> si_pending_rm = ServerState.Sync.GetRemovingSyncs(sub, filesToSync);
                 Logger.LogVerbose("Removing " + si_pending_rm.Count + " queued tracks that are no longer present..");
                 foreach (SyncItem sir in si_pending_rm)
                 {
