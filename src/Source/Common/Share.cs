@@ -11,12 +11,12 @@ namespace elnoTo
 	{
 		public static void CreateDirectoryPath(string path)
 		{
-			var folders = path.Split('\\');
+			var folders = path.Split(Path.DirectorySeparatorChar);
 			string curr = "";
 			for (int i = 0; i < folders.Length - 1; i++)
 			{
 				var item = folders[i];
-				curr += (curr == "" ? "" : EmbeddedResourceLoader.GetCachedString(19206)) + item;
+				curr += (i == 0 ? "" : EmbeddedResourceLoader.GetCachedString(19206)) + item;
 				bool folderExists = Directory.Exists(curr);
 				if (!folderExists)
 				{
