@@ -48,6 +48,58 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void SubscriptionToAServerThatSharesNoSuchPlaylistReportsSharingDisabled()
+        {
+            // the peer is this program, reached through its net.tcp address; without a library it lists no playlist
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "self", IP = "127.0.0.1", Port = program.WcfPort };
+            ServerState.Notifications.Add(server);
+            var connector = program.Connect(false);
+            try
+            {
+                string guid = Guid.NewGuid().ToString();
+                connector.wcfClient.AddSyncSubscription(new SyncSubscription { GUID = guid, ServerGUID = server.GUID, PlaylistPersistentID = 77, Destination = program.DataFolder, Description = "self" });
+                PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                SyncSubscription sub = connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == guid);
+                Assert.Equal(SyncSubscriptionStatusCodes.SharingDisabled, sub.ErrorCode);
+                connector.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                connector.Close();
+                ServerState.Notifications.Remove(server);
+            }
+        }
+
+        [Fact]
+        public void ItemOfAPausedSubscriptionIsRemovedNotDownloaded()
+        {
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "paused", IP = "127.0.0.1", WebPort = 9 };
+            ServerState.Notifications.Add(server);
+            var connector = program.Connect(false);
+            try
+            {
+                var sub = new SyncSubscription { GUID = Guid.NewGuid().ToString(), ServerGUID = server.GUID, Destination = program.DataFolder, Description = "paused" };
+                connector.wcfClient.AddSyncSubscription(sub);
+                sub.Flags = SyncSubscriptionFlags.Paused;
+                connector.wcfClient.UpdateSyncSubscription(sub);
+                string destination = Path.Combine(program.DataFolder, "Paused", "track.mp3");
+                ServerState.Sync.InsertItem(new SyncItem { ServerGUID = server.GUID, SubscriptionGUID = sub.GUID, SourcePersistentID = 7, Name = "track", Destination = destination, Enqueued = DateTime.Now, Status = SyncItemStatus.Queued });
+
+                PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>());
+                SyncItem item = connector.wcfClient.GetSyncItems().Single(i => i.ServerGUID == server.GUID);
+                Assert.Equal(SyncItemStatus.Removed, item.Status);
+                Assert.False(File.Exists(destination));
+                ServerState.Sync.DeleteItem(item);
+                connector.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                connector.Close();
+                ServerState.Notifications.Remove(server);
+            }
+        }
+
+        [Fact]
         public void CutDownloadResumesFromWhereItStopped()
         {
             byte[] content = new byte[200000];
