@@ -51,10 +51,7 @@ namespace elnoTo.Security
         /// <param name="subject">The certificate name.</param>
         public static X509Certificate2 FindCertificate(StoreName storeName, string subject)
         {
-            X509Store store = new X509Store(storeName, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-
-            X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, EmbeddedResourceLoader.GetCachedString(78948) + subject, false);
+            X509Certificate2Collection found = OpenStore(storeName).Find(X509FindType.FindBySubjectDistinguishedName, EmbeddedResourceLoader.GetCachedString(78948) + subject, false);
 
             foreach (X509Certificate2 certificate in found)
             {
@@ -244,7 +241,7 @@ namespace elnoTo.Security
         {
             X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
             var subjectName = new X509Name(EmbeddedResourceLoader.GetCachedString(78948) + subject);
-            var authorityName = new X509Name(EmbeddedResourceLoader.GetCachedString(78948) + subject);
+            var authorityName = issuer != null ? new X509Name(issuer.Subject) : subjectName;
             var serial = Org.BouncyCastle.Math.BigInteger.ProbablePrime(120, CreateRandom());
 
             if (isAuthority)
@@ -292,7 +289,7 @@ namespace elnoTo.Security
                 var authorityKey = new AuthorityKeyIdentifier(
                     Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(issuerKeyPair.Public),
                     new GeneralNames(new GeneralName(authorityName)),
-                    new Org.BouncyCastle.Math.BigInteger(issuer.GetSerialNumber()));
+                    new Org.BouncyCastle.Math.BigInteger(issuer.SerialNumber, 16));
                 generator.AddExtension(X509Extensions.AuthorityKeyIdentifier.Id, false, authorityKey);
             }
 
@@ -339,10 +336,7 @@ namespace elnoTo.Security
         {
             try
             {
-                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Add(certificate);
-                store.Close();
+                AddStore(StoreName.My, certificate);
                 return true;
             }
             catch (Exception ex)
@@ -359,10 +353,7 @@ namespace elnoTo.Security
         {
             try
             {
-                X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Add(certificate);
-                store.Close();
+                AddStore(StoreName.Root, certificate);
                 return true;
             }
             catch (Exception ex)
@@ -379,10 +370,7 @@ namespace elnoTo.Security
         {
             try
             {
-                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Remove(certificate);
-                store.Close();
+                RemoveStore(StoreName.My, certificate);
                 return true;
             }
             catch (Exception ex)
@@ -399,10 +387,7 @@ namespace elnoTo.Security
         {
             try
             {
-                X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Remove(certificate);
-                store.Close();
+                RemoveStore(StoreName.Root, certificate);
                 return true;
             }
             catch (Exception ex)
@@ -410,6 +395,50 @@ namespace elnoTo.Security
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(81384) + ex.ToString());
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The folder of a certificate store: Mono's X509Store keeps no private keys, so each store is a folder in the
+        /// data folder holding per certificate a PKCS#12 file with its key, named by its thumbprint.
+        /// </summary>
+        private static DirectoryInfo StoreFolder(StoreName storeName)
+        {
+            return new DirectoryInfo(Path.Combine(Path.Combine(ConfigurationStatic.UserSpecificDirectory, "certificates"), storeName.ToString()));
+        }
+
+        private static X509Certificate2Collection OpenStore(StoreName storeName)
+        {
+            X509Certificate2Collection certificates = new X509Certificate2Collection();
+            DirectoryInfo folder = StoreFolder(storeName);
+
+            if (folder.Exists)
+            {
+                foreach (FileInfo file in folder.GetFiles("*.pfx"))
+                    certificates.Add(new X509Certificate2(file.FullName, "", X509KeyStorageFlags.Exportable));
+            }
+
+            return certificates;
+        }
+
+        private static void AddStore(StoreName storeName, X509Certificate2 certificate)
+        {
+            // the PKCS#12 file is written by BouncyCastle: Mono's own export may leave the key out
+            Pkcs12Store store = new Pkcs12Store();
+            X509CertificateEntry entry = new X509CertificateEntry(DotNetUtilities.FromX509Certificate(certificate));
+            store.SetCertificateEntry(certificate.Thumbprint, entry);
+            if (certificate.HasPrivateKey)
+                store.SetKeyEntry(certificate.Thumbprint, new AsymmetricKeyEntry(DotNetUtilities.GetKeyPair(certificate.PrivateKey).Private), new X509CertificateEntry[] { entry });
+
+            StoreFolder(storeName).Create();
+            using (FileStream stream = File.Create(Path.Combine(StoreFolder(storeName).FullName, certificate.Thumbprint + ".pfx")))
+            {
+                store.Save(stream, "".ToCharArray(), new SecureRandom(new CryptoApiRandomGenerator()));
+            }
+        }
+
+        private static void RemoveStore(StoreName storeName, X509Certificate2 certificate)
+        {
+            File.Delete(Path.Combine(StoreFolder(storeName).FullName, certificate.Thumbprint + ".pfx"));
         }
 
         /// <summary>

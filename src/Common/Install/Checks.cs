@@ -24,8 +24,20 @@ namespace elnoTo.Common.Install
         public static string StartUpOperation = "";
         public static string StreamMyiTunesFQDN = "";
         public static string InstallSKU = "";
-        public static int WebPort;
-        public static int HTTPSPort;
+
+        /// <summary>The web port (the setting WebVersionServicePort).</summary>
+        public static int WebPort
+        {
+            get { return ServerState.Config.GetIntParameter(ParameterNames.WebVersionServicePort); }
+            set { ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, value.ToString()); }
+        }
+
+        /// <summary>The secure web port (the setting WebVersionServiceSecurePort).</summary>
+        public static int HTTPSPort
+        {
+            get { return ServerState.Config.GetIntParameter(ParameterNames.WebVersionServiceSecurePort); }
+            set { ServerState.Config.SetParameter(ParameterNames.WebVersionServiceSecurePort, value.ToString()); }
+        }
         public static int GetiTunesStartUpAttempts = 3;
         public static string GetPreRunProcess = "";
         public static string GetTranscodingTemporaryFolder = "";

@@ -449,7 +449,7 @@ namespace elnoTo
 
                         #region Read settings
 
-                        if (args.Length == 3)
+                        if (args.Length >= 3)
                         {
                             if (System.Convert.ToInt32(args[1]) != 0) iNewPortHTTP = System.Convert.ToInt32(args[1]);
                             if (System.Convert.ToInt32(args[2]) != 0) iNewPortHTTPS = System.Convert.ToInt32(args[2]);

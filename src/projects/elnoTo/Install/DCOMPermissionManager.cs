@@ -1,20 +1,20 @@
-using System;
-
 namespace elnoTo.Common.Install
 {
     /// <summary>
-    /// Gives the service account the DCOM launch and access rights iTunes needs. What this takes here comes with issue #13.
+    /// Gives the service account the DCOM launch and access rights iTunes needs. There is no DCOM here: iTunes is
+    /// reached without COM launch rights, so there is nothing to set.
     /// </summary>
     internal static class DCOMPermissionManager
     {
         public static bool Available()
         {
-            throw new NotImplementedException("issue #13");
+            return false;
         }
 
         public static bool SetITunesPermissions()
         {
-            throw new NotImplementedException("issue #13");
+            Logger.LogVerbose("There are no DCOM permissions to set on this system");
+            return false;
         }
     }
 }
