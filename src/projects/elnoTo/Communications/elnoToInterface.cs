@@ -305,13 +305,13 @@ namespace elnoTo
                 Logger.LogVerbose("Received " + Common.ConfigurationStatic.CommandIndicator_ForceStop);
                 // Halt all elnoTo instances.
 
-                System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcessesByName("elnoTo");
+                System.Diagnostics.Process[] p = elnoTo.Common.Install.ServiceController.GetProcessesByName("elnoTo");
 
                 foreach (System.Diagnostics.Process proc in p)
                 {
                     if (proc.Id != System.Diagnostics.Process.GetCurrentProcess().Id)
                     {
-                        if (proc.SessionId > 0)
+                        if (!elnoTo.Common.Install.ServiceController.IsService(proc))
                         {
                             try
                             {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
@@ -105,6 +107,34 @@ namespace elnoTo.Common.Install
         public static ServiceControllerStatus GetServiceStatus(string serviceName)
         {
             return Services.IsRunning(serviceName) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+        }
+
+        /// <summary>
+        /// The processes running the program name.exe: Mono names every program it runs after itself (mono-sgen), so
+        /// the program is looked for in the command lines.
+        /// </summary>
+        public static Process[] GetProcessesByName(string name)
+        {
+            return Process.GetProcesses().Where(process =>
+            {
+                try
+                {
+                    return File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0').Any(argument => Path.GetFileName(argument) == name + ".exe");
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }).ToArray();
+        }
+
+        /// <summary>
+        /// Whether the process is the elnoTo service. Under Mono every process reports session 0, the service's session
+        /// on Windows: the service is the process the service manager started.
+        /// </summary>
+        public static bool IsService(Process process)
+        {
+            return Services.IsRunning(ConfigurationStatic.ServiceName) && process.Id == Services.ProcessId(ConfigurationStatic.ServiceName);
         }
     }
 }
