@@ -305,13 +305,13 @@ namespace elnoTo
                 Logger.LogVerbose("Received " + Common.ConfigurationStatic.CommandIndicator_ForceStop);
                 // Halt all elnoTo instances.
 
-                System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcessesByName("elnoTo");
+                System.Diagnostics.Process[] p = elnoTo.Common.Install.ServiceController.GetProcessesByName("elnoTo");
 
                 foreach (System.Diagnostics.Process proc in p)
                 {
                     if (proc.Id != System.Diagnostics.Process.GetCurrentProcess().Id)
                     {
-                        if (proc.SessionId > 0)
+                        if (!elnoTo.Common.Install.ServiceController.IsService(proc))
                         {
                             try
                             {
@@ -449,7 +449,7 @@ namespace elnoTo
 
                         #region Read settings
 
-                        if (args.Length == 3)
+                        if (args.Length >= 3)
                         {
                             if (System.Convert.ToInt32(args[1]) != 0) iNewPortHTTP = System.Convert.ToInt32(args[1]);
                             if (System.Convert.ToInt32(args[2]) != 0) iNewPortHTTPS = System.Convert.ToInt32(args[2]);
