@@ -88,6 +88,19 @@ namespace elnoTo.Common
         }
 
         /// <summary>
+        /// The StreamMyiTunes web service (SOAP over http) that StreamingAgent reports the server's status to: the
+        /// environment variable ELNOTO_STREAMMYITUNES_URL, else a StreamMyiTunes server on this machine.
+        /// </summary>
+        public static string StreamMyiTunesURL
+        {
+            get
+            {
+                string url = Environment.GetEnvironmentVariable("ELNOTO_STREAMMYITUNES_URL");
+                return string.IsNullOrEmpty(url) ? "http://127.0.0.1:8734/StreamMyiTunes" : url;
+            }
+        }
+
+        /// <summary>
         /// The folder MetadataTagger downloads the tag services list (TagServices.xml) from: the environment variable
         /// ELNOTO_TAGSERVICES_URL, else a tag services server on this machine.
         /// </summary>

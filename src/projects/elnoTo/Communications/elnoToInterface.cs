@@ -81,7 +81,8 @@ namespace elnoTo.StreamMyiTunes
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     internal class HomeServerClient : ClientBase<elnoToInterfaceSoap>, elnoToInterfaceSoap {
         
-        public HomeServerClient() {
+        public HomeServerClient() : 
+                base(new System.ServiceModel.BasicHttpBinding(), new System.ServiceModel.EndpointAddress(ConfigurationStatic.StreamMyiTunesURL)) {
         }
         
         public HomeServerClient(string endpointConfigurationName) : 
