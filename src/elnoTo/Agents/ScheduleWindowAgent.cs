@@ -30,7 +30,7 @@ class ScheduleWindowAgent : AgentBase {
         Logger.LogVerbose("It is now " + activationTimeDateTime.TimeOfDay.ToString() + ". Checking AirPort.");
         lastActivated = DateTime.Now;
         HomeServerService Whs = new HomeServerService();
-        if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Started) {
+        if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Running) {
           Logger.LogVerbose("Restarting AirPort Monitor");
             ServerState.AgentHost.EnableAgent<ITunesAgent>(true);
           ServerState.Library.UpdateMessage(new Message("AirPort Monitor Restart", "AirPortMonitor has been restarted by the scheduler", MessageSeverity.Information, MessageType.Agent));
