@@ -17,14 +17,16 @@ namespace elnoTo.Tests
     /// past IsLicensed (PerformTask), with the converting agent marked Running as a started agent is.
     /// </summary>
     [Collection("Program")]
-    public class ConversionTests
+    public class ConversionTests : IClassFixture<ITunesFixture>, IClassFixture<TagServicesFixture>
     {
         private readonly ProgramFixture program;
+        private readonly ITunesFixture itunes;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Conversions." + Guid.NewGuid().ToString("N"));
 
-        public ConversionTests(ProgramFixture program)
+        public ConversionTests(ProgramFixture program, ITunesFixture itunes, TagServicesFixture services)
         {
             this.program = program;
+            this.itunes = itunes;
             Directory.CreateDirectory(folder);
         }
 
@@ -40,10 +42,10 @@ namespace elnoTo.Tests
             }
         }
 
-        private string MakeVideo(string name, int seconds, string size)
+        private string MakeVideo(string name, int seconds, string size, string title = "")
         {
             string path = Path.Combine(folder, name);
-            Run("ffmpeg", "-loglevel error -f lavfi -i testsrc=duration=" + seconds + ":size=" + size + ":rate=25 -pix_fmt yuv420p -c:v libx264 -preset ultrafast \"" + path + "\"");
+            Run("ffmpeg", "-loglevel error -f lavfi -i testsrc=duration=" + seconds + ":size=" + size + ":rate=25 -pix_fmt yuv420p -c:v libx264 -preset ultrafast -metadata title=\"" + title + "\" \"" + path + "\"");
             return path;
         }
 
@@ -113,6 +115,34 @@ namespace elnoTo.Tests
             Assert.Equal(Path.Combine(folder, "clip one.m4v"), done.Destination);
             string duration = Run("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + done.Destination + "\"");
             Assert.InRange(double.Parse(duration.Trim(), CultureInfo.InvariantCulture), 1.5, 2.5);
+        }
+
+        [Fact]
+        public void ACompletedConversionIsAddedToITunesAndTaggedFromTheSourcesTitle()
+        {
+            itunes.Start(program);
+            typeof(TagWriterAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<TagWriterAgent>(), null);
+            var watch = new WatchFolder(folder);
+            ServerState.Playback.AddWatchFolder(watch);
+            WCFConnector connector = program.Connect(false);
+            Conversion title = Queue(connector, MakeVideo("recording.mp4", 1, "128x96", "The Matrix")).Single();
+            Convert().Join();
+
+            // the import agent adds the converted file to iTunes and hands it on to the tagging agent
+            string converted = Path.Combine(folder, "recording.m4v");
+            QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, converted, QueueItem.QueueItemStatus.Ready);
+            typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
+            QueueItem tag = ServerState.Scanner.GetNextItem(QueueType.StorageAgents, true);
+            typeof(ConversionAgent2).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ConversionAgent2>(), new object[] { tag });
+
+            ServerState.Playback.RemoveWatchFolder(watch);
+            CachedFile read = connector.wcfClient.GetTagsFromFile(new CachedFile { Filename = converted });
+            Conversion done = Stored(title.Guid);
+            connector.Close();
+            Assert.Equal(Conversion.Statuses.Completed, done.Status);
+            Assert.NotEqual(0UL, done.TargetPersistentID);
+            Assert.Equal("The Matrix", read.Name);
+            Assert.Equal("Action", read.Genre);
         }
 
         [Fact]

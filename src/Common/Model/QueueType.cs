@@ -8,8 +8,8 @@ namespace elnoTo.Common
         MetadataAndThumbnailing = 2,
         Playlist = 3,
         StorageAgents = 4,
-        Conversion = 5,
-        Upload = 6,
+        Conversion = MetadataAndThumbnailing,
+        Upload = StorageAgents,
         FromiPod = 7,
         Service = 8,
         RestoreiTunesLibrary = 9

@@ -44,7 +44,7 @@ namespace elnoTo.Agents
         {
             try
             {
-                string[] commands = item.Description.Split('|');
+                string[] commands = item.Description.Split('#');
 
                 //First peice is the command
                 string commandName = commands[0];
@@ -55,7 +55,7 @@ namespace elnoTo.Agents
 
 
                 //Grab the conversion object from the database
-                Conversion conv = ServerState.Authentication.GetConversionByGuid(commandName);
+                Conversion conv = ServerState.Authentication.GetAllConversions().FindLast(c => c.Destination == commandName);
                 if (conv == null)
                 {
                     Logger.LogVerbose("Unable to retrieve Conversion Object from the Database.");
