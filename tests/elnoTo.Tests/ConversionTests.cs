@@ -17,16 +17,14 @@ namespace elnoTo.Tests
     /// past IsLicensed (PerformTask), with the converting agent marked Running as a started agent is.
     /// </summary>
     [Collection("Program")]
-    public class ConversionTests : IClassFixture<ITunesFixture>, IClassFixture<TagServicesFixture>
+    public class ConversionTests : IClassFixture<TagServicesFixture>
     {
         private readonly ProgramFixture program;
-        private readonly ITunesFixture itunes;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Conversions." + Guid.NewGuid().ToString("N"));
 
-        public ConversionTests(ProgramFixture program, ITunesFixture itunes, TagServicesFixture services)
+        public ConversionTests(ProgramFixture program, TagServicesFixture services)
         {
             this.program = program;
-            this.itunes = itunes;
             Directory.CreateDirectory(folder);
         }
 
@@ -120,7 +118,10 @@ namespace elnoTo.Tests
         [Fact]
         public void ACompletedConversionIsAddedToITunesAndTaggedFromTheSourcesTitle()
         {
-            itunes.Start(program);
+            // an iTunes of its own (another test class may have quit the one it started)
+            ITunesManager.ReleaseITunesApp();
+            iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(folder, "iTunes");
+            Assert.True(ItunesDialogState.TryConnect(true));
             typeof(TagWriterAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<TagWriterAgent>(), null);
             var watch = new WatchFolder(folder);
             ServerState.Playback.AddWatchFolder(watch);
@@ -136,6 +137,8 @@ namespace elnoTo.Tests
             typeof(ConversionAgent2).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ConversionAgent2>(), new object[] { tag });
 
             ServerState.Playback.RemoveWatchFolder(watch);
+            ITunesManager.QuitITunes();
+            ITunesManager.ReleaseITunesApp();
             CachedFile read = connector.wcfClient.GetTagsFromFile(new CachedFile { Filename = converted });
             Conversion done = Stored(title.Guid);
             connector.Close();
