@@ -18,6 +18,7 @@ namespace elnoTo.Common
         public static string logFilename = "log.txt";
 
         private static bool eventLogReady;
+        private static string createdFolder;
         private static readonly object padlock = new object();
 
         public static void InitialiseEventLogger()
@@ -65,7 +66,11 @@ namespace elnoTo.Common
                 Console.WriteLine(line);
                 try
                 {
-                    Directory.CreateDirectory(ConfigurationStatic.UserSpecificDirectory);
+                    if (createdFolder != ConfigurationStatic.UserSpecificDirectory)
+                    {
+                        Directory.CreateDirectory(ConfigurationStatic.UserSpecificDirectory);
+                        createdFolder = ConfigurationStatic.UserSpecificDirectory;
+                    }
                     string path = Path.Combine(ConfigurationStatic.UserSpecificDirectory, logFilename);
                     if (!fDoNotRoll && File.Exists(path) && new FileInfo(path).Length > iMaxLogSizeMB * 1024L * 1024L)
                     {
