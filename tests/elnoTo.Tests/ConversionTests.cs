@@ -122,6 +122,7 @@ namespace elnoTo.Tests
             ITunesManager.ReleaseITunesApp();
             iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(folder, "iTunes");
             Assert.True(ItunesDialogState.TryConnect(true));
+            typeof(ITunesLibraryAgent).GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>(), null);
             typeof(TagWriterAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<TagWriterAgent>(), null);
             var watch = new WatchFolder(folder);
             ServerState.Playback.AddWatchFolder(watch);
@@ -204,6 +205,20 @@ namespace elnoTo.Tests
             Assert.Empty(Queue(connector, source));
             connector.Close();
             Assert.Contains(ServerState.Library.GetMessages(50), m => m.Severity == MessageSeverity.Error && m.Text.Contains(source) && m.Text.Contains("may not be a video"));
+        }
+
+        [Fact]
+        public void AQueuedConversionWhoseSourceIsNoLongerVideoEndsFailedWithTheReason()
+        {
+            WCFConnector connector = program.Connect(false);
+            string source = MakeVideo("replaced.mp4", 2, "128x96");
+            Conversion title = Queue(connector, source).Single();
+            File.WriteAllText(source, "not a video any more");
+
+            Convert().Join();
+            connector.Close();
+            Assert.Equal(Conversion.Statuses.Softfail, Stored(title.Guid).Status);
+            Assert.Contains(ServerState.Library.GetMessages(50), m => m.Text.Contains(source) && m.Text.Contains("HandBrake created no output file"));
         }
     }
 }
