@@ -98,11 +98,12 @@ namespace elnoTo.Tests
                 {
                 }
                 new Thread(() => server.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-                // curl trusts only the exported root CA: it succeeds when the chain and the name check out
-                Process curl = Process.Start(new ProcessStartInfo("curl", "-sS --cacert \"" + pem + "\" -X POST -H \"Content-Type: application/json\" -d \"\" https://localhost:" + secure + "/elnoTo/GetMessages") { UseShellExecute = false, RedirectStandardError = true });
-                string error = curl.StandardError.ReadToEnd();
+                // curl trusts only the exported root CA: it succeeds when the chain and the name check out, and the secure JSON endpoint answers
+                Process curl = Process.Start(new ProcessStartInfo("curl", "-sSf --cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                string answer = curl.StandardOutput.ReadToEnd();
                 curl.WaitForExit();
-                Assert.True(curl.ExitCode == 0, error);
+                Assert.True(curl.ExitCode == 0, curl.StandardError.ReadToEnd());
+                Assert.Equal("{\"d\":true}", answer);
             }
             finally
             {

@@ -184,7 +184,12 @@ namespace elnoTo.Agents {
                                     webhttpSecureBinding.ReaderQuotas.MaxStringContentLength = ConfigurationStatic.WCFMaxArrayLength;
                                     webhttpSecureBinding.ReaderQuotas.MaxBytesPerRead = ConfigurationStatic.WCFMaxReceivedMessageSize;
                                     webhttpSecureBinding.ReaderQuotas.MaxNameTableCharCount = ConfigurationStatic.WCFMaxArrayLength;
-                                    ServiceEndpoint ep = m_WCFService.AddServiceEndpoint(typeof(IElnoToBase), WebEndpointFactory.CreateBinding(webhttpSecureBinding), "https://localhost:" + WebVersionServiceSecurePort + "/elnoTo");
+                                    // Mono's WCF gives an endpoint whose path starts with the path of another http endpoint of the same ServiceHost
+                                    // that endpoint's HttpListener, whatever the scheme and port: the secure endpoint gets a ServiceHost of its own.
+                                    m_WCFSecureService = new ServiceHost(typeof(HomeServerService));
+                                    m_WCFSecureService.Description.Behaviors.Add(new ScriptServiceBehavior());
+                                    m_WCFSecureService.Description.Behaviors.Add(throttle);
+                                    ServiceEndpoint ep = m_WCFSecureService.AddServiceEndpoint(typeof(IElnoToBase), WebEndpointFactory.CreateBinding(webhttpSecureBinding), "https://localhost:" + WebVersionServiceSecurePort + "/elnoTo");
                                     ep.Behaviors.Add(jsonSecureBehavior);
                                     ep.Behaviors.Add(new WebEndpointFactory.ErrorHandlerBehavior());
                                     Logger.LogVerbose("Setup of secure WebHtt listening port succeeded");
@@ -206,6 +211,7 @@ namespace elnoTo.Agents {
                 // Start service.
                 try {
                     m_WCFService.Open();
+                    if (m_WCFSecureService != null) m_WCFSecureService.Open();
                     Logger.LogVerbose("elnoTo services started");
                 } catch (Exception e) {
                     Logger.LogVerbose("Error during iHomeService open: " + e.ToString());
@@ -229,15 +235,18 @@ namespace elnoTo.Agents {
 
             try {
                 m_WCFService.Close();
+                if (m_WCFSecureService != null) m_WCFSecureService.Close();
             } catch (Exception e) {
                 Logger.LogVerbose("Error during iHomeService close: " + e.ToString());
             }
 
             m_WCFService = null;
+            m_WCFSecureService = null;
         }
         #endregion
 
         private ServiceHost m_WCFService = null;
+        private ServiceHost m_WCFSecureService = null;
         private int m_internetAccessPort = 0;
         private int m_NetTcpServicePort = 0;
 
