@@ -113,6 +113,19 @@ namespace elnoTo.Common
             }
         }
 
+        /// <summary>
+        /// The ratings tool that WCF QTCheck runs on a movie file (ShellRunner): the environment variable
+        /// ELNOTO_RATINGS_TOOL, else "Movie at a Time Express.exe" beside elnoTo.exe.
+        /// </summary>
+        public static string RatingsToolPath
+        {
+            get
+            {
+                string path = Environment.GetEnvironmentVariable("ELNOTO_RATINGS_TOOL");
+                return string.IsNullOrEmpty(path) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Movie at a Time Express.exe") : path;
+            }
+        }
+
         public static string CacheFile { get { return Path.Combine(UserSpecificDirectory, "elnoTo.sdf"); } }
         public static string ConnectionString { get { return "Data Source=" + CacheFile; } }
     }

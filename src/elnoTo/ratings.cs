@@ -16,7 +16,7 @@ namespace elnoTo {
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
-                process.StartInfo.FileName = "C:\\Program Files (x86)\\Movie at a Time Express\\Movie at a Time Express.exe";
+                process.StartInfo.FileName = ConfigurationStatic.RatingsToolPath;
                 process.StartInfo.Arguments = QuoteArgument(fileName);
                 process.Start();
                 String output = process.StandardOutput.ReadToEnd();
