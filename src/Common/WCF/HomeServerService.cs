@@ -656,7 +656,7 @@ namespace elnoTo.WCF
 
         public void ForegroundTakeoverAgents(int wcfPort)
         {
-            if (!ServerState.AgentHost.Start())
+            if (ServerState.AgentHost.Start())
             {
                 ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundPort = wcfPort;
                 ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().Start();

@@ -1,0 +1,135 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using elnoTo.Agents;
+using elnoTo.Common;
+using elnoTo.WCF;
+using Microsoft.Win32;
+using Xunit;
+
+namespace elnoTo.Tests
+{
+    /// <summary>The timed agents: restart after resume, the second-process watcher, the foreground hand-over.</summary>
+    [Collection("Program")]
+    public class TimedAgentTests
+    {
+        private readonly ProgramFixture program;
+
+        public TimedAgentTests(ProgramFixture program)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public void OnResumeTheITunesAgentIsRestarted()
+        {
+            // no power events here: the agent's handler is called with a resume, the iTunes agent (gated) taken as running
+            AgentBase iTunes = ServerState.AgentHost.GetAgent<ITunesAgent>();
+            ITunesStatus status = ITunesController.CurrentStatus;
+            MethodInfo handler = typeof(PowerStateAgent).GetMethod("SystemEvents_PowerModeChanged", BindingFlags.Static | BindingFlags.NonPublic);
+            try
+            {
+                ServerState.Config.SetParameter(ParameterNames.AutoRestartOnResume, "True");
+                ITunesController.CurrentStatus = ITunesStatus.Running;
+                iTunes.Status.State = AgentStatus.AgentStates.Running;
+                handler.Invoke(null, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+                // stopped and started again: the start is refused by the licence, so it waits Loaded
+                Assert.Equal(AgentStatus.AgentStates.Loaded, iTunes.Status.State);
+                Assert.Contains(ServerState.Library.GetMessages(10), m => m.Title == "AirPort Monitor Resume" && m.Text == "Restarting All Agents");
+            }
+            finally
+            {
+                iTunes.Status.State = AgentStatus.AgentStates.Loaded;
+                ITunesController.CurrentStatus = status;
+                ServerState.Config.SetParameter(ParameterNames.AutoRestartOnResume, "False");
+            }
+        }
+
+        [Fact]
+        public void ASecondElnoToProcessMakesTheWatcherStartTheStoppedITunesAgent()
+        {
+            Assert.Equal(AgentStatus.AgentStates.Running, ServerState.AgentHost.GetAgent<ProcessWatcherAgent>().Status.State);
+            // Mono names another mono process "mono-sgen": the second process is a program named elnoTo
+            AgentBase iTunes = ServerState.AgentHost.GetAgent<ITunesAgent>();
+            string named = Path.Combine(program.DataFolder, "elnoTo");
+            File.Copy("/bin/sleep", named, true);
+            using (Process second = Process.Start(named, "60"))
+            {
+                try
+                {
+                    iTunes.Status.State = AgentStatus.AgentStates.Stopped;
+                    string log = Path.Combine(program.DataFolder, "ConsoleLog.txt"), found = "";
+                    DateTime giveUp = DateTime.Now.AddSeconds(20);
+                    while (!found.Contains("Agent ITunesAgent is not licensed and was not started") && DateTime.Now < giveUp)
+                    {
+                        Thread.Sleep(500);
+                        string[] parts = ReadShared(log).Split(new[] { "2nd Stream Process found " + second.Id }, StringSplitOptions.None);
+                        found = parts.Length > 1 ? parts.Last() : "";
+                    }
+                    Assert.Contains("Starting service.", found);
+                    Assert.Contains("Agent ITunesAgent is not licensed and was not started", found);
+                }
+                finally
+                {
+                    iTunes.Status.State = AgentStatus.AgentStates.Loaded;
+                    second.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void TheForegroundAgentTakesTheServicesAgentsOverAndGivesThemBack()
+        {
+            // this program is the instance in the user's desktop, a second one the service; no switch sets the
+            // Foreground run mode the agent needs, so its start and stop are called
+            int port = Utils.GetRandomUnusedPort();
+            string setting = ServerState.Config.GetParameter(ParameterNames.NetTcpServicePort);
+            AgentBase foreground = ServerState.AgentHost.GetAgent<ForegroundAgent>();
+            using (Process service = StartElnoTo("<setting name=\"NetTcpServicePort\">" + port + "</setting>"))
+            {
+                try
+                {
+                    ServerState.Config.SetParameter(ParameterNames.NetTcpServicePort, port.ToString());
+                    Assert.True((bool)typeof(ForegroundAgent).GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(foreground, null));
+                    var client = new WCFConnector();
+                    Assert.True(client.Connect(TimeSpan.FromSeconds(30), "", false, "test"));
+                    Assert.Equal(AgentStatus.AgentStates.Running, client.wcfClient.AgentStatuses().Single(a => a.AgentName == "ForegroundAggregatorAgent").State);
+                    typeof(ForegroundAgent).GetMethod("StopProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(foreground, new object[] { false });
+                    Assert.Equal(AgentStatus.AgentStates.Loaded, client.wcfClient.AgentStatuses().Single(a => a.AgentName == "ForegroundAggregatorAgent").State);
+                    client.Close();
+                }
+                finally
+                {
+                    ServerState.Config.SetParameter(ParameterNames.NetTcpServicePort, setting);
+                    service.Kill();
+                }
+            }
+        }
+
+        /// <summary>A second elnoTo (-console-normal) with settings of its own, up when its WCF host listens.</summary>
+        private static Process StartElnoTo(string settings)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "settings.xml"), "<settings>" + settings + "</settings>");
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -console-normal") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["ELNOTO_DATA"] = folder;
+            Process process = Process.Start(start);
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("elnoTo services started"))
+            {
+            }
+            new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            return process;
+        }
+
+        private static string ReadShared(string file)
+        {
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+    }
+}
