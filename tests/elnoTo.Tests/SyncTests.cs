@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using elnoTo.Agents;
 using elnoTo.Common;
+using elnoTo.WCF;
 using Xunit;
 
 namespace elnoTo.Tests
@@ -26,6 +29,115 @@ namespace elnoTo.Tests
         private static bool PerformTask(AgentBase agent)
         {
             return (bool)agent.GetType().GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
+        }
+
+        private static void StartProc(AgentBase agent)
+        {
+            agent.GetType().GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
+        }
+
+        /// <summary>
+        /// The peer server of the two-server sync, in a process of its own (the program's state is static), started
+        /// in a folder of mp3 files with its own ELNOTO_DATA and ITUNES_FOLDER by
+        /// csharp -r:elnoTo.exe -r:elnoTo.Tests.dll -e 'elnoTo.Tests.SyncTests.Peer();'
+        /// It starts the program as the console switch does and, past the licence check, its iTunes library (the
+        /// folder's files), the library agent and the web server; it prints its net.tcp and web ports.
+        /// </summary>
+        public static void Peer()
+        {
+            new Thread(() => ElnoToService.Main(new[] { "-console" })) { IsBackground = true }.Start();
+            while (!ServerState.IsWcfReady)
+            {
+                Thread.Sleep(200);
+            }
+            ItunesDialogState.TryConnect(true);
+            foreach (string file in Directory.GetFiles(Environment.CurrentDirectory, "*.mp3"))
+            {
+                ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
+            }
+            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, Utils.GetRandomUnusedPort().ToString());
+            StartProc(ServerState.AgentHost.GetAgent<WebServerAgent>());
+            Console.WriteLine("PEER " + ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort + " " + ServerState.ServerStatus.WebPort);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        [Fact]
+        public void APlaylistOfAPeerIsSyncedWithItsFilesAndATrackAddedLaterArrivesAfterRunNow()
+        {
+            // A: the peer, with three tracks in its library; B: this program, with an iTunes library of its own
+            var music = new ITunesFixture();
+            Directory.CreateDirectory(music.Folder);
+            string[] files = { music.MakeAudio("One", "Pa", "Peer"), music.MakeAudio("Two", "Pa", "Peer"), music.MakeAudio("Three", "Pa", "Peer") };
+            var start = new ProcessStartInfo("csharp", "-r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.Tests.dll") + "\" -e 'elnoTo.Tests.SyncTests.Peer();'")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = music.Folder
+            };
+            start.EnvironmentVariables["ELNOTO_DATA"] = Path.Combine(music.Folder, "data");
+            start.EnvironmentVariables["ITUNES_FOLDER"] = Path.Combine(music.Folder, "iTunes");
+            Process peer = Process.Start(start);
+            string[] ports = null;
+            for (string line; ports == null && (line = peer.StandardOutput.ReadLine()) != null; )
+            {
+                if (line.StartsWith("PEER "))
+                    ports = line.Split(' ');
+            }
+            new Thread(() => peer.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A", IP = "127.0.0.1", Port = int.Parse(ports[1]), WebPort = int.Parse(ports[2]) };
+            ServerState.Notifications.Add(server);
+            ITunesManager.ReleaseITunesApp();
+            iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(program.DataFolder, "iTunes.B");
+            Assert.True(ItunesDialogState.TryConnect(true));
+            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            var a = new WCFConnector();
+            var b = program.Connect(false);
+            try
+            {
+                Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
+                int id = a.wcfClient.CreatePlaylist("Shared");
+                List<CachedFile> tracks = a.wcfClient.SearchTracksPaged("peer", iTunesSearch.Albums, 0, 10).OrderBy(t => t.Name).ToList();
+                Assert.True(a.wcfClient.AddTrackToPlaylist(id, tracks[0].PersistentID));
+                Assert.True(a.wcfClient.AddTrackToPlaylist(id, tracks[2].PersistentID));
+                var sub = new SyncSubscription { GUID = Guid.NewGuid().ToString(), ServerGUID = server.GUID, PlaylistPersistentID = a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PersistentID, Destination = Path.Combine(program.DataFolder, "FromA"), Description = "A" };
+                b.wcfClient.AddSyncSubscription(sub);
+
+                // B's sync agent queues the two tracks, its download agent brings them, the import adds them to B's library
+                Func<string[]> sync = () =>
+                {
+                    PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                    while (PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>()))
+                    {
+                    }
+                    foreach (SyncItem item in b.wcfClient.GetSyncItems().Where(i => i.SubscriptionGUID == sub.GUID))
+                    {
+                        QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
+                        if (import != null)
+                            typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
+                    }
+                    StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+                    Assert.Equal(SyncSubscriptionStatusCodes.AllSyncsSucceeded, b.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == sub.GUID).ErrorCode);
+                    return Directory.GetFiles(sub.Destination).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+                };
+                Assert.Equal(new[] { "One.mp3", "Two.mp3" }, sync());
+                Assert.Equal(File.ReadAllBytes(files[0]), File.ReadAllBytes(Path.Combine(sub.Destination, "One.mp3")));
+                Assert.Equal(new[] { "One", "Two" }, ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Select(f => f.Name).OrderBy(n => n));
+
+                // a track added to A's playlist arrives after "run now"
+                Assert.True(a.wcfClient.AddTrackToPlaylist(id, tracks[1].PersistentID));
+                Assert.Equal(new[] { "One.mp3", "Three.mp3", "Two.mp3" }, sync());
+                b.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                peer.Kill();
+                ServerState.Notifications.Remove(server);
+                ITunesManager.QuitITunes();
+                ITunesManager.ReleaseITunesApp();
+            }
         }
 
         [Fact]

@@ -332,6 +332,7 @@ namespace elnoTo.Web
                     string start = context.Request.Headers["iHS_USC"];
                     if (!string.IsNullOrEmpty(start))
                         stream.Seek(Convert.ToInt64(start), SeekOrigin.Begin);
+                    context.Response.StatusCode = (int)HttpStatusCode.OK;
                     context.Response.ContentType = "application/octet-stream";
                     context.Response.ContentLength64 = stream.Length - stream.Position;
                     stream.CopyTo(context.Response.OutputStream);
