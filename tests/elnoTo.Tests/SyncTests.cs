@@ -62,13 +62,18 @@ namespace elnoTo.Tests
             Thread.Sleep(Timeout.Infinite);
         }
 
-        [Fact]
-        public void APlaylistOfAPeerIsSyncedWithItsFilesAndATrackAddedLaterArrivesAfterRunNow()
+        /// <summary>
+        /// Starts the peer A in a folder of mp3s of the given titles (album "Peer") and adds it to the servers that
+        /// this program B knows; B gets an iTunes library of its own, its library agent started past the licence check.
+        /// </summary>
+        private Process StartPeer(Server server, params string[] titles)
         {
-            // A: the peer, with three tracks in its library; B: this program, with an iTunes library of its own
             var music = new ITunesFixture();
             Directory.CreateDirectory(music.Folder);
-            string[] files = { music.MakeAudio("One", "Pa", "Peer"), music.MakeAudio("Two", "Pa", "Peer"), music.MakeAudio("Three", "Pa", "Peer") };
+            foreach (string title in titles)
+            {
+                music.MakeAudio(title, "Pa", "Peer");
+            }
             var start = new ProcessStartInfo("csharp", "-r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.Tests.dll") + "\" -e 'elnoTo.Tests.SyncTests.Peer();'")
             {
                 UseShellExecute = false,
@@ -85,58 +90,118 @@ namespace elnoTo.Tests
                     ports = line.Split(' ');
             }
             new Thread(() => peer.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A", IP = "127.0.0.1", Port = int.Parse(ports[1]), WebPort = int.Parse(ports[2]) };
+            server.IP = "127.0.0.1";
+            server.Port = int.Parse(ports[1]);
+            server.WebPort = int.Parse(ports[2]);
             ServerState.Notifications.Add(server);
+
             ITunesManager.ReleaseITunesApp();
-            iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(program.DataFolder, "iTunes.B");
+            iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(music.Folder, "iTunes.B");
             Assert.True(ItunesDialogState.TryConnect(true));
             StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            return peer;
+        }
+
+        private static void StopPeer(Process peer, Server server)
+        {
+            peer.Kill();
+            ServerState.Notifications.Remove(server);
+            ITunesManager.QuitITunes();
+            ITunesManager.ReleaseITunesApp();
+        }
+
+        /// <summary>
+        /// A subscription of B to a new playlist of A that holds the tracks of A of the given titles.
+        /// </summary>
+        private static SyncSubscription Subscribe(WCFConnector a, WCFConnector b, Server server, string destination, params string[] titles)
+        {
+            int id = a.wcfClient.CreatePlaylist("Shared");
+            foreach (CachedFile track in a.wcfClient.SearchTracksPaged("peer", iTunesSearch.Albums, 0, 10).Where(t => titles.Contains(t.Name)))
+            {
+                Assert.True(a.wcfClient.AddTrackToPlaylist(id, track.PersistentID));
+            }
+            var sub = new SyncSubscription { GUID = Guid.NewGuid().ToString(), ServerGUID = server.GUID, PlaylistPersistentID = a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PersistentID, Destination = destination, Description = "A" };
+            b.wcfClient.AddSyncSubscription(sub);
+            return sub;
+        }
+
+        /// <summary>
+        /// A sync run of B: its sync agent, its download agent until nothing is left, the library import of the
+        /// downloaded files, the library agent's rescan. Returns the files in the subscription's folder.
+        /// </summary>
+        private static string[] Sync(WCFConnector b, SyncSubscription sub)
+        {
+            PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+            while (PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>()))
+            {
+            }
+            foreach (SyncItem item in b.wcfClient.GetSyncItems().Where(i => i.SubscriptionGUID == sub.GUID))
+            {
+                QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
+                if (import != null)
+                    typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
+            }
+            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            Assert.Equal(SyncSubscriptionStatusCodes.AllSyncsSucceeded, b.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == sub.GUID).ErrorCode);
+            return Directory.GetFiles(sub.Destination).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public void APlaylistOfAPeerIsSyncedWithItsFilesAndATrackAddedLaterArrivesAfterRunNow()
+        {
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
+            Process peer = StartPeer(server, "One", "Two", "Three");
             var a = new WCFConnector();
             var b = program.Connect(false);
             try
             {
                 Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
-                int id = a.wcfClient.CreatePlaylist("Shared");
-                List<CachedFile> tracks = a.wcfClient.SearchTracksPaged("peer", iTunesSearch.Albums, 0, 10).OrderBy(t => t.Name).ToList();
-                Assert.True(a.wcfClient.AddTrackToPlaylist(id, tracks[0].PersistentID));
-                Assert.True(a.wcfClient.AddTrackToPlaylist(id, tracks[2].PersistentID));
-                var sub = new SyncSubscription { GUID = Guid.NewGuid().ToString(), ServerGUID = server.GUID, PlaylistPersistentID = a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PersistentID, Destination = Path.Combine(program.DataFolder, "FromA"), Description = "A" };
-                b.wcfClient.AddSyncSubscription(sub);
-
-                // B's sync agent queues the two tracks, its download agent brings them, the import adds them to B's library
-                Func<string[]> sync = () =>
-                {
-                    PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
-                    while (PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>()))
-                    {
-                    }
-                    foreach (SyncItem item in b.wcfClient.GetSyncItems().Where(i => i.SubscriptionGUID == sub.GUID))
-                    {
-                        QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
-                        if (import != null)
-                            typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
-                    }
-                    StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
-                    Assert.Equal(SyncSubscriptionStatusCodes.AllSyncsSucceeded, b.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == sub.GUID).ErrorCode);
-                    return Directory.GetFiles(sub.Destination).Select(Path.GetFileName).OrderBy(n => n).ToArray();
-                };
-                Assert.Equal(new[] { "One.mp3", "Two.mp3" }, sync());
-                Assert.Equal(File.ReadAllBytes(files[0]), File.ReadAllBytes(Path.Combine(sub.Destination, "One.mp3")));
+                SyncSubscription sub = Subscribe(a, b, server, Path.Combine(program.DataFolder, "FromA"), "One", "Two");
+                Assert.Equal(new[] { "One.mp3", "Two.mp3" }, Sync(b, sub));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(Path.Combine(sub.Destination, "One.mp3")));
                 Assert.Equal(new[] { "One", "Two" }, ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Select(f => f.Name).OrderBy(n => n));
 
                 // a track added to A's playlist arrives after "run now"
-                Assert.True(a.wcfClient.AddTrackToPlaylist(id, tracks[1].PersistentID));
-                Assert.Equal(new[] { "One.mp3", "Three.mp3", "Two.mp3" }, sync());
+                Assert.True(a.wcfClient.AddTrackToPlaylist(a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PlaylistId, a.wcfClient.SearchTracksPaged("three", iTunesSearch.SongNames, 0, 10).Single().PersistentID));
+                Assert.Equal(new[] { "One.mp3", "Three.mp3", "Two.mp3" }, Sync(b, sub));
                 b.wcfClient.DeleteSyncSubscription(sub);
             }
             finally
             {
                 a.Close();
                 b.Close();
-                peer.Kill();
-                ServerState.Notifications.Remove(server);
-                ITunesManager.QuitITunes();
-                ITunesManager.ReleaseITunesApp();
+                StopPeer(peer, server);
+            }
+        }
+
+        [Fact]
+        public void ASyncedTrackRetaggedOnThePeerIsRetaggedInPlaceAtTheNextRun()
+        {
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
+            Process peer = StartPeer(server, "Four");
+            var a = new WCFConnector();
+            var b = program.Connect(false);
+            try
+            {
+                Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
+                SyncSubscription sub = Subscribe(a, b, server, Path.Combine(program.DataFolder, "Retagged"), "Four");
+                Assert.Equal(new[] { "Four.mp3" }, Sync(b, sub));
+                Sync(b, sub);  // the next hourly run: nothing new
+
+                CachedFile track = a.wcfClient.SearchTracksPaged("four", iTunesSearch.SongNames, 0, 10).Single();
+                track = a.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.ExtraData);
+                track.Name = "Four Again";
+                Assert.Equal(TaggingError.Success, a.wcfClient.UpdateiTunesTrack(track, false, null));
+                PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                Assert.Equal("Four Again", ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Single().Name);
+                Assert.DoesNotContain(b.wcfClient.GetSyncItems(), i => i.SubscriptionGUID == sub.GUID && i.Status == SyncItemStatus.Queued);
+                b.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                StopPeer(peer, server);
             }
         }
 

@@ -67,7 +67,8 @@ namespace elnoTo
         }
 
         /// <summary>
-        /// The items of the subscription in the database whose track is no longer in the supplied list.
+        /// The items of the subscription in the database whose track is no longer in the supplied list; downloaded
+        /// items stay, for the moved-file check (MergeSubscriptionItems).
         /// </summary>
         public List<SyncItem> GetRemovingSyncs(SyncSubscription s, List<SyncItem> items)
         {
@@ -80,7 +81,7 @@ namespace elnoTo
             }
             foreach (SyncItem ss in GetItemsByStatusAndSubscription(SyncItemStatus.Everything, s.GUID))
             {
-                if (ss.Status != SyncItemStatus.Removed && !wantedPIDList.Contains(ss.SourcePersistentID))
+                if (ss.Status != SyncItemStatus.Removed && ss.Status != SyncItemStatus.Transfer_Complete && !wantedPIDList.Contains(ss.SourcePersistentID))
                     retList.Add(ss);
             }
             return retList;
