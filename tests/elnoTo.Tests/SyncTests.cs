@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -66,7 +65,7 @@ namespace elnoTo.Tests
         /// Starts the peer A in a folder of mp3s of the given titles (album "Peer") and adds it to the servers that
         /// this program B knows; B gets an iTunes library of its own, its library agent started past the licence check.
         /// </summary>
-        private Process StartPeer(Server server, params string[] titles)
+        private static Process StartPeer(Server server, params string[] titles)
         {
             var music = new ITunesFixture();
             Directory.CreateDirectory(music.Folder);
@@ -74,7 +73,7 @@ namespace elnoTo.Tests
             {
                 music.MakeAudio(title, "Pa", "Peer");
             }
-            var start = new ProcessStartInfo("csharp", "-r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.Tests.dll") + "\" -e 'elnoTo.Tests.SyncTests.Peer();'")
+            var start = new ProcessStartInfo("csharp", "-r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.Tests.dll") + "\" -e \"elnoTo.Tests.SyncTests.Peer();\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
