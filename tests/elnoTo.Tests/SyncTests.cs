@@ -94,8 +94,11 @@ namespace elnoTo.Tests
             server.WebPort = int.Parse(ports[2]);
             ServerState.Notifications.Add(server);
 
-            ITunesManager.ReleaseITunesApp();
+            // the library another test left open is quit first
             iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(music.Folder, "iTunes.B");
+            ItunesDialogState.TryConnect(true);
+            ITunesManager.QuitITunes();
+            ITunesManager.ReleaseITunesApp();
             Assert.True(ItunesDialogState.TryConnect(true));
             StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
             return peer;
