@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using elnoTo.Agents;
 using elnoTo.Common;
+using elnoTo.WCF;
 using Xunit;
 
 namespace elnoTo.Tests
@@ -26,6 +28,183 @@ namespace elnoTo.Tests
         private static bool PerformTask(AgentBase agent)
         {
             return (bool)agent.GetType().GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
+        }
+
+        private static void StartProc(AgentBase agent)
+        {
+            agent.GetType().GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
+        }
+
+        /// <summary>
+        /// The peer server of the two-server sync, in a process of its own (the program's state is static), started
+        /// in a folder of mp3 files with its own ELNOTO_DATA and ITUNES_FOLDER by
+        /// csharp -r:elnoTo.exe -r:elnoTo.Tests.dll -e 'elnoTo.Tests.SyncTests.Peer();'
+        /// It starts the program as the console switch does and, past the licence check, its iTunes library (the
+        /// folder's files), the library agent and the web server; it prints its net.tcp and web ports.
+        /// </summary>
+        public static void Peer()
+        {
+            new Thread(() => ElnoToService.Main(new[] { "-console" })) { IsBackground = true }.Start();
+            while (!ServerState.IsWcfReady)
+            {
+                Thread.Sleep(200);
+            }
+            ItunesDialogState.TryConnect(true);
+            foreach (string file in Directory.GetFiles(Environment.CurrentDirectory, "*.mp3"))
+            {
+                ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
+            }
+            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, Utils.GetRandomUnusedPort().ToString());
+            StartProc(ServerState.AgentHost.GetAgent<WebServerAgent>());
+            Console.WriteLine("PEER " + ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort + " " + ServerState.ServerStatus.WebPort);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// Starts the peer A in a folder of mp3s of the given titles (album "Peer") and adds it to the servers that
+        /// this program B knows; B gets an iTunes library of its own, its library agent started past the licence check.
+        /// </summary>
+        private static Process StartPeer(Server server, params string[] titles)
+        {
+            var music = new ITunesFixture();
+            Directory.CreateDirectory(music.Folder);
+            foreach (string title in titles)
+            {
+                music.MakeAudio(title, "Pa", "Peer");
+            }
+            var start = new ProcessStartInfo("csharp", "-r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -r:\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.Tests.dll") + "\" -e \"elnoTo.Tests.SyncTests.Peer();\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = music.Folder
+            };
+            start.EnvironmentVariables["ELNOTO_DATA"] = Path.Combine(music.Folder, "data");
+            start.EnvironmentVariables["ITUNES_FOLDER"] = Path.Combine(music.Folder, "iTunes");
+            Process peer = Process.Start(start);
+            string[] ports = null;
+            for (string line; ports == null && (line = peer.StandardOutput.ReadLine()) != null; )
+            {
+                if (line.StartsWith("PEER "))
+                    ports = line.Split(' ');
+            }
+            new Thread(() => peer.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            server.IP = "127.0.0.1";
+            server.Port = int.Parse(ports[1]);
+            server.WebPort = int.Parse(ports[2]);
+            ServerState.Notifications.Add(server);
+
+            // the library another test left open is quit first
+            iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(music.Folder, "iTunes.B");
+            ItunesDialogState.TryConnect(true);
+            ITunesManager.QuitITunes();
+            ITunesManager.ReleaseITunesApp();
+            Assert.True(ItunesDialogState.TryConnect(true));
+            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            return peer;
+        }
+
+        private static void StopPeer(Process peer, Server server)
+        {
+            peer.Kill();
+            ServerState.Notifications.Remove(server);
+            ITunesManager.QuitITunes();
+            ITunesManager.ReleaseITunesApp();
+        }
+
+        /// <summary>
+        /// A subscription of B to a new playlist of A that holds the tracks of A of the given titles.
+        /// </summary>
+        private static SyncSubscription Subscribe(WCFConnector a, WCFConnector b, Server server, string destination, params string[] titles)
+        {
+            int id = a.wcfClient.CreatePlaylist("Shared");
+            foreach (CachedFile track in a.wcfClient.SearchTracksPaged("peer", iTunesSearch.Albums, 0, 10).Where(t => titles.Contains(t.Name)))
+            {
+                Assert.True(a.wcfClient.AddTrackToPlaylist(id, track.PersistentID));
+            }
+            var sub = new SyncSubscription { GUID = Guid.NewGuid().ToString(), ServerGUID = server.GUID, PlaylistPersistentID = a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PersistentID, Destination = destination, Description = "A" };
+            b.wcfClient.AddSyncSubscription(sub);
+            return sub;
+        }
+
+        /// <summary>
+        /// A sync run of B: its sync agent, its download agent until nothing is left, the library import of the
+        /// downloaded files, the library agent's rescan. Returns the files in the subscription's folder.
+        /// </summary>
+        private static string[] Sync(WCFConnector b, SyncSubscription sub)
+        {
+            PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+            while (PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>()))
+            {
+            }
+            foreach (SyncItem item in b.wcfClient.GetSyncItems().Where(i => i.SubscriptionGUID == sub.GUID))
+            {
+                QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
+                if (import != null)
+                    typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
+            }
+            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            Assert.Equal(SyncSubscriptionStatusCodes.AllSyncsSucceeded, b.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == sub.GUID).ErrorCode);
+            return Directory.GetFiles(sub.Destination).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public void APlaylistOfAPeerIsSyncedWithItsFilesAndATrackAddedLaterArrivesAfterRunNow()
+        {
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
+            Process peer = StartPeer(server, "One", "Two", "Three");
+            var a = new WCFConnector();
+            var b = program.Connect(false);
+            try
+            {
+                Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
+                SyncSubscription sub = Subscribe(a, b, server, Path.Combine(program.DataFolder, "FromA"), "One", "Two");
+                Assert.Equal(new[] { "One.mp3", "Two.mp3" }, Sync(b, sub));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(Path.Combine(sub.Destination, "One.mp3")));
+                Assert.Equal(new[] { "One", "Two" }, ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Select(f => f.Name).OrderBy(n => n));
+
+                // a track added to A's playlist arrives after "run now"
+                Assert.True(a.wcfClient.AddTrackToPlaylist(a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PlaylistId, a.wcfClient.SearchTracksPaged("three", iTunesSearch.SongNames, 0, 10).Single().PersistentID));
+                Assert.Equal(new[] { "One.mp3", "Three.mp3", "Two.mp3" }, Sync(b, sub));
+                b.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                StopPeer(peer, server);
+            }
+        }
+
+        [Fact]
+        public void ASyncedTrackRetaggedOnThePeerIsRetaggedInPlaceAtTheNextRun()
+        {
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
+            Process peer = StartPeer(server, "Four");
+            var a = new WCFConnector();
+            var b = program.Connect(false);
+            try
+            {
+                Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
+                SyncSubscription sub = Subscribe(a, b, server, Path.Combine(program.DataFolder, "Retagged"), "Four");
+                Assert.Equal(new[] { "Four.mp3" }, Sync(b, sub));
+                Sync(b, sub);  // the next hourly run: nothing new
+
+                CachedFile track = a.wcfClient.SearchTracksPaged("four", iTunesSearch.SongNames, 0, 10).Single();
+                track = a.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.ExtraData);
+                track.Name = "Four Again";
+                Assert.Equal(TaggingError.Success, a.wcfClient.UpdateiTunesTrack(track, false, null));
+                PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                Assert.Equal("Four Again", ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Single().Name);
+                Assert.DoesNotContain(b.wcfClient.GetSyncItems(), i => i.SubscriptionGUID == sub.GUID && i.Status == SyncItemStatus.Queued);
+                b.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                StopPeer(peer, server);
+            }
         }
 
         [Fact]
