@@ -8,52 +8,31 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
+using HttpStandIn;
 
 namespace DVDIDInfoStandIn
 {
-    public class DVDIDInfoServer : IDisposable
+    public class DVDIDInfoServer : HttpStandInServer
     {
-        private readonly HttpListener listener = new HttpListener();
-        private readonly string prefix;
         private readonly string apiKey;
         private readonly XElement records;
 
-        public DVDIDInfoServer(string prefix, string recordsFile, string apiKey)
+        public DVDIDInfoServer(string prefix, string recordsFile, string apiKey) : base(prefix)
         {
-            this.prefix = prefix.TrimEnd('/') + "/";
             this.apiKey = apiKey;
             records = XElement.Load(recordsFile);
-            listener.Prefixes.Add(this.prefix);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start();
         }
 
         public static void Main(string[] args)
         {
-            using (new DVDIDInfoServer(args[0], args[1], args.Length > 2 ? args[2] : ""))
-            {
-                Console.WriteLine("DVDID.info stand-in at " + args[0]);
-                Thread.Sleep(Timeout.Infinite);
-            }
+            Run(new DVDIDInfoServer(args[0], args[1], args.Length > 2 ? args[2] : ""), "DVDID.info stand-in at " + args[0]);
         }
 
-        private void Serve()
+        protected override void Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Reply(context, 500, ex.Message); }
-            }
-        }
-
-        private void Answer(HttpListenerContext context)
-        {
-            string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.Substring(new Uri(prefix).AbsolutePath.Length));
+            string path = Uri.UnescapeDataString(PathOf(context));
             if (context.Request.QueryString["key"] != apiKey) { Reply(context, 401, "invalid key"); return; }
             XElement disc = path.StartsWith("dvdid/") ? records.Elements("Disc").FirstOrDefault(d => string.Equals((string)d.Attribute("DvdId"), path.Substring(6), StringComparison.OrdinalIgnoreCase)) : null;
             if (disc == null) { Reply(context, 404, "unknown disc"); return; }
@@ -62,17 +41,7 @@ namespace DVDIDInfoStandIn
 
         private static void Reply(HttpListenerContext context, int status, string text)
         {
-            byte[] body = Encoding.UTF8.GetBytes(text);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "text/xml";
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
+            Reply(context, status, "text/xml", Encoding.UTF8.GetBytes(text));
         }
     }
 }

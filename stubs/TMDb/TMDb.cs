@@ -9,59 +9,36 @@
 //   mono TMDb.exe http://127.0.0.1:8740/3/ records.json apikey
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
+using HttpStandIn;
 
 namespace TMDbStandIn
 {
-    public class TMDbServer : IDisposable
+    public class TMDbServer : HttpStandInServer
     {
-        private readonly HttpListener listener = new HttpListener();
-        private readonly string prefix;
         private readonly string apiKey;
         private readonly List<Dictionary<string, object>> movies;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
-        public TMDbServer(string prefix, string recordsFile, string apiKey)
+        public TMDbServer(string prefix, string recordsFile, string apiKey) : base(prefix)
         {
-            this.prefix = prefix.TrimEnd('/') + "/";
             this.apiKey = apiKey;
             movies = json.Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(recordsFile));
-            listener.Prefixes.Add(this.prefix);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start();
         }
 
         public static void Main(string[] args)
         {
-            using (new TMDbServer(args[0], args[1], args.Length > 2 ? args[2] : ""))
-            {
-                Console.WriteLine("TMDb stand-in at " + args[0]);
-                Thread.Sleep(Timeout.Infinite);
-            }
+            Run(new TMDbServer(args[0], args[1], args.Length > 2 ? args[2] : ""), "TMDb stand-in at " + args[0]);
         }
 
-        private void Serve()
+        protected override void Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Reply(context, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message)); }
-            }
-        }
-
-        private void Answer(HttpListenerContext context)
-        {
-            string path = context.Request.Url.AbsolutePath.Substring(new Uri(prefix).AbsolutePath.Length);
+            string path = PathOf(context);
             var query = context.Request.QueryString;
             if (path.StartsWith("t/p/"))
             {
@@ -70,7 +47,7 @@ namespace TMDbStandIn
                 if (poster == null) { Reply(context, 404, "text/plain", new byte[0]); return; }
                 int width;
                 if (!int.TryParse(parts[2].TrimStart('w'), out width)) width = 500;
-                Reply(context, 200, "image/jpeg", Poster((string)poster["title"], width));
+                Reply(context, 200, "image/jpeg", Picture((string)poster["title"], width, width * 3 / 2));
                 return;
             }
             if (query["api_key"] != apiKey)
@@ -101,36 +78,9 @@ namespace TMDbStandIn
             else Reply(context, 404, "text/plain", new byte[0]);
         }
 
-        private static byte[] Poster(string title, int width)
-        {
-            using (Bitmap bitmap = new Bitmap(width, width * 3 / 2))
-            using (Graphics graphics = Graphics.FromImage(bitmap))
-            using (MemoryStream stream = new MemoryStream())
-            {
-                graphics.Clear(Color.FromArgb(title.GetHashCode() | unchecked((int)0xFF000000)));
-                graphics.DrawString(title, SystemFonts.DefaultFont, Brushes.White, 4, 4);
-                bitmap.Save(stream, ImageFormat.Jpeg);
-                return stream.ToArray();
-            }
-        }
-
         private byte[] Json(object value)
         {
             return Encoding.UTF8.GetBytes(json.Serialize(value));
-        }
-
-        private static void Reply(HttpListenerContext context, int status, string type, byte[] body)
-        {
-            context.Response.StatusCode = status;
-            context.Response.ContentType = type;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
     }
 }

@@ -5,55 +5,31 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Threading;
+using HttpStandIn;
 
 namespace TagServicesListStandIn
 {
-    public class TagServicesListServer : IDisposable
+    public class TagServicesListServer : HttpStandInServer
     {
-        private readonly HttpListener listener = new HttpListener();
-        private readonly string prefix;
         private readonly string folder;
 
-        public TagServicesListServer(string prefix, string folder)
+        public TagServicesListServer(string prefix, string folder) : base(prefix)
         {
-            this.prefix = prefix.TrimEnd('/') + "/";
             this.folder = folder;
-            listener.Prefixes.Add(this.prefix);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start();
         }
 
         public static void Main(string[] args)
         {
-            using (new TagServicesListServer(args[0], args[1]))
-            {
-                Console.WriteLine("Tag services list stand-in at " + args[0] + ", serving " + args[1]);
-                Thread.Sleep(Timeout.Infinite);
-            }
+            Run(new TagServicesListServer(args[0], args[1]), "Tag services list stand-in at " + args[0] + ", serving " + args[1]);
         }
 
-        private void Serve()
+        protected override void Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                string name = Path.GetFileName(Uri.UnescapeDataString(context.Request.Url.AbsolutePath));
-                string file = Path.Combine(folder, name);
-                byte[] body = name != "" && File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-                context.Response.StatusCode = body.Length > 0 ? 200 : 404;
-                context.Response.ContentType = "text/xml";
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
+            string name = Path.GetFileName(Uri.UnescapeDataString(context.Request.Url.AbsolutePath));
+            string file = Path.Combine(folder, name);
+            byte[] body = name != "" && File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+            Reply(context, body.Length > 0 ? 200 : 404, "text/xml", body);
         }
     }
 }

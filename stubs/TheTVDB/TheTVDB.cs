@@ -8,58 +8,34 @@
 // The key in the path must be the one the server was given (401 otherwise).
 //   mono TheTVDB.exe http://127.0.0.1:8741/ records.xml apikey
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
+using HttpStandIn;
 
 namespace TheTVDBStandIn
 {
-    public class TheTVDBServer : IDisposable
+    public class TheTVDBServer : HttpStandInServer
     {
-        private readonly HttpListener listener = new HttpListener();
-        private readonly string prefix;
         private readonly string apiKey;
         private readonly XElement records;
 
-        public TheTVDBServer(string prefix, string recordsFile, string apiKey)
+        public TheTVDBServer(string prefix, string recordsFile, string apiKey) : base(prefix)
         {
-            this.prefix = prefix.TrimEnd('/') + "/";
             this.apiKey = apiKey;
             records = XElement.Load(recordsFile);
-            listener.Prefixes.Add(this.prefix);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start();
         }
 
         public static void Main(string[] args)
         {
-            using (new TheTVDBServer(args[0], args[1], args.Length > 2 ? args[2] : ""))
-            {
-                Console.WriteLine("TheTVDB stand-in at " + args[0]);
-                Thread.Sleep(Timeout.Infinite);
-            }
+            Run(new TheTVDBServer(args[0], args[1], args.Length > 2 ? args[2] : ""), "TheTVDB stand-in at " + args[0]);
         }
 
-        private void Serve()
+        protected override void Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Reply(context, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message)); }
-            }
-        }
-
-        private void Answer(HttpListenerContext context)
-        {
-            string path = context.Request.Url.AbsolutePath.Substring(new Uri(prefix).AbsolutePath.Length);
+            string path = PathOf(context);
             string[] parts = path.Split('/');
             if (path == "api/GetSeries.php")
             {
@@ -83,41 +59,14 @@ namespace TheTVDBStandIn
                 string name = path.Substring(8);
                 XElement owner = records.Elements().FirstOrDefault(e => e.Elements().Any(f => (f.Name == "banner" || f.Name == "poster" || f.Name == "filename") && (string)f == name));
                 if (owner == null) { Reply(context, 404, "text/plain", new byte[0]); return; }
-                Reply(context, 200, "image/jpeg", Banner((string)owner.Element("SeriesName") ?? (string)owner.Element("EpisodeName")));
+                Reply(context, 200, "image/jpeg", Picture((string)owner.Element("SeriesName") ?? (string)owner.Element("EpisodeName"), 680, 1000));
             }
             else Reply(context, 404, "text/plain", new byte[0]);
-        }
-
-        private static byte[] Banner(string title)
-        {
-            using (Bitmap bitmap = new Bitmap(680, 1000))
-            using (Graphics graphics = Graphics.FromImage(bitmap))
-            using (MemoryStream stream = new MemoryStream())
-            {
-                graphics.Clear(Color.FromArgb(title.GetHashCode() | unchecked((int)0xFF000000)));
-                graphics.DrawString(title, SystemFonts.DefaultFont, Brushes.White, 4, 4);
-                bitmap.Save(stream, ImageFormat.Jpeg);
-                return stream.ToArray();
-            }
         }
 
         private static byte[] Xml(XElement data)
         {
             return Encoding.UTF8.GetBytes(new XDocument(new XDeclaration("1.0", "UTF-8", null), data).Declaration + data.ToString());
-        }
-
-        private static void Reply(HttpListenerContext context, int status, string type, byte[] body)
-        {
-            context.Response.StatusCode = status;
-            context.Response.ContentType = type;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
     }
 }

@@ -5,51 +5,29 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Threading;
+using HttpStandIn;
 
 namespace UpdateServerStandIn
 {
-    public class UpdateServer : IDisposable
+    public class UpdateServer : HttpStandInServer
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string file;
 
-        public UpdateServer(string prefix, string file)
+        public UpdateServer(string prefix, string file) : base(prefix)
         {
             this.file = file;
-            listener.Prefixes.Add(prefix.TrimEnd('/') + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start();
         }
 
         public static void Main(string[] args)
         {
-            using (new UpdateServer(args[0], args[1]))
-            {
-                Console.WriteLine("Update server stand-in at " + args[0] + ", serving " + args[1]);
-                Thread.Sleep(Timeout.Infinite);
-            }
+            Run(new UpdateServer(args[0], args[1]), "Update server stand-in at " + args[0] + ", serving " + args[1]);
         }
 
-        private void Serve()
+        protected override void Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-                context.Response.StatusCode = body.Length > 0 ? 200 : 404;
-                context.Response.ContentType = "text/xml";
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
+            byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+            Reply(context, body.Length > 0 ? 200 : 404, "text/xml", body);
         }
     }
 }
