@@ -47,18 +47,13 @@ namespace elnoTo.Tests
             return path;
         }
 
-        private static bool PerformTask(AgentBase agent)
-        {
-            return (bool)typeof(AgentBase).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
-        }
-
         /// <summary>CreateAdhocConversion over WCF, then the agents' passes: the scanned titles queued, one converted.</summary>
         private Conversion[] Queue(WCFConnector connector, string source)
         {
             var settings = new WatchFolderConversionSettings { ProfileName = "Very Fast 480p30", DestinationFolder = folder };
             connector.wcfClient.CreateAdhocConversion(source, settings);
             Conversion[] made = connector.wcfClient.GetConversions().Where(c => c.Source == source).ToArray();
-            while (PerformTask(ServerState.AgentHost.GetAgent<DvdConversionAgent>()))
+            while (PastLicence.PerformTask<DvdConversionAgent>())
             {
             }
             return made;
@@ -68,7 +63,7 @@ namespace elnoTo.Tests
         {
             ConversionAgent agent = ServerState.AgentHost.GetAgent<ConversionAgent>();
             agent.Status.State = AgentStatus.AgentStates.Running;
-            var thread = new Thread(() => { PerformTask(agent); agent.Status.State = AgentStatus.AgentStates.Loaded; });
+            var thread = new Thread(() => { PastLicence.PerformTask<ConversionAgent>(); agent.Status.State = AgentStatus.AgentStates.Loaded; });
             thread.Start();
             return thread;
         }
@@ -122,8 +117,8 @@ namespace elnoTo.Tests
             ITunesManager.ReleaseITunesApp();
             iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(folder, "iTunes");
             Assert.True(ItunesDialogState.TryConnect(true));
-            typeof(ITunesLibraryAgent).GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>(), null);
-            typeof(TagWriterAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<TagWriterAgent>(), null);
+            PastLicence.StartProc<ITunesLibraryAgent>();
+            PastLicence.PerformTask<TagWriterAgent>();
             var watch = new WatchFolder(folder);
             ServerState.Playback.AddWatchFolder(watch);
             WCFConnector connector = program.Connect(false);
@@ -133,9 +128,9 @@ namespace elnoTo.Tests
             // the import agent adds the converted file to iTunes and hands it on to the tagging agent
             string converted = Path.Combine(folder, "recording.m4v");
             QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, converted, QueueItem.QueueItemStatus.Ready);
-            typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
+            PastLicence.OnQueueItem<ITunesImportAgent>(import);
             QueueItem tag = ServerState.Scanner.GetNextItem(QueueType.StorageAgents, true);
-            typeof(ConversionAgent2).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ConversionAgent2>(), new object[] { tag });
+            PastLicence.OnQueueItem<ConversionAgent2>(tag);
 
             ServerState.Playback.RemoveWatchFolder(watch);
             ITunesManager.QuitITunes();

@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Reflection;
 using System.Threading;
 using elnoTo.Agents;
 using elnoTo.Common;
@@ -40,15 +38,14 @@ namespace elnoTo.Tests
             ServerState.Config.SetParameter(ParameterNames.iTunesInstallLocation, iTunes);
 
             // ITunesAgent's work (every 5 s): start iTunes and connect
-            MethodInfo performTask = typeof(ITunesAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic);
             for (int i = 0; i < 10 && ITunesManager.ITunesApp == null; i++)
             {
-                performTask.Invoke(ServerState.AgentHost.GetAgent<ITunesAgent>(), null);
+                PastLicence.PerformTask<ITunesAgent>();
             }
             Assert.NotNull(ITunesManager.ITunesApp);
 
             // the library agent's start: its cache from the library XML, and the watcher that rescans it
-            typeof(ITunesLibraryAgent).GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>(), null);
+            PastLicence.StartProc<ITunesLibraryAgent>();
 
             foreach (string[] track in new[] { new[] { "Blue Morning", "Ann" }, new[] { "Blue Evening", "Bob" }, new[] { "Red Noon", "Ann" } })
             {
@@ -174,10 +171,7 @@ namespace elnoTo.Tests
         public void APodcastIsSubscribedUpdatedAndAnEpisodeDownloaded()
         {
             // the podcast's web server, on this machine: a feed of one episode, then of two
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string site = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string site = "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/";
             int episodes = 1;
             var server = new HttpListener();
             server.Prefixes.Add(site);
@@ -224,7 +218,7 @@ namespace elnoTo.Tests
             Assert.Equal("", connector.wcfClient.ImportiTunesXMLLibrary(saved, true));
             // the restore queue's agent, past its start (it waits for the licence-gated ITunesAgent)
             QueueItem item = ServerState.Scanner.GetNextItem(QueueType.RestoreiTunesLibrary, true);
-            typeof(MediaLibraryAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<MediaLibraryAgent>(), new object[] { item });
+            PastLicence.OnQueueItem<MediaLibraryAgent>(item);
             Assert.Equal(60, connector.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.Standard).Rating);
             connector.Close();
         }
@@ -241,7 +235,7 @@ namespace elnoTo.Tests
             // the queue agent's work (it waits for the licence-gated ITunesAgent): "persistent id,delete the file"
             ServerState.Scanner.AddItemIfMissing(QueueType.Service, track.PersistentID + ",True", true);
             QueueItem item = ServerState.Scanner.GetNextItem(QueueType.Service, true);
-            typeof(ITunesQueueAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesQueueAgent>(), new object[] { item });
+            PastLicence.OnQueueItem<ITunesQueueAgent>(item);
             Assert.Equal(converted, connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10).Single().PersistentID);
             Assert.False(File.Exists(file));
             connector.Close();

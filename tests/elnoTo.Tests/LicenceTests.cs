@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using elnoTo.Agents;
 using elnoTo.Common;
@@ -24,15 +22,6 @@ namespace elnoTo.Tests
             this.program = program;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         /// <summary>Runs the operation with the licence-server setting pointing at the address.</summary>
         private static T WithLicenceServer<T>(string url, Func<T> operation)
         {
@@ -52,7 +41,7 @@ namespace elnoTo.Tests
         public void AKeyOfTheWrongFormIsInvalidWithoutAskingTheLicenceServer()
         {
             var server = new RefusingLicenseService();
-            string url = "http://127.0.0.1:" + FreePort() + "/LicenseActivation";
+            string url = "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/LicenseActivation";
             ServiceHost host = LicenseServer.Open(url, server);
             try
             {
@@ -72,7 +61,7 @@ namespace elnoTo.Tests
         public void AKeyOfTheRightFormIsRefusedByTheLicenceServerAndNothingIsSavedOrUnlocked()
         {
             var server = new RefusingLicenseService();
-            string url = "http://127.0.0.1:" + FreePort() + "/LicenseActivation";
+            string url = "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/LicenseActivation";
             ServiceHost host = LicenseServer.Open(url, server);
             try
             {
@@ -99,7 +88,7 @@ namespace elnoTo.Tests
         [Fact]
         public void WithTheLicenceServerUnreachableSetLicenseKeyFailsAndTheServerKeepsRunning()
         {
-            string url = "http://127.0.0.1:" + FreePort() + "/LicenseActivation";
+            string url = "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/LicenseActivation";
             WCFConnector connector = program.Connect(false);
             Assert.Equal(ActivationError.ServerUnavailable, WithLicenceServer(url, () => connector.wcfClient.SetLicenseKey(KeyOfTheRightForm)));
             Assert.True(connector.wcfClient.Ping(true));

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using elnoTo.Agents;
 using elnoTo.Common;
 using elnoTo.WCF;
 using Xunit;
@@ -65,5 +67,32 @@ namespace elnoTo.Tests
     [CollectionDefinition("Program")]
     public class ProgramCollection : ICollectionFixture<ProgramFixture>
     {
+    }
+
+    /// <summary>
+    /// An agent's work called past its licence check, as the agent's own thread calls it once started: the way the tests
+    /// try the jobs of licence-gated agents.
+    /// </summary>
+    internal static class PastLicence
+    {
+        public static bool PerformTask<T>() where T : AgentBase
+        {
+            return (bool)Invoke<T>("PerformTask");
+        }
+
+        public static bool StartProc<T>() where T : AgentBase
+        {
+            return (bool)Invoke<T>("StartProc");
+        }
+
+        public static void OnQueueItem<T>(QueueItem item) where T : AgentBase
+        {
+            Invoke<T>("OnQueueItem", item);
+        }
+
+        private static object Invoke<T>(string method, params object[] arguments) where T : AgentBase
+        {
+            return typeof(T).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<T>(), arguments);
+        }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using elnoTo.Agents;
 using elnoTo.Common;
 using Xunit;
@@ -18,18 +17,16 @@ namespace elnoTo.Tests
         {
             // behind the licence check: the iTunes agent (gated) is taken as running, the scheduler's work is called
             AgentBase iTunes = ServerState.AgentHost.GetAgent<ITunesAgent>();
-            AgentBase scheduler = ServerState.AgentHost.GetAgent<ScheduleWindowAgent>();
-            MethodInfo check = typeof(ScheduleWindowAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic);
             string setting = ServerState.Config.GetParameter(ParameterNames.AirPortActivationFlags);
             try
             {
                 iTunes.Status.State = AgentStatus.AgentStates.Running;
                 ServerState.Config.SetParameter(ParameterNames.AirPortActivationFlags, DateTime.Now.AddHours(1).Ticks.ToString());
-                check.Invoke(scheduler, null);
+                PastLicence.PerformTask<ScheduleWindowAgent>();
                 Assert.Equal(AgentStatus.AgentStates.Running, iTunes.Status.State);
 
                 ServerState.Config.SetParameter(ParameterNames.AirPortActivationFlags, DateTime.Now.AddSeconds(-2).Ticks.ToString());
-                check.Invoke(scheduler, null);
+                PastLicence.PerformTask<ScheduleWindowAgent>();
                 // stopped and started again: the start is refused by the licence, so it waits Loaded
                 Assert.Equal(AgentStatus.AgentStates.Loaded, iTunes.Status.State);
                 Assert.Contains(ServerState.Library.GetMessages(10), m => m.Title == "AirPort Monitor Restart" && m.Text == "Restarting All Agents");

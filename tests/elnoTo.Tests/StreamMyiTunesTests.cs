@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using elnoTo.Common;
 using elnoTo.WCF;
@@ -22,10 +20,7 @@ namespace elnoTo.Tests
         [Fact]
         public void TheStatusReportReachesTheServiceAndAWrongPairingKeyClearsTheId()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/StreamMyiTunes";
-            probe.Stop();
+            string url = "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/StreamMyiTunes";
             Environment.SetEnvironmentVariable("ELNOTO_STREAMMYITUNES_URL", url);
             string guid = ServerState.Config.GetParameter(ParameterNames.ServerGUID);
             var service = new StreamMyiTunesService();

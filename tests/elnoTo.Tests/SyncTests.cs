@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading;
 using elnoTo.Agents;
 using elnoTo.Common;
@@ -25,16 +24,6 @@ namespace elnoTo.Tests
             this.program = program;
         }
 
-        private static bool PerformTask(AgentBase agent)
-        {
-            return (bool)agent.GetType().GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
-        }
-
-        private static void StartProc(AgentBase agent)
-        {
-            agent.GetType().GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, null);
-        }
-
         /// <summary>
         /// The peer server of the two-server sync, in a process of its own (the program's state is static), started
         /// in a folder of mp3 files with its own ELNOTO_DATA and ITUNES_FOLDER by
@@ -54,9 +43,9 @@ namespace elnoTo.Tests
             {
                 ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
             }
-            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            PastLicence.StartProc<ITunesLibraryAgent>();
             ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, Utils.GetRandomUnusedPort().ToString());
-            StartProc(ServerState.AgentHost.GetAgent<WebServerAgent>());
+            PastLicence.StartProc<WebServerAgent>();
             Console.WriteLine("PEER " + ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort + " " + ServerState.ServerStatus.WebPort);
             Thread.Sleep(Timeout.Infinite);
         }
@@ -100,7 +89,7 @@ namespace elnoTo.Tests
             ITunesManager.QuitITunes();
             ITunesManager.ReleaseITunesApp();
             Assert.True(ItunesDialogState.TryConnect(true));
-            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            PastLicence.StartProc<ITunesLibraryAgent>();
             return peer;
         }
 
@@ -133,17 +122,17 @@ namespace elnoTo.Tests
         /// </summary>
         private static string[] Sync(WCFConnector b, SyncSubscription sub)
         {
-            PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
-            while (PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>()))
+            PastLicence.PerformTask<SyncAgent>();
+            while (PastLicence.PerformTask<SyncDownloadAgent>())
             {
             }
             foreach (SyncItem item in b.wcfClient.GetSyncItems().Where(i => i.SubscriptionGUID == sub.GUID))
             {
                 QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
                 if (import != null)
-                    typeof(ITunesImportAgent).GetMethod("OnQueueItem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<ITunesImportAgent>(), new object[] { import });
+                    PastLicence.OnQueueItem<ITunesImportAgent>(import);
             }
-            StartProc(ServerState.AgentHost.GetAgent<ITunesLibraryAgent>());
+            PastLicence.StartProc<ITunesLibraryAgent>();
             Assert.Equal(SyncSubscriptionStatusCodes.AllSyncsSucceeded, b.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == sub.GUID).ErrorCode);
             return Directory.GetFiles(sub.Destination).Select(Path.GetFileName).OrderBy(n => n).ToArray();
         }
@@ -194,7 +183,7 @@ namespace elnoTo.Tests
                 track = a.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.ExtraData);
                 track.Name = "Four Again";
                 Assert.Equal(TaggingError.Success, a.wcfClient.UpdateiTunesTrack(track, false, null));
-                PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                PastLicence.PerformTask<SyncAgent>();
                 Assert.Equal("Four Again", ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Single().Name);
                 Assert.DoesNotContain(b.wcfClient.GetSyncItems(), i => i.SubscriptionGUID == sub.GUID && i.Status == SyncItemStatus.Queued);
                 b.wcfClient.DeleteSyncSubscription(sub);
@@ -215,7 +204,7 @@ namespace elnoTo.Tests
             {
                 string guid = Guid.NewGuid().ToString();
                 connector.wcfClient.AddSyncSubscription(new SyncSubscription { GUID = guid, ServerGUID = Guid.NewGuid().ToString(), Destination = program.DataFolder, Description = "absent" });
-                PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                PastLicence.PerformTask<SyncAgent>();
                 SyncSubscription sub = connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == guid);
                 Assert.Equal(SyncSubscriptionStatusCodes.ServerUnavailable, sub.ErrorCode);
                 connector.wcfClient.DeleteSyncSubscription(sub);
@@ -237,7 +226,7 @@ namespace elnoTo.Tests
             {
                 string guid = Guid.NewGuid().ToString();
                 connector.wcfClient.AddSyncSubscription(new SyncSubscription { GUID = guid, ServerGUID = server.GUID, PlaylistPersistentID = 77, Destination = program.DataFolder, Description = "self" });
-                PerformTask(ServerState.AgentHost.GetAgent<SyncAgent>());
+                PastLicence.PerformTask<SyncAgent>();
                 SyncSubscription sub = connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == guid);
                 Assert.Equal(SyncSubscriptionStatusCodes.SharingDisabled, sub.ErrorCode);
                 connector.wcfClient.DeleteSyncSubscription(sub);
@@ -264,7 +253,7 @@ namespace elnoTo.Tests
                 string destination = Path.Combine(program.DataFolder, "Paused", "track.mp3");
                 ServerState.Sync.InsertItem(new SyncItem { ServerGUID = server.GUID, SubscriptionGUID = sub.GUID, SourcePersistentID = 7, Name = "track", Destination = destination, Enqueued = DateTime.Now, Status = SyncItemStatus.Queued });
 
-                PerformTask(ServerState.AgentHost.GetAgent<SyncDownloadAgent>());
+                PastLicence.PerformTask<SyncDownloadAgent>();
                 SyncItem item = connector.wcfClient.GetSyncItems().Single(i => i.ServerGUID == server.GUID);
                 Assert.Equal(SyncItemStatus.Removed, item.Status);
                 Assert.False(File.Exists(destination));
@@ -315,13 +304,12 @@ namespace elnoTo.Tests
                 Assert.Contains(connector.wcfClient.GetServers(), s => s.GUID == server.GUID);
                 string destination = Path.Combine(program.DataFolder, "Synced", "track.mp3");
                 connector.wcfClient.DownloadRemoteTrack(server.GUID, 4242, "track", destination);
-                SyncDownloadAgent agent = ServerState.AgentHost.GetAgent<SyncDownloadAgent>();
 
-                PerformTask(agent);
+                PastLicence.PerformTask<SyncDownloadAgent>();
                 SyncItem item = ServerState.Sync.GetItemsByStatus(SyncItemStatus.All).Single(i => i.ServerGUID == server.GUID);
                 Assert.Equal(SyncItemStatus.Holding, item.Status);
 
-                PerformTask(agent);
+                PastLicence.PerformTask<SyncDownloadAgent>();
                 item = ServerState.Sync.GetItemsByStatus(SyncItemStatus.All).Single(i => i.ServerGUID == server.GUID);
                 Assert.Equal(SyncItemStatus.Transfer_Complete, item.Status);
                 Assert.True(Convert.ToInt64(resumedFrom) > 0);

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using DVDIDInfoStandIn;
 using elnoTo.Agents;
 using elnoTo.Common;
@@ -49,11 +46,7 @@ namespace elnoTo.Tests
 
         private static string Prefix(string path)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return "http://127.0.0.1:" + port + "/" + path;
+            return "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/" + path;
         }
 
         public void Dispose()
@@ -74,7 +67,7 @@ namespace elnoTo.Tests
             this.program = program;
             this.services = services;
             // the daily refresh of the tag services agent
-            typeof(TagWriterAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ServerState.AgentHost.GetAgent<TagWriterAgent>(), null);
+            PastLicence.PerformTask<TagWriterAgent>();
         }
 
         [Fact]

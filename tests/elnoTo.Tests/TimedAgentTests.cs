@@ -93,7 +93,7 @@ namespace elnoTo.Tests
                 try
                 {
                     ServerState.Config.SetParameter(ParameterNames.NetTcpServicePort, port.ToString());
-                    Assert.True((bool)typeof(ForegroundAgent).GetMethod("StartProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(foreground, null));
+                    Assert.True(PastLicence.StartProc<ForegroundAgent>());
                     var client = new WCFConnector();
                     Assert.True(client.Connect(TimeSpan.FromSeconds(30), "", false, "test"));
                     Assert.Equal(AgentStatus.AgentStates.Running, client.wcfClient.AgentStatuses().Single(a => a.AgentName == "ForegroundAggregatorAgent").State);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using elnoTo.Agents;
@@ -75,7 +74,7 @@ namespace elnoTo.Tests
         {
             QueueItem item = ServerState.Scanner.FindItem(queue, path, QueueItem.QueueItemStatus.Ready);
             Assert.NotNull(item);
-            typeof(T).GetMethod("OnQueueItem", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ServerState.AgentHost.GetAgent<T>(), new object[] { item });
+            PastLicence.OnQueueItem<T>(item);
             ServerState.Scanner.UpdateStatus(item, QueueItem.QueueItemStatus.Complete);
         }
 

@@ -5,8 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using elnoTo.Agents;
 using elnoTo.Common;
@@ -33,12 +31,8 @@ namespace elnoTo.Tests
             var agent = ServerState.AgentHost.GetAgent<WebServerAgent>();
             if (agent.WebServerHost == null)
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int free = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, free.ToString());
-                Assert.True((bool)typeof(WebServerAgent).GetMethod("StartProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(agent, null));
+                ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, Utils.GetRandomUnusedPort().ToString());
+                Assert.True(PastLicence.StartProc<WebServerAgent>());
             }
             return ServerState.ServerStatus.WebPort;
         }
@@ -96,10 +90,9 @@ namespace elnoTo.Tests
             {
                 iTunesAppClass.LibraryFolder = Path.Combine(folder, "iTunes");
                 ServerState.Config.SetParameter(ParameterNames.iTunesInstallLocation, Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/iTunesLib/bin/Debug/net48/iTunes")));
-                MethodInfo performTask = typeof(ITunesAgent).GetMethod("PerformTask", BindingFlags.Instance | BindingFlags.NonPublic);
                 for (int i = 0; i < 10 && ITunesManager.ITunesApp == null; i++)
                 {
-                    performTask.Invoke(ServerState.AgentHost.GetAgent<ITunesAgent>(), null);
+                    PastLicence.PerformTask<ITunesAgent>();
                 }
             }
             string file = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".mp3");
