@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.ServiceModel;
@@ -104,23 +103,9 @@ namespace elnoTo.Tests
         [Fact]
         public void TheJsonEndpointAnswersAPostWithParametersAndKeepsCredentials()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
             int port = Utils.GetRandomUnusedPort();
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "settings.xml"), "<settings><setting name=\"WebVersionServicePort\">" + port + "</setting><setting name=\"AccountName\">owner</setting></settings>");
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -console-normal")
+            using (Process process = ProgramFixture.StartSecond("<setting name=\"WebVersionServicePort\">" + port + "</setting><setting name=\"AccountName\">owner</setting>"))
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["ELNOTO_DATA"] = folder;
-            using (Process process = Process.Start(start))
-            {
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("elnoTo services started"))
-                {
-                }
-                new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
                 try
                 {
                     Assert.Equal("{\"d\":\"owner\"}", Post(port, "GetParameter", "{\"name\":" + (int)ParameterNames.AccountName + "}"));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -32,6 +33,23 @@ namespace elnoTo.Tests
             {
                 throw new InvalidOperationException("the program did not start: see " + DataFolder);
             }
+        }
+
+        /// <summary>A second elnoTo (-console-normal) with settings of its own, up when its WCF host listens.</summary>
+        public static Process StartSecond(string settings)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "settings.xml"), "<settings>" + settings + "</settings>");
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -console-normal") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["ELNOTO_DATA"] = folder;
+            Process process = Process.Start(start);
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("elnoTo services started"))
+            {
+            }
+            new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            return process;
         }
 
         public int WcfPort

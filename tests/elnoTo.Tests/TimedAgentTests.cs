@@ -88,7 +88,7 @@ namespace elnoTo.Tests
             int port = Utils.GetRandomUnusedPort();
             string setting = ServerState.Config.GetParameter(ParameterNames.NetTcpServicePort);
             AgentBase foreground = ServerState.AgentHost.GetAgent<ForegroundAgent>();
-            using (Process service = StartElnoTo("<setting name=\"NetTcpServicePort\">" + port + "</setting>"))
+            using (Process service = ProgramFixture.StartSecond("<setting name=\"NetTcpServicePort\">" + port + "</setting>"))
             {
                 try
                 {
@@ -107,23 +107,6 @@ namespace elnoTo.Tests
                     service.Kill();
                 }
             }
-        }
-
-        /// <summary>A second elnoTo (-console-normal) with settings of its own, up when its WCF host listens.</summary>
-        private static Process StartElnoTo(string settings)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "settings.xml"), "<settings>" + settings + "</settings>");
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elnoTo.exe") + "\" -console-normal") { UseShellExecute = false, RedirectStandardOutput = true };
-            start.EnvironmentVariables["ELNOTO_DATA"] = folder;
-            Process process = Process.Start(start);
-            string line;
-            while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("elnoTo services started"))
-            {
-            }
-            new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-            return process;
         }
 
         private static string ReadShared(string file)
