@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Makaretu.Dns;
 
 namespace Weldelin.mDNS
@@ -24,6 +25,8 @@ namespace Weldelin.mDNS
         // the records heard on the network, by owner name
         private readonly Dictionary<DomainName, List<ResourceRecord>> records = new Dictionary<DomainName, List<ResourceRecord>>();
         private bool started;
+        private Timer requery;
+        private int requeryInterval;
 
         internal MulticastService Mdns { get; private set; }
         internal ServiceDiscovery Sd { get; private set; }
@@ -54,13 +57,24 @@ namespace Weldelin.mDNS
                 return;
             Mdns.Start();
             started = true;
-            List<DomainName> types;
+            requeryInterval = 1000;
+            requery = new Timer(Query);
+            requery.Change(0, Timeout.Infinite);
+        }
+
+        // asks for the subscribed types, and asks again as a browser keeps asking (RFC 6762 5.2): after one second,
+        // then at doubling intervals up to an hour, so that an instance whose announcement was lost is still found
+        private void Query(object state)
+        {
             lock (padlock)
             {
-                types = serviceTypes.ToList();
+                if (!started)
+                    return;
+                foreach (DomainName type in serviceTypes)
+                    Mdns.SendQuery(type, DnsClass.IN, DnsType.PTR);
+                requery.Change(requeryInterval, Timeout.Infinite);
+                requeryInterval = Math.Min(requeryInterval * 2, 3600000);
             }
-            foreach (DomainName type in types)
-                Mdns.SendQuery(type, DnsClass.IN, DnsType.PTR);
         }
 
         private void OnAnswerReceived(object sender, MessageEventArgs e)
@@ -164,10 +178,14 @@ namespace Weldelin.mDNS
         public void Dispose()
         {
             Mdns.AnswerReceived -= OnAnswerReceived;
+            lock (padlock)
+            {
+                started = false;
+                requery?.Dispose();
+            }
             Sd.Dispose();
             Mdns.Stop();
             Mdns.Dispose();
-            started = false;
         }
     }
 }
