@@ -62,7 +62,7 @@ namespace elnoTo
             lock (padlock)
             {
                 Logger.LogVerbose("Asking the licence server at " + ConfigurationStatic.LicenseActivationURL + " for an activation");
-                this.lastActivationError = Ask(client => client.Activate(code, Utils.CurrentMachineName, GetMachineMAC()), true);
+                this.lastActivationError = Ask(client => client.Activate(code, Utils.CurrentMachineName, GetMachineMAC()));
                 return this.lastActivationError;
             }
         }
@@ -74,7 +74,7 @@ namespace elnoTo
                 string code = ServerState.Config == null ? "" : ServerState.Config.GetParameter(ParameterNames.lc);
                 if (this.license != null && code != "")
                 {
-                    Ask(client => client.Deactivate(code, Utils.CurrentMachineName, GetMachineMAC()), false);
+                    Ask(client => client.Deactivate(code, Utils.CurrentMachineName, GetMachineMAC()));
                 }
                 this.license = null;
                 try
@@ -93,22 +93,12 @@ namespace elnoTo
         {
             lock (padlock)
             {
+                // the kept activation file proves nothing by itself: only the licence server's grant for the kept code counts
                 this.license = null;
-                if (File.Exists(ActivationFile))
-                {
-                    try
-                    {
-                        this.license = LoadLicense(File.ReadAllText(ActivationFile));
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.LogVerbose("The activation file could not be read: " + ex.Message);
-                    }
-                }
                 string code = ServerState.Config == null ? "" : ServerState.Config.GetParameter(ParameterNames.lc);
                 if (code != "")
                 {
-                    this.lastActivationError = Ask(client => client.Refresh(code, Utils.CurrentMachineName, GetMachineMAC()), false);
+                    this.lastActivationError = Ask(client => client.Refresh(code, Utils.CurrentMachineName, GetMachineMAC()));
                 }
             }
         }
@@ -120,7 +110,7 @@ namespace elnoTo
                 string code = ServerState.Config == null ? "" : ServerState.Config.GetParameter(ParameterNames.lc);
                 if (code != "")
                 {
-                    this.lastActivationError = Ask(client => client.SetAutoRenew(code, Utils.CurrentMachineName, GetMachineMAC(), enabled), true);
+                    this.lastActivationError = Ask(client => client.SetAutoRenew(code, Utils.CurrentMachineName, GetMachineMAC(), enabled));
                 }
             }
         }
@@ -157,9 +147,9 @@ namespace elnoTo
 
         /// <summary>
         /// Sends one request to the licence server. A granted answer becomes the kept activation (file and record);
-        /// a refusal drops the kept one when <paramref name="keepOnRefusal"/> is false; an unreachable server keeps it.
+        /// a refusal or an unreachable server changes nothing.
         /// </summary>
-        private ActivationError Ask(Func<LicenseActivationSoapClient, ActivationResult> request, bool keepOnRefusal)
+        private ActivationError Ask(Func<LicenseActivationSoapClient, ActivationResult> request)
         {
             ActivationResult result;
             var client = LicenseActivationClientFactory.CreateActivationClient();
@@ -177,18 +167,6 @@ namespace elnoTo
             if (result == null || !result.Granted || string.IsNullOrEmpty(result.ActivationData))
             {
                 Logger.LogVerbose("The licence server refused: " + (result == null ? "" : result.Message));
-                if (!keepOnRefusal && this.license != null)
-                {
-                    this.license = null;
-                    try
-                    {
-                        File.Delete(ActivationFile);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.LogVerbose("Could not remove the activation file: " + ex.Message);
-                    }
-                }
                 return ActivationError.Refused;
             }
             LicenseRecord record;

@@ -98,6 +98,47 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void AHandWrittenActivationFileUnlocksNothingWhetherTheLicenceServerRefusesOrIsUnreachable()
+        {
+            string file = Path.Combine(program.DataFolder, "activation.xml");
+            string now = DateTime.Now.ToBinary().ToString();
+            File.WriteAllText(file, "<License><UserName>Me</UserName><ActivationDate>" + now + "</ActivationDate><ValidUntil>" +
+                new DateTime(2099, 1, 1).ToBinary() + "</ValidUntil><CreatedAt>" + now + "</CreatedAt><AchievementCode>" +
+                ulong.MaxValue + "</AchievementCode><MachineName>me</MachineName><MachineMAC></MachineMAC><Active>True</Active></License>");
+            var server = new RefusingLicenseService();
+            string url = "http://127.0.0.1:" + Utils.GetRandomUnusedPort() + "/LicenseActivation";
+            ServiceHost host = LicenseServer.Open(url, server);
+            try
+            {
+                // the start's refresh: without a licence code the server is not asked, with one it refuses
+                foreach (string code in new[] { "", KeyOfTheRightForm })
+                {
+                    ServerState.Config.SetParameter(ParameterNames.lc, code);
+                    WithLicenceServer(url, () => { ServerState.LicenseState.Refresh(); return 0; });
+                    Assert.Equal(FunctionCapabilities.None, ServerState.LicenseState.Capabilities);
+                }
+                Assert.Equal(1, server.Requests);
+                host.Close();
+                WithLicenceServer(url, () => { ServerState.LicenseState.Refresh(); return 0; });
+                ServerState.AgentHost.CheckLicenses();
+
+                WCFConnector connector = program.Connect(false);
+                Assert.Equal(FunctionCapabilities.None, connector.wcfClient.GetLicenseFunctionCapabilities());
+                Status status = connector.wcfClient.Status();
+                Assert.False(status.IsTrial);
+                Assert.Equal(0, status.DaysLeftInLicensePeriod);
+                Assert.Equal(AgentStatus.AgentStates.Loaded, connector.wcfClient.AgentStatuses().Single(s => s.AgentName == nameof(ITunesAgent)).State);
+                connector.Close();
+            }
+            finally
+            {
+                host.Abort();
+                ServerState.Config.SetParameter(ParameterNames.lc, "");
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void WithoutALicenceTheGatedAgentsStayNotStartedWhileTheRestRun()
         {
             Type[] gated =
