@@ -120,7 +120,7 @@ namespace elnoTo.Tests
             }
         }
 
-        private static string Post(int port, string operation, string body)
+        internal static string Post(int port, string operation, string body)
         {
             using (var client = new WebClient())
             {

@@ -28,12 +28,13 @@ namespace elnoTo.Tests
         /// The peer server of the two-server sync, in a process of its own (the program's state is static), started
         /// in a folder of mp3 files with its own ELNOTO_DATA and ITUNES_FOLDER by
         /// csharp -r:elnoTo.exe -r:elnoTo.Tests.dll -e 'elnoTo.Tests.SyncTests.Peer();'
-        /// It starts the program as the console switch does and, past the licence check, its iTunes library (the
-        /// folder's files), the library agent and the web server; it prints its net.tcp and web ports.
+        /// It starts the program in the normal run mode, its JSON endpoint on the WebVersionServicePort of its
+        /// settings, and, past the licence check, its iTunes library (the folder's files), the library agent and the
+        /// web server on the same port; it prints its net.tcp and web ports.
         /// </summary>
         public static void Peer()
         {
-            new Thread(() => ElnoToService.Main(new[] { "-console" })) { IsBackground = true }.Start();
+            new Thread(() => ElnoToService.Main(new[] { "-console-normal" })) { IsBackground = true }.Start();
             while (!ServerState.IsWcfReady)
             {
                 Thread.Sleep(200);
@@ -44,7 +45,6 @@ namespace elnoTo.Tests
                 ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
             }
             PastLicence.StartProc<ITunesLibraryAgent>();
-            ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, Utils.GetRandomUnusedPort().ToString());
             PastLicence.StartProc<WebServerAgent>();
             Console.WriteLine("PEER " + ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort + " " + ServerState.ServerStatus.WebPort);
             Thread.Sleep(Timeout.Infinite);
@@ -69,6 +69,8 @@ namespace elnoTo.Tests
                 WorkingDirectory = music.Folder
             };
             start.EnvironmentVariables["ELNOTO_DATA"] = Path.Combine(music.Folder, "data");
+            Directory.CreateDirectory(Path.Combine(music.Folder, "data"));
+            File.WriteAllText(Path.Combine(music.Folder, "data", "settings.xml"), "<settings><setting name=\"WebVersionServicePort\">" + Utils.GetRandomUnusedPort() + "</setting></settings>");
             start.EnvironmentVariables["ITUNES_FOLDER"] = Path.Combine(music.Folder, "iTunes");
             Process peer = Process.Start(start);
             string[] ports = null;
@@ -151,6 +153,7 @@ namespace elnoTo.Tests
                 Assert.Equal(new[] { "One.mp3", "Two.mp3" }, Sync(b, sub));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(Path.Combine(sub.Destination, "One.mp3")));
                 Assert.Equal(new[] { "One", "Two" }, ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Select(f => f.Name).OrderBy(n => n));
+                Assert.Equal("{\"d\":true}", ControlServiceTests.Post(server.WebPort, "Ping", "{\"flag\":true}"));
 
                 // a track added to A's playlist arrives after "run now"
                 Assert.True(a.wcfClient.AddTrackToPlaylist(a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PlaylistId, a.wcfClient.SearchTracksPaged("three", iTunesSearch.SongNames, 0, 10).Single().PersistentID));
