@@ -169,7 +169,7 @@ namespace elnoTo
                     cmd.Parameters.Add("@LastSyncAttempt", item.LastSynchronisationAttempt);
                     cmd.Parameters.Add("@PlaylistPersitentID", (Int64)item.PlaylistPersistentID);
                     cmd.Parameters.Add("@SubscriptionType", item.SyncSubscriptionType);
-                    cmd.Parameters.Add("@WatchedFolderLocation", item.WatchFolderLocation);
+                    cmd.Parameters.Add("@WatchedFolderLocation", item.WatchFolderLocation ?? "");
                     cmd.Parameters.Add("@Destination", item.Destination);
                     cmd.Parameters.Add("@Description", item.Description);
                     cmd.Parameters.Add("@Flags", item.Flags);

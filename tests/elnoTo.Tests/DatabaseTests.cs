@@ -44,7 +44,7 @@ namespace elnoTo.Tests
         {
             var subscription = new SyncSubscription
             {
-                GUID = Guid.NewGuid().ToString(), ServerGUID = "server", Destination = "/music", Description = "all music", WatchFolderLocation = "",
+                GUID = Guid.NewGuid().ToString(), ServerGUID = "server", Destination = "/music", Description = "all music", PlaylistPersistentID = 77,
                 LastSynchronisation = new DateTime(2020, 1, 2), LastSynchronisationAttempt = new DateTime(2020, 1, 3)
             };
             WCFConnector connector = program.Connect(false);
