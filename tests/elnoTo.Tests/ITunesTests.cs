@@ -154,6 +154,15 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void AFilteredTrackListFindsTracksThatHaveNoAlbumArtistOrShow()
+        {
+            // the tracks have no album artist and no show: the library XML leaves those keys out
+            WCFConnector connector = program.Connect(false);
+            Assert.Equal(new[] { "Blue Morning", "Red Noon" }, connector.wcfClient.GetTracksInPlaylistPagedWithFilter(0, 0, 10, "ann").Select(t => t.Name).OrderBy(n => n));
+            connector.Close();
+        }
+
+        [Fact]
         public void ATrackIsPlayedAndThePlayerStateReadBack()
         {
             WCFConnector connector = program.Connect(false);
