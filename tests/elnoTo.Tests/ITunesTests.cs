@@ -163,6 +163,23 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void ThePlaylistThatStandsFirstIsUpdatedAndRemoved()
+        {
+            WCFConnector connector = program.Connect(false);
+            connector.wcfClient.CreatePlaylist("First");
+            // an updated playlist goes to the end of the list: the new one comes before iTunes's own
+            foreach (Playlist before in connector.wcfClient.GetPlaylists(0).TakeWhile(p => p.Name != "First").ToList())
+            {
+                Assert.True(connector.wcfClient.UpdatePlaylist(before));
+            }
+            Playlist first = connector.wcfClient.GetPlaylists(0).First();
+            Assert.Equal("First", first.Name);
+            Assert.True(connector.wcfClient.RemovePlaylist(first.PersistentID));
+            Assert.DoesNotContain(connector.wcfClient.GetPlaylists(0), p => p.Name == "First");
+            connector.Close();
+        }
+
+        [Fact]
         public void ATrackIsPlayedAndThePlayerStateReadBack()
         {
             WCFConnector connector = program.Connect(false);

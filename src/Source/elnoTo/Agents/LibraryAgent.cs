@@ -979,7 +979,7 @@ namespace elnoTo.Agents
                 if (playlistObj == null) return false;
                 playlistObj.Name = playlist.Name;
                 playlistObj.Shuffle = playlist.Shuffle;
-                for (int i = Playlists2.Count - 1; i > 0; i--)
+                for (int i = Playlists2.Count - 1; i >= 0; i--)
                 {
                     if (Playlists2[i].PlaylistId == playlist.PlaylistId)
                     {
@@ -1008,7 +1008,7 @@ namespace elnoTo.Agents
                 IITPlaylist playlist = GetITunesPlaylist(playlistid);
                 if (playlist == null) return false;
                 playlist.Delete();
-                for (int i = Playlists2.Count - 1; i > 0; i--)
+                for (int i = Playlists2.Count - 1; i >= 0; i--)
                 {
                     if (Playlists2[i].PersistentID == playlistid)
                     {
