@@ -44,6 +44,10 @@ namespace iTunesLib
 	public enum ITUserPlaylistSpecialKind
 	{
 		ITUserPlaylistSpecialKindNone = 0,
-		ITUserPlaylistSpecialKindPodcasts = 3
+		ITUserPlaylistSpecialKindPodcasts = 3,
+		ITUserPlaylistSpecialKindMusic = 6,
+		ITUserPlaylistSpecialKindMovies = 7,
+		ITUserPlaylistSpecialKindTVShows = 8,
+		ITUserPlaylistSpecialKindAudiobooks = 9
 	}
 }

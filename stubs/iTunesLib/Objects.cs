@@ -333,7 +333,7 @@ namespace iTunesLib
 
 		public ITUserPlaylistSpecialKind SpecialKind { get { return record.SpecialKind; } }
 		public bool Shared { get { return false; } }
-		public bool Smart { get { return false; } }
+		public bool Smart { get { return Library.SmartPlaylists.ContainsKey(record.SpecialKind); } }
 
 		public IITUserPlaylist Parent
 		{

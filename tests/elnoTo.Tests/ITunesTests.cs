@@ -163,6 +163,28 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void ITunesOwnPlaylistsHoldTheTracksByKindAndAVideoMovesWithItsKind()
+        {
+            // a video imported into iTunes and the program's store by the import agent, past its licence check
+            string film = Path.Combine(itunes.Folder, "Green Film.m4v");
+            Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i testsrc=duration=2:size=160x120 -y \"" + film + "\"") { UseShellExecute = false }).WaitForExit();
+            ServerState.Scanner.AddItemIfMissing(QueueType.MetadataAndThumbnailing, film, true);
+            PastLicence.OnQueueItem<ITunesImportAgent>(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, film, QueueItem.QueueItemStatus.Ready));
+
+            WCFConnector connector = program.Connect(false);
+            Func<string, IEnumerable<string>> tracksOf = name => connector.wcfClient.GetTracksInPlaylist(connector.wcfClient.GetPlaylists(0).Single(p => p.Name == name).PersistentID).Select(t => t.Name);
+            Assert.Contains("Red Noon", tracksOf("Music"));
+            Assert.Equal(new[] { "Green Film" }, tracksOf("Movies"));
+            ulong id = connector.wcfClient.SearchTracksPaged("green film", iTunesSearch.All, 0, 10).Single().PersistentID;
+            connector.wcfClient.SetVideoKind(id, VideoKinds.TVShow);
+            Assert.Equal(new[] { "Green Film" }, tracksOf("TV Shows"));
+            connector.wcfClient.SetVideoKind(id, VideoKinds.Movie);
+            Assert.Equal(new[] { "Green Film" }, tracksOf("Movies"));
+            Assert.Empty(tracksOf("TV Shows"));
+            connector.Close();
+        }
+
+        [Fact]
         public void ThePlaylistThatStandsFirstIsUpdatedAndRemoved()
         {
             WCFConnector connector = program.Connect(false);

@@ -310,6 +310,7 @@ namespace elnoTo
 					IITFileOrCDTrack fileTrack = (track as IITFileOrCDTrack);
 					fileTrack.VideoKind = ITVideoKind.ITVideoKindMusicVideo;
 					fileTrack.VideoKind = (ITVideoKind)videoKind;
+					c.VideoKind = videoKind;
 					UpdateTrackFromFile(c.PersistentID, new FileInfo(c.Filename));
 					ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
 					CachedFile c2 = ServerState.Metadata.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
