@@ -186,6 +186,9 @@ namespace elnoTo {
                 SqlCeDatabase.ConnectAll();
                 Logger.LogVerbose("Stores created: " + SqlCeDatabase.Instances.Count + " databases in " + ConfigurationStatic.CacheFile);
 
+                // The content ratings table beside the program
+                ServerState.RatingStore.LoadRatings();
+
                 // Plugins
                 ServerState.ServiceHost.LoadPlugins();
                 ServerState.ServiceHost.Start();

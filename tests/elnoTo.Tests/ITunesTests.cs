@@ -202,6 +202,16 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void TheContentRatingsAreListed()
+        {
+            WCFConnector connector = program.Connect(false);
+            List<Rating> ratings = connector.wcfClient.GetContentRatings()["USA"];
+            Assert.Contains(ratings, r => r.Type == VideoKinds.Movie && r.Standard == "mpaa" && r.ContentRating == "PG-13" && r.Score == 300);
+            Assert.Contains(ratings, r => r.Type == VideoKinds.TVShow && r.Standard == "us-tv" && r.ContentRating == "TV-MA");
+            connector.Close();
+        }
+
+        [Fact]
         public void ATrackIsPlayedAndThePlayerStateReadBack()
         {
             WCFConnector connector = program.Connect(false);
