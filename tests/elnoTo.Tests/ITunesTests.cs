@@ -154,6 +154,64 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void AFilteredTrackListFindsTracksThatHaveNoAlbumArtistOrShow()
+        {
+            // the tracks have no album artist and no show: the library XML leaves those keys out
+            WCFConnector connector = program.Connect(false);
+            Assert.Equal(new[] { "Blue Morning", "Red Noon" }, connector.wcfClient.GetTracksInPlaylistPagedWithFilter(0, 0, 10, "ann").Select(t => t.Name).OrderBy(n => n));
+            connector.Close();
+        }
+
+        [Fact]
+        public void ITunesOwnPlaylistsHoldTheTracksByKindAndAVideoMovesWithItsKind()
+        {
+            // a video imported into iTunes and the program's store by the import agent, past its licence check
+            string film = Path.Combine(itunes.Folder, "Green Film.m4v");
+            Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i testsrc=duration=2:size=160x120 -y \"" + film + "\"") { UseShellExecute = false }).WaitForExit();
+            ServerState.Scanner.AddItemIfMissing(QueueType.MetadataAndThumbnailing, film, true);
+            PastLicence.OnQueueItem<ITunesImportAgent>(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, film, QueueItem.QueueItemStatus.Ready));
+
+            WCFConnector connector = program.Connect(false);
+            Func<string, IEnumerable<string>> tracksOf = name => connector.wcfClient.GetTracksInPlaylist(connector.wcfClient.GetPlaylists(0).Single(p => p.Name == name).PersistentID).Select(t => t.Name);
+            Assert.Contains("Red Noon", tracksOf("Music"));
+            Assert.Equal(new[] { "Green Film" }, tracksOf("Movies"));
+            ulong id = connector.wcfClient.SearchTracksPaged("green film", iTunesSearch.All, 0, 10).Single().PersistentID;
+            connector.wcfClient.SetVideoKind(id, VideoKinds.TVShow);
+            Assert.Equal(new[] { "Green Film" }, tracksOf("TV Shows"));
+            connector.wcfClient.SetVideoKind(id, VideoKinds.Movie);
+            Assert.Equal(new[] { "Green Film" }, tracksOf("Movies"));
+            Assert.Empty(tracksOf("TV Shows"));
+            connector.Close();
+        }
+
+        [Fact]
+        public void ThePlaylistThatStandsFirstIsUpdatedAndRemoved()
+        {
+            WCFConnector connector = program.Connect(false);
+            connector.wcfClient.CreatePlaylist("First");
+            // an updated playlist goes to the end of the list: the new one comes before iTunes's own
+            foreach (Playlist before in connector.wcfClient.GetPlaylists(0).TakeWhile(p => p.Name != "First").ToList())
+            {
+                Assert.True(connector.wcfClient.UpdatePlaylist(before));
+            }
+            Playlist first = connector.wcfClient.GetPlaylists(0).First();
+            Assert.Equal("First", first.Name);
+            Assert.True(connector.wcfClient.RemovePlaylist(first.PersistentID));
+            Assert.DoesNotContain(connector.wcfClient.GetPlaylists(0), p => p.Name == "First");
+            connector.Close();
+        }
+
+        [Fact]
+        public void TheContentRatingsAreListed()
+        {
+            WCFConnector connector = program.Connect(false);
+            List<Rating> ratings = connector.wcfClient.GetContentRatings()["USA"];
+            Assert.Contains(ratings, r => r.Type == VideoKinds.Movie && r.Standard == "mpaa" && r.ContentRating == "PG-13" && r.Score == 300);
+            Assert.Contains(ratings, r => r.Type == VideoKinds.TVShow && r.Standard == "us-tv" && r.ContentRating == "TV-MA");
+            connector.Close();
+        }
+
+        [Fact]
         public void ATrackIsPlayedAndThePlayerStateReadBack()
         {
             WCFConnector connector = program.Connect(false);
