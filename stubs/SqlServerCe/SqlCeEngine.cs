@@ -104,42 +104,57 @@ namespace System.Data.SqlServerCe
         {
         }
 
-        /// <summary>Copies a table's rows into the rebuilt database: all at once, or row by row past the damaged ones.</summary>
+        /// <summary>
+        /// Copies a table's rows into the rebuilt database: all at once, or row by row past the damaged ones, up from the
+        /// first row and then down from the last: a page whose cell pointers are broken can answer a rowid already passed,
+        /// and the rows beyond it are read from the other end.
+        /// </summary>
         private static void CopyRows(SqliteConnection sqlite, string table)
         {
             string quoted = "\"" + table.Replace("\"", "\"\"") + "\"";
             try
             {
-                Run(sqlite, "INSERT INTO rebuilt." + quoted + " SELECT * FROM main." + quoted);
+                // not the bare SELECT *, which SQLite copies as the stored records, a damaged page's garbage with them
+                Run(sqlite, "INSERT INTO rebuilt." + quoted + " SELECT * FROM main." + quoted + " WHERE 1");
                 return;
             }
             catch (SqliteException)
             {
             }
             Run(sqlite, "DELETE FROM rebuilt." + quoted);
-            long rowid = long.MinValue;
-            while (true)
+            long low = long.MinValue, high = long.MaxValue;
+            for (int pass = 0; pass < 2; pass++)
             {
-                object next;
-                try
+                while (true)
                 {
-                    next = Scalar(sqlite, "SELECT MIN(rowid) FROM main." + quoted + " WHERE rowid > " + rowid);
-                }
-                catch (SqliteException)
-                {
-                    return;
-                }
-                if (next == null || next is DBNull)
-                {
-                    return;
-                }
-                rowid = Convert.ToInt64(next);
-                try
-                {
-                    Run(sqlite, "INSERT INTO rebuilt." + quoted + " SELECT * FROM main." + quoted + " WHERE rowid = " + rowid);
-                }
-                catch (SqliteException)
-                {
+                    object next;
+                    try
+                    {
+                        next = Scalar(sqlite, pass == 0 ? "SELECT MIN(rowid) FROM main." + quoted + " WHERE rowid > " + low : "SELECT MAX(rowid) FROM main." + quoted + " WHERE rowid < " + high);
+                    }
+                    catch (SqliteException)
+                    {
+                        break;
+                    }
+                    if (next == null || next is DBNull || Convert.ToInt64(next) <= low || Convert.ToInt64(next) >= high)
+                    {
+                        break;
+                    }
+                    if (pass == 0)
+                    {
+                        low = Convert.ToInt64(next);
+                    }
+                    else
+                    {
+                        high = Convert.ToInt64(next);
+                    }
+                    try
+                    {
+                        Run(sqlite, "INSERT INTO rebuilt." + quoted + " SELECT * FROM main." + quoted + " WHERE rowid = " + next);
+                    }
+                    catch (SqliteException)
+                    {
+                    }
                 }
             }
         }

@@ -138,10 +138,42 @@ namespace elnoTo.Tests
             start.EnvironmentVariables["ELNOTO_DATA"] = Path.GetDirectoryName(file);
             using (Process process = Process.Start(start))
             {
+                // a repair that does not end is ended, and fails
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                }
                 output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// Works on a database file on a thread of its own: a WCF client closed on the test thread leaves Mono's ambient
+        /// transaction unusable there, and SQLite's Open asks for it.
+        /// </summary>
+        private static void OnItsOwnThread(string file, Action<SqlCeConnection> work)
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    using (var connection = new SqlCeConnection("Data Source=" + file))
+                    {
+                        connection.Open();
+                        work(connection);
+                    }
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Null(failure);
         }
 
         [Fact]
@@ -155,41 +187,57 @@ namespace elnoTo.Tests
             string output;
             Assert.Equal(0, RepairSwitch(copy, out output));
             Assert.Contains("Success", output);
-            // every store's table, made by the start, still reads after the repair (on a thread of its own: a WCF client
-            // closed on the test thread leaves Mono's ambient transaction unusable there, and SQLite's Open asks for it)
+            // every store's table, made by the start, still reads after the repair
             string[] tables = { "Conversions", "SyncItems", "SyncSubscriptions", "CachedFiles", "Queue", "TranscodeProfile" };
             int[] rows = new int[tables.Length];
-            Exception failure = null;
-            var read = new Thread(() =>
+            OnItsOwnThread(copy, connection =>
             {
-                try
+                for (int i = 0; i < tables.Length; i++)
                 {
-                    using (var connection = new SqlCeConnection("Data Source=" + copy))
-                    {
-                        connection.Open();
-                        for (int i = 0; i < tables.Length; i++)
-                        {
-                            using (var command = new SqlCeCommand("SELECT COUNT(*) FROM " + tables[i], connection))
-                            {
-                                rows[i] = Convert.ToInt32(command.ExecuteScalar());
-                            }
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    failure = e;
+                    rows[i] = Convert.ToInt32(new SqlCeCommand("SELECT COUNT(*) FROM " + tables[i], connection).ExecuteScalar());
                 }
             });
-            read.Start();
-            read.Join();
-            Assert.Null(failure);
             Assert.True(rows[5] >= 6);
 
             string notADatabase = Path.Combine(folder, "notes.sdf");
             File.WriteAllText(notADatabase, "not a database, only some notes that are long enough to fill a page header.");
             Assert.Equal(1, RepairSwitch(notADatabase, out output));
             Assert.Contains("Failure", output);
+        }
+
+        [Fact]
+        public void TheRepairSwitchCopiesTheRowsThatCanStillBeReadOffADamagedPage()
+        {
+            // a copy of the database whose Queue fills several pages; on one of them, the second half of the cell pointers
+            // point 3 bytes into their cells
+            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string copy = Path.Combine(folder, "damaged.sdf");
+            File.Copy(Path.Combine(program.DataFolder, "elnoTo.sdf"), copy);
+            long rows = 0, page = 0;
+            OnItsOwnThread(copy, connection =>
+            {
+                new SqlCeCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 300) INSERT INTO Queue SELECT 'damaged ' || i, '/media/an artist/an album/track ' || i || '.mp3', 0, 0, 0, '2020-01-02' FROM n", connection).ExecuteNonQuery();
+                rows = Convert.ToInt64(new SqlCeCommand("SELECT COUNT(*) FROM Queue", connection).ExecuteScalar());
+                page = Convert.ToInt64(new SqlCeCommand("SELECT pageno FROM dbstat WHERE name = 'Queue' AND pagetype = 'leaf' ORDER BY pageno LIMIT 1 OFFSET 2", connection).ExecuteScalar());
+            });
+            byte[] bytes = File.ReadAllBytes(copy);
+            int at = (int)(page - 1) * (bytes[16] << 8 | bytes[17]), cells = bytes[at + 3] << 8 | bytes[at + 4];
+            for (int cell = cells / 2; cell < cells; cell++)
+            {
+                int pointer = (bytes[at + 8 + 2 * cell] << 8 | bytes[at + 9 + 2 * cell]) + 3;
+                bytes[at + 8 + 2 * cell] = (byte)(pointer >> 8);
+                bytes[at + 9 + 2 * cell] = (byte)pointer;
+            }
+            File.WriteAllBytes(copy, bytes);
+
+            string output;
+            Assert.Equal(0, RepairSwitch(copy, out output));
+            Assert.Contains("Success", output);
+            long repaired = 0;
+            OnItsOwnThread(copy, connection => repaired = Convert.ToInt64(new SqlCeCommand("SELECT COUNT(*) FROM Queue", connection).ExecuteScalar()));
+            // every row off the damaged page, and on it at most those whose cell pointers are whole
+            Assert.InRange(repaired, rows - cells, rows - (cells - cells / 2));
         }
     }
 }
