@@ -52,11 +52,9 @@ namespace elnoTo.Tests
         public void ASecondElnoToProcessMakesTheWatcherStartTheStoppedITunesAgent()
         {
             Assert.Equal(AgentStatus.AgentStates.Running, ServerState.AgentHost.GetAgent<ProcessWatcherAgent>().Status.State);
-            // Mono names another mono process "mono-sgen": the second process is a program named elnoTo
+            // a second elnoTo, which Mono runs under the name "mono"
             AgentBase iTunes = ServerState.AgentHost.GetAgent<ITunesAgent>();
-            string named = Path.Combine(program.DataFolder, "elnoTo");
-            File.Copy("/bin/sleep", named, true);
-            using (Process second = Process.Start(named, "60"))
+            using (Process second = ProgramFixture.StartSecond(""))
             {
                 try
                 {

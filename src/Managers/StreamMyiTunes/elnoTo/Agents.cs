@@ -222,7 +222,7 @@ namespace elnoTo.Agents
             if (!ServerState.IsShuttingDown)
             {
 
-                var p = Process.GetProcessesByName("elnoTo");
+                var p = ServiceController.GetProcessesByName("elnoTo");
                 foreach (Process process in p)
                 {
                     if (process.SessionId == Process.GetCurrentProcess().SessionId)
