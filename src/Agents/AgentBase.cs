@@ -358,6 +358,13 @@ namespace elnoTo.Agents
             SetState(AgentStatus.AgentStates.Loaded);
         }
 
+        /// <summary>Stops the agent at a request (State Stopped): the agent host does not start it again by itself.</summary>
+        public void Stop(bool waitForStop)
+        {
+            Restart(waitForStop);
+            SetState(AgentStatus.AgentStates.Stopped);
+        }
+
         /// <summary>Wakes the loop so that PerformTask (or the queue) runs now.</summary>
         public void RunNow()
         {

@@ -216,7 +216,7 @@ namespace elnoTo.Agents
 
         public void SetAgentEnabled(AgentBase agent, bool running)
         {
-            agent.Restart(running);
+            agent.Stop(running);
         }
 
         public void EnableAgent<T>(bool forcerun) where T : AgentBase

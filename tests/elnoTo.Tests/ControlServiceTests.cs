@@ -77,7 +77,7 @@ namespace elnoTo.Tests
             Assert.Equal(AgentStatus.AgentStates.Running, agents.Single(a => a.AgentName == "SettingsAgent").State);
 
             connector.wcfClient.AgentStop("SettingsAgent");
-            Assert.Equal(AgentStatus.AgentStates.Loaded, connector.wcfClient.AgentStatuses().Single(a => a.AgentName == "SettingsAgent").State);
+            Assert.Equal(AgentStatus.AgentStates.Stopped, connector.wcfClient.AgentStatuses().Single(a => a.AgentName == "SettingsAgent").State);
             connector.wcfClient.AgentStart("SettingsAgent");
             Assert.Equal(AgentStatus.AgentStates.Running, connector.wcfClient.AgentStatuses().Single(a => a.AgentName == "SettingsAgent").State);
 

@@ -36,8 +36,8 @@ namespace elnoTo.Tests
                 ITunesController.CurrentStatus = ITunesStatus.Running;
                 iTunes.Status.State = AgentStatus.AgentStates.Running;
                 handler.Invoke(null, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
-                // stopped and started again: the start is refused by the licence, so it waits Loaded
-                Assert.Equal(AgentStatus.AgentStates.Loaded, iTunes.Status.State);
+                // stopped and started again: the start is refused by the licence, so it stays Stopped
+                Assert.Equal(AgentStatus.AgentStates.Stopped, iTunes.Status.State);
                 Assert.Contains(ServerState.Library.GetMessages(10), m => m.Title == "AirPort Monitor Resume" && m.Text == "Restarting All Agents");
             }
             finally
@@ -58,7 +58,9 @@ namespace elnoTo.Tests
             {
                 try
                 {
-                    iTunes.Status.State = AgentStatus.AgentStates.Stopped;
+                    WCFConnector connector = program.Connect(false);
+                    connector.wcfClient.AgentStop(nameof(ITunesAgent));
+                    connector.Close();
                     string log = Path.Combine(program.DataFolder, "ConsoleLog.txt"), found = "";
                     DateTime giveUp = DateTime.Now.AddSeconds(20);
                     while (!found.Contains("Agent ITunesAgent is not licensed and was not started") && DateTime.Now < giveUp)
