@@ -41,11 +41,11 @@ namespace elnoTo
             public IntPtr StandardError;
         }
 
-        public static List<Process> FindProcesses(ParameterNames p, bool waitForExit, TimeSpan timeOutToExit)
+        public static List<Process> FindProcesses(ParameterNames p, bool waitForExit, TimeSpan timeOutToExit, string commands = null)
         {
 
             List<Process> output = new List<Process>();
-            string licensesString = ServerState.Config.GetParameter(p);
+            string licensesString = commands ?? ServerState.Config.GetParameter(p);
             foreach (string processFullPath in licensesString.Split('\n'))
             {
                 Logger.LogVerbose("Attempting to start process " + processFullPath);

@@ -86,7 +86,8 @@ namespace elnoTo.Tests
             Assert.Equal(Conversion.Statuses.Queued, Stored(title.Guid).Status);
 
             string posted = Path.Combine(folder, "posted");
-            connector.wcfClient.SetParameter(ParameterNames.POST_CONVERSION_COMMAND, "touch \"" + posted + "\"");
+            Directory.CreateDirectory(posted);
+            connector.wcfClient.SetParameter(ParameterNames.POST_CONVERSION_COMMAND, "cp %DESTINATION% \"" + posted + "\"");
             Thread thread = Convert();
             // HandBrake's percentage is stored at most every 10 s, and 100 when the output is done
             int progress = -1;
@@ -101,7 +102,7 @@ namespace elnoTo.Tests
             Conversion done = connector.wcfClient.GetConversions().Single(c => c.Guid == title.Guid);
             connector.wcfClient.SetParameter(ParameterNames.POST_CONVERSION_COMMAND, "");
             connector.Close();
-            Assert.True(File.Exists(posted));
+            Assert.True(File.Exists(Path.Combine(posted, "clip one.m4v")));
             Assert.Equal(Conversion.Statuses.Completed, done.Status);
             Assert.InRange(progress, 0, 99);
             Assert.Equal(100, done.Progress);
@@ -142,6 +143,21 @@ namespace elnoTo.Tests
             Assert.NotEqual(0UL, done.TargetPersistentID);
             Assert.Equal("The Matrix", read.Name);
             Assert.Equal("Action", read.Genre);
+        }
+
+        [Fact]
+        public void AWatchFolderConversionWithDefaultSettingsKeepsThePresetsQuality()
+        {
+            WCFConnector connector = program.Connect(false);
+            connector.wcfClient.AddWatchFolder(new WatchFolder(folder));
+            string source = MakeVideo("preset.mp4", 1, "128x96");
+            Queue(connector, source);
+            Convert().Join();
+            connector.wcfClient.DeleteWatchFolder(new WatchFolder(folder));
+            connector.Close();
+
+            string arguments = Directory.GetFiles(program.DataFolder, "ConsoleLog*.txt").SelectMany(File.ReadAllLines).Single(l => l.Contains("HandBrake arguments: ") && l.Contains(source));
+            Assert.DoesNotMatch(" -[qb] ", arguments);
         }
 
         [Fact]

@@ -183,5 +183,37 @@ namespace elnoTo.Tests
             Assert.NotNull(Track(moved));
             Close(client);
         }
+
+        [Fact]
+        public void ReAddingAWatchFolderClearsItsCachedFiles()
+        {
+            WCFConnector connector = program.Connect(false);
+            IElnoTo client = connector.wcfClient;
+            string folder = ImportedFolder(client);
+            client.DeleteWatchFolder(new WatchFolder(folder));
+
+            client.AddWatchFolder(new WatchFolder(folder));
+            Assert.Null(ServerState.Metadata.GetFileByPath(Path.Combine(folder, "a.mp3"), CachedFileDetailLevel.Basic));
+            connector.Close();
+        }
+
+        [Fact]
+        public void TheLocalSharesAreSambasAndANetworkDriveIsKeptUntilDisconnected()
+        {
+            string conf = Path.Combine(program.DataFolder, "smb.conf");
+            File.WriteAllText(conf, "[global]\n   workgroup = HOME\n[Music]\n   comment = All the music\n   path = /srv/music\n");
+            Environment.SetEnvironmentVariable("ELNOTO_SMB_CONF", conf);
+            WCFConnector connector = program.Connect(false);
+            IElnoTo client = connector.wcfClient;
+
+            Share music = Assert.Single(client.GetLocalShares());
+            Assert.Equal(new[] { "Music", "/srv/music", "All the music" }, new[] { music.Name, music.Path, music.Comment });
+            Assert.Null(client.ConnectNetworkDrive("Z:", @"\\nas\music", "", ""));
+            Assert.Contains(client.GetNetworkDrives(), d => d.LocalName == "Z:" && d.RemoteName == @"\\nas\music");
+            Assert.Null(client.DisconnectNetworkDrive("Z:"));
+            Assert.Empty(client.GetNetworkDrives());
+            Assert.NotNull(client.ConnectNetworkDrive("Y:", "nas/music", "", ""));
+            connector.Close();
+        }
     }
 }

@@ -1,9 +1,10 @@
 namespace elnoTo.Common
 {
-    /// <summary>Whether a conversion aims at a file size or at a quality (QualityValue holds the number).</summary>
+    /// <summary>A conversion keeps its preset's own quality (the default), or aims at the quality or file size in QualityValue.</summary>
     public enum QualitySettings
     {
-        Quality = 0,
-        Size = 1
+        Preset = 0,
+        Quality = 1,
+        Size = 2
     }
 }

@@ -1300,9 +1300,9 @@ namespace elnoTo.WCF
             try
             {
                 string str = watchFolder.Folder;
-                if (!str.EndsWith(@"\"))
+                if (!str.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    str = str + @"\";
+                    str = str + Path.DirectorySeparatorChar;
                 }
                 this.CacheRemoveBeginningWith(str);
             }
