@@ -20,6 +20,8 @@ ip addr add 10.11.0.1/24 dev v0
 ip addr add 10.11.0.2/24 dev v1
 ip link set v0 up
 ip link set v1 up
+# the instances start once the links' addresses are usable (IPv6 duplicate address detection done), as on a machine
+while ip addr | grep -q tentative; do sleep 0.2; done
 start() {
   printf ""127.0.0.1 localhost\n$3 $2\n"" > $1.hosts
   unshare -um sh -c ""hostname $2; mount --bind $1.hosts /etc/hosts; ELNOTO_DATA=$1 exec mono $EXE -console"" > /dev/null 2>&1 &
