@@ -32,10 +32,10 @@ namespace elnoTo
             return best;
         }
 
-        /// <summary>True for a directory given by a UNC path (\\server\share\...).</summary>
+        /// <summary>True for a directory given by a UNC path (\\server\share\...), as the caller gave it: Mono puts the current folder before it in FullName.</summary>
         public static bool IsUNC(this System.IO.DirectoryInfo directory)
         {
-            return directory.FullName.StartsWith(@"\\", StringComparison.Ordinal);
+            return directory.ToString().StartsWith(@"\\", StringComparison.Ordinal);
         }
 
         /// <summary>The text with the characters a file name may not hold replaced by '_'.</summary>

@@ -159,7 +159,7 @@ namespace elnoTo.Tests
             return Process.Start(start);
         }
 
-        private static int Run(string data, string config, string arguments)
+        internal static int Run(string data, string config, string arguments)
         {
             using (Process process = Start(data, config, arguments))
             {

@@ -53,8 +53,9 @@ namespace elnoTo.Tests
         /// <summary>
         /// Starts the peer A in a folder of mp3s of the given titles (album "Peer") and adds it to the servers that
         /// this program B knows; B gets an iTunes library of its own, its library agent started past the licence check.
+        /// With a secure port, A's ports and certificates are set up by -configureupgrade, with "localhost" as its name.
         /// </summary>
-        private static Process StartPeer(Server server, params string[] titles)
+        private static Process StartPeer(Server server, int securePort, params string[] titles)
         {
             var music = new ITunesFixture();
             Directory.CreateDirectory(music.Folder);
@@ -69,8 +70,12 @@ namespace elnoTo.Tests
                 WorkingDirectory = music.Folder
             };
             start.EnvironmentVariables["ELNOTO_DATA"] = Path.Combine(music.Folder, "data");
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(music.Folder, "config");
             Directory.CreateDirectory(Path.Combine(music.Folder, "data"));
-            File.WriteAllText(Path.Combine(music.Folder, "data", "settings.xml"), "<settings><setting name=\"WebVersionServicePort\">" + Utils.GetRandomUnusedPort() + "</setting></settings>");
+            if (securePort > 0)
+                Assert.Equal(0, InstallTests.Run(start.EnvironmentVariables["ELNOTO_DATA"], start.EnvironmentVariables["XDG_CONFIG_HOME"], "-configureupgrade " + Utils.GetRandomUnusedPort() + " " + securePort + " localhost"));
+            else
+                File.WriteAllText(Path.Combine(music.Folder, "data", "settings.xml"), "<settings><setting name=\"WebVersionServicePort\">" + Utils.GetRandomUnusedPort() + "</setting></settings>");
             start.EnvironmentVariables["ITUNES_FOLDER"] = Path.Combine(music.Folder, "iTunes");
             Process peer = Process.Start(start);
             string[] ports = null;
@@ -93,6 +98,17 @@ namespace elnoTo.Tests
             Assert.True(ItunesDialogState.TryConnect(true));
             PastLicence.StartProc<ITunesLibraryAgent>();
             return peer;
+        }
+
+        private static string Curl(string arguments)
+        {
+            using (Process curl = Process.Start(new ProcessStartInfo("curl", "-sSf " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string answer = curl.StandardOutput.ReadToEnd();
+                curl.WaitForExit();
+                Assert.True(curl.ExitCode == 0, curl.StandardError.ReadToEnd());
+                return answer;
+            }
         }
 
         private static void StopPeer(Process peer, Server server)
@@ -143,7 +159,8 @@ namespace elnoTo.Tests
         public void APlaylistOfAPeerIsSyncedWithItsFilesAndATrackAddedLaterArrivesAfterRunNow()
         {
             var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
-            Process peer = StartPeer(server, "One", "Two", "Three");
+            int secure = Utils.GetRandomUnusedPort();
+            Process peer = StartPeer(server, secure, "One", "Two", "Three");
             var a = new WCFConnector();
             var b = program.Connect(false);
             try
@@ -154,6 +171,14 @@ namespace elnoTo.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(Path.Combine(sub.Destination, "One.mp3")));
                 Assert.Equal(new[] { "One", "Two" }, ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles.Values.Select(f => f.Name).OrderBy(n => n));
                 Assert.Equal("{\"d\":true}", ControlServiceTests.Post(server.WebPort, "Ping", "{\"flag\":true}"));
+
+                // over HTTPS the web server hands out the same file, and the secure JSON endpoint on the same port still answers
+                string pem = Path.Combine(peer.StartInfo.WorkingDirectory, "root.pem"), copy = Path.Combine(peer.StartInfo.WorkingDirectory, "One.https");
+                File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationStatic.RootCA_PublicCertFilename)), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+                ulong one = a.wcfClient.SearchTracksPaged("one", iTunesSearch.SongNames, 0, 10).Single().PersistentID;
+                Assert.Equal("", Curl("--cacert \"" + pem + "\" -o \"" + copy + "\" https://localhost:" + secure + "/elnoTo_1_0/FilesByPersistentID/" + one));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(copy));
+                Assert.Equal("{\"d\":true}", Curl("--cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping"));
 
                 // a track added to A's playlist arrives after "run now"
                 Assert.True(a.wcfClient.AddTrackToPlaylist(a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PlaylistId, a.wcfClient.SearchTracksPaged("three", iTunesSearch.SongNames, 0, 10).Single().PersistentID));
@@ -172,7 +197,7 @@ namespace elnoTo.Tests
         public void ASyncedTrackRetaggedOnThePeerIsRetaggedInPlaceAtTheNextRun()
         {
             var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
-            Process peer = StartPeer(server, "Four");
+            Process peer = StartPeer(server, 0, "Four");
             var a = new WCFConnector();
             var b = program.Connect(false);
             try

@@ -215,5 +215,14 @@ namespace elnoTo.Tests
             Assert.NotNull(client.ConnectNetworkDrive("Y:", "nas/music", "", ""));
             connector.Close();
         }
+
+        [Fact]
+        public void AUNCPathIsANetworkDriveAndTheDataFolderAFixedOne()
+        {
+            WCFConnector connector = program.Connect(false);
+            Assert.Equal(DriveType.Network, connector.wcfClient.GetDriveType(@"\\nas\video\films"));
+            Assert.Equal(DriveType.Fixed, connector.wcfClient.GetDriveType(program.DataFolder));
+            connector.Close();
+        }
     }
 }

@@ -67,10 +67,10 @@ namespace elnoTo.Agents {
                     Logger.LogVerbose("Starting default website at TCP port " + GeneralHTTPListenPort);
                     if (HttpsListenPort > 0) Logger.LogVerbose("Secure default website at TCP port " + HttpsListenPort);
 
-                    // Mono's HttpListener gives "/elnoTo_1_0/..." to the WCF JSON endpoint's "http://*:port/elnoTo/" unless a longer prefix takes it.
+                    // Mono's HttpListener gives "/elnoTo_1_0/..." to the WCF JSON endpoints' "http(s)://*:port/elnoTo/" unless a longer prefix takes it.
                     string[] prefixes;
                     if (HttpsListenPort > 0) {
-                        var prefArr = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "http://*:" + GeneralHTTPListenPort + "/elnoTo_1_0/", "https://+:" + HttpsListenPort + "/" };
+                        var prefArr = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "http://*:" + GeneralHTTPListenPort + "/elnoTo_1_0/", "https://+:" + HttpsListenPort + "/", "https://*:" + HttpsListenPort + "/elnoTo_1_0/" };
                         prefixes = prefArr;
                         Network.NATControl.AutomaticallySetPorts();
                     } else {
