@@ -82,9 +82,7 @@ namespace elnoTo.Tests
             Assert.Equal(0, Run(data, config, "-configureupgrade " + web + " " + secure + " localhost"));
             Assert.Equal(web.ToString(), Setting(data, ParameterNames.WebVersionServicePort));
             Assert.Equal(secure.ToString(), Setting(data, ParameterNames.WebVersionServiceSecurePort));
-            string rootCA = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationStatic.RootCA_PublicCertFilename);
-            string pem = Path.Combine(config, "root.pem");
-            File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(File.ReadAllBytes(rootCA), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            string pem = RootCAPem(config);
 
             // a port that is not a number: the old ports stay
             Run(data, config, "-configureupgrade eighty " + secure + " localhost");
@@ -99,11 +97,7 @@ namespace elnoTo.Tests
                 }
                 new Thread(() => server.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
                 // curl trusts only the exported root CA: it succeeds when the chain and the name check out, and the secure JSON endpoint answers
-                Process curl = Process.Start(new ProcessStartInfo("curl", "-sSf --cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                string answer = curl.StandardOutput.ReadToEnd();
-                curl.WaitForExit();
-                Assert.True(curl.ExitCode == 0, curl.StandardError.ReadToEnd());
-                Assert.Equal("{\"d\":true}", answer);
+                Assert.Equal("{\"d\":true}", Curl("--cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping"));
             }
             finally
             {
@@ -157,6 +151,26 @@ namespace elnoTo.Tests
             start.EnvironmentVariables["ELNOTO_DATA"] = data;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
             return Process.Start(start);
+        }
+
+        /// <summary>The root CA that -configureupgrade exported beside elnoTo.exe, as a PEM file in the folder for curl's --cacert.</summary>
+        internal static string RootCAPem(string folder)
+        {
+            string pem = Path.Combine(folder, "root.pem");
+            File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationStatic.RootCA_PublicCertFilename)), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            return pem;
+        }
+
+        /// <summary>curl's output for the arguments; the test fails with curl's error unless curl succeeds.</summary>
+        internal static string Curl(string arguments)
+        {
+            using (Process curl = Process.Start(new ProcessStartInfo("curl", "-sSf " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string answer = curl.StandardOutput.ReadToEnd();
+                curl.WaitForExit();
+                Assert.True(curl.ExitCode == 0, curl.StandardError.ReadToEnd());
+                return answer;
+            }
         }
 
         internal static int Run(string data, string config, string arguments)

@@ -100,17 +100,6 @@ namespace elnoTo.Tests
             return peer;
         }
 
-        private static string Curl(string arguments)
-        {
-            using (Process curl = Process.Start(new ProcessStartInfo("curl", "-sSf " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                string answer = curl.StandardOutput.ReadToEnd();
-                curl.WaitForExit();
-                Assert.True(curl.ExitCode == 0, curl.StandardError.ReadToEnd());
-                return answer;
-            }
-        }
-
         private static void StopPeer(Process peer, Server server)
         {
             peer.Kill();
@@ -173,12 +162,11 @@ namespace elnoTo.Tests
                 Assert.Equal("{\"d\":true}", ControlServiceTests.Post(server.WebPort, "Ping", "{\"flag\":true}"));
 
                 // over HTTPS the web server hands out the same file, and the secure JSON endpoint on the same port still answers
-                string pem = Path.Combine(peer.StartInfo.WorkingDirectory, "root.pem"), copy = Path.Combine(peer.StartInfo.WorkingDirectory, "One.https");
-                File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationStatic.RootCA_PublicCertFilename)), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+                string pem = InstallTests.RootCAPem(peer.StartInfo.WorkingDirectory), copy = Path.Combine(peer.StartInfo.WorkingDirectory, "One.https");
                 ulong one = a.wcfClient.SearchTracksPaged("one", iTunesSearch.SongNames, 0, 10).Single().PersistentID;
-                Assert.Equal("", Curl("--cacert \"" + pem + "\" -o \"" + copy + "\" https://localhost:" + secure + "/elnoTo_1_0/FilesByPersistentID/" + one));
+                Assert.Equal("", InstallTests.Curl("--cacert \"" + pem + "\" -o \"" + copy + "\" https://localhost:" + secure + "/elnoTo_1_0/FilesByPersistentID/" + one));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(copy));
-                Assert.Equal("{\"d\":true}", Curl("--cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping"));
+                Assert.Equal("{\"d\":true}", InstallTests.Curl("--cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping"));
 
                 // a track added to A's playlist arrives after "run now"
                 Assert.True(a.wcfClient.AddTrackToPlaylist(a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PlaylistId, a.wcfClient.SearchTracksPaged("three", iTunesSearch.SongNames, 0, 10).Single().PersistentID));
