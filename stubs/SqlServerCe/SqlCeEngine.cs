@@ -136,21 +136,26 @@ namespace System.Data.SqlServerCe
                     {
                         break;
                     }
-                    if (next == null || next is DBNull || Convert.ToInt64(next) <= low || Convert.ToInt64(next) >= high)
+                    if (next == null || next is DBNull)
+                    {
+                        break;
+                    }
+                    long rowid = Convert.ToInt64(next);
+                    if (rowid <= low || rowid >= high)
                     {
                         break;
                     }
                     if (pass == 0)
                     {
-                        low = Convert.ToInt64(next);
+                        low = rowid;
                     }
                     else
                     {
-                        high = Convert.ToInt64(next);
+                        high = rowid;
                     }
                     try
                     {
-                        Run(sqlite, "INSERT INTO rebuilt." + quoted + " SELECT * FROM main." + quoted + " WHERE rowid = " + next);
+                        Run(sqlite, "INSERT INTO rebuilt." + quoted + " SELECT * FROM main." + quoted + " WHERE rowid = " + rowid);
                     }
                     catch (SqliteException)
                     {
