@@ -176,13 +176,19 @@ namespace elnoTo.Tests
             Assert.Null(failure);
         }
 
+        /// <summary>A copy of the program's database under the name, in a new folder of its own.</summary>
+        private string CopyOfTheDatabase(string name)
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"), name);
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(Path.Combine(program.DataFolder, "elnoTo.sdf"), copy);
+            return copy;
+        }
+
         [Fact]
         public void TheRepairSwitchRepairsACopyOfTheDatabaseAndFailsOnAFileThatIsNotOne()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string copy = Path.Combine(folder, "copy.sdf");
-            File.Copy(Path.Combine(program.DataFolder, "elnoTo.sdf"), copy);
+            string copy = CopyOfTheDatabase("copy.sdf");
 
             string output;
             Assert.Equal(0, RepairSwitch(copy, out output));
@@ -199,7 +205,7 @@ namespace elnoTo.Tests
             });
             Assert.True(rows[5] >= 6);
 
-            string notADatabase = Path.Combine(folder, "notes.sdf");
+            string notADatabase = Path.Combine(Path.GetDirectoryName(copy), "notes.sdf");
             File.WriteAllText(notADatabase, "not a database, only some notes that are long enough to fill a page header.");
             Assert.Equal(1, RepairSwitch(notADatabase, out output));
             Assert.Contains("Failure", output);
@@ -210,10 +216,7 @@ namespace elnoTo.Tests
         {
             // a copy of the database whose Queue fills several pages; on one of them, the second half of the cell pointers
             // point 3 bytes into their cells
-            string folder = Path.Combine(Path.GetTempPath(), "elnoTo.Tests." + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string copy = Path.Combine(folder, "damaged.sdf");
-            File.Copy(Path.Combine(program.DataFolder, "elnoTo.sdf"), copy);
+            string copy = CopyOfTheDatabase("damaged.sdf");
             long rows = 0, page = 0;
             OnItsOwnThread(copy, connection =>
             {
