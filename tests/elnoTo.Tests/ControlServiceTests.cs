@@ -30,8 +30,12 @@ namespace elnoTo.Tests
             // a client of its own: WCFConnector passes the events it receives on to this process's clients
             var events = new Events();
             var factory = new DuplexChannelFactory<IElnoTo>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + program.WcfPort + "/elnoToSecure");
-            IElnoTo client = factory.CreateChannel();
-            Assert.Equal(ConfigurationStatic.Version, client.Connect("user", "test"));
+            IElnoTo client = ProgramFixture.Retried(() =>
+            {
+                IElnoTo channel = factory.CreateChannel();
+                Assert.Equal(ConfigurationStatic.Version, channel.Connect("user", "test"));
+                return channel;
+            });
 
             HomeServerService.NotifyCurrentStatus();
             client.AgentStop("SettingsAgent");

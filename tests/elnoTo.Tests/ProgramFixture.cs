@@ -57,20 +57,30 @@ namespace elnoTo.Tests
             get { return ServerState.AgentHost.GetAgent<Agents.WcfHostAgent>().ListenPort; }
         }
 
+        /// <summary>A net.tcp client of the program's WCF service, connected through Retried.</summary>
+        internal WCFConnector Connect(bool receivesEvents)
+        {
+            return Retried(() =>
+            {
+                var connector = new WCFConnector();
+                Assert.True(connector.Connect(TimeSpan.FromSeconds(30), "net.tcp://localhost:" + WcfPort + "/elnoToSecure", receivesEvents, "test"), "no connection to the WCF service");
+                return connector;
+            });
+        }
+
         /// <summary>
-        /// A net.tcp client of the program's WCF service. Mono's net.tcp client can wait for ever for the server's
+        /// A connect to the program's WCF service. Mono's net.tcp client can wait for ever for the server's
         /// preamble answer (it does not apply the open timeout), so a connect that hangs is given up and tried again.
         /// </summary>
-        internal WCFConnector Connect(bool receivesEvents)
+        internal static T Retried<T>(Func<T> connect)
         {
             for (int attempt = 1; ; attempt++)
             {
-                var connector = new WCFConnector();
-                var connect = System.Threading.Tasks.Task.Run(() => connector.Connect(TimeSpan.FromSeconds(30), "net.tcp://localhost:" + WcfPort + "/elnoToSecure", receivesEvents, "test"));
-                if (connect.Wait(TimeSpan.FromSeconds(45)) || attempt == 3)
+                var task = System.Threading.Tasks.Task.Run(connect);
+                if (task.Wait(TimeSpan.FromSeconds(45)) || attempt == 3)
                 {
-                    Assert.True(connect.IsCompleted && connect.Result, "no connection to the WCF service");
-                    return connector;
+                    Assert.True(task.IsCompleted, "no connection to the WCF service");
+                    return task.GetAwaiter().GetResult();
                 }
             }
         }

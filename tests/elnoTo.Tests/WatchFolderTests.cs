@@ -48,9 +48,12 @@ namespace elnoTo.Tests
         private IElnoTo Connect(Events events)
         {
             var factory = new DuplexChannelFactory<IElnoTo>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://localhost:" + program.WcfPort + "/elnoToSecure"));
-            IElnoTo client = factory.CreateChannel();
-            client.ConnectEx("test", "test", true, "test");
-            return client;
+            return ProgramFixture.Retried(() =>
+            {
+                IElnoTo client = factory.CreateChannel();
+                client.ConnectEx("test", "test", true, "test");
+                return client;
+            });
         }
 
         private static void Close(IElnoTo client)
