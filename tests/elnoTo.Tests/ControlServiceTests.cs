@@ -89,6 +89,26 @@ namespace elnoTo.Tests
             Assert.True(connector.wcfClient.Ping(true));
             Assert.Equal(agents.Select(a => a.AgentName + a.State), connector.wcfClient.AgentStatuses().Select(a => a.AgentName + a.State));
             connector.Close();
+
+            // the WCF host started while another program holds its port does not run; once the port is free it does
+            AgentBase wcf = ServerState.AgentHost.GetAgent<WcfHostAgent>();
+            wcf.Restart(true);
+            var holder = System.Net.Sockets.TcpListener.Create(program.WcfPort);
+            holder.Start();
+            try
+            {
+                wcf.Start();
+                Assert.Equal(AgentStatus.AgentStates.Stopped, wcf.Status.State);
+            }
+            finally
+            {
+                holder.Stop();
+            }
+            wcf.Start();
+            Assert.Equal(AgentStatus.AgentStates.Running, wcf.Status.State);
+            connector = program.Connect(false);
+            Assert.True(connector.wcfClient.Ping(true));
+            connector.Close();
         }
 
         [Fact]

@@ -62,6 +62,10 @@ namespace elnoTo.Agents
                 catch (Exception ex)
                 {
                     Logger.LogVerbose("WCF Startup failed: " + ex.ToString());
+                    host.Abort();
+                    host = null;
+                    Checks.StartUpOperation = "";
+                    return false;
                 }
                 
                 Checks.StartUpOperation = "";

@@ -215,6 +215,9 @@ namespace elnoTo.Agents {
                     Logger.LogVerbose("elnoTo services started");
                 } catch (Exception e) {
                     Logger.LogVerbose("Error during iHomeService open: " + e.ToString());
+                    StopProc(false);
+                    Checks.StartUpOperation = "";
+                    return false;
                 }
                 // You're good!
                 Checks.StartUpOperation = "";
@@ -238,6 +241,8 @@ namespace elnoTo.Agents {
                 if (m_WCFSecureService != null) m_WCFSecureService.Close();
             } catch (Exception e) {
                 Logger.LogVerbose("Error during iHomeService close: " + e.ToString());
+                m_WCFService.Abort();
+                if (m_WCFSecureService != null) m_WCFSecureService.Abort();
             }
 
             m_WCFService = null;
