@@ -97,6 +97,9 @@ namespace elnoTo.Tests
                     var client = new WCFConnector();
                     Assert.True(client.Connect(TimeSpan.FromSeconds(30), "", false, "test"));
                     Assert.Equal(AgentStatus.AgentStates.Running, client.wcfClient.AgentStatuses().Single(a => a.AgentName == "ForegroundAggregatorAgent").State);
+                    // an operation that fails in this program fails for the service's client, and the agents stay here
+                    Assert.ThrowsAny<System.ServiceModel.FaultException>(() => client.wcfClient.DeleteOrphanedTracksByPlaylist(1));
+                    Assert.Equal(AgentStatus.AgentStates.Running, client.wcfClient.AgentStatuses().Single(a => a.AgentName == "ForegroundAggregatorAgent").State);
                     typeof(ForegroundAgent).GetMethod("StopProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(foreground, new object[] { false });
                     Assert.Equal(AgentStatus.AgentStates.Loaded, client.wcfClient.AgentStatuses().Single(a => a.AgentName == "ForegroundAggregatorAgent").State);
                     client.Close();

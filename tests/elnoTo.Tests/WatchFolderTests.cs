@@ -158,9 +158,12 @@ namespace elnoTo.Tests
         {
             IElnoTo client = Connect(new Events());
             string folder = ImportedFolder(client);
-            string a = Path.Combine(folder, "a.mp3");
+            string a = Path.Combine(folder, "a.mp3"), video = Path.Combine(folder, "c.mp4");
             string outside = Path.Combine(NewFolder("x.mp3"), "x.mp3");
+            File.WriteAllBytes(video, new byte[] { 1, 2, 3 });
 
+            Assert.True(client.DeleteFile(video));
+            Assert.False(File.Exists(video));
             Assert.True(client.DeleteFile(a));
             Assert.False(File.Exists(a));
             Assert.Null(ServerState.Metadata.GetFileByPath(a, CachedFileDetailLevel.Basic));

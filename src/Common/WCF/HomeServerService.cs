@@ -184,7 +184,6 @@ namespace elnoTo.WCF
             if (!ServerState.AgentHost.GetAgent<FolderWatchAgent>().MatchesSkipList(new FileInfo(fileName)) && !ServerState.AgentHost.GetAgent<FolderWatchAgent>().IsOutsideAcceptList(new FileInfo(fileName)) && !ServerState.AgentHost.GetAgent<FolderWatchAgent>().IsNotConvertible(new FileInfo(fileName)))
             {
                 Logger.LogVerbose("File is not in use, deleting: " + fileName);
-                return false;
             }
             try
             {
@@ -1382,17 +1381,20 @@ namespace elnoTo.WCF
                 Exec<ulong>(id => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.RegisterPlaylistInterest(id), playlistID);
             }
             string sessionId = OperationContext.Current.SessionId;
-            List<ulong> list;
-            if (playlistInterests.ContainsKey(sessionId))
+            lock (clients)
             {
-                list = playlistInterests[sessionId];
+                List<ulong> list;
+                if (playlistInterests.ContainsKey(sessionId))
+                {
+                    list = playlistInterests[sessionId];
+                }
+                else
+                {
+                    list = new List<ulong>();
+                    playlistInterests.Add(sessionId, list);
+                }
+                list.Add(playlistID);
             }
-            else
-            {
-                list = new List<ulong>();
-                playlistInterests.Add(sessionId, list);
-            }
-            list.Add(playlistID);
         }
 
         public void UnRegisterPlaylistInterests()
@@ -1402,11 +1404,14 @@ namespace elnoTo.WCF
                 Exec(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UnRegisterPlaylistInterests());
             }
             string sessionId = OperationContext.Current.SessionId;
-            if (!playlistInterests.ContainsKey(sessionId))
+            lock (clients)
             {
-                return;
+                if (!playlistInterests.ContainsKey(sessionId))
+                {
+                    return;
+                }
+                playlistInterests.Remove(sessionId);
             }
-            playlistInterests.Remove(sessionId);
         }
 
         public int CreatePlaylist(string strName)
@@ -1933,6 +1938,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -1958,6 +1967,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -1983,6 +1996,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2007,6 +2024,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2032,6 +2053,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2057,6 +2082,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2082,6 +2111,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2107,6 +2140,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2132,6 +2169,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
@@ -2157,6 +2198,10 @@ namespace elnoTo.WCF
                 }
                 catch (Exception exception)
                 {
+                    if (exception is FaultException)
+                    {
+                        throw;
+                    }
                     if ((exception is TimeoutException) || (exception is ProtocolException) || (exception is NullReferenceException))
                     {
                         Logger.LogVerbose("elnoTo.WCF: " + operation.Method.Name + " failed! Exception=" + exception.ToString());
