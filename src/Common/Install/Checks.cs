@@ -86,7 +86,7 @@ namespace elnoTo.Common.Install
         {
             return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
                 .Where(folder => folder != "")
-                .Select(folder => Path.Combine(folder, program))
+                .SelectMany(folder => new[] { Path.Combine(folder, program), Path.Combine(folder, program + ".exe") })
                 .FirstOrDefault(File.Exists) ?? "";
         }
     }

@@ -26,7 +26,7 @@ internal sealed class ReflectionBinder
         for (int i = 0; i < match.Length; ++i)
         {
             FieldInfo m = match[i];
-            if (m.FieldType.Equals(value.GetType()))
+            if (value == null ? !m.FieldType.IsValueType || Nullable.GetUnderlyingType(m.FieldType) != null : m.FieldType.Equals(value.GetType()))
             {
                 return m;
             }
@@ -43,6 +43,12 @@ internal sealed class ReflectionBinder
             MethodBase m = match[i];
             if (m.IsGenericMethodDefinition == mHasTypes)
             {
+                if (mHasTypes)
+                {
+                    if (m.GetGenericArguments().Length != mTypes.Length)
+                        continue;
+                    m = ((MethodInfo) m).MakeGenericMethod(mTypes);
+                }
                 ParameterInfo[] parameters = m.GetParameters();
                 if (ArgumentTypesMatch(parameters, args))
                     return m;
@@ -119,7 +125,8 @@ internal sealed class ReflectionBinder
             return false;
         for (int i = 0; i < parameters.Length; ++i)
         {
-            if (!parameters[i].ParameterType.Equals(args[i].GetType()))
+            Type type = parameters[i].ParameterType;
+            if (args[i] == null ? type.IsValueType && Nullable.GetUnderlyingType(type) == null : !type.Equals(args[i].GetType()))
                 return false;
         }
         return true;
