@@ -28,8 +28,8 @@ namespace elnoTo.Common
             lock (messages)
             {
                 messages.RemoveAll(m => m.Title == message.Title);
+                AddMessage(message);
             }
-            AddMessage(message);
         }
 
         /// <summary>The newest <paramref name="count"/> messages, oldest first.</summary>

@@ -187,6 +187,7 @@ namespace elnoTo.Agents
                   }
                   finally
                   {
+                    ProcToKill.Dispose();
                     Logger.LogVerbose("FunctionHostProcMonAgent: Finished Killing Process");
                   }
                 }

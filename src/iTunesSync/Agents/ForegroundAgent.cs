@@ -33,6 +33,7 @@ namespace elnoTo.Agents
                             e.Message +
                             ", trying to re-connect to server");
                        
+                        wcfClient.Close();
                         wcfClient = new WCFConnector();
 
                         wcfClient.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground");

@@ -369,6 +369,11 @@ namespace elnoTo
             {
                 Console.WriteLine("Mapping FQDN to MAC Address");
                 Console.WriteLine("---------------------------");
+                if (args.Length < 2)
+                {
+                    Console.WriteLine("Usage: " + Common.ConfigurationStatic.CommandIndicator_HostnameToMAC + " <database file>");
+                    return 1;
+                }
                 Console.WriteLine("Hostname:"+args[1]+"'");
                 try
                 {
