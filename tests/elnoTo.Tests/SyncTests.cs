@@ -168,7 +168,9 @@ namespace elnoTo.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(peer.StartInfo.WorkingDirectory, "One.mp3")), File.ReadAllBytes(copy));
                 Assert.Equal("{\"d\":true}", InstallTests.Curl("--cacert \"" + pem + "\" -H \"Content-Type: application/json\" -d \"{\\\"flag\\\":true}\" https://localhost:" + secure + "/elnoTo/Ping"));
 
-                // a track added to A's playlist arrives after "run now"
+                // a track added to A's playlist arrives after "run now", in the subscription's folder also when the source's file name is kept
+                sub.Flags = SyncSubscriptionFlags.PreserveSourceFilename;
+                b.wcfClient.UpdateSyncSubscription(sub);
                 Assert.True(a.wcfClient.AddTrackToPlaylist(a.wcfClient.GetPlaylists(0).Single(p => p.Name == "Shared").PlaylistId, a.wcfClient.SearchTracksPaged("three", iTunesSearch.SongNames, 0, 10).Single().PersistentID));
                 Assert.Equal(new[] { "One.mp3", "Three.mp3", "Two.mp3" }, Sync(b, sub));
                 b.wcfClient.DeleteSyncSubscription(sub);
@@ -206,6 +208,44 @@ namespace elnoTo.Tests
             }
             finally
             {
+                a.Close();
+                b.Close();
+                StopPeer(peer, server);
+            }
+        }
+
+        [Fact]
+        public void AnAutoNamedMovieMovesToTheFolderOfItsNewAlbumWhenTheAlbumChangesOnThePeer()
+        {
+            var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "A" };
+            Process peer = StartPeer(server, 0, "Five");
+            var a = new WCFConnector();
+            var b = program.Connect(false);
+            var watch = new WatchFolder(Path.Combine(program.DataFolder, "Auto"));
+            ServerState.Playback.AddWatchFolder(watch);
+            try
+            {
+                Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
+                SyncSubscription sub = Subscribe(a, b, server, watch.Folder, "Five");
+                CachedFile track = a.wcfClient.SearchTracksPaged("five", iTunesSearch.SongNames, 0, 10).Single();
+                track = a.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.Full);
+                track.VideoKind = VideoKinds.Movie;
+                track.AlbumArtist = "Pa";
+                Assert.Equal(TaggingError.Success, a.wcfClient.UpdateiTunesTrack(track, false, null));
+                sub.Flags = SyncSubscriptionFlags.AutoFileName;
+                b.wcfClient.UpdateSyncSubscription(sub);
+                Sync(b, sub);
+                Assert.True(File.Exists(Path.Combine(watch.Folder, "Pa", "Peer", "Five.mp3")));
+
+                track.Album = "Moved";
+                Assert.Equal(TaggingError.Success, a.wcfClient.UpdateiTunesTrack(track, false, null));
+                PastLicence.PerformTask<SyncAgent>();
+                Assert.True(File.Exists(Path.Combine(watch.Folder, "Pa", "Moved", "Five.mp3")));
+                b.wcfClient.DeleteSyncSubscription(sub);
+            }
+            finally
+            {
+                ServerState.Playback.RemoveWatchFolder(watch);
                 a.Close();
                 b.Close();
                 StopPeer(peer, server);

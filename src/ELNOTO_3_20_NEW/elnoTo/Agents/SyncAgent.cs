@@ -113,6 +113,7 @@ namespace elnoTo.Agents
                         catch (Exception e)
                         {
                             Logger.LogVerbose("Exception syncing: " + e.ToString());
+                            sub.ErrorCode = SyncSubscriptionStatusCodes.ServerUnavailable;
                         }
                         finally
                         {
@@ -132,7 +133,8 @@ namespace elnoTo.Agents
             }
             catch (Exception e)
             {
-
+                Logger.LogVerbose("Exception syncing subscription " + sub.GUID + ": " + e.ToString());
+                sub.ErrorCode = SyncSubscriptionStatusCodes.ServerUnavailable;
             }
             finally
             {
@@ -175,14 +177,14 @@ namespace elnoTo.Agents
                 {
                     if (!localKeys.Contains(key))
                     {
-                        CachedFile df = wcfc.wcfClient.GetCachedFileDetails(subTracks[key].PersistentID, CachedFileDetailLevel.ExtraData);
+                        CachedFile df = wcfc.wcfClient.GetCachedFileDetails(subTracks[key].PersistentID, CachedFileDetailLevel.Full);
                         SyncItem si = new SyncItem();
                         si.SourceCachedFile = df;
                         si.SubscriptionGUID = sub.GUID;
                         si.ServerGUID = sub.ServerGUID;
 
                         FileInfo fi = new FileInfo(df.Filename);
-                        if (sub.Flags.BitCheck(SyncSubscriptionFlags.PreserveSourceFilename))
+                        if (sub.Flags.BitCheck(SyncSubscriptionFlags.PreserveSourceFilename) && IsInFolder(df.Filename, sub.Destination))
                             si.Destination = df.Filename;
                         else
                             si.Destination = ResolveSyncItemPath(sub, fi, df);
@@ -250,7 +252,7 @@ namespace elnoTo.Agents
                             CachedFile newFile = new CachedFile();
                             newFile.PersistentID = newPID;
                             Logger.LogVerbose("In ProcessSyncItemFileChange, we will now fetch the new cached file details");
-                            CachedFile df = wcfc.wcfClient.GetCachedFileDetails(newFile.PersistentID, CachedFileDetailLevel.ExtraData);
+                            CachedFile df = wcfc.wcfClient.GetCachedFileDetails(newFile.PersistentID, CachedFileDetailLevel.Full);
                             if (df == null) Logger.LogVerbose("The new file context was null");
                             Logger.LogVerbose("In ProcessSyncItemFileChange, we will now fetch the remote artwork");
                             byte[] artwork = wcfc.wcfClient.GetCachedFileArtwork(newFile.PersistentID, false);
@@ -260,7 +262,7 @@ namespace elnoTo.Agents
                             if (sub.Flags.BitCheck(SyncSubscriptionFlags.AutoFileName)==true && !si.PreviousFilename.Equals(destFilePath, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 Logger.LogVerbose("Prev filename: " + si.PreviousFilename + "-- new filename: " + destFilePath + "::");
-                                SharePathUtils.CreateDirectoryPath(orig_file.Filename);
+                                SharePathUtils.CreateDirectoryPath(destFilePath);
                                 WCF.HomeServerService dw = new WCF.HomeServerService();
                                 dw.MoveFile(si.PreviousFilename, destFilePath);
                                 Logger.LogVerbose("Move complete.");
@@ -301,7 +303,16 @@ namespace elnoTo.Agents
                 dest = sub.Destination + ConfigurationStatic.OSDirectorySlash + ResolveVirtualFilename(df) + file.Name;
             }
 
+            // the remote names must not lead out of the destination folder
+            if (!IsInFolder(dest, sub.Destination))
+                dest = sub.Destination + ConfigurationStatic.OSDirectorySlash + file.Name;
+
             return dest;
+        }
+
+        static bool IsInFolder(string path, string folder)
+        {
+            return Path.GetFullPath(path).StartsWith(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         }
 
         string ResolveVirtualFilename(CachedFile remoteFile)
