@@ -75,6 +75,17 @@ namespace elnoTo.Tests
                 Assert.Contains("<D:href>/</D:href>", listing);
             }
 
+            // the WebDAV depth "infinity" lists the members as depth 1 does
+            var propfind = (HttpWebRequest)WebRequest.Create("http://localhost:" + port + "/");
+            propfind.Method = "PROPFIND";
+            propfind.Headers["Depth"] = "infinity";
+            using (var response = (HttpWebResponse)propfind.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                Assert.Equal(207, (int)response.StatusCode);
+                Assert.Equal(3, reader.ReadToEnd().Split(new[] { "<D:response>" }, StringSplitOptions.None).Length - 1);
+            }
+
             using (HttpWebResponse response = Send("GET", "http://localhost:" + port + "/nothing/here", null, null))
             {
                 Assert.Equal(404, (int)response.StatusCode);
@@ -82,7 +93,7 @@ namespace elnoTo.Tests
         }
 
         /// <summary>A real audio file added to the stand-in iTunes (started as ITunesAgent starts it when it is not yet running).</summary>
-        private ulong AddTrackToITunes()
+        internal static ulong AddTrackToITunes(ProgramFixture program)
         {
             string folder = Path.Combine(program.DataFolder, "media");
             Directory.CreateDirectory(folder);
@@ -106,7 +117,7 @@ namespace elnoTo.Tests
         public void APutOfAJpegSetsTheArtworkOfATrackThatGetCachedFileArtworkReturns()
         {
             int port = StartWebServer();
-            ulong track = AddTrackToITunes();
+            ulong track = AddTrackToITunes(program);
             byte[] jpeg;
             using (var picture = new Bitmap(40, 30))
             using (var stream = new MemoryStream())

@@ -67,7 +67,7 @@ namespace elnoTo.Web
                 else
                 {
                     // Stop current search, move on to the next base character in the toSearch data
-                    i = Array.IndexOf(toSearch, search[0], i + matched);
+                    i = Array.IndexOf(toSearch, search[0], i + 1);
                     if (i == -1) return -1;
                     matched = 0;
                 }
@@ -299,7 +299,8 @@ namespace elnoTo.Web
 							}
 						}
 
-						context.Response.StatusCode = success;
+						if (success != 0)
+							context.Response.StatusCode = success;
 					}
 
 					catch (Exception e)
@@ -362,7 +363,11 @@ namespace elnoTo.Web
         {
             context.Response.Headers.Add("DAV", "1");
 
-            int depth = Convert.ToInt32(context.Request.Headers["Depth"]);
+            // Depth is "0", "1" or "infinity" (which lists the members, as 1 does)
+            string depthHeader = context.Request.Headers["Depth"];
+            int depth;
+            if (!int.TryParse(depthHeader, out depth) && "infinity".Equals(depthHeader, StringComparison.OrdinalIgnoreCase))
+                depth = 1;
 
             context.Response.StatusCode = 207;
             context.Response.ContentType = "text/xml";
@@ -426,10 +431,11 @@ namespace elnoTo.Web
             string lastModifiedTimeString = expires.ToString("r");
             string etagKeyString = HttpUtility.UrlEncode(keyString, Encoding.UTF8) + lastModifiedDateString;
 
-            context.Response.AddHeader("Expires", "\"" + etagKeyString + "\"");
-            context.Response.AddHeader("ETag", lastModifiedDateString);
+            context.Response.AddHeader("Expires", lastModifiedTimeString);
+            context.Response.AddHeader("ETag", "\"" + etagKeyString + "\"");
+            context.Response.AddHeader("Last-Modified", lastModifiedDateString);
             if (isPublic)
-                context.Response.AddHeader("Cache-Control", lastModifiedTimeString);
+                context.Response.AddHeader("Cache-Control", "public");
             if (context.Request.QueryString["token"] != null && context.Request.QueryString["token"] == "true")
             {
                 context.Response.AddHeader("Cache-Control", "token");

@@ -81,6 +81,7 @@ namespace elnoTo.Agents {
                     WebServerHost = new WebServer(prefixes);
                     WebServerHost.Run();
 
+                    m_DefaultWebsitePort = GeneralHTTPListenPort;
                     ServerState.ServerStatus.WebPort = GeneralHTTPListenPort;
                     ServerState.ServerStatus.IPAddress = Utils.GetLocalhostIP4Address().ToString();
                     HomeServerService.NotifyCurrentStatus();
