@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using elnoTo.Agents;
 using elnoTo.Common;
+using elnoTo.Common.Plugins;
 using elnoTo.Common.Transcoding;
+using elnoTo.Transcoding;
 using elnoTo.WCF;
 using Xunit;
 
@@ -36,6 +39,8 @@ namespace elnoTo.Tests
             UseShippedTranscodeMap(program);
             WCFConnector connector = program.Connect(false);
             var profile = new DeviceProfile { Guid = Guid.NewGuid().ToString(), Description = "Kitchen radio", MatchUserAgent = "KitchenRadio/[0-9]", TranscodeGroup = "Limited Compatibility", Priority = 50, Active = true };
+            TranscodeMapGroup group = TranscodeManager.Config.TranscodeMapGroups.Single(g => g.Id == "Limited Compatibility");
+            var outside = new TranscodeMap { Id = "Limited Compatibility Outside", Transcoder = "Pass-Thru", InternalPriority = 10, ExternalPriority = 200, IsAvailable = true };
             try
             {
                 connector.wcfClient.AddDeviceProfile(profile);
@@ -51,13 +56,36 @@ namespace elnoTo.Tests
                 Assert.Equal("Limited Compatibility Original", maps.Single().Id);
                 Assert.Equal("Pass-Thru", maps.Single().Transcoder);
                 Assert.Equal("Strongly Compatible Audio Original", connector.wcfClient.GetAvailableTranscodeMaps("/music/song.mp3", 0, "127.0.0.1", "OtherPlayer/1", "", 0).Single().Id);
+
+                // a profile saved with an empty custom header setting matches as one without
+                profile.MatchCustomHTTPHeader = "";
+                connector.wcfClient.UpdateDeviceProfile(profile);
+                Assert.Equal("Limited Compatibility Original", connector.wcfClient.GetAvailableTranscodeMaps("/music/song.mp3", 0, "127.0.0.1", "KitchenRadio/2", "", 0).Single().Id);
+
+                // a client outside the local subnet gets the maps in their external priority
+                group.TranscodeMaps.Add(outside);
+                Assert.Equal("Limited Compatibility Original", connector.wcfClient.GetAvailableTranscodeMaps("/music/song.mp3", 0, "127.0.0.1", "KitchenRadio/2", "", 0).First().Id);
+                Assert.Equal("Limited Compatibility Outside", connector.wcfClient.GetAvailableTranscodeMaps("/music/song.mp3", 0, "203.0.113.5", "KitchenRadio/2", "", 0).First().Id);
             }
             finally
             {
+                group.TranscodeMaps.Remove(outside);
                 ServerState.Config.SetParameter(ParameterNames.OrderDeviceProfilesByPriority, "");
                 connector.wcfClient.DeleteDeviceProfile(profile.Guid);
                 connector.Close();
             }
+        }
+
+        [Fact]
+        public void ATrackTranscodedForTheVideoProfileIsServedAsVideo()
+        {
+            ulong track = WebServerTests.AddTrackToITunes(program);
+            PastLicence.StartProc<ITunesLibraryAgent>();
+            ElnoToTranscodePlugin transcoder = TranscodeManager.Plugins.Single(p => p.TranscoderName == "AAC-in-MP4");
+            TranscodeStream transcode = transcoder.TranscodeStream(track, null, new TranscodeMap { Profile = "video/mp4" });
+            transcode.Stream.Close();
+            transcoder.TranscodeAborted(transcode);
+            Assert.Equal("video/mp4", transcode.TranscodedMimeType);
         }
     }
 }

@@ -303,8 +303,8 @@ namespace elnoTo.Transcoding
          bool log = ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.TranscodingDebugLog);
          if (UserAgent == null || UserAgent == "")
          {
-            string lastUserAgent = ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost.GetLastUserAgentForIPAddress(ClientIPAddress);
-            if (lastUserAgent != "")
+            string lastUserAgent = ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost?.GetLastUserAgentForIPAddress(ClientIPAddress);
+            if (!string.IsNullOrEmpty(lastUserAgent))
                UserAgent = lastUserAgent;
          }
          if(RequestType == 1)
@@ -321,7 +321,6 @@ namespace elnoTo.Transcoding
             {
                if(ClientIPAddress!=null && ClientIPAddress!="")
                   doNotLogDueToPeek = !LocalSubnetDetect.IsInLocalSubnet(IPAddress.Parse(ClientIPAddress));
-               doNotLogDueToPeek = false;
             }
             catch (Exception ex)
             {  // will fail if IP invalid
@@ -395,7 +394,7 @@ namespace elnoTo.Transcoding
                            }
                         }
                      }
-                     if (bestDevice.MatchCustomHTTPHeader != null && bestDevice.MatchCustomHTTPHeader != null && matchedCustomHeaders == false)
+                     if (bestDevice.MatchCustomHTTPHeader != null && bestDevice.MatchCustomHTTPHeader != "" && matchedCustomHeaders == false)
                         continue;
                      // we matched custom HTTP headers if required
                      if (bestDevice.MatchIP == null || bestDevice.MatchIP == "" || (ClientIPAddress != null && Regex.IsMatch(ClientIPAddress, bestDevice.MatchIP, RegexOptions.IgnoreCase)))

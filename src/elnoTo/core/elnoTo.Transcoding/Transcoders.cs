@@ -58,7 +58,7 @@ namespace elnoTo.Transcoding
                 case "video/mp4":
                     {
                         transcodeProfile = "mp4";
-                        destMimeType = "audio/m4a";
+                        destMimeType = "video/mp4";
                         break;
                     }
             }
