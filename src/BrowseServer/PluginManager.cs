@@ -75,15 +75,15 @@ namespace elnoTo
                 while (settingsString == null)
                     return;
 
-                //The settings are stored in a query string format (param=value&param2=value2&...)
-                string[] items = settingsString.Split('&');
+                //The settings are stored in a query string format (param=value&param2=value2&...), escaped
+                string[] items = settingsString.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
 
                 p.Settings.Clear();
 
                 foreach (string item in items)
                 {
-                    string[] i = item.Split('=');
-                    p.Settings.Add(i[0], i[1]);
+                    string[] i = item.Split(new[] { '=' }, 2);
+                    p.Settings.Add(Uri.UnescapeDataString(i[0]), Uri.UnescapeDataString(i[1]));
                 }
             }
             catch (Exception e)
@@ -100,10 +100,10 @@ namespace elnoTo
 
                 foreach (string key in p.Settings.Keys)
                 {
-                    settingsString = settingsString + (settingsString != "" ? "&" : "") + key + "=" + p.Settings[key];
+                    settingsString = settingsString + (settingsString != "" ? "&" : "") + Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(p.Settings[key] ?? "");
                 }
 
-                //The settings are stored in a query string format (param=value&param2=value2&...)
+                //The settings are stored in a query string format (param=value&param2=value2&...), escaped
                 ServerState.Config.SetParameter("PlugInSettings_" + p.Guid, settingsString);
             }
             catch (Exception e)

@@ -24,9 +24,11 @@ namespace elnoTo.Tests
             Assert.Equal("ProcessTranscodePlugin", plugin.Name);
             Assert.True(plugin.Enabled);
 
-            Assert.True(connector.wcfClient.SetPluginSettings(plugin.Guid, new Dictionary<string, string> { { "PreviewWidth", "640" } }));
+            Assert.True(connector.wcfClient.SetPluginSettings(plugin.Guid, new Dictionary<string, string> { { "PreviewWidth", "640" }, { "PreviewURL", "http://host/preview?width=640&fps=25" } }));
             ServerState.ServiceHost.LoadedPlugins.Single(p => p.Guid == plugin.Guid).Settings = new Dictionary<string, string>();
-            Assert.Equal("640", connector.wcfClient.GetPluginSettings(plugin.Guid)["PreviewWidth"]);
+            Dictionary<string, string> settings = connector.wcfClient.GetPluginSettings(plugin.Guid);
+            Assert.Equal("640", settings["PreviewWidth"]);
+            Assert.Equal("http://host/preview?width=640&fps=25", settings["PreviewURL"]);
             Assert.False(connector.wcfClient.SetPluginSettings("no-such-plugin", new Dictionary<string, string>()));
             connector.Close();
         }

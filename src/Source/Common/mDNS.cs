@@ -31,7 +31,11 @@ namespace elnoTo.mDNS
 			{
 				bDisc = new Weldelin.mDNS.Discovery();
 			}
-			catch (Exception) { }
+			catch (Exception ex)
+			{
+				Common.Logger.LogVerbose("mDNS discovery could not be created: " + ex.ToString());
+				return;
+			}
 
 			bDisc.ServiceResolved += new Weldelin.mDNS.Discovery.ServiceResolvedDelegate(OnServiceResolved);
 			bDisc.ServiceLost += new Weldelin.mDNS.Discovery.ServiceLostDelegate(OnServiceLost);

@@ -210,6 +210,7 @@ namespace elnoTo.Transcoding
                                     if (content.Contains(readyKey))
                                     {
                                         Logger.LogVerbose("DirectShowPlugin: Async Transcode, Ready Trigger Key Found.");
+                                        ts.Stream = new FileStream(readyFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                                         break;
                                     }
                                 }
