@@ -154,6 +154,21 @@ namespace elnoTo.Tests
         }
 
         [Fact]
+        public void TheGroupIndexMovesATrackWhoseArtistChangedAndKeepsToTheCountBounds()
+        {
+            var index = new DAO.CachedFileIndex();
+            foreach (CachedFile file in new[] { new CachedFile { PersistentID = 1, Artist = "Ann" }, new CachedFile { PersistentID = 2, Artist = "Ann" }, new CachedFile { PersistentID = 3, Artist = "Bob" } })
+            {
+                index.AddFileToIndexes(9, file);
+            }
+            index.ReplaceFileInIndexes(9, new CachedFile { PersistentID = 2, Artist = "Bob" });
+            Assert.Equal(new ulong[] { 1 }, index.GetFiles(9, GroupKind.Artist, "Ann", "", "").Select(f => f.PersistentID));
+            Assert.Equal(new ulong[] { 3, 2 }, index.GetFiles(9, GroupKind.Artist, "Bob", "", "").Select(f => f.PersistentID));
+            Assert.Equal(new[] { "Bob" }, index.GetIndexes(9, GroupKind.Artist, 2, 0).Select(i => i.Key1));
+            Assert.Equal(new[] { "Ann" }, index.GetIndexes(9, GroupKind.Artist, 0, 1).Select(i => i.Key1));
+        }
+
+        [Fact]
         public void AFilteredTrackListFindsTracksThatHaveNoAlbumArtistOrShow()
         {
             // the tracks have no album artist and no show: the library XML leaves those keys out

@@ -62,8 +62,14 @@ namespace elnoTo.DAO
 
             string key = key1 + "~" + key2 + "~" + key3;
 
-            if (!indexes.TryGetValue(key, out existingIndex))
-                return;
+            //A track whose grouping fields changed is still in the group of its old ones
+            if (!indexes.TryGetValue(key, out existingIndex) || !existingIndex.CachedFiles.Any(item => item.PersistentID == trackToRemove.PersistentID))
+            {
+                existingIndex = indexes.Values.FirstOrDefault(index => index.CachedFiles.Any(item => item.PersistentID == trackToRemove.PersistentID));
+                if (existingIndex == null)
+                    return;
+                key = existingIndex.Key1 + "~" + existingIndex.Key2 + "~" + existingIndex.Key3;
+            }
 
             existingIndex = indexes[key];
 
@@ -166,7 +172,8 @@ namespace elnoTo.DAO
             if (!indexes.TryGetValue(groupKind, out matchingIndexes))
                 return null;
 
-            return matchingIndexes.Values.ToList();
+            //A bound of 0 is no bound
+            return matchingIndexes.Values.Where(index => index.Count >= minCount && (maxCount <= 0 || index.Count <= maxCount)).ToList();
         }
 
         public List<CachedFile> GetFiles(ulong playlistId, GroupKind groupKind, string key1, string key2, string key3)
