@@ -144,7 +144,9 @@ namespace elnoTo.Agents
             Logger.LogVerbose("Folder watcher: scanning " + watchFolder.Folder);
             Watch(watchFolder.Folder);
             int queued = 0;
-            foreach (string path in Directory.EnumerateFiles(watchFolder.Folder, "*", SearchOption.AllDirectories))
+            List<string> paths = new List<string>();
+            AddFiles(watchFolder.Folder, paths);
+            foreach (string path in paths)
             {
                 try
                 {
@@ -180,6 +182,23 @@ namespace elnoTo.Agents
                 }
             }
             Logger.LogVerbose("Folder watcher: " + watchFolder.Folder + " scanned, " + queued + " new or changed file(s) queued");
+        }
+
+        /// <summary>Adds the files of the folder and its subfolders; a subfolder that cannot be read is passed over.</summary>
+        private static void AddFiles(string folder, List<string> paths)
+        {
+            try
+            {
+                paths.AddRange(Directory.GetFiles(folder));
+                foreach (string subFolder in Directory.GetDirectories(folder))
+                {
+                    AddFiles(subFolder, paths);
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogVerbose("Folder watcher: could not read " + folder + ": " + e.Message);
+            }
         }
 
         /// <summary>A change in the folder starts a scan.</summary>

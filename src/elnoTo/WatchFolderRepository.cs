@@ -98,13 +98,13 @@ namespace elnoTo
         /// <summary>Reads the list again and recounts each folder's imported and failed files.</summary>
         public void RefreshWatchFolders()
         {
-            List<WatchFolder> folders = Load();
-            foreach (WatchFolder folder in folders)
-            {
-                CountFiles(folder);
-            }
             lock (this)
             {
+                List<WatchFolder> folders = Load();
+                foreach (WatchFolder folder in folders)
+                {
+                    CountFiles(folder);
+                }
                 watchFolders = folders;
             }
         }
