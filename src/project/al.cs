@@ -100,7 +100,7 @@ namespace elnoTo
                 try
                 {
                     SqlCeEngine engine = new SqlCeEngine(ConfigurationStatic.ConnectionString);
-                    engine.Compact(ConfigurationStatic.ConnectionString);
+                    engine.Compact(null);
                     Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27293));
                 }
                 catch (Exception e)

@@ -310,7 +310,7 @@ namespace elnoTo
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(55448) + er.ToString());
             }
-            return null;
+            return files;
         }
 
         public List<CachedFile> GetFolderFiles(WatchFolder watchFolder, CachedFileDetailLevel detailLevel, int page, int pageSize)
@@ -711,7 +711,7 @@ namespace elnoTo
 
         public override bool IsReady
         {
-            get { return (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true); }
+            get { return (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == false); }
         }
 
         public override void UpgradeSchema()
@@ -945,8 +945,8 @@ namespace elnoTo
                         if (wf != null && !wf.SuppressAutoCleanUp)
                         {
                             ITunesManager.DeleteTrack(cachedFile);
+                            removedFilesCount++;
                         }
-                        else removedFilesCount++;
                     }
                     else Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(51877) + cachedFile.Filename);
                 }
