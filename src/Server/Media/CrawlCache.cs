@@ -34,10 +34,19 @@ namespace AddLibraryToiTunes
                 while (!tempFile.EndOfStream)
                 {
                     line = tempFile.ReadLine();
-                    CachedFile c = new CachedFile(line);
-                    if (c.Filename.ToLower() != file.ToLower())
+                    try
                     {
-                        cacheFile.WriteLine(c.Serialise());
+                        CachedFile c = new CachedFile(line);
+                        if (c.Filename.ToLower() != file.ToLower())
+                        {
+                            cacheFile.WriteLine(c.Serialise());
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        // Keep the line as it is, and the lines after it
+                        Logger.LogVerbose("Cannot process cache line: " + line + ".  Error is: " + e.ToString());
+                        cacheFile.WriteLine(line);
                     }
 
                 }
@@ -99,12 +108,20 @@ namespace AddLibraryToiTunes
                         while (!file.EndOfStream)
                         {
                             line = file.ReadLine();
-                            CachedFile fileLine = new CachedFile(line);
-                            FilesProcessed.Add(fileLine.Filename, fileLine);
-
-                            if (fileLine.Success)
+                            try
                             {
-                                numSuccessEntries++;
+                                CachedFile fileLine = new CachedFile(line);
+                                FilesProcessed.Add(fileLine.Filename, fileLine);
+
+                                if (fileLine.Success)
+                                {
+                                    numSuccessEntries++;
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                // Read on past the line
+                                Logger.LogVerbose("Cannot read cache processed files - " + line + " - " + e.ToString());
                             }
                         }
                     }

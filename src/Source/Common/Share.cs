@@ -40,7 +40,7 @@ namespace elnoTo
 			for (int i = folders.Length - 1; i > 0; i--)
 			{
 				var item = folders[i];
-				if (item.Equals(newPath, StringComparison.InvariantCultureIgnoreCase) || (item + EmbeddedResourceLoader.GetCachedString(19206)).Equals(newPath, StringComparison.InvariantCultureIgnoreCase))
+				if (path.Equals(newPath, StringComparison.InvariantCultureIgnoreCase) || (path + EmbeddedResourceLoader.GetCachedString(19206)).Equals(newPath, StringComparison.InvariantCultureIgnoreCase))
 					return;
 				bool folderExists = Directory.Exists(path);
 				if (folderExists)
@@ -58,8 +58,8 @@ namespace elnoTo
 							Common.Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(44685) + path + EmbeddedResourceLoader.GetCachedString(44886) + exc.ToString());
 						}
 					}
-					path = path.Substring(0, path.Length - item.Length - 1);
 				}
+				path = path.Substring(0, path.Length - item.Length - 1);
 			}
 		}
 	}
