@@ -350,6 +350,8 @@ namespace elnoTo.Tagging {
                     this.UpdateHDFlag(ref file);
                 }   catch(Exception ex){
                     Logger.LogVerbose("Saving Metadata Failed: " + ex.ToString());
+                    file.TagError = TaggingError.TaggingFailed;
+                    return file;
                 }
 
                     file.TagError = ITunesManager.TagMp4File(file, true, file.Artwork, true);
@@ -449,11 +451,12 @@ namespace elnoTo.Tagging {
                     if ((movie.ShortDescription.Length > file.Description.Length) && (movie.ShortDescription != "")) file.Description = movie.ShortDescription.SubstringEx(0xff);
                     if ((movie.LongDescription.Length > file.LongDescription.Length) && (movie.LongDescription != "")) file.LongDescription = movie.LongDescription;
                     file.ContentRating = movie.Rating;
-                    if (movie.Episode != "") {
-                        file.EpisodeNumber = Convert.ToInt32(movie.Episode);
+                    int number;
+                    if (int.TryParse(movie.Episode, out number)) {
+                        file.EpisodeNumber = number;
                         file.TrackNumber = file.EpisodeNumber;
                     }
-                    if (movie.Season != "") file.SeriesNumber = Convert.ToInt32(movie.Season);
+                    if (int.TryParse(movie.Season, out number)) file.SeriesNumber = number;
                    if (ServerState.Config.GetBoolParameter(ParameterNames.KeepEpisodeID)) {
                         if (file.EpisodeID == "") {
                             if (movie.EpisodeID != "") file.EpisodeID = movie.EpisodeID;
@@ -505,7 +508,7 @@ namespace elnoTo.Tagging {
                             switch (slot) {
                                 case MetadataSlot.EpisodeMatch:
                                     if (file.VideoKind == VideoKinds.Movie && ((MovieMetadata)movieMetadata).Title.ToLower().Trim() == file.Name.ToLower().Trim()) return track;
-                                    if (file.VideoKind == VideoKinds.TV && movieMetadata.Show.ToLower().Trim() == file.Programme.ToLower().Trim() && Convert.ToInt32(movieMetadata.Episode) == file.EpisodeNumber && (Convert.ToInt32(movieMetadata.Season) == file.SeriesNumber)) return track;
+                                    if (file.VideoKind == VideoKinds.TV && movieMetadata.Show.ToLower().Trim() == file.Programme.ToLower().Trim() && int.TryParse(movieMetadata.Episode, out int episode) && episode == file.EpisodeNumber && int.TryParse(movieMetadata.Season, out int season) && season == file.SeriesNumber) return track;
                                     break;
                                 case MetadataSlot.SeriesMatch:
                                     if (file.VideoKind == VideoKinds.TV && movieMetadata.Show.ToLower().Trim() == file.Programme.ToLower().Trim() && (file.Name.ToLower().Trim() == ((MovieMetadata)movieMetadata).Title.ToLower().Trim())) return track;

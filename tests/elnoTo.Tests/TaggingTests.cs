@@ -95,6 +95,8 @@ namespace elnoTo.Tests
             Assert.Equal("Lana Wachowski", movie.Directors);
             Assert.Equal("R", movie.Rating);
             Assert.Equal("Action & Adventure", ((MovieMetadata)found.Tracks.Single(t => t.Source == "TagChimp")).Genre);
+            // TagChimp answers the two films in one document: each of them is found
+            Assert.Equal(new[] { "Alien", "Alien Resurrection" }, connector.wcfClient.SearchMovieMetadata("alien", "en").Tracks.Select(t => t.Title));
 
             SearchMetadataResponse none = connector.wcfClient.SearchMovieMetadata("Zyzzyva", "en");
             Assert.Empty(none.Tracks);
@@ -142,11 +144,7 @@ namespace elnoTo.Tests
         [Fact]
         public void AutoTagMovieWritesTheFoundTagsAndArtworkIntoTheFile()
         {
-            string file = Path.Combine(services.Folder, "The.Matrix.1999.720p.mp4");
-            using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-loglevel error -y -f lavfi -i testsrc=size=1280x720:rate=10 -t 1 -c:v mpeg4 \"" + file + "\"") { UseShellExecute = false }))
-            {
-                ffmpeg.WaitForExit();
-            }
+            string file = MakeVideo("The.Matrix.1999.720p.mp4");
             WCFConnector connector = program.Connect(false);
             CachedFile tagged = connector.wcfClient.AutoTagMovie(new CachedFile { Filename = file, Name = "The.Matrix.1999.720p", VideoKind = VideoKinds.Movie }, "", "en");
             Assert.Equal("TMDb3", tagged.TaggedBy);
@@ -161,6 +159,35 @@ namespace elnoTo.Tests
             Assert.Equal("Lana Wachowski", read.Directors);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, read.Artwork.Take(2));
             connector.Close();
+        }
+
+        [Fact]
+        public void AutoTagTVWritesTheFoundEpisodeAlsoWhenItsSeasonOrEpisodeIsNoNumber()
+        {
+            // TagChimp's episodes: The Stakeout of season UNKNOWN, and the Pilot of The Office without an episode number
+            string stakeout = MakeVideo("Seinfeld.mp4"), pilot = MakeVideo("The.Office.mp4");
+            WCFConnector connector = program.Connect(false);
+            CachedFile tagged = connector.wcfClient.AutoTagTV(new CachedFile { Filename = stakeout, Name = "Seinfeld", Programme = "Seinfeld", EpisodeNumber = 2, VideoKind = VideoKinds.TV }, "", 0, "en");
+            Assert.Equal("TagChimp", tagged.TaggedBy);
+            CachedFile read = connector.wcfClient.GetTagsFromFile(new CachedFile { Filename = stakeout });
+            Assert.Equal("The Stakeout", read.Name);
+            Assert.Equal("Comedy", read.Genre);
+
+            tagged = connector.wcfClient.AutoTagTV(new CachedFile { Filename = pilot, Name = "The Office", Programme = "The Office", SeriesNumber = 1, VideoKind = VideoKinds.TV }, "", 0, "en");
+            Assert.Equal("TagChimp", tagged.TaggedBy);
+            Assert.Equal("Pilot", connector.wcfClient.GetTagsFromFile(new CachedFile { Filename = pilot }).Name);
+            connector.Close();
+        }
+
+        /// <summary>A second of 720p video, made by ffmpeg in the services' folder.</summary>
+        private string MakeVideo(string name)
+        {
+            string file = Path.Combine(services.Folder, name);
+            using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-loglevel error -y -f lavfi -i testsrc=size=1280x720:rate=10 -t 1 -c:v mpeg4 \"" + file + "\"") { UseShellExecute = false }))
+            {
+                ffmpeg.WaitForExit();
+            }
+            return file;
         }
 
         [Fact]

@@ -51,7 +51,8 @@ namespace elnoTo.Tagging
             XmlReader r = new XmlNodeReader(t);
             var matches = new List<TrackMetadata>();
 
-            while (r.Read())
+            // ReadOuterXml leaves the reader on the node after the match (the next match, when they are adjacent)
+            while (!r.EOF)
             {
                 if (r.IsStartElement())
                 {
@@ -68,8 +69,10 @@ namespace elnoTo.Tagging
                         }
 
                         matches.Add(tempDef.Meta);
+                        continue;
                     }
                 }
+                r.Read();
             }
             r.Close();
 
