@@ -68,11 +68,12 @@ namespace elnoTo
                     c.Guid = Guid.NewGuid().ToString();
                     try
                     {
-                        using (SqlCeCommand command = new SqlCeCommand("UPDATE Conversions SET Guid=@guid, Source=@source WHERE Title=@title", Connection))
+                        using (SqlCeCommand command = new SqlCeCommand("UPDATE Conversions SET Guid=@guid WHERE Title=@title AND Source=@source AND Destination=@destination", Connection))
                         {
                             command.Parameters.Add("guid", c.Guid);
                             command.Parameters.Add("source", c.Source);
                             command.Parameters.Add("title", c.Title);
+                            command.Parameters.Add("destination", c.Destination);
                             command.ExecuteNonQuery();
                         }
                     }

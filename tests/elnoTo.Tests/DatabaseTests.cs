@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.IO;
@@ -37,6 +38,33 @@ namespace elnoTo.Tests
             connector.wcfClient.ClearConversion(conversion.Guid);
             Assert.DoesNotContain(connector.wcfClient.GetConversions(), c => c.Guid == conversion.Guid);
             connector.Close();
+        }
+
+        [Fact]
+        public void AConversionsTableWithoutGuidsGetsOneGuidPerConversionAndKeepsEachSource()
+        {
+            // the table as an older version left it: no Guid column, and title 1 of two discs
+            List<Conversion> upgraded = null;
+            OnItsOwnThread(Path.Combine(program.DataFolder, "elnoTo.sdf"), connection =>
+            {
+                new SqlCeCommand("ALTER TABLE Conversions RENAME TO ConversionsKept", connection).ExecuteNonQuery();
+                try
+                {
+                    new SqlCeCommand("CREATE TABLE Conversions (Source nvarchar(1024) NOT NULL, Destination nvarchar(1024) DEFAULT '' NOT NULL, Title int DEFAULT 0 NOT NULL, Engine int DEFAULT 0 NOT NULL, StartTime datetime NULL, EndTime datetime NULL, Progress int DEFAULT 0 NOT NULL, Status int DEFAULT 0 NOT NULL, SourceType int DEFAULT 0 NOT NULL, Comment nvarchar(1024) NULL)", connection).ExecuteNonQuery();
+                    new SqlCeCommand("INSERT INTO Conversions (Source, Title) VALUES ('/media/first disc', 1), ('/media/second disc', 1)", connection).ExecuteNonQuery();
+                    var database = new ConversionDatabase();
+                    database.Connect();
+                    upgraded = database.GetAllConversions();
+                    database.Disconnect();
+                }
+                finally
+                {
+                    new SqlCeCommand("DROP TABLE IF EXISTS Conversions", connection).ExecuteNonQuery();
+                    new SqlCeCommand("ALTER TABLE ConversionsKept RENAME TO Conversions", connection).ExecuteNonQuery();
+                }
+            });
+            Assert.Equal(new[] { "/media/first disc", "/media/second disc" }, upgraded.Select(c => c.Source).OrderBy(s => s));
+            Assert.Equal(2, upgraded.Select(c => c.Guid).Distinct().Count());
         }
 
         [Fact]
