@@ -107,6 +107,9 @@ namespace elnoTo.Tests
             Assert.InRange(progress, 0, 99);
             Assert.Equal(100, done.Progress);
             Assert.Equal(Path.Combine(folder, "clip one.m4v"), done.Destination);
+            // the next start of the agent leaves the finished conversion completed
+            PastLicence.StartProc<ConversionAgent>();
+            Assert.Equal(Conversion.Statuses.Completed, Stored(title.Guid).Status);
             string duration = Run("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + done.Destination + "\"");
             Assert.InRange(double.Parse(duration.Trim(), CultureInfo.InvariantCulture), 1.5, 2.5);
         }
@@ -180,6 +183,29 @@ namespace elnoTo.Tests
             Conversion done = Stored(title.Guid);
             Assert.Equal(Conversion.Statuses.Softfail, done.Status);
             Assert.False(File.Exists(done.Destination));
+        }
+
+        [Fact]
+        public void AHandBrakeProgressLineWithoutANumberEndsTheConversionFailedAndHandBrakeWithIt()
+        {
+            WCFConnector connector = program.Connect(false);
+            Conversion title = Queue(connector, MakeVideo("nan.mp4", 1, "128x96")).Single();
+            // a HandBrake that reports "-nan %" and goes on encoding
+            string bin = Path.Combine(folder, "bin"), pidFile = Path.Combine(folder, "HandBrakeCLI.pid"), path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "HandBrakeCLI"), "#!/bin/sh\necho $$ > '" + pidFile + "'\necho 'Encoding: task 1 of 1, -nan % (0.00 fps, avg 0.00 fps, ETA 00h00m00s)'\nexec sleep 60\n");
+            Run("chmod", "+x \"" + Path.Combine(bin, "HandBrakeCLI") + "\"");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            Convert().Join();
+            Environment.SetEnvironmentVariable("PATH", path);
+            connector.Close();
+
+            string pid = File.ReadAllText(pidFile).Trim();
+            for (int i = 0; i < 50 && Directory.Exists("/proc/" + pid); i++)
+                Thread.Sleep(100);
+            Assert.Equal(Conversion.Statuses.Softfail, Stored(title.Guid).Status);
+            Assert.False(Directory.Exists("/proc/" + pid), "HandBrake still runs");
+            Assert.NotEqual(pid, ServerState.Config.GetParameter(ParameterNames.CONVERSION_ACTIVE_PID));
         }
 
         [Fact]

@@ -111,7 +111,7 @@ namespace elnoTo.Agents
 
 				//Check to see if it is queued or partial
 				bool transistion = false;
-				if (c.Status == Conversion.Statuses.Started || c.Status == Conversion.Statuses.Completed || c.Status == Conversion.Statuses.Remotequeued || c.Status == Conversion.Statuses.Retry || c.Status == Conversion.Statuses.Postprocessing)
+				if (c.Status == Conversion.Statuses.Started || c.Status == Conversion.Statuses.Remotequeued || c.Status == Conversion.Statuses.Retry || c.Status == Conversion.Statuses.Postprocessing)
 					transistion = true;
 				else if (removed.Contains(c.Source))
 					transistion = true;
@@ -393,6 +393,17 @@ namespace elnoTo.Agents
 			catch (Exception e)
 			{
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8237));
+				//Stop HandBrake if it still runs
+				try
+				{
+					if (activeprocess != null && !activeprocess.HasExited)
+						activeprocess.Kill();
+				}
+				catch (Exception ex)
+				{
+					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9116) + ex.ToString());
+				}
+				ServerState.Config.SetParameter(ParameterNames.CONVERSION_ACTIVE_PID, EmbeddedResourceLoader.GetCachedString(9410));
 				//Update Entry as failure.
 				c.Status = Conversion.Statuses.Softfail;
 				c.EndTime = DateTime.Now;
