@@ -42,6 +42,7 @@ namespace elnoTo.Agents
 
         protected override void OnQueueItem(QueueItem item)
         {
+            Conversion conv = null;
             try
             {
                 string[] commands = item.Description.Split('#');
@@ -55,7 +56,7 @@ namespace elnoTo.Agents
 
 
                 //Grab the conversion object from the database
-                Conversion conv = ServerState.Authentication.GetAllConversions().FindLast(c => c.Destination == commandName);
+                conv = ServerState.Authentication.GetAllConversions().FindLast(c => c.Destination == commandName);
                 if (conv == null)
                 {
                     Logger.LogVerbose("Unable to retrieve Conversion Object from the Database.");
@@ -117,6 +118,12 @@ namespace elnoTo.Agents
             catch (Exception ex)
             {
                 Logger.LogVerbose("Conversion Failed " + ex.ToString());
+                if (conv != null && conv.Status == Conversion.Statuses.InProgress)
+                {
+                    conv.Status = Conversion.Statuses.Failed;
+                    ServerState.Authentication.UpdateConversion(conv);
+                    ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(conv.Destination);
+                }
             }
         }
 
@@ -294,7 +301,7 @@ namespace elnoTo.Agents
                 }
 
                 string test = "";
-                if (Cache.Description.Contains("Synopsis"))
+                if (Cache.Description.Contains("Synopsis") && Cache.Description.Contains(":"))
                 {
                     test = Cache.Description.Substring(0, Cache.Description.IndexOf(':')).Trim();
                     Cache.Name = test;

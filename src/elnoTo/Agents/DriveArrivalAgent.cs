@@ -64,7 +64,12 @@ namespace elnoTo.Agents
     protected override void StopProc(bool WaitForStop)
     {
       if (_watcher != null)
-      _watcher.Stop();
+      {
+        _watcher.Stop();
+        _watcher.EventArrived -= new EventArrivedEventHandler(HandleEvent);
+        _watcher.Dispose();
+      }
+      _watcher = null;
       if (_timer != null)
         _timer.Dispose();
       _timer = null;

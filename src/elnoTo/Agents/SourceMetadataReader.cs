@@ -30,31 +30,33 @@ namespace elnoTo.Conversions
 
             try
             {
-                Process p = new Process();
-                p.StartInfo.FileName = "ffprobe";
-                p.StartInfo.Arguments = "-v quiet -show_entries format_tags -of default=noprint_wrappers=1 \"" + source + "\"";
-                p.StartInfo.UseShellExecute = false;
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.CreateNoWindow = true;
-                p.Start();
-
-                string line;
-                while ((line = p.StandardOutput.ReadLine()) != null)
+                using (Process p = new Process())
                 {
-                    // TAG:key=value
-                    if (!line.StartsWith("TAG:") || !line.Contains("="))
-                        continue;
-                    string key = line.Substring(4, line.IndexOf('=') - 4);
-                    string value = line.Substring(line.IndexOf('=') + 1).Trim();
-                    if (value != "")
-                        tags[key] = value;
-                }
-                p.WaitForExit();
+                    p.StartInfo.FileName = "ffprobe";
+                    p.StartInfo.Arguments = "-v quiet -show_entries format_tags -of default=noprint_wrappers=1 \"" + source + "\"";
+                    p.StartInfo.UseShellExecute = false;
+                    p.StartInfo.RedirectStandardOutput = true;
+                    p.StartInfo.CreateNoWindow = true;
+                    p.Start();
 
-                if (p.ExitCode != 0)
-                {
-                    Logger.LogVerbose("SourceMetadataReader: ffprobe could not read " + source + " (exit code " + p.ExitCode + ")");
-                    return false;
+                    string line;
+                    while ((line = p.StandardOutput.ReadLine()) != null)
+                    {
+                        // TAG:key=value
+                        if (!line.StartsWith("TAG:") || !line.Contains("="))
+                            continue;
+                        string key = line.Substring(4, line.IndexOf('=') - 4);
+                        string value = line.Substring(line.IndexOf('=') + 1).Trim();
+                        if (value != "")
+                            tags[key] = value;
+                    }
+                    p.WaitForExit();
+
+                    if (p.ExitCode != 0)
+                    {
+                        Logger.LogVerbose("SourceMetadataReader: ffprobe could not read " + source + " (exit code " + p.ExitCode + ")");
+                        return false;
+                    }
                 }
             }
             catch (Exception ex)

@@ -640,13 +640,22 @@ namespace elnoTo.Agents
                         }
                     }
                 }
+                p.WaitForExit();
             }
             catch (Exception ex)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(15402) + ex.ToString());
-                if (p != null && !p.HasExited)
-                    ITunesController.CloseProcessGracefully(p);
+                try
+                {
+                    if (p != null && !p.HasExited)
+                        ITunesController.CloseProcessGracefully(p);
+                }
+                catch (InvalidOperationException)
+                {
+                    // the scanner never started
+                }
             }
+            p.Dispose();
 
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(15462));
             foreach (TitleInfo ti in titles)

@@ -14,16 +14,18 @@ namespace elnoTo
         {
             try
             {
-                Process p = new Process();
-                p.StartInfo.FileName = "eject";
-                p.StartInfo.Arguments = "\"" + drive + "\"";
-                p.StartInfo.UseShellExecute = false;
-                p.StartInfo.CreateNoWindow = true;
-                p.Start();
-                if (!p.WaitForExit(60000))
-                    Logger.LogVerbose("EjectMedia: eject " + drive + " did not finish within a minute");
-                else
-                    Logger.LogVerbose("EjectMedia: eject " + drive + " exited with code " + p.ExitCode);
+                using (Process p = new Process())
+                {
+                    p.StartInfo.FileName = "eject";
+                    p.StartInfo.Arguments = "\"" + drive + "\"";
+                    p.StartInfo.UseShellExecute = false;
+                    p.StartInfo.CreateNoWindow = true;
+                    p.Start();
+                    if (!p.WaitForExit(60000))
+                        Logger.LogVerbose("EjectMedia: eject " + drive + " did not finish within a minute");
+                    else
+                        Logger.LogVerbose("EjectMedia: eject " + drive + " exited with code " + p.ExitCode);
+                }
             }
             catch (Exception ex)
             {
