@@ -27,9 +27,9 @@ namespace elnoTo.Agents
 
         protected override void OnQueueItem(QueueItem item)
         {
-            string[] parts = item.Description.Split(',');
-            string xmlFile = parts[0];
-            bool forceUpdate = parts.Length > 1 && Convert.ToBoolean(parts[1]);
+            int comma = item.Description.LastIndexOf(',');
+            string xmlFile = comma < 0 ? item.Description : item.Description.Substring(0, comma);
+            bool forceUpdate = comma >= 0 && Convert.ToBoolean(item.Description.Substring(comma + 1));
 
             Logger.LogVerbose("Restoring the library from " + xmlFile + (forceUpdate ? " (forced)" : ""));
             Status.Data = xmlFile;

@@ -89,8 +89,9 @@ namespace elnoTo
         public static System.Drawing.Image ToImage(this byte[] data)
         {
             using (var stream = new System.IO.MemoryStream(data))
+            using (var image = System.Drawing.Image.FromStream(stream))
             {
-                return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(stream));
+                return new System.Drawing.Bitmap(image);
             }
         }
 

@@ -276,6 +276,14 @@ namespace elnoTo.Agents
                             }
                         }
                     }
+                    if (itdbTrack == null)
+                    {
+                        Common.Logger.LogVerbose("    Failed to add to iTunes (no file track came back) - recycling file to library.");
+                        cf.Status = CachedFileStatus.NotMetadataProcessed;
+                        ServerState.Metadata.AddTrack(cf, null);
+                        WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
+                        return null;
+                    }
                     Common.Logger.LogVerbose("   > done - (Ident method generic) Track: " + trackList.Tracks.Count);
                     cf.Status = CachedFileStatus.Complete;
                     ulong dbid = ITunesMapper.GetPersistentId(itApp, itdbTrack);

@@ -80,7 +80,7 @@ namespace elnoTo
             try
             {
               Logger.LogVerbose("HandleiTunesNotResponding(): iTunes PID: " + id + " is being closed");
-              ITunesController.CloseProcessGracefully(ITunesController.iTunesProcess);
+              ITunesController.CloseProcessGracefully(Process.GetProcessById(id));
               Logger.LogVerbose("HandleiTunesNotResponding(): iTunes has closed");
             }
             catch (Exception)
@@ -100,7 +100,7 @@ namespace elnoTo
     {
       try
       {
-        if (ITunesController.iTunesProcess.HasExited)
+        if (ITunesController.iTunesProcess == null || ITunesController.iTunesProcess.HasExited)
         {
           string fileName = ServerState.Config.GetParameter(ParameterNames.iTunesInstallLocation);
           ITunesController.iTunesProcess = Process.Start(fileName);
@@ -196,7 +196,7 @@ namespace elnoTo
                 Logger.LogVerbose("Running iTunesHelper (for win32 close/kill iTunes down emulation)");
                 ITunesManager.ReleaseITunesApp();
                 if (ServerState.IsLoggingEnabled)
-                  Logger.LogVerbose("Not starting iTunes as iTunes's database is locked due to a delete");
+                  Logger.LogVerbose("Starting iTunes as a user process, as iTunes's database is locked due to a delete");
                 else if (Convert.ToBoolean(ServerState.Config.GetParameter(ParameterNames.iTunesAsAService)))
                 {
                   ITunesController.RestartManagedService();

@@ -113,7 +113,7 @@ namespace elnoTo
                 if (arrTrack.ContainsKey(EmbeddedResourceLoader.GetCachedString(90566)) && Convert.ToBoolean(arrTrack[EmbeddedResourceLoader.GetCachedString(90566)]))
                 {
                     ((MiniCachedFile)cf).VideoKind = VideoKinds.Movie;
-                    if (arrTrack.ContainsKey(EmbeddedResourceLoader.GetCachedString(90620)) && Convert.ToBoolean(arrTrack[EmbeddedResourceLoader.GetCachedString(90566)]))
+                    if (arrTrack.ContainsKey(EmbeddedResourceLoader.GetCachedString(90620)) && Convert.ToBoolean(arrTrack[EmbeddedResourceLoader.GetCachedString(90620)]))
                         ((MiniCachedFile)cf).VideoKind = VideoKinds.MusicVideo;
                 }
                 else
@@ -281,8 +281,6 @@ namespace elnoTo
 
                                     playlistFiles.Add(pl.PersistentID, cachedFiles);
                                 }
-
-                                listObj.Clear();
                             }
                         }
                     }
@@ -533,7 +531,6 @@ namespace elnoTo
                     List<object> libraryPlaylists = (List<object>)libraryData[EmbeddedResourceLoader.GetCachedString(90469)];
                     ServerState.ServerStatus.QueueProcessed = 0;
                     ServerState.ServerStatus.QueueTotal = libraryPlaylists.Count;
-                    playlistCount = libraryPlaylists.Count;
 
                     HomeServerService.SetServerStatus(ElnoToStatus.PlaylistScanInProgress);
 

@@ -39,7 +39,7 @@ namespace elnoTo {
 
     class RatingStore {
 
-        Dictionary<string, List<Rating>> ratings = new Dictionary<string, List<Rating>>();
+        Dictionary<string, List<Rating>> ratings = new Dictionary<string, List<Rating>>(StringComparer.OrdinalIgnoreCase);
 
         public Dictionary<string, List<Rating>> Ratings { 
             get { return ratings; }

@@ -119,6 +119,18 @@ namespace elnoTo.Tests
             byte[] png = new System.Drawing.Bitmap(4, 4).ToBinary();
             Assert.True(connector.wcfClient.SetCachedFileArtwork(found[0].PersistentID, png));
             Assert.Equal(png, connector.wcfClient.GetCachedFileArtwork(found[0].PersistentID, false));
+
+            // tags refused for a read-only file: the folder watcher still sees the file's later changes
+            string folder = Directory.CreateDirectory(Path.Combine(itunes.Folder, "Read only")).FullName;
+            string file = Path.Combine(folder, "Grey Dawn.mp3");
+            File.Move(itunes.MakeAudio("Grey Dawn", "Dee", "Other"), file);
+            ITunesManager.ITunesApp.LibraryPlaylist.AddFile(file);
+            CachedFile grey = connector.wcfClient.GetCachedFileDetails(connector.wcfClient.SearchTracksPaged("grey", iTunesSearch.All, 0, 10).Single().PersistentID, CachedFileDetailLevel.Standard);
+            new FileInfo(file).IsReadOnly = true;
+            Assert.Equal(TaggingError.NoEqualAccess, connector.wcfClient.UpdateiTunesTrack(grey, false, null));
+            new FileInfo(file).IsReadOnly = false;
+            connector.wcfClient.ForceScan(new WatchFolder(folder));
+            Assert.NotNull(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, file, QueueItem.QueueItemStatus.Ready));
             connector.Close();
         }
 
@@ -144,6 +156,17 @@ namespace elnoTo.Tests
             connector.wcfClient.ForceRefreshPlaylists();
             PlaylistGroupedReply byArtist = WaitFor(() => connector.wcfClient.GetTracksInPlaylistGroupedResults(playlist.PersistentID, GroupKind.Artist, new[] { "Ann" }, 0, 10), r => r?.Tracks != null);
             Assert.Equal(new[] { "Blue Morning", "Red Noon" }, byArtist.Tracks.Select(t => t.Name).OrderBy(n => n));
+            // a rescan that cannot read the library XML keeps the playlists
+            string xml = File.ReadAllText(ITunesManager.LibraryXmlPath);
+            File.WriteAllText(ITunesManager.LibraryXmlPath, "<plist>");
+            PastLicence.StartProc<ITunesLibraryAgent>();
+            File.WriteAllText(ITunesManager.LibraryXmlPath, xml);
+            Assert.Contains(connector.wcfClient.GetPlaylists(0), p => p.Name == "Three");
+            // a track's tags written: the playlist keeps its own object ids and play order
+            Func<IEnumerable<string>> order = () => connector.wcfClient.GetTracksInPlaylistPaged(playlist.PersistentID, 0, 3).Select(f => f.PersistentID + ":" + f.ObjectID + ":" + f.PlayOrderIndex).OrderBy(o => o);
+            List<string> before = order().ToList();
+            Assert.Equal(TaggingError.Success, connector.wcfClient.UpdateiTunesTrack(connector.wcfClient.GetCachedFileDetails(first[0].PersistentID, CachedFileDetailLevel.Standard), false, null));
+            Assert.Equal(before, order());
 
             Assert.True(connector.wcfClient.RemoveTrackFromPlaylist(playlist.PersistentID, first[0].PersistentID));
             Assert.Equal(2, WaitFor(() => connector.wcfClient.GetTracksInPlaylistCount(playlist.PersistentID), n => n == 2));
@@ -267,9 +290,12 @@ namespace elnoTo.Tests
             WCFConnector connector = program.Connect(false);
             CachedFile track = connector.wcfClient.SearchTracksPaged("noon", iTunesSearch.SongNames, 0, 10).Single();
             connector.wcfClient.SetTrackRating(track.PersistentID, 60);
-            string saved = Path.Combine(itunes.Folder, "saved.xml");
+            Assert.True(connector.wcfClient.AddTrackToPlaylist(connector.wcfClient.CreatePlaylist("Kept"), track.PersistentID));
+            string saved = Path.Combine(itunes.Folder, "saved, Kept.xml");
             File.Copy(ITunesManager.LibraryXmlPath, saved, true);
             connector.wcfClient.SetTrackRating(track.PersistentID, 20);
+            Func<Playlist> kept = () => connector.wcfClient.GetPlaylists(0).SingleOrDefault(p => p.Name == "Kept");
+            Assert.True(connector.wcfClient.RemovePlaylist(kept().PersistentID));
 
             File.WriteAllText(Path.Combine(itunes.Folder, "broken.xml"), "<plist>");
             Assert.NotEqual("", connector.wcfClient.ImportiTunesXMLLibrary(Path.Combine(itunes.Folder, "broken.xml"), true));
@@ -278,6 +304,7 @@ namespace elnoTo.Tests
             QueueItem item = ServerState.Scanner.GetNextItem(QueueType.RestoreiTunesLibrary, true);
             PastLicence.OnQueueItem<MediaLibraryAgent>(item);
             Assert.Equal(60, connector.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.Standard).Rating);
+            Assert.Equal(new[] { "Red Noon" }, connector.wcfClient.GetTracksInPlaylist(kept().PersistentID).Select(t => t.Name));
             connector.Close();
         }
         [Fact]

@@ -295,12 +295,13 @@ namespace elnoTo
 		{
 			if (!IsConnected)
 				return;
+			CachedFile c = null;
 			try
 			{
 				IITTrack track = FindLibraryTrack(PID);
 				if ((track != null) && (track is IITFileOrCDTrack))
 				{
-					CachedFile c = ServerState.Metadata.GetFileByPersistentId(PID, CachedFileDetailLevel.Identification);
+					c = ServerState.Metadata.GetFileByPersistentId(PID, CachedFileDetailLevel.Identification);
 					if (c == null)
 					{
 						Logger.LogVerbose("Unable to find file with persistent ID " + PID + " in DB.");
@@ -322,6 +323,8 @@ namespace elnoTo
 			catch (Exception ex)
 			{
 				Logger.LogVerbose("SetFile Exception: " + ex.ToString());
+				if (c != null)
+					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 			}
 		}
 
@@ -1303,6 +1306,7 @@ namespace elnoTo
 					if (fi.IsReadOnly)
 					{
 						Logger.LogVerbose("We want to update this track, but the file is readonly: " + c.Filename);
+						ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 						return TaggingError.NoEqualAccess;
 					}
 				}
@@ -1329,6 +1333,7 @@ namespace elnoTo
 			catch (COMException ce)
 			{
 				Logger.LogVerbose("TagFileOnPID COM Exception: " + (uint)ce.ErrorCode + ": " + ce.ToString());
+				ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 				if (ce.ErrorCode == -1610350077)
 				{
 					return TaggingError.NoEqualAccess; 
@@ -1338,6 +1343,7 @@ namespace elnoTo
 			catch (Exception ex)
 			{
 				Logger.LogVerbose("TagFileOnPID Exception: " + ex.ToString());
+				ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 				return TaggingError.UnknownError;
 			}
 		}

@@ -171,9 +171,9 @@ namespace elnoTo
 				using (FileStream stream = new FileStream(track.Location, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
 					return false;
 			}
-			catch (IOException)
+			catch (IOException e)
 			{
-				return true;
+				return !(e is FileNotFoundException || e is DirectoryNotFoundException);
 			}
 			catch (UnauthorizedAccessException)
 			{

@@ -234,12 +234,12 @@ namespace elnoTo.Agents
                             HomeServerService.NotifyPlaylistChanged(Common.Action.RemoveTrack, PlaylistKey, trk.PersistentID, trk);
                             //Move the track into the playlist that matches its kind
                             var moveToTv = FindPlaylistForVideoKind(trk.VideoKind);
-                            if (moveToTv != null)
+                            if (moveToTv != null && Playlists.ContainsKey(moveToTv.PersistentID))
                             {
                                 Logger.LogVerbose("Library Agent, Update track check, Other playlist is also in library, will move");
-                                Playlists[moveToTv.PersistentID].Add(trk.PersistentID, trk);
+                                Playlists[moveToTv.PersistentID][trk.PersistentID] = trk;
                                 indexBuilder.RemoveFileFromIndexes(PlaylistKey, trk);
-                                indexBuilder.AddFileToIndexes(moveToTv.PersistentID, trk);
+                                indexBuilder.ReplaceFileInIndexes(moveToTv.PersistentID, trk);
                                 //and push the change out to clients
                                 HomeServerService.NotifyPlaylistChanged(Common.Action.AddTrack, moveToTv.PersistentID, trk.PersistentID, trk);
                                 matched = true;
@@ -247,8 +247,8 @@ namespace elnoTo.Agents
                         }
                         if (!matched)
                         {
-                            long objid = trk.ObjectID;
-                            int plidx = trk.PlayOrderIndex;
+                            long objid = Playlists[PlaylistKey][trk.PersistentID].ObjectID;
+                            int plidx = Playlists[PlaylistKey][trk.PersistentID].PlayOrderIndex;
                             //This file is in our library so we update it
                             Playlists[PlaylistKey][trk.PersistentID] = (CachedFile)trk.Clone();
                             Playlists[PlaylistKey][trk.PersistentID].ObjectID = objid;
@@ -388,7 +388,8 @@ namespace elnoTo.Agents
             foreach (IITTrack track in playlist.Tracks)
             {
                 bool retry = true;
-                while (retry)
+                int tries = 0;
+                while (retry && tries++ < 6)
                 {
                     try
                     {
@@ -1239,6 +1240,8 @@ namespace elnoTo.Agents
                     }
                 }
                 
+                if (!success)
+                    Playlists2 = playlistMetaAdd; //Keep the playlists we had when the library could not be read
                 if (InstantReload)
                 {
                     InstantReload = false;
