@@ -37,10 +37,14 @@ namespace elnoTo.Tests
             return ServerState.ServerStatus.WebPort;
         }
 
-        private static HttpWebResponse Send(string method, string url, string contentType, byte[] body)
+        private static HttpWebResponse Send(string method, string url, string contentType, byte[] body, string depth = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            if (depth != null)
+            {
+                request.Headers["Depth"] = depth;
+            }
             request.Timeout = 10000;
             request.ReadWriteTimeout = 10000;
             if (body != null)
@@ -76,10 +80,7 @@ namespace elnoTo.Tests
             }
 
             // the WebDAV depth "infinity" lists the members as depth 1 does
-            var propfind = (HttpWebRequest)WebRequest.Create("http://localhost:" + port + "/");
-            propfind.Method = "PROPFIND";
-            propfind.Headers["Depth"] = "infinity";
-            using (var response = (HttpWebResponse)propfind.GetResponse())
+            using (HttpWebResponse response = Send("PROPFIND", "http://localhost:" + port + "/", null, null, "infinity"))
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
                 Assert.Equal(207, (int)response.StatusCode);
