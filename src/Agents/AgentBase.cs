@@ -7,7 +7,7 @@ namespace elnoTo.Agents
 {
     /// <summary>
     /// The base of every agent AgentManager hosts. An agent sets what it is in InitProc; Start runs StartProc and then,
-    /// on a worker thread, either OnQueueItem for each item of its queue (QueueName) from ServerState.Scanner, or
+    /// on a worker thread, either OnQueueItem for each item of its queue (QueueName) from ServerState.Queue, or
     /// PerformTask every PollInterval. Restart stops it (StopProc) and makes it startable again. Every change of its
     /// Status is pushed to the clients (WCF.HomeServerService.NotifyAgentStatusChanged).
     /// </summary>
@@ -123,7 +123,7 @@ namespace elnoTo.Agents
             get { return dependentAgents; }
         }
 
-        /// <summary>The queue of ServerState.Scanner this agent works off; None for no queue.</summary>
+        /// <summary>The queue of ServerState.Queue this agent works off; None for no queue.</summary>
         public QueueType QueueName { get; protected set; }
 
         /// <summary>Started by AgentManager even in its stopping pass.</summary>
@@ -393,8 +393,8 @@ namespace elnoTo.Agents
 
         public void ClearReadyQueue()
         {
-            if (QueueName != QueueType.None && ServerState.Scanner != null)
-                ServerState.Scanner.ClearQueue(QueueName);
+            if (QueueName != QueueType.None && ServerState.Queue != null)
+                ServerState.Queue.ClearQueue(QueueName);
         }
 
         public void Dispose()
@@ -477,7 +477,7 @@ namespace elnoTo.Agents
 
         private bool ProcessNextQueueItem()
         {
-            QueueStore scanner = ServerState.Scanner;
+            QueueStore scanner = ServerState.Queue;
             if (scanner == null)
                 return false;
             QueueItem item = scanner.GetNextItem(QueueName, false);

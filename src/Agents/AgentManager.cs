@@ -107,7 +107,7 @@ namespace elnoTo.Agents
 
             if (agent.Stage == AgentBase.StartupStage.Queued)
             {
-                ServerState.Scanner.ClearQueueByStatus(agent.QueueName, QueueItem.QueueItemStatus.Ready);
+                ServerState.Queue.ClearQueueByStatus(agent.QueueName, QueueItem.QueueItemStatus.Ready);
             }
 
             agent.ClearReadyQueue();

@@ -6,7 +6,7 @@ using elnoTo.Common;
 namespace elnoTo.Agents
 {
     /// <summary>
-    /// The watch-folder scanner: finds new media in the watch folders (ServerState.Playback) and queues it for import.
+    /// The watch-folder scanner: finds new media in the watch folders (ServerState.WatchFolders) and queues it for import.
     /// Paths the program is writing itself (conversions, tagging) are excluded from the scan while it does so.
     /// New or changed media files go to the iTunes import (queue MetadataAndThumbnailing), .m3u files to the playlist
     /// import (queue Playlist). Each watch folder is also watched for changes, which start a scan at once.
@@ -54,7 +54,7 @@ namespace elnoTo.Agents
         /// <summary>Scans every watch folder (ScanMode Full) and watches it.</summary>
         protected override bool PerformTask()
         {
-            foreach (WatchFolder watchFolder in ServerState.Playback.WatchFolders)
+            foreach (WatchFolder watchFolder in ServerState.WatchFolders.WatchFolders)
             {
                 if (StopRequested)
                 {
@@ -168,12 +168,12 @@ namespace elnoTo.Agents
                     {
                         continue;
                     }
-                    CachedFile known = ServerState.Metadata.GetFileByPath(file.FullName, CachedFileDetailLevel.Basic);
+                    CachedFile known = ServerState.CachedFiles.GetFileByPath(file.FullName, CachedFileDetailLevel.Basic);
                     if (known != null && known.LastByteSize == file.Length && Math.Abs((known.LastWrittenDate - file.LastWriteTimeUtc).TotalSeconds) < 2)
                     {
                         continue;
                     }
-                    ServerState.Scanner.AddItemIfMissing(queue, file.FullName, true);
+                    ServerState.Queue.AddItemIfMissing(queue, file.FullName, true);
                     queued++;
                 }
                 catch (Exception e)

@@ -5,7 +5,7 @@ namespace elnoTo.Agents
 {
     /// <summary>
     /// Restores the media library from an iTunes library XML file: works off the RestoreiTunesLibrary queue that WCF
-    /// ImportiTunesXMLLibrary fills with "xmlPath,forceUpdate" (after ServerState.Cache has checked the file), reads
+    /// ImportiTunesXMLLibrary fills with "xmlPath,forceUpdate" (after ServerState.LibraryImporter has checked the file), reads
     /// the library (LibraryImporter.LoadLibrary), writes the track data (play counts, ratings) back to the library
     /// (WriteLibraryReport, which overwrites when forced) and restores the playlists (SyncPlaylists).
     /// </summary>
@@ -36,13 +36,13 @@ namespace elnoTo.Agents
             OnStatusChanged();
             try
             {
-                ServerState.Cache.LoadLibrary(xmlFile);
-                ServerState.Cache.WriteLibraryReport(forceUpdate);
-                ServerState.Cache.SyncPlaylists();
+                ServerState.LibraryImporter.LoadLibrary(xmlFile);
+                ServerState.LibraryImporter.WriteLibraryReport(forceUpdate);
+                ServerState.LibraryImporter.SyncPlaylists();
             }
             finally
             {
-                ServerState.Cache.Reset();
+                ServerState.LibraryImporter.Reset();
                 Status.Data = "";
                 OnStatusChanged();
             }

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace elnoTo.Common
 {
-    /// <summary>The message log (ServerState.Library): the newest messages for the user, newest last.</summary>
+    /// <summary>The message log (ServerState.Messages): the newest messages for the user, newest last.</summary>
     public class LibraryIndex
     {
         private const int MaximumMessages = 500;

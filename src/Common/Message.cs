@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 namespace elnoTo.Common
 {
-    /// <summary>A message for the user, kept in the message log (ServerState.Library) and read by clients.</summary>
+    /// <summary>A message for the user, kept in the message log (ServerState.Messages) and read by clients.</summary>
     [DataContract]
     public class Message
     {

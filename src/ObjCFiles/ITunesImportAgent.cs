@@ -32,12 +32,12 @@ namespace elnoTo.Agents
         {
             FileInfo f = new FileInfo(q.Description);
             CachedFile cf = ProcessItem(f);
-            ServerState.Scanner.UpdateStatus(q, QueueItem.QueueItemStatus.Complete);
+            ServerState.Queue.UpdateStatus(q, QueueItem.QueueItemStatus.Complete);
             if (q.PrimaryType == elnoTo.Common.QueueType.None || cf == null)
             {
                 return;
             }
-            ServerState.Scanner.AddItemIfMissing(q.PrimaryType, cf.Filename + "#" + cf.PersistentID, true);
+            ServerState.Queue.AddItemIfMissing(q.PrimaryType, cf.Filename + "#" + cf.PersistentID, true);
         }
 
         private CachedFile ProcessItem(FileInfo f)
@@ -66,7 +66,7 @@ namespace elnoTo.Agents
                     Common.Logger.LogVerbose("new cachedFile properties:" + "\n			Filename: " + f.FullName + "\n			LastWrittenDate: " + cf.LastWrittenDate.ToShortDateString() + "\n			LastWrittenTime: " + cf.LastWrittenDate.ToLongTimeString() + "\n			CreatedDate: " + cf.CreatedDate.ToShortDateString() + "\n			CreatedTime: " + cf.CreatedDate.ToLongTimeString() + "\n			LastByteSize:" + cf.LastByteSize + "\n			");
                     bool needsProcessing = false;
                     bool isNewFile = false;
-                    CachedFile dbCachedFile = ServerState.Metadata.GetFileByPath(cf.Filename, CachedFileDetailLevel.Basic);
+                    CachedFile dbCachedFile = ServerState.CachedFiles.GetFileByPath(cf.Filename, CachedFileDetailLevel.Basic);
                     if (dbCachedFile != null && dbCachedFile.Status == CachedFileStatus.Complete)
                     {
                         if (ServerState.Config.GetBoolParameter(ParameterNames.DoRecovery))
@@ -80,7 +80,7 @@ namespace elnoTo.Agents
                     else isNewFile = true;
                     if (dbCachedFile != null)
                     {
-                        ServerState.Metadata.RemoveFromIndex(f.FullName);
+                        ServerState.CachedFiles.RemoveFromIndex(f.FullName);
                     }
                     bool retry = true;
                     iTunesLib.IITOperationStatus trackList = null;
@@ -144,7 +144,7 @@ namespace elnoTo.Agents
                     {
                         Common.Logger.LogVerbose("  Probably itunes refused file - recycling it to library.");
                         cf.Status = CachedFileStatus.NotMetadataProcessed;
-                        ServerState.Metadata.AddTrack(cf, null);
+                        ServerState.CachedFiles.AddTrack(cf, null);
                         WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                         return null;
                     }
@@ -161,7 +161,7 @@ namespace elnoTo.Agents
                                     Common.Logger.LogVerbose("    Failed to add to iTunes (LibraryPlaylist.AddFile) - recycling file to library.");
                                     trackList = null;
                                     cf.Status = CachedFileStatus.NotMetadataProcessed;
-                                    ServerState.Metadata.AddTrack(cf, null);
+                                    ServerState.CachedFiles.AddTrack(cf, null);
                                     WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                                     return null;
                                 }
@@ -180,7 +180,7 @@ namespace elnoTo.Agents
                                             else
                                             {
                                                 Common.Logger.LogVerbose("Location is: " + itdbTrack.Location);
-                                                if (ServerState.Playback.GetWatchFolder(cf.Filename) != null && itdbTrack.Location.ToLower().Trim() != cf.Filename.ToLower().Trim())
+                                                if (ServerState.WatchFolders.GetWatchFolder(cf.Filename) != null && itdbTrack.Location.ToLower().Trim() != cf.Filename.ToLower().Trim())
                                                 {
                                                     Common.Logger.LogVerbose("   Oh.. LibraryPlaylist.AddFile copied the original file somewhere else. Lemme get it back. We need to delete the copied File.");
                                                     FileInfo iTunesFile = new FileInfo(itdbTrack.Location);
@@ -280,7 +280,7 @@ namespace elnoTo.Agents
                     {
                         Common.Logger.LogVerbose("    Failed to add to iTunes (no file track came back) - recycling file to library.");
                         cf.Status = CachedFileStatus.NotMetadataProcessed;
-                        ServerState.Metadata.AddTrack(cf, null);
+                        ServerState.CachedFiles.AddTrack(cf, null);
                         WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                         return null;
                     }
@@ -291,7 +291,7 @@ namespace elnoTo.Agents
                     ITunesMapper.FetchFieldsForTrack(itdbTrack, cf, CachedFileDetailLevel.All);
                     if (isNewFile)
                     {
-                        WatchFolder wf = ServerState.Playback.GetWatchFolder(f.FullName);
+                        WatchFolder wf = ServerState.WatchFolders.GetWatchFolder(f.FullName);
                         if (wf != null)
                         {
                             if (wf.AutoAddToPlaylist != 0)
@@ -363,9 +363,9 @@ namespace elnoTo.Agents
                         }
                     }
                     ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().ImportTrackPlaylists(itdbTrack);
-                    ServerState.Metadata.InsertFile(cf, itdbTrack, dbid);
+                    ServerState.CachedFiles.InsertFile(cf, itdbTrack, dbid);
                     WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
-                    ServerState.ServiceHost.OnFileIndexed(cf);
+                    ServerState.Plugins.OnFileIndexed(cf);
                     ServerState.ServerStatus.TracksTotalAdded++;
                     if (trackList != null)
                         ITunesManager.ReleaseComObject(trackList);

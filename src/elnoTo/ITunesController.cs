@@ -106,7 +106,7 @@ namespace elnoTo
           ITunesController.iTunesProcess = Process.Start(fileName);
           Logger.LogVerbose("iTunes started.");
           Logger.Log(1028, "iTunes started. PID: " + ITunesController.iTunesProcess.Id + " - Press Test to continue.", EventLogEntryType.Warning);
-          ServerState.Library.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id, MessageSeverity.Information, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id, MessageSeverity.Information, MessageType.iTunes));
         }
       }
       catch (Exception ex)
@@ -124,14 +124,14 @@ namespace elnoTo
         if (path == null)
         {
           Logger.Log(1017, "iTunes not installed - start up canceled", EventLogEntryType.Warning);
-          ServerState.Library.AddMessage(new Message("iTunes not found", ExtensionMethods.GetDescription(iTunesPausedReason.iTunesNotInstalled), MessageSeverity.Warning, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("iTunes not found", ExtensionMethods.GetDescription(iTunesPausedReason.iTunesNotInstalled), MessageSeverity.Warning, MessageType.iTunes));
           ITunesController.HandleITunesPause(iTunesPausedReason.iTunesNotInstalled);
           ServerState.AgentHost.GetAgent<ITunesAgent>().SetPaused(true);
         }
         else if (!File.Exists(path))
         {
           Logger.Log(1017, "iTunes install location could not be located at \"" + path + "\" - start up canceled", EventLogEntryType.Warning);
-          ServerState.Library.AddMessage(new Message("iTunes not found", ExtensionMethods.GetDescription(iTunesPausedReason.iTunesNotInstalled) + " Not found at " + path, MessageSeverity.Warning, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("iTunes not found", ExtensionMethods.GetDescription(iTunesPausedReason.iTunesNotInstalled) + " Not found at " + path, MessageSeverity.Warning, MessageType.iTunes));
           ITunesController.HandleITunesPause(iTunesPausedReason.iTunesNotInstalled);
           ServerState.AgentHost.GetAgent<ITunesAgent>().SetPaused(true);
         }
@@ -213,10 +213,10 @@ namespace elnoTo
                 {
                 }
                 ITunesController.RunPreRunProcess();
-                ServerState.ServiceHost.OniTunesStartPre();
+                ServerState.Plugins.OniTunesStartPre();
                 ITunesController.iTunesProcess = Process.Start(path);
                 Logger.Log(1028, "iTunes started. PID: " + ITunesController.iTunesProcess.Id + ". Waiting " + ConfigurationStatic.RetrySecondsToWait + " seconds before checking iTunes is running.", EventLogEntryType.Warning);
-                ServerState.Library.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id + "", MessageSeverity.Information, MessageType.iTunes));
+                ServerState.Messages.AddMessage(new Message("iTunes started", "iTunes has been started - PID:" + ITunesController.iTunesProcess.Id + "", MessageSeverity.Information, MessageType.iTunes));
                 ServerState.IsLoggingEnabled = false;
               }
               catch (Exception ex)
@@ -235,7 +235,7 @@ namespace elnoTo
               ServerState.IsInstalling = true;
               ServerState.IsDebugMode = false;
               iTunesPausedReason reason = ComRecovery.IsITunes64Bit ? iTunesPausedReason.iTunes64BitNotSupported : iTunesPausedReason.iTunesNonResponsive;
-              ServerState.Library.AddMessage(new Message("iTunes Experiencing Start Up Issues", "Unable to start iTunes after [" + iTunesStartUpAttempts + "] attempts in " + timeSpan.TotalSeconds + " seconds. Likely reason: " + reason.ToString(), MessageSeverity.Warning, MessageType.iTunes));
+              ServerState.Messages.AddMessage(new Message("iTunes Experiencing Start Up Issues", "Unable to start iTunes after [" + iTunesStartUpAttempts + "] attempts in " + timeSpan.TotalSeconds + " seconds. Likely reason: " + reason.ToString(), MessageSeverity.Warning, MessageType.iTunes));
               ITunesController.HandleITunesPause(reason);
               ServerState.UpdateStatus();
               HomeServerService.SetServerStatus(ElnoToStatus.iTunesStartFailure);
@@ -252,7 +252,7 @@ namespace elnoTo
               Logger.LogVerbose("Setting iTunesLibraryPath to:" + ITunesController.ITunesLibraryPath);
               Logger.LogVerbose("Setting iTunesHelperPath to: " + ITunesController.ITunesSupportPath);
               ITunesController.TrackChildProcesses();
-              ServerState.ServiceHost.OniTunesStartPost();
+              ServerState.Plugins.OniTunesStartPost();
               HomeServerService.SetServerStatus(ElnoToStatus.Running);
             }
           }
@@ -313,12 +313,12 @@ namespace elnoTo
         Logger.LogVerbose("RunPreLaunchProcesses(" + getPreRunProcess + ")");
         while (true)
         {
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "Starting pre run process " + getPreRunProcess, MessageSeverity.Information, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("Starting pre run process", "Starting pre run process " + getPreRunProcess, MessageSeverity.Information, MessageType.iTunes));
           Process process = Process.Start(Checks.GetPreRunProcess);
           Logger.LogVerbose("RunPreLaunchProcesses(): PID: " + process.Id + " Process started");
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " started - PID: " + process.Id, MessageSeverity.Information, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " started - PID: " + process.Id, MessageSeverity.Information, MessageType.iTunes));
           process.WaitForExit();
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " Exited", MessageSeverity.Information, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " Exited", MessageSeverity.Information, MessageType.iTunes));
           Logger.LogVerbose("RunPreLaunchProcesses(): Process started");
           ITunesController.spawnedProcesses.Add(process);
           break;
@@ -327,7 +327,7 @@ namespace elnoTo
       catch (Exception ex)
       {
         Logger.LogVerbose("RunPreLaunchProcesses() also there was a issue: " + ex.ToString());
-        ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " also there was an issue: " + ex.ToString(), MessageSeverity.Warning, MessageType.iTunes));
+        ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " also there was an issue: " + ex.ToString(), MessageSeverity.Warning, MessageType.iTunes));
       }
     }
 
@@ -339,19 +339,19 @@ namespace elnoTo
       try
       {
         Logger.LogVerbose("RunPostLaunchProcesses(" + processName + ")");
-        ServerState.Library.AddMessage(new Message("Starting pre run process", "Starting post run process " + processName, MessageSeverity.Information, MessageType.iTunes));
+        ServerState.Messages.AddMessage(new Message("Starting pre run process", "Starting post run process " + processName, MessageSeverity.Information, MessageType.iTunes));
         List<Process> processList = ProcessHelper.FindProcesses(ParameterNames.SurrogateProcess, false, TimeSpan.MaxValue);
         foreach (Process current in processList)
         {
           Logger.LogVerbose("RunPostLaunchProcesses(): PID: " + current.Id + " Process Name: " + current.ProcessName + " Process started");
-          ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPostLaunchProcesses(): " + current.ProcessName + " started - PID: " + current.Id, MessageSeverity.Information, MessageType.iTunes));
+          ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPostLaunchProcesses(): " + current.ProcessName + " started - PID: " + current.Id, MessageSeverity.Information, MessageType.iTunes));
           ITunesController.spawnedProcesses.Add(current);
         }
       }
       catch (Exception ex)
       {
         Logger.LogVerbose("RunPreLaunchProcesses() also there was a issue: " + ex.ToString());
-        ServerState.Library.AddMessage(new Message("Starting pre run process", "RunPostLaunchProcesses(): " + processName + " also there was an issue: " + ex.ToString(), MessageSeverity.Warning, MessageType.iTunes));
+        ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPostLaunchProcesses(): " + processName + " also there was an issue: " + ex.ToString(), MessageSeverity.Warning, MessageType.iTunes));
       }
     }
 

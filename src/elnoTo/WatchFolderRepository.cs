@@ -9,7 +9,7 @@ using elnoTo.Common;
 namespace elnoTo
 {
     /// <summary>
-    /// The folders the server watches for new media (ServerState.Playback). They are kept in the setting "WatchFolders"
+    /// The folders the server watches for new media (ServerState.WatchFolders). They are kept in the setting "WatchFolders"
     /// (settings.xml) as DataContract XML; the success/failure counts come from the cached-files store.
     /// </summary>
     class WatchFolderRepository
@@ -115,12 +115,12 @@ namespace elnoTo
 
         private static void CountFiles(WatchFolder folder)
         {
-            if (ServerState.Metadata == null)
+            if (ServerState.CachedFiles == null)
             {
                 return;
             }
-            folder.TracksSuccess = ServerState.Metadata.CountFiles(folder, true);
-            folder.TracksFailure = ServerState.Metadata.CountFiles(folder, false) - folder.TracksSuccess;
+            folder.TracksSuccess = ServerState.CachedFiles.CountFiles(folder, true);
+            folder.TracksFailure = ServerState.CachedFiles.CountFiles(folder, false) - folder.TracksSuccess;
         }
 
         private static bool SameFolder(WatchFolder a, WatchFolder b)

@@ -20,20 +20,20 @@ namespace elnoTo {
         public static bool IsLoggingEnabled = true;
         public static bool IsUpdating = false;
         public static AgentManager AgentHost = null;
-        public static QueueStore Scanner = null;
-        public static CachedFileStore Metadata = null;
-        public static WatchFolderRepository Playback = null;
-        public static LibraryIndex Library = null;
+        public static QueueStore Queue = null;
+        public static CachedFileStore CachedFiles = null;
+        public static WatchFolderRepository WatchFolders = null;
+        public static LibraryIndex Messages = null;
         public static SyncStore Sync = null;
-        public static SubscriptionStore Backup = null;
-        public static ServerList Notifications = null;
-        public static PluginLoader ServiceHost = new PluginLoader();
-        public static ConversionDatabase Authentication = null;
-        public static DeviceProfileStore Users = null;
+        public static SubscriptionStore Subscriptions = null;
+        public static ServerList Servers = null;
+        public static PluginLoader Plugins = new PluginLoader();
+        public static ConversionDatabase Conversions = null;
+        public static DeviceProfileStore DeviceProfiles = null;
         public static MetadataTagger Tagger = new MetadataTagger();
         public static SettingsStore Config = new SettingsStore();
         public static ActivationClient LicenseState = new ActivationClient();
-        public static LibraryImporter Cache = new LibraryImporter();
+        public static LibraryImporter LibraryImporter = new LibraryImporter();
         public static ShellRunner ShellRunner = new ShellRunner();
         public static RatingStore RatingStore = new RatingStore();
         public static String ServerName = Strings.DebugCacheDirectory;
@@ -95,7 +95,7 @@ namespace elnoTo {
             if (ServerState.AgentHost != null) ServerState.AgentHost.Dispose();
             Logger.LogVerbose("client agent closed");
             Logger.LogVerbose("Shut down device discovery..");
-            ServerState.ServiceHost.Stop();
+            ServerState.Plugins.Stop();
             Logger.LogVerbose("Device discovery shut down");
             Logger.LogVerbose("Forcing garbage collection...");
             GC.Collect();
@@ -173,16 +173,16 @@ namespace elnoTo {
                 Logger.LogVerbose("Licensed capabilities: " + ServerState.LicenseState.Capabilities);
 
                 // The database and the stores
-                ServerState.Library = new LibraryIndex();
+                ServerState.Messages = new LibraryIndex();
                 SqlCeDatabase.CreateDatabase();
-                ServerState.Scanner = new QueueStore();
-                ServerState.Metadata = new CachedFileStore();
-                ServerState.Playback = new WatchFolderRepository();
+                ServerState.Queue = new QueueStore();
+                ServerState.CachedFiles = new CachedFileStore();
+                ServerState.WatchFolders = new WatchFolderRepository();
                 ServerState.Sync = new SyncStore();
-                ServerState.Backup = new SubscriptionStore();
-                ServerState.Notifications = new ServerList();
-                ServerState.Authentication = new ConversionDatabase();
-                ServerState.Users = new DeviceProfileStore();
+                ServerState.Subscriptions = new SubscriptionStore();
+                ServerState.Servers = new ServerList();
+                ServerState.Conversions = new ConversionDatabase();
+                ServerState.DeviceProfiles = new DeviceProfileStore();
                 SqlCeDatabase.ConnectAll();
                 Logger.LogVerbose("Stores created: " + SqlCeDatabase.Instances.Count + " databases in " + ConfigurationStatic.CacheFile);
 
@@ -190,8 +190,8 @@ namespace elnoTo {
                 ServerState.RatingStore.LoadRatings();
 
                 // Plugins
-                ServerState.ServiceHost.LoadPlugins();
-                ServerState.ServiceHost.Start();
+                ServerState.Plugins.LoadPlugins();
+                ServerState.Plugins.Start();
 
                 // Agents
                 ServerState.AgentHost = new AgentManager();
@@ -249,7 +249,7 @@ namespace elnoTo {
         }
         public static void UpdateStatus() {
             try {
-                ServerStatus.CacheTotal = Metadata.FileCount;
+                ServerStatus.CacheTotal = CachedFiles.FileCount;
                 ServerStatus.iTunesVersion = ITunesController.ITunesLibraryPath;
                 ServerStatus.LastiTunesDialog = ItunesDialogState.LastDialogText;
                 ServerStatus.iTunesStatus = ITunesController.CurrentStatus;

@@ -426,7 +426,7 @@ namespace elnoTo
                     ServerState.ServerStatus.QueueTotal = tracks.Count;
                     HomeServerService.SetServerStatus(ElnoToStatus.QueueScanInProgress);
 
-                    ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(94043), EmbeddedResourceLoader.GetCachedString(94016) + libraryFile.FullName + EmbeddedResourceLoader.GetCachedString(94049) + tracks.Count + EmbeddedResourceLoader.GetCachedString(94053), MessageSeverity.Information, MessageType.ExportEvent));
+                    ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(94043), EmbeddedResourceLoader.GetCachedString(94016) + libraryFile.FullName + EmbeddedResourceLoader.GetCachedString(94049) + tracks.Count + EmbeddedResourceLoader.GetCachedString(94053), MessageSeverity.Information, MessageType.ExportEvent));
                     foreach (String trackKey in tracks.Keys)
                     {
                         String name = "";
@@ -492,7 +492,7 @@ namespace elnoTo
                     sw.Close();
                 }
 
-                ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(94043), libraryFile.FullName + EmbeddedResourceLoader.GetCachedString(93733) + songCount + EmbeddedResourceLoader.GetCachedString(93767) + playlistCount + EmbeddedResourceLoader.GetCachedString(93794) + deleteCount + EmbeddedResourceLoader.GetCachedString(93577), MessageSeverity.Information, MessageType.ExportEvent, localPath));
+                ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(94043), libraryFile.FullName + EmbeddedResourceLoader.GetCachedString(93733) + songCount + EmbeddedResourceLoader.GetCachedString(93767) + playlistCount + EmbeddedResourceLoader.GetCachedString(93794) + deleteCount + EmbeddedResourceLoader.GetCachedString(93577), MessageSeverity.Information, MessageType.ExportEvent, localPath));
             }
             catch (Exception e)
             {
@@ -534,7 +534,7 @@ namespace elnoTo
 
                     HomeServerService.SetServerStatus(ElnoToStatus.PlaylistScanInProgress);
 
-                    ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(93561), EmbeddedResourceLoader.GetCachedString(93542) + libraryFile.FullName, MessageSeverity.Information, MessageType.ExportEvent));
+                    ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(93561), EmbeddedResourceLoader.GetCachedString(93542) + libraryFile.FullName, MessageSeverity.Information, MessageType.ExportEvent));
                     var clientPlaylists = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetPlaylists(0);
 
                     Dictionary<string, object> allTracks = (Dictionary<string, object>)libraryData[EmbeddedResourceLoader.GetCachedString(93986)];
@@ -669,7 +669,7 @@ namespace elnoTo
                     sw.Close();
                 }
 
-                ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(93561), EmbeddedResourceLoader.GetCachedString(92571) + libraryFile.FullName + EmbeddedResourceLoader.GetCachedString(92603) + playlistCount + EmbeddedResourceLoader.GetCachedString(92584) + songCount + EmbeddedResourceLoader.GetCachedString(92627) + addCount + EmbeddedResourceLoader.GetCachedString(92609) + deleteCount, MessageSeverity.Information, MessageType.ExportEvent, localPath));
+                ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(93561), EmbeddedResourceLoader.GetCachedString(92571) + libraryFile.FullName + EmbeddedResourceLoader.GetCachedString(92603) + playlistCount + EmbeddedResourceLoader.GetCachedString(92584) + songCount + EmbeddedResourceLoader.GetCachedString(92627) + addCount + EmbeddedResourceLoader.GetCachedString(92609) + deleteCount, MessageSeverity.Information, MessageType.ExportEvent, localPath));
             }
             catch (Exception e)
             {
@@ -685,7 +685,7 @@ namespace elnoTo
         // otherwise the first file found by name with the same size, or null
         private CachedFile FindCachedFile(string filename, string name, long fileSize)
         {
-            CachedFile file = ServerState.Metadata.GetFileByPath(filename, CachedFileDetailLevel.MaximumDetail);
+            CachedFile file = ServerState.CachedFiles.GetFileByPath(filename, CachedFileDetailLevel.MaximumDetail);
 
             if (file != null && (file.LastByteSize == fileSize))
             {

@@ -65,7 +65,7 @@ namespace elnoTo.Tests
         [Fact]
         public void TheStatusAndTheMessagesAreRead()
         {
-            ServerState.Library.AddMessage(new Message("test", "a message for the clients", MessageSeverity.Warning, MessageType.General));
+            ServerState.Messages.AddMessage(new Message("test", "a message for the clients", MessageSeverity.Warning, MessageType.General));
             WCFConnector connector = program.Connect(false);
             Assert.Equal(Environment.MachineName, connector.wcfClient.Status().ServerName);
             Assert.Contains(connector.wcfClient.GetMessages(100), m => m.Text == "a message for the clients");
@@ -114,7 +114,7 @@ namespace elnoTo.Tests
         [Fact]
         public void ThePluginsAreListedAndTheirSettingsAndMessagesReachThem()
         {
-            ServerState.ServiceHost.LoadPluginAssembly(typeof(EchoPlugin).Assembly.Location);
+            ServerState.Plugins.LoadPluginAssembly(typeof(EchoPlugin).Assembly.Location);
             WCFConnector connector = program.Connect(false);
             // a plugin's own type is not known to the data contract of GetPlugins, so the list is read in-process
             Assert.Contains(new HomeServerService().GetPlugins(), p => p.Guid == EchoPlugin.Id && p.Enabled);

@@ -70,7 +70,7 @@ namespace elnoTo.Tests
 
         private static Conversion Stored(string guid)
         {
-            return ServerState.Authentication.GetConversionByGuid(guid);
+            return ServerState.Conversions.GetConversionByGuid(guid);
         }
 
         [Fact]
@@ -124,19 +124,19 @@ namespace elnoTo.Tests
             PastLicence.StartProc<ITunesLibraryAgent>();
             PastLicence.PerformTask<TagWriterAgent>();
             var watch = new WatchFolder(folder);
-            ServerState.Playback.AddWatchFolder(watch);
+            ServerState.WatchFolders.AddWatchFolder(watch);
             WCFConnector connector = program.Connect(false);
             Conversion title = Queue(connector, MakeVideo("recording.mp4", 1, "128x96", "The Matrix")).Single();
             Convert().Join();
 
             // the import agent adds the converted file to iTunes and hands it on to the tagging agent
             string converted = Path.Combine(folder, "recording.m4v");
-            QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, converted, QueueItem.QueueItemStatus.Ready);
+            QueueItem import = ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, converted, QueueItem.QueueItemStatus.Ready);
             PastLicence.OnQueueItem<ITunesImportAgent>(import);
-            QueueItem tag = ServerState.Scanner.GetNextItem(QueueType.StorageAgents, true);
+            QueueItem tag = ServerState.Queue.GetNextItem(QueueType.StorageAgents, true);
             PastLicence.OnQueueItem<ConversionAgent2>(tag);
 
-            ServerState.Playback.RemoveWatchFolder(watch);
+            ServerState.WatchFolders.RemoveWatchFolder(watch);
             ITunesManager.QuitITunes();
             ITunesManager.ReleaseITunesApp();
             CachedFile read = connector.wcfClient.GetTagsFromFile(new CachedFile { Filename = converted });
@@ -218,13 +218,13 @@ namespace elnoTo.Tests
             watch.WatchFolderConversionSettings.ConversionFlags = WatchFolderConversionFlags.AutoConvertDvd;
             watch.WatchFolderConversionSettings.DestinationFolder = folder;
             WCFConnector connector = program.Connect(false);
-            ServerState.Playback.AddWatchFolder(watch);
+            ServerState.WatchFolders.AddWatchFolder(watch);
 
             DriveArrivalAgent agent = ServerState.AgentHost.GetAgent<DriveArrivalAgent>();
             typeof(DriveArrivalAgent).GetMethod("OnVolumeArrived", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent, new object[] { disc, "disc" });
 
             Conversion title = Assert.Single(connector.wcfClient.GetConversions(), c => c.Source == disc + "/VIDEO_TS");
-            ServerState.Playback.RemoveWatchFolder(watch);
+            ServerState.WatchFolders.RemoveWatchFolder(watch);
             connector.wcfClient.ClearConversion(title.Guid);
             connector.Close();
             Assert.Equal(Conversion.Sources.DVDRipper_Disk, title.SourceType);
@@ -241,7 +241,7 @@ namespace elnoTo.Tests
 
             Assert.Empty(Queue(connector, source));
             connector.Close();
-            Assert.Contains(ServerState.Library.GetMessages(50), m => m.Severity == MessageSeverity.Error && m.Text.Contains(source) && m.Text.Contains("may not be a video"));
+            Assert.Contains(ServerState.Messages.GetMessages(50), m => m.Severity == MessageSeverity.Error && m.Text.Contains(source) && m.Text.Contains("may not be a video"));
         }
 
         [Fact]
@@ -255,7 +255,7 @@ namespace elnoTo.Tests
             Convert().Join();
             connector.Close();
             Assert.Equal(Conversion.Statuses.Softfail, Stored(title.Guid).Status);
-            Assert.Contains(ServerState.Library.GetMessages(50), m => m.Text.Contains(source) && m.Text.Contains("HandBrake created no output file"));
+            Assert.Contains(ServerState.Messages.GetMessages(50), m => m.Text.Contains(source) && m.Text.Contains("HandBrake created no output file"));
         }
     }
 }

@@ -26,14 +26,14 @@ namespace elnoTo.Tests
         public void AConversionTheConversionCodeInsertsIsListedAndGoneAfterClearConversion()
         {
             var conversion = new Conversion { Source = "/media/dvd", Title = 3, Destination = "/media/out.m4v", Status = Conversion.Statuses.Queued, StartTime = DateTime.Now };
-            ServerState.Authentication.InsertConversion(conversion);
+            ServerState.Conversions.InsertConversion(conversion);
 
             WCFConnector connector = program.Connect(false);
             Conversion listed = connector.wcfClient.GetConversions().Single(c => c.Guid == conversion.Guid);
             Assert.Equal("/media/dvd", listed.Source);
             Assert.Equal(3, listed.Title);
             // the conversion agent's next job
-            Assert.Equal(Conversion.Statuses.Queued, ServerState.Authentication.GetFirstConversionByStatus(Conversion.Statuses.Queued).Status);
+            Assert.Equal(Conversion.Statuses.Queued, ServerState.Conversions.GetFirstConversionByStatus(Conversion.Statuses.Queued).Status);
 
             connector.wcfClient.ClearConversion(conversion.Guid);
             Assert.DoesNotContain(connector.wcfClient.GetConversions(), c => c.Guid == conversion.Guid);
@@ -83,7 +83,7 @@ namespace elnoTo.Tests
             subscription.Description = "some music";
             subscription.LastSynchronisationAttempt = new DateTime(2021, 5, 6);
             connector.wcfClient.UpdateSyncSubscription(subscription);
-            ServerState.Backup.LoadSubscriptions();
+            ServerState.Subscriptions.LoadSubscriptions();
             SyncSubscription stored = connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == subscription.GUID);
             Assert.Equal("some music", stored.Description);
             Assert.Equal(new DateTime(2020, 1, 2), stored.LastSynchronisation);
@@ -92,11 +92,11 @@ namespace elnoTo.Tests
             // a reset marks the subscription's items removed and forgets when it last synchronised
             connector.wcfClient.ResetSyncSubscription(subscription.GUID);
             Assert.Equal(SyncItemStatus.Removed, connector.wcfClient.GetSyncItems().Single(i => i.SubscriptionGUID == subscription.GUID).Status);
-            ServerState.Backup.LoadSubscriptions();
+            ServerState.Subscriptions.LoadSubscriptions();
             Assert.True(connector.wcfClient.GetSyncSubscriptions().Single(s => s.GUID == subscription.GUID).LastSynchronisation < new DateTime(1800, 1, 1));
 
             connector.wcfClient.DeleteSyncSubscription(subscription);
-            ServerState.Backup.LoadSubscriptions();
+            ServerState.Subscriptions.LoadSubscriptions();
             Assert.DoesNotContain(connector.wcfClient.GetSyncSubscriptions(), s => s.GUID == subscription.GUID);
             connector.Close();
         }
@@ -129,11 +129,11 @@ namespace elnoTo.Tests
         {
             string file = Path.Combine(program.DataFolder, "cached " + Guid.NewGuid().ToString("N") + ".m4v");
             File.WriteAllText(file, "video");
-            ServerState.Metadata.AddFile(file);
+            ServerState.CachedFiles.AddFile(file);
 
             WCFConnector connector = program.Connect(false);
             Assert.Contains(connector.wcfClient.GetCachedFileMatchingStatus(CachedFileStatus.Pending, 100, false), f => f.Filename == file);
-            Assert.Equal(CachedFileStatus.Pending, ServerState.Metadata.GetFileByPath(file.ToUpper(), CachedFileDetailLevel.Basic).Status);
+            Assert.Equal(CachedFileStatus.Pending, ServerState.CachedFiles.GetFileByPath(file.ToUpper(), CachedFileDetailLevel.Basic).Status);
 
             connector.wcfClient.CacheRemove(file);
             Assert.DoesNotContain(connector.wcfClient.GetCachedFileMatchingStatus(CachedFileStatus.Pending, 100, false), f => f.Filename == file);
@@ -144,16 +144,16 @@ namespace elnoTo.Tests
         public void AQueuedItemIsQueuedOnceAndHandedOutOnce()
         {
             string path = "/media/" + Guid.NewGuid().ToString("N") + ".m4v";
-            ServerState.Scanner.ClearQueue(QueueType.Upload);
-            ServerState.Scanner.AddItemIfMissing(QueueType.Upload, path, true);
-            ServerState.Scanner.AddItemIfMissing(QueueType.Upload, path, true);
-            Assert.Equal(1, ServerState.Scanner.CountItems(QueueType.Upload));
+            ServerState.Queue.ClearQueue(QueueType.Upload);
+            ServerState.Queue.AddItemIfMissing(QueueType.Upload, path, true);
+            ServerState.Queue.AddItemIfMissing(QueueType.Upload, path, true);
+            Assert.Equal(1, ServerState.Queue.CountItems(QueueType.Upload));
 
-            QueueItem item = ServerState.Scanner.GetNextItem(QueueType.Upload, false);
+            QueueItem item = ServerState.Queue.GetNextItem(QueueType.Upload, false);
             Assert.Equal(path, item.Description);
-            Assert.Null(ServerState.Scanner.GetNextItem(QueueType.Upload, false));
-            ServerState.Scanner.UpdateStatus(item, QueueItem.QueueItemStatus.Complete);
-            ServerState.Scanner.ClearQueue(QueueType.Upload);
+            Assert.Null(ServerState.Queue.GetNextItem(QueueType.Upload, false));
+            ServerState.Queue.UpdateStatus(item, QueueItem.QueueItemStatus.Complete);
+            ServerState.Queue.ClearQueue(QueueType.Upload);
         }
 
         private static int RepairSwitch(string file, out string output)

@@ -130,7 +130,7 @@ namespace elnoTo.Tests
             Assert.Equal(TaggingError.NoEqualAccess, connector.wcfClient.UpdateiTunesTrack(grey, false, null));
             new FileInfo(file).IsReadOnly = false;
             connector.wcfClient.ForceScan(new WatchFolder(folder));
-            Assert.NotNull(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, file, QueueItem.QueueItemStatus.Ready));
+            Assert.NotNull(ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, file, QueueItem.QueueItemStatus.Ready));
             connector.Close();
         }
 
@@ -206,8 +206,8 @@ namespace elnoTo.Tests
             // a video imported into iTunes and the program's store by the import agent, past its licence check
             string film = Path.Combine(itunes.Folder, "Green Film.m4v");
             Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -f lavfi -i testsrc=duration=2:size=160x120 -y \"" + film + "\"") { UseShellExecute = false }).WaitForExit();
-            ServerState.Scanner.AddItemIfMissing(QueueType.MetadataAndThumbnailing, film, true);
-            PastLicence.OnQueueItem<ITunesImportAgent>(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, film, QueueItem.QueueItemStatus.Ready));
+            ServerState.Queue.AddItemIfMissing(QueueType.MetadataAndThumbnailing, film, true);
+            PastLicence.OnQueueItem<ITunesImportAgent>(ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, film, QueueItem.QueueItemStatus.Ready));
 
             WCFConnector connector = program.Connect(false);
             Func<string, IEnumerable<string>> tracksOf = name => connector.wcfClient.GetTracksInPlaylist(connector.wcfClient.GetPlaylists(0).Single(p => p.Name == name).PersistentID).Select(t => t.Name);
@@ -316,7 +316,7 @@ namespace elnoTo.Tests
             Assert.NotEqual("", connector.wcfClient.ImportiTunesXMLLibrary(Path.Combine(itunes.Folder, "broken.xml"), true));
             Assert.Equal("", connector.wcfClient.ImportiTunesXMLLibrary(saved, true));
             // the restore queue's agent, past its start (it waits for the licence-gated ITunesAgent)
-            QueueItem item = ServerState.Scanner.GetNextItem(QueueType.RestoreiTunesLibrary, true);
+            QueueItem item = ServerState.Queue.GetNextItem(QueueType.RestoreiTunesLibrary, true);
             PastLicence.OnQueueItem<MediaLibraryAgent>(item);
             Assert.Equal(60, connector.wcfClient.GetCachedFileDetails(track.PersistentID, CachedFileDetailLevel.Standard).Rating);
             Assert.Equal(new[] { "Red Noon" }, connector.wcfClient.GetTracksInPlaylist(kept().PersistentID).Select(t => t.Name));
@@ -333,8 +333,8 @@ namespace elnoTo.Tests
             Assert.EndsWith(".m4a", connector.wcfClient.GetCachedFileDetails(converted, CachedFileDetailLevel.Standard).Filename);
 
             // the queue agent's work (it waits for the licence-gated ITunesAgent): "persistent id,delete the file"
-            ServerState.Scanner.AddItemIfMissing(QueueType.Service, track.PersistentID + ",True", true);
-            QueueItem item = ServerState.Scanner.GetNextItem(QueueType.Service, true);
+            ServerState.Queue.AddItemIfMissing(QueueType.Service, track.PersistentID + ",True", true);
+            QueueItem item = ServerState.Queue.GetNextItem(QueueType.Service, true);
             PastLicence.OnQueueItem<ITunesQueueAgent>(item);
             Assert.Equal(converted, connector.wcfClient.SearchTracksPaged("gone", iTunesSearch.All, 0, 10).Single().PersistentID);
             Assert.False(File.Exists(file));

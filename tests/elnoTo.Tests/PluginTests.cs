@@ -25,7 +25,7 @@ namespace elnoTo.Tests
             Assert.True(plugin.Enabled);
 
             Assert.True(connector.wcfClient.SetPluginSettings(plugin.Guid, new Dictionary<string, string> { { "PreviewWidth", "640" }, { "PreviewURL", "http://host/preview?width=640&fps=25" } }));
-            ServerState.ServiceHost.LoadedPlugins.Single(p => p.Guid == plugin.Guid).Settings = new Dictionary<string, string>();
+            ServerState.Plugins.LoadedPlugins.Single(p => p.Guid == plugin.Guid).Settings = new Dictionary<string, string>();
             Dictionary<string, string> settings = connector.wcfClient.GetPluginSettings(plugin.Guid);
             Assert.Equal("640", settings["PreviewWidth"]);
             Assert.Equal("http://host/preview?width=640&fps=25", settings["PreviewURL"]);

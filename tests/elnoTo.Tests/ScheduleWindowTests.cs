@@ -29,7 +29,7 @@ namespace elnoTo.Tests
                 PastLicence.PerformTask<ScheduleWindowAgent>();
                 // stopped and started again: the start is refused by the licence, so it waits Loaded
                 Assert.Equal(AgentStatus.AgentStates.Loaded, iTunes.Status.State);
-                Assert.Contains(ServerState.Library.GetMessages(10), m => m.Title == "AirPort Monitor Restart" && m.Text == "Restarting All Agents");
+                Assert.Contains(ServerState.Messages.GetMessages(10), m => m.Title == "AirPort Monitor Restart" && m.Text == "Restarting All Agents");
             }
             finally
             {

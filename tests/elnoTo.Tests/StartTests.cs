@@ -23,13 +23,13 @@ namespace elnoTo.Tests
         {
             Assert.True(File.Exists(Path.Combine(program.DataFolder, "elnoTo.sdf")));
             Assert.Equal(6, SqlCeDatabase.Instances.Count);
-            Assert.NotNull(ServerState.Scanner);
-            Assert.NotNull(ServerState.Metadata);
-            Assert.NotNull(ServerState.Playback);
+            Assert.NotNull(ServerState.Queue);
+            Assert.NotNull(ServerState.CachedFiles);
+            Assert.NotNull(ServerState.WatchFolders);
             Assert.NotNull(ServerState.Sync);
-            Assert.NotNull(ServerState.Backup);
-            Assert.NotNull(ServerState.Authentication);
-            Assert.NotNull(ServerState.Users);
+            Assert.NotNull(ServerState.Subscriptions);
+            Assert.NotNull(ServerState.Conversions);
+            Assert.NotNull(ServerState.DeviceProfiles);
 
             // the licence watchdog runs; a gated agent stays off without a licence
             Assert.Equal(AgentStatus.AgentStates.Running, ServerState.AgentHost.GetAgent<ActivationMonitorAgent>().Status.State);

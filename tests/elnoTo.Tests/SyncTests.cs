@@ -88,7 +88,7 @@ namespace elnoTo.Tests
             server.IP = "127.0.0.1";
             server.Port = int.Parse(ports[1]);
             server.WebPort = int.Parse(ports[2]);
-            ServerState.Notifications.Add(server);
+            ServerState.Servers.Add(server);
 
             // the library another test left open is quit first
             iTunesLib.iTunesAppClass.LibraryFolder = Path.Combine(music.Folder, "iTunes.B");
@@ -103,7 +103,7 @@ namespace elnoTo.Tests
         private static void StopPeer(Process peer, Server server)
         {
             peer.Kill();
-            ServerState.Notifications.Remove(server);
+            ServerState.Servers.Remove(server);
             ITunesManager.QuitITunes();
             ITunesManager.ReleaseITunesApp();
         }
@@ -135,7 +135,7 @@ namespace elnoTo.Tests
             }
             foreach (SyncItem item in b.wcfClient.GetSyncItems().Where(i => i.SubscriptionGUID == sub.GUID))
             {
-                QueueItem import = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
+                QueueItem import = ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, item.Destination, QueueItem.QueueItemStatus.Ready);
                 if (import != null)
                     PastLicence.OnQueueItem<ITunesImportAgent>(import);
             }
@@ -222,7 +222,7 @@ namespace elnoTo.Tests
             var a = new WCFConnector();
             var b = program.Connect(false);
             var watch = new WatchFolder(Path.Combine(program.DataFolder, "Auto"));
-            ServerState.Playback.AddWatchFolder(watch);
+            ServerState.WatchFolders.AddWatchFolder(watch);
             try
             {
                 Assert.True(a.Connect(TimeSpan.FromSeconds(30), server.WCFAddress, false, "test"));
@@ -245,7 +245,7 @@ namespace elnoTo.Tests
             }
             finally
             {
-                ServerState.Playback.RemoveWatchFolder(watch);
+                ServerState.WatchFolders.RemoveWatchFolder(watch);
                 a.Close();
                 b.Close();
                 StopPeer(peer, server);
@@ -276,7 +276,7 @@ namespace elnoTo.Tests
         {
             // the peer is this program, reached through its net.tcp address; without a library it lists no playlist
             var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "self", IP = "127.0.0.1", Port = program.WcfPort };
-            ServerState.Notifications.Add(server);
+            ServerState.Servers.Add(server);
             var connector = program.Connect(false);
             try
             {
@@ -290,7 +290,7 @@ namespace elnoTo.Tests
             finally
             {
                 connector.Close();
-                ServerState.Notifications.Remove(server);
+                ServerState.Servers.Remove(server);
             }
         }
 
@@ -298,7 +298,7 @@ namespace elnoTo.Tests
         public void ItemOfAPausedSubscriptionIsRemovedNotDownloaded()
         {
             var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "paused", IP = "127.0.0.1", WebPort = 9 };
-            ServerState.Notifications.Add(server);
+            ServerState.Servers.Add(server);
             var connector = program.Connect(false);
             try
             {
@@ -319,7 +319,7 @@ namespace elnoTo.Tests
             finally
             {
                 connector.Close();
-                ServerState.Notifications.Remove(server);
+                ServerState.Servers.Remove(server);
             }
         }
 
@@ -353,7 +353,7 @@ namespace elnoTo.Tests
             serving.Start();
 
             var server = new Server { GUID = Guid.NewGuid().ToString(), ServiceName = "peer", IP = "127.0.0.1", WebPort = port };
-            ServerState.Notifications.Add(server);
+            ServerState.Servers.Add(server);
             var connector = program.Connect(false);
             try
             {
@@ -375,7 +375,7 @@ namespace elnoTo.Tests
             finally
             {
                 connector.Close();
-                ServerState.Notifications.Remove(server);
+                ServerState.Servers.Remove(server);
                 peer.Close();
             }
         }

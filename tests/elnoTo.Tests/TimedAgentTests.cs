@@ -38,7 +38,7 @@ namespace elnoTo.Tests
                 handler.Invoke(null, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
                 // stopped and started again: the start is refused by the licence, so it stays Stopped
                 Assert.Equal(AgentStatus.AgentStates.Stopped, iTunes.Status.State);
-                Assert.Contains(ServerState.Library.GetMessages(10), m => m.Title == "AirPort Monitor Resume" && m.Text == "Restarting All Agents");
+                Assert.Contains(ServerState.Messages.GetMessages(10), m => m.Title == "AirPort Monitor Resume" && m.Text == "Restarting All Agents");
             }
             finally
             {

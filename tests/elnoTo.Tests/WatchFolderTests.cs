@@ -75,10 +75,10 @@ namespace elnoTo.Tests
 
         private static void Process<T>(QueueType queue, string path) where T : AgentBase
         {
-            QueueItem item = ServerState.Scanner.FindItem(queue, path, QueueItem.QueueItemStatus.Ready);
+            QueueItem item = ServerState.Queue.FindItem(queue, path, QueueItem.QueueItemStatus.Ready);
             Assert.NotNull(item);
             PastLicence.OnQueueItem<T>(item);
-            ServerState.Scanner.UpdateStatus(item, QueueItem.QueueItemStatus.Complete);
+            ServerState.Queue.UpdateStatus(item, QueueItem.QueueItemStatus.Complete);
         }
 
         private static IITFileOrCDTrack Track(string path)
@@ -106,8 +106,8 @@ namespace elnoTo.Tests
             string a = Path.Combine(folder, "a.mp3"), b = Path.Combine(folder, "b.mp3");
 
             client.AddWatchFolder(new WatchFolder(folder));
-            Assert.Null(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, Path.Combine(folder, "c.ogg"), QueueItem.QueueItemStatus.Ready));
-            Assert.Null(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, Path.Combine(folder, ".d.mp3"), QueueItem.QueueItemStatus.Ready));
+            Assert.Null(ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, Path.Combine(folder, "c.ogg"), QueueItem.QueueItemStatus.Ready));
+            Assert.Null(ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, Path.Combine(folder, ".d.mp3"), QueueItem.QueueItemStatus.Ready));
             Process<ITunesImportAgent>(QueueType.MetadataAndThumbnailing, a);
             Process<ITunesImportAgent>(QueueType.MetadataAndThumbnailing, b);
             ServerState.Config.SetParameter(ParameterNames.PlaylistImportEnabled, "1");
@@ -116,8 +116,8 @@ namespace elnoTo.Tests
             Assert.NotNull(Track(a));
             Assert.NotNull(Track(b));
             Assert.Null(Track(Path.Combine(folder, "c.ogg")));
-            Assert.Equal(CachedFileStatus.Complete, ServerState.Metadata.GetFileByPath(a, CachedFileDetailLevel.Basic).Status);
-            Assert.Equal(CachedFileStatus.Added, ServerState.Metadata.GetFileByPath(Path.Combine(folder, "Road.m3u"), CachedFileDetailLevel.Basic).Status);
+            Assert.Equal(CachedFileStatus.Complete, ServerState.CachedFiles.GetFileByPath(a, CachedFileDetailLevel.Basic).Status);
+            Assert.Equal(CachedFileStatus.Added, ServerState.CachedFiles.GetFileByPath(Path.Combine(folder, "Road.m3u"), CachedFileDetailLevel.Basic).Status);
             IITPlaylist playlist = ITunesManager.ITunesApp.LibrarySource.Playlists.Cast<IITPlaylist>().Single(p => p.Name == "Road");
             Assert.Equal(new[] { a, b }, playlist.Tracks.Cast<IITFileOrCDTrack>().Select(t => t.Location).ToArray());
             for (int i = 0; i < 100 && !events.TrackActions.Contains(b + "|" + CachedFileStatus.Complete); i++)
@@ -128,10 +128,10 @@ namespace elnoTo.Tests
 
             // imported files are not queued again; a changed one is
             client.ForceScan(new WatchFolder(folder));
-            Assert.Null(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, a, QueueItem.QueueItemStatus.Ready));
+            Assert.Null(ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, a, QueueItem.QueueItemStatus.Ready));
             File.AppendAllText(a, "more");
             client.ForceScan(new WatchFolder(folder));
-            Assert.NotNull(ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, a, QueueItem.QueueItemStatus.Ready));
+            Assert.NotNull(ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, a, QueueItem.QueueItemStatus.Ready));
             Close(client);
         }
 
@@ -140,7 +140,7 @@ namespace elnoTo.Tests
         {
             Assert.Equal(AgentStatus.AgentStates.Running, ServerState.AgentHost.GetAgent<FolderWatchAgent>().Status.State);
             string folder = NewFolder();
-            ServerState.Playback.AddWatchFolder(new WatchFolder(folder));
+            ServerState.WatchFolders.AddWatchFolder(new WatchFolder(folder));
             ServerState.AgentHost.GetAgent<FolderWatchAgent>().RescanFolder(new WatchFolder(folder));
             string path = Path.Combine(folder, "new.m4a");
             File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
@@ -148,7 +148,7 @@ namespace elnoTo.Tests
             for (int i = 0; i < 150 && item == null; i++)
             {
                 Thread.Sleep(200);
-                item = ServerState.Scanner.FindItem(QueueType.MetadataAndThumbnailing, path, QueueItem.QueueItemStatus.Ready);
+                item = ServerState.Queue.FindItem(QueueType.MetadataAndThumbnailing, path, QueueItem.QueueItemStatus.Ready);
             }
             Assert.NotNull(item);
         }
@@ -166,7 +166,7 @@ namespace elnoTo.Tests
             Assert.False(File.Exists(video));
             Assert.True(client.DeleteFile(a));
             Assert.False(File.Exists(a));
-            Assert.Null(ServerState.Metadata.GetFileByPath(a, CachedFileDetailLevel.Basic));
+            Assert.Null(ServerState.CachedFiles.GetFileByPath(a, CachedFileDetailLevel.Basic));
             Assert.Null(Track(a));
             Assert.False(client.DeleteFile(outside));
             Assert.True(File.Exists(outside));
@@ -199,7 +199,7 @@ namespace elnoTo.Tests
             client.DeleteWatchFolder(new WatchFolder(folder));
 
             client.AddWatchFolder(new WatchFolder(folder));
-            Assert.Null(ServerState.Metadata.GetFileByPath(Path.Combine(folder, "a.mp3"), CachedFileDetailLevel.Basic));
+            Assert.Null(ServerState.CachedFiles.GetFileByPath(Path.Combine(folder, "a.mp3"), CachedFileDetailLevel.Basic));
             connector.Close();
         }
 

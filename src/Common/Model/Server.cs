@@ -2,7 +2,7 @@ using System.Runtime.Serialization;
 
 namespace elnoTo.Common
 {
-    /// <summary>Another elnoTo server found on the network (mDNS), kept in ServerState.Notifications.</summary>
+    /// <summary>Another elnoTo server found on the network (mDNS), kept in ServerState.Servers.</summary>
     [DataContract]
     public class Server
     {

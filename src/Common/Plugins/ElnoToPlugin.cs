@@ -6,7 +6,7 @@ using elnoTo.WCF;
 namespace elnoTo.Common.Plugins
 {
     /// <summary>
-    /// The base of a plugin: PluginLoader (ServerState.ServiceHost) loads the subclasses it finds in the plugin folder
+    /// The base of a plugin: PluginLoader (ServerState.Plugins) loads the subclasses it finds in the plugin folder
     /// (iTunesMod.*.dll), registers and initialises them, keeps their settings ("PlugInSettings_" + Guid) and calls the
     /// On* hooks as the server works. Clients list the plugins and talk to them over WCF (GetPlugins, Get/SetPluginSettings,
     /// SendPluginMessage). A plugin reaches the server through elnoToApplication.

@@ -28,13 +28,13 @@ namespace elnoTo.WCF
 
         public Dictionary<string, string> GetPluginSettings(string pluginGuid)
         {
-            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.LoadedPlugins)
+            foreach (ElnoToPlugin plugin in ServerState.Plugins.LoadedPlugins)
             {
                 if (plugin.Guid.ToLower() != pluginGuid.ToLower())
                 {
                     continue;
                 }
-                ServerState.ServiceHost.LoadPluginSettings(plugin);
+                ServerState.Plugins.LoadPluginSettings(plugin);
                 return plugin.Settings;
             }
             return null;
@@ -42,12 +42,12 @@ namespace elnoTo.WCF
 
         public List<ElnoToPlugin> GetPlugins()
         {
-            return ServerState.ServiceHost.LoadedPlugins;
+            return ServerState.Plugins.LoadedPlugins;
         }
 
         public object[] SendPluginMessage(string pluginGuid, ulong message, object[] parameters)
         {
-            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.LoadedPlugins)
+            foreach (ElnoToPlugin plugin in ServerState.Plugins.LoadedPlugins)
             {
                 if (plugin.Guid.ToLower() != pluginGuid.ToLower())
                 {
@@ -67,14 +67,14 @@ namespace elnoTo.WCF
 
         public bool SetPluginSettings(string pluginGuid, Dictionary<string, string> settings)
         {
-            foreach (ElnoToPlugin plugin in ServerState.ServiceHost.LoadedPlugins)
+            foreach (ElnoToPlugin plugin in ServerState.Plugins.LoadedPlugins)
             {
                 if (plugin.Guid.ToLower() != pluginGuid.ToLower())
                 {
                     continue;
                 }
                 plugin.Settings = settings;
-                ServerState.ServiceHost.SavePluginSettings(plugin);
+                ServerState.Plugins.SavePluginSettings(plugin);
                 return true;
             }
             return false;
@@ -170,7 +170,7 @@ namespace elnoTo.WCF
             {
                 return Exec<string, bool>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.DeleteFile(name), fileName);
             }
-            WatchFolder folder = ServerState.Playback.GetWatchFolder(fileName);
+            WatchFolder folder = ServerState.WatchFolders.GetWatchFolder(fileName);
             if (folder == null)
             {
                 Logger.LogVerbose("File does not belong to a watchfolder: " + fileName);
@@ -187,14 +187,14 @@ namespace elnoTo.WCF
             }
             try
             {
-                CachedFile cachedFile = ServerState.Metadata.GetFileByPath(fileName, CachedFileDetailLevel.Basic);
+                CachedFile cachedFile = ServerState.CachedFiles.GetFileByPath(fileName, CachedFileDetailLevel.Basic);
                 if (cachedFile != null)
                 {
                     Logger.LogVerbose("File is imported into iTunes, removing: " + fileName + "...");
                     ITunesManager.DeleteTrack(cachedFile);
                 }
                 File.Delete(fileName);
-                ServerState.Metadata.RemoveFromIndex(fileName);
+                ServerState.CachedFiles.RemoveFromIndex(fileName);
                 Logger.LogVerbose("File deleted successfully: " + fileName);
             }
             catch (Exception exception)
@@ -209,7 +209,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                return ServerState.Library.GetMessages(messages);
+                return ServerState.Messages.GetMessages(messages);
             }
             catch (Exception exception)
             {
@@ -224,8 +224,8 @@ namespace elnoTo.WCF
             {
                 return Exec<string, string, bool>((source, destination) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.MoveFile(source, destination), fileName, newName);
             }
-            WatchFolder folder = ServerState.Playback.GetWatchFolder(fileName);
-            WatchFolder folder2 = ServerState.Playback.GetWatchFolder(newName);
+            WatchFolder folder = ServerState.WatchFolders.GetWatchFolder(fileName);
+            WatchFolder folder2 = ServerState.WatchFolders.GetWatchFolder(newName);
             if (folder == null)
             {
                 Logger.LogVerbose("MoveFile: File does not belong to a watchfolder: " + fileName);
@@ -586,7 +586,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                return ServerState.Metadata.GetAllByStatus(status);
+                return ServerState.CachedFiles.GetAllByStatus(status);
             }
             catch (Exception exception)
             {
@@ -597,12 +597,12 @@ namespace elnoTo.WCF
 
         public List<Conversion> GetConversions()
         {
-            return ServerState.Authentication.GetAllConversions();
+            return ServerState.Conversions.GetAllConversions();
         }
 
         public void ClearConversion(string guid)
         {
-            Conversion conversion = ServerState.Authentication.GetConversionByGuid(guid);
+            Conversion conversion = ServerState.Conversions.GetConversionByGuid(guid);
             Logger.LogVerbose("ClearConversion:: cleared conversion: " + guid);
             if (conversion == null)
             {
@@ -613,12 +613,12 @@ namespace elnoTo.WCF
             {
                 return;
             }
-            ServerState.Authentication.DeleteConversion(guid);
+            ServerState.Conversions.DeleteConversion(guid);
         }
 
         public void CancelConversion(string guid)
         {
-            Conversion conversion = ServerState.Authentication.GetConversionByGuid(guid);
+            Conversion conversion = ServerState.Conversions.GetConversionByGuid(guid);
             Logger.LogVerbose("CancelConversion:: cancelling conversion: " + guid);
             if (conversion == null)
             {
@@ -637,9 +637,9 @@ namespace elnoTo.WCF
 
         public void ClearConversionsCompleted()
         {
-            foreach (Conversion conversion in ServerState.Authentication.GetConversionsByStatus(Conversion.Statuses.Completed, 0))
+            foreach (Conversion conversion in ServerState.Conversions.GetConversionsByStatus(Conversion.Statuses.Completed, 0))
             {
-                ServerState.Authentication.DeleteConversion(conversion.Guid);
+                ServerState.Conversions.DeleteConversion(conversion.Guid);
             }
         }
 
@@ -795,7 +795,7 @@ namespace elnoTo.WCF
             {
                 Logger.LogVerbose(string.Concat(new object[] { "WatchFolder: ", watchFolder.Folder, EmbeddedResourceLoader.GetCachedString(98204), page, EmbeddedResourceLoader.GetCachedString(98197), pageCount, EmbeddedResourceLoader.GetCachedString(5933) }));
             }
-            IList<CachedFile> list = ServerState.Metadata.GetFolderFiles(watchFolder, CachedFileDetailLevel.Basic, page, pageCount);
+            IList<CachedFile> list = ServerState.CachedFiles.GetFolderFiles(watchFolder, CachedFileDetailLevel.Basic, page, pageCount);
             if (ServerState.IsInitialized && (list != null))
             {
                 Logger.LogVerbose(string.Concat(new object[] { "WatchFolder: ", watchFolder.Folder, " returning ", list.Count, " items" }));
@@ -823,7 +823,7 @@ namespace elnoTo.WCF
                 return Exec<ulong, bool, byte[]>((id, thumb) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetCachedFileArtwork(id, thumb), persistentID, thumbnail);
             }
             byte[] buffer = null;
-            CachedFile file = ServerState.Metadata.GetFileByPersistentId(persistentID, CachedFileDetailLevel.Artwork);
+            CachedFile file = ServerState.CachedFiles.GetFileByPersistentId(persistentID, CachedFileDetailLevel.Artwork);
             if (((file != null) && thumbnail) && (file.ArtworkThumbnail != null))
             {
                 return file.ArtworkThumbnail;
@@ -1295,7 +1295,7 @@ namespace elnoTo.WCF
 
         public void AddWatchFolder(WatchFolder watchFolder)
         {
-            ServerState.Playback.AddWatchFolder(watchFolder);
+            ServerState.WatchFolders.AddWatchFolder(watchFolder);
             try
             {
                 string str = watchFolder.Folder;
@@ -1317,13 +1317,13 @@ namespace elnoTo.WCF
 
         public void DeleteWatchFolder(WatchFolder watchFolder)
         {
-            ServerState.Playback.RemoveWatchFolder(watchFolder);
+            ServerState.WatchFolders.RemoveWatchFolder(watchFolder);
         }
 
         public void UpdateWatchFolder(string oldFolderName, WatchFolder watchFolder)
         {
-            ServerState.Playback.RemoveWatchFolder(new WatchFolder(oldFolderName));
-            ServerState.Playback.AddWatchFolder(watchFolder);
+            ServerState.WatchFolders.RemoveWatchFolder(new WatchFolder(oldFolderName));
+            ServerState.WatchFolders.AddWatchFolder(watchFolder);
         }
 
         public IList<WatchFolder> GetVirtualWatchFolders(WatchFolder ParentWatchFolder)
@@ -1333,13 +1333,13 @@ namespace elnoTo.WCF
                 if (ParentWatchFolder == null)
                 {
                     IList<WatchFolder> list = new List<WatchFolder>();
-                    foreach (WatchFolder current in ServerState.Playback.WatchFolders)
+                    foreach (WatchFolder current in ServerState.WatchFolders.WatchFolders)
                     {
                         list.Add(current);
                     }
                     return list;
                 }
-                return ServerState.Metadata.GetSubFolders(ParentWatchFolder);
+                return ServerState.CachedFiles.GetSubFolders(ParentWatchFolder);
             }
             catch (Exception exception)
             {
@@ -1616,27 +1616,27 @@ namespace elnoTo.WCF
 
         public List<SyncSubscription> GetSyncSubscriptions()
         {
-            return ServerState.Backup.GetAllSubscriptions();
+            return ServerState.Subscriptions.GetAllSubscriptions();
         }
 
         public void AddSyncSubscription(SyncSubscription syncSubscription)
         {
-            ServerState.Backup.InsertSubscription(syncSubscription);
+            ServerState.Subscriptions.InsertSubscription(syncSubscription);
         }
 
         public void DeleteSyncSubscription(SyncSubscription syncSubscription)
         {
-            ServerState.Backup.DeleteSubscription(syncSubscription);
+            ServerState.Subscriptions.DeleteSubscription(syncSubscription);
         }
 
         public void UpdateSyncSubscription(SyncSubscription syncSubscription)
         {
-            ServerState.Backup.UpdateSubscription(syncSubscription);
+            ServerState.Subscriptions.UpdateSubscription(syncSubscription);
         }
 
         public void ResetSyncSubscription(string guid)
         {
-            ServerState.Backup.ResetSubscription(guid);
+            ServerState.Subscriptions.ResetSubscription(guid);
         }
 
         public List<SyncItem> GetSyncItems()
@@ -1646,7 +1646,7 @@ namespace elnoTo.WCF
 
         public List<Server> GetServers()
         {
-            return ServerState.Notifications;
+            return ServerState.Servers;
         }
 
         public void SyncSubscriptions()
@@ -1657,7 +1657,7 @@ namespace elnoTo.WCF
         public void DownloadRemoteTrack(string serverGuid, ulong trackPersistentID, string name, string destinationFilename)
         {
             Logger.LogVerbose(string.Concat(new object[] { EmbeddedResourceLoader.GetCachedString(97338), serverGuid, EmbeddedResourceLoader.GetCachedString(97364), trackPersistentID, " to ", destinationFilename }));
-            Server server = ServerState.Notifications.FindServerByGuid(serverGuid);
+            Server server = ServerState.Servers.FindServerByGuid(serverGuid);
             if (server == null)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(97400));
@@ -1681,22 +1681,22 @@ namespace elnoTo.WCF
 
         public List<DeviceProfile> GetDeviceProfiles()
         {
-            return ServerState.Users.LoadProfiles();
+            return ServerState.DeviceProfiles.LoadProfiles();
         }
 
         public void AddDeviceProfile(DeviceProfile profile)
         {
-            ServerState.Users.InsertProfile(profile);
+            ServerState.DeviceProfiles.InsertProfile(profile);
         }
 
         public void UpdateDeviceProfile(DeviceProfile profile)
         {
-            ServerState.Users.UpdateProfile(profile, false);
+            ServerState.DeviceProfiles.UpdateProfile(profile, false);
         }
 
         public void DeleteDeviceProfile(string guid)
         {
-            ServerState.Users.DeleteProfile(guid);
+            ServerState.DeviceProfiles.DeleteProfile(guid);
         }
 
         public List<TranscodeMapGroup> GetTranscodingMapGroups()
@@ -1706,7 +1706,7 @@ namespace elnoTo.WCF
 
         public void SetDeviceProfiles(List<DeviceProfile> profiles)
         {
-            ServerState.Users.ReplaceAllProfiles(profiles);
+            ServerState.DeviceProfiles.ReplaceAllProfiles(profiles);
         }
 
         public bool UpdatePlaylist(Playlist playlist)
@@ -1867,7 +1867,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                ServerState.Metadata.ClearCache();
+                ServerState.CachedFiles.ClearCache();
             }
             catch (Exception)
             {
@@ -1877,22 +1877,22 @@ namespace elnoTo.WCF
 
         public void CacheRemove(string strFile)
         {
-            ServerState.Metadata.RemoveFromIndex(strFile);
+            ServerState.CachedFiles.RemoveFromIndex(strFile);
         }
 
         public void CacheRemoveBeginningWith(string strFolder)
         {
-            ServerState.Metadata.RemoveFolderCache(strFolder);
+            ServerState.CachedFiles.RemoveFolderCache(strFolder);
         }
 
         public string ImportiTunesXMLLibrary(string strXMLFile, bool fForceUpdate)
         {
-            string importStatus = ServerState.Cache.LoadXmlDocument(strXMLFile);
+            string importStatus = ServerState.LibraryImporter.LoadXmlDocument(strXMLFile);
             if (importStatus != "")
             {
                 return importStatus;
             }
-            ServerState.Scanner.AddItemIfMissing(QueueType.RestoreiTunesLibrary, strXMLFile + "," + fForceUpdate.ToString(), true);
+            ServerState.Queue.AddItemIfMissing(QueueType.RestoreiTunesLibrary, strXMLFile + "," + fForceUpdate.ToString(), true);
             return "";
         }
 

@@ -47,12 +47,12 @@ namespace elnoTo.mDNS
 			{
 				var servicename = e.Name;
 
-				for (int i = ServerState.Notifications.Count - 1; i >= 0; i--)
+				for (int i = ServerState.Servers.Count - 1; i >= 0; i--)
 				{
-					Common.Server fx = ServerState.Notifications[i];
+					Common.Server fx = ServerState.Servers[i];
 					if (fx.ServiceName.ToLower() == servicename.ToLower())
 					{
-						ServerState.Notifications.Remove(fx);
+						ServerState.Servers.Remove(fx);
 						LogServers();
 						elnoTo.WCF.HomeServerService.NotifySyncServersChanged();
 					}
@@ -80,11 +80,11 @@ namespace elnoTo.mDNS
 					srvr.Version = e.Properties[EmbeddedResourceLoader.GetCachedString(41257)];
 				if(e.Properties.ContainsKey(EmbeddedResourceLoader.GetCachedString(41307)))
 					srvr.GUID = e.Properties[EmbeddedResourceLoader.GetCachedString(41307)];
-                lock (ServerState.Notifications)
+                lock (ServerState.Servers)
                 {
-                    if (ServerState.Notifications.FindServerByGuid(srvr.GUID) == null)
+                    if (ServerState.Servers.FindServerByGuid(srvr.GUID) == null)
                     {
-                        ServerState.Notifications.Add(srvr);
+                        ServerState.Servers.Add(srvr);
                     }
                 }
 				LogServers();
@@ -123,7 +123,7 @@ namespace elnoTo.mDNS
 		public void LogServers()
 		{
 			Common.Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(41137));
-			foreach (var item in ServerState.Notifications)
+			foreach (var item in ServerState.Servers)
 			{
 				Common.Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(41210) + item.ServiceName + EmbeddedResourceLoader.GetCachedString(40962) +
 					 item.WCFAddress + EmbeddedResourceLoader.GetCachedString(40966) + item.WebAddress + EmbeddedResourceLoader.GetCachedString(7278));

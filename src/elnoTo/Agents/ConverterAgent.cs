@@ -56,7 +56,7 @@ namespace elnoTo.Agents
 
 
                 //Grab the conversion object from the database
-                conv = ServerState.Authentication.GetAllConversions().FindLast(c => c.Destination == commandName);
+                conv = ServerState.Conversions.GetAllConversions().FindLast(c => c.Destination == commandName);
                 if (conv == null)
                 {
                     Logger.LogVerbose("Unable to retrieve Conversion Object from the Database.");
@@ -68,14 +68,14 @@ namespace elnoTo.Agents
 
 
                 conv.Status = Conversion.Statuses.InProgress;
-                ServerState.Authentication.UpdateConversion(conv);
+                ServerState.Conversions.UpdateConversion(conv);
 
-                WatchFolder f = ServerState.Playback.GetWatchFolderByPath(conv.Source, true);
+                WatchFolder f = ServerState.WatchFolders.GetWatchFolderByPath(conv.Source, true);
                 if (f == null)
                 {
                     Logger.LogVerbose("Unable to find Watch Folder for Converstion.");
                     conv.Status = Conversion.Statuses.Failed;
-                    ServerState.Authentication.UpdateConversion(conv);
+                    ServerState.Conversions.UpdateConversion(conv);
                     Logger.LogVerbose("Conversion Failed");
                     return;
                 }
@@ -92,7 +92,7 @@ namespace elnoTo.Agents
                 {
                     Logger.LogVerbose("Couldn't get the s file out of the database");
                     conv.Status = Conversion.Statuses.Failed;
-                    ServerState.Authentication.UpdateConversion(conv);
+                    ServerState.Conversions.UpdateConversion(conv);
                     Logger.LogVerbose("Conversion Failed");
                     return;
                 }
@@ -110,7 +110,7 @@ namespace elnoTo.Agents
                 conv.Status = Conversion.Statuses.Completed;
 
                 //Update the database
-                ServerState.Authentication.UpdateConversion(conv);
+                ServerState.Conversions.UpdateConversion(conv);
 
                 ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(conv.Destination);
                 Logger.LogVerbose("Conversion Completed");
@@ -121,7 +121,7 @@ namespace elnoTo.Agents
                 if (conv != null && conv.Status == Conversion.Statuses.InProgress)
                 {
                     conv.Status = Conversion.Statuses.Failed;
-                    ServerState.Authentication.UpdateConversion(conv);
+                    ServerState.Conversions.UpdateConversion(conv);
                     ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(conv.Destination);
                 }
             }
@@ -137,13 +137,13 @@ namespace elnoTo.Agents
         {
             //Grab any necessary variables
 
-            WatchFolder folder = ServerState.Playback.GetWatchFolderByPath(conv.Source, true);
+            WatchFolder folder = ServerState.WatchFolders.GetWatchFolderByPath(conv.Source, true);
 
             if (folder == null)
             {
                 Logger.LogVerbose("ERROR we can't find any suitable watch folders to track down the original file home.");
                 conv.Status = Conversion.Statuses.Failed;
-                ServerState.Authentication.UpdateConversion(conv);
+                ServerState.Conversions.UpdateConversion(conv);
                 Logger.LogVerbose("Conversion Failed");
                 return;
             }

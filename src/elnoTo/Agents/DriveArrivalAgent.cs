@@ -146,12 +146,12 @@ namespace elnoTo.Agents
     {
       try
       {
-        if (ServerState.Playback == null)
+        if (ServerState.WatchFolders == null)
           return;
 
-        WatchFolder folder = ServerState.Playback.GetWatchFolder(drive);
+        WatchFolder folder = ServerState.WatchFolders.GetWatchFolder(drive);
         if (folder == null)
-          folder = ServerState.Playback.GetWatchFolder(drive + EmbeddedResourceLoader.GetCachedString(19206));
+          folder = ServerState.WatchFolders.GetWatchFolder(drive + EmbeddedResourceLoader.GetCachedString(19206));
         if (folder == null)
           return;
 

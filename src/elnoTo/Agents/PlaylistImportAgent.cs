@@ -43,9 +43,9 @@ namespace elnoTo.Agents
 
       try
       {
-        CachedFile existing = ServerState.Metadata.GetFileByPath(playlistFile.FullName, CachedFileDetailLevel.Basic);
+        CachedFile existing = ServerState.CachedFiles.GetFileByPath(playlistFile.FullName, CachedFileDetailLevel.Basic);
         if (existing != null)
-          ServerState.Metadata.RemoveFromIndex(playlistFile.FullName);
+          ServerState.CachedFiles.RemoveFromIndex(playlistFile.FullName);
       }
       catch (Exception e)
       {
@@ -81,11 +81,11 @@ namespace elnoTo.Agents
         {
           try
           {
-            CachedFile track = ServerState.Metadata.GetFileByPath(entry, CachedFileDetailLevel.Basic);
+            CachedFile track = ServerState.CachedFiles.GetFileByPath(entry, CachedFileDetailLevel.Basic);
             if (track == null)
             {
               string fullPath = Path.GetFullPath(Path.Combine(playlistFile.DirectoryName, entry));
-              track = ServerState.Metadata.GetFileByPath(fullPath, CachedFileDetailLevel.Basic);
+              track = ServerState.CachedFiles.GetFileByPath(fullPath, CachedFileDetailLevel.Basic);
             }
 
             if (track != null)
@@ -113,7 +113,7 @@ namespace elnoTo.Agents
         cachedPlaylist.Status = CachedFileStatus.Failed;
       }
 
-      ServerState.Metadata.InsertFile(cachedPlaylist, null, 0UL);
+      ServerState.CachedFiles.InsertFile(cachedPlaylist, null, 0UL);
       HomeServerService.NotifyTrackAction(elnoTo.Common.Action.Add, cachedPlaylist, ServerState.ServerStatus.TracksTotalAdded, cachedPlaylist.Status);
       Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(19787) + playlistFile.FullName + EmbeddedResourceLoader.GetCachedString(4988));
     }

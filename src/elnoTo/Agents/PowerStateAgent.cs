@@ -36,10 +36,10 @@ namespace elnoTo.Agents {
 
                             Logger.LogVerbose("Restarting AirPortMonitor");
                             Whs.AgentStop(EmbeddedResourceLoader.GetCachedString(21339));
-                            ServerState.Library.UpdateMessage(new Message("AirPort Monitor Resume", "AirPortMonitor has been restarted by a Power State Change", MessageSeverity.Information, MessageType.Agent));
+                            ServerState.Messages.UpdateMessage(new Message("AirPort Monitor Resume", "AirPortMonitor has been restarted by a Power State Change", MessageSeverity.Information, MessageType.Agent));
                             Logger.LogVerbose("Restarting All Agents");
                             Whs.AgentStart(EmbeddedResourceLoader.GetCachedString(21339));
-                            ServerState.Library.UpdateMessage(new Message("AirPort Monitor Resume", "Restarting All Agents", MessageSeverity.Information, MessageType.Agent));
+                            ServerState.Messages.UpdateMessage(new Message("AirPort Monitor Resume", "Restarting All Agents", MessageSeverity.Information, MessageType.Agent));
                             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(30514));
                         }
                         restarting = false;

@@ -156,7 +156,7 @@ namespace elnoTo.Agents
             {
               bool StartPending = IsActive;
               Logger.LogVerbose("FunctionHostProcMonAgent: Process " + key + " is under pressure");
-              ServerState.Library.UpdateMessage(new Message("AimLinkMapper", "Process " + key + " is under pressure" + (!StartPending ? " - But AML is already starting - Waiting" : ""), MessageSeverity.Critical, MessageType.Agent));
+              ServerState.Messages.UpdateMessage(new Message("AimLinkMapper", "Process " + key + " is under pressure" + (!StartPending ? " - But AML is already starting - Waiting" : ""), MessageSeverity.Critical, MessageType.Agent));
 
               System.Diagnostics.PerformanceCounter PerfC = new System.Diagnostics.PerformanceCounter("Process", "ID Process", key, true);
               try
@@ -172,13 +172,13 @@ namespace elnoTo.Agents
                   {
                     if (ProcToKill.ProcessName.ToLower() == "iisexpresswp".ToLower())
                     {
-                      ServerState.Library.UpdateMessage(new Message("AimLinkMapper", "Process " + key + " is under pressure" + " - Killing Function Host - Fully", MessageSeverity.Critical, MessageType.Agent));
+                      ServerState.Messages.UpdateMessage(new Message("AimLinkMapper", "Process " + key + " is under pressure" + " - Killing Function Host - Fully", MessageSeverity.Critical, MessageType.Agent));
                       ITunesController.RestartManagedService();
                     }
                     else
                     {
                       ProcToKill.Kill();
-                      ServerState.Library.UpdateMessage(new Message("AimLinkMapper", "Process " + key + " is under pressure" + " - Killed ", MessageSeverity.Critical, MessageType.Agent));
+                      ServerState.Messages.UpdateMessage(new Message("AimLinkMapper", "Process " + key + " is under pressure" + " - Killed ", MessageSeverity.Critical, MessageType.Agent));
                     }
                   }
                   catch (Exception e)

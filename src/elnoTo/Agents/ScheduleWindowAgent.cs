@@ -33,10 +33,10 @@ class ScheduleWindowAgent : AgentBase {
         if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Running) {
           Logger.LogVerbose("Restarting AirPort Monitor");
             ServerState.AgentHost.EnableAgent<ITunesAgent>(true);
-          ServerState.Library.UpdateMessage(new Message("AirPort Monitor Restart", "AirPortMonitor has been restarted by the scheduler", MessageSeverity.Information, MessageType.Agent));
+          ServerState.Messages.UpdateMessage(new Message("AirPort Monitor Restart", "AirPortMonitor has been restarted by the scheduler", MessageSeverity.Information, MessageType.Agent));
           Logger.LogVerbose("Restarting All Agents");
             ServerState.AgentHost.ActivateAgent<ITunesAgent>(true);
-          ServerState.Library.UpdateMessage(new Message("AirPort Monitor Restart", "Restarting All Agents", MessageSeverity.Information, MessageType.Agent));
+          ServerState.Messages.UpdateMessage(new Message("AirPort Monitor Restart", "Restarting All Agents", MessageSeverity.Information, MessageType.Agent));
         }
         Logger.LogVerbose("AirPort Monitor Restart Complete");
       }

@@ -260,7 +260,7 @@ namespace elnoTo.Transcoding
       {
          CachedFile targetfile = service.GetCachedFileDetails(id, CachedFileDetailLevel.FromDatabase);
          if (targetfile == null)
-            targetfile = ServerState.Metadata.GetFileByPersistentId(id, CachedFileDetailLevel.FromDatabase);
+            targetfile = ServerState.CachedFiles.GetFileByPersistentId(id, CachedFileDetailLevel.FromDatabase);
          if (targetfile == null)
          {
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(88262) + id);
@@ -330,7 +330,7 @@ namespace elnoTo.Transcoding
             if (config == null) return null;
             if (config.TranscodeMapGroups == null || config.TranscodeMapGroups.Count == 0) return null;       
             List<TranscodeMap> mapsFound = new List<TranscodeMap>();
-            var deviceProfiles = ServerState.Users.LoadProfiles();
+            var deviceProfiles = ServerState.DeviceProfiles.LoadProfiles();
             if (ServerState.Config.GetBoolParameter(elnoTo.Common.ParameterNames.OrderDeviceProfilesByPriority))
             {
                deviceProfiles = deviceProfiles.OrderBy(it => it.Priority).ToList();

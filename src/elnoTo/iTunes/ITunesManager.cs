@@ -301,7 +301,7 @@ namespace elnoTo
 				IITTrack track = FindLibraryTrack(PID);
 				if ((track != null) && (track is IITFileOrCDTrack))
 				{
-					c = ServerState.Metadata.GetFileByPersistentId(PID, CachedFileDetailLevel.Identification);
+					c = ServerState.CachedFiles.GetFileByPersistentId(PID, CachedFileDetailLevel.Identification);
 					if (c == null)
 					{
 						Logger.LogVerbose("Unable to find file with persistent ID " + PID + " in DB.");
@@ -314,7 +314,7 @@ namespace elnoTo
 					c.VideoKind = videoKind;
 					UpdateTrackFromFile(c.PersistentID, new FileInfo(c.Filename));
 					ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
-					CachedFile c2 = ServerState.Metadata.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
+					CachedFile c2 = ServerState.CachedFiles.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
 					HomeServerService.NotifyTrackAction(Common.Action.Imported, c2, 1, c2.Status);
 					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
 					Logger.LogVerbose("SetFile: " + PID + " to VideoKind " + videoKind);
@@ -421,7 +421,7 @@ namespace elnoTo
 			try
 			{
 				VideoKinds videoKind = VideoKinds.None;
-				WatchFolder folder = ServerState.Playback.GetWatchFolder(path == "" ? track.Location : path);
+				WatchFolder folder = ServerState.WatchFolders.GetWatchFolder(path == "" ? track.Location : path);
 
 				if (folder == null)
 				{
@@ -445,7 +445,7 @@ namespace elnoTo
 							if (ITunesMapper.IsFileInUse(track))
 							{
 								Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(62389) + track.Location);
-								ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(62456), EmbeddedResourceLoader.GetCachedString(62436) + track.Location + EmbeddedResourceLoader.GetCachedString(62216), MessageSeverity.Error, MessageType.ManualActionRequired));
+								ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(62456), EmbeddedResourceLoader.GetCachedString(62436) + track.Location + EmbeddedResourceLoader.GetCachedString(62216), MessageSeverity.Error, MessageType.ManualActionRequired));
 							}
 							else
 							{
@@ -684,7 +684,7 @@ namespace elnoTo
 			if (!IsConnected)
 				return;
 
-			CachedFile c = ServerState.Metadata.GetFileByPath(sourcePath, CachedFileDetailLevel.Identification);
+			CachedFile c = ServerState.CachedFiles.GetFileByPath(sourcePath, CachedFileDetailLevel.Identification);
 			if (c == null)
 			{
 				File.Move(sourcePath, destinationPath);
@@ -693,7 +693,7 @@ namespace elnoTo
 
 			try
 			{
-				ServerState.Metadata.MoveArtworkKey(sourcePath, destinationPath);
+				ServerState.CachedFiles.MoveArtworkKey(sourcePath, destinationPath);
 				File.Move(sourcePath, destinationPath);
 				IITTrack track = FindLibraryTrack(c.PersistentID);
 				if ((track != null) && (track is IITFileOrCDTrack))
@@ -719,7 +719,7 @@ namespace elnoTo
 			try
 			{
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(36046) + c.Name + EmbeddedResourceLoader.GetCachedString(64248));
-				ServerState.Metadata.RemoveFromIndex(c.Filename);
+				ServerState.CachedFiles.RemoveFromIndex(c.Filename);
 				IITTrack track = FindLibraryTrack(c.PersistentID);
 				if (track != null)
 				{
@@ -811,7 +811,7 @@ namespace elnoTo
 				track = FindTrack(PID, playlistID);
 				track.Play();
 				returnvalue = true;
-				ServerState.ServiceHost.OnPlay(PID);
+				ServerState.Plugins.OnPlay(PID);
 				HomeServerService.NotifyCurrentStatus();
 			}
 			catch (Exception ex)
@@ -1001,7 +1001,7 @@ namespace elnoTo
 				ITunesMapper.FetchFieldsForTrack(LibTrack, returnFile, detailLevel);
 
 				// Fetch Status:
-				CachedFile c = ServerState.Metadata.GetFileByPath(returnFile.Filename, CachedFileDetailLevel.Identification);
+				CachedFile c = ServerState.CachedFiles.GetFileByPath(returnFile.Filename, CachedFileDetailLevel.Identification);
 
 				if (c != null)
 					returnFile.Status = c.Status;
@@ -1180,7 +1180,7 @@ namespace elnoTo
 				if ((beforeMP4Resolution.Width == 0) && (beforeMP4Resolution.Height == 0))
 				{
 					Logger.LogVerbose("GetMP4Resolution went wrong before tagging!");
-					ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(58749), EmbeddedResourceLoader.GetCachedString(58722) + c.Filename + EmbeddedResourceLoader.GetCachedString(58548), MessageSeverity.Error, MessageType.ManualActionRequired));
+					ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(58749), EmbeddedResourceLoader.GetCachedString(58722) + c.Filename + EmbeddedResourceLoader.GetCachedString(58548), MessageSeverity.Error, MessageType.ManualActionRequired));
 
 					return TaggingError.TaggingFailed;
 				}
@@ -1219,7 +1219,7 @@ namespace elnoTo
 					ServerState.IsConsoleMode = true;
 					resolutionchanged = true;
 					Logger.LogVerbose("Resolution Reset Triggered!");
-					ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(58149), EmbeddedResourceLoader.GetCachedString(58199) + c.Filename + EmbeddedResourceLoader.GetCachedString(58003), MessageSeverity.Warning, MessageType.ManualActionRequired));
+					ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(58149), EmbeddedResourceLoader.GetCachedString(58199) + c.Filename + EmbeddedResourceLoader.GetCachedString(58003), MessageSeverity.Warning, MessageType.ManualActionRequired));
 				}
 
 				Logger.LogVerbose("UpdateiTunesFileProperties");
@@ -1230,7 +1230,7 @@ namespace elnoTo
 			}
 
 			ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
-			CachedFile cf = ServerState.Metadata.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
+			CachedFile cf = ServerState.CachedFiles.GetFileByPath(c.Filename, CachedFileDetailLevel.Identification);
 
 			if (cf != null) HomeServerService.NotifyTrackAction(Common.Action.Imported, cf, 1, cf.Status);
 			ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Filename);
@@ -1320,7 +1320,7 @@ namespace elnoTo
 				if (LibTrack is IITFileOrCDTrack)
 				{
 					IITFileOrCDTrack tachtrak = LibTrack as IITFileOrCDTrack;
-					ServerState.Metadata.SaveTrack(tachtrak);
+					ServerState.CachedFiles.SaveTrack(tachtrak);
 				}
 
 				ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
@@ -1357,7 +1357,7 @@ namespace elnoTo
 			{
 				if (itunesApp.PlayerState != ITPlayerState.ITPlayerStateStopped)
 					itunesApp.PlayPause();
-				ServerState.ServiceHost.OnStop();
+				ServerState.Plugins.OnStop();
 				HomeServerService.NotifyCurrentStatus();
 			}
 			catch (Exception ex)
@@ -1464,8 +1464,8 @@ namespace elnoTo
 					fileTrack.UpdateInfoFromFile();
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61253));
 					UpdateTrackMetadata(fileTrack);
-					ServerState.Metadata.AddFile(fileInfo.FullName);
-					ServerState.Metadata.SaveTrack(fileTrack);
+					ServerState.CachedFiles.AddFile(fileInfo.FullName);
+					ServerState.CachedFiles.SaveTrack(fileTrack);
 				}
 				return true;
 			}
@@ -1776,7 +1776,7 @@ namespace elnoTo
 					{
 						Logger.LogVerbose("Updating c...");
 						IITFileOrCDTrack updateTrack = LibTrack as IITFileOrCDTrack;
-						ServerState.Metadata.SaveTrack(updateTrack);
+						ServerState.CachedFiles.SaveTrack(updateTrack);
 					}
 				}
 				ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().TouchFile(PID);

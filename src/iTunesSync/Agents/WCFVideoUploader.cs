@@ -43,7 +43,7 @@ namespace elnoTo.Agents
 
         protected override bool PerformTask()
         {
-            string[] ServerGUIDs = ServerState.Notifications.Select(server => server.GUID).ToArray();
+            string[] ServerGUIDs = ServerState.Servers.Select(server => server.GUID).ToArray();
 
             SyncItem SI = ServerState.Sync.GetFirstItemByStatusAndNames(SyncItemStatus.Holding, ServerGUIDs);
             if (SI == null)
@@ -70,7 +70,7 @@ namespace elnoTo.Agents
             bool preserveBytesDownloaded = (thisItem.Status == SyncItemStatus.Holding);
 
             //first.. lets get the source server
-            Server theSourceServer = ServerState.Notifications.FindServerByGuid(thisItem.ServerGUID);
+            Server theSourceServer = ServerState.Servers.FindServerByGuid(thisItem.ServerGUID);
 
             if (theSourceServer == null)
             {
@@ -81,7 +81,7 @@ namespace elnoTo.Agents
             thisItem.Status = SyncItemStatus.Downloading;
             thisItem.DownloadStartTime = DateTime.Now;
 
-            SyncSubscription ssi = ServerState.Backup.FindSubscription(thisItem.SubscriptionGUID);
+            SyncSubscription ssi = ServerState.Subscriptions.FindSubscription(thisItem.SubscriptionGUID);
 
             if ((ssi != null) && (ssi.Flags.BitCheck(SyncSubscriptionFlags.Paused)))
             {
@@ -92,7 +92,7 @@ namespace elnoTo.Agents
 
                 qi.SecondaryType = QueueType.FromiPod;
                 qi.Description = thisItem.Destination;
-                ServerState.Scanner.InsertItem(qi);
+                ServerState.Queue.InsertItem(qi);
 
                 // and remove it
                 thisItem.Status = SyncItemStatus.Removed;
@@ -100,7 +100,7 @@ namespace elnoTo.Agents
                 ssi.CurrentDownloads.Remove(thisItem);
 
                 ServerState.Sync.UpdateItem(thisItem);
-                ServerState.Backup.UpdateSubscription(ssi);
+                ServerState.Subscriptions.UpdateSubscription(ssi);
                 HomeServerService.NotifySyncSubscriptionChanged(ssi);
 
                 Logger.LogVerbose("Cancelled download of item: " + thisItem.SourcePersistentID + ", finished removing it from the queue");
@@ -215,7 +215,7 @@ namespace elnoTo.Agents
                 QueueItem qi = new QueueItem();
                 qi.SecondaryType = QueueType.MetadataAndThumbnailing;
                 qi.Description = sourceFile;
-                ServerState.Scanner.InsertItem(qi);
+                ServerState.Queue.InsertItem(qi);
             }
             else if (StopRequested && (thisItem.Status == SyncItemStatus.Holding))
             {
@@ -247,7 +247,7 @@ namespace elnoTo.Agents
 
             if (ssi != null)
             {
-                ServerState.Backup.UpdateSubscription(ssi);
+                ServerState.Subscriptions.UpdateSubscription(ssi);
                 HomeServerService.NotifySyncSubscriptionChanged(ssi);
             }
 

@@ -37,7 +37,7 @@ namespace elnoTo.Agents
         protected override bool PerformTask()
         {
             Logger.LogVerbose("Sync Library Commenced");
-            List<SyncSubscription> subs = ServerState.Backup.GetAllSubscriptions();
+            List<SyncSubscription> subs = ServerState.Subscriptions.GetAllSubscriptions();
 
             foreach (SyncSubscription sub in subs)
             {
@@ -53,11 +53,11 @@ namespace elnoTo.Agents
         {
             try
             {
-                Server server = ServerState.Notifications.FindServerByGuid(sub.ServerGUID);
+                Server server = ServerState.Servers.FindServerByGuid(sub.ServerGUID);
                 if (server != null)
                 {
                     sub.ErrorCode = SyncSubscriptionStatusCodes.Synchronising;
-                    ServerState.Backup.UpdateSubscription(sub);
+                    ServerState.Subscriptions.UpdateSubscription(sub);
                     WCF.HomeServerService.NotifySyncSubscriptionChanged(sub);
 
                     string wcfAddress = server.WCFAddress;
@@ -139,7 +139,7 @@ namespace elnoTo.Agents
             finally
             {
                 sub.LastSynchronisationAttempt = DateTime.Now;
-                ServerState.Backup.UpdateSubscription(sub);
+                ServerState.Subscriptions.UpdateSubscription(sub);
                 WCF.HomeServerService.NotifySyncSubscriptionChanged(sub);
             }
 
@@ -243,7 +243,7 @@ namespace elnoTo.Agents
                 if (file_exists)
                 {
                     Logger.LogVerbose("----This watchfolder file has changed location: " + si.Destination);
-                    CachedFile orig_file = ServerState.Metadata.GetFileByPath(si.PreviousFilename, CachedFileDetailLevel.LoadCachedFile);
+                    CachedFile orig_file = ServerState.CachedFiles.GetFileByPath(si.PreviousFilename, CachedFileDetailLevel.LoadCachedFile);
                         if (orig_file != null)
                         {
                             ulong newPID = si.SourcePersistentID;

@@ -328,7 +328,7 @@ namespace elnoTo.Agents
                     foreach (UPNPRendererDevice Device in Devices.Values)
                     {
                         int BestPriority = 0;
-                        foreach (DeviceProfile Profile in ServerState.Users.LoadProfiles())
+                        foreach (DeviceProfile Profile in ServerState.DeviceProfiles.LoadProfiles())
                         {
                             if (Profile.MatchDLNALabel != null && Profile.MatchDLNALabel.ToLower().Trim() == Device.UDN)
                             {
@@ -372,13 +372,13 @@ namespace elnoTo.Agents
                     switch (WMPSharingServiceStatus)
                     {
                         case Common.Install.ServiceController.StartupState.Disabled:
-                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WMP Network Sharing Service is disabled", "You can share media with external clients via PowerDVD once you enable this service.", MessageSeverity.Warning, MessageType.Toast));
+                            ServerState.Messages.AddMessage(new elnoTo.Common.Message("WMP Network Sharing Service is disabled", "You can share media with external clients via PowerDVD once you enable this service.", MessageSeverity.Warning, MessageType.Toast));
                             break;
 
                         case Common.Install.ServiceController.StartupState.Auto:
                             break;
                         default:
-                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WMP Network Sharing Service not installed", "The WMP Network Sharing Service service, part of Windows Media Player, is not installed, perhaps due to OS or OS versoin.", MessageSeverity.Information, MessageType.Toast));
+                            ServerState.Messages.AddMessage(new elnoTo.Common.Message("WMP Network Sharing Service not installed", "The WMP Network Sharing Service service, part of Windows Media Player, is not installed, perhaps due to OS or OS versoin.", MessageSeverity.Information, MessageType.Toast));
                             break;
                     }
 
@@ -389,20 +389,20 @@ namespace elnoTo.Agents
                     switch (WZCSVCServiceStatus)
                     {
                         case Common.Install.ServiceController.StartupState.Disabled:
-                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WZCSVC Wireless Service is disabled", "For remoting (media center extender) MCL requires the Wireless Service to handle certain client connections.", MessageSeverity.Warning, MessageType.Toast));
+                            ServerState.Messages.AddMessage(new elnoTo.Common.Message("WZCSVC Wireless Service is disabled", "For remoting (media center extender) MCL requires the Wireless Service to handle certain client connections.", MessageSeverity.Warning, MessageType.Toast));
                             break;
                         case Common.Install.ServiceController.StartupState.Auto:
                             break;
                         default:
-                            ServerState.Library.AddMessage(new elnoTo.Common.Message("WZCSVC Wireless Service is not installed", "On Windows XP systems this service is required to handle certain connections for remoting.", MessageSeverity.Information, MessageType.Toast));
+                            ServerState.Messages.AddMessage(new elnoTo.Common.Message("WZCSVC Wireless Service is not installed", "On Windows XP systems this service is required to handle certain connections for remoting.", MessageSeverity.Information, MessageType.Toast));
                             break;
                     }
 
                     if (Common.Install.ServiceController.GetServiceStatus("WMPNetworkSvc") != System.ServiceProcess.ServiceControllerStatus.Running)
-                        ServerState.Library.AddMessage(new elnoTo.Common.Message("WMP Sharing Service not started", "The WMP Sharing Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
+                        ServerState.Messages.AddMessage(new elnoTo.Common.Message("WMP Sharing Service not started", "The WMP Sharing Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
 
                     if (Common.Install.ServiceController.GetServiceStatus("WZCSVC") != System.ServiceProcess.ServiceControllerStatus.Running)
-                        ServerState.Library.AddMessage(new elnoTo.Common.Message("WZCvc Service not started", "The WZCvc Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
+                        ServerState.Messages.AddMessage(new elnoTo.Common.Message("WZCvc Service not started", "The WZCvc Service is not yet started", MessageSeverity.Warning, MessageType.Toast));
                     #endregion
 
                     #region DLNA
@@ -542,7 +542,7 @@ namespace elnoTo.Agents
 
             DeleteItemById(SharedID, DeleteFiles);
 
-            ServerState.Scanner.UpdateStatus(Q, QueueItem.QueueItemStatus.Complete);
+            ServerState.Queue.UpdateStatus(Q, QueueItem.QueueItemStatus.Complete);
 
         }
 

@@ -38,15 +38,15 @@ namespace elnoTo.Agents
         protected override bool PerformTask()
         {
             // the scanned titles need no more preparation here: hand them on to the ConversionAgent
-            Conversion queued = ServerState.Authentication.GetFirstConversionByStatus(Conversion.Statuses.Requested_RequirePreprocessing);
+            Conversion queued = ServerState.Conversions.GetFirstConversionByStatus(Conversion.Statuses.Requested_RequirePreprocessing);
             if (queued != null)
             {
                 queued.Status = Conversion.Statuses.Queued;
-                ServerState.Authentication.UpdateConversion(queued);
+                ServerState.Conversions.UpdateConversion(queued);
                 return true;
             }
 
-            CachedFile cf = ServerState.Metadata.GetFirstByStatus(CachedFileStatus.Added);
+            CachedFile cf = ServerState.CachedFiles.GetFirstByStatus(CachedFileStatus.Added);
             if (cf == null)
                 return false;
 
@@ -208,7 +208,7 @@ namespace elnoTo.Agents
                 string dvdid = "";
 
                 // HandBrake must be installed
-                if (Common.Install.Checks.HandbrakeInstallLocation == "") { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13767)); if (cf != null) ServerState.Metadata.RemoveFromIndex(d); return; }
+                if (Common.Install.Checks.HandbrakeInstallLocation == "") { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13767)); if (cf != null) ServerState.CachedFiles.RemoveFromIndex(d); return; }
 
 
                 // Loop it
@@ -219,10 +219,10 @@ namespace elnoTo.Agents
                     found.WatchFolderConversionSettings = wfcs;
                 }
                 else
-                    found = ServerState.Playback.GetWatchFolderByPath(d, true);
+                    found = ServerState.WatchFolders.GetWatchFolderByPath(d, true);
 
                 // something went wrong!
-                if (found == null) { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13570)); if (cf != null) ServerState.Metadata.RemoveFromIndex(d); return; }
+                if (found == null) { Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13570)); if (cf != null) ServerState.CachedFiles.RemoveFromIndex(d); return; }
 
                 // set the progress
                 Status.Maximum = 100;
@@ -246,7 +246,7 @@ namespace elnoTo.Agents
                 {
                     // mark the file as being ripped
                     cf.Status = CachedFileStatus.InDVDRipProcess;
-                    ServerState.Metadata.UpdateFileStatus(cf);
+                    ServerState.CachedFiles.UpdateFileStatus(cf);
                 }
 
                 List<Conversion> listOfConversionItems = new List<Conversion>();
@@ -349,7 +349,7 @@ namespace elnoTo.Agents
                         if (cf != null)
                         {
                             cf.Status = CachedFileStatus.Problem;
-                            ServerState.Metadata.UpdateFileStatus(cf);
+                            ServerState.CachedFiles.UpdateFileStatus(cf);
                         }
                         return;
                     }
@@ -381,7 +381,7 @@ namespace elnoTo.Agents
                     // If we cant find a length then do no more
                     try
                     {
-                        ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(12666) + fi.Name, EmbeddedResourceLoader.GetCachedString(12442) + fi.FullName + EmbeddedResourceLoader.GetCachedString(12470), MessageSeverity.Error, MessageType.EventMessage));
+                        ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(12666) + fi.Name, EmbeddedResourceLoader.GetCachedString(12442) + fi.FullName + EmbeddedResourceLoader.GetCachedString(12470), MessageSeverity.Error, MessageType.EventMessage));
                     }
                     catch (Exception )
                     {
@@ -390,7 +390,7 @@ namespace elnoTo.Agents
                     if (cf != null)
                     {
                         cf.Status = CachedFileStatus.Problem;
-                        ServerState.Metadata.UpdateFileStatus(cf);
+                        ServerState.CachedFiles.UpdateFileStatus(cf);
                     }
                     return;
                 }
@@ -454,7 +454,7 @@ namespace elnoTo.Agents
                             string newfolder = EmbeddedResourceLoader.GetCachedString(16150) + longest_title.TitleNumber + EmbeddedResourceLoader.GetCachedString(16181);
                             Logger.LogVerbose(newfolder);
                             
-                            ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(16237), newfolder, MessageSeverity.Information, MessageType.EventMessage));
+                            ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(16237), newfolder, MessageSeverity.Information, MessageType.EventMessage));
 
 
                             // We must remove the title that joins the others together.
@@ -530,7 +530,7 @@ namespace elnoTo.Agents
                             bool flag_break = false;
                             lock (this)
                             {
-                                List<Conversion> existing_items = ServerState.Authentication.GetAllConversions();
+                                List<Conversion> existing_items = ServerState.Conversions.GetAllConversions();
                                 foreach (Conversion ct in existing_items)
                                 {
                                     if ((ct.Source == c.Source && 
@@ -540,7 +540,7 @@ namespace elnoTo.Agents
                                     {
 
                                         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(16078) + c.Source + EmbeddedResourceLoader.GetCachedString(15877) + c.Title + EmbeddedResourceLoader.GetCachedString(15931) + c.DVDID + EmbeddedResourceLoader.GetCachedString(15922));
-                                        ServerState.Library.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(15972) + c.Source + EmbeddedResourceLoader.GetCachedString(15877) + c.Title + EmbeddedResourceLoader.GetCachedString(15639) + c.DVDID + EmbeddedResourceLoader.GetCachedString(15630), MessageSeverity.Information, MessageType.EventMessage));
+                                        ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(15972) + c.Source + EmbeddedResourceLoader.GetCachedString(15877) + c.Title + EmbeddedResourceLoader.GetCachedString(15639) + c.DVDID + EmbeddedResourceLoader.GetCachedString(15630), MessageSeverity.Information, MessageType.EventMessage));
                                         flag_break = true;
                                     }
                                 }
@@ -549,7 +549,7 @@ namespace elnoTo.Agents
                                 continue;
                         }
 
-                        ServerState.Authentication.InsertConversion(c);
+                        ServerState.Conversions.InsertConversion(c);
                     }
                 }
             }
@@ -559,7 +559,7 @@ namespace elnoTo.Agents
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(15676) + ex.ToString());
                 if (cf != null)
                 {
-                    ServerState.Metadata.RemoveFromIndex(cf.Filename);
+                    ServerState.CachedFiles.RemoveFromIndex(cf.Filename);
                 }
             }
             finally

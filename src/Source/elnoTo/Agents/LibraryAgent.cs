@@ -1167,7 +1167,7 @@ namespace elnoTo.Agents
                             //For the playlist manager notification is the simplest method to get them to flush data.
                             Logger.LogVerbose("INFO [elnoTo], Notifying playlists data ");
                             HomeServerService.NotifyPlaylistChanged(Common.Action.NotifyLibraryChanges, 0, 0, null);
-                            ServerState.ServiceHost.OnLibraryUpdated(Common.Action.NotifyLibraryChanges, (CachedFile)null);
+                            ServerState.Plugins.OnLibraryUpdated(Common.Action.NotifyLibraryChanges, (CachedFile)null);
                             success = true;
                         }
                         else
@@ -1205,17 +1205,17 @@ namespace elnoTo.Agents
                                     foreach (CachedFile item in trackAdd)
                                     {
                                         HomeServerService.NotifyPlaylistChanged(Common.Action.AddTrack, rs, item.PersistentID, item);
-                                        ServerState.ServiceHost.OnLibraryUpdated(Common.Action.AddTrack, item);
+                                        ServerState.Plugins.OnLibraryUpdated(Common.Action.AddTrack, item);
                                     }
                                     foreach (CachedFile item in trackRem)
                                     {
                                         HomeServerService.NotifyPlaylistChanged(Common.Action.RemoveTrack, rs, item.PersistentID, item);
-                                        ServerState.ServiceHost.OnLibraryUpdated(Common.Action.RemoveTrack, item);
+                                        ServerState.Plugins.OnLibraryUpdated(Common.Action.RemoveTrack, item);
                                     }
                                     foreach (CachedFile item in trackChange)
                                     {
                                         HomeServerService.NotifyPlaylistChanged(Common.Action.UpdateTrack, rs, item.PersistentID, item);
-                                        ServerState.ServiceHost.OnLibraryUpdated(Common.Action.UpdateTrack, item);
+                                        ServerState.Plugins.OnLibraryUpdated(Common.Action.UpdateTrack, item);
                                     }
                                 }
                                 else
@@ -1247,7 +1247,7 @@ namespace elnoTo.Agents
                     InstantReload = false;
                     Logger.LogVerbose("INFO [elnoTo], Rescanning iTunes Library after an instant reload will issue scan ready before the track changed messages");
                     HomeServerService.NotifyPlaylistChanged(Common.Action.NotifyLibraryChanges, 0, 0, null);
-                    ServerState.ServiceHost.OnLibraryUpdated(Common.Action.NotifyLibraryChanges, (CachedFile)null);
+                    ServerState.Plugins.OnLibraryUpdated(Common.Action.NotifyLibraryChanges, (CachedFile)null);
                 }
 
                 #endregion

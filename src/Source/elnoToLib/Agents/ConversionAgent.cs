@@ -95,16 +95,16 @@ namespace elnoTo.Agents
 		public void RecoverStaleConversions()
 		{
 			//Clear queued items that have missing sources
-			List<CachedFile> existingcf = ServerState.Metadata.GetAllByStatus(CachedFileStatus.In);
+			List<CachedFile> existingcf = ServerState.CachedFiles.GetAllByStatus(CachedFileStatus.In);
 			List<string> removed = new List<string>();
 			foreach (CachedFile cf in existingcf)
 			{
 				cf.Status = CachedFileStatus.Error;
-				ServerState.Metadata.UpdateFileStatus(cf);
+				ServerState.CachedFiles.UpdateFileStatus(cf);
 				removed.Add(cf.Filename);
 			}
 
-			List<Conversion> clist = ServerState.Authentication.GetAllConversions();
+			List<Conversion> clist = ServerState.Conversions.GetAllConversions();
 
 			foreach (Conversion c in clist)
 			{
@@ -120,13 +120,13 @@ namespace elnoTo.Agents
 					continue;
 
 				c.Status = Conversion.Statuses.Softfail;
-				ServerState.Authentication.UpdateConversion(c);
+				ServerState.Conversions.UpdateConversion(c);
 			}
 		}
 
 		protected override bool PerformTask()
 		{
-			Conversion c = ServerState.Authentication.GetFirstConversionByStatus(Conversion.Statuses.Queued);
+			Conversion c = ServerState.Conversions.GetFirstConversionByStatus(Conversion.Statuses.Queued);
 
 			if (c == null)
 				return(false);
@@ -160,10 +160,10 @@ namespace elnoTo.Agents
 			activeConversion = c;
 			c.Status = Conversion.Statuses.Started;
 			c.StartTime = DateTime.Now;
-			ServerState.Authentication.UpdateConversion(c);
+			ServerState.Conversions.UpdateConversion(c);
 			CancelRequested = false;
 
-			WatchFolder f = ServerState.Playback.GetWatchFolderByPath(c.Source, true);
+			WatchFolder f = ServerState.WatchFolders.GetWatchFolderByPath(c.Source, true);
 			if (f == null)
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9601));
 
@@ -174,8 +174,8 @@ namespace elnoTo.Agents
 				profile = f.WatchFolderConversionSettings.ProfileName;
 
 			Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9530) + c.Source + EmbeddedResourceLoader.GetCachedString(14725) + c.Destination + EmbeddedResourceLoader.GetCachedString(2622));
-			ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(9553), MessageSeverity.Standard, MessageType.Conversion));
-			CachedFile cf = ServerState.Metadata.GetFileByPath(c.Source, CachedFileDetailLevel.Basic);
+			ServerState.Messages.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(9553), MessageSeverity.Standard, MessageType.Conversion));
+			CachedFile cf = ServerState.CachedFiles.GetFileByPath(c.Source, CachedFileDetailLevel.Basic);
 
 			this.Status.Maximum = 100;
 			this.Status.Progress = 0;
@@ -184,7 +184,7 @@ namespace elnoTo.Agents
 
 			try
 			{
-				ServerState.ServiceHost.OnAboutToConvertFile(c);
+				ServerState.Plugins.OnAboutToConvertFile(c);
 
 				//Set up and start the HandBrake process
 				#region Set StartInfo
@@ -232,7 +232,7 @@ namespace elnoTo.Agents
 								if (sections[i] == EmbeddedResourceLoader.GetCachedString(9424))
 								{
 									c.Progress = (int)Convert.ToDouble(sections[i - 1], System.Globalization.CultureInfo.InvariantCulture);
-									ServerState.Authentication.UpdateConversion(c);
+									ServerState.Conversions.UpdateConversion(c);
 
 									this.Status.Maximum = 100;
 									this.Status.Progress = c.Progress;
@@ -286,17 +286,17 @@ namespace elnoTo.Agents
 					}
 
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8837) + c.Destination + EmbeddedResourceLoader.GetCachedString(8947));
-					ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8723), MessageSeverity.Standard, MessageType.Conversion));
+					ServerState.Messages.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8723), MessageSeverity.Standard, MessageType.Conversion));
 
 					c.Status = Conversion.Statuses.Softfail;
 					c.EndTime = DateTime.Now;
-					ServerState.Authentication.UpdateConversion(c);
+					ServerState.Conversions.UpdateConversion(c);
 
 					//Set the status of the source to error
 					if (cf != null)
 					{
 						cf.Status = CachedFileStatus.Error;
-						ServerState.Metadata.UpdateFileStatus(cf);
+						ServerState.CachedFiles.UpdateFileStatus(cf);
 					}
 
 					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -307,17 +307,17 @@ namespace elnoTo.Agents
 				else if (this.Status.State != AgentStatus.AgentStates.Running)
 				{
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8760) + c.Destination + EmbeddedResourceLoader.GetCachedString(8947));
-					ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8585), MessageSeverity.Warning, MessageType.Conversion));
+					ServerState.Messages.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8585), MessageSeverity.Warning, MessageType.Conversion));
 
 					c.Status = Conversion.Statuses.Softfail;
 					c.EndTime = DateTime.Now;
-					ServerState.Authentication.UpdateConversion(c);
+					ServerState.Conversions.UpdateConversion(c);
 
 					//Set the status of the source to error
 					if (cf != null)
 					{
 						cf.Status = CachedFileStatus.Error;
-						ServerState.Metadata.UpdateFileStatus(cf);
+						ServerState.CachedFiles.UpdateFileStatus(cf);
 					}
 
 					ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -330,17 +330,17 @@ namespace elnoTo.Agents
 					if (!System.IO.File.Exists(c.Destination))
 					{
 						Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8656) + c.Destination + EmbeddedResourceLoader.GetCachedString(8506));
-						ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8532), MessageSeverity.Warning, MessageType.Conversion));
+						ServerState.Messages.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8532), MessageSeverity.Warning, MessageType.Conversion));
 
 						c.Status = Conversion.Statuses.Softfail;
 						c.EndTime = DateTime.Now;
-						ServerState.Authentication.UpdateConversion(c);
+						ServerState.Conversions.UpdateConversion(c);
 
 						//Set the status of the source to error
 						if (cf != null)
 						{
 							cf.Status = CachedFileStatus.Error;
-							ServerState.Metadata.UpdateFileStatus(cf);
+							ServerState.CachedFiles.UpdateFileStatus(cf);
 						}
 
 						ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
@@ -350,13 +350,13 @@ namespace elnoTo.Agents
 					{
 						#region Success, Acquired x File:
 						Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(8556) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8367));
-						ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8367), MessageSeverity.Standard, MessageType.Conversion));
+						ServerState.Messages.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8367), MessageSeverity.Standard, MessageType.Conversion));
 						//Update the source to converted.
 
 						if (cf != null)
 						{
 							cf.Status = CachedFileStatus.Converted;
-							ServerState.Metadata.UpdateFileStatus(cf);
+							ServerState.CachedFiles.UpdateFileStatus(cf);
 						}
 
 						#endregion
@@ -364,17 +364,17 @@ namespace elnoTo.Agents
 						//Check for postprocessing
 						PostProcessConversion(c);
 
-						ServerState.ServiceHost.OnFinishedConversion(c);
+						ServerState.Plugins.OnFinishedConversion(c);
 
 						//Update Conversion to completed.
 						c.Status = Conversion.Statuses.Completed;
-						ServerState.Authentication.UpdateConversion(c);
+						ServerState.Conversions.UpdateConversion(c);
 
 						QueueItem qi = new QueueItem();
 						qi.SecondaryType = QueueType.Conversion;
 						qi.PrimaryType = QueueType.Upload;
 						qi.Description = c.Destination;
-						ServerState.Scanner.InsertItem(qi);
+						ServerState.Queue.InsertItem(qi);
 
 
 						// check if its a disc conversion job, if so release the media
@@ -407,8 +407,8 @@ namespace elnoTo.Agents
 				//Update Entry as failure.
 				c.Status = Conversion.Statuses.Softfail;
 				c.EndTime = DateTime.Now;
-				ServerState.Library.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8279) + e.ToString(), MessageSeverity.Warning, MessageType.Conversion));
-				ServerState.Authentication.UpdateConversion(c);
+				ServerState.Messages.AddMessage(new Common.Message(EmbeddedResourceLoader.GetCachedString(15983), EmbeddedResourceLoader.GetCachedString(9526) + c.Source + EmbeddedResourceLoader.GetCachedString(9560) + c.Destination + EmbeddedResourceLoader.GetCachedString(8279) + e.ToString(), MessageSeverity.Warning, MessageType.Conversion));
+				ServerState.Conversions.UpdateConversion(c);
 
 				ServerState.AgentHost.GetAgent<FolderWatchAgent>().RemoveExcludedPath(c.Destination);
 
@@ -437,7 +437,7 @@ namespace elnoTo.Agents
 			}
 
 			c.Status = Conversion.Statuses.Postprocessing;
-			ServerState.Authentication.UpdateConversion(c);
+			ServerState.Conversions.UpdateConversion(c);
 
 			string expanded = command.Replace(EmbeddedResourceLoader.GetCachedString(12221), EmbeddedResourceLoader.GetCachedString(12204) + c.Source + EmbeddedResourceLoader.GetCachedString(12204));
 			expanded = expanded.Replace(EmbeddedResourceLoader.GetCachedString(12194), EmbeddedResourceLoader.GetCachedString(12204) + c.Destination + EmbeddedResourceLoader.GetCachedString(12204));

@@ -222,7 +222,7 @@ namespace elnoTo
                                 folder.TracksSuccess = 0;
                             }
                             folder.RootWatchFolder = watchFolder.RootWatchFolder;
-                            folder.FolderType = ServerState.Playback.GetWatchFolderByPath(subFolder, false) == null ? WatchFolderType.SubFolder : WatchFolderType.WatchFolder;
+                            folder.FolderType = ServerState.WatchFolders.GetWatchFolderByPath(subFolder, false) == null ? WatchFolderType.SubFolder : WatchFolderType.WatchFolder;
                             folders.Add(folder);
                         }
                     }
@@ -317,7 +317,7 @@ namespace elnoTo
         {
             List<CachedFile> files = new List<CachedFile>();
             List<string> knownFiles = new List<string>();
-            WatchFolder rootFolder = ServerState.Playback.GetWatchFolder(watchFolder.Folder);
+            WatchFolder rootFolder = ServerState.WatchFolders.GetWatchFolder(watchFolder.Folder);
             if (rootFolder == null) return files;
             try
             {
@@ -552,7 +552,7 @@ namespace elnoTo
                     fileCount++;
                     if (filesByName != null) filesByName.Add(cachedFile.Filename.ToLower(), cachedFile);
 
-                    foreach (WatchFolder watchFolder in ServerState.Playback.WatchFolders)
+                    foreach (WatchFolder watchFolder in ServerState.WatchFolders.WatchFolders)
                     {
                         if (cachedFile.Filename.ToLower().Contains(watchFolder.Folder.ToLower() + EmbeddedResourceLoader.GetCachedString(19206)))
                         {
@@ -625,7 +625,7 @@ namespace elnoTo
                     Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(53136) + er.ToString());
                 }
             }
-            ServerState.Playback.RefreshWatchFolders();
+            ServerState.WatchFolders.RefreshWatchFolders();
             HomeServerService.NotifyCurrentStatus();
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(53163));
         }
@@ -658,7 +658,7 @@ namespace elnoTo
                 }
                 RefreshFileCount();
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(53094));
-                ServerState.Playback.RefreshWatchFolders();
+                ServerState.WatchFolders.RefreshWatchFolders();
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52955));
             }
             catch (Exception er)
@@ -683,7 +683,7 @@ namespace elnoTo
                             command.ExecuteNonQuery();
                         }
                         DeleteArtwork(filename);
-                        WatchFolder watchFolder = ServerState.Playback.GetWatchFolder(filename);
+                        WatchFolder watchFolder = ServerState.WatchFolders.GetWatchFolder(filename);
                         if (watchFolder != null)
                         {
                             if (cachedFile.Status == CachedFileStatus.Failure) watchFolder.TracksFailure -= 1;
@@ -941,7 +941,7 @@ namespace elnoTo
                     bool fileExists = File.Exists(cachedFile.Filename);
                     if (fileExists == false)
                     {
-                        WatchFolder wf = ServerState.Playback.GetWatchFolder(cachedFile.Filename);
+                        WatchFolder wf = ServerState.WatchFolders.GetWatchFolder(cachedFile.Filename);
                         if (wf != null && !wf.SuppressAutoCleanUp)
                         {
                             ITunesManager.DeleteTrack(cachedFile);

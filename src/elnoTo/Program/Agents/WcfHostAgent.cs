@@ -78,7 +78,7 @@ namespace elnoTo.Agents {
                         Logger.LogVerbose("Setup of NetTcpBinding listening port succeeded");
                     } catch (Exception e) {
                         Logger.LogVerbose("Setup of NetTcpBinding listening port failed with: " + e.ToString());
-                        ServerState.Library.AddMessage(new Common.Message(Common.Message.LocalInternetServiceStartFailed, "An error occured setting up the local internet service. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + NetTcpServicePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the elnoTo manually up and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
+                        ServerState.Messages.AddMessage(new Common.Message(Common.Message.LocalInternetServiceStartFailed, "An error occured setting up the local internet service. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + NetTcpServicePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the elnoTo manually up and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
                     }
                 } else {
                     Logger.LogVerbose("Configuring of NetTcpBinding listening port for secure remote connections failed. Please configure the listening port number (current is " + NetTcpServicePort + ", and should have value greater than 0)");
@@ -95,7 +95,7 @@ namespace elnoTo.Agents {
                     if (WebVersionServicePort > 0) {
                         if ((WebVersionServicePort == NetTcpServicePort) && (WebVersionServicePort > 0)) {
                             Logger.LogVerbose("WebVersionServicePort value (" + WebVersionServicePort + ") is the same as NetTcpServicePort value. Will not use that setting, but use 0 instead.");
-                            ServerState.Library.AddMessage(new Common.Message(Common.Message.ServerErrors, "WebVersionServicePort value is the same as NetTcpServicePort value. Will not use that setting, but use 0 instead.", Common.MessageSeverity.Error, Common.MessageType.General));
+                            ServerState.Messages.AddMessage(new Common.Message(Common.Message.ServerErrors, "WebVersionServicePort value is the same as NetTcpServicePort value. Will not use that setting, but use 0 instead.", Common.MessageSeverity.Error, Common.MessageType.General));
                             ServerState.Config.SetParameter(ParameterNames.WebVersionServicePort, "0");
                             ServerState.Config.SetParameter(ParameterNames.WebVersionServiceEnabled, false.ToString());
                             WebVersionServicePort = -1;
@@ -126,7 +126,7 @@ namespace elnoTo.Agents {
                             Logger.LogVerbose("Setup of unsecured WebHttp listening port succeeded");
                         } catch (Exception e) {
                             Logger.LogVerbose("Setup of unsecured WebHttp listening port failed with: " + e.ToString());
-                            ServerState.Library.AddMessage(new Common.Message(Common.Message.ServerErrors, "An error occured setting up the web access service. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + WebVersionServicePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the server manually to resolve the problem and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
+                            ServerState.Messages.AddMessage(new Common.Message(Common.Message.ServerErrors, "An error occured setting up the web access service. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + WebVersionServicePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the server manually to resolve the problem and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
                         }
 
                         // Now setup binding for command endpoints.
@@ -147,7 +147,7 @@ namespace elnoTo.Agents {
                             Logger.LogVerbose("Setup of WebService command listening port succeeded");
                         } catch (Exception e) {
                             Logger.LogVerbose("Setup of WebService command listening port failed with: " + e.ToString());
-                            ServerState.Library.AddMessage(new Common.Message(Common.Message.LocalInternetServiceStartFailed, "An error occured setting up the local internet service for commands. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + WebVersionServicePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the elnoTo manually up and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
+                            ServerState.Messages.AddMessage(new Common.Message(Common.Message.LocalInternetServiceStartFailed, "An error occured setting up the local internet service for commands. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + WebVersionServicePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the elnoTo manually up and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
                         }
 
                         int WebVersionServiceSecurePort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.WebVersionServiceSecurePort));
@@ -155,7 +155,7 @@ namespace elnoTo.Agents {
                         if (WebVersionServiceSecurePort > 0) {
                             if ((WebVersionServiceSecurePort == WebVersionServicePort) || (WebVersionServiceSecurePort == NetTcpServicePort)) {
                                 Logger.LogVerbose("WebVersionServiceSecurePort value (" + WebVersionServiceSecurePort + ") is the same as NetTcpServicePort or WebVersionServicePort values. Will not use that setting, but use 0 instead.");
-                                ServerState.Library.AddMessage(new Common.Message(Common.Message.ServerErrors, "WebVersionServiceSecurePort value is the same as NetTcpServicePort or WebVersionServicePort values. Will not use that setting, but use 0 instead.", Common.MessageSeverity.Error, Common.MessageType.General));
+                                ServerState.Messages.AddMessage(new Common.Message(Common.Message.ServerErrors, "WebVersionServiceSecurePort value is the same as NetTcpServicePort or WebVersionServicePort values. Will not use that setting, but use 0 instead.", Common.MessageSeverity.Error, Common.MessageType.General));
                                 ServerState.Config.SetParameter(ParameterNames.WebVersionServiceSecurePort, "0");
                                 WebVersionServiceSecurePort = -1;
                             }
@@ -197,7 +197,7 @@ namespace elnoTo.Agents {
                                     Logger.LogVerbose("No server certificate configured - secure WebHttp access is not available");
                                 }
                             } catch (Exception e) {
-                                ServerState.Library.AddMessage(new Common.Message(Common.Message.ServerErrors, "An error occured setting up the secure web access service. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + WebVersionServiceSecurePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the server manually to resolve the problem and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
+                                ServerState.Messages.AddMessage(new Common.Message(Common.Message.ServerErrors, "An error occured setting up the secure web access service. Other computers are not able to connect to this computer, because it cannot communicate on the configured port number (" + WebVersionServiceSecurePort + "). Please check if you have set up the correct settings in the settings.xml configuration file. The error message was: " + e.ToString() + ". Please configure the server manually to resolve the problem and restart the service.", Common.MessageSeverity.Error, Common.MessageType.General));
                                 Logger.LogVerbose("Setup of secure WebHttp listening port failed with: " + e.ToString());
                             }
                         }

@@ -94,7 +94,7 @@ namespace elnoTo.Agents {
                 Logger.LogVerbose("Error starting default web site service: " + ex.ToString());
 
                 if (HttpsListenPort > 0) {
-                    ServerState.Library.AddMessage(new Message(Message.ServerErrors,
+                    ServerState.Messages.AddMessage(new Message(Message.ServerErrors,
                         "An error occured setting up the local internet service. Other computers are not able to connect to this computer," +
                         " because it cannot communicate on the configured port number (" + GeneralHTTPListenPort + ") and/or the secure https port (" + HttpsListenPort +
                         "). Please check if you have set up the correct settings in the settings.xml configuration file. " +
@@ -102,7 +102,7 @@ namespace elnoTo.Agents {
                         "Please configure the server manually to resolve the problem and restart the service.",
                         MessageSeverity.Error, MessageType.General));
                 } else {
-                    ServerState.Library.AddMessage(new Message(Message.ServerErrors,
+                    ServerState.Messages.AddMessage(new Message(Message.ServerErrors,
                         "An error occured setting up the local internet service. Other computers are not able to connect to this computer," +
                         " because it cannot communicate on the configured port number (" + GeneralHTTPListenPort + "). " +
                         "Please check if you have set up the correct settings in the settings.xml configuration file. " +
