@@ -23,7 +23,7 @@ namespace elnoTo {
         public static QueueStore Queue = null;
         public static CachedFileStore CachedFiles = null;
         public static WatchFolderRepository WatchFolders = null;
-        public static LibraryIndex Messages = null;
+        public static MessageLog Messages = null;
         public static SyncStore Sync = null;
         public static SubscriptionStore Subscriptions = null;
         public static ServerList Servers = null;
@@ -173,7 +173,7 @@ namespace elnoTo {
                 Logger.LogVerbose("Licensed capabilities: " + ServerState.LicenseState.Capabilities);
 
                 // The database and the stores
-                ServerState.Messages = new LibraryIndex();
+                ServerState.Messages = new MessageLog();
                 SqlCeDatabase.CreateDatabase();
                 ServerState.Queue = new QueueStore();
                 ServerState.CachedFiles = new CachedFileStore();

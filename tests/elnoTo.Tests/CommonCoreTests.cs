@@ -38,7 +38,7 @@ namespace elnoTo.Tests
         [Fact]
         public void UpdateMessageReplacesTheMessageWithTheSameTitle()
         {
-            var log = new LibraryIndex();
+            var log = new MessageLog();
             log.AddMessage(new Message("Restart", "first", MessageSeverity.Information, MessageType.Agent));
             log.AddMessage(new Message("Other", "kept", MessageSeverity.Warning, MessageType.General));
             log.UpdateMessage(new Message("Restart", "second", MessageSeverity.Information, MessageType.Agent));

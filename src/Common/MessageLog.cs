@@ -4,7 +4,7 @@ using System.Linq;
 namespace elnoTo.Common
 {
     /// <summary>The message log (ServerState.Messages): the newest messages for the user, newest last.</summary>
-    public class LibraryIndex
+    public class MessageLog
     {
         private const int MaximumMessages = 500;
         private readonly List<Message> messages = new List<Message>();
