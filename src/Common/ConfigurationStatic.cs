@@ -16,7 +16,7 @@ namespace elnoTo.Common
         // Main's switches, compared with args[0].ToLower()
         public const string CommandIndicator_ForceStop = "-forcestop";
         public const string CommandIndicator_Install = "-installservice";
-        public const string CommandIndicator_HostnameToMAC = "-repairdb";
+        public const string CommandIndicator_RepairDatabase = "-repairdb";
         public const string CommandIndicator_RevertConfig = "-revertconfig";
         public const string CommandIndicator_InstallUpgrade = "-configureupgrade";
         public const string CommandIndicator_Uninstall = "-configureuninstall";

@@ -365,13 +365,13 @@ namespace elnoTo
             #endregion
 
             #region Repair Database
-            if (args[0].ToLower() == Common.ConfigurationStatic.CommandIndicator_HostnameToMAC)
+            if (args[0].ToLower() == Common.ConfigurationStatic.CommandIndicator_RepairDatabase)
             {
                 Console.WriteLine("Mapping FQDN to MAC Address");
                 Console.WriteLine("---------------------------");
                 if (args.Length < 2)
                 {
-                    Console.WriteLine("Usage: " + Common.ConfigurationStatic.CommandIndicator_HostnameToMAC + " <database file>");
+                    Console.WriteLine("Usage: " + Common.ConfigurationStatic.CommandIndicator_RepairDatabase + " <database file>");
                     return 1;
                 }
                 Console.WriteLine("Hostname:"+args[1]+"'");
