@@ -144,8 +144,8 @@ internal sealed class HuffmanTables {
                 continue;
             }
             TreeNode node = default(TreeNode);
-            node.Symbol = entries[i];
-            node.Code = (ushort)i;
+            node.Entry = entries[i];
+            node.Symbol = (ushort)i;
             nodes[count++] = node;
         }
         return BuildSubtree(nodes, count, 0, 0);
@@ -161,10 +161,10 @@ internal sealed class HuffmanTables {
 
         for (int i = 0; i < count; i++) {
             TreeNode node = nodes[i];
-            if (node.Symbol.Length == depth && node.Symbol.Code == prefix) {
+            if (node.Entry.Length == depth && node.Entry.Code == prefix) {
                 tree.IsLeaf = true;
-                tree.Symbol = node.Code;
-            } else if ((node.Symbol.Code >> node.Symbol.Length - depth - 1 & 1) != 0) {
+                tree.Symbol = node.Symbol;
+            } else if ((node.Entry.Code >> node.Entry.Length - depth - 1 & 1) != 0) {
                 oneNodes[oneCount++] = node;
             } else {
                 zeroNodes[zeroCount++] = node;
@@ -345,7 +345,7 @@ internal sealed class HuffmanTables {
     }
 
     private struct TreeNode {
-        internal CodeEntry Symbol;
-        internal ushort Code;
+        internal CodeEntry Entry;
+        internal ushort Symbol;
     }
 }
