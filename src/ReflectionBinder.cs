@@ -60,8 +60,7 @@ internal sealed class ReflectionBinder
     {
         try
         {
-            object result = Convert.ChangeType(value, type);
-            return result;
+            return Convert.ChangeType(value, type);
         }
         catch (InvalidCastException)
         {
