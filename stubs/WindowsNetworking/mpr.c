@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows' multiple provider router (mpr.dll), the network connections of the logon session:
  * WNetAddConnection2, WNetCancelConnection2 and the enumeration of the connections (WNetOpenEnum, WNetEnumResource,
- * WNetCloseEnum), as NetworkShareUtils (src/Source/Common/NetworkShareUtils.cs) calls them. It reaches no server: it
+ * WNetCloseEnum), as NetworkShareUtils (src/NetworkShareUtils.cs) calls them. It reaches no server: it
  * keeps the connections it is given (a UNC path \\server\share, with a drive letter or none) for the process, until
  * they are cancelled. As Windows answers: a malformed UNC path is ERROR_BAD_NET_NAME, a drive letter in use
  * ERROR_ALREADY_ASSIGNED, cancelling a drive (or a connection without one) that it does not have ERROR_NOT_CONNECTED.

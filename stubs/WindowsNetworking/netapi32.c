@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' network management library (netapi32.dll): NetShareEnum (level 2) and NetApiBufferFree, as
- * ShareEnumerator (src/Source/Common/Share.cs) calls them for the shares of this machine. They are the shares of its
+ * ShareEnumerator (src/ShareEnumerator.cs) calls them for the shares of this machine. They are the shares of its
  * Samba configuration: the smb.conf that ELNOTO_SMB_CONF names, else /etc/samba/smb.conf. Every section but [global]
  * is a share, with its path and comment; a printable one is a print queue. The server name is not read: every call
  * answers this machine's shares. Without a Samba configuration the server is not started (NERR_ServerNotStarted).
