@@ -36,27 +36,22 @@ namespace elnoTo
 
         public static void ConnectAll()
         {
-            #region BRACE
             foreach (var database in Instances)
             {
                 database.Connect();
             }
-            #endregion
         }
 
         public static void CloseAll ()
         {
-            #region BRACE
             foreach (var database in Instances)
             {
                 database.Disconnect();
             }
-            #endregion
         }
 
         public void Disconnect()
         {
-            #region BRACE
             if (Connection != null)
             {
                 Connection.Close();
@@ -64,39 +59,32 @@ namespace elnoTo
 
                 connection = null;
             }
-            #endregion
         }
 
         public static void RepairDatabase(string path)
         {
-            #region BRACE
             if (File.Exists(path))
             {
                 string connectionString;
 
                 connectionString = string.Format(EmbeddedResourceLoader.GetCachedString(27617), path, 2048, EmbeddedResourceLoader.GetCachedString(7207));
 
-                #region BRACE
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27433));
 
                 SqlCeEngine engine = new SqlCeEngine(connectionString);
                 engine.Repair(null, RepairOption.RecoverAllPossibleRows);
-                #endregion
 
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(7642));
                 return;
             }
-            #endregion
         }
 
         public static void CompactDatabase()
         {
-            #region BRACE
             if (File.Exists(ConfigurationStatic.CacheFile))
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27470));
 
-                #region BRACE
                 try
                 {
                     SqlCeEngine engine = new SqlCeEngine(ConfigurationStatic.ConnectionString);
@@ -107,24 +95,17 @@ namespace elnoTo
                 {
                     Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27266) + e.ToString());
                 }
-                #endregion
             }
-            #endregion
         }
 
         public static void CreateDatabase ()
         {
-            #region BRACE
-
             if (File.Exists(ConfigurationStatic.CacheFile) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27348));
 
-                #region BRACE
                 new SqlCeEngine(ConfigurationStatic.ConnectionString).CreateDatabase();
-                #endregion
             }
-            #endregion
         }
 
         private static readonly List<SqlCeDatabase> instances = new List<SqlCeDatabase>();
@@ -136,30 +117,25 @@ namespace elnoTo
 
         public bool TableExists (string tableName)
         {
-            #region BRACE
             try
             {
                 var query = EmbeddedResourceLoader.GetCachedString(27149) + EscapeSql(tableName) + EmbeddedResourceLoader.GetCachedString(21911);
                 
-                #region BRACE
                 using (var command = new SqlCeCommand(query, Connection))
                 {
                     string retrieve = Convert.ToString(command.ExecuteScalar());
 
                     return retrieve != "";
                 }
-                #endregion
             }
             catch (Exception e)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27207) + tableName + EmbeddedResourceLoader.GetCachedString(27233) + e.ToString());
                 return false;
             }
-            #endregion
         }
         public bool ExistsByColumn (string tableName, string columnName)
         {
-            #region BRACE
             try
             {
                 var query = EmbeddedResourceLoader.GetCachedString(27237) + EscapeSql(tableName) + EmbeddedResourceLoader.GetCachedString(27101) + EscapeSql(columnName) + EmbeddedResourceLoader.GetCachedString(27079);
@@ -175,11 +151,9 @@ namespace elnoTo
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27076) + tableName + EmbeddedResourceLoader.GetCachedString(27233) + e.ToString());
                 return false;
             }
-            #endregion
         }
         public bool ExistsByKey (string tableName, string keyName)
         {
-            #region BRACE
             try
             {
                 var query = EmbeddedResourceLoader.GetCachedString(27109) + EscapeSql(tableName) + EmbeddedResourceLoader.GetCachedString(26959) + EscapeSql(keyName) + EmbeddedResourceLoader.GetCachedString(27079);
@@ -195,7 +169,6 @@ namespace elnoTo
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(26997) + tableName + EmbeddedResourceLoader.GetCachedString(27233) + e.ToString());
                 return false;
             }
-            #endregion
         }
 
         /// <summary>Creates or upgrades the store's tables; Connect runs it once the connection is open.</summary>
@@ -213,7 +186,6 @@ namespace elnoTo
 
         public static ulong ParseVersion (string version)
         {
-            #region BRACE
             if (version != null && version != "")
             {
                 version += EmbeddedResourceLoader.GetCachedString(26762);
@@ -225,12 +197,10 @@ namespace elnoTo
             }
 
             return 0UL;
-            #endregion
         }
 
         protected bool IsUpdateRequired(string version)
         {
-            #region BRACE
             var storedVersion = ServerState.Config.GetParameter(ParameterNames.DatabaseVersion);
 
             if (storedVersion == null)
@@ -244,22 +214,16 @@ namespace elnoTo
                 return true;
             }
 
-            #region BRACE
             return stored < ParseVersion(version);
-            #endregion
-            #endregion
         }
 
         public void SaveVersion()
         {
-            #region BRACE
             ServerState.Config.SetParameter(ParameterNames.DatabaseVersion, ParseVersion(ConfigurationStatic.Version).ToString());
-            #endregion
         }
 
         public virtual void Connect()
         {
-            #region BRACE
             System.Threading.Monitor.Enter(this);
             try
             {
@@ -274,12 +238,10 @@ namespace elnoTo
             {
                 System.Threading.Monitor.Exit(this);
             }
-            #endregion
         }
 
         protected void ExecuteScript (string script)
         {
-            #region BRACE
             System.Threading.Monitor.Enter(this);
             try
             {                
@@ -319,7 +281,6 @@ namespace elnoTo
             {
                 System.Threading.Monitor.Exit(this);
             }
-            #endregion
         }
     }
 }
