@@ -15,8 +15,8 @@ namespace elnoTo
             {
                 Description = resultSet.GetString(resultSet.GetOrdinal("InputPath")),
                 Timestamp = resultSet.GetDateTime(resultSet.GetOrdinal("DateEnqueued")),
-                SecondaryType = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal("QueueType")),
-                PrimaryType = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal(EmbeddedResourceLoader.GetCachedString(40759))),
+                Queue = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal("QueueType")),
+                NextQueue = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal(EmbeddedResourceLoader.GetCachedString(40759))),
                 Status = (QueueItem.QueueItemStatus)resultSet.GetInt32(resultSet.GetOrdinal("PriorityHigh")),
                 Id = new Guid(resultSet.GetString(resultSet.GetOrdinal("ID"))),
             };
@@ -208,12 +208,12 @@ namespace elnoTo
                 QueueItem _item = FindItem(t, path, QueueItem.QueueItemStatus.Ready);
                 if (_item != null)
                     return;
-                _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, SecondaryType = t };
+                _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, Queue = t };
                 InsertItem(_item);
             }
             else
             {
-                QueueItem _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, SecondaryType = t };
+                QueueItem _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, Queue = t };
                 InsertItem(_item);
             }
         }
@@ -225,8 +225,8 @@ namespace elnoTo
                 using (var command = new SqlCeCommand(Properties.Resources.QueueInsert, Connection))
                 {
                     SqlCeParameter _param1 = command.Parameters.Add("@inputPath", item.Description);
-                    SqlCeParameter _param2 = command.Parameters.Add("@queueType", item.SecondaryType);
-                    SqlCeParameter _param3 = command.Parameters.Add(EmbeddedResourceLoader.GetCachedString(40156), item.PrimaryType);
+                    SqlCeParameter _param2 = command.Parameters.Add("@queueType", item.Queue);
+                    SqlCeParameter _param3 = command.Parameters.Add(EmbeddedResourceLoader.GetCachedString(40156), item.NextQueue);
                     command.Parameters.Add("@PriorityHigh", item.Status);
                     command.Parameters.Add("@DateEnqueued", DateTime.Now);
                     command.Parameters.Add("@ID", item.Id.ToString());

@@ -33,11 +33,11 @@ namespace elnoTo.Agents
             FileInfo f = new FileInfo(q.Description);
             CachedFile cf = ProcessItem(f);
             ServerState.Queue.UpdateStatus(q, QueueItem.QueueItemStatus.Complete);
-            if (q.PrimaryType == elnoTo.Common.QueueType.None || cf == null)
+            if (q.NextQueue == elnoTo.Common.QueueType.None || cf == null)
             {
                 return;
             }
-            ServerState.Queue.AddItemIfMissing(q.PrimaryType, cf.Filename + "#" + cf.PersistentID, true);
+            ServerState.Queue.AddItemIfMissing(q.NextQueue, cf.Filename + "#" + cf.PersistentID, true);
         }
 
         private CachedFile ProcessItem(FileInfo f)

@@ -90,7 +90,7 @@ namespace elnoTo.Agents
                 //they want to cancel it -> remove it from the Queue
                 QueueItem qi = new QueueItem();
 
-                qi.SecondaryType = QueueType.FromiPod;
+                qi.Queue = QueueType.FromiPod;
                 qi.Description = thisItem.Destination;
                 ServerState.Queue.InsertItem(qi);
 
@@ -213,7 +213,7 @@ namespace elnoTo.Agents
                 thisItem.Status = SyncItemStatus.Transfer_Complete;
 
                 QueueItem qi = new QueueItem();
-                qi.SecondaryType = QueueType.MetadataAndThumbnailing;
+                qi.Queue = QueueType.MetadataAndThumbnailing;
                 qi.Description = sourceFile;
                 ServerState.Queue.InsertItem(qi);
             }

@@ -371,8 +371,8 @@ namespace elnoTo.Agents
 						ServerState.Conversions.UpdateConversion(c);
 
 						QueueItem qi = new QueueItem();
-						qi.SecondaryType = QueueType.Conversion;
-						qi.PrimaryType = QueueType.Upload;
+						qi.Queue = QueueType.Conversion;
+						qi.NextQueue = QueueType.Upload;
 						qi.Description = c.Destination;
 						ServerState.Queue.InsertItem(qi);
 
