@@ -800,8 +800,7 @@ namespace elnoTo
         {
             try
             {
-                string g = EmbeddedResourceLoader.GetCachedString(52423);
-                Logger.LogVerbose(g);
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52423));
 
                 this.readArtworkFromDatabase = true;
                 int totalNumberOfFiles = 0;
@@ -867,12 +866,11 @@ namespace elnoTo
         public override void Connect()
         {
 
-            System.IO.DirectoryInfo di = Utils.CreateDirectory(CacheDirectory);
+            Utils.CreateDirectory(CacheDirectory);
 
             for (int i = 0; i < 16; i++)
             {
-                string hex = i.ToString(EmbeddedResourceLoader.GetCachedString(42518));
-                System.IO.DirectoryInfo di1 = Utils.CreateDirectory(Path.Combine(CacheDirectory, hex));
+                Utils.CreateDirectory(Path.Combine(CacheDirectory, i.ToString(EmbeddedResourceLoader.GetCachedString(42518))));
             }
 
             base.Connect();
@@ -921,8 +919,7 @@ namespace elnoTo
 
         public void CleanupMissingFiles(System.Collections.Generic.List<string> UnsearchableFiles, System.IO.DirectoryInfo watchFolder)
         {
-            string message = EmbeddedResourceLoader.GetCachedString(51867);
-            Logger.LogVerbose(message);
+            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(51867));
             List<CachedFile> cachedFiles = GetAllFiles(CachedFileDetailLevel.Minimal);
 
             long removedFilesCount = 0;
@@ -938,8 +935,7 @@ namespace elnoTo
 
                 try
                 {
-                    bool fileExists = File.Exists(cachedFile.Filename);
-                    if (fileExists == false)
+                    if (!File.Exists(cachedFile.Filename))
                     {
                         WatchFolder wf = ServerState.WatchFolders.GetWatchFolder(cachedFile.Filename);
                         if (wf != null && !wf.SuppressAutoCleanUp)

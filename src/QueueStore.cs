@@ -26,8 +26,7 @@ namespace elnoTo
 
         public override void UpgradeSchema()
         {
-            bool tableExists = TableExists("3.0.0.16");
-            if (tableExists)
+            if (TableExists("3.0.0.16"))
             {
                 return;
             }
@@ -60,7 +59,7 @@ namespace elnoTo
             {
                 using (SqlCeCommand command = new SqlCeCommand(Properties.Resources.QueueDequeue, Connection))
                 {
-                    SqlCeParameter param = command.Parameters.AddWithValue("@queueType", t);
+                    command.Parameters.AddWithValue("@queueType", t);
                     SqlCeResultSet resultSet = command.ExecuteResultSet(ResultSetOptions.Scrollable);
 
                     try
@@ -103,9 +102,9 @@ namespace elnoTo
             {
                 using (SqlCeCommand command = new SqlCeCommand(Properties.Resources.QueueGetItem, Connection))
                 {
-                    SqlCeParameter _queueTypeParam = command.Parameters.AddWithValue("@queueType", t);
-                    SqlCeParameter _pathParam = command.Parameters.AddWithValue("@inputPath", path);
-                    SqlCeParameter _statusParam = command.Parameters.AddWithValue("@PriorityHigh", s);
+                    command.Parameters.AddWithValue("@queueType", t);
+                    command.Parameters.AddWithValue("@inputPath", path);
+                    command.Parameters.AddWithValue("@PriorityHigh", s);
 
                     SqlCeResultSet resultSet = command.ExecuteResultSet(ResultSetOptions.Scrollable);
                     try
@@ -171,7 +170,7 @@ namespace elnoTo
             {
                 using (SqlCeCommand command = new SqlCeCommand(Properties.Resources.QueueGetSize, Connection))
                 {
-                    SqlCeParameter param = command.Parameters.AddWithValue("@queueType", t);
+                    command.Parameters.AddWithValue("@queueType", t);
 
                     SqlCeResultSet resultSet = command.ExecuteResultSet(ResultSetOptions.Scrollable);
 
@@ -224,9 +223,9 @@ namespace elnoTo
             {
                 using (var command = new SqlCeCommand(Properties.Resources.QueueInsert, Connection))
                 {
-                    SqlCeParameter _param1 = command.Parameters.Add("@inputPath", item.Description);
-                    SqlCeParameter _param2 = command.Parameters.Add("@queueType", item.Queue);
-                    SqlCeParameter _param3 = command.Parameters.Add(EmbeddedResourceLoader.GetCachedString(40156), item.NextQueue);
+                    command.Parameters.Add("@inputPath", item.Description);
+                    command.Parameters.Add("@queueType", item.Queue);
+                    command.Parameters.Add(EmbeddedResourceLoader.GetCachedString(40156), item.NextQueue);
                     command.Parameters.Add("@PriorityHigh", item.Status);
                     command.Parameters.Add("@DateEnqueued", DateTime.Now);
                     command.Parameters.Add("@ID", item.Id.ToString());
@@ -251,8 +250,7 @@ namespace elnoTo
 
         private void DoClearQueue(QueueType t, bool skipQueueEntrytypeCheck, QueueItem.QueueItemStatus queueEntryType)
         {
-            string message = "Clearing queue of type " + t.ToString() + ".";
-            Logger.LogVerbose(message);
+            Logger.LogVerbose("Clearing queue of type " + t.ToString() + ".");
 
             if (!skipQueueEntrytypeCheck)
             {
