@@ -67,7 +67,7 @@ namespace elnoTo
 		private static extern int WNetCloseEnum(IntPtr enumHandle);
 
 		/// <summary>The network drives connected now.</summary>
-		public static List<NetResource> WNetResource()
+		public static List<NetResource> GetNetworkDrives()
 		{
 			List<NetResource> resources = new List<NetResource>();
 			IntPtr handle;
@@ -108,7 +108,7 @@ namespace elnoTo
 		}
 
 		/// <summary>Connects remoteUNC as localName (a drive letter, or "" for none); persistent: again at the next logon.</summary>
-		public static string connectToRemote(string localName, string remoteUNC, string username, string password, bool persistent)
+		public static string ConnectNetworkDrive(string localName, string remoteUNC, string username, string password, bool persistent)
 		{
 			NETRESOURCE nr = new NETRESOURCE();
 			nr.dwType = RESOURCETYPE_DISK;
@@ -121,7 +121,7 @@ namespace elnoTo
 		}
 
 		/// <summary>Disconnects a drive letter or UNC path, also for the next logons.</summary>
-		public static string disconnectRemote(string name)
+		public static string DisconnectNetworkDrive(string name)
 		{
 			int result = WNetCancelConnection2(name, CONNECT_UPDATE_PROFILE, false);
 			if (result == NO_ERROR)

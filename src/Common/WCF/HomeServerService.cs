@@ -1095,17 +1095,17 @@ namespace elnoTo.WCF
 
         public List<NetworkShareUtils.NetResource> GetNetworkDrives()
         {
-            return NetworkShareUtils.WNetResource();
+            return NetworkShareUtils.GetNetworkDrives();
         }
 
         public string ConnectNetworkDrive(string driveLetter, string UNCPath, string username, string password)
         {
-            return NetworkShareUtils.connectToRemote(driveLetter, UNCPath, username, password, true);
+            return NetworkShareUtils.ConnectNetworkDrive(driveLetter, UNCPath, username, password, true);
         }
 
         public string DisconnectNetworkDrive(string resourceName)
         {
-            return NetworkShareUtils.disconnectRemote(resourceName);
+            return NetworkShareUtils.DisconnectNetworkDrive(resourceName);
         }
 
         public DriveInfoPassive[] GetDrives()
