@@ -151,10 +151,10 @@ namespace elnoTo
 				   ref nResume
 				);
 
-				if (5 == res)
+				if (AccessDenied == res)
 				{
 					//  current user doesn't have enough permission? try level 1
-					level = 1;
+					level = LevelOne;
 					res = (uint)NetShareEnum(
 				   serverName,
 				   level,
@@ -175,7 +175,7 @@ namespace elnoTo
 					{
 						IntPtr p = new IntPtr(pItr);
 
-						if (level == 1)
+						if (level == LevelOne)
 						{
 							NetShareInfo1 si = (NetShareInfo1)Marshal.PtrToStructure(p, tp);
 
