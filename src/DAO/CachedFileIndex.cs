@@ -9,9 +9,9 @@ namespace elnoTo.DAO
     {
         Dictionary<ulong, Dictionary<GroupKind, Dictionary<string, Index>>> masterIndex = new Dictionary<ulong, Dictionary<GroupKind, Dictionary<string, Index>>>();
 
-        string GetString(CachedFile file, GroupKind k, int arrayIndex)
+        string GetKey(CachedFile file, GroupKind k, int keyNumber)
         {
-            switch (arrayIndex)
+            switch (keyNumber)
             {
                 case 1:
                     switch (k)
@@ -56,9 +56,9 @@ namespace elnoTo.DAO
 
             Index existingIndex = null;
 
-            string key1 = GetString(trackToRemove, groupKind, 1);
-            string key2 = GetString(trackToRemove, groupKind, 2);
-            string key3 = GetString(trackToRemove, groupKind, 3);
+            string key1 = GetKey(trackToRemove, groupKind, 1);
+            string key2 = GetKey(trackToRemove, groupKind, 2);
+            string key3 = GetKey(trackToRemove, groupKind, 3);
 
             string key = key1 + "~" + key2 + "~" + key3;
 
@@ -134,9 +134,9 @@ namespace elnoTo.DAO
 
             Index existingIndex = null;
 
-            string key1 = GetString(trackToAdd, groupKind, 1);
-            string key2 = GetString(trackToAdd, groupKind, 2);
-            string key3 = GetString(trackToAdd, groupKind, 3);
+            string key1 = GetKey(trackToAdd, groupKind, 1);
+            string key2 = GetKey(trackToAdd, groupKind, 2);
+            string key3 = GetKey(trackToAdd, groupKind, 3);
 
             string key = key1 + "~" + key2 + "~" + key3;
 
