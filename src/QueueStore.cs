@@ -9,7 +9,7 @@ namespace elnoTo
 {
     class QueueStore : SqlCeDatabase
     {
-        private QueueItem ParseQueueItemEntityFromDataReader(SqlCeResultSet resultSet)
+        private QueueItem ReadQueueItem(SqlCeResultSet resultSet)
         {
             QueueItem item = new QueueItem()
             {
@@ -68,7 +68,7 @@ namespace elnoTo
                         {
                             while (resultSet.Read())
                             {
-                                QueueItem item = ParseQueueItemEntityFromDataReader(resultSet);
+                                QueueItem item = ReadQueueItem(resultSet);
                                 if (immediate)
                                 {
                                     DeleteItem(item.Id);
@@ -113,7 +113,7 @@ namespace elnoTo
                         {
                             while (resultSet.Read())
                             {
-                                return ParseQueueItemEntityFromDataReader(resultSet);
+                                return ReadQueueItem(resultSet);
                             }
                         }
                     }
@@ -146,7 +146,7 @@ namespace elnoTo
                         {
                             while (resultSet.Read())
                             {
-                                QueueItem item = ParseQueueItemEntityFromDataReader(resultSet);
+                                QueueItem item = ReadQueueItem(resultSet);
                                 Logger.LogVerbose(item.Id.ToString() + ", " + item.Status + ", " + item.Description);
                             }
                         }
@@ -243,18 +243,18 @@ namespace elnoTo
             DoClearQueue(t, true, QueueItem.QueueItemStatus.Ready);
         }
 
-        public void ClearQueueByStatus(QueueType t, QueueItem.QueueItemStatus queueEntryType)
+        public void ClearQueueByStatus(QueueType t, QueueItem.QueueItemStatus status)
         {
-            DoClearQueue(t, false, queueEntryType);
+            DoClearQueue(t, false, status);
         }
 
-        private void DoClearQueue(QueueType t, bool skipQueueEntrytypeCheck, QueueItem.QueueItemStatus queueEntryType)
+        private void DoClearQueue(QueueType t, bool allStatuses, QueueItem.QueueItemStatus status)
         {
             Logger.LogVerbose("Clearing queue of type " + t.ToString() + ".");
 
-            if (!skipQueueEntrytypeCheck)
+            if (!allStatuses)
             {
-                Logger.LogVerbose("\t\tExcluding all item(s) with a status of " + queueEntryType.ToString());
+                Logger.LogVerbose("\t\tExcluding all item(s) with a status of " + status.ToString());
             }
 
             lock(this)
@@ -263,11 +263,11 @@ namespace elnoTo
                 {
                     using (var command =
                         new SqlCeCommand(Properties.Resources.QueueClearQueue +
-                        (skipQueueEntrytypeCheck ? "" : Properties.Resources.QueueClearQueueSkipEntryType), Connection))
+                        (allStatuses ? "" : Properties.Resources.QueueClearQueueSkipEntryType), Connection))
                     {
                         command.Parameters.Add("@queueType", t);
-                        if (!skipQueueEntrytypeCheck)
-                            command.Parameters.Add("@PriorityHigh", queueEntryType);
+                        if (!allStatuses)
+                            command.Parameters.Add("@PriorityHigh", status);
                         command.ExecuteNonQuery();
                     }
                 }
