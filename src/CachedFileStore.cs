@@ -716,18 +716,15 @@ namespace elnoTo
 
         public override void UpgradeSchema()
         {
-            string script;
             if (this.TableExists(EmbeddedResourceLoader.GetCachedString(52835)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52837));
-                script = elnoTo.Properties.Resources.LocalizedText14;
-                this.ExecuteScript(script);
+                this.ExecuteScript(elnoTo.Properties.Resources.LocalizedText14);
             }
             if (this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(40717)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52621));
-                script = elnoTo.Properties.Resources.LocalizedText01;
-                this.ExecuteScript(script);
+                this.ExecuteScript(elnoTo.Properties.Resources.LocalizedText01);
             }
             if (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true && this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)))
             {
@@ -737,8 +734,7 @@ namespace elnoTo
             }
             if (this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)) == false) return;
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52538));
-            script = EmbeddedResourceLoader.GetCachedString(52566);
-            this.ExecuteScript(script);
+            this.ExecuteScript(EmbeddedResourceLoader.GetCachedString(52566));
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(7642));
         }
 
