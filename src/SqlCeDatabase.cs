@@ -65,9 +65,7 @@ namespace elnoTo
         {
             if (File.Exists(path))
             {
-                string connectionString;
-
-                connectionString = string.Format(EmbeddedResourceLoader.GetCachedString(27617), path, 2048, EmbeddedResourceLoader.GetCachedString(7207));
+                string connectionString = string.Format(EmbeddedResourceLoader.GetCachedString(27617), path, 2048, EmbeddedResourceLoader.GetCachedString(7207));
 
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(27433));
 
@@ -248,14 +246,7 @@ namespace elnoTo
                 var parts = script.Split(new string[] { EmbeddedResourceLoader.GetCachedString(26759) },
                     StringSplitOptions.RemoveEmptyEntries);
 
-                var statements = new List<string>();
-
-                foreach (var part in parts)
-                {
-                    statements.Add(part);
-                }
-
-                foreach (var statement in statements)
+                foreach (var statement in parts)
                 {
                     try
                     {
