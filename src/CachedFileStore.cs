@@ -716,18 +716,15 @@ namespace elnoTo
 
         public override void UpgradeSchema()
         {
-            string script;
             if (this.TableExists(EmbeddedResourceLoader.GetCachedString(52835)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52837));
-                script = elnoTo.Properties.Resources.LocalizedText14;
-                this.ExecuteScript(script);
+                this.ExecuteScript(elnoTo.Properties.Resources.LocalizedText14);
             }
             if (this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(40717)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52621));
-                script = elnoTo.Properties.Resources.LocalizedText01;
-                this.ExecuteScript(script);
+                this.ExecuteScript(elnoTo.Properties.Resources.LocalizedText01);
             }
             if (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true && this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)))
             {
@@ -737,8 +734,7 @@ namespace elnoTo
             }
             if (this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)) == false) return;
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52538));
-            script = EmbeddedResourceLoader.GetCachedString(52566);
-            this.ExecuteScript(script);
+            this.ExecuteScript(EmbeddedResourceLoader.GetCachedString(52566));
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(7642));
         }
 
@@ -800,8 +796,7 @@ namespace elnoTo
         {
             try
             {
-                string g = EmbeddedResourceLoader.GetCachedString(52423);
-                Logger.LogVerbose(g);
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52423));
 
                 this.readArtworkFromDatabase = true;
                 int totalNumberOfFiles = 0;
@@ -867,12 +862,11 @@ namespace elnoTo
         public override void Connect()
         {
 
-            System.IO.DirectoryInfo di = Utils.CreateDirectory(CacheDirectory);
+            Utils.CreateDirectory(CacheDirectory);
 
             for (int i = 0; i < 16; i++)
             {
-                string hex = i.ToString(EmbeddedResourceLoader.GetCachedString(42518));
-                System.IO.DirectoryInfo di1 = Utils.CreateDirectory(Path.Combine(CacheDirectory, hex));
+                Utils.CreateDirectory(Path.Combine(CacheDirectory, i.ToString(EmbeddedResourceLoader.GetCachedString(42518))));
             }
 
             base.Connect();
@@ -921,8 +915,7 @@ namespace elnoTo
 
         public void CleanupMissingFiles(System.Collections.Generic.List<string> UnsearchableFiles, System.IO.DirectoryInfo watchFolder)
         {
-            string message = EmbeddedResourceLoader.GetCachedString(51867);
-            Logger.LogVerbose(message);
+            Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(51867));
             List<CachedFile> cachedFiles = GetAllFiles(CachedFileDetailLevel.Minimal);
 
             long removedFilesCount = 0;
@@ -938,8 +931,7 @@ namespace elnoTo
 
                 try
                 {
-                    bool fileExists = File.Exists(cachedFile.Filename);
-                    if (fileExists == false)
+                    if (!File.Exists(cachedFile.Filename))
                     {
                         WatchFolder wf = ServerState.WatchFolders.GetWatchFolder(cachedFile.Filename);
                         if (wf != null && !wf.SuppressAutoCleanUp)

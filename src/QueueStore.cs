@@ -9,14 +9,14 @@ namespace elnoTo
 {
     class QueueStore : SqlCeDatabase
     {
-        private QueueItem ParseQueueItemEntityFromDataReader(SqlCeResultSet resultSet)
+        private QueueItem ReadQueueItem(SqlCeResultSet resultSet)
         {
             QueueItem item = new QueueItem()
             {
                 Description = resultSet.GetString(resultSet.GetOrdinal("InputPath")),
                 Timestamp = resultSet.GetDateTime(resultSet.GetOrdinal("DateEnqueued")),
-                SecondaryType = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal("QueueType")),
-                PrimaryType = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal(EmbeddedResourceLoader.GetCachedString(40759))),
+                Queue = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal("QueueType")),
+                NextQueue = (QueueType)resultSet.GetInt32(resultSet.GetOrdinal(EmbeddedResourceLoader.GetCachedString(40759))),
                 Status = (QueueItem.QueueItemStatus)resultSet.GetInt32(resultSet.GetOrdinal("PriorityHigh")),
                 Id = new Guid(resultSet.GetString(resultSet.GetOrdinal("ID"))),
             };
@@ -26,8 +26,7 @@ namespace elnoTo
 
         public override void UpgradeSchema()
         {
-            bool tableExists = TableExists("3.0.0.16");
-            if (tableExists)
+            if (TableExists("3.0.0.16"))
             {
                 return;
             }
@@ -60,7 +59,7 @@ namespace elnoTo
             {
                 using (SqlCeCommand command = new SqlCeCommand(Properties.Resources.QueueDequeue, Connection))
                 {
-                    SqlCeParameter param = command.Parameters.AddWithValue("@queueType", t);
+                    command.Parameters.AddWithValue("@queueType", t);
                     SqlCeResultSet resultSet = command.ExecuteResultSet(ResultSetOptions.Scrollable);
 
                     try
@@ -69,7 +68,7 @@ namespace elnoTo
                         {
                             while (resultSet.Read())
                             {
-                                QueueItem item = ParseQueueItemEntityFromDataReader(resultSet);
+                                QueueItem item = ReadQueueItem(resultSet);
                                 if (immediate)
                                 {
                                     DeleteItem(item.Id);
@@ -103,9 +102,9 @@ namespace elnoTo
             {
                 using (SqlCeCommand command = new SqlCeCommand(Properties.Resources.QueueGetItem, Connection))
                 {
-                    SqlCeParameter _queueTypeParam = command.Parameters.AddWithValue("@queueType", t);
-                    SqlCeParameter _pathParam = command.Parameters.AddWithValue("@inputPath", path);
-                    SqlCeParameter _statusParam = command.Parameters.AddWithValue("@PriorityHigh", s);
+                    command.Parameters.AddWithValue("@queueType", t);
+                    command.Parameters.AddWithValue("@inputPath", path);
+                    command.Parameters.AddWithValue("@PriorityHigh", s);
 
                     SqlCeResultSet resultSet = command.ExecuteResultSet(ResultSetOptions.Scrollable);
                     try
@@ -114,7 +113,7 @@ namespace elnoTo
                         {
                             while (resultSet.Read())
                             {
-                                return ParseQueueItemEntityFromDataReader(resultSet);
+                                return ReadQueueItem(resultSet);
                             }
                         }
                     }
@@ -147,7 +146,7 @@ namespace elnoTo
                         {
                             while (resultSet.Read())
                             {
-                                QueueItem item = ParseQueueItemEntityFromDataReader(resultSet);
+                                QueueItem item = ReadQueueItem(resultSet);
                                 Logger.LogVerbose(item.Id.ToString() + ", " + item.Status + ", " + item.Description);
                             }
                         }
@@ -171,7 +170,7 @@ namespace elnoTo
             {
                 using (SqlCeCommand command = new SqlCeCommand(Properties.Resources.QueueGetSize, Connection))
                 {
-                    SqlCeParameter param = command.Parameters.AddWithValue("@queueType", t);
+                    command.Parameters.AddWithValue("@queueType", t);
 
                     SqlCeResultSet resultSet = command.ExecuteResultSet(ResultSetOptions.Scrollable);
 
@@ -208,12 +207,12 @@ namespace elnoTo
                 QueueItem _item = FindItem(t, path, QueueItem.QueueItemStatus.Ready);
                 if (_item != null)
                     return;
-                _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, SecondaryType = t };
+                _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, Queue = t };
                 InsertItem(_item);
             }
             else
             {
-                QueueItem _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, SecondaryType = t };
+                QueueItem _item = new QueueItem { Description = path, Status = QueueItem.QueueItemStatus.Ready, Queue = t };
                 InsertItem(_item);
             }
         }
@@ -224,9 +223,9 @@ namespace elnoTo
             {
                 using (var command = new SqlCeCommand(Properties.Resources.QueueInsert, Connection))
                 {
-                    SqlCeParameter _param1 = command.Parameters.Add("@inputPath", item.Description);
-                    SqlCeParameter _param2 = command.Parameters.Add("@queueType", item.SecondaryType);
-                    SqlCeParameter _param3 = command.Parameters.Add(EmbeddedResourceLoader.GetCachedString(40156), item.PrimaryType);
+                    command.Parameters.Add("@inputPath", item.Description);
+                    command.Parameters.Add("@queueType", item.Queue);
+                    command.Parameters.Add(EmbeddedResourceLoader.GetCachedString(40156), item.NextQueue);
                     command.Parameters.Add("@PriorityHigh", item.Status);
                     command.Parameters.Add("@DateEnqueued", DateTime.Now);
                     command.Parameters.Add("@ID", item.Id.ToString());
@@ -244,19 +243,18 @@ namespace elnoTo
             DoClearQueue(t, true, QueueItem.QueueItemStatus.Ready);
         }
 
-        public void ClearQueueByStatus(QueueType t, QueueItem.QueueItemStatus queueEntryType)
+        public void ClearQueueByStatus(QueueType t, QueueItem.QueueItemStatus status)
         {
-            DoClearQueue(t, false, queueEntryType);
+            DoClearQueue(t, false, status);
         }
 
-        private void DoClearQueue(QueueType t, bool skipQueueEntrytypeCheck, QueueItem.QueueItemStatus queueEntryType)
+        private void DoClearQueue(QueueType t, bool allStatuses, QueueItem.QueueItemStatus status)
         {
-            string message = "Clearing queue of type " + t.ToString() + ".";
-            Logger.LogVerbose(message);
+            Logger.LogVerbose("Clearing queue of type " + t.ToString() + ".");
 
-            if (!skipQueueEntrytypeCheck)
+            if (!allStatuses)
             {
-                Logger.LogVerbose("\t\tExcluding all item(s) with a status of " + queueEntryType.ToString());
+                Logger.LogVerbose("\t\tExcluding all item(s) with a status of " + status.ToString());
             }
 
             lock(this)
@@ -265,11 +263,11 @@ namespace elnoTo
                 {
                     using (var command =
                         new SqlCeCommand(Properties.Resources.QueueClearQueue +
-                        (skipQueueEntrytypeCheck ? "" : Properties.Resources.QueueClearQueueSkipEntryType), Connection))
+                        (allStatuses ? "" : Properties.Resources.QueueClearQueueSkipEntryType), Connection))
                     {
                         command.Parameters.Add("@queueType", t);
-                        if (!skipQueueEntrytypeCheck)
-                            command.Parameters.Add("@PriorityHigh", queueEntryType);
+                        if (!allStatuses)
+                            command.Parameters.Add("@PriorityHigh", status);
                         command.ExecuteNonQuery();
                     }
                 }
