@@ -38,33 +38,33 @@ namespace elnoTo.Agents
 			get { return(Checks.HandbrakeInstallLocation != ""); }
 		}
 
-		private List<string> m_PossibleDVDDrives = new List<string>();
-		public List<string> ScanTitles()
+		private List<string> presets = new List<string>();
+		public List<string> ListPresets()
 		{
-			//Check DVD Drives
-			if(m_PossibleDVDDrives.Count <= 0)
+			//List the presets once
+			if(presets.Count <= 0)
 			{
-				string driveTool = Checks.HandbrakeInstallLocation;
+				string handBrake = Checks.HandbrakeInstallLocation;
 
 				//Check to see if HandBrake is installed
-				if(driveTool == "")
+				if(handBrake == "")
 				{
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(9787));
 					return(null);
 				}
 
-				//Setup to use handbrake to check for media in optical drives
+				//Setup to use handbrake to list its presets
 				Process p = new Process();
-				p.StartInfo.FileName = driveTool;
+				p.StartInfo.FileName = handBrake;
 				p.StartInfo.Arguments = EmbeddedResourceLoader.GetCachedString(9827);
 				p.StartInfo.UseShellExecute = false;
 				p.StartInfo.RedirectStandardError = true;
 				p.StartInfo.CreateNoWindow = true;
 				p.Start();
 
-				lock (m_PossibleDVDDrives)
+				lock (presets)
 				{
-					m_PossibleDVDDrives.Clear();
+					presets.Clear();
 
 					while (!p.StandardError.EndOfStream)
 					{
@@ -73,15 +73,15 @@ namespace elnoTo.Agents
 						//List preset as possible profile: names are indented once, their descriptions twice
 						if (line.StartsWith(EmbeddedResourceLoader.GetCachedString(9629)) && !line.StartsWith(EmbeddedResourceLoader.GetCachedString(9629) + " "))
 						{
-							string drive = line.Trim();
+							string preset = line.Trim();
 
-							m_PossibleDVDDrives.Add(drive);
+							presets.Add(preset);
 						}//end-line
 					}//end-while
 				}//end-lock
 			}//end-if
 
-			return (m_PossibleDVDDrives);
+			return (presets);
 
 		}//end-func
 

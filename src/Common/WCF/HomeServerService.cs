@@ -645,7 +645,7 @@ namespace elnoTo.WCF
 
         public List<string> GetConversionProfiles()
         {
-            return ServerState.AgentHost.GetAgent<ConversionAgent>().ScanTitles();
+            return ServerState.AgentHost.GetAgent<ConversionAgent>().ListPresets();
         }
 
         public bool IsHandbrakeInstalled()
