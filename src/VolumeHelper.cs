@@ -20,7 +20,7 @@ namespace elnoTo
         /// The DVD ID of the disc in the drive (the Windows DVD ID: a CRC-64 over the VIDEO_TS files' times, sizes
         /// and names and the start of VIDEO_TS.IFO and VTS_01_0.IFO, written "high|low"), or "" for a disc without VIDEO_TS.
         /// </summary>
-        public static string GetDiscLabel(string drive)
+        public static string GetDvdId(string drive)
         {
             DirectoryInfo video = new DirectoryInfo(Path.Combine(drive, "VIDEO_TS"));
             if (!video.Exists)
@@ -59,7 +59,7 @@ namespace elnoTo
         /// The volume information of the disc in the drive (the volume identifier of its ISO 9660 descriptor, read
         /// from the device mounted there), or null.
         /// </summary>
-        public static VolumeInfo OpenCueSheet(string drive)
+        public static VolumeInfo ReadVolumeInfo(string drive)
         {
             try
             {

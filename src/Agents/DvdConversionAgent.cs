@@ -233,11 +233,11 @@ namespace elnoTo.Agents
                 List<TitleInfo> titles = PerformInitialStreamScan(d);
 
                 // get the main title
-                int starctitle = -1;
+                int mainTitle = -1;
                 foreach (TitleInfo ti in titles)
                 {
                     if (ti.IsPrimary)
-                        starctitle = ti.TitleNumber;
+                        mainTitle = ti.TitleNumber;
                 }
 
                 inProcess = true;
@@ -266,20 +266,20 @@ namespace elnoTo.Agents
 
                     // we are ripping a disk, find out what volume name it is.
                     // attempt to get a volume name for the DVD.
-                    DriveInfo test = null;
+                    DriveInfo drive = null;
 
                     foreach (DriveInfo di in DriveInfo.GetDrives())
                     {
                         if (di.Name.ToUpper().StartsWith(new DirectoryInfo(d).DriveLetter().ToUpper()))
                         {
-                            test = di;
+                            drive = di;
                         }
                     }
 
                     // (Mono gives the mount point as the label: its last part names the disc)
-                    if (test != null && Path.GetFileName(test.VolumeLabel.TrimEnd('/')) != "")
+                    if (drive != null && Path.GetFileName(drive.VolumeLabel.TrimEnd('/')) != "")
                     {
-                        temp_filename = Path.GetFileName(test.VolumeLabel.TrimEnd('/'));
+                        temp_filename = Path.GetFileName(drive.VolumeLabel.TrimEnd('/'));
                         title_name = temp_filename;
                     }
                     else
@@ -291,7 +291,7 @@ namespace elnoTo.Agents
                     // attempt to find the movie name in our own records
                     try
                     {
-                        dvdid = VolumeHelper.GetDiscLabel(test.RootDirectory.DriveLetter());
+                        dvdid = VolumeHelper.GetDvdId(drive.RootDirectory.DriveLetter());
                         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13522) + dvdid);
 
                         if (dvdid != "" && dvdid != EmbeddedResourceLoader.GetCachedString(13342))
@@ -326,12 +326,12 @@ namespace elnoTo.Agents
                         if (dvdid == null || dvdid == "" || dvdid == EmbeddedResourceLoader.GetCachedString(13155))
                         {
                             // look on the disc for volume information to base our name on.
-                            VolumeHelper.VolumeInfo csf = VolumeHelper.OpenCueSheet(test.RootDirectory.DriveLetter());
-                            if (csf != null && csf.Title != "")
+                            VolumeHelper.VolumeInfo volume = VolumeHelper.ReadVolumeInfo(drive.RootDirectory.DriveLetter());
+                            if (volume != null && volume.Title != "")
                             {
                                 // Valid Title?
                                 // clean the name.
-                                temp_filename = csf.Title.MakeLegalFilename();
+                                temp_filename = volume.Title.MakeLegalFilename();
                                 title_name = temp_filename;
                                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(13159) + temp_filename);
                             }
@@ -490,7 +490,7 @@ namespace elnoTo.Agents
                             {
                                 if (found.WatchFolderConversionSettings.ConversionFlags.BitCheck(WatchFolderConversionFlags.OnlyRipBestTitle))
                                 {
-                                    if (starctitle != -1 && starctitle != c.Title)
+                                    if (mainTitle != -1 && mainTitle != c.Title)
                                     {
                                         append_name_postfix = EmbeddedResourceLoader.GetCachedString(16081);
                                     }
