@@ -45,18 +45,18 @@ namespace elnoTo.Agents
             Conversion conv = null;
             try
             {
-                string[] commands = item.Description.Split('#');
+                string[] parts = item.Description.Split('#');
 
-                //First peice is the command
-                string commandName = commands[0];
+                //First piece is the converted file
+                string destination = parts[0];
 
-                ulong persistantID = Convert.ToUInt64(commands[1]);
+                ulong persistantID = Convert.ToUInt64(parts[1]);
 
                 Logger.LogVerbose("Converter Agent Found Item. (ID: " + item.Id + ",URL: " + item.Description + ")");
 
 
                 //Grab the conversion object from the database
-                conv = ServerState.Conversions.GetAllConversions().FindLast(c => c.Destination == commandName);
+                conv = ServerState.Conversions.GetAllConversions().FindLast(c => c.Destination == destination);
                 if (conv == null)
                 {
                     Logger.LogVerbose("Unable to retrieve Conversion Object from the Database.");
@@ -80,15 +80,11 @@ namespace elnoTo.Agents
                     return;
                 }
 
-                //Create a cached file for the raw file
-                CachedFile cachedRawFile = new CachedFile();
-                cachedRawFile.PersistentID = persistantID;
-
                 Logger.LogVerbose("About to call the IDSI attach metadata function");
                 //Download the metadata for the cached file
-                CachedFile cachedSFile = ITunesManager.GetCachedFile(cachedRawFile.PersistentID, CachedFileDetailLevel.Standard);
+                CachedFile track = ITunesManager.GetCachedFile(persistantID, CachedFileDetailLevel.Standard);
                 
-                if (cachedSFile == null)
+                if (track == null)
                 {
                     Logger.LogVerbose("Couldn't get the s file out of the database");
                     conv.Status = Conversion.Statuses.Failed;
@@ -98,8 +94,8 @@ namespace elnoTo.Agents
                 }
 
                 Logger.LogVerbose("Ready to convert");
-                //Convert the cached file
-                ConvertCachedFile(conv, f.WatchFolderConversionSettings.ConversionFlags, conv.Source, cachedSFile);
+                //Tag the converted file
+                TagConvertedFile(conv, f.WatchFolderConversionSettings.ConversionFlags, conv.Source, track);
 
 
                 Logger.LogVerbose("Conversion finished check to see if we should delete original");
@@ -183,7 +179,7 @@ namespace elnoTo.Agents
 
         }
 
-        private void ConvertCachedFile(Conversion conv, WatchFolderConversionFlags flags, string Source, CachedFile Cache)
+        private void TagConvertedFile(Conversion conv, WatchFolderConversionFlags flags, string Source, CachedFile Cache)
         {
             try
             {
@@ -191,7 +187,7 @@ namespace elnoTo.Agents
                 string region = ServerState.Config.GetParameter(ParameterNames.Region);
                 Logger.LogVerbose("Metadata region: " + region);
 
-                CheckTestTV(region, Cache, Source);
+                TagAsTVShowOrMovie(region, Cache, Source);
 
                 if (conv.DVDID != null && conv.DVDID != "")
                 {
@@ -254,7 +250,7 @@ namespace elnoTo.Agents
         /// <param name="region"></param>
         /// <param name="Cache"></param>
         /// <param name="Source"></param>
-        private void CheckTestTV(string region, CachedFile Cache, string Source)
+        private void TagAsTVShowOrMovie(string region, CachedFile Cache, string Source)
         {
             SourceMetadataReader reader = new SourceMetadataReader(Source);
             if (!reader.Open())
@@ -281,7 +277,7 @@ namespace elnoTo.Agents
             }
 
             //Do a check on whats been set to see if its a TV show
-            if (response.Tracks.Count > 0 && response.Tracks[0] is TVSeriesMetadata && ((response.Tracks[0] as TVSeriesMetadata).Title.ToLower().Trim() == Cache.Programme.ToLower().Trim()))
+            if (response.Tracks.Count > 0 && response.Tracks[0] is TVSeriesMetadata && (response.Tracks[0].Title.ToLower().Trim() == Cache.Programme.ToLower().Trim()))
             {
                 Logger.LogVerbose("TV series matched for " + Cache.Programme.ToLower());
                 TVSeriesMetadata seriesData = response.Tracks[0] as TVSeriesMetadata;
@@ -300,16 +296,16 @@ namespace elnoTo.Agents
                 {
                 }
 
-                string test = "";
+                string episodeName = "";
                 if (Cache.Description.Contains("Synopsis") && Cache.Description.Contains(":"))
                 {
-                    test = Cache.Description.Substring(0, Cache.Description.IndexOf(':')).Trim();
-                    Cache.Name = test;
+                    episodeName = Cache.Description.Substring(0, Cache.Description.IndexOf(':')).Trim();
+                    Cache.Name = episodeName;
                 }
 
                 Logger.LogVerbose("New episode number is: " + Cache.EpisodeNumber);
                 Logger.LogVerbose("New series number is:" + Cache.SeriesNumber);
-                Logger.LogVerbose("Episode name is " + test);
+                Logger.LogVerbose("Episode name is " + episodeName);
 
                 string ArtURL = ServerState.Tagger.GetTVSeriesArtwork(seriesData.SeriesID, region);
                 Logger.LogVerbose("Artwork url is ");
@@ -327,7 +323,7 @@ namespace elnoTo.Agents
                         Logger.LogVerbose("DANGER DANGER - couldn't find url" + ex.ToString());
                     }
                 }
-                ITunesManager.TagMp4File(Cache, (art_buffer == null) ? false : true, art_buffer, true);
+                ITunesManager.TagMp4File(Cache, art_buffer != null, art_buffer, true);
             }
             //It should be able to be tagged as a movie if its not labeled as a TV show
             else
