@@ -192,12 +192,12 @@ namespace elnoTo.Tagging {
                     Logger.LogVerbose("==============================");
                     this.languages.Clear();
                     if (doc.SelectSingleNode("/TagServices/Languages") != null) {
-                        foreach (XmlNode node2 in doc.SelectNodes("/TagServices/Languages/Language")) {
+                        foreach (XmlNode languageNode in doc.SelectNodes("/TagServices/Languages/Language")) {
                             Language item = new Language();
-                            item.Abbreviation = Convert.ToString(node2.Attributes["Abbreviation"].Value);
-                            item.EnglishName = Convert.ToString(node2.Attributes["EnglishName"].Value);
-                            item.ISO639Code = Convert.ToString(node2.Attributes["ISO639Code"].Value);
-                            item.Enabled = Convert.ToBoolean(node2.Attributes["Enabled"].Value);
+                            item.Abbreviation = languageNode.Attributes["Abbreviation"].Value;
+                            item.EnglishName = languageNode.Attributes["EnglishName"].Value;
+                            item.ISO639Code = languageNode.Attributes["ISO639Code"].Value;
+                            item.Enabled = Convert.ToBoolean(languageNode.Attributes["Enabled"].Value);
                             if (item.Enabled) this.languages.Add(item);
                         }
                     }
@@ -242,9 +242,7 @@ namespace elnoTo.Tagging {
              return null;
         }
         public CachedFile TagFileAsTitle(CachedFile file, string title, string serviceName, string language) {
-            CachedFile target = file;
-            string taggedBy = "";
-            target.TaggedBy = taggedBy;
+            file.TaggedBy = "";
             return TagVideo(serviceName, language, file, this.NormalizeTitle(title), "", -1, -1, -1, 1);
         }
         public CachedFile TagFileFromFileName(CachedFile file, string serviceName, string language) {
@@ -358,15 +356,15 @@ namespace elnoTo.Tagging {
                 
                 
             } catch (Exception ex) {
-                Logger.LogVerbose("axt Error: " + ex.ToString());
+                Logger.LogVerbose("TagVideoCore Error: " + ex.ToString());
             }
             return file;
         }
         private void UpdateHDFlag(ref CachedFile file) {
             FileInfo fileInfo = new FileInfo(file.Filename);
             if (fileInfo.Exists) {
-                MP4Tagger mP4Tagger = new MP4Tagger();
-                FileInfoMP4 resolution = mP4Tagger.GetMP4Resolution(file);
+                MP4Tagger tagger = new MP4Tagger();
+                FileInfoMP4 resolution = tagger.GetMP4Resolution(file);
                 if (resolution != null) {
                     if (resolution.Height >= 720) {
                         Logger.LogVerbose(string.Concat(new object[] {
@@ -471,7 +469,7 @@ namespace elnoTo.Tagging {
                         file.Composer = movie.ScreenWriters.SubstringEx(0xff);
                         file.ScreenWriters = movie.ScreenWriters;
                     }
-                    if (((file.Year == 0) && (movie.ReleaseDate != DateTime.MinValue)) && (movie.ReleaseDate != ExtensionMethods.MinValueUtc())) file.Year = Convert.ToInt32(movie.ReleaseDate.Year.ToString());
+                    if (((file.Year == 0) && (movie.ReleaseDate != DateTime.MinValue)) && (movie.ReleaseDate != ExtensionMethods.MinValueUtc())) file.Year = movie.ReleaseDate.Year;
                     if ((movie.ReleaseDate != DateTime.MinValue) && (movie.ReleaseDate != ExtensionMethods.MinValueUtc())) file.ReleaseDate = movie.ReleaseDate;
                     if ((movie.Show == null) || (movie.Show == "")) file.VideoKind = VideoKinds.Movie; else file.VideoKind = VideoKinds.TV;
                     try {
@@ -507,11 +505,11 @@ namespace elnoTo.Tagging {
                         if (movieMetadata != null) {
                             switch (slot) {
                                 case MetadataSlot.EpisodeMatch:
-                                    if (file.VideoKind == VideoKinds.Movie && ((MovieMetadata)movieMetadata).Title.ToLower().Trim() == file.Name.ToLower().Trim()) return track;
+                                    if (file.VideoKind == VideoKinds.Movie && movieMetadata.Title.ToLower().Trim() == file.Name.ToLower().Trim()) return track;
                                     if (file.VideoKind == VideoKinds.TV && movieMetadata.Show.ToLower().Trim() == file.Programme.ToLower().Trim() && int.TryParse(movieMetadata.Episode, out int episode) && episode == file.EpisodeNumber && int.TryParse(movieMetadata.Season, out int season) && season == file.SeriesNumber) return track;
                                     break;
                                 case MetadataSlot.SeriesMatch:
-                                    if (file.VideoKind == VideoKinds.TV && movieMetadata.Show.ToLower().Trim() == file.Programme.ToLower().Trim() && (file.Name.ToLower().Trim() == ((MovieMetadata)movieMetadata).Title.ToLower().Trim())) return track;
+                                    if (file.VideoKind == VideoKinds.TV && movieMetadata.Show.ToLower().Trim() == file.Programme.ToLower().Trim() && (file.Name.ToLower().Trim() == movieMetadata.Title.ToLower().Trim())) return track;
                                     break;
                             }
 
