@@ -99,9 +99,9 @@ namespace elnoTo
                 using (SqlCeCommand command = new SqlCeCommand("INSERT INTO Conversions(Guid, Source, Title, Engine, StartTime, EndTime, Progress, Status, SourceType, Comment, TargetPersistentID, DVDID, Destination, Flags, Profile) "
                                                               + "VALUES(@guid, @source, @title, @engine, @startTime, @endTime, @progress, @status, @sourceType, @comment, @targetPersistentID, @DVDID, @destination, @flags, @profile)", Connection))
                 {
-                    SqlCeParameter guidParam = command.Parameters.Add("guid", conversion.Guid);
-                    SqlCeParameter sourceParam = command.Parameters.Add("source", conversion.Source);
-                    SqlCeParameter titleParam = command.Parameters.Add("title", conversion.Title); 
+                    command.Parameters.Add("guid", conversion.Guid);
+                    command.Parameters.Add("source", conversion.Source);
+                    command.Parameters.Add("title", conversion.Title); 
 
                     // All the new parameters
                     command.Parameters.Add("engine", conversion.Engine);
@@ -147,9 +147,9 @@ namespace elnoTo
                                                               + ", Status = @status, Destination=@destination, SourceType = @sourceType, Comment = @comment, TargetPersistentID = @targetPersistentID, DVDID = @DVDID, Flags = @flags, Profile = @profile "
                                                               + "WHERE Guid = @guid", Connection))
                 {
-                    SqlCeParameter DVDIDParam = command.Parameters.Add("guid", conversion.Guid);
+                    command.Parameters.Add("guid", conversion.Guid);
 
-                    SqlCeParameter engineParam = command.Parameters.Add("engine", conversion.Engine);
+                    command.Parameters.Add("engine", conversion.Engine);
 
                     // All the new parameters
                     if (conversion.StartTime == DateTime.MinValue || conversion.StartTime == ExtensionMethods.MinValueUtc())
@@ -255,17 +255,17 @@ namespace elnoTo
             if (reader[reader.GetOrdinal("Profile")] is DBNull)
                 c.Profile = "";
             else
-                c.Profile = (string)reader.GetString(reader.GetOrdinal("Profile"));
+                c.Profile = reader.GetString(reader.GetOrdinal("Profile"));
 
             if(reader[reader.GetOrdinal("Guid")] is DBNull)
                 c.Guid = "";
             else
-                c.Guid = (string)reader.GetString(reader.GetOrdinal("Guid"));
+                c.Guid = reader.GetString(reader.GetOrdinal("Guid"));
 
             if(reader[reader.GetOrdinal("DVDID")] is DBNull)
                 c.DVDID = "";
             else
-                c.DVDID = (string)reader.GetString(reader.GetOrdinal("DVDID"));
+                c.DVDID = reader.GetString(reader.GetOrdinal("DVDID"));
 
             // Must have a progress
             c.Progress = reader.GetInt32(reader.GetOrdinal("Progress"));
@@ -275,7 +275,7 @@ namespace elnoTo
             if (reader[reader.GetOrdinal("Comment")] is DBNull)
                 c.Comment = "";
             else
-                c.Comment = (string)reader.GetString(reader.GetOrdinal("Comment"));
+                c.Comment = reader.GetString(reader.GetOrdinal("Comment"));
 
             if (reader[reader.GetOrdinal("TargetPersistentID")] is DBNull)
                 c.TargetPersistentID = 0;
@@ -287,12 +287,12 @@ namespace elnoTo
             if (reader[reader.GetOrdinal("StartTime")] is DBNull)
                 c.StartTime = ExtensionMethods.MinValueUtc();
             else
-                c.StartTime = (DateTime)reader.GetDateTime(reader.GetOrdinal("StartTime"));
+                c.StartTime = reader.GetDateTime(reader.GetOrdinal("StartTime"));
 
             if (reader[reader.GetOrdinal("EndTime")] is DBNull)
                 c.EndTime = ExtensionMethods.MinValueUtc();
             else
-                c.EndTime = (DateTime)reader.GetDateTime(reader.GetOrdinal("EndTime"));
+                c.EndTime = reader.GetDateTime(reader.GetOrdinal("EndTime"));
             
             return c;
         }
@@ -321,8 +321,7 @@ namespace elnoTo
                                                                + " WHERE Status=@status"
                                                                + " ORDER BY StartTime ", Connection))
                 {
-                    SqlCeParameter param;
-                    param = command.Parameters.AddWithValue("status", status);
+                    command.Parameters.AddWithValue("status", status);
 
                     using (SqlCeResultSet reader = command.ExecuteResultSet(ResultSetOptions.Scrollable))
                     {
