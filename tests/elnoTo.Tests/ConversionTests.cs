@@ -13,7 +13,7 @@ using Xunit;
 namespace elnoTo.Tests
 {
     /// <summary>
-    /// Conversions with HandBrakeCLI (issue #8). The conversion agents are licence-gated: the tests call their work
+    /// Conversions with HandBrakeCLI. The conversion agents are licence-gated: the tests call their work
     /// past IsLicensed (PerformTask), with the converting agent marked Running as a started agent is.
     /// </summary>
     [Collection("Program")]
