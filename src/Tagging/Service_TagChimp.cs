@@ -23,16 +23,16 @@ namespace elnoTo.Tagging
         /// <summary>
         /// Searches the movie.
         /// </summary>
-        /// <param name="strSearch">The STR search.</param>
-        /// <param name="strLanguageAbbreviation">The STR language abbreviation.</param>
-        /// <param name="maxresults">The maxresults.</param>
-        /// <param name="year">The year.</param>
+        /// <param name="query">The search.</param>
+        /// <param name="language">The language abbreviation.</param>
+        /// <param name="maxResults">The maximum number of results.</param>
+        /// <param name="page">The page of results.</param>
         /// <returns></returns>
-        public override List<TrackMetadata> SearchMovie(string strSearch, string strLanguageAbbreviation, int maxresults, int year)
+        public override List<TrackMetadata> SearchMovie(string query, string language, int maxResults, int page)
         {
             try
             {
-                XmlDocument xml = QueryTagChimp("moviesearch", "?iamkey=" + Uri.EscapeDataString(Token) + "&search=" + Uri.EscapeDataString(strSearch));
+                XmlDocument xml = QueryTagChimp("moviesearch", "?iamkey=" + Uri.EscapeDataString(Token) + "&search=" + Uri.EscapeDataString(query));
                 return ParseXml(xml);
             }
             catch (Exception)
@@ -82,20 +82,20 @@ namespace elnoTo.Tagging
         /// <summary>
         /// Searches the TV.
         /// </summary>
-        /// <param name="strShow">The STR show.</param>
+        /// <param name="show">The show.</param>
         /// <param name="episodeID">The episode ID.</param>
         /// <param name="episodeNumber">The episode number.</param>
         /// <param name="seasonNumber">The season number.</param>
-        /// <param name="strLanguageAbbreviation">The STR language abbreviation.</param>
+        /// <param name="language">The language abbreviation.</param>
         /// <param name="seriesId">The series id.</param>
-        /// <param name="maxresults">The maxresults.</param>
+        /// <param name="maxResults">The maximum number of results.</param>
         /// <returns></returns>
-        public override List<TrackMetadata> SearchTV(string strShow, string episodeID, int episodeNumber, int seasonNumber, string strLanguageAbbreviation, int seriesId, int maxresults)
+        public override List<TrackMetadata> SearchTV(string show, string episodeID, int episodeNumber, int seasonNumber, string language, int seriesId, int maxResults)
         {
             try
             {
-                var strThreadQuery = "?iamkey=" + Uri.EscapeDataString(Token) + "&seriesname=" + Uri.EscapeDataString(strShow) + "&season=" + Math.Max(seasonNumber, 0) + "&episode=" + Math.Max(episodeNumber, 0);
-                XmlDocument xml = QueryTagChimp("tvsearch", strThreadQuery);
+                var query = "?iamkey=" + Uri.EscapeDataString(Token) + "&seriesname=" + Uri.EscapeDataString(show) + "&season=" + Math.Max(seasonNumber, 0) + "&episode=" + Math.Max(episodeNumber, 0);
+                XmlDocument xml = QueryTagChimp("tvsearch", query);
                 return ParseXml(xml);
             }
             catch (Exception)
