@@ -539,8 +539,7 @@ namespace elnoTo.Tagging {
                             metadata = service.SearchDVDID(dvdId);
                             if (metadata != null) list.Add(metadata);
                         } catch (TaggingServerException ex) {
-                            string previous = errors;
-                            errors = previous + ((previous == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
+                            errors += ((errors == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
                         }
                     }
                     if (list.Count >= maxResults) break;
@@ -571,8 +570,7 @@ namespace elnoTo.Tagging {
                         try {
                             list.AddRange(service.SearchMovie(query, language, maxResults, page));
                         } catch (TaggingServerException ex) {
-                            string previous = errors;
-                            errors = previous + ((previous == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
+                            errors += ((errors == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
                         }
                     }
                     if (list.Count >= maxResults) break;
@@ -594,8 +592,7 @@ namespace elnoTo.Tagging {
                         try {
                             series = service.GetTVSeries(seriesId, language);
                         } catch (TaggingServerException ex) {
-                            string previous = errors;
-                            errors = previous + ((previous == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
+                            errors += ((errors == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
                         }
                     }
                 }
@@ -638,8 +635,7 @@ namespace elnoTo.Tagging {
                         List<TrackMetadata> serviceTracks = service.SearchTVSeries(query, language, maxResults);
                         if (serviceTracks != null) list.AddRange(serviceTracks);
                     } catch (TaggingServerException ex) {
-                        string previous = errors;
-                        errors = previous + ((previous == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
+                        errors += ((errors == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
                     }
                 }
                 if (list.Count >= maxResults) break;
@@ -670,8 +666,7 @@ namespace elnoTo.Tagging {
                         try {
                             list.AddRange(service.SearchTV(query, upc, episodeNumber, seasonNumber, language, limit, maxResults));
                         } catch (TaggingServerException ex) {
-                            string previous = errors;
-                            errors = previous + ((previous == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
+                            errors += ((errors == "") ? "" : "; ") + service.ServiceName + ": " + ex.Message;
                         }
                     }
                     if (list.Count >= maxResults) break;
