@@ -345,10 +345,9 @@ namespace elnoTo
 
         public Conversion GetFirstConversionByStatus(Conversion.Statuses status)
         {
-            List<Conversion> TempConversion;
-            TempConversion = GetConversionsByStatus(status, 1);
-            if (TempConversion != null && TempConversion.Count > 0)
-                return TempConversion[0];
+            List<Conversion> conversions = GetConversionsByStatus(status, 1);
+            if (conversions != null && conversions.Count > 0)
+                return conversions[0];
             else return null;
         }
 
