@@ -52,8 +52,8 @@ namespace elnoTo
             if (!ExistsByColumn("Conversions", "Profile"))
             {
                 Logger.LogVerbose("Profile column in Conversions does not exist, creating..");
-                String alterTableFlags = Resources.LocalizedText06;
-                ExecuteScript(alterTableFlags);
+                String alterTableProfile = Resources.LocalizedText06;
+                ExecuteScript(alterTableProfile);
             }
 
             if (!ExistsByColumn("Conversions", "Guid"))
