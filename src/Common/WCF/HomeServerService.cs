@@ -1925,7 +1925,7 @@ namespace elnoTo.WCF
             ServerState.Exit();
         }
 
-        private void Exec(NoArgAction operation)
+        private void Exec(System.Action operation)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -1954,7 +1954,7 @@ namespace elnoTo.WCF
             ServerState.AgentHost.Stop();
         }
 
-        private void Exec<T0>(OneArgAction<T0> operation, T0 param)
+        private void Exec<T0>(Action<T0> operation, T0 param)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -1983,7 +1983,7 @@ namespace elnoTo.WCF
             ServerState.AgentHost.Stop();
         }
 
-        private void Exec<T0, T1>(TwoArgAction<T0, T1> operation, T0 param1, T1 param2)
+        private void Exec<T0, T1>(Action<T0, T1> operation, T0 param1, T1 param2)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -2157,7 +2157,7 @@ namespace elnoTo.WCF
             return default(T4);
         }
 
-        private T5 Exec<T0, T1, T2, T3, T4, T5>(FiveArgFunc<T0, T1, T2, T3, T4, T5> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5)
+        private T5 Exec<T0, T1, T2, T3, T4, T5>(Func<T0, T1, T2, T3, T4, T5> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -2186,7 +2186,7 @@ namespace elnoTo.WCF
             return default(T5);
         }
 
-        private T7 Exec<T0, T1, T2, T3, T4, T5, T6, T7>(SevenArgFunc<T0, T1, T2, T3, T4, T5, T6, T7> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5, T5 param6, T6 param7)
+        private T7 Exec<T0, T1, T2, T3, T4, T5, T6, T7>(Func<T0, T1, T2, T3, T4, T5, T6, T7> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5, T5 param6, T6 param7)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -2254,15 +2254,5 @@ namespace elnoTo.WCF
                 owner.AgentStop(agentName);
             }
         }
-
-        private delegate void NoArgAction();
-
-        private delegate void OneArgAction<T0>(T0 param1);
-
-        private delegate void TwoArgAction<T0, T1>(T0 param1, T1 param2);
-
-        public delegate T5 FiveArgFunc<T0, T1, T2, T3, T4, T5>(T0 arg1, T1 arg2, T2 arg3, T3 arg4, T4 arg5);
-
-        public delegate T7 SevenArgFunc<T0, T1, T2, T3, T4, T5, T6, T7>(T0 arg1, T1 arg2, T2 arg3, T3 arg4, T4 arg5, T5 arg6, T6 arg7);
     }
 }
