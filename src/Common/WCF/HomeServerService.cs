@@ -725,7 +725,7 @@ namespace elnoTo.WCF
                 agentStatus.EventID = agentEventCounter;
             }
             Logger.LogVerbose("Agent " + agentStatus.AgentName + " State Changed: " + agentStatus.State.ToString() + ", Progress: " + agentStatus.Progress + " EventID: " + agentStatus.EventID);
-            List<WCFClientInfo> list = new List<WCFClientInfo>();
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
             lock (clients)
             {
                 foreach (WCFClientInfo info in clients.Keys)
@@ -743,46 +743,46 @@ namespace elnoTo.WCF
                         catch (Exception)
                         {
                             Logger.LogVerbose("An exception occurred talking to callback service, user " + info.SessionID + " has been disconnected!");
-                            list.Add(info);
+                            failed.Add(info);
                         }
                     }
                 }
-                foreach (WCFClientInfo info2 in list)
+                foreach (WCFClientInfo info in failed)
                 {
-                    clients.Remove(info2);
+                    clients.Remove(info);
                 }
             }
         }
 
         public List<AgentStatus> AgentStatuses()
         {
-            List<AgentStatus> list = new List<AgentStatus>();
-            List<AgentStatus> list2 = null;
+            List<AgentStatus> statuses = new List<AgentStatus>();
+            List<AgentStatus> remoteStatuses = null;
             if (ServerState.AgentHost.IsRunning)
             {
-                list2 = Exec<List<AgentStatus>>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStatuses());
+                remoteStatuses = Exec<List<AgentStatus>>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStatuses());
             }
-            foreach (AgentBase local in ServerState.AgentHost.Agents.Values)
+            foreach (AgentBase agent in ServerState.AgentHost.Agents.Values)
             {
-                if (ServerState.AgentHost.IsRunning && local.Categories.BitCheck(AgentBase.AgentKind.Packed) && !local.Categories.BitCheck(AgentBase.AgentKind.Minimal))
+                if (ServerState.AgentHost.IsRunning && agent.Categories.BitCheck(AgentBase.AgentKind.Packed) && !agent.Categories.BitCheck(AgentBase.AgentKind.Minimal))
                 {
-                    if (list2 != null)
+                    if (remoteStatuses != null)
                     {
-                        foreach (AgentStatus remoteStatus in list2)
+                        foreach (AgentStatus remoteStatus in remoteStatuses)
                         {
-                            if (remoteStatus.AgentName == local.ClassName)
+                            if (remoteStatus.AgentName == agent.ClassName)
                             {
-                                list.Add(remoteStatus);
+                                statuses.Add(remoteStatus);
                             }
                         }
                     }
                 }
                 else
                 {
-                    list.Add(local.Status);
+                    statuses.Add(agent.Status);
                 }
             }
-            return list;
+            return statuses;
         }
 
         public IList<CachedFile> GetCachedFiles(WatchFolder watchFolder, int page, int pageCount)
@@ -1732,51 +1732,51 @@ namespace elnoTo.WCF
             Logger.LogVerbose("Restarting agents...");
             if (agentNames != null)
             {
-                Dictionary<string, AgentStatus.AgentStates> dictionary = new Dictionary<string, AgentStatus.AgentStates>();
-                Dictionary<AgentBase, AgentStatus.AgentStates> dictionary2 = new Dictionary<AgentBase, AgentStatus.AgentStates>();
-                foreach (AgentBase local in ServerState.AgentHost.Agents.Values)
+                Dictionary<string, AgentStatus.AgentStates> previousStates = new Dictionary<string, AgentStatus.AgentStates>();
+                Dictionary<AgentBase, AgentStatus.AgentStates> allPreviousStates = new Dictionary<AgentBase, AgentStatus.AgentStates>();
+                foreach (AgentBase agent in ServerState.AgentHost.Agents.Values)
                 {
-                    dictionary2.Add(local, local.Status.State);
+                    allPreviousStates.Add(agent, agent.Status.State);
                 }
-                foreach (string str in agentNames)
+                foreach (string agentName in agentNames)
                 {
-                    Logger.LogVerbose("Changing state for " + str + "...");
-                    AgentBase agent = ServerState.AgentHost.FindAgent(str);
+                    Logger.LogVerbose("Changing state for " + agentName + "...");
+                    AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
                     if (agent != null)
                     {
-                        dictionary.Add(str, agent.Status.State);
+                        previousStates.Add(agentName, agent.Status.State);
                         Logger.LogVerbose("Agent: " + agent.Status);
                         agent.Restart(true);
-                        Logger.LogVerbose("Agent stopped: " + str);
+                        Logger.LogVerbose("Agent stopped: " + agentName);
                     }
                 }
                 for (int i = agentNames.Length - 1; i >= 0; i--)
                 {
-                    string str3 = agentNames[i];
-                    Logger.LogVerbose("Restarting " + str3 + "...");
-                    AgentBase a2 = ServerState.AgentHost.FindAgent(str3);
-                    if ((a2 != null) && dictionary.ContainsKey(str3))
+                    string agentName = agentNames[i];
+                    Logger.LogVerbose("Restarting " + agentName + "...");
+                    AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
+                    if ((agent != null) && previousStates.ContainsKey(agentName))
                     {
-                        AgentStatus.AgentStates previousState = dictionary[str3];
+                        AgentStatus.AgentStates previousState = previousStates[agentName];
                         if ((previousState == AgentStatus.AgentStates.Running) || (previousState == AgentStatus.AgentStates.Limited))
                         {
-                            a2.Start();
-                            Logger.LogVerbose("Agent restarted: " + str3);
+                            agent.Start();
+                            Logger.LogVerbose("Agent restarted: " + agentName);
                         }
                         else
                         {
-                            Logger.LogVerbose("***Agent " + str3 + " is no longer Running and was not started: " + previousState.ToString());
+                            Logger.LogVerbose("***Agent " + agentName + " is no longer Running and was not started: " + previousState.ToString());
                         }
                     }
                 }
                 try
                 {
-                    foreach (AgentBase local2 in ServerState.AgentHost.Agents.Values)
+                    foreach (AgentBase agent in ServerState.AgentHost.Agents.Values)
                     {
-                        if (dictionary2.ContainsKey(local2) && ((local2.Status.State == AgentStatus.AgentStates.Idle) && (dictionary2[local2] == AgentStatus.AgentStates.Running)))
+                        if (allPreviousStates.ContainsKey(agent) && ((agent.Status.State == AgentStatus.AgentStates.Idle) && (allPreviousStates[agent] == AgentStatus.AgentStates.Running)))
                         {
-                            Logger.LogVerbose("Restarting " + local2.ClassName + EmbeddedResourceLoader.GetCachedString(95070));
-                            local2.Start();
+                            Logger.LogVerbose("Restarting " + agent.ClassName + EmbeddedResourceLoader.GetCachedString(95070));
+                            agent.Start();
                         }
                     }
                 }
@@ -1796,12 +1796,12 @@ namespace elnoTo.WCF
         public void AgentStart(string agentName)
         {
             Logger.LogVerbose("Starting agent " + agentName);
-            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
+            AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
             if (!ServerState.AgentHost.IsRunning)
             {
-                ServerState.AgentHost.ActivateAgentInstance(a2, true);
+                ServerState.AgentHost.ActivateAgentInstance(agent, true);
             }
-            else if (a2.IsPrivileged)
+            else if (agent.IsPrivileged)
             {
                 Logger.LogVerbose("Privileged Agent");
                 ServerState.AgentHost.MarkStopped();
@@ -1833,14 +1833,14 @@ namespace elnoTo.WCF
         public void AgentStop(string agentName)
         {
             Logger.LogVerbose("Stopping agent " + agentName);
-            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
-            if (ServerState.AgentHost.IsRunning && a2.IsPrivileged)
+            AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
+            if (ServerState.AgentHost.IsRunning && agent.IsPrivileged)
             {
                 Logger.LogVerbose("Passing on message to aggregator");
                 Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStop(name), agentName);
                 return;
             }
-            ServerState.AgentHost.SetAgentEnabled(a2, true);
+            ServerState.AgentHost.SetAgentEnabled(agent, true);
             if ((ServerState.RunMode == elnoToRunMode.Foreground) && (agentName == "web"))
             {
                 Logger.LogVerbose("Web agent is shutting down, shutting down elnoTo completely...");
@@ -1852,14 +1852,14 @@ namespace elnoTo.WCF
         public void AgentClearReadyQueue(string agentName)
         {
             Logger.LogVerbose("Clearing ready queue for " + agentName);
-            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
-            if (ServerState.AgentHost.IsRunning && a2.IsPrivileged)
+            AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
+            if (ServerState.AgentHost.IsRunning && agent.IsPrivileged)
             {
                 Logger.LogVerbose("Passing on message to aggregator");
                 Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentClearReadyQueue(name), agentName);
                 return;
             }
-            ServerState.AgentHost.ResetAgentQueue(a2);
+            ServerState.AgentHost.ResetAgentQueue(agent);
             Logger.LogVerbose("Agent ready queue cleared!");
         }
 
