@@ -225,13 +225,13 @@ namespace elnoTo.WCF
                 return Exec<string, string, bool>((source, destination) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.MoveFile(source, destination), fileName, newName);
             }
             WatchFolder folder = ServerState.WatchFolders.GetWatchFolder(fileName);
-            WatchFolder folder2 = ServerState.WatchFolders.GetWatchFolder(newName);
+            WatchFolder destinationFolder = ServerState.WatchFolders.GetWatchFolder(newName);
             if (folder == null)
             {
                 Logger.LogVerbose("MoveFile: File does not belong to a watchfolder: " + fileName);
                 return false;
             }
-            if (folder2 == null)
+            if (destinationFolder == null)
             {
                 Logger.LogVerbose("MoveFile: Destination folder is not a watchfolder: " + fileName + " to " + newName);
                 return false;
@@ -287,9 +287,9 @@ namespace elnoTo.WCF
         {
             if (!OperationContext.Current.Channel.LocalAddress.Uri.Scheme.Equals(Uri.UriSchemeNetPipe))
             {
-                foreach (ParameterNames names in ServerState.Config.CredentialParameters)
+                foreach (ParameterNames credential in ServerState.Config.CredentialParameters)
                 {
-                    if (names != name)
+                    if (credential != name)
                     {
                         continue;
                     }
@@ -608,8 +608,7 @@ namespace elnoTo.WCF
             {
                 return;
             }
-            Conversion.Statuses status = conversion.Status;
-            if (((status == Conversion.Statuses.Incomplete) || (conversion.Status == Conversion.Statuses.AddedToItunesMediaComplete)) || (conversion.Status == Conversion.Statuses.Complete))
+            if (((conversion.Status == Conversion.Statuses.Incomplete) || (conversion.Status == Conversion.Statuses.AddedToItunesMediaComplete)) || (conversion.Status == Conversion.Statuses.Complete))
             {
                 return;
             }
@@ -822,7 +821,6 @@ namespace elnoTo.WCF
             {
                 return Exec<ulong, bool, byte[]>((id, thumb) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetCachedFileArtwork(id, thumb), persistentID, thumbnail);
             }
-            byte[] buffer = null;
             CachedFile file = ServerState.CachedFiles.GetFileByPersistentId(persistentID, CachedFileDetailLevel.Artwork);
             if (((file != null) && thumbnail) && (file.ArtworkThumbnail != null))
             {
@@ -832,7 +830,7 @@ namespace elnoTo.WCF
             {
                 return ITunesManager.GetTrackArtwork(persistentID, thumbnail);
             }
-            return buffer;
+            return null;
         }
 
         public bool SetCachedFileArtwork(ulong persistentID, byte[] image)
@@ -1057,21 +1055,21 @@ namespace elnoTo.WCF
             };
             try
             {
-                FileInfo info2 = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.xml"));
-                if (info2.Exists)
+                FileInfo providerFile = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.xml"));
+                if (providerFile.Exists)
                 {
                     info.IsSet = true;
                     XmlDocument document = new XmlDocument();
-                    Logger.LogVerbose("Loading and Parsing " + info2.FullName + " for System OEM Data.....");
-                    using (StreamReader reader = new StreamReader(info2.FullName))
+                    Logger.LogVerbose("Loading and Parsing " + providerFile.FullName + " for System OEM Data.....");
+                    using (StreamReader reader = new StreamReader(providerFile.FullName))
                     {
                         XmlReaderSettings settings = new XmlReaderSettings();
                         settings.ValidationType = ValidationType.None;
                         settings.ProhibitDtd = false;
                         settings.XmlResolver = null;
-                        using (XmlReader reader2 = XmlReader.Create(reader, settings))
+                        using (XmlReader xmlReader = XmlReader.Create(reader, settings))
                         {
-                            document.Load(reader2);
+                            document.Load(xmlReader);
                             info.Provider = document.SelectSingleNode("ProviderInfo/Provider").InnerText;
                             info.Email = document.SelectSingleNode("ProviderInfo/Email").InnerText;
                             info.Phone = document.SelectSingleNode("ProviderInfo/Phone").InnerText;
@@ -1079,10 +1077,10 @@ namespace elnoTo.WCF
                             info.LogoURL = "";
                         }
                     }
-                    FileInfo info3 = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.jpg"));
-                    if (info3.Exists)
+                    FileInfo logoFile = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.jpg"));
+                    if (logoFile.Exists)
                     {
-                        info.Logo = File.ReadAllBytes(info3.FullName);
+                        info.Logo = File.ReadAllBytes(logoFile.FullName);
                     }
                 }
             }
@@ -1278,8 +1276,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                string s = "elnoTo.WCF.RegisterUserAgentForIPAddress:: registering ipAddr: " + ipAddress + " with UserAgent: " + userAgent;
-                Logger.LogVerbose(s);
+                Logger.LogVerbose("elnoTo.WCF.RegisterUserAgentForIPAddress:: registering ipAddr: " + ipAddress + " with UserAgent: " + userAgent);
                 ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost.RegisterUserAgentForIPAddress(ipAddress, userAgent);
             }
             catch (Exception exception)
@@ -1431,15 +1428,15 @@ namespace elnoTo.WCF
             }
             ITunesManager.StopPlayback();
             IITPlaylist playlist = ITunesManager.CreatePlaylistWithTracks(trackids);
-            ulong num = ITunesManager.GetPersistentIdFromObject<IITPlaylist>(playlist);
+            ulong playlistID = ITunesManager.GetPersistentIdFromObject<IITPlaylist>(playlist);
             playlist.Shuffle = shuffle;
-            this.PlayPlaylist(num);
+            this.PlayPlaylist(playlistID);
             if (trackToPlay != 0L)
             {
                 this.Pause();
-                foreach (ulong num2 in trackids)
+                foreach (ulong trackID in trackids)
                 {
-                    if (num2 == trackToPlay)
+                    if (trackID == trackToPlay)
                     {
                         break;
                     }
@@ -1447,7 +1444,7 @@ namespace elnoTo.WCF
                 }
                 this.Play();
             }
-            return num;
+            return playlistID;
         }
 
         public bool AddTrackToPlaylist(int playlistID, ulong persistentID)
@@ -1574,18 +1571,18 @@ namespace elnoTo.WCF
             {
                 return Exec<CachedFile, bool, byte[], bool, TaggingError>((file, imageFlag, data, moviFlag) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdateVideoTrack(file, imageFlag, data, moviFlag), cachedFile, UpdateImage, image, updateiTunMOVI);
             }
-            TaggingError aintError = TaggingError.Nerror;
+            TaggingError error = TaggingError.Nerror;
             Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging started...");
             try
             {
-                aintError = ITunesManager.TagMp4File(cachedFile, UpdateImage, image, updateiTunMOVI);
+                error = ITunesManager.TagMp4File(cachedFile, UpdateImage, image, updateiTunMOVI);
             }
             catch (Exception exception)
             {
                 Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging exception:" + exception.ToString());
             }
             Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging complete");
-            return aintError;
+            return error;
         }
 
         public FileInfoMP4 GetFileInfoMP4(CachedFile cachedFile)
