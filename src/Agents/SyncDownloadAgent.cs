@@ -108,8 +108,8 @@ namespace elnoTo.Agents
             }
 
 
-            string sourceFile = thisItem.Destination;
-            SharePathUtils.CreateDirectoryPath(sourceFile);
+            string destinationFile = thisItem.Destination;
+            SharePathUtils.CreateDirectoryPath(destinationFile);
 
 
             if (ssi != null)
@@ -123,9 +123,9 @@ namespace elnoTo.Agents
                 if (preserveBytesDownloaded)
                 {
 
-                    if (File.Exists(sourceFile))
+                    if (File.Exists(destinationFile))
                     {
-                        FileInfo fi = new FileInfo(sourceFile);
+                        FileInfo fi = new FileInfo(destinationFile);
                         fi.Refresh();
                         bytesDownloaded = (ulong)fi.Length;
                     }
@@ -141,26 +141,25 @@ namespace elnoTo.Agents
                 Status.Progress = 0;
                 Status.Data = thisItem.Name;
                 OnStatusChanged();
-                Logger.LogVerbose("Transfer: " + sourceServerWebAddress + " to: " + sourceFile + " preserved: " + preserveBytesDownloaded + " USC: " + bytesDownloaded);
+                Logger.LogVerbose("Transfer: " + sourceServerWebAddress + " to: " + destinationFile + " preserved: " + preserveBytesDownloaded + " USC: " + bytesDownloaded);
 
 
 
-                using (FileStream writeStream = preserveBytesDownloaded ? new FileStream(sourceFile, FileMode.Append) : File.Create(sourceFile, 0x4000))
+                using (FileStream writeStream = preserveBytesDownloaded ? new FileStream(destinationFile, FileMode.Append) : File.Create(destinationFile, 0x4000))
                 {
                     WebRequest req = WebRequest.Create(sourceServerWebAddress);
 
                     if (preserveBytesDownloaded)
-                        req.Headers.Add("iHS_USC", ((ulong)bytesDownloaded).ToString());
+                        req.Headers.Add("iHS_USC", bytesDownloaded.ToString());
 
 
                     using (WebResponse response = req.GetResponse())
                     {
-                        using (Stream iTunesDatabaseStream = response.GetResponseStream())
+                        using (Stream responseStream = response.GetResponseStream())
                         {
                             const int bufferSize = 0x4000;
                             byte[] buffer = new byte[bufferSize];
 
-                            int i = 0;
                             int previousPercentage = -1;
 
                             thisItem.BytesDownloaded = bytesDownloaded;
@@ -169,7 +168,7 @@ namespace elnoTo.Agents
                             int bytesRead;
                             do
                             {
-                                bytesRead = iTunesDatabaseStream.Read(buffer, 0, bufferSize);
+                                bytesRead = responseStream.Read(buffer, 0, bufferSize);
 
                                 writeStream.Write(buffer, 0, bytesRead);
 
@@ -192,8 +191,6 @@ namespace elnoTo.Agents
                                     OnStatusChanged();
                                     previousPercentage = thisItem.PercentageComplete;
                                 }
-
-                                ++i;
                             } while (bytesRead > 0 && !StopRequested);
                         }
                     }
@@ -209,22 +206,22 @@ namespace elnoTo.Agents
 
             if (!StopRequested && (thisItem.Status == SyncItemStatus.Downloading) && (thisItem.BytesDownloaded == thisItem.TotalBytes))
             {
-                Logger.LogVerbose("Transfer: " + sourceFile + " is complete");
+                Logger.LogVerbose("Transfer: " + destinationFile + " is complete");
                 thisItem.Status = SyncItemStatus.Transfer_Complete;
 
                 QueueItem qi = new QueueItem();
                 qi.SecondaryType = QueueType.MetadataAndThumbnailing;
-                qi.Description = sourceFile;
+                qi.Description = destinationFile;
                 ServerState.Queue.InsertItem(qi);
             }
             else if (StopRequested && (thisItem.Status == SyncItemStatus.Holding))
             {
-                Logger.LogVerbose("Transfer: " + sourceFile + " was cancelled");
+                Logger.LogVerbose("Transfer: " + destinationFile + " was cancelled");
                 thisItem.Status = SyncItemStatus.Removed;
             }
             else
             {
-                Logger.LogVerbose("Transfer: " + sourceFile + " has failed");
+                Logger.LogVerbose("Transfer: " + destinationFile + " has failed");
                 if (thisItem.RetryCount < 3)
                 {
                     Logger.LogVerbose("Transfer retry count: " + thisItem.RetryCount + ", setting item back to holding - it'll be retried after an attempt");
