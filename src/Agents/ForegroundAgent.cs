@@ -10,20 +10,20 @@ namespace elnoTo.Agents
     class ForegroundAgent : AgentBase
     {
 
-        WCFConnector wcfClient = null;
+        WCFConnector connector = null;
         #region AgentBase implementation
 
         protected override void StopProc(bool WaitForStop)
         {
             Logger.LogVerbose("Foreground agent is going to stop");
 
-            if (wcfClient != null)
+            if (connector != null)
             {
                 for (int retryCount = 3; retryCount > 0; retryCount--)
                 {
                     try
                     {
-                        wcfClient.wcfClient.ForegroundGivebackAgents();
+                        connector.wcfClient.ForegroundGivebackAgents();
                         break;
                     }
                     catch (Exception e)
@@ -33,14 +33,14 @@ namespace elnoTo.Agents
                             e.Message +
                             ", trying to re-connect to server");
                        
-                        wcfClient.Close();
-                        wcfClient = new WCFConnector();
+                        connector.Close();
+                        connector = new WCFConnector();
 
-                        wcfClient.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground");
+                        connector.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground");
                     }
                 }
 
-                wcfClient.Close();
+                connector.Close();
             }
         }
 
@@ -64,14 +64,14 @@ namespace elnoTo.Agents
             Logger.LogVerbose("Foreground agent starting");
             try
             {
-                wcfClient = new WCFConnector();
+                connector = new WCFConnector();
 
-                if (wcfClient.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground"))
+                if (connector.Connect(ConfigurationStatic.WCFClientConnectionTimeout, "", ConfigurationStatic.elnoToForegroundToken, Utils.CurrentMachineName, false, false, "foreground"))
                 {
 
-                    int AgentsToTakeOver = ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort;
+                    int wcfPort = ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort;
 
-                    this.wcfClient.wcfClient.ForegroundTakeoverAgents(AgentsToTakeOver);
+                    this.connector.wcfClient.ForegroundTakeoverAgents(wcfPort);
 
                     return true;
                 }
