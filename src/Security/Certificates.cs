@@ -84,9 +84,7 @@ namespace elnoTo.Security
         {
             var generator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(new CryptoApiRandomGenerator()), 2048));
-            AsymmetricCipherKeyPair keyPair = generator.GenerateKeyPair();
-
-            return keyPair;
+            return generator.GenerateKeyPair();
         }
 
         /// <summary>
@@ -189,22 +187,22 @@ namespace elnoTo.Security
             }
 
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(77861));
-            var iKey = GenerateKeyPair();
+            var keyPair = GenerateKeyPair();
 
-            if (iKey == null)
+            if (keyPair == null)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(77935));
                 return false;
             }
 
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(81847));
-            var x509 = CreateCertificate(iKey, SubjectName + EmbeddedResourceLoader.GetCachedString(78923), hostName, false, root);
+            var x509 = CreateCertificate(keyPair, SubjectName + EmbeddedResourceLoader.GetCachedString(78923), hostName, false, root);
 
             if (x509 != null)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(81911) + x509.CertificateStructure.SerialNumber);
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(81711));
-                var certificate = CreatePkcs12Certificate(SubjectName + EmbeddedResourceLoader.GetCachedString(78923), x509, iKey);
+                var certificate = CreatePkcs12Certificate(SubjectName + EmbeddedResourceLoader.GetCachedString(78923), x509, keyPair);
 
                 if (certificate != null)
                 {
@@ -266,7 +264,7 @@ namespace elnoTo.Security
             generator.SetSignatureAlgorithm(EmbeddedResourceLoader.GetCachedString(81527));
             generator.SetPublicKey(keyPair.Public);
 
-            if (isAuthority != true)
+            if (!isAuthority)
             {
                 generator.AddExtension (X509Extensions.ExtendedKeyUsage.Id,
                                  false,
@@ -280,7 +278,7 @@ namespace elnoTo.Security
                 generator.AddExtension(X509Extensions.SubjectAlternativeName.Id, false, sequence);
             }
 
-            if (isAuthority != false)
+            if (isAuthority)
                 generator.AddExtension(X509Extensions.BasicConstraints.Id, true, new BasicConstraints(true));
 
             if (issuer != null)
@@ -309,8 +307,7 @@ namespace elnoTo.Security
         /// </summary>
         private static Random CreateRandom()
         {
-            var random = new Org.BouncyCastle.Security.SecureRandom(new CryptoApiRandomGenerator());
-            return random;
+            return new Org.BouncyCastle.Security.SecureRandom(new CryptoApiRandomGenerator());
         }
 
         /// <summary>
@@ -461,8 +458,7 @@ namespace elnoTo.Security
                     store.Save(stream, password.ToCharArray(), new SecureRandom(new CryptoApiRandomGenerator()));
                 }
 
-                X509Certificate2 result = new X509Certificate2(tempFile.FullName, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-                return result;
+                return new X509Certificate2(tempFile.FullName, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
             finally
             {

@@ -14,8 +14,7 @@ namespace elnoTo.Security
 
         public StatusReport()
         {
-            DateTime now = DateTime.Now;
-            Date = now;
+            Date = DateTime.Now;
             Enabled = false;
             Created = DateTime.Now;
         }
