@@ -1295,12 +1295,12 @@ namespace elnoTo.WCF
             ServerState.WatchFolders.AddWatchFolder(watchFolder);
             try
             {
-                string str = watchFolder.Folder;
-                if (!str.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                string folder = watchFolder.Folder;
+                if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    str = str + Path.DirectorySeparatorChar;
+                    folder = folder + Path.DirectorySeparatorChar;
                 }
-                this.CacheRemoveBeginningWith(str);
+                this.CacheRemoveBeginningWith(folder);
             }
             catch (Exception exception)
             {
@@ -1911,8 +1911,7 @@ namespace elnoTo.WCF
 
         public void CreateAdhocConversion(string source, WatchFolderConversionSettings settings)
         {
-            string[] parts = new string[] { "elnoTo.WCF.CreateAdhocConversion ENTER (source:", source, ",destination:", settings.DestinationFolder, ")[" };
-            Logger.LogVerbose(string.Concat(parts));
+            Logger.LogVerbose("elnoTo.WCF.CreateAdhocConversion ENTER (source:" + source + ",destination:" + settings.DestinationFolder + ")[");
             ServerState.AgentHost.GetAgent<DvdConversionAgent>().QueuePathWithSettings(source, settings);
         }
 
