@@ -225,13 +225,13 @@ namespace elnoTo.WCF
                 return Exec<string, string, bool>((source, destination) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.MoveFile(source, destination), fileName, newName);
             }
             WatchFolder folder = ServerState.WatchFolders.GetWatchFolder(fileName);
-            WatchFolder folder2 = ServerState.WatchFolders.GetWatchFolder(newName);
+            WatchFolder destinationFolder = ServerState.WatchFolders.GetWatchFolder(newName);
             if (folder == null)
             {
                 Logger.LogVerbose("MoveFile: File does not belong to a watchfolder: " + fileName);
                 return false;
             }
-            if (folder2 == null)
+            if (destinationFolder == null)
             {
                 Logger.LogVerbose("MoveFile: Destination folder is not a watchfolder: " + fileName + " to " + newName);
                 return false;
@@ -287,9 +287,9 @@ namespace elnoTo.WCF
         {
             if (!OperationContext.Current.Channel.LocalAddress.Uri.Scheme.Equals(Uri.UriSchemeNetPipe))
             {
-                foreach (ParameterNames names in ServerState.Config.CredentialParameters)
+                foreach (ParameterNames credential in ServerState.Config.CredentialParameters)
                 {
-                    if (names != name)
+                    if (credential != name)
                     {
                         continue;
                     }
@@ -608,8 +608,7 @@ namespace elnoTo.WCF
             {
                 return;
             }
-            Conversion.Statuses status = conversion.Status;
-            if (((status == Conversion.Statuses.Incomplete) || (conversion.Status == Conversion.Statuses.AddedToItunesMediaComplete)) || (conversion.Status == Conversion.Statuses.Complete))
+            if (((conversion.Status == Conversion.Statuses.Incomplete) || (conversion.Status == Conversion.Statuses.AddedToItunesMediaComplete)) || (conversion.Status == Conversion.Statuses.Complete))
             {
                 return;
             }
@@ -725,7 +724,7 @@ namespace elnoTo.WCF
                 agentStatus.EventID = agentEventCounter;
             }
             Logger.LogVerbose("Agent " + agentStatus.AgentName + " State Changed: " + agentStatus.State.ToString() + ", Progress: " + agentStatus.Progress + " EventID: " + agentStatus.EventID);
-            List<WCFClientInfo> list = new List<WCFClientInfo>();
+            List<WCFClientInfo> failed = new List<WCFClientInfo>();
             lock (clients)
             {
                 foreach (WCFClientInfo info in clients.Keys)
@@ -743,46 +742,46 @@ namespace elnoTo.WCF
                         catch (Exception)
                         {
                             Logger.LogVerbose("An exception occurred talking to callback service, user " + info.SessionID + " has been disconnected!");
-                            list.Add(info);
+                            failed.Add(info);
                         }
                     }
                 }
-                foreach (WCFClientInfo info2 in list)
+                foreach (WCFClientInfo info in failed)
                 {
-                    clients.Remove(info2);
+                    clients.Remove(info);
                 }
             }
         }
 
         public List<AgentStatus> AgentStatuses()
         {
-            List<AgentStatus> list = new List<AgentStatus>();
-            List<AgentStatus> list2 = null;
+            List<AgentStatus> statuses = new List<AgentStatus>();
+            List<AgentStatus> remoteStatuses = null;
             if (ServerState.AgentHost.IsRunning)
             {
-                list2 = Exec<List<AgentStatus>>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStatuses());
+                remoteStatuses = Exec<List<AgentStatus>>(() => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStatuses());
             }
-            foreach (AgentBase local in ServerState.AgentHost.Agents.Values)
+            foreach (AgentBase agent in ServerState.AgentHost.Agents.Values)
             {
-                if (ServerState.AgentHost.IsRunning && local.Categories.BitCheck(AgentBase.AgentKind.Packed) && !local.Categories.BitCheck(AgentBase.AgentKind.Minimal))
+                if (ServerState.AgentHost.IsRunning && agent.Categories.BitCheck(AgentBase.AgentKind.Packed) && !agent.Categories.BitCheck(AgentBase.AgentKind.Minimal))
                 {
-                    if (list2 != null)
+                    if (remoteStatuses != null)
                     {
-                        foreach (AgentStatus remoteStatus in list2)
+                        foreach (AgentStatus remoteStatus in remoteStatuses)
                         {
-                            if (remoteStatus.AgentName == local.ClassName)
+                            if (remoteStatus.AgentName == agent.ClassName)
                             {
-                                list.Add(remoteStatus);
+                                statuses.Add(remoteStatus);
                             }
                         }
                     }
                 }
                 else
                 {
-                    list.Add(local.Status);
+                    statuses.Add(agent.Status);
                 }
             }
-            return list;
+            return statuses;
         }
 
         public IList<CachedFile> GetCachedFiles(WatchFolder watchFolder, int page, int pageCount)
@@ -822,7 +821,6 @@ namespace elnoTo.WCF
             {
                 return Exec<ulong, bool, byte[]>((id, thumb) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.GetCachedFileArtwork(id, thumb), persistentID, thumbnail);
             }
-            byte[] buffer = null;
             CachedFile file = ServerState.CachedFiles.GetFileByPersistentId(persistentID, CachedFileDetailLevel.Artwork);
             if (((file != null) && thumbnail) && (file.ArtworkThumbnail != null))
             {
@@ -832,7 +830,7 @@ namespace elnoTo.WCF
             {
                 return ITunesManager.GetTrackArtwork(persistentID, thumbnail);
             }
-            return buffer;
+            return null;
         }
 
         public bool SetCachedFileArtwork(ulong persistentID, byte[] image)
@@ -1057,21 +1055,21 @@ namespace elnoTo.WCF
             };
             try
             {
-                FileInfo info2 = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.xml"));
-                if (info2.Exists)
+                FileInfo providerFile = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.xml"));
+                if (providerFile.Exists)
                 {
                     info.IsSet = true;
                     XmlDocument document = new XmlDocument();
-                    Logger.LogVerbose("Loading and Parsing " + info2.FullName + " for System OEM Data.....");
-                    using (StreamReader reader = new StreamReader(info2.FullName))
+                    Logger.LogVerbose("Loading and Parsing " + providerFile.FullName + " for System OEM Data.....");
+                    using (StreamReader reader = new StreamReader(providerFile.FullName))
                     {
                         XmlReaderSettings settings = new XmlReaderSettings();
                         settings.ValidationType = ValidationType.None;
                         settings.ProhibitDtd = false;
                         settings.XmlResolver = null;
-                        using (XmlReader reader2 = XmlReader.Create(reader, settings))
+                        using (XmlReader xmlReader = XmlReader.Create(reader, settings))
                         {
-                            document.Load(reader2);
+                            document.Load(xmlReader);
                             info.Provider = document.SelectSingleNode("ProviderInfo/Provider").InnerText;
                             info.Email = document.SelectSingleNode("ProviderInfo/Email").InnerText;
                             info.Phone = document.SelectSingleNode("ProviderInfo/Phone").InnerText;
@@ -1079,10 +1077,10 @@ namespace elnoTo.WCF
                             info.LogoURL = "";
                         }
                     }
-                    FileInfo info3 = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.jpg"));
-                    if (info3.Exists)
+                    FileInfo logoFile = new FileInfo(Path.Combine(Checks.elnoToServiceInstallFolder.FullName, "Provider.jpg"));
+                    if (logoFile.Exists)
                     {
-                        info.Logo = File.ReadAllBytes(info3.FullName);
+                        info.Logo = File.ReadAllBytes(logoFile.FullName);
                     }
                 }
             }
@@ -1278,8 +1276,7 @@ namespace elnoTo.WCF
         {
             try
             {
-                string s = "elnoTo.WCF.RegisterUserAgentForIPAddress:: registering ipAddr: " + ipAddress + " with UserAgent: " + userAgent;
-                Logger.LogVerbose(s);
+                Logger.LogVerbose("elnoTo.WCF.RegisterUserAgentForIPAddress:: registering ipAddr: " + ipAddress + " with UserAgent: " + userAgent);
                 ServerState.AgentHost.GetAgent<WebServerAgent>().WebServerHost.RegisterUserAgentForIPAddress(ipAddress, userAgent);
             }
             catch (Exception exception)
@@ -1298,12 +1295,12 @@ namespace elnoTo.WCF
             ServerState.WatchFolders.AddWatchFolder(watchFolder);
             try
             {
-                string str = watchFolder.Folder;
-                if (!str.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                string folder = watchFolder.Folder;
+                if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    str = str + Path.DirectorySeparatorChar;
+                    folder = folder + Path.DirectorySeparatorChar;
                 }
-                this.CacheRemoveBeginningWith(str);
+                this.CacheRemoveBeginningWith(folder);
             }
             catch (Exception exception)
             {
@@ -1431,15 +1428,15 @@ namespace elnoTo.WCF
             }
             ITunesManager.StopPlayback();
             IITPlaylist playlist = ITunesManager.CreatePlaylistWithTracks(trackids);
-            ulong num = ITunesManager.GetPersistentIdFromObject<IITPlaylist>(playlist);
+            ulong playlistID = ITunesManager.GetPersistentIdFromObject<IITPlaylist>(playlist);
             playlist.Shuffle = shuffle;
-            this.PlayPlaylist(num);
+            this.PlayPlaylist(playlistID);
             if (trackToPlay != 0L)
             {
                 this.Pause();
-                foreach (ulong num2 in trackids)
+                foreach (ulong trackID in trackids)
                 {
-                    if (num2 == trackToPlay)
+                    if (trackID == trackToPlay)
                     {
                         break;
                     }
@@ -1447,7 +1444,7 @@ namespace elnoTo.WCF
                 }
                 this.Play();
             }
-            return num;
+            return playlistID;
         }
 
         public bool AddTrackToPlaylist(int playlistID, ulong persistentID)
@@ -1574,18 +1571,18 @@ namespace elnoTo.WCF
             {
                 return Exec<CachedFile, bool, byte[], bool, TaggingError>((file, imageFlag, data, moviFlag) => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.UpdateVideoTrack(file, imageFlag, data, moviFlag), cachedFile, UpdateImage, image, updateiTunMOVI);
             }
-            TaggingError aintError = TaggingError.Nerror;
+            TaggingError error = TaggingError.Nerror;
             Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging started...");
             try
             {
-                aintError = ITunesManager.TagMp4File(cachedFile, UpdateImage, image, updateiTunMOVI);
+                error = ITunesManager.TagMp4File(cachedFile, UpdateImage, image, updateiTunMOVI);
             }
             catch (Exception exception)
             {
                 Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging exception:" + exception.ToString());
             }
             Logger.LogVerbose("elnoTo.WCF.UpdateVideoTrack:: local tagging complete");
-            return aintError;
+            return error;
         }
 
         public FileInfoMP4 GetFileInfoMP4(CachedFile cachedFile)
@@ -1732,51 +1729,51 @@ namespace elnoTo.WCF
             Logger.LogVerbose("Restarting agents...");
             if (agentNames != null)
             {
-                Dictionary<string, AgentStatus.AgentStates> dictionary = new Dictionary<string, AgentStatus.AgentStates>();
-                Dictionary<AgentBase, AgentStatus.AgentStates> dictionary2 = new Dictionary<AgentBase, AgentStatus.AgentStates>();
-                foreach (AgentBase local in ServerState.AgentHost.Agents.Values)
+                Dictionary<string, AgentStatus.AgentStates> previousStates = new Dictionary<string, AgentStatus.AgentStates>();
+                Dictionary<AgentBase, AgentStatus.AgentStates> allPreviousStates = new Dictionary<AgentBase, AgentStatus.AgentStates>();
+                foreach (AgentBase agent in ServerState.AgentHost.Agents.Values)
                 {
-                    dictionary2.Add(local, local.Status.State);
+                    allPreviousStates.Add(agent, agent.Status.State);
                 }
-                foreach (string str in agentNames)
+                foreach (string agentName in agentNames)
                 {
-                    Logger.LogVerbose("Changing state for " + str + "...");
-                    AgentBase agent = ServerState.AgentHost.FindAgent(str);
+                    Logger.LogVerbose("Changing state for " + agentName + "...");
+                    AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
                     if (agent != null)
                     {
-                        dictionary.Add(str, agent.Status.State);
+                        previousStates.Add(agentName, agent.Status.State);
                         Logger.LogVerbose("Agent: " + agent.Status);
                         agent.Restart(true);
-                        Logger.LogVerbose("Agent stopped: " + str);
+                        Logger.LogVerbose("Agent stopped: " + agentName);
                     }
                 }
                 for (int i = agentNames.Length - 1; i >= 0; i--)
                 {
-                    string str3 = agentNames[i];
-                    Logger.LogVerbose("Restarting " + str3 + "...");
-                    AgentBase a2 = ServerState.AgentHost.FindAgent(str3);
-                    if ((a2 != null) && dictionary.ContainsKey(str3))
+                    string agentName = agentNames[i];
+                    Logger.LogVerbose("Restarting " + agentName + "...");
+                    AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
+                    if ((agent != null) && previousStates.ContainsKey(agentName))
                     {
-                        AgentStatus.AgentStates previousState = dictionary[str3];
+                        AgentStatus.AgentStates previousState = previousStates[agentName];
                         if ((previousState == AgentStatus.AgentStates.Running) || (previousState == AgentStatus.AgentStates.Limited))
                         {
-                            a2.Start();
-                            Logger.LogVerbose("Agent restarted: " + str3);
+                            agent.Start();
+                            Logger.LogVerbose("Agent restarted: " + agentName);
                         }
                         else
                         {
-                            Logger.LogVerbose("***Agent " + str3 + " is no longer Running and was not started: " + previousState.ToString());
+                            Logger.LogVerbose("***Agent " + agentName + " is no longer Running and was not started: " + previousState.ToString());
                         }
                     }
                 }
                 try
                 {
-                    foreach (AgentBase local2 in ServerState.AgentHost.Agents.Values)
+                    foreach (AgentBase agent in ServerState.AgentHost.Agents.Values)
                     {
-                        if (dictionary2.ContainsKey(local2) && ((local2.Status.State == AgentStatus.AgentStates.Idle) && (dictionary2[local2] == AgentStatus.AgentStates.Running)))
+                        if (allPreviousStates.ContainsKey(agent) && ((agent.Status.State == AgentStatus.AgentStates.Idle) && (allPreviousStates[agent] == AgentStatus.AgentStates.Running)))
                         {
-                            Logger.LogVerbose("Restarting " + local2.ClassName + EmbeddedResourceLoader.GetCachedString(95070));
-                            local2.Start();
+                            Logger.LogVerbose("Restarting " + agent.ClassName + EmbeddedResourceLoader.GetCachedString(95070));
+                            agent.Start();
                         }
                     }
                 }
@@ -1796,12 +1793,12 @@ namespace elnoTo.WCF
         public void AgentStart(string agentName)
         {
             Logger.LogVerbose("Starting agent " + agentName);
-            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
+            AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
             if (!ServerState.AgentHost.IsRunning)
             {
-                ServerState.AgentHost.ActivateAgentInstance(a2, true);
+                ServerState.AgentHost.ActivateAgentInstance(agent, true);
             }
-            else if (a2.IsPrivileged)
+            else if (agent.IsPrivileged)
             {
                 Logger.LogVerbose("Privileged Agent");
                 ServerState.AgentHost.MarkStopped();
@@ -1833,14 +1830,14 @@ namespace elnoTo.WCF
         public void AgentStop(string agentName)
         {
             Logger.LogVerbose("Stopping agent " + agentName);
-            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
-            if (ServerState.AgentHost.IsRunning && a2.IsPrivileged)
+            AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
+            if (ServerState.AgentHost.IsRunning && agent.IsPrivileged)
             {
                 Logger.LogVerbose("Passing on message to aggregator");
                 Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStop(name), agentName);
                 return;
             }
-            ServerState.AgentHost.SetAgentEnabled(a2, true);
+            ServerState.AgentHost.SetAgentEnabled(agent, true);
             if ((ServerState.RunMode == elnoToRunMode.Foreground) && (agentName == "web"))
             {
                 Logger.LogVerbose("Web agent is shutting down, shutting down elnoTo completely...");
@@ -1852,14 +1849,14 @@ namespace elnoTo.WCF
         public void AgentClearReadyQueue(string agentName)
         {
             Logger.LogVerbose("Clearing ready queue for " + agentName);
-            AgentBase a2 = ServerState.AgentHost.FindAgent(agentName);
-            if (ServerState.AgentHost.IsRunning && a2.IsPrivileged)
+            AgentBase agent = ServerState.AgentHost.FindAgent(agentName);
+            if (ServerState.AgentHost.IsRunning && agent.IsPrivileged)
             {
                 Logger.LogVerbose("Passing on message to aggregator");
                 Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentClearReadyQueue(name), agentName);
                 return;
             }
-            ServerState.AgentHost.ResetAgentQueue(a2);
+            ServerState.AgentHost.ResetAgentQueue(agent);
             Logger.LogVerbose("Agent ready queue cleared!");
         }
 
@@ -1914,8 +1911,7 @@ namespace elnoTo.WCF
 
         public void CreateAdhocConversion(string source, WatchFolderConversionSettings settings)
         {
-            string[] parts = new string[] { "elnoTo.WCF.CreateAdhocConversion ENTER (source:", source, ",destination:", settings.DestinationFolder, ")[" };
-            Logger.LogVerbose(string.Concat(parts));
+            Logger.LogVerbose("elnoTo.WCF.CreateAdhocConversion ENTER (source:" + source + ",destination:" + settings.DestinationFolder + ")[");
             ServerState.AgentHost.GetAgent<DvdConversionAgent>().QueuePathWithSettings(source, settings);
         }
 
@@ -1925,7 +1921,7 @@ namespace elnoTo.WCF
             ServerState.Exit();
         }
 
-        private void Exec(NoArgAction operation)
+        private void Exec(System.Action operation)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -1954,7 +1950,7 @@ namespace elnoTo.WCF
             ServerState.AgentHost.Stop();
         }
 
-        private void Exec<T0>(OneArgAction<T0> operation, T0 param)
+        private void Exec<T0>(Action<T0> operation, T0 param)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -1983,7 +1979,7 @@ namespace elnoTo.WCF
             ServerState.AgentHost.Stop();
         }
 
-        private void Exec<T0, T1>(TwoArgAction<T0, T1> operation, T0 param1, T1 param2)
+        private void Exec<T0, T1>(Action<T0, T1> operation, T0 param1, T1 param2)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -2157,7 +2153,7 @@ namespace elnoTo.WCF
             return default(T4);
         }
 
-        private T5 Exec<T0, T1, T2, T3, T4, T5>(FiveArgFunc<T0, T1, T2, T3, T4, T5> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5)
+        private T5 Exec<T0, T1, T2, T3, T4, T5>(Func<T0, T1, T2, T3, T4, T5> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -2186,7 +2182,7 @@ namespace elnoTo.WCF
             return default(T5);
         }
 
-        private T7 Exec<T0, T1, T2, T3, T4, T5, T6, T7>(SevenArgFunc<T0, T1, T2, T3, T4, T5, T6, T7> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5, T5 param6, T6 param7)
+        private T7 Exec<T0, T1, T2, T3, T4, T5, T6, T7>(Func<T0, T1, T2, T3, T4, T5, T6, T7> operation, T0 param1, T1 param2, T2 param3, T3 param4, T4 param5, T5 param6, T6 param7)
         {
             int checkCount = 3;
             while (checkCount > 0)
@@ -2254,15 +2250,5 @@ namespace elnoTo.WCF
                 owner.AgentStop(agentName);
             }
         }
-
-        private delegate void NoArgAction();
-
-        private delegate void OneArgAction<T0>(T0 param1);
-
-        private delegate void TwoArgAction<T0, T1>(T0 param1, T1 param2);
-
-        public delegate T5 FiveArgFunc<T0, T1, T2, T3, T4, T5>(T0 arg1, T1 arg2, T2 arg3, T3 arg4, T4 arg5);
-
-        public delegate T7 SevenArgFunc<T0, T1, T2, T3, T4, T5, T6, T7>(T0 arg1, T1 arg2, T2 arg3, T3 arg4, T4 arg5, T5 arg6, T6 arg7);
     }
 }
