@@ -13,8 +13,8 @@ namespace elnoTo
   internal static class ITunesController
   {
     private static Process iTunesProcess = null;
-    public static string ITunesLibraryPath = "iTunes.exe";
-    public static string ITunesSupportPath = "iTunes.exe";
+    public static string ITunesVersion = "iTunes.exe";
+    public static string LibraryXmlPath = "iTunes.exe";
     private static ITunesStatus currentStatus = ITunesStatus.Starting;
     public static int unresponsiveChecks = 0;
     private static List<Process> spawnedProcesses = new List<Process>();
@@ -163,7 +163,7 @@ namespace elnoTo
               Logger.LogVerbose("iTunes not found - starting");
             ITunesController.unresponsiveChecks = 0;
             ITunesController.CurrentStatus = ITunesStatus.Closed;
-            bool flag = false;
+            bool adopted = false;
             int id1 = ITunesController.GetITunesProcessId();
             if (id1 != -1)
             {
@@ -174,7 +174,7 @@ namespace elnoTo
                 Logger.LogVerbose("iTunes is already running with PID: " + id1 + " - setting up connection");
                 Logger.LogVerbose("Setup iTunes COM Interop");
                 ITunesController.iTunesProcess = runningProcess;
-                flag = true;
+                adopted = true;
               }
               else
               {
@@ -187,7 +187,7 @@ namespace elnoTo
             }
             else
               Logger.LogVerbose("iTunes is not running - proceeding to start");
-            if (!flag)
+            if (!adopted)
             {
               Logger.LogVerbose("Looking for iTunes target windows");
               HomeServerService.SetServerStatus(ElnoToStatus.StartingiTunes);
@@ -221,8 +221,7 @@ namespace elnoTo
               }
               catch (Exception ex)
               {
-                Exception exception = ex;
-                Logger.Log(1029, "Could not start iTunes at " + path + "\r\n" + exception.ToString(), EventLogEntryType.Warning);
+                Logger.Log(1029, "Could not start iTunes at " + path + "\r\n" + ex.ToString(), EventLogEntryType.Warning);
               }
             }
             int iTunesStartUpAttempts = Checks.GetiTunesStartUpAttempts;
@@ -247,10 +246,10 @@ namespace elnoTo
               ServerState.ServerStatus.iTunesPausedReason = iTunesPausedReason.None;
               ITunesManager.ConnectToITunes();
               ITunesManager.UpdatePlayerStatus();
-              ITunesController.ITunesLibraryPath = ITunesManager.ITunesVersion;
-              ITunesController.ITunesSupportPath = ITunesManager.LibraryXmlPath;
-              Logger.LogVerbose("Setting iTunesLibraryPath to:" + ITunesController.ITunesLibraryPath);
-              Logger.LogVerbose("Setting iTunesHelperPath to: " + ITunesController.ITunesSupportPath);
+              ITunesController.ITunesVersion = ITunesManager.ITunesVersion;
+              ITunesController.LibraryXmlPath = ITunesManager.LibraryXmlPath;
+              Logger.LogVerbose("Setting iTunesLibraryPath to:" + ITunesController.ITunesVersion);
+              Logger.LogVerbose("Setting iTunesHelperPath to: " + ITunesController.LibraryXmlPath);
               ITunesController.TrackChildProcesses();
               ServerState.Plugins.OniTunesStartPost();
               HomeServerService.SetServerStatus(ElnoToStatus.Running);

@@ -250,7 +250,7 @@ namespace elnoTo {
         public static void UpdateStatus() {
             try {
                 ServerStatus.CacheTotal = CachedFiles.FileCount;
-                ServerStatus.iTunesVersion = ITunesController.ITunesLibraryPath;
+                ServerStatus.iTunesVersion = ITunesController.ITunesVersion;
                 ServerStatus.LastiTunesDialog = ItunesDialogState.LastDialogText;
                 ServerStatus.iTunesStatus = ITunesController.CurrentStatus;
                 ServerStatus.InstallSKU = Checks.InstallSKU;
