@@ -857,7 +857,7 @@ namespace elnoTo
 		/// <summary>
 		/// Forwards song
 		/// </summary>
-		public static void FastForward2()
+		public static void FastForward()
 		{
 			if (!IsConnected)
 				return;
@@ -877,7 +877,7 @@ namespace elnoTo
 		/// <summary>
 		/// Rewinds song
 		/// </summary>
-		public static void Rewind2()
+		public static void Rewind()
 		{
 			if (!IsConnected)
 				return;
@@ -897,7 +897,7 @@ namespace elnoTo
 		/// <summary>
 		/// Skips to next song.
 		/// </summary>
-		public static void NextTrack2()
+		public static void NextTrack()
 		{
 			if (!IsConnected)
 				return;
@@ -935,7 +935,7 @@ namespace elnoTo
 		/// <summary>
 		/// Skips to previous song.
 		/// </summary>
-		public static void PreviousTrack2()
+		public static void PreviousTrack()
 		{
 			if (!IsConnected)
 				return;
@@ -1366,7 +1366,7 @@ namespace elnoTo
 			}
 		}
 
-		public static void Pause2()
+		public static void Pause()
 		{
 			if (!IsConnected)
 				return;
@@ -1480,7 +1480,7 @@ namespace elnoTo
 
 		#region Podcasts
 
-		public static void UpdatePodcastFeeds2()
+		public static void UpdatePodcastFeeds()
 		{
 			if (!IsConnected)
 				return;
@@ -1622,7 +1622,7 @@ namespace elnoTo
 		/// Creates a playlist in iTunes and registers it.
 		/// </summary>
 		/// <returns>The ID of the new playlist, -1 on failure.</returns>
-		public static int CreatePlaylist2(string name)
+		public static int CreatePlaylist(string name)
 		{
 			if (!IsConnected)
 				return -1;
@@ -1866,7 +1866,7 @@ namespace elnoTo
 			}
 		}
 
-		public static bool SubscribeToPodcast2(string Feed)
+		public static bool SubscribeToPodcast(string Feed)
 		{
 			if (!IsConnected)
 				return false;

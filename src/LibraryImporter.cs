@@ -575,7 +575,7 @@ namespace elnoTo
                             {
                                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(93186));
                                 sw.WriteLine(EmbeddedResourceLoader.GetCachedString(93252));
-                                itunesId = ITunesManager.CreatePlaylist2(name);
+                                itunesId = ITunesManager.CreatePlaylist(name);
                             }
                             if (itunesId == -1)
                             {

@@ -124,7 +124,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.UpdatePodcastFeeds2();
+                ITunesManager.UpdatePodcastFeeds();
             }
         }
 
@@ -896,7 +896,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.FastForward2();
+                ITunesManager.FastForward();
             }
         }
 
@@ -908,7 +908,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.Rewind2();
+                ITunesManager.Rewind();
             }
         }
 
@@ -920,7 +920,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.NextTrack2();
+                ITunesManager.NextTrack();
             }
         }
 
@@ -944,7 +944,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.PreviousTrack2();
+                ITunesManager.PreviousTrack();
             }
         }
 
@@ -1000,7 +1000,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.Pause2();
+                ITunesManager.Pause();
             }
         }
 
@@ -1420,7 +1420,7 @@ namespace elnoTo.WCF
             {
                 return Exec<string, int>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.CreatePlaylist(name), strName);
             }
-            return ITunesManager.CreatePlaylist2(strName);
+            return ITunesManager.CreatePlaylist(strName);
         }
 
         public ulong CreateTemporaryPlaylist(ulong[] trackids, ulong trackToPlay, bool shuffle)
@@ -1489,7 +1489,7 @@ namespace elnoTo.WCF
             {
                 return Exec<string, bool>(address => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SubscribeToPodcast(address), URL);
             }
-            return ITunesManager.SubscribeToPodcast2(URL);
+            return ITunesManager.SubscribeToPodcast(URL);
         }
 
         public bool RemoveTrackFromPlaylist(ulong playlistID, ulong cachedFilePersistentID)

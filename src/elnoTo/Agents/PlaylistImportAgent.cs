@@ -74,7 +74,7 @@ namespace elnoTo.Agents
         if (playlistId == -1)
         {
           Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(20144));
-          playlistId = ITunesManager.CreatePlaylist2(parser.PlaylistName);
+          playlistId = ITunesManager.CreatePlaylist(parser.PlaylistName);
         }
 
         foreach (string entry in parser.PlaylistFiles)
