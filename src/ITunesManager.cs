@@ -100,7 +100,7 @@ namespace elnoTo
 
 			try
 			{
-				return (itunesApp as IiTunes).PlayerState != ITPlayerState.ITPlayerStateStopped;
+				return itunesApp.PlayerState != ITPlayerState.ITPlayerStateStopped;
 			}
 			catch (Exception e)
 			{
@@ -122,7 +122,7 @@ namespace elnoTo
 
 				try
 				{
-					return (itunesApp as IiTunes).Version;
+					return itunesApp.Version;
 				}
 				catch (Exception ex)
 				{
@@ -145,7 +145,7 @@ namespace elnoTo
 
 				try
 				{
-					return (itunesApp as IiTunes).LibraryXMLPath;
+					return itunesApp.LibraryXMLPath;
 				}
 				catch (Exception ex)
 				{
@@ -168,7 +168,7 @@ namespace elnoTo
 				if (!IsConnected)
 					return 0;
 
-				IITTrackCollection tracks = (itunesApp as IiTunes).LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
+				IITTrackCollection tracks = itunesApp.LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
 				return tracks.Count;
 			}
 			catch (Exception)
@@ -199,7 +199,7 @@ namespace elnoTo
 				try
 				{
 					IITTrackCollection itrackcoll;
-					itrackcoll = (itunesApp as IiTunes).LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
+					itrackcoll = itunesApp.LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
 
 					int i;
 
@@ -250,7 +250,7 @@ namespace elnoTo
 				List<CachedFile> tracks = new List<CachedFile>();
 
 				IITTrackCollection itrackcoll;
-				itrackcoll = (itunesApp as IiTunes).LibraryPlaylist.Search(pszSearchTerm, ITPlaylistSearchField.ITPlaylistSearchFieldSongNames);
+				itrackcoll = itunesApp.LibraryPlaylist.Search(pszSearchTerm, ITPlaylistSearchField.ITPlaylistSearchFieldSongNames);
 				if (itrackcoll != null)
 				{
 					foreach (IITTrack track in itrackcoll)
@@ -666,7 +666,7 @@ namespace elnoTo
 			try
 			{
 				if (itunesApp != null)
-					(itunesApp as IiTunes).Quit();
+					itunesApp.Quit();
 			}
 			catch (Exception ex)
 			{
@@ -1560,7 +1560,7 @@ namespace elnoTo
 			if (!IsConnected)
 				return 0UL;
 
-			return ITunesMapper.GetPersistentId(itunesApp, (object)o);
+			return ITunesMapper.GetPersistentId(itunesApp, o);
 		}
 		#endregion
 
@@ -2150,7 +2150,7 @@ namespace elnoTo
 					if (t.playlistID == itunesApp.LibraryPlaylist.playlistID)
 					{
 						Logger.LogVerbose("We don't want to delete something from MediaLibrary, that would be silly.");
-						parentPlaylistId = (ulong)0;
+						parentPlaylistId = 0;
 					}
 					ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().RemoveFileFromPlaylists(pid, parentPlaylistId, true);
 

@@ -451,7 +451,7 @@ namespace elnoTo
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(93839)))
                             {
                                 long seconds = Convert.ToInt64(track[EmbeddedResourceLoader.GetCachedString(93839)]);
-                                added = (new DateTime(1904, 1, 1) + TimeSpan.FromSeconds((double)seconds));
+                                added = (new DateTime(1904, 1, 1) + TimeSpan.FromSeconds(seconds));
                             }
                             int rating = 0;
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(90746)))

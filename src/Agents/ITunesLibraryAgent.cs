@@ -490,7 +490,7 @@ namespace elnoTo.Agents
         public int CountTracks()
         {
             int count = 0;
-            IITSource source = ((IiTunes)ITunesManager.ITunesApp).LibrarySource;
+            IITSource source = ITunesManager.ITunesApp.LibrarySource;
             foreach (IITPlaylist playlist in source.Playlists)
             {
                 count += RemoveMissingTracks(ITunesMapper.GetPersistentId(ITunesManager.ITunesApp, playlist));
@@ -1049,7 +1049,7 @@ namespace elnoTo.Agents
         public bool IsFileInPlaylist(int playlistId, CachedFile file)
         {
             IITPlaylist found = null;
-            foreach (IITPlaylist playlist in ((IiTunes)ITunesManager.ITunesApp).LibrarySource.Playlists)
+            foreach (IITPlaylist playlist in ITunesManager.ITunesApp.LibrarySource.Playlists)
             {
                 if (playlist.playlistID == playlistId)
                     found = playlist;
@@ -1116,10 +1116,10 @@ namespace elnoTo.Agents
                         importer.Reset();
                         cachedLastListForGetTracksByPlaylist = "";
 
-                        IITSource librarySource = ((IiTunes)ITunesManager.ITunesApp).LibrarySource;
+                        IITSource librarySource = ITunesManager.ITunesApp.LibrarySource;
                         foreach (IITPlaylist itPlaylist in librarySource.Playlists)
                         {
-                            if (!itPlaylist.Visible || itPlaylist.playlistID == ((IiTunes)ITunesManager.ITunesApp).LibraryPlaylist.playlistID)
+                            if (!itPlaylist.Visible || itPlaylist.playlistID == ITunesManager.ITunesApp.LibraryPlaylist.playlistID)
                                 continue;
                             if (!(itPlaylist is IITUserPlaylist))
                                 continue;
@@ -1255,7 +1255,7 @@ namespace elnoTo.Agents
         }
         public IITPlaylist GetITunesPlaylist(ulong PersistentID)
         {
-            return ((IiTunes)ITunesManager.ITunesApp).LibrarySource.Playlists.get_ItemByPersistentID(
+            return ITunesManager.ITunesApp.LibrarySource.Playlists.get_ItemByPersistentID(
                 (int)ExtensionMethods.HighInt(PersistentID), (int)ExtensionMethods.LowInt(PersistentID));
         }
 
