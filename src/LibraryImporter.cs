@@ -14,7 +14,7 @@ namespace elnoTo
     {
         FileInfo libraryFile;
 
-        internal CachedFileIndex DataAccess
+        internal CachedFileIndex FileIndex
         {
             get
             {
@@ -447,27 +447,27 @@ namespace elnoTo
                             int playCount = 0;
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(90701)))
                                 playCount = Convert.ToInt32(track[EmbeddedResourceLoader.GetCachedString(90701)]);
-                            DateTime added = ExtensionMethods.MinValueUtc();
+                            DateTime lastPlayed = ExtensionMethods.MinValueUtc();
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(93839)))
                             {
                                 long seconds = Convert.ToInt64(track[EmbeddedResourceLoader.GetCachedString(93839)]);
-                                added = (new DateTime(1904, 1, 1) + TimeSpan.FromSeconds(seconds));
+                                lastPlayed = (new DateTime(1904, 1, 1) + TimeSpan.FromSeconds(seconds));
                             }
                             int rating = 0;
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(90746)))
                                 rating = Convert.ToInt32(track[EmbeddedResourceLoader.GetCachedString(90746)]);
-                            int trackLength = 0;
+                            int albumRating = 0;
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(93829)))
-                                trackLength = Convert.ToInt32(track[EmbeddedResourceLoader.GetCachedString(93829)]);
+                                albumRating = Convert.ToInt32(track[EmbeddedResourceLoader.GetCachedString(93829)]);
 
-                            Boolean fullSync = true;
+                            Boolean albumRatingComputed = true;
                             if (track.ContainsKey(EmbeddedResourceLoader.GetCachedString(93872)))
-                                fullSync = Convert.ToBoolean(track[EmbeddedResourceLoader.GetCachedString(93872)]);
+                                albumRatingComputed = Convert.ToBoolean(track[EmbeddedResourceLoader.GetCachedString(93872)]);
 
                             CachedFile file = FindCachedFile(filename, name, fileSize);
                             if (!(file == null))
                             {
-                                ITunesManager.UpdateTrackInfo(file, rating, trackLength, fullSync, playCount, added, clear);
+                                ITunesManager.UpdateTrackInfo(file, rating, albumRating, albumRatingComputed, playCount, lastPlayed, clear);
                                 songCount++;
                             }
 

@@ -1112,7 +1112,7 @@ namespace elnoTo.Agents
                         Dictionary<ulong, Dictionary<ulong, CachedFile>> PlaylistsOld = Playlists;
                         Playlists = importer.PlaylistFileMap;
                         Playlists2 = importer.PlaylistsById.Values.ToList();
-                        indexBuilder = importer.DataAccess;
+                        indexBuilder = importer.FileIndex;
                         importer.Reset();
                         cachedLastListForGetTracksByPlaylist = "";
 
