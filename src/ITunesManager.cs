@@ -598,7 +598,7 @@ namespace elnoTo
 
 		#region Private Static Methods
 
-		static void TerminaleventHandler()
+		static void OnITunesTerminated()
 		{
 			Logger.LogVerbose("iTunes Process disappeared, restarting it in a few seconds...");
 			ServerState.IsServiceMode = true;
@@ -1007,11 +1007,11 @@ namespace elnoTo
 					returnFile.Status = c.Status;
 
 				// Fetch LMD:
-				var dStats = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles;
-				if ((dStats != null) && dStats.ContainsKey(returnFile.PersistentID))
+				var libraryFiles = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles;
+				if ((libraryFiles != null) && libraryFiles.ContainsKey(returnFile.PersistentID))
 				{
-					if (dStats[returnFile.PersistentID].LastModifiedDate > returnFile.LastModifiedDate)
-						returnFile.LastModifiedDate = dStats[returnFile.PersistentID].LastModifiedDate;
+					if (libraryFiles[returnFile.PersistentID].LastModifiedDate > returnFile.LastModifiedDate)
+						returnFile.LastModifiedDate = libraryFiles[returnFile.PersistentID].LastModifiedDate;
 				}
 				ReleaseComObject(LibTrack);
 
@@ -1165,8 +1165,6 @@ namespace elnoTo
 
 			writer = new MP4Tagger();
 
-			bool bTagPatch = ServerState.Config.GetBoolParameter(ParameterNames.TagPatch);
-
 			Logger.LogVerbose("Assure SubMW Removed?");
 
 			lock (typeof(ITunesManager))
@@ -1319,8 +1317,8 @@ namespace elnoTo
 
 				if (LibTrack is IITFileOrCDTrack)
 				{
-					IITFileOrCDTrack tachtrak = LibTrack as IITFileOrCDTrack;
-					ServerState.CachedFiles.SaveTrack(tachtrak);
+					IITFileOrCDTrack fileTrack = LibTrack as IITFileOrCDTrack;
+					ServerState.CachedFiles.SaveTrack(fileTrack);
 				}
 
 				ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
@@ -1490,9 +1488,9 @@ namespace elnoTo
 				itunesApp.UpdatePodcastFeeds();
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 
@@ -1508,9 +1506,9 @@ namespace elnoTo
 				itunesApp.OpenURL(url);
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 		#endregion
@@ -1539,9 +1537,9 @@ namespace elnoTo
 				}
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 		#endregion
@@ -1588,9 +1586,9 @@ namespace elnoTo
 				}
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 		#endregion
@@ -2058,8 +2056,8 @@ namespace elnoTo
 			IITPlaylist t;
 			IITTrack trackToAdd, trackAdded;
 			IITUserPlaylist UserPlaylist;
-			int sidA, sidB;
-			int tidA, tidB;
+			int addedSourceId, addedTrackId;
+			int addedPlaylistId, addedDatabaseId;
 
 			try
 			{
@@ -2088,9 +2086,9 @@ namespace elnoTo
 							{
 								object trackObject = trackToAdd;
 								trackAdded = UserPlaylist.AddTrack(ref trackObject);
-								trackAdded.GetITObjectIDs(out sidA, out tidA, out sidB, out tidB);
+								trackAdded.GetITObjectIDs(out addedSourceId, out addedPlaylistId, out addedTrackId, out addedDatabaseId);
 								ulong newPID = ITunesMapper.GetPersistentId(ITunesApp, UserPlaylist);
-								ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CopyFileToPlaylist(pid, sidA, trackAdded.PlayOrderIndex, newPID);
+								ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CopyFileToPlaylist(pid, addedSourceId, trackAdded.PlayOrderIndex, newPID);
 
 								ReleaseComObject(trackToAdd);
 							}
