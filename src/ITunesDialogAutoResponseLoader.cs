@@ -6,7 +6,7 @@ namespace elnoTo
 {
 	class ITunesDialogAutoResponseLoader
 	{
-		static string Path2ResponseConfig
+		static string ResponseConfigPath
 		{
 			get 
 			{
@@ -36,7 +36,7 @@ namespace elnoTo
 		{
 			try
 			{
-				string responsepath = Path2ResponseConfig;
+				string responsepath = ResponseConfigPath;
 				if (File.Exists(responsepath))
 				{
 					FileInfo fi = new FileInfo(responsepath);

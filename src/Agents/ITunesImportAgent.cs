@@ -42,8 +42,7 @@ namespace elnoTo.Agents
 
         private CachedFile ProcessItem(FileInfo f)
         {
-            iTunesLib.iTunesApp itApp = null;
-            itApp = ITunesManager.ITunesApp;
+            iTunesLib.iTunesApp itApp = ITunesManager.ITunesApp;
             if (itApp == null)
             {
                 Common.Logger.LogVerbose("Could not start iTunes, skipping item");
@@ -286,8 +285,8 @@ namespace elnoTo.Agents
                     }
                     Common.Logger.LogVerbose("   > done - (Ident method generic) Track: " + trackList.Tracks.Count);
                     cf.Status = CachedFileStatus.Complete;
-                    ulong dbid = ITunesMapper.GetPersistentId(itApp, itdbTrack);
-                    cf.PersistentID = dbid;
+                    ulong persistentId = ITunesMapper.GetPersistentId(itApp, itdbTrack);
+                    cf.PersistentID = persistentId;
                     ITunesMapper.FetchFieldsForTrack(itdbTrack, cf, CachedFileDetailLevel.All);
                     if (isNewFile)
                     {
@@ -300,7 +299,7 @@ namespace elnoTo.Agents
                                 try
                                 {
                                     iTunesLib.IITPlaylist plToAdd = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetITunesPlaylist(wf.AutoAddToPlaylist);
-                                    ITunesManager.AddTrackToPlaylist(plToAdd.playlistID, dbid);
+                                    ITunesManager.AddTrackToPlaylist(plToAdd.playlistID, persistentId);
                                 }
                                 catch (Exception e)
                                 {
@@ -363,7 +362,7 @@ namespace elnoTo.Agents
                         }
                     }
                     ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().ImportTrackPlaylists(itdbTrack);
-                    ServerState.CachedFiles.InsertFile(cf, itdbTrack, dbid);
+                    ServerState.CachedFiles.InsertFile(cf, itdbTrack, persistentId);
                     WCF.HomeServerService.NotifyTrackAction(Common.Action.Changed, cf, ServerState.ServerStatus.TracksTotalAdded, cf.Status);
                     ServerState.Plugins.OnFileIndexed(cf);
                     ServerState.ServerStatus.TracksTotalAdded++;

@@ -233,15 +233,15 @@ namespace elnoTo.Agents
                             //Push the update out to clients via our message service
                             HomeServerService.NotifyPlaylistChanged(Common.Action.RemoveTrack, PlaylistKey, trk.PersistentID, trk);
                             //Move the track into the playlist that matches its kind
-                            var moveToTv = FindPlaylistForVideoKind(trk.VideoKind);
-                            if (moveToTv != null && Playlists.ContainsKey(moveToTv.PersistentID))
+                            var kindPlaylist = FindPlaylistForVideoKind(trk.VideoKind);
+                            if (kindPlaylist != null && Playlists.ContainsKey(kindPlaylist.PersistentID))
                             {
                                 Logger.LogVerbose("Library Agent, Update track check, Other playlist is also in library, will move");
-                                Playlists[moveToTv.PersistentID][trk.PersistentID] = trk;
+                                Playlists[kindPlaylist.PersistentID][trk.PersistentID] = trk;
                                 indexBuilder.RemoveFileFromIndexes(PlaylistKey, trk);
-                                indexBuilder.ReplaceFileInIndexes(moveToTv.PersistentID, trk);
+                                indexBuilder.ReplaceFileInIndexes(kindPlaylist.PersistentID, trk);
                                 //and push the change out to clients
-                                HomeServerService.NotifyPlaylistChanged(Common.Action.AddTrack, moveToTv.PersistentID, trk.PersistentID, trk);
+                                HomeServerService.NotifyPlaylistChanged(Common.Action.AddTrack, kindPlaylist.PersistentID, trk.PersistentID, trk);
                                 matched = true;
                             }
                         }
