@@ -24,7 +24,7 @@ namespace elnoTo.Agents
         private Timer timerReload = new Timer();
         private bool FirstFileSystemWatcherTrigger = true;
         private Dictionary<ulong, Dictionary<ulong, CachedFile>> Playlists = new Dictionary<ulong, Dictionary<ulong, CachedFile>>();
-        private List<elnoTo.Common.Playlist> Playlists2 = new List<elnoTo.Common.Playlist>();
+        private List<elnoTo.Common.Playlist> PlaylistMetadata = new List<elnoTo.Common.Playlist>();
         private IEnumerable<elnoTo.Common.MiniCachedFile> cachedLastListGetTracksByPlaylist = null;
         private string cachedLastListForGetTracksByPlaylist = "";
 
@@ -170,15 +170,15 @@ namespace elnoTo.Agents
 
         public List<elnoTo.Common.Playlist> GetPlaylists(int UserPlaylistMask)
         {
-            foreach (var plMeta in Playlists2)
+            foreach (var plMeta in PlaylistMetadata)
             {
                 plMeta.Count = Playlists.ContainsKey(plMeta.PersistentID) ? Playlists[plMeta.PersistentID].Count : 0;
             }
-            return Playlists2;
+            return PlaylistMetadata;
         }
         private elnoTo.Common.Playlist GetPlaylistMetadata(ulong PersistentID)
         {
-            foreach (var plMeta in Playlists2)
+            foreach (var plMeta in PlaylistMetadata)
             {
                 if (plMeta.PersistentID == PersistentID)
                     return plMeta;
@@ -187,7 +187,7 @@ namespace elnoTo.Agents
         }
         public elnoTo.Common.Playlist FindPlaylistForVideoKind(VideoKinds Kind)
         {
-            foreach (elnoTo.Common.Playlist plMeta in Playlists2)
+            foreach (elnoTo.Common.Playlist plMeta in PlaylistMetadata)
             {
                 switch (Kind)
                 {
@@ -442,7 +442,7 @@ namespace elnoTo.Agents
             }
             plMeta.Shuffle = playlist.Shuffle;
             plMeta.PersistentID = ITunesMapper.GetPersistentId(ITunesManager.ITunesApp, playlist);
-            Playlists2.Add(plMeta);
+            PlaylistMetadata.Add(plMeta);
             if (Playlists != null && !Playlists.ContainsKey(plMeta.PersistentID))
                 Playlists.Add(plMeta.PersistentID, new Dictionary<ulong, CachedFile>());
             cachedLastListForGetTracksByPlaylist = "";
@@ -980,15 +980,15 @@ namespace elnoTo.Agents
                 if (playlistObj == null) return false;
                 playlistObj.Name = playlist.Name;
                 playlistObj.Shuffle = playlist.Shuffle;
-                for (int i = Playlists2.Count - 1; i >= 0; i--)
+                for (int i = PlaylistMetadata.Count - 1; i >= 0; i--)
                 {
-                    if (Playlists2[i].PlaylistId == playlist.PlaylistId)
+                    if (PlaylistMetadata[i].PlaylistId == playlist.PlaylistId)
                     {
-                        Playlists2.RemoveAt(i); //Reload cache of playlists
+                        PlaylistMetadata.RemoveAt(i); //Reload cache of playlists
                         break;
                     }
                 }
-                Playlists2.Add(playlist); //Reload cache of playlists
+                PlaylistMetadata.Add(playlist); //Reload cache of playlists
 
                 ITunesManager.ReleaseComObject(playlistObj);
 
@@ -1009,11 +1009,11 @@ namespace elnoTo.Agents
                 IITPlaylist playlist = GetITunesPlaylist(playlistid);
                 if (playlist == null) return false;
                 playlist.Delete();
-                for (int i = Playlists2.Count - 1; i >= 0; i--)
+                for (int i = PlaylistMetadata.Count - 1; i >= 0; i--)
                 {
-                    if (Playlists2[i].PersistentID == playlistid)
+                    if (PlaylistMetadata[i].PersistentID == playlistid)
                     {
-                        Playlists2.RemoveAt(i); //Reload cache of playlists
+                        PlaylistMetadata.RemoveAt(i); //Reload cache of playlists
                         break;
                     }
                 }
@@ -1087,11 +1087,11 @@ namespace elnoTo.Agents
 
                 //Cache the contents we're about to destroy.
                 List<elnoTo.Common.Playlist> playlistMetaAdd = new List<elnoTo.Common.Playlist>();
-                foreach (elnoTo.Common.Playlist pl in Playlists2)
+                foreach (elnoTo.Common.Playlist pl in PlaylistMetadata)
                     playlistMetaAdd.Add(pl);
 
                 //Destroy our cached playlists
-                Playlists2.Clear();
+                PlaylistMetadata.Clear();
 
                 #region Gather New Data
 
@@ -1111,7 +1111,7 @@ namespace elnoTo.Agents
                         Logger.LogVerbose("INFO [elnoTo], RescanLibrary - Scanning ");
                         Dictionary<ulong, Dictionary<ulong, CachedFile>> PlaylistsOld = Playlists;
                         Playlists = importer.PlaylistFileMap;
-                        Playlists2 = importer.PlaylistsById.Values.ToList();
+                        PlaylistMetadata = importer.PlaylistsById.Values.ToList();
                         indexBuilder = importer.FileIndex;
                         importer.Reset();
                         cachedLastListForGetTracksByPlaylist = "";
@@ -1134,7 +1134,7 @@ namespace elnoTo.Agents
 
                             ulong itPlaylistId = ITunesMapper.GetPersistentId(ITunesManager.ITunesApp, itPlaylist);
                             bool known = false;
-                            foreach (elnoTo.Common.Playlist pl in Playlists2)
+                            foreach (elnoTo.Common.Playlist pl in PlaylistMetadata)
                             {
                                 if (pl.PersistentID == itPlaylistId)
                                 {
@@ -1157,7 +1157,7 @@ namespace elnoTo.Agents
                         IList<elnoTo.Common.Playlist> metaRem = new List<elnoTo.Common.Playlist>();
                         IList<elnoTo.Common.Playlist> metaChanges = new List<elnoTo.Common.Playlist>();
                         Logger.LogVerbose("INFO [elnoTo], RescanLibrary - Config flush playlist meta ");
-                        MergeUpdate.WhatsChanged<elnoTo.Common.Playlist>(playlistMetaAdd, Playlists2, ref metaAdd, ref metaRem, ref metaChanges,
+                        MergeUpdate.WhatsChanged<elnoTo.Common.Playlist>(playlistMetaAdd, PlaylistMetadata, ref metaAdd, ref metaRem, ref metaChanges,
                             EmbeddedResourceLoader.GetCachedString(22987),
                             new string[] { EmbeddedResourceLoader.GetCachedString(22982) });
 
@@ -1241,7 +1241,7 @@ namespace elnoTo.Agents
                 }
                 
                 if (!success)
-                    Playlists2 = playlistMetaAdd; //Keep the playlists we had when the library could not be read
+                    PlaylistMetadata = playlistMetaAdd; //Keep the playlists we had when the library could not be read
                 if (InstantReload)
                 {
                     InstantReload = false;
