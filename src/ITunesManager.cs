@@ -1079,7 +1079,6 @@ namespace elnoTo
 		{
 			try
 			{
-				bool result;
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(59389) + path + EmbeddedResourceLoader.GetCachedString(2622));
 
 				lock (typeof(ITunesManager))
@@ -1089,9 +1088,8 @@ namespace elnoTo
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(59165) + taggerPath + EmbeddedResourceLoader.GetCachedString(2622));
 				}
 
-				result = true;
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(59193));
-				return result;
+				return true;
 			}
 			catch (Exception ex)
 			{
@@ -1130,8 +1128,7 @@ namespace elnoTo
 		/// <returns>Result</returns>
 		public static TaggingError TagMp4File(CachedFile c, bool updateContentInfo, byte[] artwork, bool updateExtraInfo)
 		{
-			string lastUsedFieldForDebugging = "c.Filename: " + c.Filename + "\r\n";
-			Logger.LogVerbose(lastUsedFieldForDebugging);
+			Logger.LogVerbose("c.Filename: " + c.Filename + "\r\n");
 
 			MP4Tagger writer;
 			bool resolutionchanged = false;
@@ -1254,9 +1251,8 @@ namespace elnoTo
 		/// <returns></returns>
 		public static string RoundTripUtf8(string input)
 		{
-			string raw = input;
-			List<byte> rawdata = new List<byte>(raw.Length);
-			foreach (char c in raw)
+			List<byte> rawdata = new List<byte>(input.Length);
+			foreach (char c in input)
 			{
 				rawdata.Add((byte)c);
 			}
@@ -1841,8 +1837,7 @@ namespace elnoTo
 
 			try
 			{
-				string logmessage = "GetITObjectByIDPersistentId: ";
-				Logger.LogVerbose(logmessage);
+				Logger.LogVerbose("GetITObjectByIDPersistentId: ");
 
 				Track = itunesApp.GetITObjectByID(itunesApp.LibrarySource.sourceID, c.PlaylistID, (int)c.ObjectID, (int)c.DatabaseID);
 
@@ -1999,14 +1994,12 @@ namespace elnoTo
 			if (!IsConnected)
 				return false;
 
-			string addUrl;
 			IITPlaylist p = null;
 			IITUserPlaylist t = null;
 
 			try
 			{
-				addUrl = url;
-				Logger.LogVerbose("Adding URL: " + addUrl + " to playlist with PID: " + playlistPID + "...");
+				Logger.LogVerbose("Adding URL: " + url + " to playlist with PID: " + playlistPID + "...");
 				p = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetITunesPlaylist(playlistPID);
 				if (p == null)
 				{
@@ -2019,7 +2012,7 @@ namespace elnoTo
 						t = p as IITUserPlaylist;
 						try
 						{
-							IITURLTrack track = t.AddURL(addUrl);
+							IITURLTrack track = t.AddURL(url);
 							return true;
 						}
 						catch (Exception ex)
@@ -2061,9 +2054,7 @@ namespace elnoTo
 
 			try
 			{
-				object[] args = new object[] { "Adding track with PID: ", pid, " to playlist with id: ", playlistid, "...\r\n" };
-
-				Logger.LogVerbose(string.Concat(args));
+				Logger.LogVerbose("Adding track with PID: " + pid + " to playlist with id: " + playlistid + "...\r\n");
 				source = itunesApp.LibrarySource;
 				IEnumerator enumerator = source.Playlists.GetEnumerator();
 				try
@@ -2131,8 +2122,7 @@ namespace elnoTo
 
 			try
 			{
-				object[] args = new object[] { "Removing track: ", pid, " from playlist with id: ", playlistPID, "...\r\n" };
-				Logger.LogVerbose(string.Concat(args));
+				Logger.LogVerbose("Removing track: " + pid + " from playlist with id: " + playlistPID + "...\r\n");
 
 				source = itunesApp.LibrarySource;
 

@@ -973,8 +973,7 @@ namespace elnoTo.Agents
         {
             try
             {
-                Object[] args = new Object[5] { EmbeddedResourceLoader.GetCachedString(17909), playlist.PlaylistId, ", type,", playlist.Name, "');" };
-                Logger.LogVerbose(string.Concat(args));
+                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(17909) + playlist.PlaylistId + ", type," + playlist.Name + "');");
 
                 IITPlaylist playlistObj = GetITunesPlaylist(playlist);
                 if (playlistObj == null) return false;
