@@ -250,7 +250,7 @@ namespace elnoTo
               ITunesController.LibraryXmlPath = ITunesManager.LibraryXmlPath;
               Logger.LogVerbose("Setting iTunesLibraryPath to:" + ITunesController.ITunesVersion);
               Logger.LogVerbose("Setting iTunesHelperPath to: " + ITunesController.LibraryXmlPath);
-              ITunesController.TrackChildProcesses();
+              ITunesController.StartSurrogateProcesses();
               ServerState.Plugins.OniTunesStartPost();
               HomeServerService.SetServerStatus(ElnoToStatus.Running);
             }
@@ -330,7 +330,7 @@ namespace elnoTo
       }
     }
 
-    public static void TrackChildProcesses()
+    public static void StartSurrogateProcesses()
     {
       string processName = ServerState.Config.GetParameter(ParameterNames.SurrogateProcess);
       if (processName == "")

@@ -52,7 +52,7 @@ namespace elnoTo
 		/// <summary>
 		/// Counter used to refresh the number of connected iPods every 20 status updates.
 		/// </summary>
-		static int itsCounter;
+		static int statusUpdateCount;
 
 		#endregion
 
@@ -1418,12 +1418,12 @@ namespace elnoTo
 				ServerState.ServerStatus.iTunesNowPlayingPersistentID = (itunesApp.CurrentTrack != null) ? ITunesMapper.GetPersistentId(itunesApp, itunesApp.CurrentTrack) : 0UL;
 				ServerState.ServerStatus.CurrentTrackDuration = (itunesApp.CurrentTrack != null) ? itunesApp.CurrentTrack.Duration : 0;
 
-				if (itsCounter % 20 == 0)
+				if (statusUpdateCount % 20 == 0)
 				{
 					CountIPodSources();
-					itsCounter = 0;
+					statusUpdateCount = 0;
 				}
-				itsCounter++;
+				statusUpdateCount++;
 			}
 			catch (Exception ex)
 			{
