@@ -124,7 +124,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.UpdatePodcastFeeds2();
+                ITunesManager.UpdatePodcastFeeds();
             }
         }
 
@@ -894,7 +894,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.FastForward2();
+                ITunesManager.FastForward();
             }
         }
 
@@ -906,7 +906,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.Rewind2();
+                ITunesManager.Rewind();
             }
         }
 
@@ -918,7 +918,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.NextTrack2();
+                ITunesManager.NextTrack();
             }
         }
 
@@ -942,7 +942,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.PreviousTrack2();
+                ITunesManager.PreviousTrack();
             }
         }
 
@@ -998,7 +998,7 @@ namespace elnoTo.WCF
             }
             else
             {
-                ITunesManager.Pause2();
+                ITunesManager.Pause();
             }
         }
 
@@ -1417,7 +1417,7 @@ namespace elnoTo.WCF
             {
                 return Exec<string, int>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.CreatePlaylist(name), strName);
             }
-            return ITunesManager.CreatePlaylist2(strName);
+            return ITunesManager.CreatePlaylist(strName);
         }
 
         public ulong CreateTemporaryPlaylist(ulong[] trackids, ulong trackToPlay, bool shuffle)
@@ -1486,7 +1486,7 @@ namespace elnoTo.WCF
             {
                 return Exec<string, bool>(address => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.SubscribeToPodcast(address), URL);
             }
-            return ITunesManager.SubscribeToPodcast2(URL);
+            return ITunesManager.SubscribeToPodcast(URL);
         }
 
         public bool RemoveTrackFromPlaylist(ulong playlistID, ulong cachedFilePersistentID)

@@ -52,7 +52,7 @@ namespace elnoTo
 		/// <summary>
 		/// Counter used to refresh the number of connected iPods every 20 status updates.
 		/// </summary>
-		static int itsCounter;
+		static int statusUpdateCount;
 
 		#endregion
 
@@ -100,7 +100,7 @@ namespace elnoTo
 
 			try
 			{
-				return (itunesApp as IiTunes).PlayerState != ITPlayerState.ITPlayerStateStopped;
+				return itunesApp.PlayerState != ITPlayerState.ITPlayerStateStopped;
 			}
 			catch (Exception e)
 			{
@@ -122,7 +122,7 @@ namespace elnoTo
 
 				try
 				{
-					return (itunesApp as IiTunes).Version;
+					return itunesApp.Version;
 				}
 				catch (Exception ex)
 				{
@@ -145,7 +145,7 @@ namespace elnoTo
 
 				try
 				{
-					return (itunesApp as IiTunes).LibraryXMLPath;
+					return itunesApp.LibraryXMLPath;
 				}
 				catch (Exception ex)
 				{
@@ -168,7 +168,7 @@ namespace elnoTo
 				if (!IsConnected)
 					return 0;
 
-				IITTrackCollection tracks = (itunesApp as IiTunes).LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
+				IITTrackCollection tracks = itunesApp.LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
 				return tracks.Count;
 			}
 			catch (Exception)
@@ -199,7 +199,7 @@ namespace elnoTo
 				try
 				{
 					IITTrackCollection itrackcoll;
-					itrackcoll = (itunesApp as IiTunes).LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
+					itrackcoll = itunesApp.LibraryPlaylist.Search(pszSearchTerm, (ITPlaylistSearchField)pszSearchOptions);
 
 					int i;
 
@@ -250,7 +250,7 @@ namespace elnoTo
 				List<CachedFile> tracks = new List<CachedFile>();
 
 				IITTrackCollection itrackcoll;
-				itrackcoll = (itunesApp as IiTunes).LibraryPlaylist.Search(pszSearchTerm, ITPlaylistSearchField.ITPlaylistSearchFieldSongNames);
+				itrackcoll = itunesApp.LibraryPlaylist.Search(pszSearchTerm, ITPlaylistSearchField.ITPlaylistSearchFieldSongNames);
 				if (itrackcoll != null)
 				{
 					foreach (IITTrack track in itrackcoll)
@@ -598,7 +598,7 @@ namespace elnoTo
 
 		#region Private Static Methods
 
-		static void TerminaleventHandler()
+		static void OnITunesTerminated()
 		{
 			Logger.LogVerbose("iTunes Process disappeared, restarting it in a few seconds...");
 			ServerState.IsServiceMode = true;
@@ -666,7 +666,7 @@ namespace elnoTo
 			try
 			{
 				if (itunesApp != null)
-					(itunesApp as IiTunes).Quit();
+					itunesApp.Quit();
 			}
 			catch (Exception ex)
 			{
@@ -857,7 +857,7 @@ namespace elnoTo
 		/// <summary>
 		/// Forwards song
 		/// </summary>
-		public static void FastForward2()
+		public static void FastForward()
 		{
 			if (!IsConnected)
 				return;
@@ -877,7 +877,7 @@ namespace elnoTo
 		/// <summary>
 		/// Rewinds song
 		/// </summary>
-		public static void Rewind2()
+		public static void Rewind()
 		{
 			if (!IsConnected)
 				return;
@@ -897,7 +897,7 @@ namespace elnoTo
 		/// <summary>
 		/// Skips to next song.
 		/// </summary>
-		public static void NextTrack2()
+		public static void NextTrack()
 		{
 			if (!IsConnected)
 				return;
@@ -935,7 +935,7 @@ namespace elnoTo
 		/// <summary>
 		/// Skips to previous song.
 		/// </summary>
-		public static void PreviousTrack2()
+		public static void PreviousTrack()
 		{
 			if (!IsConnected)
 				return;
@@ -1007,11 +1007,11 @@ namespace elnoTo
 					returnFile.Status = c.Status;
 
 				// Fetch LMD:
-				var dStats = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles;
-				if ((dStats != null) && dStats.ContainsKey(returnFile.PersistentID))
+				var libraryFiles = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().LibraryFiles;
+				if ((libraryFiles != null) && libraryFiles.ContainsKey(returnFile.PersistentID))
 				{
-					if (dStats[returnFile.PersistentID].LastModifiedDate > returnFile.LastModifiedDate)
-						returnFile.LastModifiedDate = dStats[returnFile.PersistentID].LastModifiedDate;
+					if (libraryFiles[returnFile.PersistentID].LastModifiedDate > returnFile.LastModifiedDate)
+						returnFile.LastModifiedDate = libraryFiles[returnFile.PersistentID].LastModifiedDate;
 				}
 				ReleaseComObject(LibTrack);
 
@@ -1079,7 +1079,6 @@ namespace elnoTo
 		{
 			try
 			{
-				bool result;
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(59389) + path + EmbeddedResourceLoader.GetCachedString(2622));
 
 				lock (typeof(ITunesManager))
@@ -1089,9 +1088,8 @@ namespace elnoTo
 					Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(59165) + taggerPath + EmbeddedResourceLoader.GetCachedString(2622));
 				}
 
-				result = true;
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(59193));
-				return result;
+				return true;
 			}
 			catch (Exception ex)
 			{
@@ -1130,8 +1128,7 @@ namespace elnoTo
 		/// <returns>Result</returns>
 		public static TaggingError TagMp4File(CachedFile c, bool updateContentInfo, byte[] artwork, bool updateExtraInfo)
 		{
-			string lastUsedFieldForDebugging = "c.Filename: " + c.Filename + "\r\n";
-			Logger.LogVerbose(lastUsedFieldForDebugging);
+			Logger.LogVerbose("c.Filename: " + c.Filename + "\r\n");
 
 			MP4Tagger writer;
 			bool resolutionchanged = false;
@@ -1164,8 +1161,6 @@ namespace elnoTo
 			c.Artwork = artwork;
 
 			writer = new MP4Tagger();
-
-			bool bTagPatch = ServerState.Config.GetBoolParameter(ParameterNames.TagPatch);
 
 			Logger.LogVerbose("Assure SubMW Removed?");
 
@@ -1256,9 +1251,8 @@ namespace elnoTo
 		/// <returns></returns>
 		public static string RoundTripUtf8(string input)
 		{
-			string raw = input;
-			List<byte> rawdata = new List<byte>(raw.Length);
-			foreach (char c in raw)
+			List<byte> rawdata = new List<byte>(input.Length);
+			foreach (char c in input)
 			{
 				rawdata.Add((byte)c);
 			}
@@ -1319,8 +1313,8 @@ namespace elnoTo
 
 				if (LibTrack is IITFileOrCDTrack)
 				{
-					IITFileOrCDTrack tachtrak = LibTrack as IITFileOrCDTrack;
-					ServerState.CachedFiles.SaveTrack(tachtrak);
+					IITFileOrCDTrack fileTrack = LibTrack as IITFileOrCDTrack;
+					ServerState.CachedFiles.SaveTrack(fileTrack);
 				}
 
 				ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().UpdateFileInPlaylists(c);
@@ -1366,7 +1360,7 @@ namespace elnoTo
 			}
 		}
 
-		public static void Pause2()
+		public static void Pause()
 		{
 			if (!IsConnected)
 				return;
@@ -1424,12 +1418,12 @@ namespace elnoTo
 				ServerState.ServerStatus.iTunesNowPlayingPersistentID = (itunesApp.CurrentTrack != null) ? ITunesMapper.GetPersistentId(itunesApp, itunesApp.CurrentTrack) : 0UL;
 				ServerState.ServerStatus.CurrentTrackDuration = (itunesApp.CurrentTrack != null) ? itunesApp.CurrentTrack.Duration : 0;
 
-				if (itsCounter % 20 == 0)
+				if (statusUpdateCount % 20 == 0)
 				{
 					CountIPodSources();
-					itsCounter = 0;
+					statusUpdateCount = 0;
 				}
-				itsCounter++;
+				statusUpdateCount++;
 			}
 			catch (Exception ex)
 			{
@@ -1480,7 +1474,7 @@ namespace elnoTo
 
 		#region Podcasts
 
-		public static void UpdatePodcastFeeds2()
+		public static void UpdatePodcastFeeds()
 		{
 			if (!IsConnected)
 				return;
@@ -1490,9 +1484,9 @@ namespace elnoTo
 				itunesApp.UpdatePodcastFeeds();
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 
@@ -1508,9 +1502,9 @@ namespace elnoTo
 				itunesApp.OpenURL(url);
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 		#endregion
@@ -1539,9 +1533,9 @@ namespace elnoTo
 				}
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 		#endregion
@@ -1560,7 +1554,7 @@ namespace elnoTo
 			if (!IsConnected)
 				return 0UL;
 
-			return ITunesMapper.GetPersistentId(itunesApp, (object)o);
+			return ITunesMapper.GetPersistentId(itunesApp, o);
 		}
 		#endregion
 
@@ -1588,9 +1582,9 @@ namespace elnoTo
 				}
 				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(61094));
 			}
-			catch (Exception foofExp)
+			catch (Exception ex)
 			{
-				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + foofExp.ToString());
+				Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38993) + ex.ToString());
 			}
 		}
 		#endregion
@@ -1622,7 +1616,7 @@ namespace elnoTo
 		/// Creates a playlist in iTunes and registers it.
 		/// </summary>
 		/// <returns>The ID of the new playlist, -1 on failure.</returns>
-		public static int CreatePlaylist2(string name)
+		public static int CreatePlaylist(string name)
 		{
 			if (!IsConnected)
 				return -1;
@@ -1843,8 +1837,7 @@ namespace elnoTo
 
 			try
 			{
-				string logmessage = "GetITObjectByIDPersistentId: ";
-				Logger.LogVerbose(logmessage);
+				Logger.LogVerbose("GetITObjectByIDPersistentId: ");
 
 				Track = itunesApp.GetITObjectByID(itunesApp.LibrarySource.sourceID, c.PlaylistID, (int)c.ObjectID, (int)c.DatabaseID);
 
@@ -1866,7 +1859,7 @@ namespace elnoTo
 			}
 		}
 
-		public static bool SubscribeToPodcast2(string Feed)
+		public static bool SubscribeToPodcast(string Feed)
 		{
 			if (!IsConnected)
 				return false;
@@ -2001,14 +1994,12 @@ namespace elnoTo
 			if (!IsConnected)
 				return false;
 
-			string addUrl;
 			IITPlaylist p = null;
 			IITUserPlaylist t = null;
 
 			try
 			{
-				addUrl = url;
-				Logger.LogVerbose("Adding URL: " + addUrl + " to playlist with PID: " + playlistPID + "...");
+				Logger.LogVerbose("Adding URL: " + url + " to playlist with PID: " + playlistPID + "...");
 				p = ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().GetITunesPlaylist(playlistPID);
 				if (p == null)
 				{
@@ -2021,7 +2012,7 @@ namespace elnoTo
 						t = p as IITUserPlaylist;
 						try
 						{
-							IITURLTrack track = t.AddURL(addUrl);
+							IITURLTrack track = t.AddURL(url);
 							return true;
 						}
 						catch (Exception ex)
@@ -2058,14 +2049,12 @@ namespace elnoTo
 			IITPlaylist t;
 			IITTrack trackToAdd, trackAdded;
 			IITUserPlaylist UserPlaylist;
-			int sidA, sidB;
-			int tidA, tidB;
+			int addedSourceId, addedTrackId;
+			int addedPlaylistId, addedDatabaseId;
 
 			try
 			{
-				object[] args = new object[] { "Adding track with PID: ", pid, " to playlist with id: ", playlistid, "...\r\n" };
-
-				Logger.LogVerbose(string.Concat(args));
+				Logger.LogVerbose("Adding track with PID: " + pid + " to playlist with id: " + playlistid + "...\r\n");
 				source = itunesApp.LibrarySource;
 				IEnumerator enumerator = source.Playlists.GetEnumerator();
 				try
@@ -2088,9 +2077,9 @@ namespace elnoTo
 							{
 								object trackObject = trackToAdd;
 								trackAdded = UserPlaylist.AddTrack(ref trackObject);
-								trackAdded.GetITObjectIDs(out sidA, out tidA, out sidB, out tidB);
+								trackAdded.GetITObjectIDs(out addedSourceId, out addedPlaylistId, out addedTrackId, out addedDatabaseId);
 								ulong newPID = ITunesMapper.GetPersistentId(ITunesApp, UserPlaylist);
-								ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CopyFileToPlaylist(pid, sidA, trackAdded.PlayOrderIndex, newPID);
+								ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().CopyFileToPlaylist(pid, addedSourceId, trackAdded.PlayOrderIndex, newPID);
 
 								ReleaseComObject(trackToAdd);
 							}
@@ -2133,8 +2122,7 @@ namespace elnoTo
 
 			try
 			{
-				object[] args = new object[] { "Removing track: ", pid, " from playlist with id: ", playlistPID, "...\r\n" };
-				Logger.LogVerbose(string.Concat(args));
+				Logger.LogVerbose("Removing track: " + pid + " from playlist with id: " + playlistPID + "...\r\n");
 
 				source = itunesApp.LibrarySource;
 
@@ -2150,7 +2138,7 @@ namespace elnoTo
 					if (t.playlistID == itunesApp.LibraryPlaylist.playlistID)
 					{
 						Logger.LogVerbose("We don't want to delete something from MediaLibrary, that would be silly.");
-						parentPlaylistId = (ulong)0;
+						parentPlaylistId = 0;
 					}
 					ServerState.AgentHost.GetAgent<ITunesLibraryAgent>().RemoveFileFromPlaylists(pid, parentPlaylistId, true);
 
