@@ -9,9 +9,30 @@ namespace elnoTo.Web
     /// Reads the first part of a multipart/form-data body (an upload, WebServer's SetCustomArtwork PUT): the field's
     /// name, the file name and the bytes of the file.
     /// </summary>
-    internal partial class MultipartParser
+    internal class MultipartParser
     {
-        private void UploadAndInstall(Stream stream, Encoding encoding)
+        #region Properties
+
+        public bool IsFilePart { get; private set; }
+
+        public string FieldName { get; private set; }
+
+        public string FileName { get; private set; }
+
+        public byte[] Data { get; private set; }
+        #endregion
+
+        public MultipartParser(Stream stream)
+        {
+            Parse(stream, Encoding.UTF8);
+        }
+
+        public MultipartParser(Stream stream, Encoding encoding)
+        {
+            Parse(stream, encoding);
+        }
+
+        private void Parse(Stream stream, Encoding encoding)
         {
             this.IsFilePart = false;
 
@@ -49,5 +70,60 @@ namespace elnoTo.Web
             this.Data = fileData;
             this.IsFilePart = true;
         }
+
+        #region Locals
+
+        private int IndexOf(byte[] toSearch, byte[] search, int startIndex)
+        {
+            int matched = 0;
+
+            // Find the first starting byte
+            int i = Array.IndexOf(toSearch, search[0], startIndex);
+            if (i == -1)
+                return -1;
+
+            while (i + matched < toSearch.Length)
+            {
+                // Byte by byte check each byte following the base byte
+                if (toSearch[i + matched] == search[matched])
+                {
+                    matched++;
+
+                    // Success!!! All bytes matched
+                    if (matched == search.Length)
+                        return i;
+                }
+                else
+                {
+                    // Stop current search, move on to the next base character in the toSearch data
+                    i = Array.IndexOf(toSearch, search[0], i + 1);
+                    if (i == -1) return -1;
+                    matched = 0;
+                }
+            }
+
+            // No Results
+            return -1;
+        }
+
+        private byte[] GetStreamBytes(Stream stream)
+        {
+            const int chunkSize = 32768;
+            var reader = new byte[chunkSize];
+            using (var ms = new MemoryStream())
+            {
+                // Read each chunk from the stream
+                int readBytes;
+                while ((readBytes = stream.Read(reader, 0, reader.Length)) > 0)
+                {
+                    // Write each chunk out to a memory stream
+                    ms.Write(reader, 0, readBytes);
+                }
+
+                // Success
+                return ms.ToArray();
+            }
+        }
+        #endregion Locals
     }
 }
