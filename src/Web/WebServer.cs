@@ -89,7 +89,7 @@ namespace elnoTo.Web
 
         #region Methods
 
-        private void CleanUpTimerTick(object sneder, ElapsedEventArgs foo)
+        private void CleanUpTimerTick(object sender, ElapsedEventArgs args)
         {
             try
             {
@@ -109,8 +109,7 @@ namespace elnoTo.Web
 
         public void RegisterUserAgentForIPAddress(string ipAddress, string userAgent)
         {
-            Dictionary<string, string> uaByIp = userAgentByIP;
-            lock (uaByIp)
+            lock (userAgentByIP)
             {
                 if (userAgentByIP.ContainsKey(ipAddress))
                     userAgentByIP[ipAddress] = userAgent;
@@ -122,8 +121,7 @@ namespace elnoTo.Web
         {
             if (ipAddress == null)
                 return "";
-            Dictionary<string, string> uaByIp = userAgentByIP;
-            lock (uaByIp)
+            lock (userAgentByIP)
             {
                 if (!userAgentByIP.ContainsKey(ipAddress))
                     return "";
