@@ -6,7 +6,6 @@ using elnoTo.Agents;
 
 namespace elnoTo.mDNS
 {
-	using Weldelin = global::Weldelin;	// the library, not the namespace elnoTo.Weldelin (licence service client)
 	internal class MdnsService : IDisposable
 	{
 		public delegate void ActivationResultHandler(bool success);
@@ -17,8 +16,8 @@ namespace elnoTo.mDNS
 
 		const int BufferSize = 1024;
 		string _serviceText;
-		Weldelin.mDNS.Discovery bDisc = null;
-		Weldelin.mDNS.ServicePublisher bPub = null;
+		Discovery discovery = null;
+		ServicePublisher publisher = null;
 		public byte[] Buffer = new byte[BufferSize];
 		public bool IsStarted = false;
 		public StringBuilder LogBuilder = new StringBuilder();
@@ -29,7 +28,7 @@ namespace elnoTo.mDNS
 		{
 			try
 			{
-				bDisc = new Weldelin.mDNS.Discovery();
+				discovery = new Discovery();
 			}
 			catch (Exception ex)
 			{
@@ -37,8 +36,8 @@ namespace elnoTo.mDNS
 				return;
 			}
 
-			bDisc.ServiceResolved += new Weldelin.mDNS.Discovery.ServiceResolvedDelegate(OnServiceResolved);
-			bDisc.ServiceLost += new Weldelin.mDNS.Discovery.ServiceLostDelegate(OnServiceLost);
+			discovery.ServiceResolved += new Discovery.ServiceResolvedDelegate(OnServiceResolved);
+			discovery.ServiceLost += new Discovery.ServiceLostDelegate(OnServiceLost);
 		}
 
 		void OnServiceLost(Service e)
@@ -49,10 +48,10 @@ namespace elnoTo.mDNS
 
 				for (int i = ServerState.Servers.Count - 1; i >= 0; i--)
 				{
-					Common.Server fx = ServerState.Servers[i];
-					if (fx.ServiceName.ToLower() == servicename.ToLower())
+					Common.Server server = ServerState.Servers[i];
+					if (server.ServiceName.ToLower() == servicename.ToLower())
 					{
-						ServerState.Servers.Remove(fx);
+						ServerState.Servers.Remove(server);
 						LogServers();
 						elnoTo.WCF.HomeServerService.NotifySyncServersChanged();
 					}
@@ -99,18 +98,16 @@ namespace elnoTo.mDNS
 		{
 			try
 			{
-				bool bCheck = bPub == null;
-				if (!bCheck)
+				if (publisher != null)
 				{
-					bPub.Dispose();
-					bPub = null;
+					publisher.Dispose();
+					publisher = null;
 				}
-				bCheck = bDisc == null;
 
-				if (!bCheck)
+				if (discovery != null)
 				{
-					bDisc.Dispose();
-					bDisc = null;
+					discovery.Dispose();
+					discovery = null;
 				}
 			}
 			catch (Exception exc)
@@ -137,14 +134,14 @@ namespace elnoTo.mDNS
 			try
 			{
 
-				bDisc.SubscribeTo(EmbeddedResourceLoader.GetCachedString(41068));
-				bDisc.Start();
+				discovery.SubscribeTo(EmbeddedResourceLoader.GetCachedString(41068));
+				discovery.Start();
 				Dictionary<string, string> dic = new Dictionary<string, string>();
 				dic.Add(EmbeddedResourceLoader.GetCachedString(41257), Common.ConfigurationStatic.Version);
 				string httpPort = ServerState.Config.GetParameter(Common.ParameterNames.WebVersionServicePort);
 				dic.Add(EmbeddedResourceLoader.GetCachedString(41266), httpPort);
 				dic.Add(EmbeddedResourceLoader.GetCachedString(41307), ServerState.Config.GetParameter(Common.ParameterNames.ServerGUID));
-				bPub = new ServicePublisher(bDisc, Common.Utils.CurrentMachineName, (ushort)ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort, EmbeddedResourceLoader.GetCachedString(41068), Common.Utils.GetLocalhostIP4Address(), dic);
+				publisher = new ServicePublisher(discovery, Common.Utils.CurrentMachineName, (ushort)ServerState.AgentHost.GetAgent<WcfHostAgent>().ListenPort, EmbeddedResourceLoader.GetCachedString(41068), Common.Utils.GetLocalhostIP4Address(), dic);
 				
 			}
 			catch (Exception exc)
