@@ -26,23 +26,23 @@ namespace elnoTo.Agents
             if (ServerState.Config.GetBoolParameter(ParameterNames.NewVersionCheck))
             {
                 Logger.LogVerbose("Checking for software updates..");
-                elnoTo.VersionCheck.UpdateChecker ntf = new elnoTo.VersionCheck.UpdateChecker();
+                UpdateChecker checker = new UpdateChecker();
 
-                String nV = "";
+                String latestVersion = "";
                 try
                 {
-                    ntf.FetchLatestVersionInfo();
+                    checker.FetchLatestVersionInfo();
 
-                    nV = ntf.LatestVersion;
-                    if ((nV != null) && (nV != ""))
+                    latestVersion = checker.LatestVersion;
+                    if ((latestVersion != null) && (latestVersion != ""))
                     {
-                        Logger.LogVerbose("Latest available version: " + nV);
-                        if (ntf.IsVersionNewer(nV))
+                        Logger.LogVerbose("Latest available version: " + latestVersion);
+                        if (checker.IsVersionNewer(latestVersion))
                         {
                             ServerState.ServerStatus.ApplicationUpgradeAvailable = true;
-                            ServerState.ServerStatus.ApplicationUpgradeGUID = ntf.LatestReleaseChannel;
-                            ServerState.ServerStatus.ApplicationUpgradeURL = ntf.LatestDownloadPath;
-                            Logger.LogVerbose("Upgrade available: " + nV + ", GUID: " + ntf.LatestReleaseChannel + ", URL: " + ntf.LatestDownloadPath);
+                            ServerState.ServerStatus.ApplicationUpgradeGUID = checker.LatestReleaseChannel;
+                            ServerState.ServerStatus.ApplicationUpgradeURL = checker.LatestDownloadPath;
+                            Logger.LogVerbose("Upgrade available: " + latestVersion + ", GUID: " + checker.LatestReleaseChannel + ", URL: " + checker.LatestDownloadPath);
                         }
                     }
                     else
