@@ -128,13 +128,13 @@ namespace elnoTo.Transcoding
             }
          }
       }
-      public static TranscodeStream FindRunningStream(UInt64 persistentTranscodedID, string transcoderName)
+      public static TranscodeStream FindRunningStream(UInt64 persistentTranscodedID, string mapId)
       {
          lock (streams)
          {
             foreach (var ts in streams)
             {
-               if (ts.TranscodedPersistentID == persistentTranscodedID && ts.TranscodeMap.Id.ToLower() == transcoderName.ToLower())
+               if (ts.TranscodedPersistentID == persistentTranscodedID && ts.TranscodeMap.Id.ToLower() == mapId.ToLower())
                {
                   if (ts.IsTranscodingProcessRunning || ts.IsComplete)
                      return ts;
@@ -256,7 +256,7 @@ namespace elnoTo.Transcoding
          }
       }
       public static DateTime ConfigLastWriteTime { get; set; }
-      public static List<TranscodeMap> ResolveTranscodeMaps(UInt64 id, string ClientIPAddress, string UserAgent, string PeekStreamUserAgent, int RequestType)
+      public static List<TranscodeMap> ResolveTranscodeMaps(UInt64 id, string ClientIPAddress, string UserAgent, string CustomHeaders, int RequestType)
       {
          CachedFile targetfile = service.GetCachedFileDetails(id, CachedFileDetailLevel.FromDatabase);
          if (targetfile == null)
@@ -266,8 +266,8 @@ namespace elnoTo.Transcoding
             Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(88262) + id);
             return null;
          }
-         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(88208) + id + EmbeddedResourceLoader.GetCachedString(88276) + ((MiniCachedFile)targetfile).Filename);
-         return SelectTranscodeMaps(((MiniCachedFile)targetfile).Filename, ClientIPAddress, UserAgent, PeekStreamUserAgent, RequestType);
+         Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(88208) + id + EmbeddedResourceLoader.GetCachedString(88276) + targetfile.Filename);
+         return SelectTranscodeMaps(targetfile.Filename, ClientIPAddress, UserAgent, CustomHeaders, RequestType);
       }
       public static void ClearMapCache()
       {
@@ -296,7 +296,7 @@ namespace elnoTo.Transcoding
          }
          return null;
       }
-      public static List<TranscodeMap> SelectTranscodeMaps(string filename, string ClientIPAddress, string UserAgent, string PeekStreamUserAgent, int RequestType)
+      public static List<TranscodeMap> SelectTranscodeMaps(string filename, string ClientIPAddress, string UserAgent, string CustomHeaders, int RequestType)
       {
          if (ClientIPAddress == null && UserAgent == null)
             return null;
@@ -316,16 +316,16 @@ namespace elnoTo.Transcoding
          try
          {
             LoadConfig();
-            bool doNotLogDueToPeek = false;
+            bool isExternalClient = false;
             try
             {
                if(ClientIPAddress!=null && ClientIPAddress!="")
-                  doNotLogDueToPeek = !LocalSubnetDetect.IsInLocalSubnet(IPAddress.Parse(ClientIPAddress));
+                  isExternalClient = !LocalSubnetDetect.IsInLocalSubnet(IPAddress.Parse(ClientIPAddress));
             }
             catch (Exception ex)
             {  // will fail if IP invalid
                Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(88114) + ex.ToString());
-               doNotLogDueToPeek = false; 
+               isExternalClient = false; 
             }
             if (config == null) return null;
             if (config.TranscodeMapGroups == null || config.TranscodeMapGroups.Count == 0) return null;       
@@ -362,18 +362,18 @@ namespace elnoTo.Transcoding
                      bool matchedCustomHeaders = false; // default value
                      if (bestDevice.MatchCustomHTTPHeader != null && bestDevice.MatchCustomHTTPHeader != null && bestDevice.MatchCustomHTTPHeader != "")
                      {
-                        if (bestDevice.MatchCustomHTTPHeader.Contains(EmbeddedResourceLoader.GetCachedString(15877)) && PeekStreamUserAgent != null)
+                        if (bestDevice.MatchCustomHTTPHeader.Contains(EmbeddedResourceLoader.GetCachedString(15877)) && CustomHeaders != null)
                         {
                            string[] headerPairs = bestDevice.MatchCustomHTTPHeader.Split('|');
                            foreach (string header in headerPairs)
                            {
                               if (log)
-                                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(83762) + bestDevice.Guid + EmbeddedResourceLoader.GetCachedString(83822) + bestDevice.MatchCustomHTTPHeader + EmbeddedResourceLoader.GetCachedString(83608) + PeekStreamUserAgent);
+                                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(83762) + bestDevice.Guid + EmbeddedResourceLoader.GetCachedString(83822) + bestDevice.MatchCustomHTTPHeader + EmbeddedResourceLoader.GetCachedString(83608) + CustomHeaders);
                               if (!header.Contains(EmbeddedResourceLoader.GetCachedString(15877)))
                                  continue;
                               string deviceProfileCustomHeaderkey = header.Substring(0, header.IndexOf(EmbeddedResourceLoader.GetCachedString(15877))).Trim();
                               string deviceProfileCustomHeaderPartOfMatchingExpression = header.Substring(header.IndexOf(EmbeddedResourceLoader.GetCachedString(15877)) + 1).Trim();
-                              string[] receivedHeaders = PeekStreamUserAgent.Split('|');
+                              string[] receivedHeaders = CustomHeaders.Split('|');
                               foreach (string receivedHeader in receivedHeaders)
                               {
                                  if (receivedHeader.Contains(EmbeddedResourceLoader.GetCachedString(15877)))
@@ -431,11 +431,11 @@ namespace elnoTo.Transcoding
                   }
                }
             List<TranscodeMap> filteredMapsFound = null;
-            if(doNotLogDueToPeek)
+            if(isExternalClient)
                filteredMapsFound = mapsFound.OrderBy(it => it.ExternalPriority).Reverse().ToList();
             else
                filteredMapsFound = mapsFound.OrderBy(it => it.InternalPriority).Reverse().ToList();
-            if(!doNotLogDueToPeek && filteredMapsFound.Count > 0)
+            if(!isExternalClient && filteredMapsFound.Count > 0)
                CacheMap(filename, ClientIPAddress, UserAgent, filteredMapsFound[0]);
             return filteredMapsFound;
          }
@@ -470,17 +470,17 @@ namespace elnoTo.Transcoding
       {
          try
          {
-            string scriptFolder = ConfigFilePath;
-            if (File.Exists(scriptFolder))
+            string configFile = ConfigFilePath;
+            if (File.Exists(configFile))
             {
-               FileInfo fi = new FileInfo(scriptFolder);
+               FileInfo fi = new FileInfo(configFile);
                if (fi.LastWriteTime > ConfigLastWriteTime)
                {
                   Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(83293));
                   ConfigLastWriteTime = fi.LastWriteTime;
                   Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(83084) + fi.FullName + EmbeddedResourceLoader.GetCachedString(21911));
                   TranscodeMapConfig tmpConfig;
-                  using (TextReader reader = new StreamReader(scriptFolder))
+                  using (TextReader reader = new StreamReader(configFile))
                   using (XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                   {
                      XmlSerializer xs = new XmlSerializer(typeof(TranscodeMapConfig));
@@ -587,8 +587,8 @@ namespace elnoTo.Transcoding
       {
          try
          {
-            string scriptFolder = ConfigFilePath;
-            using (TextWriter writer = new StreamWriter(scriptFolder))
+            string configFile = ConfigFilePath;
+            using (TextWriter writer = new StreamWriter(configFile))
             {
                XmlSerializer xs = new XmlSerializer(typeof(TranscodeMapConfig));
                xs.Serialize(writer, config);
