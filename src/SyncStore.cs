@@ -94,16 +94,16 @@ namespace elnoTo
         public List<SyncItem> FilterOutExistingItems(List<SyncItem> items)
         {
             List<SyncItem> retList = new List<SyncItem>();
-            List<SyncItem> completedSyncItems = GetItemsByStatus(SyncItemStatus.Everything);
-            List<string> errorSourcePIDList = new List<string>();
+            List<SyncItem> allItems = GetItemsByStatus(SyncItemStatus.Everything);
+            List<string> existingKeys = new List<string>();
 
-            foreach (SyncItem ss in completedSyncItems)
+            foreach (SyncItem ss in allItems)
             {
-                errorSourcePIDList.Add(ss.Key);
+                existingKeys.Add(ss.Key);
             }
             foreach (SyncItem s in items)
             {
-                if (!errorSourcePIDList.Contains(s.Key))
+                if (!existingKeys.Contains(s.Key))
                     retList.Add(s);
             }
             return retList;
@@ -122,9 +122,9 @@ namespace elnoTo
             return GetFirstItemByStatusAndNames(status, null);
         }
 
-        public SyncItem GetFirstItemByStatusAndNames(SyncItemStatus status, string[] tableArray)
+        public SyncItem GetFirstItemByStatusAndNames(SyncItemStatus status, string[] serverGuids)
         {
-            List<SyncItem> items = QueryItems(status, "", tableArray, 1);
+            List<SyncItem> items = QueryItems(status, "", serverGuids, 1);
 
             foreach (SyncItem s in items)
             {
@@ -141,7 +141,7 @@ namespace elnoTo
             return QueryItems(status, subscription, null, 0);
         }
 
-        public List<SyncItem> QueryItems(SyncItemStatus status, string subscription, string[] tableArray, int limit)
+        public List<SyncItem> QueryItems(SyncItemStatus status, string subscription, string[] serverGuids, int limit)
         {
             List<SyncItem> items = new List<SyncItem>();
 
@@ -155,11 +155,11 @@ namespace elnoTo
                     strQuery += " AND SubscriptionGUID = @subscription";
                 }
 
-                if (tableArray != null)
+                if (serverGuids != null)
                 {
                     string Filter = "";
                     int index = 0;
-                    foreach (string t in tableArray)
+                    foreach (string t in serverGuids)
                     {
                         Filter += (Filter != "" ? " OR " : "") + " ServerGUID = @NAME" + index + " ";
                         index++;
@@ -177,9 +177,9 @@ namespace elnoTo
                 {
                     if (status != SyncItemStatus.Everything) cmd.Parameters.Add("@STATUS", status);
                     if (subscription != "") cmd.Parameters.Add("@subscription", subscription);
-                    if (tableArray != null)
+                    if (serverGuids != null)
                     {
-                        for (int i = 0; i < tableArray.Length; i++) cmd.Parameters.Add("@NAME" + i, tableArray[i] ?? "");
+                        for (int i = 0; i < serverGuids.Length; i++) cmd.Parameters.Add("@NAME" + i, serverGuids[i] ?? "");
                     }
                     using (SqlCeResultSet results = cmd.ExecuteResultSet(ResultSetOptions.Scrollable))
                     {
@@ -280,22 +280,21 @@ namespace elnoTo
             }
         }
 
-        public void RemoveItemsByStatus(SyncItemStatus newStatus)
+        public void RemoveItemsByStatus(SyncItemStatus status)
         {
-            RemoveItems(newStatus, "");
+            RemoveItems(status, "");
         }
 
-        public void RemoveItems(SyncItemStatus newStatus, string sub)
+        public void RemoveItems(SyncItemStatus status, string sub)
         {
-            string strRunQuery = Properties.Resources.UpdateStatuses;
-            Logger.LogVerbose(strRunQuery);
+            Logger.LogVerbose(Properties.Resources.UpdateStatuses);
             try
             {
                 using (SqlCeCommand cmd = new SqlCeCommand("UPDATE SyncItems SET Status = @S" +
-                    ((newStatus != SyncItemStatus.Everything) ? " WHERE Status = @STATUS" : " WHERE 1=1") + ((sub != "") ? " AND SubscriptionGUID = @SUB" : ""), Connection))
+                    ((status != SyncItemStatus.Everything) ? " WHERE Status = @STATUS" : " WHERE 1=1") + ((sub != "") ? " AND SubscriptionGUID = @SUB" : ""), Connection))
                 {
                     cmd.Parameters.Add("@S", SyncItemStatus.Removed);
-                    if (newStatus != SyncItemStatus.Everything) cmd.Parameters.Add("@STATUS", newStatus);
+                    if (status != SyncItemStatus.Everything) cmd.Parameters.Add("@STATUS", status);
                     if (sub != "") cmd.Parameters.Add("@SUB", sub);
                     cmd.ExecuteNonQuery();
                 }
