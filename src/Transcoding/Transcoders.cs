@@ -96,8 +96,7 @@ namespace elnoTo.Transcoding
         void AbortTranscode(TranscodeStream transcode)
         {
             ulong itrack = Convert.ToUInt64(transcode.Context);
-            string strMsg = "[AACMP4Transcoder] TranscodeAborted() for track=" + itrack;
-            Logger.LogVerbose(strMsg);
+            Logger.LogVerbose("[AACMP4Transcoder] TranscodeAborted() for track=" + itrack);
             elnoToApplication.RemoveTrackFromPlaylist(0, itrack);
             Logger.LogVerbose("[0] AACMP4Transcoder Removed mapped track from context of main thread.");
         }

@@ -254,13 +254,13 @@ namespace elnoTo.Transcoding
                         if (transcode.TranscodedMimeType != null && transcode.TranscodedMimeType == "video/mpeg")
                         {
                             Logger.LogVerbose("DirectShowPlugin: Nulling out Version / ID for Motorola X");
-                            SetByteArrayValue(position, bytes, 70, (byte)255);
-                            SetByteArrayValue(position, bytes, 71, (byte)255);
-                            SetByteArrayValue(position, bytes, 72, (byte)255);
+                            SetByteArrayValue(position, bytes, 70, 255);
+                            SetByteArrayValue(position, bytes, 71, 255);
+                            SetByteArrayValue(position, bytes, 72, 255);
 
-                            SetByteArrayValue(position, bytes, 86, (byte)255);
-                            SetByteArrayValue(position, bytes, 87, (byte)255);
-                            SetByteArrayValue(position, bytes, 88, (byte)255);
+                            SetByteArrayValue(position, bytes, 86, 255);
+                            SetByteArrayValue(position, bytes, 87, 255);
+                            SetByteArrayValue(position, bytes, 88, 255);
                         }
                         break;
                 }
@@ -272,7 +272,7 @@ namespace elnoTo.Transcoding
             {
                 if (start < rangeBegin || start >= (ulong)((long)rangeBegin + ar.Length))
                 {
-                    Logger.LogVerbose("DirectShowPlugin: DID NOT SET Value in Array at: " + ((ulong)start - rangeBegin));
+                    Logger.LogVerbose("DirectShowPlugin: DID NOT SET Value in Array at: " + (start - rangeBegin));
                     return;
                 }
 
