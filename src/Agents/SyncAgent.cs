@@ -41,7 +41,7 @@ namespace elnoTo.Agents
 
             foreach (SyncSubscription sub in subs)
             {
-                SyncSubscriptionProcessor(sub);
+                ProcessSubscription(sub);
             }
 
             Logger.LogVerbose("Sync Library Complete");
@@ -49,7 +49,7 @@ namespace elnoTo.Agents
             return false;
         }
 
-        void SyncSubscriptionProcessor(SyncSubscription sub)
+        void ProcessSubscription(SyncSubscription sub)
         {
             try
             {
@@ -238,9 +238,7 @@ namespace elnoTo.Agents
             try
             {
                 // does the file already exist? i.e. have we moved a file and it needs renaming
-                bool file_exists = File.Exists(si.PreviousFilename);
-
-                if (file_exists)
+                if (File.Exists(si.PreviousFilename))
                 {
                     Logger.LogVerbose("----This watchfolder file has changed location: " + si.Destination);
                     CachedFile orig_file = ServerState.CachedFiles.GetFileByPath(si.PreviousFilename, CachedFileDetailLevel.LoadCachedFile);
@@ -263,8 +261,8 @@ namespace elnoTo.Agents
                             {
                                 Logger.LogVerbose("Prev filename: " + si.PreviousFilename + "-- new filename: " + destFilePath + "::");
                                 SharePathUtils.CreateDirectoryPath(destFilePath);
-                                WCF.HomeServerService dw = new WCF.HomeServerService();
-                                dw.MoveFile(si.PreviousFilename, destFilePath);
+                                WCF.HomeServerService service = new WCF.HomeServerService();
+                                service.MoveFile(si.PreviousFilename, destFilePath);
                                 Logger.LogVerbose("Move complete.");
                                 SharePathUtils.RemoveEmptyDirectory(si.PreviousFilename, sub.WatchFolderLocation);
                             }
