@@ -98,7 +98,7 @@ namespace elnoTo.Tests
                 {
                     Assert.Equal("ready " + udn, renderer.StandardOutput.ReadLine());
 
-                    // the DLNA part of the agent's StartProc, past IsLicensed (its Windows service checks come with issue #13)
+                    // the DLNA part of the agent's StartProc, past IsLicensed (without its part that checks the Windows services)
                     InNetworkOf(renderer.Id, () =>
                     {
                         var host = new elnoToDLNAControl.DeviceHost();

@@ -6,7 +6,7 @@ using Xunit;
 namespace elnoTo.Tests
 {
     /// <summary>
-    /// Finding servers over mDNS (issue #11): two instances in a network namespace of the test's own (a veth pair,
+    /// Finding servers over mDNS: two instances in a network namespace of the test's own (a veth pair,
     /// no other network), each under its own host name; each must list the other through the WCF GetServers operation.
     /// </summary>
     public class MdnsTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace elnoTo.Tests
 {
     /// <summary>
-    /// Library sync (issue #11), behind the licence check: the gated agents' PerformTask is called directly.
+    /// Library sync, behind the licence check: the gated agents' PerformTask is called directly.
     /// </summary>
     [Collection("Program")]
     public class SyncTests
