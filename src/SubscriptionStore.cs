@@ -75,9 +75,9 @@ namespace elnoTo
             ulong totalRemaining = 0;
 
             // Get all synced the load it stored in the subscriptions object
-            List<SyncItem> smartList = ServerState.Sync.GetItemsByStatusAndSubscription(SyncItemStatus.All, key);
+            List<SyncItem> items = ServerState.Sync.GetItemsByStatusAndSubscription(SyncItemStatus.All, key);
 
-            foreach (SyncItem item in smartList)
+            foreach (SyncItem item in items)
 			{
 				
 				switch (item.Status)

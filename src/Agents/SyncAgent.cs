@@ -215,14 +215,14 @@ namespace elnoTo.Agents
                     ServerState.Sync.InsertItem(s);
                 }
 
-                List<SyncItem> si_pending_rm = ServerState.Sync.GetRemovingSyncs(sub, filesToSync);
-                Logger.LogVerbose("Removing " + si_pending_rm.Count + " queued tracks that are no longer present..");
-                foreach (SyncItem sir in si_pending_rm)
+                List<SyncItem> itemsToRemove = ServerState.Sync.GetRemovingSyncs(sub, filesToSync);
+                Logger.LogVerbose("Removing " + itemsToRemove.Count + " queued tracks that are no longer present..");
+                foreach (SyncItem sir in itemsToRemove)
                 {
                     ServerState.Sync.DeleteItem(sir);
                 }
 
-                    Logger.LogVerbose("Removed " + si_pending_rm.Count + " local files no longer syndicated");
+                    Logger.LogVerbose("Removed " + itemsToRemove.Count + " local files no longer syndicated");
 
                 #endregion
 

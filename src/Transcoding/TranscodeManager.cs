@@ -87,10 +87,10 @@ namespace elnoTo.Transcoding
          Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(89442) + client.ToString() + EmbeddedResourceLoader.GetCachedString(89328));
          lock (streams)
          {
-            List<TranscodeStream> ll = streams.ToList();
-            for (int i = ll.Count - 1; i >= 0; i--)
+            List<TranscodeStream> activeStreams = streams.ToList();
+            for (int i = activeStreams.Count - 1; i >= 0; i--)
             {
-               var ts = ll[i];
+               var ts = activeStreams[i];
                for (int j = ts.Clients.Count - 1; j >= 0; j--)
                {
                   var c = ts.Clients[j];

@@ -347,10 +347,10 @@ namespace elnoTo.Web
             string lastModifiedDateString = lastModified.ToString("r");
 
             DateTime expires = DateTime.Now + cacheTime;
-            string lastModifiedTimeString = expires.ToString("r");
+            string expiresString = expires.ToString("r");
             string etagKeyString = HttpUtility.UrlEncode(keyString, Encoding.UTF8) + lastModifiedDateString;
 
-            context.Response.AddHeader("Expires", lastModifiedTimeString);
+            context.Response.AddHeader("Expires", expiresString);
             context.Response.AddHeader("ETag", "\"" + etagKeyString + "\"");
             context.Response.AddHeader("Last-Modified", lastModifiedDateString);
             if (isPublic)
