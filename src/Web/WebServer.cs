@@ -179,37 +179,37 @@ namespace elnoTo.Web
 
 							if (parser.IsFilePart && parser.Data.Length > 0)
 							{
-								Int64 GUID = System.Convert.ToInt64(parser.FileName);
+								Int64 itemId = Convert.ToInt64(parser.FileName);
 
 								HomeServerService DataService = new HomeServerService();
 								switch (parser.FieldName)
 								{
 									case AppConstants.TYPE_MOVIE:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
 										break;
 									case AppConstants.TYPE_MOVIE_SET:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for MOVIE_SET REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for MOVIE_SET REQ " + itemId);
 										break;
 									case AppConstants.TYPE_ARTIST:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for TYPE_ARTIST REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for TYPE_ARTIST REQ " + itemId);
 										break;
 									case AppConstants.TYPE_ALBUM:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for ALBUM REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for ALBUM REQ " + itemId);
 										break;
 									case AppConstants.TYPE_PLAYLIST:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for PLAYLIST REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for PLAYLIST REQ " + itemId);
 										break;
 									default:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
 										break;
 								}
