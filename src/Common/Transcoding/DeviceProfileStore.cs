@@ -190,9 +190,7 @@ namespace elnoTo
                 using (SqlCeCommand command = new SqlCeCommand(sql, Connection))
                 using (SqlCeResultSet reader = command.ExecuteResultSet(ResultSetOptions.Scrollable))
                 {
-                    bool found = reader.HasRows;
-
-                    if (found)
+                    if (reader.HasRows)
                     {
                         while (reader.Read())
                         {
