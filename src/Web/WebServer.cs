@@ -19,85 +19,6 @@ namespace elnoTo.Web
     using System.Web;
     using elnoTo.Common.Install;
 
-    internal partial class MultipartParser
-    {
-        #region Properties
-
-        public bool IsFilePart { get; private set; }
-
-        public string FieldName { get; private set; }
-
-        public string FileName { get; private set; }
-
-        public byte[] Data { get; private set; }
-        #endregion
-
-        public MultipartParser(Stream stream)
-        {
-            UploadAndInstall(stream, Encoding.UTF8);
-        }
-
-        public MultipartParser(Stream stream, Encoding encoding)
-        {
-            UploadAndInstall(stream, encoding);
-        }
-
-        #region Locals
-
-        private int IndexOf(byte[] toSearch, byte[] search, int startIndex)
-        {
-            int matched = 0;
-
-            // Find the first starting byte
-            int i = Array.IndexOf(toSearch, search[0], startIndex);
-            if (i == -1)
-                return -1;
-
-            while (i + matched < toSearch.Length)
-            {
-                // Byte by byte check each byte following the base byte
-                if (toSearch[i + matched] == search[matched])
-                {
-                    matched++;
-
-                    // Success!!! All bytes matched
-                    if (matched == search.Length)
-                        return i;
-                }
-                else
-                {
-                    // Stop current search, move on to the next base character in the toSearch data
-                    i = Array.IndexOf(toSearch, search[0], i + 1);
-                    if (i == -1) return -1;
-                    matched = 0;
-                }
-            }
-
-            // No Results
-            return -1;
-        }
-
-        private byte[] GetStreamBytes(Stream stream)
-        {
-            const int chunkSize = 32768;
-            var reader = new byte[chunkSize];
-            using (var ms = new MemoryStream())
-            {
-                // Read each chunk from the stream
-                int readBytes;
-                while ((readBytes = stream.Read(reader, 0, reader.Length)) > 0)
-                {
-                    // Write each chunk out to a memory stream
-                    ms.Write(reader, 0, readBytes);
-                }
-
-                // Success
-                return ms.ToArray();
-            }
-        }
-        #endregion Locals
-    }
-
     public class WebServer {
         #region Fields
 
@@ -168,7 +89,7 @@ namespace elnoTo.Web
 
         #region Methods
 
-        private void CleanUpTimerTick(object sneder, ElapsedEventArgs foo)
+        private void CleanUpTimerTick(object sender, ElapsedEventArgs args)
         {
             try
             {
@@ -188,8 +109,7 @@ namespace elnoTo.Web
 
         public void RegisterUserAgentForIPAddress(string ipAddress, string userAgent)
         {
-            Dictionary<string, string> uaByIp = userAgentByIP;
-            lock (uaByIp)
+            lock (userAgentByIP)
             {
                 if (userAgentByIP.ContainsKey(ipAddress))
                     userAgentByIP[ipAddress] = userAgent;
@@ -201,8 +121,7 @@ namespace elnoTo.Web
         {
             if (ipAddress == null)
                 return "";
-            Dictionary<string, string> uaByIp = userAgentByIP;
-            lock (uaByIp)
+            lock (userAgentByIP)
             {
                 if (!userAgentByIP.ContainsKey(ipAddress))
                     return "";
@@ -260,37 +179,37 @@ namespace elnoTo.Web
 
 							if (parser.IsFilePart && parser.Data.Length > 0)
 							{
-								Int64 GUID = System.Convert.ToInt64(parser.FileName);
+								Int64 itemId = Convert.ToInt64(parser.FileName);
 
 								HomeServerService DataService = new HomeServerService();
 								switch (parser.FieldName)
 								{
 									case AppConstants.TYPE_MOVIE:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
 										break;
 									case AppConstants.TYPE_MOVIE_SET:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for MOVIE_SET REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for MOVIE_SET REQ " + itemId);
 										break;
 									case AppConstants.TYPE_ARTIST:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for TYPE_ARTIST REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for TYPE_ARTIST REQ " + itemId);
 										break;
 									case AppConstants.TYPE_ALBUM:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for ALBUM REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for ALBUM REQ " + itemId);
 										break;
 									case AppConstants.TYPE_PLAYLIST:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
-										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for PLAYLIST REQ " + GUID);
+										Logger.LogVerbose("DoRequest PUT MultipartFormDataParser SetCustomArtwork for PLAYLIST REQ " + itemId);
 										break;
 									default:
-										DataService.SetCachedFileArtwork((ulong)GUID, parser.Data);
+										DataService.SetCachedFileArtwork((ulong)itemId, parser.Data);
 										success = 200;
 										break;
 								}
@@ -428,10 +347,10 @@ namespace elnoTo.Web
             string lastModifiedDateString = lastModified.ToString("r");
 
             DateTime expires = DateTime.Now + cacheTime;
-            string lastModifiedTimeString = expires.ToString("r");
+            string expiresString = expires.ToString("r");
             string etagKeyString = HttpUtility.UrlEncode(keyString, Encoding.UTF8) + lastModifiedDateString;
 
-            context.Response.AddHeader("Expires", lastModifiedTimeString);
+            context.Response.AddHeader("Expires", expiresString);
             context.Response.AddHeader("ETag", "\"" + etagKeyString + "\"");
             context.Response.AddHeader("Last-Modified", lastModifiedDateString);
             if (isPublic)
