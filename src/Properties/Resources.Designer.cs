@@ -27,36 +27,36 @@ namespace elnoTo.Properties {
             set { resourceCulture = value; }
         }
         
-        internal static string LocalizedText01 {
-            get { return ResourceManager.GetString("BQLTCritICalCOMObjectsFailedTranscode", resourceCulture); }
+        internal static string CachedFilesAddEnqueueTime {
+            get { return ResourceManager.GetString("CachedFilesAddEnqueueTime", resourceCulture); }
         }
         
         internal static string LocalizedText02 {
             get { return ResourceManager.GetString("BQLTCritical", resourceCulture); }
         }
         
-        internal static string LocalizedText03 {
-            get { return ResourceManager.GetString("CritICalCOMObjectsFailedTranscode", resourceCulture); }
+        internal static string TranscodeProfileAddMatchDLNAUDN {
+            get { return ResourceManager.GetString("TranscodeProfileAddMatchDLNAUDN", resourceCulture); }
         }
         
-        internal static string LocalizedText04 {
-            get { return ResourceManager.GetString("CriticalComponent", resourceCulture); }
+        internal static string ConversionsAddDVDID {
+            get { return ResourceManager.GetString("ConversionsAddDVDID", resourceCulture); }
         }
         
-        internal static string LocalizedText05 {
-            get { return ResourceManager.GetString("CriticalComponentException", resourceCulture); }
+        internal static string ConversionsAddFlags {
+            get { return ResourceManager.GetString("ConversionsAddFlags", resourceCulture); }
         }
         
-        internal static string LocalizedText06 {
-            get { return ResourceManager.GetString("CriticalComponentNotFunctioning", resourceCulture); }
+        internal static string ConversionsAddProfile {
+            get { return ResourceManager.GetString("ConversionsAddProfile", resourceCulture); }
         }
         
-        internal static string LocalizedText07 {
-            get { return ResourceManager.GetString("CriticalComponentOK", resourceCulture); }
+        internal static string ConversionsAddGuid {
+            get { return ResourceManager.GetString("ConversionsAddGuid", resourceCulture); }
         }
         
-        internal static string LocalizedText08 {
-            get { return ResourceManager.GetString("CriticalError253", resourceCulture); }
+        internal static string ConversionsAddTargetPersistentID {
+            get { return ResourceManager.GetString("ConversionsAddTargetPersistentID", resourceCulture); }
         }
         
         internal static string LocalizedText09 {
@@ -79,44 +79,44 @@ namespace elnoTo.Properties {
             get { return ResourceManager.GetString("OiTunesEECSFailedTranscode", resourceCulture); }
         }
         
-        internal static string LocalizedText14 {
-            get { return ResourceManager.GetString("OiTunesEECSStart", resourceCulture); }
+        internal static string CachedFilesCreate {
+            get { return ResourceManager.GetString("CachedFilesCreate", resourceCulture); }
         }
         
         internal static string LocalizedText15 {
             get { return ResourceManager.GetString("PostPrcsCrrct", resourceCulture); }
         }
         
-        internal static string LocalizedText16 {
-            get { return ResourceManager.GetString("PostPrcsCrrctCrt", resourceCulture); }
+        internal static string ConversionsCreate {
+            get { return ResourceManager.GetString("ConversionsCreate", resourceCulture); }
         }
         
-        internal static string LocalizedText17 {
-            get { return ResourceManager.GetString("QTPlayerCouldNotPlay", resourceCulture); }
+        internal static string TranscodeProfileCreate {
+            get { return ResourceManager.GetString("TranscodeProfileCreate", resourceCulture); }
         }
         
         internal static string LocalizedText18 {
             get { return ResourceManager.GetString("QuickSandIntegration", resourceCulture); }
         }
         
-        internal static string LocalizedText19 {
-            get { return ResourceManager.GetString("RequestTimeoutFormatString", resourceCulture); }
+        internal static string QueueCreate {
+            get { return ResourceManager.GetString("QueueCreate", resourceCulture); }
         }
         
-        internal static string LocalizedText20 {
-            get { return ResourceManager.GetString("ServerAvailabilityFormatString", resourceCulture); }
+        internal static string SyncItemsCreate {
+            get { return ResourceManager.GetString("SyncItemsCreate", resourceCulture); }
         }
         
-        internal static string LocalizedText21 {
-            get { return ResourceManager.GetString("ServerExceptionFormatString", resourceCulture); }
+        internal static string SyncSubscriptionsCreate {
+            get { return ResourceManager.GetString("SyncSubscriptionsCreate", resourceCulture); }
         }
         
         internal static string LocalizedText22 {
             get { return ResourceManager.GetString("ServerIsAvailable", resourceCulture); }
         }
         
-        internal static string LocalizedText23 {
-            get { return ResourceManager.GetString("ServerIsTimedOut", resourceCulture); }
+        internal static string ConversionsRebuild {
+            get { return ResourceManager.GetString("ConversionsRebuild", resourceCulture); }
         }
     }
 }

@@ -33,7 +33,7 @@ namespace elnoTo
             }
 
             Logger.LogVerbose("Updating Queue schema - all cached data will be lost");
-            ExecuteScript(Properties.Resources.LocalizedText19);
+            ExecuteScript(Properties.Resources.QueueCreate);
         }
 
         public void UpdateStatus(QueueItem item, QueueItem.QueueItemStatus s)

@@ -23,28 +23,28 @@ namespace elnoTo
             if (!TableExists("Conversions"))
             {
                 Logger.LogVerbose("Conversions tabel does not exist, creating..");
-                String createTableSql = Resources.LocalizedText16;
+                String createTableSql = Resources.ConversionsCreate;
                 ExecuteScript(createTableSql);
             }
 
             if (!ExistsByColumn("Conversions", "TargetPersistentID"))
             {
                 Logger.LogVerbose("TargetPersistentID column in Conversions does not exist, creating..");
-                String alterTableTargetPersistentIDSql = Resources.LocalizedText08;
+                String alterTableTargetPersistentIDSql = Resources.ConversionsAddTargetPersistentID;
                 ExecuteScript(alterTableTargetPersistentIDSql);
             }
 
             if (!ExistsByColumn("Conversions", "DVDID"))
             {
                 Logger.LogVerbose("DVDID column in Conversions does not exist, creating..");
-                String alterTableDVDID = Resources.LocalizedText04;
+                String alterTableDVDID = Resources.ConversionsAddDVDID;
                 ExecuteScript(alterTableDVDID);
             }
 
             if (!ExistsByColumn("Conversions", "Flags"))
             {
                 Logger.LogVerbose("Flags column in Conversions does not exist, creating..");
-                String alterTableFlags = Resources.LocalizedText05;
+                String alterTableFlags = Resources.ConversionsAddFlags;
                 ExecuteScript(alterTableFlags);
             }
 
@@ -52,14 +52,14 @@ namespace elnoTo
             if (!ExistsByColumn("Conversions", "Profile"))
             {
                 Logger.LogVerbose("Profile column in Conversions does not exist, creating..");
-                String alterTableFlags = Resources.LocalizedText06;
+                String alterTableFlags = Resources.ConversionsAddProfile;
                 ExecuteScript(alterTableFlags);
             }
 
             if (!ExistsByColumn("Conversions", "Guid"))
             {
                 Logger.LogVerbose("Guid column in Conversions does not exist, creating..");
-                String alterTableGuid = Resources.LocalizedText07;
+                String alterTableGuid = Resources.ConversionsAddGuid;
                 ExecuteScript(alterTableGuid);
 
                 List<Conversion> cs = GetAllConversions();
@@ -88,7 +88,7 @@ namespace elnoTo
             if (ExistsByKey("Conversions", "StartTime"))
             {
                 Logger.LogVerbose("StartTime column DateType is deprecated in Conversions, deleting..");
-                ExecuteScript(Resources.LocalizedText23);
+                ExecuteScript(Resources.ConversionsRebuild);
             }
         }
 

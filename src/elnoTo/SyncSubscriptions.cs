@@ -23,7 +23,7 @@ namespace elnoTo
             bool tableExists = TableExists(EmbeddedResourceLoader.GetCachedString(54995));
             if (tableExists) return;
             Common.Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(54977));
-            ExecuteScript(Properties.Resources.LocalizedText21);
+            ExecuteScript(Properties.Resources.SyncSubscriptionsCreate);
         }
         // Create a Subscription object from a ResultSet Current Row
         private SyncSubscription getRow(SqlCeResultSet r)

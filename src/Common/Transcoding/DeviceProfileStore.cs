@@ -56,13 +56,13 @@ namespace elnoTo
             if (!TableExists("TranscodeProfile"))
             {
                 Logger.LogVerbose("Transcode Profile Table Not found");
-                ExecuteScript(Resources.LocalizedText17);
+                ExecuteScript(Resources.TranscodeProfileCreate);
             }
 
             if (!ExistsByColumn("TranscodeProfile", "MatchDLNAUDN"))
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(38859));
-                ExecuteScript(Resources.LocalizedText03);
+                ExecuteScript(Resources.TranscodeProfileAddMatchDLNAUDN);
             }
 
             SeedDefaultProfiles();

@@ -720,13 +720,13 @@ namespace elnoTo
             if (this.TableExists(EmbeddedResourceLoader.GetCachedString(52835)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52837));
-                script = elnoTo.Properties.Resources.LocalizedText14;
+                script = elnoTo.Properties.Resources.CachedFilesCreate;
                 this.ExecuteScript(script);
             }
             if (this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(40717)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52621));
-                script = elnoTo.Properties.Resources.LocalizedText01;
+                script = elnoTo.Properties.Resources.CachedFilesAddEnqueueTime;
                 this.ExecuteScript(script);
             }
             if (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true && this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)))

@@ -36,7 +36,7 @@ namespace elnoTo
             if (!up)
             {
                 Logger.LogVerbose("Upgrading Database to make SyncItems table compatible with this version.");
-                ExecuteScript(Properties.Resources.LocalizedText20);
+                ExecuteScript(Properties.Resources.SyncItemsCreate);
             }
         }
 
