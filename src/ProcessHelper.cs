@@ -41,12 +41,12 @@ namespace elnoTo
             public IntPtr StandardError;
         }
 
-        public static List<Process> FindProcesses(ParameterNames p, bool waitForExit, TimeSpan timeOutToExit, string commands = null)
+        public static List<Process> StartProcesses(ParameterNames parameter, bool waitForExit, TimeSpan timeOutToExit, string commands = null)
         {
 
             List<Process> output = new List<Process>();
-            string licensesString = commands ?? ServerState.Config.GetParameter(p);
-            foreach (string processFullPath in licensesString.Split('\n'))
+            string commandLines = commands ?? ServerState.Config.GetParameter(parameter);
+            foreach (string processFullPath in commandLines.Split('\n'))
             {
                 Logger.LogVerbose("Attempting to start process " + processFullPath);
                 //Set up some parameters

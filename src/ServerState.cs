@@ -36,7 +36,7 @@ namespace elnoTo {
         public static LibraryImporter LibraryImporter = new LibraryImporter();
         public static ShellRunner ShellRunner = new ShellRunner();
         public static RatingStore RatingStore = new RatingStore();
-        public static String ServerName = Strings.DebugCacheDirectory;
+        public static String DebugCacheDirectory = Strings.DebugCacheDirectory;
         static bool isDebugMode = false;
         static bool isInstalling = false;
         static bool isUpgrading = false;

@@ -340,7 +340,7 @@ namespace elnoTo
       {
         Logger.LogVerbose("RunPostLaunchProcesses(" + processName + ")");
         ServerState.Messages.AddMessage(new Message("Starting pre run process", "Starting post run process " + processName, MessageSeverity.Information, MessageType.iTunes));
-        List<Process> processList = ProcessHelper.FindProcesses(ParameterNames.SurrogateProcess, false, TimeSpan.MaxValue);
+        List<Process> processList = ProcessHelper.StartProcesses(ParameterNames.SurrogateProcess, false, TimeSpan.MaxValue);
         foreach (Process current in processList)
         {
           Logger.LogVerbose("RunPostLaunchProcesses(): PID: " + current.Id + " Process Name: " + current.ProcessName + " Process started");

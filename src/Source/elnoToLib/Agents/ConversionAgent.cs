@@ -447,7 +447,7 @@ namespace elnoTo.Agents
 			Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(12102) + expanded);
 			Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(11965));
 
-			ProcessHelper.FindProcesses(ParameterNames.POST_CONVERSION_COMMAND, true, new TimeSpan(24, 0, 0), expanded);
+			ProcessHelper.StartProcesses(ParameterNames.POST_CONVERSION_COMMAND, true, new TimeSpan(24, 0, 0), expanded);
 
 			Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(12018));
 		}
