@@ -14,7 +14,7 @@ namespace elnoTo.Agents
 
         private Dictionary<Type, AgentBase> agents = new Dictionary<Type, AgentBase>();
 
-        private bool processThreadManager = false;
+        private bool isRunning = false;
 
         public void InitializeAgents()
         {
@@ -93,12 +93,12 @@ namespace elnoTo.Agents
 
         public bool IsRunning
         {
-            get { return processThreadManager; }
+            get { return isRunning; }
         }
 
         public void MarkStopped()
         {
-            processThreadManager = false;
+            isRunning = false;
         }
 
         public void ResetAgentQueue(AgentBase agent)
@@ -134,7 +134,7 @@ namespace elnoTo.Agents
                 }
             }
 
-            processThreadManager = true;
+            isRunning = true;
             Logger.LogVerbose("Agents started");
             return true;
         }
@@ -145,7 +145,7 @@ namespace elnoTo.Agents
 
             RunAgentsInBackground(true);
 
-            processThreadManager = false;
+            isRunning = false;
 
             foreach (var agent in agents.Values) agent.IsRunning = false;
 
@@ -171,9 +171,9 @@ namespace elnoTo.Agents
             }
         }
 
-        private void CustomThreadManager(object passByVal)
+        private void StartRequiredAgents(object state)
         {
-            var stopping = (bool) passByVal;
+            var stopping = (bool) state;
 
             Logger.LogVerbose("Executing all loaded threads");
             LogAgentStatus();
@@ -269,7 +269,7 @@ namespace elnoTo.Agents
         public void RunAgentsInBackground(bool stopping)
         {
             Logger.LogVerbose("Starting the agent thread");
-            new Thread(CustomThreadManager).Start(stopping);
+            new Thread(StartRequiredAgents).Start(stopping);
         }
 
         public void RaiseAgentEvent(EventType messageEvent, string messageData)
