@@ -82,7 +82,7 @@ namespace elnoTo.Agents
 
         protected override void StopProc(bool WaitForStop)
         {
-            if (!(host == null))
+            if (host != null)
             {
                 Logger.LogVerbose("WCF Host closing..");
                 try
@@ -548,8 +548,7 @@ namespace elnoTo.Agents
 
         void DeleteItemById(ulong MediaItemId, bool DeleteFiles)
         {
-            iTunesLib.iTunesApp iTunes = null;
-            iTunes = ITunesManager.ITunesApp;
+            iTunesLib.iTunesApp iTunes = ITunesManager.ITunesApp;
 
             if (iTunes == null)
             {

@@ -16,7 +16,7 @@ class ScheduleWindowAgent : AgentBase {
 
   public override bool IsActive {
     get {
-      return Convert.ToInt64(ServerState.Config.GetParameter(ParameterNames.AirPortActivationFlags)) > 0 ? true : false;
+      return Convert.ToInt64(ServerState.Config.GetParameter(ParameterNames.AirPortActivationFlags)) > 0;
     }
   }
 
@@ -29,7 +29,6 @@ class ScheduleWindowAgent : AgentBase {
       if (DateTime.Now.TimeOfDay > activationTimeDateTime.TimeOfDay && DateTime.Now.TimeOfDay < (activationTimeDateTime.TimeOfDay.Add(new TimeSpan(0, 5, 0))) && lastActivated < DateTime.Now.Add(new TimeSpan(-12, 0, 0))) {
         Logger.LogVerbose("It is now " + activationTimeDateTime.TimeOfDay.ToString() + ". Checking AirPort.");
         lastActivated = DateTime.Now;
-        HomeServerService Whs = new HomeServerService();
         if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Running) {
           Logger.LogVerbose("Restarting AirPort Monitor");
             ServerState.AgentHost.EnableAgent<ITunesAgent>(true);

@@ -37,8 +37,7 @@ namespace elnoTo.Agents {
                 m_WCFService.Description.Behaviors.Add(new ScriptServiceBehavior());
 
                 // Setup service thread handling.
-                ServiceThrottlingBehavior throttle;
-                throttle = new ServiceThrottlingBehavior();
+                ServiceThrottlingBehavior throttle = new ServiceThrottlingBehavior();
                 throttle.MaxConcurrentCalls = 40;
                 throttle.MaxConcurrentInstances = 40;
                 throttle.MaxConcurrentSessions = 40;
@@ -72,8 +71,7 @@ namespace elnoTo.Agents {
                         nettcpBinding.ReaderQuotas.MaxStringContentLength = ConfigurationStatic.WCFMaxArrayLength;
                         nettcpBinding.ReaderQuotas.MaxBytesPerRead = ConfigurationStatic.WCFMaxReceivedMessageSize;
                         nettcpBinding.ReaderQuotas.MaxNameTableCharCount = ConfigurationStatic.WCFMaxArrayLength;
-                        ServiceEndpoint ep;
-                        ep = m_WCFService.AddServiceEndpoint(typeof(IElnoTo), nettcpBinding, "net.tcp://localhost:" + NetTcpServicePort + "/elnoToSecure");
+                        ServiceEndpoint ep = m_WCFService.AddServiceEndpoint(typeof(IElnoTo), nettcpBinding, "net.tcp://localhost:" + NetTcpServicePort + "/elnoToSecure");
 
                         Logger.LogVerbose("Setup of NetTcpBinding listening port succeeded");
                     } catch (Exception e) {

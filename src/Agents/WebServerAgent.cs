@@ -70,12 +70,10 @@ namespace elnoTo.Agents {
                     // Mono's HttpListener gives "/elnoTo_1_0/..." to the WCF JSON endpoints' "http(s)://*:port/elnoTo/" unless a longer prefix takes it.
                     string[] prefixes;
                     if (HttpsListenPort > 0) {
-                        var prefArr = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "http://*:" + GeneralHTTPListenPort + "/elnoTo_1_0/", "https://+:" + HttpsListenPort + "/", "https://*:" + HttpsListenPort + "/elnoTo_1_0/" };
-                        prefixes = prefArr;
+                        prefixes = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "http://*:" + GeneralHTTPListenPort + "/elnoTo_1_0/", "https://+:" + HttpsListenPort + "/", "https://*:" + HttpsListenPort + "/elnoTo_1_0/" };
                         Network.NATControl.AutomaticallySetPorts();
                     } else {
-                        var prefArr = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "http://*:" + GeneralHTTPListenPort + "/elnoTo_1_0/" };
-                        prefixes = prefArr;
+                        prefixes = new string[] { "http://+:" + GeneralHTTPListenPort + "/", "http://*:" + GeneralHTTPListenPort + "/elnoTo_1_0/" };
                     }
 
                     WebServerHost = new WebServer(prefixes);
