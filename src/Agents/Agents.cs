@@ -133,8 +133,8 @@ namespace elnoTo.Agents
                 #region do something
                 Logger.LogVerbose("StreamMyiTunesAgent sending status");
 
-                int Warn = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_Internal));
-                if (Warn < 1)
+                int port = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_Internal));
+                if (port < 1)
                 {
                     Logger.LogVerbose("Streammyitunes port not set.");
                     return false;

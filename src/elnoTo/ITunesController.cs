@@ -225,7 +225,7 @@ namespace elnoTo
                 Logger.Log(1029, "Could not start iTunes at " + path + "\r\n" + exception.ToString(), EventLogEntryType.Warning);
               }
             }
-            int iTunesStartUpAttempts = Checks.GetiTunesStartUpAttempts;
+            int iTunesStartUpAttempts = Checks.iTunesStartUpAttempts;
             DateTime now = DateTime.Now;
             if (!ComRecovery.WaitForITunes(iTunesStartUpAttempts))
             {
@@ -305,7 +305,7 @@ namespace elnoTo
 
     public static void RunPreRunProcess()
     {
-      string getPreRunProcess = Checks.GetPreRunProcess;
+      string getPreRunProcess = Checks.PreRunProcess;
       if (getPreRunProcess == "")
         return;
       try
@@ -314,7 +314,7 @@ namespace elnoTo
         while (true)
         {
           ServerState.Messages.AddMessage(new Message("Starting pre run process", "Starting pre run process " + getPreRunProcess, MessageSeverity.Information, MessageType.iTunes));
-          Process process = Process.Start(Checks.GetPreRunProcess);
+          Process process = Process.Start(Checks.PreRunProcess);
           Logger.LogVerbose("RunPreLaunchProcesses(): PID: " + process.Id + " Process started");
           ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " started - PID: " + process.Id, MessageSeverity.Information, MessageType.iTunes));
           process.WaitForExit();

@@ -38,9 +38,9 @@ namespace elnoTo.Common.Install
             get { return ServerState.Config.GetIntParameter(ParameterNames.WebVersionServiceSecurePort); }
             set { ServerState.Config.SetParameter(ParameterNames.WebVersionServiceSecurePort, value.ToString()); }
         }
-        public static int GetiTunesStartUpAttempts = 3;
-        public static string GetPreRunProcess = "";
-        public static string GetTranscodingTemporaryFolder = "";
+        public static int iTunesStartUpAttempts = 3;
+        public static string PreRunProcess = "";
+        public static string TranscodingTemporaryFolder = "";
         public static string iTunesInstallLocation = "";
         public static string AnyDVDInstallLocation = "";
 

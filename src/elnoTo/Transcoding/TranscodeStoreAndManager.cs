@@ -147,7 +147,7 @@ namespace elnoTo.Transcoding
       {
          get
          {
-            string tempFolder = Common.Install.Checks.GetTranscodingTemporaryFolder;
+            string tempFolder = Common.Install.Checks.TranscodingTemporaryFolder;
             if (tempFolder == null || tempFolder == "" || !Directory.Exists(tempFolder))            
                tempFolder = Path.Combine(ConfigurationStatic.UserSpecificDirectory, EmbeddedResourceLoader.GetCachedString(89059));
             return tempFolder;
