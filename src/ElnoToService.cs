@@ -79,25 +79,25 @@ namespace elnoTo.StreamMyiTunes
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    internal class HomeServerClient : ClientBase<elnoToInterfaceSoap>, elnoToInterfaceSoap {
+    internal class StreamMyiTunesClient : ClientBase<elnoToInterfaceSoap>, elnoToInterfaceSoap {
         
-        public HomeServerClient() : 
+        public StreamMyiTunesClient() : 
                 base(new System.ServiceModel.BasicHttpBinding(), new System.ServiceModel.EndpointAddress(ConfigurationStatic.StreamMyiTunesURL)) {
         }
         
-        public HomeServerClient(string endpointConfigurationName) : 
+        public StreamMyiTunesClient(string endpointConfigurationName) : 
                 base(endpointConfigurationName) {
         }
         
-        public HomeServerClient(string endpointConfigurationName, string remoteAddress) : 
+        public StreamMyiTunesClient(string endpointConfigurationName, string remoteAddress) : 
                 base(endpointConfigurationName, remoteAddress) {
         }
         
-        public HomeServerClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
+        public StreamMyiTunesClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(endpointConfigurationName, remoteAddress) {
         }
         
-        public HomeServerClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+        public StreamMyiTunesClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
         }
         

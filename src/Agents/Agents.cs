@@ -164,7 +164,7 @@ namespace elnoTo.Agents
             {
                 int InternalPort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_Internal));
                 int ExternalPort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_External));
-                var Client = new elnoTo.StreamMyiTunes.HomeServerClient();
+                var Client = new elnoTo.StreamMyiTunes.StreamMyiTunesClient();
                 string ServerGUID = ServerState.Config.GetParameter(ParameterNames.ServerGUID);
                 string StreamId = ServerState.Config.GetParameter(ParameterNames.StreamMyiTunes_Id);
 
