@@ -12,8 +12,8 @@ namespace elnoTo {
     class ServerState {
         public static bool IsInitialized = false;
         public static bool IsShuttingDown = false;
-        public static bool IsServiceMode = false;
-        public static bool IsConsoleMode = false;
+        public static bool IsRestartingITunes = false;
+        public static bool IsResolutionChanged = false;
         static elnoToRunMode runMode = elnoToRunMode.Normal;
         public static Status ServerStatus = new Status();
         static bool internalFlag = false;

@@ -236,7 +236,7 @@ namespace elnoTo.Agents
 
                         if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Stopped || ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Disabled)
                         {
-                            if (ServerState.IsServiceMode)
+                            if (ServerState.IsRestartingITunes)
                             {
                                 Logger.LogVerbose("StopStream Process found, I won't start.");
                                 processID = process.Id;

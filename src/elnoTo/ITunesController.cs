@@ -56,7 +56,7 @@ namespace elnoTo
     {
       Status status = ServerState.ServerStatus;
       status.iTunesPausedReason = reason;
-      if (ServerState.IsServiceMode)
+      if (ServerState.IsRestartingITunes)
       {
         Logger.LogVerbose("HandleiTunesNotResponding() No iTunes entry to remove" + reason.GetDescription());
       }
@@ -242,7 +242,7 @@ namespace elnoTo
             }
             else if (ITunesController.iTunesProcess != null && !ITunesController.iTunesProcess.HasExited)
             {
-              ServerState.IsServiceMode = false;
+              ServerState.IsRestartingITunes = false;
               ITunesController.CurrentStatus = ITunesStatus.Ready;
               ServerState.ServerStatus.iTunesPausedReason = iTunesPausedReason.None;
               ITunesManager.ConnectToITunes();

@@ -601,7 +601,7 @@ namespace elnoTo
 		static void TerminaleventHandler()
 		{
 			Logger.LogVerbose("iTunes Process disappeared, restarting it in a few seconds...");
-			ServerState.IsServiceMode = true;
+			ServerState.IsRestartingITunes = true;
 
 			if ((ServerState.RunMode == elnoToRunMode.WindowsApp) || (Common.Install.Checks.Mode == Common.Install.Checks.Modes.Testing))
 			{
@@ -631,7 +631,7 @@ namespace elnoTo
 				}
 			}
 
-			ServerState.IsServiceMode = false;
+			ServerState.IsRestartingITunes = false;
 			Logger.LogVerbose("Done.");
 		}
 
@@ -1143,7 +1143,7 @@ namespace elnoTo
 				return TaggingError.FileNotFound;
 			}
 
-			if (ServerState.IsConsoleMode)
+			if (ServerState.IsResolutionChanged)
 			{
 				Logger.LogVerbose("Application busy. Retrying tagging.");
 				return TaggingError.ResolutieChange;
@@ -1216,7 +1216,7 @@ namespace elnoTo
 
 				if ((beforeMP4Resolution.Width != afterMP4Resolution.Width) && (beforeMP4Resolution.Height != afterMP4Resolution.Height))
 				{
-					ServerState.IsConsoleMode = true;
+					ServerState.IsResolutionChanged = true;
 					resolutionchanged = true;
 					Logger.LogVerbose("Resolution Reset Triggered!");
 					ServerState.Messages.AddMessage(new Message(EmbeddedResourceLoader.GetCachedString(58149), EmbeddedResourceLoader.GetCachedString(58199) + c.Filename + EmbeddedResourceLoader.GetCachedString(58003), MessageSeverity.Warning, MessageType.ManualActionRequired));
