@@ -214,17 +214,17 @@ namespace elnoTo.Agents
             }
         }
 
-        public void SetAgentEnabled(AgentBase agent, bool running)
+        public void StopAgent(AgentBase agent, bool waitForStop)
         {
-            agent.Stop(running);
+            agent.Stop(waitForStop);
         }
 
-        public void EnableAgent<T>(bool forcerun) where T : AgentBase
+        public void RestartAgent<T>(bool waitForStop) where T : AgentBase
         {
             var result = GetAgent<T>();
             if (result != null)
             {
-                result.Restart(forcerun);
+                result.Restart(waitForStop);
             }
             else
             {

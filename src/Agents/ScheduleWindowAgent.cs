@@ -31,7 +31,7 @@ class ScheduleWindowAgent : AgentBase {
         lastActivated = DateTime.Now;
         if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Running) {
           Logger.LogVerbose("Restarting AirPort Monitor");
-            ServerState.AgentHost.EnableAgent<ITunesAgent>(true);
+            ServerState.AgentHost.RestartAgent<ITunesAgent>(true);
           ServerState.Messages.UpdateMessage(new Message("AirPort Monitor Restart", "AirPortMonitor has been restarted by the scheduler", MessageSeverity.Information, MessageType.Agent));
           Logger.LogVerbose("Restarting All Agents");
             ServerState.AgentHost.ActivateAgent<ITunesAgent>(true);

@@ -1840,7 +1840,7 @@ namespace elnoTo.WCF
                 Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStop(name), agentName);
                 return;
             }
-            ServerState.AgentHost.SetAgentEnabled(a2, true);
+            ServerState.AgentHost.StopAgent(a2, true);
             if ((ServerState.RunMode == elnoToRunMode.Foreground) && (agentName == "web"))
             {
                 Logger.LogVerbose("Web agent is shutting down, shutting down elnoTo completely...");

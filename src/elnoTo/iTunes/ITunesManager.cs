@@ -606,7 +606,7 @@ namespace elnoTo
 			if ((ServerState.RunMode == elnoToRunMode.WindowsApp) || (Common.Install.Checks.Mode == Common.Install.Checks.Modes.Testing))
 			{
 				Logger.LogVerbose("Killing (remaning) iTunes Processes");
-				ServerState.AgentHost.SetAgentEnabled(ServerState.AgentHost.GetAgent<ITunesAgent>(), true);
+				ServerState.AgentHost.StopAgent(ServerState.AgentHost.GetAgent<ITunesAgent>(), true);
 				Logger.LogVerbose("Starting iTunesProcessChecker");
 				ServerState.AgentHost.ActivateAgent<ITunesAgent>(true);
 			}
