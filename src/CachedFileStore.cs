@@ -719,12 +719,12 @@ namespace elnoTo
             if (this.TableExists(EmbeddedResourceLoader.GetCachedString(52835)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52837));
-                this.ExecuteScript(elnoTo.Properties.Resources.LocalizedText14);
+                this.ExecuteScript(elnoTo.Properties.Resources.CachedFilesCreate);
             }
             if (this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(40717)) == false)
             {
                 Logger.LogVerbose(EmbeddedResourceLoader.GetCachedString(52621));
-                this.ExecuteScript(elnoTo.Properties.Resources.LocalizedText01);
+                this.ExecuteScript(elnoTo.Properties.Resources.CachedFilesAddEnqueueTime);
             }
             if (this.IsUpdateRequired(EmbeddedResourceLoader.GetCachedString(52843)) == true && this.ExistsByColumn(EmbeddedResourceLoader.GetCachedString(52835), EmbeddedResourceLoader.GetCachedString(22742)))
             {

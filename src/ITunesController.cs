@@ -56,7 +56,7 @@ namespace elnoTo
     {
       Status status = ServerState.ServerStatus;
       status.iTunesPausedReason = reason;
-      if (ServerState.IsServiceMode)
+      if (ServerState.IsRestartingITunes)
       {
         Logger.LogVerbose("HandleiTunesNotResponding() No iTunes entry to remove" + reason.GetDescription());
       }
@@ -224,7 +224,7 @@ namespace elnoTo
                 Logger.Log(1029, "Could not start iTunes at " + path + "\r\n" + ex.ToString(), EventLogEntryType.Warning);
               }
             }
-            int iTunesStartUpAttempts = Checks.GetiTunesStartUpAttempts;
+            int iTunesStartUpAttempts = Checks.iTunesStartUpAttempts;
             DateTime now = DateTime.Now;
             if (!ComRecovery.WaitForITunes(iTunesStartUpAttempts))
             {
@@ -241,7 +241,7 @@ namespace elnoTo
             }
             else if (ITunesController.iTunesProcess != null && !ITunesController.iTunesProcess.HasExited)
             {
-              ServerState.IsServiceMode = false;
+              ServerState.IsRestartingITunes = false;
               ITunesController.CurrentStatus = ITunesStatus.Ready;
               ServerState.ServerStatus.iTunesPausedReason = iTunesPausedReason.None;
               ITunesManager.ConnectToITunes();
@@ -304,7 +304,7 @@ namespace elnoTo
 
     public static void RunPreRunProcess()
     {
-      string getPreRunProcess = Checks.GetPreRunProcess;
+      string getPreRunProcess = Checks.PreRunProcess;
       if (getPreRunProcess == "")
         return;
       try
@@ -313,7 +313,7 @@ namespace elnoTo
         while (true)
         {
           ServerState.Messages.AddMessage(new Message("Starting pre run process", "Starting pre run process " + getPreRunProcess, MessageSeverity.Information, MessageType.iTunes));
-          Process process = Process.Start(Checks.GetPreRunProcess);
+          Process process = Process.Start(Checks.PreRunProcess);
           Logger.LogVerbose("RunPreLaunchProcesses(): PID: " + process.Id + " Process started");
           ServerState.Messages.AddMessage(new Message("Starting pre run process", "RunPreLaunchProcesses(): " + getPreRunProcess + " started - PID: " + process.Id, MessageSeverity.Information, MessageType.iTunes));
           process.WaitForExit();
@@ -339,7 +339,7 @@ namespace elnoTo
       {
         Logger.LogVerbose("RunPostLaunchProcesses(" + processName + ")");
         ServerState.Messages.AddMessage(new Message("Starting pre run process", "Starting post run process " + processName, MessageSeverity.Information, MessageType.iTunes));
-        List<Process> processList = ProcessHelper.FindProcesses(ParameterNames.SurrogateProcess, false, TimeSpan.MaxValue);
+        List<Process> processList = ProcessHelper.StartProcesses(ParameterNames.SurrogateProcess, false, TimeSpan.MaxValue);
         foreach (Process current in processList)
         {
           Logger.LogVerbose("RunPostLaunchProcesses(): PID: " + current.Id + " Process Name: " + current.ProcessName + " Process started");

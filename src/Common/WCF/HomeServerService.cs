@@ -1837,7 +1837,7 @@ namespace elnoTo.WCF
                 Exec<string>(name => ServerState.AgentHost.GetAgent<Agents.ForegroundAggregatorAgent>().ForegroundClient.AgentStop(name), agentName);
                 return;
             }
-            ServerState.AgentHost.SetAgentEnabled(agent, true);
+            ServerState.AgentHost.StopAgent(agent, true);
             if ((ServerState.RunMode == elnoToRunMode.Foreground) && (agentName == "web"))
             {
                 Logger.LogVerbose("Web agent is shutting down, shutting down elnoTo completely...");

@@ -82,7 +82,7 @@ namespace elnoTo.Agents
 
         protected override void StopProc(bool WaitForStop)
         {
-            if (!(host == null))
+            if (host != null)
             {
                 Logger.LogVerbose("WCF Host closing..");
                 try
@@ -133,8 +133,8 @@ namespace elnoTo.Agents
                 #region do something
                 Logger.LogVerbose("StreamMyiTunesAgent sending status");
 
-                int Warn = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_Internal));
-                if (Warn < 1)
+                int port = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_Internal));
+                if (port < 1)
                 {
                     Logger.LogVerbose("Streammyitunes port not set.");
                     return false;
@@ -164,7 +164,7 @@ namespace elnoTo.Agents
             {
                 int InternalPort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_Internal));
                 int ExternalPort = Convert.ToInt32(ServerState.Config.GetParameter(ParameterNames.HTTPServerPort_External));
-                var Client = new elnoTo.StreamMyiTunes.HomeServerClient();
+                var Client = new elnoTo.StreamMyiTunes.StreamMyiTunesClient();
                 string ServerGUID = ServerState.Config.GetParameter(ParameterNames.ServerGUID);
                 string StreamId = ServerState.Config.GetParameter(ParameterNames.StreamMyiTunes_Id);
 
@@ -236,7 +236,7 @@ namespace elnoTo.Agents
 
                         if (ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Stopped || ServerState.AgentHost.GetAgent<ITunesAgent>().Status.State == AgentStatus.AgentStates.Disabled)
                         {
-                            if (ServerState.IsServiceMode)
+                            if (ServerState.IsRestartingITunes)
                             {
                                 Logger.LogVerbose("StopStream Process found, I won't start.");
                                 processID = process.Id;
@@ -548,8 +548,7 @@ namespace elnoTo.Agents
 
         void DeleteItemById(ulong MediaItemId, bool DeleteFiles)
         {
-            iTunesLib.iTunesApp iTunes = null;
-            iTunes = ITunesManager.ITunesApp;
+            iTunesLib.iTunesApp iTunes = ITunesManager.ITunesApp;
 
             if (iTunes == null)
             {
